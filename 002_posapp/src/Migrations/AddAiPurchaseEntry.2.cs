@@ -1,0 +1,21 @@
+/*
+ * Declares an Entity Framework Core migration that its DbContextAttribute binds to AppDbContext,
+ * so it applies only to that context's database.
+ */
+namespace pos_app.Migrations
+{
+    using Microsoft.EntityFrameworkCore.Metadata;
+
+    [Microsoft.EntityFrameworkCore.Infrastructure.DbContextAttribute(typeof(global::pos_app.Data.AppDbContext))]
+    [Microsoft.EntityFrameworkCore.Migrations.MigrationAttribute("20260818220109_AddAiPurchaseEntry")]
+    public partial class AddAiPurchaseEntry : Microsoft.EntityFrameworkCore.Migrations.Migration
+    {
+        /// <summary>
+        /// Public parameterless constructor with no setup, leaving Entity Framework Core free to
+        /// create the migration reflectively.
+        /// </summary>
+        public AddAiPurchaseEntry()
+        {
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using pos_app.Data;
+
+#pragma warning disable CA1814 // Prefer jagged arrays over multidimensional
+
+namespace pos_app.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(AppDbContext))]
+    [Migration("20260810002619_AddDamagedGoods")]
+    public partial class AddDamagedGoods : Migration
+    {
+    }
+}

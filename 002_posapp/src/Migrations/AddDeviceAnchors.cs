@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Migrations;
+using pos_app.Data;
+
+#nullable disable
+
+namespace pos_app.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddDeviceAnchors : Migration
+    {
+    }
+}

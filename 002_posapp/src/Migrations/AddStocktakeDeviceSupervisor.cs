@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using pos_app.Data;
+
+namespace pos_app.Migrations;
+
+[DbContext(typeof(AppDbContext))]
+[Migration("20261022162334_AddStocktakeDeviceSupervisor")]
+public partial class AddStocktakeDeviceSupervisor : Migration
+{
+}

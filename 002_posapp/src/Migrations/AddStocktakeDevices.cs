@@ -1,0 +1,14 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using pos_app.Data;
+
+#nullable disable
+
+namespace pos_app.Migrations
+{
+    [DbContext(typeof(AppDbContext))]
+    [Migration("20261019094739_AddStocktakeDevices")]
+    public partial class AddStocktakeDevices : Migration
+    {
+    }
+}

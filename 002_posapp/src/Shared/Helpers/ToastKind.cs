@@ -1,0 +1,12 @@
+namespace pos_app.Shared.Helpers
+{
+    /// <summary>
+    /// نوع الإشعار المنبثق
+    /// </summary>
+    public enum ToastKind
+    {
+        Info,
+        Offline,
+        Success,
+    }
+}

@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace pos_app.Shared.Services
+{
+    /// <summary>
+    /// خدمة التشفير والفك باستخدام AES-256
+    /// تستخدم لتشفير الأسعار والتكاليف والأرقام الحساسة
+    /// </summary>
+    public class EncryptionService
+    {
+        // مفتاح التشفير (يجب أن يكون 32 حرف للـ AES-256)
+        private static readonly byte[] Key = Encoding.UTF8.GetBytes("REPLACE_WITH_32_BYTE_SECRET_KEY!");
+        
+        // Vector التهيئة الثابت (16 حرف)
+        private static readonly byte[] IV = Encoding.UTF8.GetBytes("REPLACE_16B_IV!!");
+
+        /// <summary>
+        /// تشفير نص عادي إلى نص مشفر
+        /// </summary>
+        public static string Encrypt(string plainText)
+        {
+            if (string.IsNullOrEmpty(plainText))
+                return string.Empty;
+
+            try
+            {
+                using var aes = Aes.Create();
+                aes.Key = Key;
+                aes.IV = IV;
+                aes.Mode = CipherMode.CBC;
+                aes.Padding = PaddingMode.PKCS7;
+
+                var encryptor = aes.CreateEncryptor(aes.Key, aes.IV);
+
+                using var ms = new MemoryStream();
+                using var cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write);
+                using (var sw = new StreamWriter(cs))
+                {
+                    sw.Write(plainText);
+                }
+
+                return Convert.ToBase64String(ms.ToArray());
+            }
+            catch
+            {
+                return plainText; // في حالة الخطأ، إرجاع النص الأصلي
+            }
+        }
+
+        /// <summary>
+        /// فك تشفير نص مشفر إلى نص عادي
+        /// </summary>
+        public static string Decrypt(string cipherText)
+        {
+            if (string.IsNullOrEmpty(cipherText))
+                return string.Empty;
+
+            try
+            {
+                using var aes = Aes.Create();
+                aes.Key = Key;
+                aes.IV = IV;
+                aes.Mode = CipherMode.CBC;
+                aes.Padding = PaddingMode.PKCS7;
+
+                var decryptor = aes.CreateDecryptor(aes.Key, aes.IV);
+
+                var bytes = Convert.FromBase64String(cipherText);
+                using var ms = new MemoryStream(bytes);
+                using var cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read);
+                using var sr = new StreamReader(cs);
+
+                return sr.ReadToEnd();
+            }
+            catch
+            {
+                return cipherText; // في حالة الخطأ، إرجاع النص المشفر
+            }
+        }
+
+        /// <summary>
+        /// تشفير رقم عشري
+        /// </summary>
+        public static string EncryptDecimal(decimal value)
+        {
+            return Encrypt(value.ToString("F3"));
+        }
+
+        /// <summary>
+        /// فك تشفير رقم عشري
+        /// </summary>
+        public static decimal DecryptDecimal(string encryptedValue)
+        {
+            var decrypted = Decrypt(encryptedValue);
+            if (decimal.TryParse(decrypted, out var result))
+                return result;
+            return 0m;
+        }
+    }
+}

@@ -1,0 +1,183 @@
+/*
+ * Builds read-only views of stocktake data for the point-of-sale screens, using queries that turn
+ * off change tracking. The preview joins one counted audit item with its product's live quantity
+ * and returns either a preview or an error text. The status and device queries report on open
+ * audits, where an audit counts as open when its Status equals one fixed string. The overview
+ * query fetches open audit ids, gathers item stats in one grouped query, and turns each audit's
+ * net count difference into a signed label.
+ */
+using Microsoft.EntityFrameworkCore;
+using pos_app.Data;
+using pos_app.Models;
+using pos_app.Shared.Helpers;
+
+namespace pos_app.Shared.Services
+{
+    public partial class InventoryAuditService : IInventoryAuditService
+    {
+        #region Preview & Confirmation
+        
+        /// <summary>
+        /// Makes no changes. It returns a preview with an empty error, or a null preview with a
+        /// message when the item or its product cannot be found or a query throws.
+        /// </summary>
+        public async Task<(StocktakeApplyPreview preview, string error)> PreviewApplyStocktakeMatchAsync(int auditItemId)
+        {
+            try
+            {
+                var item = await _context.InventoryAuditItems
+                    .AsNoTracking()
+                    .Where(x => x.Id == auditItemId)
+                    .Select(x => new
+                    {
+                        x.Id,
+                        x.ProductId,
+                        x.ProductName,
+                        x.ActualQuantity,
+                        x.StockAtCount,
+                        x.CurrentQuantity,
+                        x.IsApplied
+                    })
+                    .FirstOrDefaultAsync();
+
+                if (item == null)
+                    return (null, "بند الجرد غير موجود — أعد فتح الجرد");
+
+                // Casting to double? makes a missing or inactive product come back as null, not 0,
+                // so it is told apart from a product whose stock is zero.
+                var currentStock = await _context.Products
+                    .AsNoTracking()
+                    .Where(p => p.Id == item.ProductId && p.IsActive)
+                    .Select(p => (double?)p.Quantity)
+                    .FirstOrDefaultAsync();
+
+                if (currentStock == null)
+                    return (null, StocktakeRules.GoneFromInventoryText(item.ProductName));
+
+                return (new StocktakeApplyPreview(
+                    item.Id, 
+                    item.ProductId, 
+                    item.ProductName ?? string.Empty, 
+                    item.ActualQuantity, 
+                    item.StockAtCount,
+                    item.CurrentQuantity, 
+                    currentStock.Value, 
+                    item.IsApplied), string.Empty);
+            }
+            catch (Exception ex)
+            {
+                // Clears the shared context so no tracked state carries into later calls. It sits
+                // in its own try so a failure here cannot replace the message built from the
+                // original exception.
+                try { _context.ChangeTracker.Clear(); } catch { }
+                return (null, DescribeApplyFailure(ex, "المطابقة"));
+            }
+        }
+
+        public async Task<(string AuditName, bool IsOpen)?> GetAuditStatusAsync(int auditId)
+        {
+            var row = await _context.InventoryAudits
+                .AsNoTracking()
+                .Where(x => x.Id == auditId)
+                .Select(x => new { x.AuditName, x.Status })
+                .FirstOrDefaultAsync();
+
+            // Returns null only when no audit has this id.
+            return row == null ? null : (row.AuditName, row.Status == "مفتوح");
+        }
+
+        public async Task<List<int>> GetAuditIdsWithActiveStocktakeDevicesAsync()
+        {
+            try
+            {
+                // Uses devices that are not revoked and belong to an open audit. Distinct lists an
+                // audit with several such devices only once.
+                return await _context.StocktakeDevices
+                    .AsNoTracking()
+                    .Where(d => !d.IsRevoked && _context.InventoryAudits.Any(a => a.Id == d.InventoryAuditId && a.Status == "مفتوح"))
+                    .Select(d => d.InventoryAuditId)
+                    .Distinct()
+                    .ToListAsync();
+            }
+            catch
+            {
+                // Any query failure gives an empty list, which looks the same as having no active
+                // devices.
+                return new List<int>();
+            }
+        }
+
+        #endregion
+
+        #region Overviews & Listings
+
+        public async Task<List<AuditOverviewRow>> GetStocktakeOverviewsAsync()
+        {
+            // Open audits come back newest id first, and the rows keep that order.
+            var auditIds = await _context.InventoryAudits
+                .AsNoTracking()
+                .Where(a => a.Status == "مفتوح")
+                .OrderByDescending(a => a.Id)
+                .Select(a => a.Id)
+                .ToListAsync();
+
+            var statsMap = new Dictionary<int, (int total, int applied, double movementSum)>();
+            if (auditIds.Count > 0)
+            {
+                // Each item's movement is its counted quantity minus StockAtCount, or minus
+                // CurrentQuantity when StockAtCount is null. For example, counted 8 with no
+                // StockAtCount and CurrentQuantity 10 gives -2.
+                var rawStats = await _context.InventoryAuditItems
+                    .AsNoTracking()
+                    .Where(x => auditIds.Contains(x.InventoryAuditId))
+                    .GroupBy(x => x.InventoryAuditId)
+                    .Select(g => new
+                    {
+                        AuditId = g.Key,
+                        Total = g.Count(),
+                        Applied = g.Count(x => x.IsApplied),
+                        MovementSum = g.Sum(x => x.ActualQuantity - (x.StockAtCount ?? x.CurrentQuantity))
+                    })
+                    .ToListAsync();
+
+                foreach (var r in rawStats)
+                {
+                    statsMap[r.AuditId] = (r.Total, r.Applied, r.MovementSum);
+                }
+            }
+
+            var rows = new List<AuditOverviewRow>();
+            foreach (var id in auditIds)
+            {
+                // Open audits with no items get zero stats, so they still get a row.
+                if (!statsMap.TryGetValue(id, out var stats))
+                    stats = (0, 0, 0);
+
+                // Math.Round uses its default midpoint rounding to even, so a sum of -2.5 becomes
+                // -2 and 3.5 becomes 4.
+                var movement = (int)Math.Round(stats.movementSum);
+                var variance = movement;
+                // True only when at least one item exists and every item is applied.
+                var autoApply = stats.total > 0 && stats.applied >= stats.total;
+
+                string variantText;
+                // An audit with no items gets the zero label, not the no-differences text. A
+                // nonzero variance gets an explicit sign, so -3 shows as a minus followed by 3.
+                if (stats.total == 0)
+                    variantText = "‏0";
+                else if (variance == 0)
+                    variantText = "لا فروقات";
+                else if (variance > 0)
+                    variantText = "‏+" + variance;
+                else
+                    variantText = "‏-" + Math.Abs(variance);
+
+                rows.Add(new AuditOverviewRow(id, variance, variantText, autoApply));
+            }
+
+            return rows;
+        }
+
+        #endregion
+    }
+}

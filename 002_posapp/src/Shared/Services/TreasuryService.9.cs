@@ -1,0 +1,5 @@
+namespace pos_app.Shared.Services;
+
+public partial class TreasuryService : ITreasuryService
+{
+}

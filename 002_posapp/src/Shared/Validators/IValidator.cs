@@ -1,0 +1,12 @@
+namespace pos_app.Shared.Validators
+{
+    /// <summary>
+    /// A pre-save rule checker (T-006 §5.11.6).
+    /// </summary>
+    /// <typeparam name="T">The entity kind the rules cover.</typeparam>
+    public interface IValidator<T>
+    {
+        /// <summary>Every failed rule, or a passing result.</summary>
+        ValidationResult Validate(T entity);
+    }
+}
