@@ -837,6 +837,22 @@ namespace pos_app.Configuration
 
         /// <summary>جهاز العميل على الشبكة يتصل بخادم محدد</summary>
         public const string Cashier = "Cashier";
+
+        /// <summary>
+        /// The configured mode as the edition word the licence side uses: "server" for the server,
+        /// "client" for a cashier, and "single" otherwise or when the config can't be read.
+        /// </summary>
+        public static string Current()
+        {
+            try
+            {
+                var mode = DatabaseConfigManager.GetCurrentMode();
+                if (mode == Server) return "server";
+                if (mode == Cashier) return "client";
+            }
+            catch { }
+            return "single";
+        }
     }
 
     /// <summary>
@@ -847,5 +863,39 @@ namespace pos_app.Configuration
         Single,
         Network,
         Full,
+    }
+
+    /// <summary>
+    /// The database choice of this PC, stored encrypted in dbconfig.dat as JSON with the default
+    /// System.Text.Json member names. ValidationHash covers DatabaseType, ServerIP and the day of
+    /// ConfiguredAt, so a hand-edited file is refused.
+    /// </summary>
+    public class DatabaseConfig
+    {
+        /// <summary>"SQLite" or "SqlServer".</summary>
+        public string DatabaseType { get; set; } = "SQLite";
+
+        /// <summary>DeploymentMode.SinglePc, Server or Cashier; null in files written before modes existed.</summary>
+        public string? Mode { get; set; }
+
+        /// <summary>Address of the SQL Server machine (SqlServer only).</summary>
+        public string? ServerIP { get; set; }
+
+        /// <summary>SQL login password and instance chosen when the server was prepared or joined.</summary>
+        public string? SqlPassword { get; set; }
+        public string? SqlInstance { get; set; }
+
+        /// <summary>Id of the shop database this PC belongs to.</summary>
+        public string? ShopDbGuid { get; set; }
+
+        /// <summary>Key of the WhatsApp service handed from the server to a cashier.</summary>
+        public string? WhatsAppApiKey { get; set; }
+
+        /// <summary>The licence's parent shop slug handed on at join time.</summary>
+        public string? ParentSlug { get; set; }
+
+        public DateTime ConfiguredAt { get; set; }
+        public bool IsConfigured { get; set; }
+        public string? ValidationHash { get; set; }
     }
 }

@@ -1,0 +1,43 @@
+/*
+ * A customer account in Customers, with its running balance and account transactions.
+ */
+using System.ComponentModel;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace pos_app.Models
+{
+    public class Customer : INotifyPropertyChanged
+    {
+        public int Id { get; set; }
+        public string Name { get; set; } = string.Empty;
+        public string? Phone { get; set; }
+        public decimal Balance { get; set; }
+        public bool IsOilChangeOnly { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public DateTime UpdatedAt { get; set; }
+        public bool? IsOnWhatsApp { get; set; }
+        public DateTime? WhatsAppCheckedAt { get; set; }
+        public virtual ICollection<CustomerTransaction> Transactions { get; set; } = new List<CustomerTransaction>();
+
+
+        private bool _isSelected;
+        /// <summary>Ticked in the list for a bulk action.</summary>
+        [NotMapped]
+        public bool IsSelected
+        {
+            get => _isSelected;
+            set
+            {
+                if (_isSelected == value) return;
+                _isSelected = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsSelected)));
+            }
+        }
+
+        /// <summary>Set by the list when nothing stops deleting the account.</summary>
+        [NotMapped]
+        public bool CanBeDeleted { get; set; }
+
+        public event PropertyChangedEventHandler? PropertyChanged;
+    }
+}

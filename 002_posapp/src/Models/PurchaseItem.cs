@@ -1,0 +1,30 @@
+/*
+ * One line of a purchase invoice in PurchaseItems.
+ */
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace pos_app.Models
+{
+    public class PurchaseItem
+    {
+        public int Id { get; set; }
+        public int PurchaseId { get; set; }
+        public int ProductId { get; set; }
+        public string ProductBarcode { get; set; } = string.Empty;
+        public string ProductName { get; set; } = string.Empty;
+        public double Quantity { get; set; }
+        public decimal PurchasePrice { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public int? PackagingId { get; set; }
+        public string? PackagingName { get; set; }
+        public int PackagingUnits { get; set; }
+
+
+        public virtual Purchase? Purchase { get; set; }
+        public virtual Product? Product { get; set; }
+
+        /// <summary>Line total: quantity times the purchase price of the packaging.</summary>
+        [NotMapped]
+        public decimal Total => (decimal)Quantity * PurchasePrice;
+    }
+}

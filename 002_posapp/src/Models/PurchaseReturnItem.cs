@@ -1,0 +1,30 @@
+/*
+ * One line of a purchase return in PurchaseReturnItems.
+ */
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace pos_app.Models
+{
+    public class PurchaseReturnItem
+    {
+        public int Id { get; set; }
+        public int PurchaseReturnId { get; set; }
+        public int ProductId { get; set; }
+        public string ProductBarcode { get; set; } = string.Empty;
+        public string ProductName { get; set; } = string.Empty;
+        public double Quantity { get; set; }
+        public decimal ReturnPrice { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public int? PackagingId { get; set; }
+        public string? PackagingName { get; set; }
+        public int PackagingUnits { get; set; }
+
+
+        public virtual PurchaseReturn? PurchaseReturn { get; set; }
+        public virtual Product? Product { get; set; }
+
+        /// <summary>Line total: quantity times the return price of the packaging.</summary>
+        [NotMapped]
+        public decimal Total => (decimal)Quantity * ReturnPrice;
+    }
+}

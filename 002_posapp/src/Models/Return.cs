@@ -1,0 +1,34 @@
+/*
+ * A customer return in Returns: number, totals, payment split and customer.
+ */
+namespace pos_app.Models
+{
+    public class Return
+    {
+        public int Id { get; set; }
+        public string ReturnNumber { get; set; } = string.Empty;
+        public decimal TotalAmount { get; set; }
+        public string PaymentMethod { get; set; } = string.Empty;
+        public int? CustomerId { get; set; }
+        public string? CustomerName { get; set; }
+        public string? CustomerPhone { get; set; }
+        public int? ServiceId { get; set; }
+        public DateTime ReturnDate { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public DateTime UpdatedAt { get; set; }
+        public int? UserId { get; set; }
+        public string? Notes { get; set; }
+        public decimal DiscountAmount { get; set; }
+        public decimal CashAmount { get; set; }
+        public decimal CreditAmount { get; set; }
+        public decimal ServiceAmount { get; set; }
+        public int? MobileUserId { get; set; }
+        public string? MobileUserName { get; set; }
+
+
+        public virtual ICollection<ReturnItem> Items { get; set; } = new List<ReturnItem>();
+        public virtual Customer? Customer { get; set; }
+        public virtual Service? Service { get; set; }
+        public virtual User? User { get; set; }
+    }
+}
