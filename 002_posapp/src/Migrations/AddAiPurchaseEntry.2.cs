@@ -6,8 +6,6 @@ namespace pos_app.Migrations
 {
     using Microsoft.EntityFrameworkCore.Metadata;
 
-    [Microsoft.EntityFrameworkCore.Infrastructure.DbContextAttribute(typeof(global::pos_app.Data.AppDbContext))]
-    [Microsoft.EntityFrameworkCore.Migrations.MigrationAttribute("20260818220109_AddAiPurchaseEntry")]
     public partial class AddAiPurchaseEntry : Microsoft.EntityFrameworkCore.Migrations.Migration
     {
         /// <summary>

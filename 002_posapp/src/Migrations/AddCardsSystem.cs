@@ -18,6 +18,13 @@ namespace pos_app.Migrations
     public partial class AddCardsSystem : Migration
     {
         /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // The table itself is made by DatabaseUpgradeService (GetRequiredTables); these EF
+            // migrations are recorded in the history but never run.
+        }
+
+        /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             // EF Core runs these drop operations in the order written, so Cards is removed first

@@ -14,6 +14,13 @@ namespace pos_app.Migrations
     public partial class AddCustomShortagesEntity : Migration
     {
         /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // The table itself is made by DatabaseUpgradeService (GetRequiredTables); these EF
+            // migrations are recorded in the history but never run.
+        }
+
+        /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             // Dropping the table deletes all its rows, so any recorded shortage data is lost on

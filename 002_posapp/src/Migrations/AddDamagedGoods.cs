@@ -7,8 +7,6 @@ using pos_app.Data;
 namespace pos_app.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20260810002619_AddDamagedGoods")]
     public partial class AddDamagedGoods : Migration
     {
     }

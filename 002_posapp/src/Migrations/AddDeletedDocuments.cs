@@ -16,6 +16,13 @@ namespace pos_app.Migrations
     public partial class AddDeletedDocuments : Migration
     {
         /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // The table itself is made by DatabaseUpgradeService (GetRequiredTables); these EF
+            // migrations are recorded in the history but never run.
+        }
+
+        /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             // Dropping the table discards every row it holds, so a rollback loses the recorded

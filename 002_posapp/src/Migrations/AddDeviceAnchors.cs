@@ -9,5 +9,11 @@ namespace pos_app.Migrations
     /// <inheritdoc />
     public partial class AddDeviceAnchors : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // The schema is made by DatabaseUpgradeService (GetRequiredTables); these EF
+            // migrations are recorded in the history but never run.
+        }
     }
 }

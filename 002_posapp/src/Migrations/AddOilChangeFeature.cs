@@ -12,6 +12,19 @@ namespace pos_app.Migrations
     public partial class AddOilChangeFeature : Migration
     {
         /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // The two tables are made by DatabaseUpgradeService (GetRequiredTables); these EF
+            // migrations are recorded in the history but never run.
+            migrationBuilder.AddColumn<bool>(
+                name: "OilChangeFeatureEnabled",
+                table: "CompanySettings",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: false);
+        }
+
+        /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.DropTable(

@@ -7,18 +7,8 @@ using pos_app.Data;
 namespace pos_app.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20260917125718_AddPackagingPriceLock")]
     public partial class AddPackagingPriceLock : Migration
     {
-        /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
-        {
-        }
 
-        /// <inheritdoc />
-        protected override void Down(MigrationBuilder migrationBuilder)
-        {
-        }
     }
 }

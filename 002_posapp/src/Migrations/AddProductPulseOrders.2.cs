@@ -7,18 +7,8 @@ using pos_app.Data;
 namespace pos_app.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20261107063951_AddProductPulseOrders")]
-    public class AddProductPulseOrders : Migration
+    public partial class AddProductPulseOrders : Migration
     {
-        /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
-        {
-        }
 
-        /// <inheritdoc />
-        protected override void Down(MigrationBuilder migrationBuilder)
-        {
-        }
     }
 }

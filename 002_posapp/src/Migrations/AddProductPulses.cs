@@ -11,5 +11,11 @@ namespace pos_app.Migrations
     [Migration("20260924075939_AddProductPulses")]
     public partial class AddProductPulses : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // The schema is made by DatabaseUpgradeService (GetRequiredTables); these EF
+            // migrations are recorded in the history but never run.
+        }
     }
 }

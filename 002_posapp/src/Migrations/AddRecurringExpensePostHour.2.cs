@@ -1,6 +1,6 @@
 /*
- * Registers a migration for AppDbContext that makes no schema changes, so applying it only records
- * its identifier in Entity Framework's migrations history.
+ * Second piece of the AddRecurringExpensePostHour migration; its Up and Down are in
+ * AddRecurringExpensePostHour.cs.
  */
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
@@ -11,22 +11,8 @@ using pos_app.Data;
 namespace pos_app.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20261017085656_AddRecurringExpensePostHour")]
     public partial class AddRecurringExpensePostHour : Migration
     {
-        /// <summary>
-        /// Applied when migrating forward; it issues no operations.
-        /// </summary>
-        protected override void Up(MigrationBuilder migrationBuilder)
-        {
-        }
 
-        /// <summary>
-        /// Applied when rolling back past this migration; it also issues nothing.
-        /// </summary>
-        protected override void Down(MigrationBuilder migrationBuilder)
-        {
-        }
     }
 }

@@ -13,5 +13,11 @@ namespace pos_app.Migrations
     [Migration("20251130052023_AddReturnPermissions")]
     public partial class AddReturnPermissions : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // The schema is made by DatabaseUpgradeService (GetRequiredTables); these EF
+            // migrations are recorded in the history but never run.
+        }
     }
 }

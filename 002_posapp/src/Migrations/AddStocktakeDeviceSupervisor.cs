@@ -8,4 +8,10 @@ namespace pos_app.Migrations;
 [Migration("20261022162334_AddStocktakeDeviceSupervisor")]
 public partial class AddStocktakeDeviceSupervisor : Migration
 {
+    /// <inheritdoc />
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+        // The schema is made by DatabaseUpgradeService (GetRequiredTables); these EF
+        // migrations are recorded in the history but never run.
+    }
 }

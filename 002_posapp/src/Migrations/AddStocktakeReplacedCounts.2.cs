@@ -10,8 +10,6 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace pos_app.Migrations
 {
-    [DbContext(typeof(pos_app.Data.AppDbContext))]
-    [Migration("20261019141137_AddStocktakeReplacedCounts")]
     public partial class AddStocktakeReplacedCounts : Migration
     {
         /// <summary>

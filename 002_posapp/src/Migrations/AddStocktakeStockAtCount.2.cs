@@ -6,8 +6,6 @@ using pos_app.Data;
 
 namespace pos_app.Migrations
 {
-    [DbContext(typeof(AppDbContext))]
-    [Migration("20260925061658_AddStocktakeStockAtCount")]
     public partial class AddStocktakeStockAtCount : Migration
     {
     }

@@ -1,0 +1,18 @@
+/*
+ * Maps RecurringExpense to the RecurringExpenses table. Monthly expenses posted automatically.
+ */
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using pos_app.Models;
+
+namespace pos_app.Data.Configurations;
+
+public class RecurringExpenseConfiguration : IEntityTypeConfiguration<RecurringExpense>
+{
+    public void Configure(EntityTypeBuilder<RecurringExpense> builder)
+    {
+        builder.ToTable("RecurringExpenses");
+        builder.HasKey(x => x.Id);
+        builder.Property(e => e.Amount).HasColumnType("decimal(18,3)");
+    }
+}
