@@ -217,7 +217,7 @@ namespace Torromex.RemoteSupport
                 g.Ops.Trace + " | " + g.Error);
 
             // إطفاء الجهاز ⇐ القناة تُقطع، والملف لا يُمسّ (لا إغلاق).
-            var h = new Rig().Opened(relay: true);
+            var h = new Rig().Opened(withAuth: true);
             // If the count is equal after Detach, no system operation ran, and only the link was
             // stopped.
             var before = h.Ops.Calls.Count;

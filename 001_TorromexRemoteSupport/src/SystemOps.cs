@@ -471,7 +471,7 @@ namespace Torromex.RemoteSupport
                     if (sc.Status == ServiceControllerStatus.Running) { sc.Stop(); sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(20)); }
                     sc.Start();
                     // PP-034: starting can take a while — watch the service state throughout.
-                    WaitRunning(() => { sc.Refresh(); return sc.Status; }, TimeSpan.FromSeconds(90), () => DateTime.UtcNow, Thread.Sleep);
+                    WaitRunning(() => { sc.Refresh(); return sc.Status; }, TimeSpan.FromSeconds(SshdStartMaxSec), () => DateTime.UtcNow, Thread.Sleep);
                 }
                 WaitListening(TimeSpan.FromSeconds(10));     // PP-038
             }
@@ -499,6 +499,14 @@ namespace Torromex.RemoteSupport
                 if (now() >= deadline) throw new System.TimeoutException("sshd service not running after " + (int)max.TotalSeconds + "s (" + s + ")");
                 sleep(250);
             }
+        }
+
+        /// <summary>The first start's verdict: "running", "stopped" (failed at once) or "timeout" after SshdStartMaxSec.</summary>
+        internal static string WaitSshdRunning(Func<ServiceControllerStatus> status, Func<DateTime> now, Action<int> sleep)
+        {
+            try { WaitRunning(status, TimeSpan.FromSeconds(SshdStartMaxSec), now, sleep); return "running"; }
+            catch (System.TimeoutException) { return "timeout"; }
+            catch (Exception e) when (e.GetType() == typeof(Exception)) { return "stopped"; }
         }
 
         private static string ProgramDataSsh(Paths p)
