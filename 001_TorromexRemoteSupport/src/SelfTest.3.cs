@@ -197,7 +197,7 @@ namespace Torromex.RemoteSupport
             // Field 0 is the press and field 2 the release, matching the 0x2 up bit tested further
             // down.
             Check("★ التحكّم مفتوح ⇒ المفتاح يُحقن نزولاً ثم صعوداً",
-                r.StepUntil(delegate { return r.Log.Contains("K 65 30 0"); }, 3000)
+                r.StepUntil(delegate { return r.Sink.Log.Contains("K 65 30 0"); }, 3000)
                 && r.Sink.Log[0] == "K 65 30 0" && r.Sink.Log[1] == "K 65 30 2",
                 string.Join(" | ", r.Sink.Log));
             Check("★ ويعود K بتسلسل الرسالة",
@@ -346,24 +346,24 @@ namespace Torromex.RemoteSupport
             // فتبقى كل 100. ت4: حركة الفأرة وحدها نشاطٌ يوقظ إلى 100 لا إسراع.
             Console.WriteLine("F194 القلب: الإدخال المحقون وحده يُسرّع الالتقاط (ت6) · والحركة والمشاهدة نشاطٌ فقط (ت4) · وسطر النهاية أرقامٌ بأسمائها (ت5 · ث7)");
             int accelHold;
-            int accelGap = HostCaptureGap(true, delegate(HostRig rr) { return rr.HasK(5); }, Keys(0x41, 30), out accelHold, 0);
+            int accelGap = IdleAfterBatch(true, delegate(HostRig rr) { return rr.HasK(5); }, Keys(0x41, 30), out accelHold, 0);
             Check("★ ت6: التحكّم مفتوح ومفتاحٌ حُقن ⇒ الالتقاط كل 25 جزءاً (كان 100)",
                 accelGap == 25 && accelHold == 25, accelGap + " " + accelHold);
             // ث20: مع كلفة التقاطٍ 8 أو 40 تستيقظ الحلقة عند موعد الالتقاط نفسه
             int holdAt8, holdAt40;
-            int wakeCost8 = HostCaptureGap(true, delegate(HostRig rr) { return rr.HasK(5); }, Keys(0x41, 30), out holdAt8, 8);
-            int wakeCost40 = HostCaptureGap(true, delegate(HostRig rr) { return rr.HasK(5); }, Keys(0x41, 30), out holdAt40, 40);
+            int wakeCost8 = IdleAfterBatch(true, delegate(HostRig rr) { return rr.HasK(5); }, Keys(0x41, 30), out holdAt8, 8);
+            int wakeCost40 = IdleAfterBatch(true, delegate(HostRig rr) { return rr.HasK(5); }, Keys(0x41, 30), out holdAt40, 40);
             // The expected hold times 32 and 50 come from the label, where the quarter rule
             // overrides waking every 25.
             Check("★ ث20 في الحلقة: تستيقظ عند موعد الالتقاط نفسه — الكلفة 8 ⇒ بعد " + holdAt8
                 + " (32)، والكلفة 40 ⇒ بعد " + holdAt40 + " (50: «الربع» يحكم فلا يقظة كل 25)",
                 wakeCost8 == 25 && holdAt8 == 32 && wakeCost40 == 25 && holdAt40 == 50, null);
             int moveHold;
-            int moveGap = HostCaptureGap(true, delegate(HostRig rr) { return rr.Sink.Log.Exists(delegate(string l) { return l.StartsWith("M "); }); }, new[] { InputEvent.Move(7, 9) }, out moveHold, 0);
+            int moveGap = IdleAfterBatch(true, delegate(HostRig rr) { return rr.Sink.Log.Exists(delegate(string l) { return l.StartsWith("M "); }); }, new[] { InputEvent.Move(7, 9) }, out moveHold, 0);
             Check("ت4: حركة فأرةٍ وحدها ⇒ نشاطٌ يوقظ من السكون إلى 100 لا إسراع",
                 moveGap == 100, moveGap + "");
             int viewHold;
-            int viewGap = HostCaptureGap(false, delegate(HostRig rr) { return rr.HasK(5); }, Keys(0x41, 30), out viewHold, 0);
+            int viewGap = IdleAfterBatch(false, delegate(HostRig rr) { return rr.HasK(5); }, Keys(0x41, 30), out viewHold, 0);
             Check("★ ت6: المشاهدة وحدها ⇒ لم يُحقن شيء فلا إسراع (100)",
                 viewGap == 100, viewGap + "");
             // سطر النهاية أرقامٌ بأسمائها والمتغيّر + التوضيح + إشارات الحياة

@@ -29,8 +29,8 @@ namespace Torromex.RemoteSupport
             /// <summary>
             /// Standard handle IDs for GetStdHandle and SetStdHandle.
             /// </summary>
-            public const int StdIn = -10;
-            public const int StdOut = -11;
+            public const int STD_INPUT_HANDLE = -10;
+            public const int STD_OUTPUT_HANDLE = -11;
             const uint InBound = 1u;
             /// <summary>
             /// Same bit value as GenericWrite; here it is the overlapped-I/O flag.
