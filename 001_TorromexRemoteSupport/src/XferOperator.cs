@@ -1096,6 +1096,19 @@ internal sealed partial class XferOperator {
         }
     }
 
+    /// <summary>عدّ قطع أحد الطرفين: محرّكنا هنا (local) أو سطور «XF got|up» من الجهاز.</summary>
+    void Bump(bool local, int done, int count) {
+        lock (_countGate) {
+            if (local) {
+                _localDone = done;
+                _localCount = count;
+            } else {
+                _remoteDone = done;
+                _remoteCount = count;
+            }
+        }
+    }
+
     /// <summary>
     /// سطر التقدّم: العدّادان والنسبة والسرعة والباقي.
     /// </summary>
