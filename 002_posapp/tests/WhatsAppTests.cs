@@ -1,0 +1,177 @@
+using System.Text.Json;
+using pos_app.Shared.Services;
+using WhatsAppBridgeStub;
+using Xunit;
+
+namespace pos_app.Tests;
+
+/// <summary>
+/// WhatsAppService against the bridge stand-in (stubs/whatsapp-bridge) started here on a free
+/// loopback port. The stand-in keeps its key where the bridge of a real install does
+/// (appDir\whatsapp-service\api-key.txt), which is where the service reads it on this machine.
+/// One class, so the tests that share that folder and the port hook run one at a time.
+/// </summary>
+public sealed class WhatsAppTests : IAsyncLifetime
+{
+    private static readonly string BridgeDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "whatsapp-service");
+    private Bridge _bridge = null!;
+
+    public async Task InitializeAsync()
+    {
+        if (Directory.Exists(BridgeDir)) Directory.Delete(BridgeDir, recursive: true);
+        _bridge = await Bridge.StartAsync(0, BridgeDir, linkedPhone: "218910000001");
+        WhatsAppService.BridgePortForTest = _bridge.Port;
+    }
+
+    public async Task DisposeAsync()
+    {
+        WhatsAppService.BridgePortForTest = null;
+        await _bridge.DisposeAsync();
+    }
+
+    private List<JsonElement> Sent() => File.Exists(_bridge.SentLog)
+        ? File.ReadAllLines(_bridge.SentLog).Select(l => JsonDocument.Parse(l).RootElement).ToList()
+        : new List<JsonElement>();
+
+    [Fact]
+    public async Task Text_send_reaches_the_bridge_with_the_number_normalised()
+    {
+        var (ok, error) = await WhatsAppService.Instance.SendDirectAsync("091-234-5678", "تغيير الزيت: 12,000 كم");
+
+        Assert.True(ok, error);
+        var sent = Assert.Single(Sent());
+        Assert.Equal("218912345678", sent.GetProperty("phone").GetString());
+        Assert.Equal("تغيير الزيت: 12,000 كم", sent.GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public async Task Document_send_carries_the_file_and_caption()
+    {
+        string file = Path.Combine(Path.GetTempPath(), $"wa-doc-{Guid.NewGuid():N}.pdf");
+        byte[] bytes = { 0x25, 0x50, 0x44, 0x46, 1, 2, 3 };
+        File.WriteAllBytes(file, bytes);
+        try
+        {
+            var (ok, error) = await WhatsAppService.Instance.SendDocumentDirectAsync("218912345678", file, "فاتورة 15", "invoice-15.pdf");
+
+            Assert.True(ok, error);
+            var sent = Assert.Single(Sent());
+            Assert.Equal("فاتورة 15", sent.GetProperty("caption").GetString());
+            string kept = Path.Combine(BridgeDir, "outbox", sent.GetProperty("id").GetString() + "-invoice-15.pdf");
+            Assert.Equal(bytes, File.ReadAllBytes(kept));
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
+    public async Task Wrong_key_is_refused_and_reported_as_such()
+    {
+        string keyFile = Path.Combine(BridgeDir, "api-key.txt");
+        File.WriteAllText(keyFile, "not-the-key");
+
+        var (ok, error) = await WhatsAppService.Instance.SendDirectAsync("0912345678", "x");
+        var probe = await WhatsAppService.Instance.ProbeAsync();
+
+        Assert.False(ok);
+        Assert.Equal("INVALID_API_KEY", error);
+        Assert.Equal(WhatsAppSilence.KeyRefused, probe.Silence);
+        Assert.Empty(Sent());
+    }
+
+    [Fact]
+    public async Task Unlinked_bridge_shows_a_qr_and_refuses_sends_as_not_ready()
+    {
+        await WhatsAppService.Instance.LogoutAsync();
+
+        var probe = await WhatsAppService.Instance.ProbeAsync();
+        var qr = await WhatsAppService.Instance.GetQrAsync();
+        var (ok, error) = await WhatsAppService.Instance.SendDirectAsync("0912345678", "x");
+
+        Assert.Equal(WhatsAppSilence.None, probe.Silence);
+        Assert.Equal("qr", probe.Status!.state);
+        Assert.StartsWith("data:image/png;base64,", qr!.qr);
+        Assert.False(ok);
+        Assert.Equal("whatsapp_not_ready", error);
+    }
+
+    [Fact]
+    public async Task Phone_check_answers_per_number_as_typed()
+    {
+        File.WriteAllText(Path.Combine(BridgeDir, "not-on-whatsapp.txt"), "218923456789\n");
+
+        var map = await WhatsAppService.Instance.CheckPhonesAsync(new[] { "0912345678", "092 345 6789", "12" });
+
+        Assert.True(map["0912345678"]);
+        Assert.False(map["092 345 6789"]);
+        Assert.False(map.ContainsKey("12"));
+    }
+
+    [Fact]
+    public async Task Silent_bridge_gives_service_down_not_an_exception()
+    {
+        WhatsAppService.BridgePortForTest = FreePort();
+
+        var (ok, error) = await WhatsAppService.Instance.SendDirectAsync("0912345678", "x");
+        var probe = await WhatsAppService.Instance.ProbeAsync();
+
+        Assert.False(ok);
+        Assert.Equal(WhatsAppSendRules.ServiceDown, error);
+        Assert.Null(probe.Status);
+        Assert.NotEqual(WhatsAppSilence.None, probe.Silence);
+    }
+
+    [Fact]
+    public async Task Unusable_number_is_refused_before_any_call()
+    {
+        var (ok, error) = await WhatsAppService.Instance.SendDirectAsync("021-3334444", "x");
+
+        Assert.False(ok);
+        Assert.Equal(WhatsAppSendRules.InvalidPhone, error);
+        Assert.Empty(Sent());
+    }
+
+    private static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    // ── rules the sends rest on ──
+
+    [Theory]
+    [InlineData("0912345678", "218912345678")]
+    [InlineData("912345678", "218912345678")]
+    [InlineData("+218 91 234 5678", "218912345678")]
+    [InlineData("00218912345678", "218912345678")]
+    [InlineData("2180912345678", "218912345678")]
+    [InlineData("٠٩١٢٣٤٥٦٧٨", "218912345678")]
+    [InlineData("0912345678 0923456789", "218912345678")]
+    [InlineData("بيت / 0923456789", "218923456789")]
+    [InlineData("12025550123", "12025550123")]
+    [InlineData("0213334444", null)]
+    [InlineData("218812345678", null)]
+    [InlineData("", null)]
+    public void Phone_fields_normalise_to_one_international_mobile(string raw, string? expected)
+        => Assert.Equal(expected, WhatsAppSendRules.NormalizePhone(raw));
+
+    [Fact]
+    public void A_timeout_may_have_delivered_but_is_not_permanent()
+    {
+        Assert.True(WhatsAppSendRules.MaybeDelivered("send_timeout"));
+        Assert.False(WhatsAppSendRules.IsPermanent("TIMEOUT"));
+        Assert.True(WhatsAppSendRules.IsPermanent("phone_not_on_whatsapp"));
+        Assert.False(WhatsAppSendRules.MaybeDelivered("whatsapp_not_ready"));
+    }
+
+    [Theory]
+    [InlineData("{\"error\":\"whatsapp_not_ready\",\"sent\":3}", false)]
+    [InlineData("{\"sent\":2,\"failed\":1}", true)]
+    [InlineData("{\"skipped\":true}", false)]
+    [InlineData("{\"failed\":2}", false)]
+    [InlineData("not json", false)]
+    public void Report_now_reply_is_ok_only_when_something_left(string body, bool ok)
+        => Assert.Equal(ok, WhatsAppSendNowResult.Interpret(body).ok);
+}
