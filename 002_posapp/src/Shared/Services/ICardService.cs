@@ -42,9 +42,9 @@ namespace pos_app.Shared.Services
         /// Add and update take the whole entity and delete takes only its id. All three report
         /// through a success flag and a message.
         /// </summary>
-        Task<(bool Success, string Message)> AddDenominationAsync(Models.CardDenomination denomination);
-        Task<(bool Success, string Message)> UpdateDenominationAsync(Models.CardDenomination denomination);
-        Task<(bool Success, string Message)> DeleteDenominationAsync(int denominationId);
+        Task<(bool success, string message)> AddDenominationAsync(Models.CardDenomination denomination);
+        Task<(bool success, string message)> UpdateDenominationAsync(Models.CardDenomination denomination);
+        Task<(bool success, string message)> DeleteDenominationAsync(int denominationId);
         
         // ========================================
         // الدفعات
@@ -72,19 +72,19 @@ namespace pos_app.Shared.Services
         /// overload above also takes the company, a required user and an optional machine id.
         /// </summary>
         Task<CardReservationResult> ReserveCardAsync(int denominationId, int? userId);
-        Task<(bool Success, string Message)> ConfirmCardSaleAsync(long cardId, int userId, int? saleId = null);
+        Task<(bool success, string message)> ConfirmCardSaleAsync(long cardId, int userId, int? saleId = null);
         /// <summary>
         /// This shorter overload takes an int card id and no user or sale. The overload above takes
         /// the long card id and records the user and an optional sale id.
         /// </summary>
-        Task<(bool Success, string Message)> ConfirmCardSaleAsync(int cardId);
-        Task<(bool Success, string Message)> CancelCardReservationAsync(long cardId);
+        Task<(bool success, string message)> ConfirmCardSaleAsync(int cardId);
+        Task<(bool success, string message)> CancelCardReservationAsync(long cardId);
         /// <summary>
         /// This overload also takes an owner token alongside the card id. CancelReservationAsync
         /// below takes an int id.
         /// </summary>
-        Task<(bool Success, string Message)> CancelCardReservationAsync(long cardId, string ownerToken);
-        Task<(bool Success, string Message)> CancelReservationAsync(int cardId);
+        Task<(bool success, string message)> CancelCardReservationAsync(long cardId, string ownerToken);
+        Task<(bool success, string message)> CancelReservationAsync(int cardId);
         /// <summary>
         /// This method and the three below it return the number of reservations affected. This one
         /// selects them by a machine id prefix, the two age-based ones by a maximum age, and
@@ -107,10 +107,10 @@ namespace pos_app.Shared.Services
         /// Takes the same long card id used by GetCardByIdAsync and reports through a success flag
         /// and a message.
         /// </summary>
-        Task<(bool Success, string Message)> RecordCardPrintAsync(long cardId);
+        Task<(bool success, string message)> RecordCardPrintAsync(long cardId);
         // الكميات المتبقية (متوفر، محجوز، مباع) مجمّعة حسب الشركة
-        Task<System.Collections.Generic.Dictionary<int, (int Available, int Reserved, int Sold)>> GetCardStatsByCompanyAsync();
+        Task<System.Collections.Generic.Dictionary<int, (int available, int reserved, int sold)>> GetCardStatsByCompanyAsync();
         // نفس الإحصائيات لكل فئة داخل شركة محددة
-        Task<System.Collections.Generic.Dictionary<int, (int Available, int Reserved, int Sold)>> GetCardStatsByDenominationAsync(int companyId);
+        Task<System.Collections.Generic.Dictionary<int, (int available, int reserved, int sold)>> GetCardStatsByDenominationAsync(int companyId);
     }
 }

@@ -22,17 +22,17 @@ namespace pos_app.Shared.Services
         /// <summary>
         /// إضافة فئة جديدة
         /// </summary>
-        Task<(bool success, string message)> AddCategoryAsync(string name);
+        Task<(bool Success, string Message)> AddCategoryAsync(string name);
         
         /// <summary>
         /// تحديث اسم فئة موجودة
         /// </summary>
-        Task<(bool success, string message)> UpdateCategoryAsync(int id, string newName);
+        Task<(bool Success, string Message)> UpdateCategoryAsync(int id, string newName);
         
         /// <summary>
         /// حذف فئة
         /// </summary>
-        Task<(bool success, string message)> DeleteCategoryAsync(int id);
+        Task<(bool Success, string Message)> DeleteCategoryAsync(int id);
         
         /// <summary>
         /// التحقق من وجود فئة بنفس الاسم
@@ -47,6 +47,6 @@ namespace pos_app.Shared.Services
         /// <summary>
         /// يحفظ الترتيب المخصص للفئات بحسب التسلسل المعطى
         /// </summary>
-        Task<(bool success, string message)> SaveCategoryOrderAsync(IReadOnlyList<int> orderedCategoryIds);
+        Task<(bool Success, string Message)> SaveCategoryOrderAsync(IReadOnlyList<int> orderedCategoryIds);
     }
 }

@@ -44,7 +44,7 @@ namespace pos_app.Shared.Services
         /// <summary>
         /// حذف مجموعة عملاء — يُرجع العدد المطلوب والعدد المنفَّذ
         /// </summary>
-        Task<(int requested, int processed)> DeleteCustomersAsync(IEnumerable<int> customerIds);
+        Task<(int Deleted, int Skipped)> DeleteCustomersAsync(IEnumerable<int> customerIds);
 
         /// <summary>
         /// جلب عميل بالمعرف
@@ -110,7 +110,7 @@ namespace pos_app.Shared.Services
         /// <summary>
         /// حركات دفتر العميل + الرصيد الحالي
         /// </summary>
-        Task<(decimal Balance, List<LedgerMove> Moves)> GetLedgerAsync(int customerId);
+        Task<(decimal CurrentBalance, List<LedgerMove> Moves)> GetLedgerAsync(int customerId);
 
         /// <summary>
         /// الرصيد الافتتاحي والختامي لفترة محددة

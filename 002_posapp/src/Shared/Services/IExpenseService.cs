@@ -82,6 +82,6 @@ namespace pos_app.Shared.Services
         /// <summary>
         /// جلب بيانات الرسم البياني للمصروفات مجمعة حسب اليوم
         /// </summary>
-        Task<List<(DateTime Date, decimal Total)>> GetExpensesChartDataAsync(DateTime? fromDate, DateTime? toDate);
+        Task<List<(DateTime Date, decimal Amount)>> GetExpensesChartDataAsync(DateTime? fromDate, DateTime? toDate);
     }
 }

@@ -32,7 +32,7 @@ namespace pos_app.Shared.Services
         Task<(bool success, string message)> SaveAuditItemAsync(InventoryAuditItem item);
 
         /// <summary>Save/Update with "Add Quantity" mode: new count is added on top of existing</summary>
-        Task<(bool success, string message, bool merged)> SaveAuditItemWithAddQuantityAsync(InventoryAuditItem item);
+        Task<(bool success, string message, bool wasExisting)> SaveAuditItemWithAddQuantityAsync(InventoryAuditItem item);
 
         /// <summary>
         /// حفظ عدّ صنف في الجرد
@@ -50,7 +50,7 @@ namespace pos_app.Shared.Services
         Task<(bool success, string message)> DeleteAuditItemAsync(int auditItemId);
 
         /// <summary>حذف بند الجرد مع التحقق من الكمية المعروضة.</summary>
-        Task<(bool success, string message)> DeleteAuditItemAsync(int auditItemId, double? seenQuantity, DateTime? seenAt);
+        Task<(bool Ok, string Message)> DeleteAuditItemAsync(int auditItemId, double? seenQuantity, DateTime? seenAt);
 
         /// <summary>
         /// معاينة إثبات بند الجرد على المخزون
@@ -135,7 +135,7 @@ namespace pos_app.Shared.Services
         Task<List<StocktakeReplacedCount>> GetReplacedCountsAsync(int auditId);
 
         /// <summary>تقرير نتائج الجرد</summary>
-        Task<(StocktakeResultReport Report, string Message)> GetResultReportAsync(int auditId);
+        Task<(StocktakeResultReport Report, string Error)> GetResultReportAsync(int auditId);
 
         /// <summary>نظرة عامة على كل الجرود</summary>
         Task<List<AuditOverviewRow>> GetAuditsOverviewAsync();

@@ -18,7 +18,7 @@ public interface IProductService
     /// Add and full update both take the whole Product entity. UpdateProductFieldsAsync below is
     /// the partial alternative and returns its own result type instead of a pair.
     /// </summary>
-    Task<(bool success, string message)> AddProductAsync(Product product);
+    Task<(bool Success, string Message)> AddProductAsync(Product product);
     Task<(bool success, string message)> UpdateProductAsync(Product product);
     /// <summary>تعديل حقول محددة لمنتج (تحديث جزئي) — تُستخدم من التعديل اليدوي والإكسل.</summary>
     Task<ProductEditResult> UpdateProductFieldsAsync(ProductEdit edit);
@@ -47,7 +47,7 @@ public interface IProductService
     /// Two delete overloads: one identifies the product by its barcode string, the other by its
     /// key. Callers holding only a scanned code use the string form.
     /// </summary>
-    Task<(bool success, string message)> DeleteProductAsync(string barcode);
+    Task<(bool Success, string Message)> DeleteProductAsync(string barcode);
     Task<(bool success, string message)> DeleteProductAsync(int productId);
     /// <summary>
     /// Both single lookups return null when nothing matches, so callers must handle a missing
@@ -70,8 +70,8 @@ public interface IProductService
     /// follows the same preview-then-apply pattern as the margin methods: PreviewAdoptProductAsync
     /// returns a ProductAdoptPreview for the same source id that AdoptProductAsync then takes.
     /// </summary>
-    Task<(bool success, string message)> UpdateVariantNameAsync(int variantId, string name);
-    Task<(bool success, string message)> AddVariantToGroupAsync(int productId, string barcode, string variantName);
+    Task<(bool Success, string Message)> UpdateVariantNameAsync(int variantId, string name);
+    Task<(bool Success, string Message)> AddVariantToGroupAsync(int productId, string barcode, string variantName);
     /// <summary>
     /// excludeProductId lets the product being edited be left out of the ownership check, so its
     /// own barcode is not reported as taken by someone else. Returns null when the barcode has no
@@ -81,9 +81,9 @@ public interface IProductService
     Task<(bool success, string message)> AdoptBarcodeAsync(int targetProductId, string barcode, string variantName);
     Task<ProductAdoptPreview> PreviewAdoptProductAsync(int sourceProductId);
     Task<(bool success, string message)> AdoptProductAsync(int targetProductId, int sourceProductId);
-    Task<(bool success, string message)> UpdateVariantBarcodeAsync(int variantId, string newBarcode);
-    Task<(bool success, string message)> UpdateProductBarcodeAsync(int productId, string newBarcode);
-    Task<(bool success, string message)> DeleteVariantAsync(int variantId);
+    Task<(bool Success, string Message)> UpdateVariantBarcodeAsync(int variantId, string newBarcode);
+    Task<(bool Success, string Message)> UpdateProductBarcodeAsync(int productId, string newBarcode);
+    Task<(bool Success, string Message)> DeleteVariantAsync(int variantId);
     /// <summary>
     /// Loads every product. The id- and barcode-based batch reads below exist to avoid this full
     /// load when only a subset or only stock is needed.
@@ -136,14 +136,14 @@ public interface IProductService
     /// Returns the owning product and the matched variant as a pair, and each side is nullable.
     /// Callers must check both rather than assume a match.
     /// </summary>
-    Task<(Product? product, ProductVariant? variant)> GetProductByVariantBarcodeAsync(string barcode);
+    Task<(Product? Product, ProductVariant? Variant)> GetProductByVariantBarcodeAsync(string barcode);
     /// <summary>
     /// Reads the variant list for one product. The grouped save and update methods below write the
     /// whole list back together with the product.
     /// </summary>
     Task<List<ProductVariant>> GetProductVariantsAsync(int productId);
     /// <summary>حفظ منتج مجمّع + متغيّراته في ترانسكشن باركود واحد.</summary>
-    Task<(bool success, string message, int productId)> SaveGroupedProductAsync(Product product, List<ProductVariant> variants,
+    Task<(bool Success, string Message, int ProductId)> SaveGroupedProductAsync(Product product, List<ProductVariant> variants,
         IReadOnlyCollection<string>? authorizedMoves = null);
     /// <summary>تحديث متغيّرات منتج مجمّع في ترانسكشن واحد (KISS)؛ authorizedMoves
     /// تمرّر تنقلاً مؤكداً مسبقاً فقط للمسودات المحسوبة على جوانبها فرق فعلي

@@ -41,7 +41,7 @@ public interface IPurchaseReturnService
     /// from the caller's timestamp rather than read inside the service. Returns null when there is
     /// no match.
     /// </summary>
-    Task<PurchaseReturn?> FindRecentSameItemsAsync(IEnumerable<(int productId, decimal quantity)> lines, DateTime now);
+    Task<PurchaseReturn?> FindRecentSameItemsAsync(IEnumerable<(int ProductId, decimal QtyUnits)> lines, DateTime now);
     Task<List<PurchaseReturn>> GetPurchaseReturnsByDateRangeAsync(DateTime? fromDate, DateTime? toDate);
     Task<List<PurchaseReturn>> SearchPurchaseReturnsAsync(string searchText);
     Task<PurchaseReturn?> GetPurchaseReturnByIdAsync(int id);

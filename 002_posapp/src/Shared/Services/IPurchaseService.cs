@@ -23,7 +23,7 @@ public interface IPurchaseService
     /// Has the same parameter shape as the purchase-return creation call. purchaseDate and drawer
     /// are both optional.
     /// </summary>
-    Task<(bool success, string message, Purchase? purchase)> CreatePurchaseAsync(
+    Task<(bool Success, string Message, Purchase? Purchase)> CreatePurchaseAsync(
         IEnumerable<PurchaseInvoiceItemViewModel> items,
         string invoiceNumber,
         int supplierId,
@@ -41,12 +41,12 @@ public interface IPurchaseService
     /// Same shape as the purchase-return duplicate check: product and quantity pairs plus the
     /// caller's current time, returning null when nothing matches.
     /// </summary>
-    Task<Purchase?> FindRecentSameItemsAsync(IEnumerable<(int productId, decimal quantity)> lines, DateTime now);
+    Task<Purchase?> FindRecentSameItemsAsync(IEnumerable<(int ProductId, decimal Quantity)> lines, DateTime now);
     /// <summary>
     /// Computes the plan without taking any concurrency values. payment and header are optional, so
     /// an edit may change only items and notes.
     /// </summary>
-    Task<(bool success, string message, PurchaseEditPlan? plan)> PreviewPurchaseEditAsync(
+    Task<(bool ok, string msg, PurchaseEditPlan? plan)> PreviewPurchaseEditAsync(
         int purchaseId,
         IEnumerable<PurchaseInvoiceItemViewModel> items,
         string? notes,
@@ -88,8 +88,8 @@ public interface IPurchaseService
     /// <summary>
     /// Chart data comes back as (period, value) pairs for the given window.
     /// </summary>
-    Task<List<(DateTime period, decimal value)>> GetPurchasesChartDataAsync(DateTime? fromDate, DateTime? toDate);
+    Task<List<(DateTime Date, decimal Total)>> GetPurchasesChartDataAsync(DateTime? fromDate, DateTime? toDate);
     /// <summary>آخر مورّد اشترى منه المنتج من الفواتير المعتمدة (InvoiceStatus=approved):
     /// (الاسم، التاريخ، آخر سعر وحدة). الاسم فارغ عند عدم وجود شراء — منتصف إيصال الجرد.</summary>
-    Task<(string name, DateTime? date, decimal? price)> GetLastPurchaseSupplierAsync(int productId);
+    Task<(string SupplierName, DateTime? LastPurchaseDate, decimal? LastPurchasePrice)> GetLastPurchaseSupplierAsync(int productId);
 }

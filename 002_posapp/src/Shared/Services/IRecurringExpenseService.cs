@@ -20,7 +20,7 @@ public interface IRecurringExpenseService
     /// Deletions travel as a separate id list next to the items to save. Removing an item from the
     /// list alone does not ask for its deletion.
     /// </summary>
-    Task<(bool success, string message)> SaveAllAsync(IReadOnlyList<RecurringExpense> items, IReadOnlyList<int> deletedIds);
+    Task<(bool Success, string Message)> SaveAllAsync(IReadOnlyList<RecurringExpense> items, IReadOnlyList<int> deletedIds);
     /// <summary>
     /// now is supplied by the caller, so what counts as due is judged against that moment. The
     /// outcome is a RecurringPostResult rather than a flag.
@@ -29,8 +29,8 @@ public interface IRecurringExpenseService
     /// <summary>حفظ بند فردي من نافذة الإدارة — إضافة (0) أو تعديل؛ الناشئ يعود بمعرّفه.</summary>
     Task<(bool success, string message, int id)> SaveAsync(RecurringExpense item);
     /// <summary>حذف البند مع فواتيره المنشورة واسترجاع الرصيد في ترانسكشن واحد.</summary>
-    Task<(bool success, string message)> DeleteAsync(int id);
+    Task<(bool Success, string Message)> DeleteAsync(int id);
     /// <summary>الدفع فوراً سواء دورة أو تسوية سابقة أو بنداً جديداً: فاتورة مصروف
     /// مرحّلة بتاريخ اليوم في ترانسكشن واحد؛ period فقط ترقية قيد ميّت موجود.</summary>
-    Task<(bool success, string message)> PayNowAsync(int id, string period, DateTime now);
+    Task<(bool Success, string Message)> PayNowAsync(int id, string period, DateTime now);
 }

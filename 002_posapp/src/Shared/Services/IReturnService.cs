@@ -21,7 +21,7 @@ public interface IReturnService
     /// Unlike the purchase-return call, there is no date or drawer parameter. customerId and
     /// serviceId are both optional, and the money arguments default to zero.
     /// </summary>
-    Task<(bool success, string message, Return? returnRecord)> CreateReturnAsync(
+    Task<(bool Success, string Message, Return? ReturnRecord)> CreateReturnAsync(
         IEnumerable<ReturnItem> items,
         string paymentMethod,
         int? customerId = null,
@@ -59,5 +59,5 @@ public interface IReturnService
     /// </summary>
     Task<List<InvoiceDisplayModel>> GetReturnsDisplayModelsAsync(int? userId, DateTime? fromDate, DateTime? toDate);
     Task<List<SoldProductDisplayModel>> GetReturnItemsDisplayModelsAsync(int? userId, DateTime? fromDate, DateTime? toDate);
-    Task<List<(DateTime period, decimal value)>> GetReturnsChartDataAsync(DateTime? fromDate, DateTime? toDate);
+    Task<List<(DateTime Date, decimal Amount)>> GetReturnsChartDataAsync(DateTime? fromDate, DateTime? toDate);
 }

@@ -8,9 +8,9 @@ namespace pos_app.Shared.Services;
 
 public interface IServiceManagementService
 {
-    Task<(bool success, string message)> AddServiceAsync(Service service);
-    Task<(bool success, string message)> UpdateServiceAsync(Service service);
-    Task<(bool success, string message)> DeleteServiceAsync(int id);
+    Task<(bool Success, string Message)> AddServiceAsync(Service service);
+    Task<(bool Success, string Message)> UpdateServiceAsync(Service service);
+    Task<(bool Success, string Message)> DeleteServiceAsync(int id);
     Task<Service?> GetByIdAsync(int id);
     Task<List<Service>> GetAllAsync();
     Task<List<Service>> SearchAsync(string query);

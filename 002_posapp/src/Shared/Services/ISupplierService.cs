@@ -19,11 +19,11 @@ public interface ISupplierService
     /// time which suppliers can be removed, and the batch delete returns how many were deleted and
     /// how many were skipped.
     /// </summary>
-    Task<(bool success, string message)> DeleteSupplierAsync(int supplierId);
+    Task<(bool Success, string Message)> DeleteSupplierAsync(int supplierId);
     /// <summary>معرفات الموردين القابلين للحذف (ليس لهم قيود مرجعية) — مسح واحد مجمّع للشاشة.</summary>
     Task<HashSet<int>> GetDeletableSupplierIdsAsync();
     /// <summary>حذف مورّدين عدّة في ترانسكشن واحد: (محذوف، متجاوز لوجود قيود).</summary>
-    Task<(int deleted, int skipped)> DeleteSuppliersAsync(IEnumerable<int> supplierIds);
+    Task<(int Deleted, int Skipped)> DeleteSuppliersAsync(IEnumerable<int> supplierIds);
     Task<Supplier?> GetSupplierByIdAsync(int supplierId);
     Task<List<Supplier>> GetAllSuppliersAsync();
     Task<List<Supplier>> SearchSuppliersAsync(string query);
@@ -53,7 +53,7 @@ public interface ISupplierService
     /// <summary>دفتر المورد مرتّب زمنياً مع الرصيد الجاري لكل حركة: موجب = لنا عنده.
     /// كل أسطر القيد في يوميته (الثابت قيد مصدر) منطقة حسّه ـ من المصدر القياسي — قاعدة الخطوبة 4000001432: الدفتر
     /// يتطابق مع رصيد المورد المعروض</summary>
-    Task<(decimal balance, List<LedgerMove> moves)> GetLedgerAsync(int supplierId);
+    Task<(decimal CurrentBalance, List<LedgerMove> Moves)> GetLedgerAsync(int supplierId);
     /// <summary>بيان لحن البيانات: رصيد ما قبل الفترة + الرصيد الجاري رقماً رقماً في
     /// كل قيد — نفس المصدر القياسي للدفتر+الكشف (قاعدة الخطوبة ‎٤٠٠٠٠٠١٠٠٣).</summary>
     Task<LedgerPeriodBalances> GetStatementBalancesAsync(int supplierId, DateTime? fromDay, DateTime? toDay);

@@ -36,11 +36,11 @@ namespace pos_app.Shared.Services
         /// Ask this before DeleteEmployeeAsync; when Allowed is false, Message carries the reason
         /// to show.
         /// </summary>
-        Task<(bool Allowed, string Message)> CanDeleteEmployeeAsync(int userId);
+        Task<(bool CanDelete, string Reason)> CanDeleteEmployeeAsync(int userId);
         /// <summary>
         /// Deletes the employee, or — when the employee has history — retires them.
         /// Returns true when deleted, false when retired instead.
         /// </summary>
-        Task<(bool Deleted, string Message)> DeleteEmployeeAsync(int userId);
+        Task<(bool Success, string Message)> DeleteEmployeeAsync(int userId);
     }
 }

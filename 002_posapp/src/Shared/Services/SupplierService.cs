@@ -186,7 +186,7 @@ namespace pos_app.Shared.Services
         }
 
         /// <summary>إضافة مورد جديد</summary>
-        public async Task<(bool Success, string Message)> AddSupplierAsync(Supplier supplier)
+        public async Task<(bool success, string message)> AddSupplierAsync(Supplier supplier)
         {
             try
             {
@@ -323,7 +323,7 @@ namespace pos_app.Shared.Services
         public int LastSaveAttempts { get; private set; }
 
         /// <summary>إضافة دين مورد قديم</summary>
-        public async Task<(bool Success, string Message)> AddOldDebtAsync(int supplierId, decimal amount, string notes)
+        public async Task<(bool success, string message)> AddOldDebtAsync(int supplierId, decimal amount, string notes)
         {
             // Rejects zero as well, because zeroAllowed is false.
             var amountError = LedgerRules.OldDebtAmountError(amount, zeroAllowed: false);
@@ -373,7 +373,7 @@ namespace pos_app.Shared.Services
         }
 
         /// <summary>إضافة سداد من المورد</summary>
-        public async Task<(bool Success, string Message)> AddPaymentAsync(int supplierId, decimal amount, string notes, string paymentMethod = "نقدي", int? serviceId = null, decimal cashAmount = 0, decimal serviceAmount = 0)
+        public async Task<(bool success, string message)> AddPaymentAsync(int supplierId, decimal amount, string notes, string paymentMethod = "نقدي", int? serviceId = null, decimal cashAmount = 0, decimal serviceAmount = 0)
         {
             // Negative and zero amounts are rejected before any split rules are checked.
             if (amount <= 0) return (false, "المبلغ يجب أن يكون أكبر من صفر");

@@ -192,7 +192,7 @@ public partial class DocumentEditService : IDocumentEditService
     /// pass it back unchanged. Every path, including failure, clears the change tracker so no
     /// loaded entities stay in the shared context.
     /// </summary>
-    public async Task<(bool Success, string Message, EditableDocument? Doc)> OpenAsync(DeleteTarget target)
+    public async Task<(bool Success, string Message, EditableDocument? Document)> OpenAsync(DeleteTarget target)
     {
         try
         {
