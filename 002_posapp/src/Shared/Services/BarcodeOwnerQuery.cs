@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace pos_app.Shared.Services
 {
-    public enum BarcodeOwnerKind { None, Product, Variant, Packaging }
-
     /// <summary>
     /// هوية صاحب الباركود: منتج، خيار (variant) من منتج أم، أو وحدة تغليف.
     /// </summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using pos_app.Models;
 using pos_app.Screens.Invoices.Models;
-using pos_app.Data.Services;
 
 namespace pos_app.Shared.Services
 {

@@ -6,7 +6,6 @@
  * item, while Total counts the rows that match the search before the limit.
  */
 using Microsoft.EntityFrameworkCore;
-using pos_app.Core.Interfaces;
 using pos_app.Models;
 using pos_app.Shared.Helpers;
 

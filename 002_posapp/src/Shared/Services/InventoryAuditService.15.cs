@@ -2,7 +2,6 @@
  * Adds a private three-valued enum, Ok, Changed or Gone, to the partial InventoryAuditService
  * class.
  */
-using pos_app.Server.Services;
 
 namespace pos_app.Shared.Services
 {

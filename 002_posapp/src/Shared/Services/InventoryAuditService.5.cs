@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using pos_app.Models;
-using pos_app.Shared.Data;
 using pos_app.Shared.Events;
 using pos_app.Shared.Helpers;
 

@@ -3,10 +3,7 @@
  * categories created, counts of generated barcodes and packaged items, and an optional changed
  * plan.
  */
-using pelvarex.Shared.Progress;
-using pelvarex.Shared.Telemetry;
 using pos_app.Models;
-using pos_app.Shared.Data;
 using pos_app.Shared.Helpers;
 
 namespace pos_app.Shared.Services;

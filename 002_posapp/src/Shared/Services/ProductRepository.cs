@@ -2,13 +2,9 @@
  * Defines the data of a profit-margin plan: the plan holds the margin settings and one row per
  * product, and each row lists its old and new pack prices and a kind that Count tallies.
  */
-using pelvarex.Shared.Progress;
-using pelvarex.Shared.Telemetry;
 using Microsoft.EntityFrameworkCore;
 using pos_app.Models;
-using pos_app.Shared.Data;
 using pos_app.Shared.Helpers;
-using pos_app.Shared.Sync;
 
 namespace pos_app.Shared.Services;
 

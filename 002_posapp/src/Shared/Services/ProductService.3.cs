@@ -200,13 +200,13 @@ namespace pos_app.Shared.Services
                 }
             }
 
-            // When another live owner holds the code, WouldBeEmptied chooses String over Shared.
+            // When another live owner holds the code, WouldBeEmptied chooses Standalone over OtherGroup.
             // SourceVariantCount adds the hijacked barcode to the owner's others, so two others
             // gives 3.
             var hijack = await FindLiveBarcodeOwnerAsync(code, excludeProductId);
             if (hijack != null)
             {
-                info.Kind = hijack.WouldBeEmptied ? BarcodeOwnerKind.String : BarcodeOwnerKind.Shared;
+                info.Kind = hijack.WouldBeEmptied ? BarcodeOwnerKind.Standalone : BarcodeOwnerKind.OtherGroup;
                 info.ProductId = hijack.ProductId;
                 info.ProductName = hijack.Name;
                 info.VariantName = hijack.VariantName;

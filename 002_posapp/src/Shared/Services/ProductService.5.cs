@@ -6,10 +6,8 @@
  * nothing returned is tracked by _context.
  */
 using Microsoft.EntityFrameworkCore;
-using pos_app.Config;
 using pos_app.Data;
 using pos_app.Models;
-using pos_app.Shared.Contracts;
 using pos_app.Shared.Helpers;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,11 +7,9 @@
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
 using pos_app.Models;
-using pos_app.Models.Carriers;
 using pos_app.Shared.Events;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Helpers.ProductImport;
-using pos_app.ViewModels;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

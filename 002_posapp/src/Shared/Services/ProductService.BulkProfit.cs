@@ -7,8 +7,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using pos_app.Models;
-using pos_app.Models.delete;
-using pos_app.Shared.Data;
 using pos_app.Shared.Helpers;
 
 namespace pos_app.Shared.Services;

@@ -8,11 +8,9 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
 using pos_app.Models;
-using pos_app.Shared.Logging;
 using pos_app.Shared.Services.DocumentDelete;
 using pos_app.Shared.Services.DocumentEdit;
 using pos_app.Shared.Services.PurchaseEdit;
-using pos_app.Shared.Validation;
 using System;
 using System.Collections.Generic;
 using System.Linq;

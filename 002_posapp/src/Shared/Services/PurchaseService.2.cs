@@ -12,11 +12,9 @@ using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
 using pos_app.Models;
 using pos_app.Screens.Invoices.Models;
-using pos_app.Screens.Invoices.ViewModels;
 using pos_app.Screens.Purchases.ViewModels;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Services.PurchaseEdit;
-using pos_app.Shared.Services.StockAudit;
 
 namespace pos_app.Shared.Services;
 

@@ -12,7 +12,6 @@ using pos_app.Models;
 using Microsoft.EntityFrameworkCore;
 using pos_app.Screens.Purchases.ViewModels;
 using pos_app.Shared;
-using pos_app.Shared.ExceptionHandling;
 using pos_app.Shared.Services.PurchaseEdit;
 using System;
 using System.Collections.Generic;

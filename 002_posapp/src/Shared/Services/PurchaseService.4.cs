@@ -360,8 +360,5 @@ namespace pos_app.Shared.Services
         /// </summary>
         private sealed record ProductPriceState(int Id, string Barcode, string Name, double Quantity,
             decimal PurchasePrice, decimal SalePrice, bool IsFixedPrice);
-
-        private sealed partial record PurchaseLedgerRows(SupplierTransaction Credit, SupplierTransaction Cash,
-            SupplierTransaction Service);
     }
 }

@@ -15,7 +15,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using pos_app.Models;
-using pos_app.Shared.Extensions;
 using pos_app.Shared.Services.PurchaseEdit;
 
 namespace pos_app.Shared.Services;

@@ -84,21 +84,6 @@ namespace pos_app.Shared.Services
                 .ToListAsync();
         }
 
-        public async Task<List<int>> GetProductIdsInPurchasesAsync(IReadOnlyCollection<int> purchaseIds)
-        {
-            // A null or empty id list returns an empty list without touching the database.
-            if (purchaseIds == null || purchaseIds.Count == 0)
-                return new List<int>();
-            // Lines whose ProductId is not positive are excluded, and Distinct returns each
-            // product once even if it appears in several of the given purchases.
-            return await _context.PurchaseItems
-                .AsNoTracking()
-                .Where(i => purchaseIds.Contains(i.PurchaseId) && i.ProductId > 0)
-                .Select(i => i.ProductId)
-                .Distinct()
-                .ToListAsync();
-        }
-
         public async Task<List<Purchase>> SearchPurchasesAsync(string searchText)
         {
             // searchText must not be null, since Trim is called on it directly; lowering both

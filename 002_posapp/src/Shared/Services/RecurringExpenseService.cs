@@ -15,27 +15,6 @@ using pos_app.Shared.Helpers;
 
 namespace pos_app.Shared.Services;
 
-public interface IRecurringExpenseService
-{
-    Task<List<RecurringExpense>> GetAllAsync();
-
-    /// <summary>يحفظ حالة شاشة المصروفات الثابتة (إضافة/تحديث/حذف) في معاملة واحدة.</summary>
-    Task<(bool Success, string Message)> SaveAllAsync(
-        IReadOnlyList<RecurringExpense> items, IReadOnlyList<int> deletedIds);
-
-    /// <summary>حفظ مصروف واحد.</summary>
-    Task<(bool Success, string Message, int RecurringId)> SaveAsync(RecurringExpense item);
-
-    /// <summary>حذف مصروف ثابت.</summary>
-    Task<(bool Success, string Message)> DeleteAsync(int id);
-
-    /// <summary>«ادفع الآن»: يُسجّل الشهر الجاري من درج المدير صراحةً.</summary>
-    Task<(bool Success, string Message)> PayNowAsync(int id, string period, DateTime now);
-
-    /// <summary>يفحص المصروفات الثابتة المستحقة ويُسجّل كل مستحقٍّ لم يُرَحَّل بعد.</summary>
-    Task<RecurringPostResult> PostDueAsync(DateTime now);
-}
-
 /// <summary>خدمة المصروفات الثابتة: الحفظ والحذف في معاملة واحدة، والترحيل الشهريّ كمصروفٍ نقديٍّ
 /// عبر ExpenseService دون تكرار الشهر نفسه.</summary>
 public class RecurringExpenseService : IRecurringExpenseService

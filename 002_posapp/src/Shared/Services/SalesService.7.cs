@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using System.Runtime.Versioning;
 using pos_app.Shared.Helpers;
 using pos_app.Screens.Invoices.Models;
-using pos_app.Shared.Models;
 
 namespace pos_app.Shared.Services
 {

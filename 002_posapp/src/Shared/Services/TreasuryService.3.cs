@@ -9,7 +9,6 @@
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
 using pos_app.Models;
-using pos_app.Services;
 using pos_app.Shared.Services.DocumentChanges;
 using pos_app.Shared.Services.Drawer;
 using System;

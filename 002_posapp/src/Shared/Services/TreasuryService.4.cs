@@ -12,12 +12,10 @@ using pos_app.Shared.Services.Drawer;
 
 namespace pos_app.Shared.Services;
 
-public partial class TreasuryService(PosDbContext context) : ITreasuryService
+public partial class TreasuryService : ITreasuryService
 {
-    private readonly PosDbContext _context = context;
-
     /// <summary>ملخّص وردية مقفولة: من نهاية الوردية السابقة لنفس المالك حتى نهايتها، مع التغييرات المتأخرة وتعديلات الوردية.</summary>
-    public async Task<ClosedSessionSummary?> ClosedSessionSummaryAsync(int sessionId)
+    public async Task<ClosedSessionSummary?> GetClosedSessionSummaryAsync(int sessionId)
     {
         var session = await _context.CashRegisterSessions.AsNoTracking()
             .Include(s => s.User).FirstOrDefaultAsync(s => s.Id == sessionId);
@@ -44,7 +42,7 @@ public partial class TreasuryService(PosDbContext context) : ITreasuryService
     }
 
     /// <summary>نهاية آخر وردية لكل مالك.</summary>
-    private async Task<List<(int?, DateTime)>> LastSessionEndsAsync()
+    public async Task<List<(int? UserId, DateTime At)>> GetLastCloseByUserAsync()
     {
         // Null owners form one group, so all ownerless shifts share a single row.
         var rows = await _context.CashRegisterSessions.AsNoTracking()
@@ -55,7 +53,7 @@ public partial class TreasuryService(PosDbContext context) : ITreasuryService
     }
 
     /// <summary>شارات التغييرات المتأخرة لكل وردية مع تعديلات الورديات؛ تعذّر قراءة التعديلات لا يُسقط الشارات.</summary>
-    private async Task<Dictionary<int, Drawer.LateChangeMark>> SafeLateMarksAsync(
+    public async Task<Dictionary<int, Drawer.LateChangeMark>> GetLateChangeMarksAsync(
         IReadOnlyCollection<int> sessionIds)
     {
         // Ledger marks are fetched first, so empty input returns them unchanged.

@@ -8,7 +8,6 @@
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
 using pos_app.Models;
-using pos_app.Services;
 using pos_app.Shared.Services.DocumentChanges;
 using pos_app.Shared.Services.Drawer;
 
@@ -16,7 +15,7 @@ namespace pos_app.Shared.Services;
 
 public partial class TreasuryService : ITreasuryService
 {
-    public async Task<List<DocumentChange>> ResolveByKeysAsync(
+    public async Task<List<DocumentChange>> GetSessionChangeCardsAsync(
         IReadOnlyCollection<ChangeKey> keys)
     {
         var treasuryChanges = new List<DocumentChange>();

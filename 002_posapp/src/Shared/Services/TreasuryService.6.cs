@@ -7,7 +7,6 @@
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
 using pos_app.Models;
-using pos_app.Shared.DTOs;
 
 namespace pos_app.Shared.Services
 {
@@ -17,7 +16,7 @@ namespace pos_app.Shared.Services
         /// Each matching user ID appears once even if userIds repeats it. IDs with no row in Users
         /// are dropped, and the order of the result is not guaranteed.
         /// </summary>
-        public async Task<List<int>> GetUsersWithShiftsAfterAsync(List<int> userIds)
+        public async Task<List<int>> GetUsersWithOpenCashAsync(IReadOnlyCollection<int> userIds)
         {
             // Empty input returns at once without querying.
             if (userIds.Count == 0) return new List<int>();

@@ -501,7 +501,7 @@ public class ProductBarcodesDialogViewModel : BaseViewModel
         }
         // Only codes owned by another product or another group are pulled. Free, deleted or
         // packaging codes stay in the cell and are left for the save.
-        if (info.Kind is not (BarcodeOwnerKind.OwnedByProduct or BarcodeOwnerKind.OwnedByGroup)) return;
+        if (info.Kind is not (BarcodeOwnerKind.Standalone or BarcodeOwnerKind.OtherGroup)) return;
         // تغيّرت الخانة أثناء الفحص.
         if (!string.Equals((row.Barcode ?? string.Empty).Trim(), code, StringComparison.OrdinalIgnoreCase)) return;
         // الخانة تعود لقيمتها المحفوظة، والضمّ يمرّ بتأكيده.

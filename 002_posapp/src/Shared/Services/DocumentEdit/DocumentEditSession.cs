@@ -11,20 +11,6 @@ using pos_app.Shared.Services.Drawer;
 
 namespace pos_app.Shared.Services.DocumentEdit;
 
-public interface IDocumentEditSession
-{
-    EditableDocument Document { get; }
-
-    Task<EditPreview> PreviewAsync(DocumentEditRequest request);
-
-    /// <summary>true,"" عند النجاح؛ غير ذلك مع السبب.</summary>
-    Task<(bool Ok, string Message)> SaveAsync(DocumentEditRequest request, string token);
-
-    Task<System.Collections.Generic.List<DocumentVersionInfo>> VersionsAsync();
-
-    Task<System.Collections.Generic.List<EditProductState>> SearchProductsAsync(string text);
-}
-
 public sealed class DocumentEditSession : IDocumentEditSession
 {
     public DocumentEditSession(EditableDocument document)
@@ -57,7 +43,7 @@ public sealed class DocumentEditSession : IDocumentEditSession
             rawDocType);
     }
 
-    public async Task<(bool Ok, string Message)> SaveAsync(DocumentEditRequest request, string token)
+    public async Task<(bool Success, string Message)> SaveAsync(DocumentEditRequest request, string token)
     {
         var r = await DocumentEditGateway.UpdateAsync(Document.Target, request,
             Document.StateSignature, token);

@@ -65,7 +65,7 @@ public sealed class PurchaseEditSession : IDocumentEditSession
             DrawerSource: "Purchase");
     });
 
-    public Task<(bool Ok, string Message)> SaveAsync(DocumentEditRequest request, string token) => InScope(async services =>
+    public Task<(bool Success, string Message)> SaveAsync(DocumentEditRequest request, string token) => InScope(async services =>
     {
         var purchases = services.GetRequiredService<IPurchaseService>();
         var (items, notes, error) = await BuildItemsAsync(services, request);
