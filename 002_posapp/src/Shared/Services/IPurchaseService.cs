@@ -46,7 +46,7 @@ public interface IPurchaseService
     /// Computes the plan without taking any concurrency values. payment and header are optional, so
     /// an edit may change only items and notes.
     /// </summary>
-    Task<(bool ok, string msg, PurchaseEditPlan? plan)> PreviewPurchaseEditAsync(
+    Task<(bool ok, string error, PurchaseEditPlan? plan)> PreviewPurchaseEditAsync(
         int purchaseId,
         IEnumerable<PurchaseInvoiceItemViewModel> items,
         string? notes,

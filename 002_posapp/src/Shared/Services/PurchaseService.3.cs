@@ -167,7 +167,7 @@ namespace pos_app.Shared.Services
         /// <summary>
         /// معاينة التعديل دون أي أثر: تعيد مخطط الأثر الذي سيُنفَّذ عند الحفظ.
         /// </summary>
-        public async Task<(bool ok, string msg, PurchaseEditPlan? plan)> PreviewPurchaseEditAsync(int purchaseId, IEnumerable<PurchaseInvoiceItemViewModel> items, string? notes, PaymentChange? payment = null, PurchaseHeaderChange? header = null)
+        public async Task<(bool ok, string error, PurchaseEditPlan? plan)> PreviewPurchaseEditAsync(int purchaseId, IEnumerable<PurchaseInvoiceItemViewModel> items, string? notes, PaymentChange? payment = null, PurchaseHeaderChange? header = null)
         {
             // Any exception during planning is turned into a failure message, so a preview never
             // throws to the screen.

@@ -21,7 +21,7 @@ public static class DocumentChangeLogGateway
     /// الخطأ وتُعاد علامات فارغة.
     /// </summary>
     public static async Task<ChangeMarks> MarksAsync(
-        IReadOnlyCollection<string> kinds, DateTime? from, DateTime? to)
+        IReadOnlyCollection<string> kinds, DateTime? from = null, DateTime? to = null)
     {
         try
         {

@@ -32,6 +32,30 @@ public sealed class ChangeMarks
     /// </summary>
     public DateTime? From { get; set; }
     public DateTime? To { get; set; }
+
+    /// <summary>Marks with empty lists and no window — what a failed read falls back to.</summary>
+    public static ChangeMarks Empty => new();
+}
+
+/// <summary>One impact-edit row of the audit log: its id, document kind, entity id, document
+/// number, time and user.</summary>
+public sealed record EditMark(long AuditId, string Kind, int EntityId, string Number, DateTime At, string? User)
+{
+    public ChangeKey Key => new(ChangeKey.Edit, AuditId, At);
+}
+
+/// <summary>One archived deletion: archive id, document kind and number, deletion time, who
+/// deleted it, and the document's own date.</summary>
+public sealed record DeleteMark(int ArchiveId, string Kind, string Number, DateTime At, string? User, DateTime? DocumentDate)
+{
+    public ChangeKey Key => new(ChangeKey.Delete, ArchiveId, At);
+}
+
+/// <summary>The caller's read marks per stream and its unread test, for reading the unread tail
+/// past those marks.</summary>
+public sealed record UnreadProbe((long Id, DateTime At) Edits, (long Id, DateTime At) Deletes, Func<ChangeKey, bool> Unread)
+{
+    public bool IsUnread(ChangeKey key) => Unread(key);
 }
 
 /// <summary>"Changes made" data behind the Office Changes window.</summary>
