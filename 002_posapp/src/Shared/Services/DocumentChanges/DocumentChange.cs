@@ -15,49 +15,41 @@ namespace pos_app.Shared.Services.DocumentChanges
         string EditedTip { get; set; }
     }
 
-    /// <summary>Read access to the change log this context stores. Read only: nothing here inserts a row.</summary>
-    public interface IDocumentChangeLog
+    /// <summary>One card of the change log: an edit, a delete or a drawer movement of one document,
+    /// as the rules build it and the Changes window shows it.</summary>
+    public sealed class DocumentChange
     {
-        /// <summary>
-        /// from and to are nullable, so either end of the window can be left open. deletedAfterId
-        /// defaults to long.MaxValue and deletedAfterAt to null.
-        /// </summary>
-        Task<ChangeMarks> GetMarksAsync(
-            IReadOnlyCollection<string> kinds,
-            DateTime? from,
-            DateTime? to,
-            long deletedAfterId = long.MaxValue,
-            DateTime? deletedAfterAt = null);
+        public ChangeKey Key { get; set; }
+        public bool IsDelete { get; set; }
+        /// <summary>Document kind (the DeletedDocuments / AuditLog kind string).</summary>
+        public string Kind { get; set; } = string.Empty;
+        public int EntityId { get; set; }
+        public string Title { get; set; } = string.Empty;
+        public string Number { get; set; } = string.Empty;
+        public DateTime At { get; set; }
+        public string User { get; set; } = string.Empty;
+        public string? PartyName { get; set; }
+        public DateTime? DocumentDate { get; set; }
+        public DateTime? NewDocumentDate { get; set; }
+        public string Summary { get; set; } = string.Empty;
+        public string? BadgeText { get; set; }
+        public string? BriefText { get; set; }
+        /// <summary>+1 money in, -1 money out, 0 (<see cref="DocumentChangeBriefTone.Neutral"/>) none.</summary>
+        public int BriefTone { get; set; }
+        public List<string> Lines { get; set; } = new();
+        public List<string> Warnings { get; set; } = new();
+        public List<pos_app.Shared.Services.DocumentEdit.AreaEffect> Areas { get; set; } = new();
+        public List<string> AreaLabels { get; set; } = new();
+        public List<string> Tags { get; set; } = new();
+        public decimal? OldTotal { get; set; }
+        public decimal? NewTotal { get; set; }
+        /// <summary>Shown to managers only.</summary>
+        public bool ManagerOnly { get; set; }
+    }
 
-        /// <summary>
-        /// editIds are long, while archiveIds are int to match DeletedArchiveId on
-        /// IChangeMarkedRow. first is an optional set of ChangeKey values.
-        /// </summary>
-        Task<List<DocumentChange>> GetChangesAsync(
-            IReadOnlyCollection<long> editIds,
-            IReadOnlyCollection<int> archiveIds,
-            IReadOnlyCollection<ChangeKey>? first = null);
-
-        /// <summary>The identity of the database this context reads (empty until one has been stamped).</summary>
-        string DatabaseIdentity { get; }
-
-        /// <summary>Per building, the editing head and the arrival head.</summary>
-        Task<Dictionary<char, (long EditHead, DateTime ArrivalHead)>> GetHeadsAsync();
-
-        /// <summary>
-        /// The range is half-open at toExclusive, and the UnreadProbe argument may be left out.
-        /// </summary>
-        Task<List<DocumentChange>> GetServiceChangesAsync(DateTime from, DateTime toExclusive, UnreadProbe? unread = null);
-
-        /// <summary>
-        /// after is an optional (long, DateTime) pair, the same shape as one building's entry from
-        /// GetHeadsAsync.
-        /// </summary>
-        Task<List<DocumentChange>> GetExpenseChangesAsync(DateTime? since, (long, DateTime)? after = null);
-
-        /// <summary>
-        /// Returns DeletedDocumentInfo, the same record type the delete service lists for a party.
-        /// </summary>
-        Task<List<pos_app.Shared.Services.DocumentDelete.DeletedDocumentInfo>> GetMovedOutAsync(string partyType, int partyId);
+    /// <summary>Values of <see cref="DocumentChange.BriefTone"/>.</summary>
+    public static class DocumentChangeBriefTone
+    {
+        public const int Neutral = 0;
     }
 }
