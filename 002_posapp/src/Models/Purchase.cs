@@ -21,8 +21,6 @@ namespace pos_app.Models
         public DateTime UpdatedAt { get; set; }
         public int UserId { get; set; }
         public int? ServiceId { get; set; }
-        public int? MobileUserId { get; set; }
-        public string? MobileUserName { get; set; }
 
 
         public virtual ICollection<PurchaseItem> Items { get; set; } = new List<PurchaseItem>();

@@ -10,7 +10,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Data.Sqlite;
-using pos_app.Data.Runtime;
 
 namespace pos_app.Data.Upgrade;
 
@@ -45,23 +44,17 @@ public partial class DatabaseUpgradeService
     }
 
     /// <summary>
-    /// Appends one nullable boolean column per mobile permission to the caller's list. isSqlServer
-    /// picks the column type through DbSqlDialect.BooleanColumnType. The defaults here match the
+    /// Appends one boolean column per mobile permission to the caller's list, through
+    /// AddPermissionColumn; isSqlServer picks the statement's dialect. The defaults here match the
     /// MobileUserPermissions entries in FixNullableColumnDefaults, so a change to one must also be
     /// made in the other.
     /// </summary>
     private static void AddMobileUserPermissionColumns(List<ColumnDefinition> columns, bool isSqlServer)
     {
-        // Local helper: granted true gives default "1" and false gives "0". IsRequired false
-        // leaves the column nullable, which is why rows can hold NULL and need the later backfill.
-        void A(string name, bool granted) =>
-            columns.Add(new ColumnDefinition
-            {
-                ColumnName = name,
-                ColumnType = DbSqlDialect.BooleanColumnType(isSqlServer),
-                DefaultValue = granted ? "1" : "0",
-                IsRequired = false,
-            });
+        // Local helper: granted true gives default 1 and false gives 0; rows added before the
+        // column existed take that default.
+        var state = new PermissionColumnState { isSqlServer = isSqlServer, columns = columns };
+        void A(string name, bool granted) => AddPermissionColumn(name, granted, ref state);
 
         // Only sales and returns are on by default among the screen-access flags; the other access
         // flags start off.

@@ -2,7 +2,7 @@
  * Implements the upgrade steps that bring a point-of-sale database in line with this release, on
  * either SQL Server or SQLite as chosen by _isSqlServer. Helpers that check whether a table or
  * column exists, run a command or read a scalar each open their own short-lived connection. Every
- * SQLite connection passes through DatabaseMaintenanceService.RemoteForcedFullScan before use.
+ * SQLite connection passes through PosDeviceKey.ApplyKey (the device key) before use.
  * Steps catch their own errors and report them through RecordFailure, RecordSkip and LogNote, so
  * one failing step does not stop the others, while database damage is rethrown. A SQL Server
  * application lock is held for the length of an upgrade, and SQLite sale lines stranded by an
@@ -110,7 +110,7 @@ namespace pos_app.Data.Upgrade
                 var sql = $"PRAGMA table_info({tableName})";
                 using var conn = new SqliteConnection(_connectionString);
                 conn.Open();
-                DatabaseMaintenanceService.RemoteForcedFullScan(conn);
+                PosDeviceKey.ApplyKey(conn);
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = sql;
                 using var reader = cmd.ExecuteReader();
@@ -173,7 +173,7 @@ namespace pos_app.Data.Upgrade
             {
                 using var conn = new SqliteConnection(_connectionString);
                 conn.Open();
-                DatabaseMaintenanceService.RemoteForcedFullScan(conn);
+                PosDeviceKey.ApplyKey(conn);
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = sql;
                 cmd.ExecuteNonQuery();
@@ -187,7 +187,7 @@ namespace pos_app.Data.Upgrade
         {
             using var conn = new SqliteConnection(_connectionString);
             conn.Open();
-            DatabaseMaintenanceService.RemoteForcedFullScan(conn);
+            PosDeviceKey.ApplyKey(conn);
             using var tx = conn.BeginTransaction();
             try
             {
@@ -249,7 +249,7 @@ namespace pos_app.Data.Upgrade
             }
             using var connection = new SqliteConnection(_connectionString);
             connection.Open();
-            DatabaseMaintenanceService.RemoteForcedFullScan(connection);
+            PosDeviceKey.ApplyKey(connection);
             using var command = connection.CreateCommand();
             command.CommandText = sql;
             return command.ExecuteScalar();
@@ -398,7 +398,7 @@ namespace pos_app.Data.Upgrade
             {
                 using var conn = new SqliteConnection(_connectionString);
                 conn.Open();
-                DatabaseMaintenanceService.RemoteForcedFullScan(conn);
+                PosDeviceKey.ApplyKey(conn);
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = "SELECT m.name, p.name FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table'";
                 using var reader = cmd.ExecuteReader();

@@ -230,7 +230,7 @@ ELSE
             {
                 using var conn = new SqliteConnection(connectionString);
                 conn.Open();
-                SqliteSetup.Configure(conn);
+                PosDeviceKey.ApplyKey(conn);
                 using var cmd = conn.CreateCommand();
                 // Two statements run in one command, and the same @s value is bound to both the
                 // insert and the update branch.
@@ -272,7 +272,7 @@ ELSE SELECT TOP 1 Stamp FROM SchemaStamp WHERE Id = 1;";
         {
             using var conn = new SqliteConnection(connectionString);
             conn.Open();
-            SqliteSetup.Configure(conn);
+            PosDeviceKey.ApplyKey(conn);
             using (var c1 = conn.CreateCommand())
             {
                 // SQLite has no OBJECT_ID, so sqlite_master is queried first, with its own

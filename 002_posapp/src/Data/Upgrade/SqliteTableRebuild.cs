@@ -104,7 +104,7 @@ internal static class SqliteTableRebuild
         connection.Open();
         try
         {
-            pos_app.Shared.Services.SqliteConnectionSetup.Apply(connection);
+            pos_app.Shared.Services.PosDeviceKey.ApplyKey(connection);
             Exec(connection, null, "PRAGMA busy_timeout=30000");
             Exec(connection, null, "PRAGMA foreign_keys=OFF");
             Exec(connection, null, "PRAGMA legacy_alter_table=ON");
@@ -127,7 +127,7 @@ internal static class SqliteTableRebuild
     {
         using var connection = new SqliteConnection(connectionString);
         connection.Open();
-        pos_app.Shared.Services.SqliteConnectionSetup.Apply(connection);
+        pos_app.Shared.Services.PosDeviceKey.ApplyKey(connection);
         using SqliteCommand command = connection.CreateCommand();
         command.CommandText = "PRAGMA table_info(" + Quote(table) + ")";
         using SqliteDataReader reader = command.ExecuteReader();

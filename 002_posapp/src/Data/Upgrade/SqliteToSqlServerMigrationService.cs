@@ -246,7 +246,7 @@ public class SqliteToSqlServerMigrationService
         // screen.
         var upgrade = new DatabaseUpgradeService(
             new SqliteConnectionStringBuilder { DataSource = _workPath, Pooling = false }.ToString(),
-            applyManagedMigrations: false).UpgradeDatabase();
+            isSqlServer: false).UpgradeDatabase();
         if (!upgrade.IsSuccess) throw new InvalidOperationException("ترقية نسخة العمل: " + upgrade.Message);
     }
 

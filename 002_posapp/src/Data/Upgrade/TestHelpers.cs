@@ -246,12 +246,12 @@ internal sealed class TestShopKey : IDisposable
     private TestShopKey(string keyHex)
     {
         KeyHex = keyHex;
-        _prevLoaded = ShopKeyStore.IsLoaded;
-        _prevKey = ShopKeyStore.CurrentKey;
-        _prevDisabled = ShopKeyStore.IsDisabled;
-        ShopKeyStore.CurrentKey = keyHex;
-        ShopKeyStore.IsDisabled = false;
-        ShopKeyStore.IsLoaded = true;
+        _prevLoaded = PosDeviceKey._seeded;
+        _prevKey = PosDeviceKey._keyHex;
+        _prevDisabled = PosDeviceKey._migrationFailed;
+        PosDeviceKey._keyHex = keyHex;
+        PosDeviceKey._migrationFailed = false;
+        PosDeviceKey._seeded = true;
     }
 
     /// <summary>
@@ -275,9 +275,9 @@ internal sealed class TestShopKey : IDisposable
     /// </summary>
     public void Dispose()
     {
-        ShopKeyStore.CurrentKey = _prevKey;
-        ShopKeyStore.IsDisabled = _prevDisabled;
-        ShopKeyStore.IsLoaded = _prevLoaded;
+        PosDeviceKey._keyHex = _prevKey;
+        PosDeviceKey._migrationFailed = _prevDisabled;
+        PosDeviceKey._seeded = _prevLoaded;
     }
 
     private sealed class NoKey : IDisposable
@@ -286,23 +286,23 @@ internal sealed class TestShopKey : IDisposable
         /// Field initializers run before the constructor body, so these read the state before NoKey
         /// clears the key.
         /// </summary>
-        private readonly bool _prevLoaded = ShopKeyStore.IsLoaded;
-        private readonly bool _prevDisabled = ShopKeyStore.IsDisabled;
-        private readonly string? _prevKey = ShopKeyStore.CurrentKey;
+        private readonly bool _prevLoaded = PosDeviceKey._seeded;
+        private readonly bool _prevDisabled = PosDeviceKey._migrationFailed;
+        private readonly string? _prevKey = PosDeviceKey._keyHex;
 
         public NoKey()
         {
             // The store looks loaded and enabled but holds no key.
-            ShopKeyStore.CurrentKey = null;
-            ShopKeyStore.IsDisabled = false;
-            ShopKeyStore.IsLoaded = true;
+            PosDeviceKey._keyHex = null;
+            PosDeviceKey._migrationFailed = false;
+            PosDeviceKey._seeded = true;
         }
 
         public void Dispose()
         {
-            ShopKeyStore.CurrentKey = _prevKey;
-            ShopKeyStore.IsDisabled = _prevDisabled;
-            ShopKeyStore.IsLoaded = _prevLoaded;
+            PosDeviceKey._keyHex = _prevKey;
+            PosDeviceKey._migrationFailed = _prevDisabled;
+            PosDeviceKey._seeded = _prevLoaded;
         }
     }
 }

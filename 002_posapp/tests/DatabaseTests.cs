@@ -1,0 +1,126 @@
+/*
+ * Data layer: a new SQLite database is made the way the program makes it (DatabaseUpgradeService,
+ * then DatabaseMigrationService), every DbSet of AppDbContext must query on it, and SaveChanges
+ * must stamp UpdatedAt and clean variant names. Also the dbconfig.dat round trip and its tamper
+ * check. The two upgrade services are reached by name because they join the build only once the
+ * key and recovery helpers they call compile; until then the first test fails saying so.
+ */
+using System.Collections;
+using System.Reflection;
+using Microsoft.EntityFrameworkCore;
+using pos_app.Configuration;
+using pos_app.Data;
+using pos_app.Models;
+using Xunit;
+
+namespace pos_app.Tests;
+
+public sealed class DatabaseTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "pos-db-" + Guid.NewGuid().ToString("N"));
+    private string Cs => "Data Source=" + Path.Combine(_dir, "pos.db") + ";Pooling=False";
+
+    public DatabaseTests() => Directory.CreateDirectory(_dir);
+
+    public void Dispose()
+    {
+        DatabaseConfigManager.ConfigPathForTest = null;
+        try { Directory.Delete(_dir, true); } catch { }
+    }
+
+    private AppDbContext Context() =>
+        new(new DbContextOptionsBuilder<AppDbContext>().UseSqlite(Cs).Options);
+
+    private static Type ProgramType(string name) =>
+        typeof(AppDbContext).Assembly.GetType(name)
+        ?? throw new Xunit.Sdk.XunitException(name + " is not in the build yet");
+
+    /// <summary>Builds the schema as start-up does: the upgrade, then the migration safety net.</summary>
+    private void BuildSchema()
+    {
+        var upType = ProgramType("pos_app.Data.Upgrade.DatabaseUpgradeService");
+        var up = Activator.CreateInstance(upType, Cs, false)!;
+        var result = upType.GetMethod("UpgradeDatabase")!.Invoke(up, null)!;
+        var ok = (bool)result.GetType().GetProperty("IsSuccess")!.GetValue(result)!;
+        var failures = (IEnumerable)upType.GetProperty("Failures")!.GetValue(up)!;
+        Assert.True(ok, (string)result.GetType().GetProperty("Message")!.GetValue(result)!);
+        Assert.Empty(failures.Cast<object>());
+
+        using var db = Context();
+        var msType = ProgramType("pos_app.Shared.Services.DatabaseMigrationService");
+        var ms = Activator.CreateInstance(msType, db)!;
+        ((Task)msType.GetMethod("MigrateAsync")!.Invoke(ms, null)!).GetAwaiter().GetResult();
+        Assert.Empty(((IEnumerable)msType.GetProperty("Errors")!.GetValue(ms)!).Cast<object>());
+    }
+
+    [Fact]
+    public async Task EveryDbSetQueriesOnANewDatabase()
+    {
+        BuildSchema();
+        using var db = Context();
+        var sets = typeof(AppDbContext).GetProperties()
+            .Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>))
+            .ToList();
+        Assert.Equal(55, sets.Count);
+        var failed = new List<string>();
+        foreach (var p in sets)
+        {
+            var query = (IQueryable<object>)p.GetValue(db)!;
+            try { await query.Take(1).ToListAsync(); }
+            catch (Exception ex) { failed.Add(p.Name + ": " + ex.GetBaseException().Message); }
+        }
+        Assert.True(failed.Count == 0, string.Join("\n", failed));
+    }
+
+    [Fact]
+    public async Task SaveChangesStampsUpdatedAtAndCleansVariantNames()
+    {
+        BuildSchema();
+        var old = new DateTime(2020, 1, 1);
+        using (var db = Context())
+        {
+            var p = new Product { Barcode = "111", Name = "شاي", SalePrice = 5, PurchasePrice = 3, CreatedAt = old, UpdatedAt = old };
+            db.Products.Add(p);
+            await db.SaveChangesAsync();
+            db.ProductVariants.Add(new ProductVariant { ProductId = p.Id, Barcode = "111-1", VariantName = "نعناع 🍃" });
+            await db.SaveChangesAsync();
+        }
+        using (var db = Context())
+        {
+            var p = await db.Products.SingleAsync();
+            Assert.Equal(old, p.UpdatedAt); // an added row keeps the UpdatedAt it was given
+            p.Name = "شاي أخضر";
+            var before = DateTime.Now;
+            await db.SaveChangesAsync();
+            Assert.True(p.UpdatedAt >= before);
+        }
+        using (var db = Context())
+        {
+            Assert.True((await db.Products.SingleAsync()).UpdatedAt > old);
+            Assert.Equal("نعناع", (await db.ProductVariants.SingleAsync()).VariantName.Trim());
+        }
+    }
+
+    [Fact]
+    public void DatabaseConfigRoundTripsAndRefusesAnEditedFile()
+    {
+        var path = Path.Combine(_dir, "dbconfig.dat");
+        DatabaseConfigManager.ConfigPathForTest = path;
+        var saved = new DatabaseConfig { DatabaseType = "SqlServer", Mode = DeploymentMode.Cashier, ServerIP = "10.0.0.5", SqlInstance = "SHOP" };
+        Assert.True(DatabaseConfigManager.SaveConfig(saved), DatabaseConfigManager.LastError);
+        // Saved twice so the write replaces an existing (hidden) file.
+        Assert.True(DatabaseConfigManager.SaveConfig(saved), DatabaseConfigManager.LastError);
+
+        var loaded = DatabaseConfigManager.LoadConfig();
+        Assert.NotNull(loaded);
+        Assert.True(loaded!.IsConfigured);
+        Assert.Equal(("SqlServer", "Cashier", "10.0.0.5", "SHOP"), (loaded.DatabaseType, loaded.Mode, loaded.ServerIP, loaded.SqlInstance));
+        Assert.Equal("client", DeploymentMode.Current());
+
+        // A file whose server address was changed without a new hash is refused.
+        loaded.ServerIP = "10.0.0.99";
+        DatabaseConfigManager.WriteConfigForTest(loaded);
+        Assert.Null(DatabaseConfigManager.LoadConfig());
+        Assert.Equal("single", DeploymentMode.Current());
+    }
+}
