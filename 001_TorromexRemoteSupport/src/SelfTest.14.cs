@@ -391,7 +391,6 @@ namespace Torromex.RemoteSupport
             public readonly FakeSink Sink = new FakeSink();
             public readonly FakeClock Clock = new FakeClock { T = 1000 };
             public readonly CollectStream Out = new CollectStream(long.MaxValue);
-            public CollectStream Stream { get { return Out; } }
             public readonly FeedStream In = new FeedStream();
             public readonly ScreenHostCore Core;
             public readonly List<string> Log = new List<string>();

@@ -197,7 +197,7 @@ namespace Torromex.RemoteSupport
             // Field 0 is the press and field 2 the release, matching the 0x2 up bit tested further
             // down.
             Check("★ التحكّم مفتوح ⇒ المفتاح يُحقن نزولاً ثم صعوداً",
-                r.StepUntil(delegate { return r.Sink.Log.Contains("K 65 30 0"); }, 3000)
+                r.StepUntil(delegate { return r.Log.Contains("K 65 30 0"); }, 3000)
                 && r.Sink.Log[0] == "K 65 30 0" && r.Sink.Log[1] == "K 65 30 2",
                 string.Join(" | ", r.Sink.Log));
             Check("★ ويعود K بتسلسل الرسالة",

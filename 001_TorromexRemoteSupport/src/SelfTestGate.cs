@@ -59,14 +59,11 @@ namespace Torromex.RemoteSupport
             /// thread.
             /// </summary>
             public byte[] Bytes() { lock (_m) return _m.ToArray(); }
-            readonly System.Collections.Generic.List<byte[]> _writes = new System.Collections.Generic.List<byte[]>();
-            /// <summary>Each write as it came, copied under the lock.</summary>
-            public System.Collections.Generic.List<byte[]> Written { get { lock (_m) return new System.Collections.Generic.List<byte[]>(_writes); } }
             public override void Write(byte[] b, int o, int c)
             {
                 // Full is set the first time the total reaches the target and stays set. Later
                 // writes still append.
-                lock (_m) { _m.Write(b, o, c); var w = new byte[c]; Buffer.BlockCopy(b, o, w, 0, c); _writes.Add(w); if (_m.Length >= _target) Full.Set(); }
+                lock (_m) { _m.Write(b, o, c); if (_m.Length >= _target) Full.Set(); }
             }
             public override bool CanRead { get { return false; } }
             public override bool CanSeek { get { return false; } }
