@@ -83,7 +83,6 @@ namespace Torromex.RemoteSupport
                 var o = new XferOperatorOptions
                 {
                     Runner = runner,
-                    Exe = SelfExe,
                     StateDir = stateDir,
                     Out = delegate(string l) { lock (lines) lines.Add(l); },
                 };
