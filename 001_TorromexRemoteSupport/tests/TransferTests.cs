@@ -29,7 +29,8 @@ namespace Torromex.RemoteSupport.Tests
 
         static bool OnMono { get { return Type.GetType("Mono.Runtime") != null; } }
 
-        static string Exe { get { return typeof(XferRun).Assembly.Location; } }
+        /// <summary>The built exe itself, not xunit's shadow copy of it.</summary>
+        static string Exe { get { return new Uri(typeof(XferRun).Assembly.CodeBase).LocalPath; } }
 
         static byte[] Key()
         {
@@ -194,7 +195,7 @@ namespace Torromex.RemoteSupport.Tests
         }
 
         [Fact]
-        public void A_source_changed_after_its_scan_fails_both_sides_with_changed_and_leaves_no_target()
+        public async Task A_source_changed_after_its_scan_fails_both_sides_with_changed_and_leaves_no_target()
         {
             string src = MakeFile("changed.src", 6 * Chunk, 3);
             var m = XferManifest.Scan(src, Chunk, CancellationToken.None);
@@ -212,7 +213,7 @@ namespace Torromex.RemoteSupport.Tests
             {
                 var rcv = Task.Run(() => new XferReceiver(store, key, xid, dest, false, Fast()).Run(cts.Token));
                 XferResult sent = new XferSender(store, key, xid, src, Fast(lines), m).Run(cts.Token);
-                XferResult got = rcv.Result;
+                XferResult got = await rcv;
                 Assert.Equal(XferOutcome.Failed, sent.Outcome);
                 Assert.Equal("changed", sent.Code);
                 Assert.Equal(XferOutcome.Failed, got.Outcome);
