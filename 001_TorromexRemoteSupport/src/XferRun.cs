@@ -403,9 +403,9 @@ namespace Torromex.RemoteSupport
             }
             string why = "size";
             XferArgs a = args.Length == 2 ? XferArgs.Decode(args[1], out why) : null;
-            if (a == null || (mode != "xfer-recv" && mode != "xfer-send"))
+            if (a == null)
             {
-                say("XF err args " + (a == null ? why : "mode"));
+                say("XF err args " + why);
                 return 2;
             }
             var store = new HttpXferStore(a.Url, a.Sid, a.Xid, a.Token);
