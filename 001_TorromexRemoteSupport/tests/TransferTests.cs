@@ -103,9 +103,11 @@ namespace Torromex.RemoteSupport.Tests
                     Engine = () => Fast(),
                 };
                 string src = MakeFile("push.src", 5 * Chunk + 321, 1);
-                // Off Windows the helper's drive-letter path is a plain file name in its folder.
-                string remote = OnMono ? "C:\\far.bin" : Path.Combine(_dir, "far.bin");
-                string far = OnMono ? Path.Combine(_dir, remote) : remote;
+                // Off Windows the helper's drive-letter path is relative: folder "C:" in its own
+                // folder. A forward slash keeps Mono's half-working MONO_IOMAP out of it.
+                string remote = OnMono ? "C:/far.bin" : Path.Combine(_dir, "far.bin");
+                string far = OnMono ? Path.Combine(_dir, "C:", "far.bin") : remote;
+                if (OnMono) Directory.CreateDirectory(Path.GetDirectoryName(far));
 
                 int push = XferOperator.Command("push", src, remote, false, alias, cfg, o, CancellationToken.None);
                 Assert.True(push == 0, string.Join("\n", lines));
