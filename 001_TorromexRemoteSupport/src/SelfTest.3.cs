@@ -197,11 +197,11 @@ namespace Torromex.RemoteSupport
             // Field 0 is the press and field 2 the release, matching the 0x2 up bit tested further
             // down.
             Check("★ التحكّم مفتوح ⇒ المفتاح يُحقن نزولاً ثم صعوداً",
-                r.StepUntil(delegate { return r.Log.Contains("K 65 30 0"); }, 3000)
+                r.StepUntil(delegate { return r.Sink.Log.Contains("K 65 30 0"); }, 3000)
                 && r.Sink.Log[0] == "K 65 30 0" && r.Sink.Log[1] == "K 65 30 2",
                 string.Join(" | ", r.Sink.Log));
             Check("★ ويعود K بتسلسل الرسالة",
-                r.StepUntil(delegate { return r.Stream.Written.Exists(delegate(byte[] w) {
+                r.StepUntil(delegate { return r.Out.Written.Exists(delegate(byte[] w) {
                     byte q; byte[] b; return ScreenFrames.TryRead(new MemoryStream(w),
                         ScreenFrames.DefaultIncomingMax, out q, out b) && q == (byte)'K'
                         && ScreenCore.AckSeq(b) == 7; }); }, 3000), null);
@@ -218,7 +218,7 @@ namespace Torromex.RemoteSupport
             // K must come back even when nothing is injected, or the viewer would keep waiting for
             // the acknowledgement.
             Check("★ ث8: المشاهدة وحدها ⇒ لا مفتاح ولا نصّ ولا نقرة تُحقن، وK يعود مع ذلك (فلا تنتظر النافذة)",
-                v.StepUntil(delegate { return v.Stream.Written.Exists(delegate(byte[] w) {
+                v.StepUntil(delegate { return v.Out.Written.Exists(delegate(byte[] w) {
                     byte q; byte[] b; return ScreenFrames.TryRead(new MemoryStream(w),
                         ScreenFrames.DefaultIncomingMax, out q, out b) && q == (byte)'K'
                         && ScreenCore.AckSeq(b) == 9; }); }, 3000)

@@ -51,6 +51,11 @@ namespace Torromex.RemoteSupport
             readonly MemoryStream _m = new MemoryStream();
             public readonly ManualResetEventSlim Full = new ManualResetEventSlim();
             /// <summary>
+            /// Every write as its own array, in order, so a test can read the frames one write
+            /// carried.
+            /// </summary>
+            public readonly System.Collections.Generic.List<byte[]> Written = new System.Collections.Generic.List<byte[]>();
+            /// <summary>
             /// The default target of long.MaxValue means Full is never set in practice.
             /// </summary>
             public CollectStream(long target = long.MaxValue) { _target = target; }
@@ -63,7 +68,7 @@ namespace Torromex.RemoteSupport
             {
                 // Full is set the first time the total reaches the target and stays set. Later
                 // writes still append.
-                lock (_m) { _m.Write(b, o, c); if (_m.Length >= _target) Full.Set(); }
+                lock (_m) { _m.Write(b, o, c); lock (Written) Written.Add(b.Skip(o).Take(c).ToArray()); if (_m.Length >= _target) Full.Set(); }
             }
             public override bool CanRead { get { return false; } }
             public override bool CanSeek { get { return false; } }

@@ -8,6 +8,12 @@ namespace Torromex.Screen {
     /// </summary>
     internal static class ScreenFrames
     {
+        /// <summary>
+        /// The largest body a viewer reads from the agent: a chunk carries at
+        /// most 256 KiB of ops before compression.
+        /// </summary>
+        public const int DefaultIncomingMax = 2 * 1024 * 1024;
+
         public static byte[] Build(byte type, byte[] body, int off, int len)
         {
             // The header is five bytes: a body of length 3 is sent as type, 03 00 00 00, then the
