@@ -4,13 +4,16 @@ using System.Collections.Generic;
 namespace Torromex.RemoteSupport
 {
     /// <summary>
-    /// Send pacing for the chunk stream. The rate is the delivery rate the
-    /// viewer's acks show (the best of recent samples); chunks leave at that
-    /// rate times a gain that probes upward while the round trip stays near
-    /// its floor and drains when a queue shows. The window caps what may be in
-    /// flight at the rate times the round trip, at least 4 KiB and at most
-    /// 1 MiB. Chunks sent with nothing to push (refinement, keep-alive) may
-    /// raise the rate but never lower it.
+    /// Send pacing for the chunk stream. The rate is the best delivery rate
+    /// the viewer's acks have shown since the last cut. Chunks leave at that
+    /// rate times a gain that goes round in rounds of one round trip: a
+    /// start that doubles until a queue shows or growth stops, then a drain,
+    /// two rounds at the rate, one probing above it and a drain again; a probe
+    /// that found more room starts the doubling again. When the round trip
+    /// shows a queue of more than 350 ms the rate is cut to what the line
+    /// delivers and the line drains. The window caps what may be in flight at
+    /// about the rate times the round trip plus the spread of the acks, at
+    /// least 4 KiB and at most 1 MiB.
     /// </summary>
     internal sealed class ScreenPacer
     {
@@ -18,43 +21,70 @@ namespace Torromex.RemoteSupport
         public const int MaxWindow = 1048576;
         public const double StartRate = 16384;
         public const double MinRate = 1024;
-        public const int QueueMs = 150;
-        public const int FilterMs = 2500;
+        /// <summary>Queueing over which the start ends.</summary>
+        public const int StartQueueMs = 80;
+        /// <summary>Queueing above which the rate is cut to what is delivered and the queue drained.</summary>
+        public const int CutAboveMs = 350;
+        /// <summary>Most room in the window for acks held back or arriving in bursts.</summary>
+        public const int AckSlackMs = 300;
+        public const int SpreadMs = 2500;
         public const int RttFloorMs = 10000;
+
+        private const int Start = 0, Drain = 1, Cruise = 2, Probe = 3;
 
         private sealed class Sent
         {
             public uint Seq;
             public int Bytes;
             public long At, Delivered, DeliveredAt, FirstAt;
-            public bool Idle;
         }
 
         private readonly Queue<Sent> _q = new Queue<Sent>();
-        private readonly Queue<long[]> _bw = new Queue<long[]>();
+        private readonly LinkedList<long[]> _rtts = new LinkedList<long[]>();
+        private readonly LinkedList<long[]> _recent = new LinkedList<long[]>();
         private long _delivered;
         private long _deliveredAt;
         private long _firstAt;
         private double _next;
         private double _rate = StartRate;
-        private long _minRtt = -1, _minRttAt;
+        private long _minRtt = -1;
         private double _srtt = -1;
-        private long _lastRtt = -1;
-        private bool _draining;
+        private long _queued, _spread;
+        private long _cutAt = long.MinValue / 2;
+        private long _dipAt = long.MinValue / 2;
+        private long _emptyUntil = long.MinValue / 2;
+        private long _lastAck;
+        private int _phase = Start;
+        private long _roundEnd;
+        private double _roundRate = StartRate, _probeBase;
+        private int _stalls, _cruise;
 
         public int Inflight { get; private set; }
         public int Cuts { get; private set; }
         public double Rate { get { return _rate; } }
         public int SmoothedRtt { get { return _srtt < 0 ? 0 : (int)_srtt; } }
 
-        private double Gain { get { return _draining ? 0.75 : 1.25; } }
+        private double Gain
+        {
+            get { return _phase == Start ? 2.0 : _phase == Drain ? 0.75 : _phase == Probe ? 1.25 : 1.0; }
+        }
 
         public int Window
         {
             get
             {
                 double rtt = _minRtt < 0 ? 200 : _minRtt;
-                double w = _rate * (rtt + 2 * QueueMs + 40) / 1000.0 * Gain;
+                double w;
+                // After a cut, and now and then to measure the floor afresh, only the line itself
+                // may be full, so any queue empties.
+                if (_lastAck < _emptyUntil) w = _rate * rtt / 1000.0;
+                else
+                {
+                    // Acks that come late or in bursts need the window to stretch by the spread of
+                    // recent round trips.
+                    double slack = Math.Max(40, Math.Min(AckSlackMs, _spread));
+                    w = _rate * (rtt + slack) / 1000.0 * (_phase == Start ? 2.5 : 1.5);
+                }
                 return (int)Math.Max(MinWindow, Math.Min(MaxWindow, w));
             }
         }
@@ -74,13 +104,15 @@ namespace Torromex.RemoteSupport
             return d <= 0 ? 0 : (int)Math.Ceiling(d);
         }
 
+        /// <summary>
+        /// "idle" marks a chunk sent with nothing pressing (refinement,
+        /// keep-alive). Delivery only ever raises the rate between cuts, so such
+        /// chunks cannot lower it.
+        /// </summary>
         public void OnSend(uint seq, int bytes, long now, bool idle)
         {
             if (Inflight == 0) { _firstAt = now; _deliveredAt = now; }
-            // A chunk sent while less than half the window is used says nothing about the line's
-            // limit.
-            bool appLimited = idle || Inflight + bytes < Window / 2;
-            _q.Enqueue(new Sent { Seq = seq, Bytes = bytes, At = now, Delivered = _delivered, DeliveredAt = _deliveredAt, FirstAt = _firstAt, Idle = appLimited });
+            _q.Enqueue(new Sent { Seq = seq, Bytes = bytes, At = now, Delivered = _delivered, DeliveredAt = _deliveredAt, FirstAt = _firstAt });
             Inflight += bytes;
             _next = Math.Max(_next, now - 5) + bytes * 1000.0 / (_rate * Gain);
         }
@@ -95,36 +127,96 @@ namespace Torromex.RemoteSupport
                 _delivered += last.Bytes;
             }
             if (last == null) return;
-            _deliveredAt = now;
             if (_q.Count == 0) Inflight = 0;
+            _deliveredAt = now;
+            _lastAck = now;
 
             long rtt = Math.Max(1, now - last.At);
-            _lastRtt = rtt;
             _srtt = _srtt < 0 ? rtt : 0.875 * _srtt + 0.125 * rtt;
-            if (_minRtt < 0 || rtt <= _minRtt || now - _minRttAt > RttFloorMs) { _minRtt = rtt; _minRttAt = now; }
+            // The floor is the least round trip of the last 10 s. Once it is 7 s old the line
+            // is emptied for a round trip so the floor is measured afresh.
+            while (_rtts.Count > 0 && _rtts.Last.Value[1] >= rtt) _rtts.RemoveLast();
+            _rtts.AddLast(new long[] { now, rtt });
+            while (now - _rtts.First.Value[0] > RttFloorMs) _rtts.RemoveFirst();
+            _minRtt = _rtts.First.Value[1];
+            if (now - _rtts.First.Value[0] > RttFloorMs * 7 / 10 && now - _dipAt > RttFloorMs)
+            {
+                _dipAt = now;
+                _emptyUntil = now + Math.Max((long)_srtt, 200);
+            }
+            // A queue is the least round trip of the last quarter second (and of at least the
+            // last three acks) over the floor: one late ack, or a big chunk on a slow line, is
+            // not a queue. The spread of the last 2.5 s says how unevenly acks come back.
+            _recent.AddLast(new long[] { now, rtt });
+            while (now - _recent.First.Value[0] > SpreadMs) _recent.RemoveFirst();
+            long lo = long.MaxValue, hi = 0, all = long.MaxValue;
+            int k = 0;
+            for (LinkedListNode<long[]> r = _recent.Last; r != null; r = r.Previous, k++)
+            {
+                // At least the last three acks count, however slowly they come.
+                if (k < 3 || now - r.Value[0] <= Math.Max(250, _minRtt / 2)) lo = Math.Min(lo, r.Value[1]);
+                all = Math.Min(all, r.Value[1]);
+                hi = Math.Max(hi, r.Value[1]);
+            }
+            _queued = Math.Max(0, lo - _minRtt);
+            _spread = hi - all;
 
+            // Delivery rate: what arrived since this chunk left, over the longer of the send and
+            // the ack spans, so acks bunched together do not inflate it.
             long interval = Math.Max(last.At - last.FirstAt, now - last.DeliveredAt);
             _firstAt = last.At;
-            if (interval > 0)
+            double sample = interval > 0 ? (_delivered - last.Delivered) * 1000.0 / interval : 0;
+
+            if (_queued > CutAboveMs && now - _cutAt > Math.Max(_minRtt, 100))
             {
-                double sample = (_delivered - last.Delivered) * 1000.0 / interval;
-                if (!last.Idle || sample > _rate)
-                {
-                    _bw.Enqueue(new long[] { now, (long)sample });
-                }
-            }
-            while (_bw.Count > 0 && now - _bw.Peek()[0] > Math.Max(FilterMs, 3 * _minRtt)) _bw.Dequeue();
-            double best = 0;
-            foreach (long[] b in _bw) best = Math.Max(best, b[1]);
-            long queued = rtt - _minRtt;
-            if (!_draining && queued > QueueMs)
-            {
-                _draining = true;
+                // A queue is building: the rate falls to what the line delivers now and the
+                // line empties.
                 Cuts++;
-                if (best > 0) _rate = Math.Max(MinRate, Math.Min(_rate, best));
+                _cutAt = now;
+                _emptyUntil = now + Math.Max((long)_srtt, 200);
+                if (sample > 0) _rate = Math.Max(MinRate, Math.Min(_rate, sample));
+                NextRound(Drain, now);
+                return;
             }
-            else if (_draining && queued <= QueueMs / 2) _draining = false;
-            if (best > _rate || (!_draining && best > 0 && _bw.Count > 0 && best < _rate && !last.Idle)) _rate = Math.Max(MinRate, best);
+            // Between cuts the rate is the best delivery seen: a slower sample only says the
+            // sender had less to send. A line that really slows builds a queue, and that cuts.
+            if (sample > _rate) _rate = sample;
+            if (_phase == Start && _queued > StartQueueMs) { NextRound(Drain, now); return; }
+            if (now >= _roundEnd) EndRound(now);
+        }
+
+        private void EndRound(long now)
+        {
+            bool grew = _rate >= _roundRate * 1.25;
+            switch (_phase)
+            {
+                case Start:
+                    _stalls = grew ? 0 : _stalls + 1;
+                    NextRound(_stalls >= 3 ? Drain : Start, now);
+                    break;
+                case Probe:
+                    _probeBase = _roundRate;
+                    NextRound(Drain, now);
+                    break;
+                case Drain:
+                    // What the probe sent shows now: a line with more room starts the doubling
+                    // again.
+                    if (_probeBase > 0 && _rate >= _probeBase * 1.15) { _stalls = 0; NextRound(Start, now); }
+                    else if (_queued > StartQueueMs) NextRound(Drain, now);
+                    else { _cruise = 2; NextRound(Cruise, now); }
+                    _probeBase = 0;
+                    break;
+                default:
+                    NextRound(--_cruise > 0 ? Cruise : Probe, now);
+                    break;
+            }
+        }
+
+        private void NextRound(int phase, long now)
+        {
+            _phase = phase;
+            _roundRate = _rate;
+            _roundEnd = now + Math.Max(_minRtt, 20);
         }
     }
 }
