@@ -6,29 +6,30 @@ namespace Torromex.RemoteSupport
     /// <summary>
     /// Send pacing for the chunk stream. The rate is the best delivery rate
     /// the viewer's acks have shown since the last cut. Chunks leave at that
-    /// rate times a gain that goes round in rounds of one round trip: a
-    /// start that doubles until a queue shows or growth stops, then a drain,
-    /// two rounds at the rate, one probing above it and a drain again; a probe
-    /// that found more room starts the doubling again. When the round trip
-    /// shows a queue of more than 350 ms the rate is cut to what the line
-    /// delivers and the line drains. The window caps what may be in flight at
-    /// about the rate times the round trip plus the spread of the acks, at
-    /// least 4 KiB and at most 1 MiB.
+    /// rate times a gain that goes round in rounds of one round trip of data:
+    /// a start that doubles until a queue shows or growth stops, a drain, two
+    /// rounds at the rate, one probing a quarter above it and a drain again; a
+    /// probe that found more room starts the doubling again. A queue of more
+    /// than 350 ms cuts the rate to what the line delivers and empties the
+    /// line. The window caps what may be in flight at the rate times the round
+    /// trip plus the spread of the acks and 200 ms, at least 4 KiB and at most
+    /// 1 MiB.
     /// </summary>
     internal sealed class ScreenPacer
     {
         public const int MinWindow = 4096;
         public const int MaxWindow = 1048576;
-        public const double StartRate = 16384;
+        public const double StartRate = 6144;
         public const double MinRate = 1024;
-        /// <summary>Queueing over which the start ends.</summary>
+        /// <summary>Queueing over which the start ends and a drain goes on.</summary>
         public const int StartQueueMs = 80;
         /// <summary>Queueing above which the rate is cut to what is delivered and the queue drained.</summary>
         public const int CutAboveMs = 350;
         /// <summary>Most room in the window for acks held back or arriving in bursts.</summary>
         public const int AckSlackMs = 300;
         public const int SpreadMs = 2500;
-        public const int RttFloorMs = 10000;
+        public const int HeadroomMs = 200;
+        public const int RttFloorMs = 30000;
 
         private const int Start = 0, Drain = 1, Cruise = 2, Probe = 3;
 
@@ -55,9 +56,11 @@ namespace Torromex.RemoteSupport
         private long _emptyUntil = long.MinValue / 2;
         private long _lastAck;
         private int _phase = Start;
-        private long _roundEnd;
+        private long _roundStart;
+        private uint _roundSeq, _lastSeq;
         private double _roundRate = StartRate, _probeBase;
         private int _stalls, _cruise;
+        private bool _restarted;
 
         public int Inflight { get; private set; }
         public int Cuts { get; private set; }
@@ -83,7 +86,10 @@ namespace Torromex.RemoteSupport
                     // Acks that come late or in bursts need the window to stretch by the spread of
                     // recent round trips.
                     double slack = Math.Max(40, Math.Min(AckSlackMs, _spread));
-                    w = _rate * (rtt + slack) / 1000.0 * (_phase == Start ? 2.5 : 1.5);
+                    // Starting, the window grows with the rate; after that it leaves room for a
+                    // queue of at most HeadroomMs beyond the spread, however long the round trip.
+                    if (_phase == Start) w = _rate * (rtt + slack) / 1000.0 * (_restarted ? 2.0 : 2.5);
+                    else w = _rate * (rtt + slack + HeadroomMs) / 1000.0;
                 }
                 return (int)Math.Max(MinWindow, Math.Min(MaxWindow, w));
             }
@@ -114,6 +120,7 @@ namespace Torromex.RemoteSupport
             if (Inflight == 0) { _firstAt = now; _deliveredAt = now; }
             _q.Enqueue(new Sent { Seq = seq, Bytes = bytes, At = now, Delivered = _delivered, DeliveredAt = _deliveredAt, FirstAt = _firstAt });
             Inflight += bytes;
+            _lastSeq = seq;
             _next = Math.Max(_next, now - 5) + bytes * 1000.0 / (_rate * Gain);
         }
 
@@ -133,7 +140,7 @@ namespace Torromex.RemoteSupport
 
             long rtt = Math.Max(1, now - last.At);
             _srtt = _srtt < 0 ? rtt : 0.875 * _srtt + 0.125 * rtt;
-            // The floor is the least round trip of the last 10 s. Once it is 7 s old the line
+            // The floor is the least round trip of the last 30 s. Once it is 21 s old the line
             // is emptied for a round trip so the floor is measured afresh.
             while (_rtts.Count > 0 && _rtts.Last.Value[1] >= rtt) _rtts.RemoveLast();
             _rtts.AddLast(new long[] { now, rtt });
@@ -181,8 +188,9 @@ namespace Torromex.RemoteSupport
             // Between cuts the rate is the best delivery seen: a slower sample only says the
             // sender had less to send. A line that really slows builds a queue, and that cuts.
             if (sample > _rate) _rate = sample;
-            if (_phase == Start && _queued > StartQueueMs) { NextRound(Drain, now); return; }
-            if (now >= _roundEnd) EndRound(now);
+            if (_phase == Start && _queued > Math.Max(StartQueueMs, _spread)) { NextRound(Drain, now); return; }
+            // A round ends when a chunk sent after it began is acked: one round trip of data.
+            if ((int)(seq - _roundSeq) > 0 || now - _roundStart > 4 * Math.Max((long)_srtt, 20)) EndRound(now);
         }
 
         private void EndRound(long now)
@@ -192,7 +200,7 @@ namespace Torromex.RemoteSupport
             {
                 case Start:
                     _stalls = grew ? 0 : _stalls + 1;
-                    NextRound(_stalls >= 3 ? Drain : Start, now);
+                    NextRound(_stalls >= (_restarted ? 2 : 3) ? Drain : Start, now);
                     break;
                 case Probe:
                     _probeBase = _roundRate;
@@ -201,7 +209,7 @@ namespace Torromex.RemoteSupport
                 case Drain:
                     // What the probe sent shows now: a line with more room starts the doubling
                     // again.
-                    if (_probeBase > 0 && _rate >= _probeBase * 1.15) { _stalls = 0; NextRound(Start, now); }
+                    if (_probeBase > 0 && _rate >= _probeBase * 1.15) { _stalls = 0; _restarted = true; NextRound(Start, now); }
                     else if (_queued > StartQueueMs) NextRound(Drain, now);
                     else { _cruise = 2; NextRound(Cruise, now); }
                     _probeBase = 0;
@@ -216,7 +224,8 @@ namespace Torromex.RemoteSupport
         {
             _phase = phase;
             _roundRate = _rate;
-            _roundEnd = now + Math.Max(_minRtt, 20);
+            _roundStart = now;
+            _roundSeq = _lastSeq;
         }
     }
 }
