@@ -7,7 +7,10 @@
  * and BuildForTodayAsync chains the two for today, adding a store name from company settings when
  * that lookup succeeds.
  */
+using System;
+using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using pos_app.Data;
@@ -240,11 +243,12 @@ public static class DailyReportBuilder
     }
 
     /// <summary>
-    /// Uses DateTime.Today, so the day is the machine's local date.
+    /// Uses DateTime.Today, so the day is the machine's local date, unless another day is given
+    /// (the scheduled report run after midnight reports the day before).
     /// </summary>
-    public static async Task<string> BuildForTodayAsync()
+    public static async Task<string> BuildForTodayAsync(DateTime? day = null)
     {
-        var data = await CollectAsync(DateTime.Today).ConfigureAwait(false);
+        var data = await CollectAsync(day ?? DateTime.Today).ConfigureAwait(false);
 
         string? storeName = null;
         // Any failure while reading settings is swallowed, so the report is still produced with
