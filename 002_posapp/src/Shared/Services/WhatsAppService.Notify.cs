@@ -25,9 +25,12 @@ namespace pos_app.Shared.Services
         private const string Rule = "━━━━━━━━━━━━━━";
         private const string Currency = "د.ل";
 
+        // Tests hand their settings in here (the central store needs the running app's database).
+        internal static Func<WhatsAppSettings>? SettingsForTest;
+
         private static WhatsAppSettings Settings()
         {
-            try { return WhatsAppCentralSettings.Get() ?? new WhatsAppSettings(); }
+            try { return SettingsForTest?.Invoke() ?? WhatsAppCentralSettings.Get() ?? new WhatsAppSettings(); }
             catch { return new WhatsAppSettings(); }
         }
 
