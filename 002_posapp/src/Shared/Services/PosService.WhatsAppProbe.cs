@@ -43,7 +43,7 @@ namespace pos_app.Shared.Services
         /// Init-only, so a probe is filled once when built and then passed around unchanged.
         /// </summary>
         public WhatsAppStatus? Status { get; init; }
-        public WhatsAppSilence? Silence { get; init; }
+        public WhatsAppSilence Silence { get; init; }
         public string? ServerIp { get; init; }
         public bool RepairPending { get; init; }
     }
