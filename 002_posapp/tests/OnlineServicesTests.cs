@@ -1,0 +1,128 @@
+// The online services' clients against the stand-in servers (stubs/online), started in-process on
+// a free loopback port. servers.json beside the test assembly points the app's own address
+// settings at it, so every call goes through the program's code to this machine.
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using pos_app.Shared.Services.DPay;
+using Xunit;
+
+namespace pos_app.Tests;
+
+public sealed class OnlineStandInFixture : IAsyncLifetime
+{
+    public const string DPayToken = "test-dpay-token";
+    public const string ShopToken = "test-shop-token";
+
+    public WebApplication App { get; private set; } = null!;
+    public OnlineStandIn.State State { get; private set; } = null!;
+    public string BaseUrl { get; private set; } = "";
+    private string _serversFile = "";
+
+    public async Task InitializeAsync()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "pos-online-tests-" + Guid.NewGuid().ToString("N"));
+        App = OnlineStandIn.StandIn.Build(new[] { "--port", "0", "--data", data,
+            "--dpay-token", DPayToken, "--shop-token", ShopToken }, out var state);
+        State = state;
+        await App.StartAsync();
+        BaseUrl = OnlineStandIn.StandIn.Address(App);
+        _serversFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "servers.json");
+        File.WriteAllText(_serversFile, new JsonObject
+        {
+            ["cloud"] = BaseUrl, ["support"] = BaseUrl, ["backup"] = BaseUrl, ["dpay"] = BaseUrl + "/dpay",
+        }.ToJsonString());
+    }
+
+    public async Task DisposeAsync()
+    {
+        try { File.Delete(_serversFile); } catch { }
+        await App.StopAsync();
+        try { Directory.Delete(State.DataDir, true); } catch { }
+    }
+
+    /// <summary>The code the gateway "sent by SMS" for a session (read from the stand-in's outbox).</summary>
+    public string SmsCode(long sessionId)
+    {
+        var line = File.ReadAllLines(Path.Combine(State.DataDir, "dpay", "sms-outbox.txt"))
+            .Last(l => l.Contains($" session={sessionId} "));
+        return line[(line.IndexOf("code=", StringComparison.Ordinal) + 5)..].Trim();
+    }
+}
+
+[CollectionDefinition("online stand-in")]
+public sealed class OnlineStandInCollection : ICollectionFixture<OnlineStandInFixture> { }
+
+[Collection("online stand-in")]
+public sealed class OnlineServicesTests
+{
+    private readonly OnlineStandInFixture _f;
+    public OnlineServicesTests(OnlineStandInFixture f) => _f = f;
+
+    private static DPaySettings Settings() => new()
+    {
+        EdfaliEnabled = true, MobiCashEnabled = true, ProductionToken = OnlineStandInFixture.DPayToken,
+    };
+
+    [Fact]
+    public async Task DPay_wallet_payment_opens_verifies_and_the_resolver_then_sees_it_paid()
+    {
+        var settings = Settings();
+        var client = new DPayApiClient();
+
+        var methods = await client.GetPayMethodsAsync(settings.BaseUrl, settings.ActiveToken);
+        Assert.True(methods.Success, methods.ErrorMessage);
+        Assert.Contains(methods.Data!, m => m.Tag == "edfali" && m.Active && m.Enabled);
+
+        var open = await client.OpenEdfaliSessionAsync(settings.BaseUrl, settings.ActiveToken, 25m, "0912345678");
+        Assert.True(open.Success, open.ErrorMessage);
+        Assert.Equal("pending", open.Data!.Status);
+
+        var verify = await client.VerifySessionAsync(settings.BaseUrl, settings.ActiveToken, open.Data.SessionId,
+            _f.SmsCode(open.Data.SessionId), DPayErrorMapper.GatewayKind.Edfali);
+        Assert.True(verify.Success, verify.ErrorMessage);
+        Assert.Equal("paid", verify.Data!.Status);
+        Assert.False(string.IsNullOrEmpty(verify.Data.TxId));
+
+        var check = await DPaySessionResolver.ResolveAsync(client, settings, open.Data.SessionId, DPayErrorMapper.GatewayKind.Edfali);
+        Assert.Equal(DPaySessionState.Paid, check.State);
+        Assert.Equal(verify.Data.TxId, check.TxId);
+        Assert.Equal(25m, check.Amount);
+    }
+
+    [Fact]
+    public async Task DPay_card_payment_goes_through_the_MobiCash_address()
+    {
+        var settings = Settings();
+        var client = new DPayApiClient();
+        var open = await client.OpenMobiCashSessionAsync(settings.MobiCashBaseUrl, settings.ActiveToken, 40m, "1234567");
+        Assert.True(open.Success, open.ErrorMessage);
+        var verify = await client.VerifySessionAsync(settings.MobiCashBaseUrl, settings.ActiveToken, open.Data!.SessionId,
+            _f.SmsCode(open.Data.SessionId), DPayErrorMapper.GatewayKind.MobiCash);
+        Assert.Equal("paid", verify.Data?.Status);
+    }
+
+    [Fact]
+    public async Task DPay_gateway_refusals_carry_the_reason_codes_the_dialogs_branch_on()
+    {
+        var settings = Settings();
+        var client = new DPayApiClient();
+        var open = await client.OpenEdfaliSessionAsync(settings.BaseUrl, settings.ActiveToken, 10m, "0923456789");
+        long id = open.Data!.SessionId;
+
+        var wrong = await client.VerifySessionAsync(settings.BaseUrl, settings.ActiveToken, id, "000000x");
+        Assert.False(wrong.Success);
+        Assert.Equal("INVALID_OTP", wrong.ErrorCode);
+        Assert.Equal(422, wrong.HttpStatus);
+
+        await client.VerifySessionAsync(settings.BaseUrl, settings.ActiveToken, id, _f.SmsCode(id));
+        var again = await client.VerifySessionAsync(settings.BaseUrl, settings.ActiveToken, id, _f.SmsCode(id));
+        Assert.Equal("SESSION_NOT_PENDING", again.ErrorCode);
+
+        var badToken = await client.GetPayMethodsAsync(settings.BaseUrl, "not-a-token");
+        Assert.Equal(401, badToken.HttpStatus);
+
+        // A session the gateway never heard of was never charged: safe to open a new one.
+        var none = await DPaySessionResolver.ResolveAsync(client, settings, 987654321, DPayErrorMapper.GatewayKind.Edfali);
+        Assert.Equal(DPaySessionState.NotPaid, none.State);
+    }
+}
