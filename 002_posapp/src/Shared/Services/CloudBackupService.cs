@@ -45,8 +45,8 @@ namespace pos_app.Shared.Services
         public const int PlanKeepCopies = 3;
 
         /// <summary>
-        /// BaseUrl always returns this value, so the presign, confirm, list and download requests
-        /// are all posted under it.
+        /// BaseUrl returns this value unless servers.json names a "backup" address; the presign,
+        /// confirm, list and download requests are all posted under it.
         /// </summary>
         private const string DefaultAdminBaseUrl = "https://admin.backup-portal.example";
 
@@ -773,7 +773,7 @@ namespace pos_app.Shared.Services
             }
         }
 
-        private static string BaseUrl() => DefaultAdminBaseUrl;
+        private static string BaseUrl() => pos_app.Services.ConfigurationService.Server("backup", DefaultAdminBaseUrl);
 
         /// <summary>Copies a live database with VACUUM INTO, keeping its encryption, so rows still in the
         /// -wal are carried along.</summary>
@@ -1703,14 +1703,14 @@ namespace pos_app.Shared.Services
         };
 
         /// <summary>
-        /// An Upload verdict deletes the note. Any other verdict writes "NewSize|LargestCloud" when
+        /// A Normal verdict (a plain upload) deletes the note. Any other verdict writes "NewSize|LargestCloud" when
         /// LargestCloud is positive and otherwise leaves the existing note as it was.
         /// </summary>
         internal static void WriteThinNote(ThinAwareUpload thin, string path)
         {
             try
             {
-                if (thin.Verdict == BackupThinRule.Verdict.Upload) TryDelete(path);
+                if (thin.Verdict == BackupThinRule.Verdict.Normal) TryDelete(path);
                 else if (thin.LargestCloud > 0) File.WriteAllText(path, $"{thin.NewSize}|{thin.LargestCloud}");
             }
             catch (Exception ex) { Log("تعذّر حفظ تنبيه النسخة الصغيرة: " + ex.Message); }

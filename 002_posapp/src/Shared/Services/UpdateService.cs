@@ -100,10 +100,10 @@ aeiZ173k0Sbum3Ri4f6rEeHmCJspsObFQG1mMspel9QMazvG+DEtexCPmQ==
 
     /// <summary>
     /// Both URLs follow UpdateChannel, so a SQL Server install and a single-PC install read
-    /// different manifests and signatures.
+    /// different manifests and signatures; the host is the maker's cloud address.
     /// </summary>
-    private static string ManifestUrl    => $"https://torromex.com/updates/latest-{UpdateChannel}.json";
-    private static string ManifestSigUrl => $"https://torromex.com/updates/latest-{UpdateChannel}.json.sig";
+    private static string ManifestUrl    => $"{pos_app.Services.ConfigurationService.CloudAddress()}/updates/latest-{UpdateChannel}.json";
+    private static string ManifestSigUrl => $"{pos_app.Services.ConfigurationService.CloudAddress()}/updates/latest-{UpdateChannel}.json.sig";
 
     /// <summary>
     /// The single shared instance; its two HttpClient objects live for the whole process.

@@ -45,12 +45,12 @@ MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEWf7emexSoKmedVeORlo6VvXg4+71
 aeiZ173k0Sbum3Ri4f6rEeHmCJspsObFQG1mMspel9QMazvG+DEtexCPmQ==
 -----END PUBLIC KEY-----";
 
-    private const string ManifestUrl = "https://torromex.com/updates/mobile-runtime.json";
+    private static string ManifestUrl => pos_app.Services.ConfigurationService.CloudAddress() + "/updates/mobile-runtime.json";
     /// <summary>
     /// The signature file holds Base64 text of a DER-encoded ECDSA signature over the manifest's
     /// exact bytes, as read by VerifyManifestSignature.
     /// </summary>
-    private const string ManifestSigUrl = "https://torromex.com/updates/mobile-runtime.json.sig";
+    private static string ManifestSigUrl => pos_app.Services.ConfigurationService.CloudAddress() + "/updates/mobile-runtime.json.sig";
     /// <summary>
     /// Bundle URLs must use HTTPS and name this host or one of its subdomains; enforced by
     /// IsAllowedUrl.
