@@ -517,7 +517,7 @@ namespace pos_app.Shared.Services
                 conn.Open();
                 // The live file may be encrypted, so the machine key is applied before VACUUM INTO
                 // reads it; the copy comes out with the same encryption.
-                DatabaseEncryption.Apply(conn);
+                PosDeviceKey.ApplyKey(conn);
                 using var cmd = conn.CreateCommand();
                 // Single quotes in the path are doubled so the path stays one SQL string literal.
                 cmd.CommandText = "VACUUM INTO '" + tmpDb.Replace("'", "''") + "'";
@@ -527,12 +527,12 @@ namespace pos_app.Shared.Services
             // Releases every pooled handle before the snapshot file is inspected and reopened.
             SqliteConnection.ClearAllPools();
             // Only an encrypted snapshot is reopened and rekeyed.
-            if (!DatabaseEncryption.IsPlaintext(tmpDb))
+            if (!PosDeviceKey.IsPlaintext(tmpDb))
             {
                 using (var conn = new SqliteConnection("Data Source=" + tmpDb + ";Pooling=False"))
                 {
                     conn.Open();
-                    DatabaseEncryption.Apply(conn);
+                    PosDeviceKey.ApplyKey(conn);
                     using var cmd = conn.CreateCommand();
                     cmd.CommandText = "PRAGMA rekey=\"\"";
                     cmd.CommandTimeout = 600;
@@ -542,7 +542,7 @@ namespace pos_app.Shared.Services
             }
             // Re-checked after the rekey: an upload that still needed this machine's key could not
             // be restored with the backup key alone, so the run stops here.
-            if (!DatabaseEncryption.IsPlaintext(tmpDb))
+            if (!PosDeviceKey.IsPlaintext(tmpDb))
                 throw new IOException("تعذّر فكّ تشفير لقطة النسخ — أُلغي الرفع (نسخة غير قابلة للاستعادة)");
         }
 
@@ -784,7 +784,7 @@ namespace pos_app.Shared.Services
             foreach (var path in new[] { tmp, tmp + "-wal", tmp + "-shm", tmp + "-journal" }) TryDelete(path);
             using var conn = new SqliteConnection("Data Source=" + dbPath + ";Pooling=False");
             conn.Open();
-            DatabaseEncryption.Apply(conn);
+            PosDeviceKey.ApplyKey(conn);
             // Waits up to 15 s for a busy writer on the live database instead of failing at once.
             ExecPragma(conn, "PRAGMA busy_timeout=15000"); // activity owns the writer at most this long
             using var cmd = conn.CreateCommand();
@@ -815,7 +815,7 @@ namespace pos_app.Shared.Services
                 conn.Open();
                 // The key is applied only when the file is not plaintext, so both plaintext and
                 // encrypted copies can be counted.
-                if (!DatabaseEncryption.IsPlaintext(dbFile)) DatabaseEncryption.Apply(conn);
+                if (!PosDeviceKey.IsPlaintext(dbFile)) PosDeviceKey.ApplyKey(conn);
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = "SELECT COUNT(*) FROM Sales";
                 return Convert.ToInt64(cmd.ExecuteScalar() ?? (object)0L);
@@ -870,8 +870,8 @@ namespace pos_app.Shared.Services
             {
                 // A plaintext live file on a machine with encryption enabled is encrypted first,
                 // so it matches the source that UnifyEncryption encrypts with the same key.
-                if (DatabaseEncryption.IsEnabled && DatabaseEncryption.IsPlaintext(DbPath))
-                    DatabaseEncryption.EncryptPlaintextFile(DbPath);
+                if (PosDeviceKey.HasKey && PosDeviceKey.IsPlaintext(DbPath))
+                    PosDeviceKey.EncryptExistingDatabase(DbPath);
                 // The safety copy is what undo restores from later.
                 MakeSafetyCopy(DbPath, PreRestoreSafety);
                 return true;
@@ -945,7 +945,7 @@ namespace pos_app.Shared.Services
             // Pooling=False so this handle is closed before the file is copied byte for byte.
             using var conn = new SqliteConnection("Data Source=" + dbFile + ";Pooling=False");
             conn.Open();
-            DatabaseEncryption.Apply(conn);
+            PosDeviceKey.ApplyKey(conn);
             ExecPragma(conn, "PRAGMA journal_mode=WAL");
         }
 
@@ -1394,7 +1394,7 @@ namespace pos_app.Shared.Services
                 // dest plays the live database and src plays a downloaded restore copy.
                 File.Copy(srcPath, dest, true); File.Copy(srcPath, src, true);
                 W($"نُسخت قاعدة الاختبار ({new FileInfo(dest).Length / 1024} ك.ب)");
-                var key = DatabaseEncryption.IsEnabled ? DatabaseEncryption.KeyHex : null;
+                var key = PosDeviceKey.HasKey ? PosDeviceKey.KeyHex : null;
                 W("التشفير مُفعَّل: " + (key != null ? "نعم" : "لا"));
                 if (key != null)
                 {
@@ -1402,19 +1402,19 @@ namespace pos_app.Shared.Services
                     // which RestoreContentInto must re-encrypt through UnifyEncryption.
                     using (var dex = new SqliteConnection("Data Source=" + src + ";Pooling=False"))
                     {
-                        dex.Open(); DatabaseEncryption.Apply(dex); ExecPragma(dex, "PRAGMA rekey=\"\"");
+                        dex.Open(); PosDeviceKey.ApplyKey(dex); ExecPragma(dex, "PRAGMA rekey=\"\"");
                     }
                     SqliteConnection.ClearAllPools(); // src is about to be copied: no lock may remain on it
-                    W($"ملف النسخة صار نصّياً: {DatabaseEncryption.IsPlaintext(src)}");
+                    W($"ملف النسخة صار نصّياً: {PosDeviceKey.IsPlaintext(src)}");
                 }
                 // The key is passed only if src is still encrypted, so the table count opens it
                 // the right way.
-                var before = CountTablesLocal(src, key != null && !DatabaseEncryption.IsPlaintext(src) ? key : null);
+                var before = CountTablesLocal(src, key != null && !PosDeviceKey.IsPlaintext(src) ? key : null);
                 W($"جداول ملف النسخة: {before}");
                 // holder keeps dest open for the rest of the test, standing in for another
                 // process.
                 using var holder = new SqliteConnection("Data Source=" + dest + ";Pooling=False");
-                holder.Open(); DatabaseEncryption.Apply(holder);
+                holder.Open(); PosDeviceKey.ApplyKey(holder);
                 using (var c = holder.CreateCommand()) { c.CommandText = "SELECT count(*) FROM sqlite_master"; c.ExecuteScalar(); }
                 W("الهدف مفتوح من «عملية أخرى» (محاكاة خدمة Node)");
                 // File.Move is expected to fail while dest is held open; if it succeeds, the
@@ -1445,7 +1445,7 @@ namespace pos_app.Shared.Services
                 var safetyRows = CountRowsLocal(safety2, key, "zz_wal_probe");
                 var walOk = safetyRows == 1;
                 W(walOk ? "✓ نسخة الأمان تحمل عملية \u200E-wal (VACUUM INTO)" : $"✗ نسخة الأمان بلا عملية \u200E-wal ({safetyRows})");
-                W($"نسخة أمان للتراجع (مشفّرة: {!DatabaseEncryption.IsPlaintext(safety2)})");
+                W($"نسخة أمان للتراجع (مشفّرة: {!PosDeviceKey.IsPlaintext(safety2)})");
                 var safetyVerdict = CheckSqliteIntegrity(safety2);
                 if (safetyVerdict != "ok") safetyVerdict = CheckSqliteIntegrityWithKey(safety2);
                 W("فحص سلامة نسخة الأمان: " + safetyVerdict);
@@ -1475,7 +1475,7 @@ namespace pos_app.Shared.Services
             {
                 using var c = new SqliteConnection("Data Source=" + dbFile + ";Pooling=False");
                 c.Open();
-                if (key != null && !DatabaseEncryption.IsPlaintext(dbFile))
+                if (key != null && !PosDeviceKey.IsPlaintext(dbFile))
                 {
                     ExecPragma(c, "PRAGMA cipher='sqlcipher'");
                     ExecPragma(c, "PRAGMA legacy=4");
@@ -1529,9 +1529,9 @@ namespace pos_app.Shared.Services
                 {
                     using var srcC = new SqliteConnection("Data Source=" + sourceDb + ";Pooling=False");
                     using var dstC = new SqliteConnection("Data Source=" + destDb + ";Pooling=False");
-                    srcC.Open(); DatabaseEncryption.Apply(srcC);
+                    srcC.Open(); PosDeviceKey.ApplyKey(srcC);
                     // The destination waits up to 15 s for a busy writer before an attempt fails.
-                    dstC.Open(); DatabaseEncryption.Apply(dstC); ExecPragma(dstC, "PRAGMA busy_timeout=15000");
+                    dstC.Open(); PosDeviceKey.ApplyKey(dstC); ExecPragma(dstC, "PRAGMA busy_timeout=15000");
                     // The online backup API copies every page into the open destination, which is
                     // why another process may keep it open.
                     srcC.BackupDatabase(dstC);
@@ -1551,8 +1551,8 @@ namespace pos_app.Shared.Services
         private static void UnifyEncryption(string sourceDb)
         {
             // Does nothing when encryption is disabled or the source is already encrypted.
-            var key = DatabaseEncryption.IsEnabled ? DatabaseEncryption.KeyHex : null;
-            if (key == null || !DatabaseEncryption.IsPlaintext(sourceDb)) return;
+            var key = PosDeviceKey.HasKey ? PosDeviceKey.KeyHex : null;
+            if (key == null || !PosDeviceKey.IsPlaintext(sourceDb)) return;
             using (var c = new SqliteConnection("Data Source=" + sourceDb + ";Pooling=False"))
             { c.Open(); ExecPragma(c, "PRAGMA cipher='sqlcipher'"); ExecPragma(c, "PRAGMA legacy=4"); ExecPragma(c, "PRAGMA rekey=\"x'" + key + "'\""); }
             // Releases the handle so the next open sees the rekeyed file.
@@ -1571,10 +1571,10 @@ namespace pos_app.Shared.Services
             {
                 // With encryption disabled this returns a fixed message, never "ok", so callers
                 // treat the file as failing.
-                if (!DatabaseEncryption.IsEnabled) return "المفتاح غير مُفعَّل";
+                if (!PosDeviceKey.HasKey) return "المفتاح غير مُفعَّل";
                 using var c = new SqliteConnection("Data Source=" + dbFile + ";Pooling=False");
                 c.Open();
-                DatabaseEncryption.Apply(c);
+                PosDeviceKey.ApplyKey(c);
                 using var cmd = c.CreateCommand();
                 cmd.CommandText = "PRAGMA integrity_check";
                 var r = cmd.ExecuteScalar()?.ToString() ?? "";
@@ -1665,7 +1665,7 @@ namespace pos_app.Shared.Services
             {
                 using var conn = new SqliteConnection("Data Source=" + dbPath + ";Pooling=False");
                 conn.Open();
-                DatabaseEncryption.Apply(conn);
+                PosDeviceKey.ApplyKey(conn);
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = "SELECT EXISTS(SELECT 1 FROM Sales)";
                 return Convert.ToInt64(cmd.ExecuteScalar()) == 0;

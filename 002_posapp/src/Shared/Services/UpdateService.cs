@@ -402,7 +402,7 @@ aeiZ173k0Sbum3Ri4f6rEeHmCJspsObFQG1mMspel9QMazvG+DEtexCPmQ==
                 conn.Open();
                 // ApplyKey runs here and again on the snapshot connection, so the copy is opened
                 // the same way as the source.
-                DbEncryption.ApplyKey(conn);
+                PosDeviceKey.ApplyKey(conn);
                 using var cmd = conn.CreateCommand();
                 // VACUUM INTO writes a compacted, consistent copy to a new file in one statement
                 // and needs a target that does not already exist, which the collision loop
@@ -419,7 +419,7 @@ aeiZ173k0Sbum3Ri4f6rEeHmCJspsObFQG1mMspel9QMazvG+DEtexCPmQ==
             using (var v = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + tempPath + ";Pooling=False;Mode=ReadOnly"))
             {
                 v.Open();
-                DbEncryption.ApplyKey(v);
+                PosDeviceKey.ApplyKey(v);
                 using var cmd = v.CreateCommand();
                 cmd.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table'";
                 tableCount = Convert.ToInt64(cmd.ExecuteScalar() ?? 0L);
@@ -434,7 +434,7 @@ aeiZ173k0Sbum3Ri4f6rEeHmCJspsObFQG1mMspel9QMazvG+DEtexCPmQ==
             // Pruning runs only after a good snapshot, so a failed backup never removes older
             // ones.
             PruneOldBackups(backupDir, keep: 7);
-            Log($"نسخة احتياطية ذرّية قبل التحديث: {tempPath} ({tableCount} جدولاً، مشفّرة: {!DbEncryption.IsPlainSqlite(tempPath)})");
+            Log($"نسخة احتياطية ذرّية قبل التحديث: {tempPath} ({tableCount} جدولاً، مشفّرة: {!PosDeviceKey.IsPlaintext(tempPath)})");
             return tempPath;
         }
         catch (Exception ex)
