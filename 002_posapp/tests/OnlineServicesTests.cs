@@ -27,11 +27,14 @@ public sealed class OnlineStandInFixture : IAsyncLifetime
         await App.StartAsync();
         BaseUrl = OnlineStandIn.StandIn.Address(App);
         _serversFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "servers.json");
-        File.WriteAllText(_serversFile, new JsonObject
-        {
-            ["cloud"] = BaseUrl, ["support"] = BaseUrl, ["backup"] = BaseUrl, ["dpay"] = BaseUrl + "/dpay",
-        }.ToJsonString());
+        WriteServers(BaseUrl);
     }
+
+    /// <summary>Points the app's cloud address at cloud and everything else at the stand-in.</summary>
+    public void WriteServers(string cloud) => File.WriteAllText(_serversFile, new JsonObject
+    {
+        ["cloud"] = cloud, ["support"] = BaseUrl, ["backup"] = BaseUrl, ["dpay"] = BaseUrl + "/dpay",
+    }.ToJsonString());
 
     public async Task DisposeAsync()
     {
@@ -148,5 +151,40 @@ public sealed class OnlineFeedTests
             () => pos_app.Shared.Services.Mobile.MobileBundleDownloader.DownloadAndExtractAsync(dest));
         Assert.Contains("توقيع", ex.Message);
         Assert.False(Directory.Exists(dest));
+    }
+}
+
+[Collection("online stand-in")]
+public sealed class InternetMonitorTests
+{
+    private readonly OnlineStandInFixture _f;
+    public InternetMonitorTests(OnlineStandInFixture f) => _f = f;
+
+    private static async Task<bool> Settled(bool expected)
+    {
+        bool now = !expected;
+        for (int i = 0; i < 5 && now != expected; i++)
+        {
+            now = await pos_app.Shared.Services.InternetMonitor.Instance.CheckNowAsync();
+            if (now != expected) await Task.Delay(200);
+        }
+        return now;
+    }
+
+    [Fact]
+    public async Task Internet_monitor_follows_whether_the_cloud_answers_and_reports_each_change()
+    {
+        var seen = new List<bool>();
+        pos_app.Shared.Services.InternetMonitor.Instance.StatusChanged += (_, online) => { lock (seen) seen.Add(online); };
+        try
+        {
+            Assert.True(await Settled(true));
+            _f.WriteServers("http://127.0.0.1:1");          // nothing listens there
+            Assert.False(await Settled(false));
+            _f.WriteServers(_f.BaseUrl);
+            Assert.True(await Settled(true));
+            lock (seen) Assert.Equal(new[] { false, true }, seen.TakeLast(2));
+        }
+        finally { _f.WriteServers(_f.BaseUrl); }
     }
 }
