@@ -1,10 +1,8 @@
 /*
  * Small result and row shapes the data services hand to their screens: a card reservation and a
- * card import, a telecom company as the cards dialog lists it, a mobile user with its permission
- * row, a purchase list row, and one line of a supplier's autosaved purchase draft.
+ * card import, a telecom company as the cards dialog lists it, a purchase list row, and one line
+ * of a supplier's autosaved purchase draft.
  */
-using pos_app.Models;
-
 namespace pos_app.Shared.Services
 {
     /// <summary>نتيجة حجز كرت واحد لبيعه.</summary>
@@ -38,15 +36,6 @@ namespace pos_app.Shared.Services
         public string Code { get; set; } = string.Empty;
         public string NameAr { get; set; } = string.Empty;
         public string NameEn { get; set; } = string.Empty;
-    }
-
-    /// <summary>موظف تطبيق الهاتف مع صف صلاحياته.</summary>
-    public sealed class MobileUserWithPermissions
-    {
-        public MobileUser User { get; set; } = null!;
-        public MobileUserPermission Permissions { get; set; } = null!;
-        /// <summary>Stopped because its password is still the seeded default.</summary>
-        public bool StoppedForSafety { get; set; }
     }
 
     /// <summary>سطر خفيف في قائمة فواتير الشراء.</summary>
