@@ -378,6 +378,113 @@ COMPRESS((SELECT sv.* FROM Services sv FOR JSON PATH))",
             return (deleted, skipped);
         }
 
+        /// <summary>
+        /// إضافة زبون جديد: يبدأ برصيد صفر، والدين السابق يُدخل عبر AddOldDebtAsync فيظهر في الدفتر.
+        /// </summary>
+        public async Task<(bool Success, string Message)> AddCustomerAsync(Customer customer)
+        {
+            try
+            {
+                var validation = ValidateCustomer(customer);
+                if (!validation.IsValid) return (false, validation.ErrorMessage);
+                if (await CustomerNameExistsAsync(customer.Name))
+                    return (false, "يوجد زبون بنفس الاسم مسبقاً");
+
+                customer.CreatedAt = DateTime.Now;
+                customer.UpdatedAt = customer.CreatedAt;
+                customer.Balance = 0;
+                _context.Customers.Add(customer);
+                await _context.SaveChangesAsync();
+                AuditService.Log("CustomerCreate", "Customer", customer.Id, customer.Name, new { customer.Phone });
+                return (true, "تم إضافة الزبون بنجاح");
+            }
+            catch (Exception ex)
+            {
+                return (false, $"خطأ: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// تعديل اسم الزبون وهاتفه فقط — الرصيد يتحرّك بالحركات وحدها.
+        /// </summary>
+        public async Task<(bool Success, string Message)> UpdateCustomerAsync(Customer customer)
+        {
+            try
+            {
+                var validation = ValidateCustomer(customer);
+                if (!validation.IsValid) return (false, validation.ErrorMessage);
+                if (await CustomerNameExistsAsync(customer.Name, customer.Id))
+                    return (false, "يوجد زبون آخر بنفس الاسم");
+
+                var existing = await _context.Customers.FirstOrDefaultAsync(c => c.Id == customer.Id);
+                if (existing == null) return (false, "الزبون غير موجود");
+                var old = new { existing.Name, existing.Phone };
+                // A changed phone has to be checked against WhatsApp again.
+                if (!string.Equals(existing.Phone, customer.Phone, StringComparison.Ordinal))
+                {
+                    existing.IsOnWhatsApp = null;
+                    existing.WhatsAppCheckedAt = null;
+                }
+                existing.Name = customer.Name;
+                existing.Phone = customer.Phone;
+                existing.UpdatedAt = DateTime.Now;
+                await _context.SaveChangesAsync();
+                AuditService.Log("CustomerUpdate", "Customer", existing.Id, existing.Name,
+                    new { Old = old, New = new { existing.Name, existing.Phone } });
+                return (true, "تم تعديل بيانات الزبون بنجاح");
+            }
+            catch (Exception ex)
+            {
+                return (false, $"خطأ: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// حذف زبون برصيد صفر لا حركة له سوى الحركات المعلوماتية. في محل تغيير الزيوت يبقى
+        /// الزبون في قائمة زبائن تغيير الزيوت ويُرفع من قائمة الزبائن فقط.
+        /// </summary>
+        public async Task<(bool Success, string Message)> DeleteCustomerAsync(int customerId)
+        {
+            try
+            {
+                var customer = await _context.Customers.FirstOrDefaultAsync(c => c.Id == customerId);
+                if (customer == null) return (false, "الزبون غير موجود");
+                if (customer.Balance != 0)
+                    return (false, "لا يمكن حذف زبون له رصيد (دين له أو عليه)");
+                if (await _context.CustomerTransactions.AnyAsync(t => t.CustomerId == customerId
+                        && !InformationalTransactionTypes.Contains(t.TransactionType)))
+                    return (false, "لا يمكن حذف زبون له معاملات سابقة");
+
+                if (await IsOilChangeShopAsync())
+                {
+                    customer.IsOilChangeOnly = true;
+                    customer.UpdatedAt = DateTime.Now;
+                    await _context.SaveChangesAsync();
+                    AuditService.Log("CustomerDelete", "Customer", customerId, customer.Name, new { OilChangeOnly = true });
+                    return (true, "تم حذف الزبون من قائمة الزبائن");
+                }
+
+                // Informational rows go with the customer; the invoices keep the name they were
+                // saved with and lose only the link.
+                await using var tx = await _context.Database.BeginTransactionAsync();
+                await _context.CustomerTransactions.Where(t => t.CustomerId == customerId).ExecuteDeleteAsync();
+                await _context.Sales.Where(s => s.CustomerId == customerId)
+                    .ExecuteUpdateAsync(s => s.SetProperty(x => x.CustomerId, (int?)null));
+                await _context.Returns.Where(r => r.CustomerId == customerId)
+                    .ExecuteUpdateAsync(s => s.SetProperty(x => x.CustomerId, (int?)null));
+                var deleted = await _context.Customers.Where(c => c.Id == customerId).ExecuteDeleteAsync();
+                if (deleted == 0) return (false, "فشل حذف الزبون");
+                await tx.CommitAsync();
+                _context.Entry(customer).State = EntityState.Detached;
+                AuditService.Log("CustomerDelete", "Customer", customerId, customer.Name);
+                return (true, "تم حذف الزبون بنجاح");
+            }
+            catch (Exception ex)
+            {
+                return (false, $"خطأ: {ex.Message}");
+            }
+        }
+
         // ==================== عمليات المدفوعات والديون ====================
 
         /// <summary>عدد محاولات حفظ آخر عملية على دفتر الزبون</summary>

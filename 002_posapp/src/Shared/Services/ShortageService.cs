@@ -264,6 +264,18 @@ namespace pos_app.Shared.Services
             return registered;
         }
 
+        /// <summary>
+        /// عدد الصناديق المطلوب شراؤها للصنف، محصوراً بين 1 و MaxReorderBoxes. false إن لم يوجد الصنف.
+        /// </summary>
+        public async Task<bool> SetReorderBoxesAsync(int productId, int boxes)
+        {
+            if (productId <= 0) return false;
+            var value = Math.Clamp(boxes, 1, IShortageService.MaxReorderBoxes);
+            var updated = await _context.Products.Where(p => p.Id == productId)
+                .ExecuteUpdateAsync(s => s.SetProperty(p => p.ReorderBoxes, value));
+            return updated > 0;
+        }
+
         /// <summary>تحديث المتغيرات المطلوبة لكل إدخالات الصنف غير المشتراة.</summary>
         public async Task<bool> UpdateRequestedVariantsAsync(int productId, string? requestedVariants)
         {

@@ -222,6 +222,33 @@ namespace pos_app.Shared.Services
             }
         }
 
+        /// <summary>تعديل اسم المورد وهاتفه — الرصيد يتحرّك بالحركات وحدها</summary>
+        public async Task<(bool success, string message)> UpdateSupplierAsync(Supplier supplier)
+        {
+            try
+            {
+                var validation = ValidateSupplier(supplier);
+                if (!validation.Success) return (false, validation.Message);
+                if (await SupplierNameExistsAsync(supplier.Name, supplier.Id))
+                    return (false, "يوجد مورد آخر بنفس الاسم");
+
+                var existing = await _context.Suppliers.FirstOrDefaultAsync(s => s.Id == supplier.Id);
+                if (existing == null) return (false, "المورد غير موجود");
+                var old = new { existing.Name, existing.Phone };
+                existing.Name = supplier.Name;
+                existing.Phone = supplier.Phone;
+                existing.UpdatedAt = DateTime.Now;
+                await _context.SaveChangesAsync();
+                AuditService.Log("SupplierUpdate", "Supplier", existing.Id, existing.Name,
+                    new { Old = old, New = new { existing.Name, existing.Phone } });
+                return (true, "تم تعديل بيانات المورد بنجاح");
+            }
+            catch (Exception ex)
+            {
+                return (false, $"خطأ: {ex.Message}");
+            }
+        }
+
         /// <summary>حذف مورد — فقط إن لم يكن له مشتريات/معاملات/مرتجعات ولا رصيد</summary>
         public async Task<(bool Success, string Message)> DeleteSupplierAsync(int supplierId)
         {

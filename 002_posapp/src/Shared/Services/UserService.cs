@@ -104,6 +104,35 @@ namespace pos_app.Shared.Services
             return !string.IsNullOrWhiteSpace(settings?.AdminPassword);
         }
 
+        /// <summary>
+        /// حفظ كلمة مرور الأدمن مشفّرة؛ الفارغة تمسحها.
+        /// </summary>
+        public async Task<bool> SaveAdminPasswordAsync(string adminPassword)
+        {
+            // The row is read (and created on first use) through GetSettingsAsync, then written
+            // with tracking.
+            var current = await GetSettingsAsync();
+            var settings = await _context.CompanySettings.FirstAsync(s => s.Id == current.Id);
+            settings.AdminPassword = string.IsNullOrWhiteSpace(adminPassword) ? null : PasswordHash.Hash(adminPassword);
+            settings.UpdatedAt = DateTime.Now;
+            await _context.SaveChangesAsync();
+            AuditService.Log("AdminPasswordChange", "CompanySettings", settings.Id, null, null);
+            return true;
+        }
+
+        /// <summary>
+        /// حفظ حالة تفعيل تسجيل الدخول
+        /// </summary>
+        public async Task SaveLoginEnabledAsync(bool isEnabled)
+        {
+            var current = await GetSettingsAsync();
+            var settings = await _context.CompanySettings.FirstAsync(s => s.Id == current.Id);
+            settings.IsLoginEnabled = isEnabled;
+            settings.UpdatedAt = DateTime.Now;
+            await _context.SaveChangesAsync();
+            AuditService.Log("LoginEnabledChange", "CompanySettings", settings.Id, null, new { IsLoginEnabled = isEnabled });
+        }
+
         // =============================================
         // ==== Employee Operations ====
         // =============================================
@@ -193,6 +222,63 @@ namespace pos_app.Shared.Services
 
             // On success, the untracked user is returned with its permission row already loaded.
             return await PasswordHash.VerifyAsync(password, user.Password) ? user : null;
+        }
+
+        /// <summary>
+        /// حفظ كلمة مرور موظف مشفّرة؛ false إن لم يوجد.
+        /// </summary>
+        public async Task<bool> SaveEmployeePasswordAsync(int userId, string password)
+        {
+            var user = await _context.Users.FirstOrDefaultAsync(u => u.Id == userId);
+            if (user == null) return false;
+            user.Password = string.IsNullOrEmpty(password) ? string.Empty : PasswordHash.Hash(password);
+            user.UpdatedAt = DateTime.Now;
+            await _context.SaveChangesAsync();
+            AuditService.Log("UserPasswordChange", "User", user.Id, user.Username, null);
+            return true;
+        }
+
+        /// <summary>
+        /// حفظ صلاحيات موظف: يُحدَّث صفّه أو يُنشأ إن لم يكن له صف.
+        /// </summary>
+        public async Task<bool> SaveEmployeePermissionsAsync(int userId, UserPermission permissions)
+        {
+            if (permissions == null || !await _context.Users.AnyAsync(u => u.Id == userId)) return false;
+            var now = DateTime.Now;
+            var row = await _context.UserPermissions.FirstOrDefaultAsync(p => p.UserId == userId);
+            if (row == null)
+            {
+                permissions.UserId = userId;
+                permissions.CreatedAt = now;
+                permissions.UpdatedAt = now;
+                _context.UserPermissions.Add(permissions);
+            }
+            else
+            {
+                // Every column is copied from the edited row except the key and the creation time.
+                var createdAt = row.CreatedAt;
+                permissions.UserId = userId;
+                _context.Entry(row).CurrentValues.SetValues(permissions);
+                row.CreatedAt = createdAt;
+                row.UpdatedAt = now;
+            }
+            await _context.SaveChangesAsync();
+            AuditService.Log("UserPermissionsChange", "User", userId, null, null);
+            return true;
+        }
+
+        /// <summary>
+        /// تفعيل موظف أو إيقافه؛ false إن لم يوجد.
+        /// </summary>
+        public async Task<bool> SetEmployeeActiveStatusAsync(int userId, bool isActive)
+        {
+            var user = await _context.Users.FirstOrDefaultAsync(u => u.Id == userId);
+            if (user == null) return false;
+            user.IsActive = isActive;
+            user.UpdatedAt = DateTime.Now;
+            await _context.SaveChangesAsync();
+            AuditService.Log(isActive ? "UserActivate" : "UserDeactivate", "User", user.Id, user.Username, null);
+            return true;
         }
 
         // =============================================
