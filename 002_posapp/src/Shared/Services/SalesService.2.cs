@@ -19,6 +19,7 @@ using pos_app.Data;
 using pos_app.Models;
 using pos_app.Shared.Events;
 using pos_app.Shared.Services.Diagnostics;
+using pos_app.Screens.Invoices.Models;
 
 namespace pos_app.Shared.Services
 {
@@ -429,6 +430,24 @@ namespace pos_app.Shared.Services
             var from = fromDate.HasValue ? fromDate.Value.Date : (DateTime?)null;
             var toExclusive = toDate.HasValue ? toDate.Value.Date.AddDays(1) : (DateTime?)null;
             return ProductSalesStatisticsAsync(from, toExclusive, null);
+        }
+
+        /// <summary>
+        /// إحصائيات الأصناف داخل شريحة فترة (ساعة من اليوم، يوم أسبوع أو يوم شهر) — نفس
+        /// حساب الفترة مقيّداً بالشريحة.
+        /// </summary>
+        public Task<List<ProductSalesStatistics>> GetProductSalesStatisticsAsync(SalesSlice slice)
+            => ProductSalesStatisticsAsync(slice.From, slice.To, slice);
+
+        /// <summary>
+        /// فواتير البيع التي تقف خلف شريحة: فواتير الأيام التي تغطيها نافذة الشريحة، ما طابق منها الشريحة.
+        /// </summary>
+        public async Task<List<InvoiceDisplayModel>> GetSliceInvoicesAsync(SalesSlice slice)
+        {
+            // The display rows are read by whole days; the slice then keeps its own hours and days.
+            var lastDay = slice.To > slice.From ? slice.To.AddTicks(-1).Date : slice.From.Date;
+            var rows = await GetSalesDisplayModelsAsync(null, slice.From.Date, lastDay);
+            return rows.Where(r => slice.Matches(r.DateTime)).ToList();
         }
 
         // حساب الإحصائيات من جهة SQL Server نفسه بدلاً من سحب الفواتير (وبنودها) إلى الذاكرة.

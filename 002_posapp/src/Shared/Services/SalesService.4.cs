@@ -24,7 +24,7 @@ namespace pos_app.Shared.Services
         /// bound is inclusive and toExclusive is exclusive, so a day is queried as midnight to the
         /// next midnight; a null bound leaves that side open.
         /// </summary>
-        public async Task<List<ProductSalesStatistics>> GetProductSalesStatisticsAsync(
+        internal async Task<List<ProductSalesStatistics>> GetProductSalesStatisticsClientSideAsync(
            DateTime? from,
            DateTime? toExclusive,
             SalesSlice? slice = null)

@@ -24,7 +24,7 @@ namespace pos_app.Shared.Services
         /// <summary>
         /// تكلفة المبيعات حسب الساعة (حسب وقت البيع Sale.SaleDate) في الفترة [from, to).
         /// </summary>
-        public async Task<List<HourMoneyCell>> GetCostOfGoodsSoldByHourForDateRangeAsync(
+        public async Task<List<HourMoneyCell>> GetSalesCostHourMatrixAsync(
             DateTime? fromDate,
             DateTime? toDate)
         {

@@ -11,7 +11,7 @@ namespace pos_app.Shared.Services;
 
 public partial class SalesService : ISalesService
 {
-    public async Task<List<SalesHourCell>> GetSalesByHourAsync(DateTime? fromDate, DateTime? toDate)
+    public async Task<List<SalesHourCell>> GetSalesHourMatrixAsync(DateTime? fromDate, DateTime? toDate)
     {
         IQueryable<Sale> qry = _context.Sales.AsNoTracking().AsQueryable();
         DateTime? from = fromDate?.Date;
@@ -82,7 +82,7 @@ public partial class SalesService : ISalesService
         return rows.Sum(si => si.PurchasePrice * (decimal)(si.Quantity * si.PackagingUnits));
     }
 
-    private async Task<decimal> GetInvoiceSubtotalSumAsync(DateTime from, DateTime toExclusive)
+    public async Task<decimal> GetSalesTotalBetweenAsync(DateTime from, DateTime toExclusive)
     {
         // Both bounds are used exactly as given, with no truncation to whole days.
         double sum = await _context.Sales.AsNoTracking()
