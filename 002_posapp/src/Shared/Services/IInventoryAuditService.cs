@@ -55,7 +55,7 @@ namespace pos_app.Shared.Services
         /// <summary>
         /// معاينة إثبات بند الجرد على المخزون
         /// </summary>
-        Task<(StocktakeApplyPreview preview, string message)> GetApplyPreviewAsync(int auditItemId);
+        Task<(StocktakeApplyPreview preview, string error)> GetApplyPreviewAsync(int auditItemId);
 
         /// <summary>
         /// Writes one audit item into stock, with an optional method string. GetApplyPreviewAsync
@@ -102,8 +102,8 @@ namespace pos_app.Shared.Services
         /// </summary>
         Task<PhoneCountedList> GetPhoneCountedListAsync(int auditId, int deviceId, bool mine, string? query, int limit);
 
-        /// <summary>عنوان الجرد + هل فيه جهاز هاتف</summary>
-        Task<(string Name, bool HasPhoneDevice)?> GetAuditHeaderAsync(int auditId);
+        /// <summary>اسم الجرد + هل هو مفتوح</summary>
+        Task<(string Name, bool Open)?> GetAuditHeaderAsync(int auditId);
 
         /// <summary>الجرود التي فيها أجهزة هاتف نشطة</summary>
         Task<List<int>> GetAuditIdsWithActivePhonesAsync();
@@ -170,7 +170,7 @@ namespace pos_app.Shared.Services
         /// <summary>
         /// The summary is nullable and always comes with a message.
         /// </summary>
-        Task<(StocktakeCloseSummary? Summary, string Message)> GetCloseSummaryAsync(int auditId);
+        Task<(StocktakeCloseSummary? Summary, string Error)> GetCloseSummaryAsync(int auditId);
         /// <summary>
         /// Zeroes the listed products within one audit. It reports integer progress through the
         /// optional IProgress and can be stopped through the optional cancellation token.

@@ -13,7 +13,7 @@ namespace pos_app.Shared.Services;
 
 public partial class InventoryAuditService : IInventoryAuditService
 {
-    public async Task<PhoneCountedList?> GetPhoneCountedAsync(
+    public async Task<PhoneCountedList?> GetPhoneCountedListAsync(
         int auditId, int deviceId, bool mine, string? query, int limit)
     {
         try

@@ -25,7 +25,7 @@ namespace pos_app.Shared.Services
         /// Exceptions raised in the body are not propagated; the outer catch turns them into Retry
         /// or Failed outcomes, unless the commit already happened.
         /// </summary>
-        public async Task<CountOutcome> RecordCountAsync(CountWrite write)
+        private async Task<CountOutcome> SaveOneCountCoreAsync(CountWrite write)
         {
             IDbContextTransaction? tx = null;
             bool committed = false;
@@ -254,9 +254,9 @@ namespace pos_app.Shared.Services
                     var rewrite = await RewriteAndApplyInTxAsync(existing, actual, baseline, delta,
                         write.CounterName, write.CounterId, write.CounterSource,
                         string.IsNullOrWhiteSpace(write.Uuid) ? null : write.Uuid, now);
-                    // Any outcome other than Applied undoes the whole transaction. Gone is
+                    // Any outcome other than Ok undoes the whole transaction. Gone is
                     // reported as such, and every other outcome becomes Retry.
-                    if (rewrite != RewriteOutcome.Applied)
+                    if (rewrite != RewriteOutcome.Ok)
                     {
                         await tx.RollbackAsync();
                         _context.ChangeTracker.Clear();

@@ -153,21 +153,21 @@ namespace pos_app.Shared.Services
         private Task<Dictionary<string, (int Id, string Name)>> LiveOwnersOfAsync(List<string> codes)
             => MergedHeirs.LiveOwnersAsync(_context, codes);
 
-        public async Task<(StocktakeDevice device, string token)> PairPhoneAsync(
+        public async Task<(StocktakeDevice device, string message)> PairPhoneAsync(
             int auditId, string name, string tokenHash, string deviceLabel, string userAgent, string ip)
         {
             // This overload always pairs as a normal phone, with no force option and no activity
-            // check, and it discards the collision text.
+            // check, and it discards the reason code.
             var r = await PairPhoneAsync(auditId, name, tokenHash, deviceLabel, userAgent, ip, false, null);
-            return (r.device, r.token);
+            return (r.device, r.message);
         }
 
-        public Task<(StocktakeDevice device, string token, string collided)> PairPhoneAsync(
+        public Task<(StocktakeDevice device, string message, string reason)> PairPhoneAsync(
             int auditId, string name, string tokenHash, string deviceLabel, string userAgent, string ip,
             bool force, Func<int, bool>? isActiveNow)
             => PairPhoneAsync(auditId, name, tokenHash, deviceLabel, userAgent, ip, force, isActiveNow, false);
 
-        public async Task<(StocktakeDevice device, string token, string collided)> PairPhoneAsync(
+        public async Task<(StocktakeDevice device, string message, string reason)> PairPhoneAsync(
             int auditId, string name, string tokenHash, string deviceLabel, string userAgent, string ip,
             bool force, Func<int, bool>? isActiveNow, bool supervisor)
         {

@@ -24,7 +24,7 @@ namespace pos_app.Shared.Services
         /// </summary>
         /// <returns>(Applied عدد المطابقين، Pending العدد المتروك، ConnectionLost خطأ اتصال،
         /// PendingItemIds السطور المتروكة)</returns>
-        public async Task<LegacyAutoApplyOutcome> AutoApplyLegacyItemsAsync(int auditId)
+        public async Task<LegacyAutoApplyOutcome> AutoApplyLegacyAsync(int auditId)
         {
             var outcome = new LegacyAutoApplyOutcome();
             List<LegacyRow> rows;

@@ -20,7 +20,7 @@ public partial class InventoryAuditService : IInventoryAuditService
     /// original barcode can't be recovered, when no other live product
     /// owns it, or when the lookup fails.
     /// </summary>
-    public async Task<(int, string)?> GetMergedIntoProductAsync(int productId)
+    public async Task<(int HostId, string HostName)?> FindAbsorbHostAsync(int productId)
     {
         try
         {
@@ -58,7 +58,7 @@ public partial class InventoryAuditService : IInventoryAuditService
     /// currently open and that audit's name. Revoked devices are returned
     /// too (IsRevoked tells them apart). Null for a blank hash or no match.
     /// </summary>
-    public async Task<PhoneDeviceInfo?> GetPhoneDeviceByTokenHashAsync(string tokenHash)
+    public async Task<PhoneDeviceInfo?> FindPhoneByTokenHashAsync(string tokenHash)
     {
         if (string.IsNullOrWhiteSpace(tokenHash))
             return null;

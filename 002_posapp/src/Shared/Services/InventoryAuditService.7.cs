@@ -21,7 +21,7 @@ namespace pos_app.Shared.Services
         /// Makes no changes. It returns a preview with an empty error, or a null preview with a
         /// message when the item or its product cannot be found or a query throws.
         /// </summary>
-        public async Task<(StocktakeApplyPreview preview, string error)> PreviewApplyStocktakeMatchAsync(int auditItemId)
+        public async Task<(StocktakeApplyPreview preview, string error)> GetApplyPreviewAsync(int auditItemId)
         {
             try
             {
@@ -74,7 +74,7 @@ namespace pos_app.Shared.Services
             }
         }
 
-        public async Task<(string AuditName, bool IsOpen)?> GetAuditStatusAsync(int auditId)
+        public async Task<(string Name, bool Open)?> GetAuditHeaderAsync(int auditId)
         {
             var row = await _context.InventoryAudits
                 .AsNoTracking()
@@ -86,7 +86,7 @@ namespace pos_app.Shared.Services
             return row == null ? null : (row.AuditName, row.Status == "مفتوح");
         }
 
-        public async Task<List<int>> GetAuditIdsWithActiveStocktakeDevicesAsync()
+        public async Task<List<int>> GetAuditIdsWithActivePhonesAsync()
         {
             try
             {

@@ -15,7 +15,7 @@ namespace pos_app.Shared.Services;
 
 public partial class InventoryAuditService : IInventoryAuditService
 {
-    public async Task<List<AuditOverviewRow>> GetRecentAuditOverviewAsync()
+    public async Task<List<AuditOverviewRow>> GetAuditsOverviewAsync()
     {
         try
         {
@@ -66,7 +66,7 @@ public partial class InventoryAuditService : IInventoryAuditService
     /// <summary>
     /// يهيّئ خلاصة الإغلاق بكل حسابها.
     /// </summary>
-    public async Task<(StocktakeCloseSummary? Summary, string Error)> TryBuildCloseSummaryAsync(int auditId)
+    public async Task<(StocktakeCloseSummary? Summary, string Error)> GetCloseSummaryAsync(int auditId)
     {
         var (report, err) = await GetResultReportAsync(auditId);
         // Without a report the summary cannot be built, so the report's own error is passed on

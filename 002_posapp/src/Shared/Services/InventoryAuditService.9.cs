@@ -11,7 +11,7 @@ namespace pos_app.Shared.Services;
 
 public partial class InventoryAuditService : IInventoryAuditService
 {
-    public async Task<List<CountedLine>> GetCountedLinesAsync(int auditId,
+    public async Task<List<CountedLine>> GetCountedAsync(int auditId,
         IReadOnlyCollection<int> productIds)
     {
         // A hash set makes each membership check constant-time, and duplicate ids collapse.
@@ -34,7 +34,7 @@ public partial class InventoryAuditService : IInventoryAuditService
             .ToList();
     }
 
-    public async Task<double?> GetProductQuantityAsync(int productId)
+    public async Task<double?> GetLiveStockAsync(int productId)
     {
         var p = await _context.Products.AsNoTracking()
             .Where(p => p.Id == productId && p.IsActive)
