@@ -14,9 +14,6 @@ namespace pos_app.Shared.Services
 {
     public partial class InventoryAuditService : IInventoryAuditService
     {
-        private const string AuditOpenStatus = "مفتوح";
-        private const string AuditClosedStatus = "مغلق";
-
         /// <summary>Pairs a phone: the audit must be open, and a name held by another phone that is
         /// active right now is refused unless forced (the old phone is then revoked).</summary>
         private async Task<(StocktakeDevice device, string message, string reason)> PairPhoneCoreAsync(
@@ -26,7 +23,7 @@ namespace pos_app.Shared.Services
             var status = await _context.InventoryAudits.AsNoTracking().Where(a => a.Id == auditId)
                 .Select(a => a.Status).FirstOrDefaultAsync();
             if (status == null) return (null, "جلسة الجرد غير موجودة — امسح الرمز الظاهر على شاشة الكمبيوتر الآن", "gone");
-            if (status != AuditOpenStatus) return (null, "جلسة الجرد مغلقة — لا تعديل منها", "closed");
+            if (status != InventoryAudit.StatusOpen) return (null, "جلسة الجرد مغلقة — لا تعديل منها", "closed");
 
             var now = DateTime.Now;
             var sameName = await _context.StocktakeDevices
@@ -170,7 +167,7 @@ namespace pos_app.Shared.Services
 
         public async Task<(bool success, string message)> SetAuditStatusAsync(int auditId, bool open)
         {
-            var status = open ? AuditOpenStatus : AuditClosedStatus;
+            var status = open ? InventoryAudit.StatusOpen : InventoryAudit.StatusClosed;
             var now = DateTime.Now;
             var n = await _context.InventoryAudits.Where(a => a.Id == auditId)
                 .ExecuteUpdateAsync(s => s.SetProperty(a => a.Status, status).SetProperty(a => a.UpdatedAt, now));
