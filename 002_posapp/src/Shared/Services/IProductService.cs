@@ -97,7 +97,7 @@ public interface IProductService
     /// </summary>
     Task<Dictionary<string, Product>> GetDeletedProductsByOriginalBarcodeAsync();
     /// <summary>الكمية الحالية لقائمة باركودات — دفعة واحدة لتحديث الشبكة دون تحميل كل المنتجات (IsDeleted=0).</summary>
-    Task<Dictionary<string, double>> GetStockByBarcodesAsync(IEnumerable<string> barcodes);
+    Task<Dictionary<string, double>> GetStockByBarcodesAsync(IEnumerable<string> barcodes, System.Threading.CancellationToken ct = default);
     /// <summary>لقطة نشاط فعّال واحدة: (معرّف المنتج، باركود المنتج أو متغيّر، له متغيّرات؟، الكمية) — دفعة واحدة بلا تحميل كل المنتجات ولا استعلامات لكل منتج (حد الدفعة الأدنى).</summary>
     Task<List<(int Id, string Barcode, bool HasVariants, double TotalStock)>> GetActiveStockSnapshotAsync();
     /// <summary>

@@ -95,7 +95,7 @@ public partial class ProductService : IProductService
     #endregion
 
     #region Parent stock line
-    public async Task<List<(int Id, string Barcode, bool Grouped, double Qty)>> GetParentStockLinesAsync()
+    public async Task<List<(int Id, string Barcode, bool HasVariants, double TotalStock)>> GetActiveStockSnapshotAsync()
     {
         var rows = await _context.Products.AsNoTracking()
             .Where(p => p.IsActive)

@@ -26,7 +26,7 @@ namespace pos_app.Shared.Services
 {
     public partial class ProductService : IProductService
     {
-        public async Task<Dictionary<int, int>> GetLiveVariantCountsAsync(int? productId = null)
+        public async Task<Dictionary<int, int>> GetBarcodeCountsAsync(int? productId = null)
         {
             try
             {

@@ -11,7 +11,7 @@ namespace pos_app.Shared.Services;
 
 public partial class ProductService : IProductService
 {
-    public async Task<Dictionary<int, LargestPack>> GetLargestPackPerProductAsync(IReadOnlyCollection<int>? productIds)
+    public async Task<Dictionary<int, LargestPack>> GetLargestPacksAsync(IReadOnlyCollection<int>? productIds)
     {
         var map = new Dictionary<int, LargestPack>();
         try
@@ -61,7 +61,7 @@ public partial class ProductService : IProductService
     }
 
     // Jediný dotaz do DB (Max/Count po produktech) místo N*(1 + K).
-    public async Task<Dictionary<int, (int Units, int Count)>> GetGroupAggregatesAsync(int? productId = null)
+    public async Task<Dictionary<int, (int Factor, int Barcodes)>> GetPackagingSummaryAsync(int? productId = null)
     {
         try
         {
@@ -74,7 +74,7 @@ public partial class ProductService : IProductService
             // Packs of 6 and 24 units give (24, 2); products without multi-unit packs are absent.
             return rows.ToDictionary(r => r.ProductId, r => (r.Units, r.Count));
         }
-        catch { return new Dictionary<int, (int Units, int Count)>(); }
+        catch { return new Dictionary<int, (int Factor, int Barcodes)>(); }
     }
 
     // M-I-11: Jediný dotaz na nákupní ceny (Product.PurchasePrice) pro celou skupinu.

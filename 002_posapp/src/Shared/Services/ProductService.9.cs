@@ -1,8 +1,8 @@
 /*
- * Builds read-only results and writes nothing to the database. BuildProfitMarginPlanAsync loads
+ * Builds read-only results and writes nothing to the database. PlanProfitMarginAsync loads
  * products and their packagings without tracking. It then sorts each requested id into one row
  * kind (Missing, Locked, NoCost, Unchanged or Change), with ProductEditRule and PackagingRepricer
- * working out the prices. GetAdoptPreviewAsync reads one product and asks AdoptOrderAsync for its
+ * working out the prices. PreviewAdoptProductAsync reads one product and asks AdoptOrderAsync for its
  * barcodes.
  */
 using Microsoft.EntityFrameworkCore;
@@ -13,7 +13,7 @@ namespace pos_app.Shared.Services;
 
 public partial class ProductService : IProductService
 {
-    public async Task<ProfitMarginPlan> BuildProfitMarginPlanAsync(IReadOnlyCollection<int> productIds,
+    public async Task<ProfitMarginPlan> PlanProfitMarginAsync(IReadOnlyCollection<int> productIds,
         double marginPercent, bool lockMargin)
     {
         var plan = new ProfitMarginPlan { MarginPercent = marginPercent, LockMargin = lockMargin };
@@ -84,7 +84,7 @@ public partial class ProductService : IProductService
         return plan;
     }
 
-    public async Task<ProductAdoptPreview?> GetAdoptPreviewAsync(int sourceProductId)
+    public async Task<ProductAdoptPreview?> PreviewAdoptProductAsync(int sourceProductId)
     {
         var source = await _context.Products.AsNoTracking()
             .Where(p => p.Id == sourceProductId && p.IsActive)

@@ -60,7 +60,7 @@ public partial class ProductService : IProductService
     }
 
     /// <summary>تطبيق نسبة الربح على مجموعة أصناف محدّدة: سعر البيع = التكلفة × (1 + الربح٪).</summary>
-    public async Task<BulkProfitResult> ApplyBulkProfitMarginAsync(IReadOnlyCollection<int> productIds, double marginPercent, bool lockMargin)
+    public async Task<BulkProfitResult> ApplyProfitMarginAsync(IReadOnlyCollection<int> productIds, double marginPercent, bool lockMargin)
     {
         var res = new BulkProfitResult();
         var plan = await PlanProfitMarginAsync(productIds, marginPercent, lockMargin);
