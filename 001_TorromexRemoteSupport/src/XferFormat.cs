@@ -514,10 +514,9 @@ namespace Torromex.RemoteSupport
         public const int MinChunk = 64 << 10, MaxChunk = 8 << 20, MaxParallel = 8;
         /// <summary>
         /// The relay origins a helper may talk to: the service's own and the name the self-test
-        /// gives the relay (.example never resolves). A local test relay is http://127.0.0.1:port.
+        /// gives the relay (.example never resolves); a local test relay passes Program.LoopbackOnly.
         /// </summary>
         private static readonly string[] Relays = { "https://admin.torromex.com", "https://admin.helpdesk-portal.example" };
-        private static readonly Regex Loopback = new Regex("\\Ahttp://127\\.0\\.0\\.1:([0-9]{1,5})\\z", RegexOptions.CultureInvariant);
 
         public string Url, Sid, Xid, Token, Path;
         public byte[] Key;
@@ -526,12 +525,7 @@ namespace Torromex.RemoteSupport
 
         public static bool UrlOk(string url)
         {
-            if (url == null) return false;
-            if (Array.IndexOf(Relays, url) >= 0) return true;
-            var m = Loopback.Match(url);
-            int port;
-            return m.Success && int.TryParse(m.Groups[1].Value, NumberStyles.None, CultureInfo.InvariantCulture, out port)
-                && port > 0 && port < 65536;
+            return url != null && (Array.IndexOf(Relays, url) >= 0 || Program.LoopbackOnly(url));
         }
 
         /// <summary>A drive-letter path to a file: no UNC, device, stream, wildcard or empty part.</summary>
