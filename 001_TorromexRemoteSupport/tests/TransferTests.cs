@@ -228,6 +228,28 @@ namespace Torromex.RemoteSupport.Tests
             Assert.Equal("changed", XferSignal.ParseErr(XferBlob.Open(key, xid, "err", store.Objects["err"]), out why));
         }
 
+        [Fact]
+        public async Task A_session_that_ends_mid_transfer_stops_both_sides_at_once_with_XF_end()
+        {
+            string src = MakeFile("ended.src", 30 * Chunk, 4);
+            var store = new FakeXferStore { Fatal = XferErrKind.Ended, FatalAfter = 12 };
+            var lines = new List<string>();
+            XferResult[] r;
+            using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
+            {
+                byte[] key = Key();
+                string xid = NewId();
+                var rcv = Task.Run(() => new XferReceiver(store, key, xid, Path.Combine(_dir, "ended.out"), false, Fast()).Run(cts.Token));
+                var snd = Task.Run(() => new XferSender(store, key, xid, src, Fast(lines)).Run(cts.Token));
+                r = await Task.WhenAll(snd, rcv);
+                Assert.False(cts.IsCancellationRequested, "ran into the time limit");
+            }
+            Assert.Equal(XferOutcome.Ended, r[0].Outcome);
+            Assert.Equal(XferOutcome.Ended, r[1].Outcome);
+            Assert.Equal("XF end", lines.Last());
+            Assert.False(store.Has("err"));
+        }
+
         /// <summary>The far side: each launch runs the exe's helper as a child process in the test folder.</summary>
         sealed class HelperRunner : IRemoteRunner
         {
