@@ -28,6 +28,9 @@ namespace pos_app.Models
         /// <summary>Sales less discounts less cost.</summary>
         public decimal TotalProfit => TotalSales - TotalDiscountShare - TotalCost;
 
+        /// <summary>Profit of one piece; 0 when nothing was sold.</summary>
+        public decimal ProfitPerUnit => QuantitySold > 0 ? TotalProfit / (decimal)QuantitySold : 0;
+
         /// <summary>Profit as a percentage of cost; 0 without cost.</summary>
         public double ProfitPercentage => TotalCost > 0 ? (double)(TotalProfit / TotalCost) * 100 : 0;
 

@@ -65,6 +65,7 @@ namespace pos_app.Models
         public decimal DiscountShare { get; set; }
 
         public virtual Return? Return { get; set; }
+        public virtual Product? Product { get; set; }
 
         /// <summary>Line total: quantity times the packaging price.</summary>
         [NotMapped]

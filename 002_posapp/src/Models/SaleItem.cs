@@ -29,8 +29,10 @@ namespace pos_app.Models
         public int SaleId { get; set; }
         public int? ProductId { get; set; }
         public long? CardId { get; set; }
-        public string ProductBarcode { get; set; } = string.Empty;
-        public string ProductName { get; set; } = string.Empty;
+        private string _productBarcode = string.Empty;
+        public string ProductBarcode { get => _productBarcode; set => Set(ref _productBarcode, value); }
+        private string _productName = string.Empty;
+        public string ProductName { get => _productName; set => Set(ref _productName, value); }
         private double _quantity;
         public double Quantity
         {
@@ -62,6 +64,7 @@ namespace pos_app.Models
         public DateTime CreatedAt { get; set; }
 
         public virtual Sale? Sale { get; set; }
+        public virtual Product? Product { get; set; }
 
         /// <summary>Line total: quantity times the packaging price.</summary>
         [NotMapped]
@@ -120,6 +123,18 @@ namespace pos_app.Models
             AvailablePackagings = packagings;
             int i = AvailablePackagings.FindIndex(p => (PackagingId.HasValue && p.Id == PackagingId) || p.UnitsCount == PackagingUnits);
             CurrentPackagingIndex = Math.Max(0, i);
+        }
+
+        /// <summary>
+        /// Takes the product's identity after its card was edited: id, barcode, name and the
+        /// piece purchase price. The line's price and stock are left to the caller.
+        /// </summary>
+        public void FollowProductCard(Product product)
+        {
+            ProductId = product.Id;
+            ProductBarcode = product.Barcode;
+            ProductName = product.Name;
+            PurchasePrice = product.PurchasePrice;
         }
 
         /// <summary>Puts the line back on single pieces at the given piece price.</summary>

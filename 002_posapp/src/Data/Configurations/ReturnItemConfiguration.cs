@@ -16,5 +16,9 @@ public class ReturnItemConfiguration : IEntityTypeConfiguration<ReturnItem>
         builder.HasIndex(i => i.ReturnId);
         builder.HasIndex(i => i.ProductBarcode);
         builder.Property(i => i.Price).HasColumnType("decimal(18,3)");
+        // Optional, so a line whose product row is gone still loads (left join) with its copied
+        // barcode and name.
+        builder.HasOne(i => i.Product).WithMany().HasForeignKey(i => i.ProductId)
+            .IsRequired(false).OnDelete(DeleteBehavior.Restrict);
     }
 }

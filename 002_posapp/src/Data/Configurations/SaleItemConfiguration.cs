@@ -16,5 +16,8 @@ public class SaleItemConfiguration : IEntityTypeConfiguration<SaleItem>
         builder.HasIndex(i => i.SaleId);
         builder.HasIndex(i => i.ProductBarcode);
         builder.Property(i => i.Price).HasColumnType("decimal(18,3)");
+        // Card lines have no product; a line keeps its copied barcode and name if the product goes.
+        builder.HasOne(i => i.Product).WithMany().HasForeignKey(i => i.ProductId)
+            .IsRequired(false).OnDelete(DeleteBehavior.Restrict);
     }
 }
