@@ -9,7 +9,6 @@
 using System.IO;
 using System.Windows;
 using pos_app.Shared.Base;
-using pos_app.Shared.Database;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Services;
 

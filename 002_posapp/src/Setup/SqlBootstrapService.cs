@@ -2,13 +2,16 @@
  * Prepares this PC as the shop's SQL Server. Run gives the local SQL Server instance the program's
  * login (SqlServerDefaults.Username) with a fresh password, signing in with Windows
  * authentication as the person setting up; it does not install SQL Server itself. EnsureDatabase
- * creates the shop database and its core tables on an empty server from AppDbContext's model,
- * the tables that DatabaseUpgradeService's SQL Server branch expects to find; that upgrade then
- * adds the feature tables, columns and indexes at start-up.
+ * creates the shop database and its tables on an empty server from AppDbContext's model, among
+ * them the core tables (Products, Sales, Users...) that DatabaseUpgradeService's SQL Server branch
+ * expects to find; that upgrade then adds the card tables, columns and indexes at start-up.
  */
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Storage;
 using pos_app.Configuration;
 using pos_app.Data;
 
@@ -84,9 +87,20 @@ EXEC sp_addsrvrolemember @login, 'sysadmin';";
         }
 
         /// <summary>
-        /// Creates the database named in the connection string and the tables of AppDbContext
-        /// when the database is missing or has no tables; an existing shop database is left as it
-        /// is. Returns (true, "") when the database is ready, or (false, reason).
+        /// Tables DatabaseUpgradeService creates on SQL Server itself, with its own delete rules and
+        /// seed rows; the model's two user links on Cards would be refused there as multiple
+        /// cascade paths.
+        /// </summary>
+        private static readonly HashSet<string> LeftToUpgrade = new(StringComparer.OrdinalIgnoreCase)
+        {
+            "TelecomCompanies", "CardDenominations", "CardBatches", "Cards"
+        };
+
+        /// <summary>
+        /// Creates the database named in the connection string and, when it has no tables yet, the
+        /// tables of AppDbContext (less LeftToUpgrade), in the model's dependency order. A database
+        /// that already has tables is left as it is. Returns (true, "") when the database is ready,
+        /// or (false, reason).
         /// </summary>
         public static (bool, string) EnsureDatabase(string connectionString)
         {
@@ -96,7 +110,18 @@ EXEC sp_addsrvrolemember @login, 'sysadmin';";
                     .UseSqlServer(connectionString, o => SqlServerCompatibility.Apply(o, connectionString))
                     .Options;
                 using var db = new AppDbContext(options);
-                db.Database.EnsureCreated();
+                var creator = db.GetService<IRelationalDatabaseCreator>();
+                if (!creator.Exists()) creator.Create();
+                if (creator.HasTables()) return (true, string.Empty);
+
+                // The script holds one CREATE TABLE or CREATE INDEX per batch, batches split by GO.
+                var batches = Regex.Split(db.Database.GenerateCreateScript(), @"^\s*GO\s*$", RegexOptions.Multiline);
+                foreach (var batch in batches)
+                {
+                    var m = Regex.Match(batch, @"CREATE (?:UNIQUE )?(?:TABLE|INDEX \[\w+\] ON) \[(\w+)\]");
+                    if (!m.Success || LeftToUpgrade.Contains(m.Groups[1].Value)) continue;
+                    db.Database.ExecuteSqlRaw(batch);
+                }
                 return (true, string.Empty);
             }
             catch (Exception ex)
