@@ -2,11 +2,12 @@
  * Data layer: a new SQLite database is made the way the program makes it (DatabaseUpgradeService,
  * then DatabaseMigrationService), every DbSet of AppDbContext must query on it, and SaveChanges
  * must stamp UpdatedAt and clean variant names. Also the dbconfig.dat round trip and its tamper
- * check. The two upgrade services are reached by name because they join the build only once the
+ * check, the carrying of unknown settings members on save, and the statistics slice filter. The
+ * two upgrade services are reached by name because they join the build only once the
  * key and recovery helpers they call compile; until then the first test fails saying so.
  */
 using System.Collections;
-using System.Reflection;
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using pos_app.Configuration;
 using pos_app.Data;
@@ -122,5 +123,40 @@ public sealed class DatabaseTests : IDisposable
         DatabaseConfigManager.WriteConfigForTest(loaded);
         Assert.Null(DatabaseConfigManager.LoadConfig());
         Assert.Equal("single", DeploymentMode.Current());
+    }
+
+    [Fact]
+    public void SavingSettingsKeepsMembersANewerVersionWrote()
+    {
+        // A row written by a newer version: an unknown section and an unknown member in General.
+        const string stored = "{\"General\":{\"CurrencyName\":\"$\",\"FontScale\":1.25},\"Loyalty\":{\"On\":true}}";
+        var fromRow = JsonSerializer.Deserialize<AppSettings>(stored)!;
+        var toSave = new AppSettings();
+        toSave.General.CurrencyName = "د.ل";
+
+        SettingsSection.CarryUnknown(fromRow, toSave);
+        var json = JsonSerializer.Serialize(toSave);
+
+        using var doc = JsonDocument.Parse(json);
+        Assert.True(doc.RootElement.GetProperty("Loyalty").GetProperty("On").GetBoolean());
+        Assert.Equal(1.25, doc.RootElement.GetProperty("General").GetProperty("FontScale").GetDouble());
+        Assert.Equal("د.ل", doc.RootElement.GetProperty("General").GetProperty("CurrencyName").GetString()); // known members keep the new value
+    }
+
+    [Fact]
+    public void SalesSliceKeepsOnlyItsHourWeekdayAndDayInsideTheWindow()
+    {
+        var from = new DateTime(2026, 3, 1); // a Sunday
+        var to = from.AddDays(14);
+        var wednesdays = new SalesSlice(from, to, Weekday: DayOfWeek.Wednesday);
+        Assert.True(wednesdays.Matches(new DateTime(2026, 3, 4, 23, 59, 0)));
+        Assert.False(wednesdays.Matches(new DateTime(2026, 3, 5, 0, 0, 0)));
+        Assert.False(wednesdays.Matches(new DateTime(2026, 3, 18, 10, 0, 0))); // past the window's end
+        Assert.Equal(2, wednesdays.MondayBasedWeekday); // Monday = 0, as the server query counts
+
+        var tenOClock = new SalesSlice(from, to, 10);
+        Assert.True(tenOClock.Matches(new DateTime(2026, 3, 2, 10, 59, 59)));
+        Assert.False(tenOClock.Matches(new DateTime(2026, 3, 2, 11, 0, 0)));
+        Assert.False(new SalesSlice(from, to, DayOfMonth: 5).Matches(new DateTime(2026, 3, 6, 12, 0, 0)));
     }
 }
