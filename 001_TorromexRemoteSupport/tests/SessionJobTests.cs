@@ -322,6 +322,20 @@ namespace Torromex.RemoteSupport.Tests
             Assert.True(none.Offline);
         }
 
+        // J11 — the operator's pipe refuses what the panel's config would never hold, and an expired ticket.
+        [Fact]
+        public void Operator_pipe_refuses_bad_arguments_and_an_expired_ticket()
+        {
+            const string sid = "0123456789abcdef0123456789abcdef";
+            string sig = new string('A', 43);
+            var err = new StringWriter();
+            Assert.Equal(1, OperatorPipe.Run(sid, "1000000000." + sig, "http://127.0.0.1:9", err));
+            Assert.Contains("انتهت", err.ToString());
+            err = new StringWriter();
+            Assert.Equal(1, OperatorPipe.Run(sid, "4102444800." + sig, "http://localhost:9", err));
+            Assert.Contains("--sid", err.ToString());
+        }
+
         static int FreePort()
         {
             var t = new TcpListener(IPAddress.Loopback, 0);
