@@ -101,7 +101,8 @@ namespace Torromex.RemoteSupport
                     XferArgs a = XferArgs.Decode(args[i].Substring(args[i].IndexOf(' ') + 1), out why);
                     if (a != null) return a.Xid;
                 }
-                return null;
+                // No transfer reached the remote side: an id no server knows.
+                return "";
             }
 
             public string LastLine() { lock (lines) return lines.LastOrDefault(); }
