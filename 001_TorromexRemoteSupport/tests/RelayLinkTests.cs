@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using Torromex.RemoteSupport;
+using Xunit;
+
+namespace Torromex.RemoteSupport.Tests
+{
+    /// <summary>
+    /// J1 online and the relay tunnel (J11's far end): the session opens through the real Relay client
+    /// against the relay stand-in (stubs/support-relay/relay.py), and an operator connection reaches
+    /// this machine's "sshd" through the control link.
+    /// </summary>
+    public class RelayLinkTests
+    {
+        static readonly Paths P = Paths.For(@"C:\Program Files\TorromexRemoteSupport");
+
+        static string RelayScript()
+        {
+            for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
+            {
+                string f = Path.Combine(d.FullName, "stubs", "support-relay", "relay.py");
+                if (File.Exists(f)) return f;
+            }
+            throw new FileNotFoundException("stubs/support-relay/relay.py");
+        }
+
+        /// <summary>The sink the controller is, seen from the test: it forwards and records.</summary>
+        sealed class Tap : ILinkSink
+        {
+            readonly ILinkSink _inner;
+            public readonly ManualResetEventSlim Connected = new ManualResetEventSlim(), Opened = new ManualResetEventSlim(), Closed = new ManualResetEventSlim();
+            public Tap(ILinkSink inner) { _inner = inner; }
+            public void OnInternet(string state) { lock (_inner) _inner.OnInternet(state); if (state == "connected") Connected.Set(); }
+            public void OnTtl(int seconds) { lock (_inner) _inner.OnTtl(seconds); }
+            public void OnServerClosed(string reason) { lock (_inner) _inner.OnServerClosed(reason); }
+            public void OnStream(int n, bool opened) { lock (_inner) _inner.OnStream(n, opened); (opened ? Opened : Closed).Set(); }
+        }
+
+        /// <summary>The real relay client, its link reports tapped on their way to the session.</summary>
+        sealed class TappedRelay : IRelay
+        {
+            public readonly Relay Inner;
+            public Tap Tap;
+            public TappedRelay(Relay r) { Inner = r; }
+            public RelayResult Open(string authJson, Dictionary<string, object> meta) { return Inner.Open(authJson, meta); }
+            public RelayResult Extend(string sid, string key) { return Inner.Extend(sid, key); }
+            public RelayResult Status(string sid, string key) { return Inner.Status(sid, key); }
+            public RelayResult Close(string sid, string key, string reason) { return Inner.Close(sid, key, reason); }
+            public void Event(string sid, string key, string kind, string from, string via, DateTime atUtc) { Inner.Event(sid, key, kind, from, via, atUtc); }
+            public void StartLink(string sid, string key, ILinkSink sink) { Tap = new Tap(sink); Inner.StartLink(sid, key, Tap); }
+            public void StopLink() { Inner.StopLink(); }
+        }
+
+        [Fact]
+        public void Session_registers_at_the_relay_and_an_operator_reaches_sshd_through_the_link()
+        {
+            var relayProc = Process.Start(new ProcessStartInfo("python3", "\"" + RelayScript() + "\" 0")
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            relayProc.ErrorDataReceived += (s, e) => { };
+            relayProc.BeginErrorReadLine();
+            var sshd = new TcpListener(IPAddress.Loopback, 0);
+            sshd.Start();
+            try
+            {
+                string url = relayProc.StandardOutput.ReadLine().Split(' ')[1];
+                var ops = new FakeOps();
+                var relay = new TappedRelay(new Relay(url, ops.Log, ((IPEndPoint)sshd.LocalEndpoint).Port));
+                var ctl = new SessionController(ops, relay, P, null);
+                var payload = new Dictionary<string, object>
+                {
+                    ["auth"] = new Dictionary<string, object> { ["license"] = "L-1" },
+                    ["meta"] = new Dictionary<string, object> { ["shop_name"] = "shop" },
+                };
+                ctl.Open(Convert.ToBase64String(Encoding.UTF8.GetBytes(Json.Write(payload))));
+                Assert.Equal("open", ctl.St.Status);
+                Assert.NotNull(ctl.St.Sid);
+                Assert.True(relay.Tap.Connected.Wait(10000), string.Join(" | ", ops.LogLines));
+                lock (ctl) Assert.Equal("connected", Json.Str(Json.Obj(ops.Files[P.State]), "internet"));
+
+                string listing;
+                using (var http = new HttpClient()) listing = http.GetStringAsync(url + "/api/support/stub/sessions").Result;
+                var mine = System.Text.RegularExpressions.Regex.Match(listing, "\"sid\": \"" + ctl.St.Sid + "\", \"ticket\": \"([^\"]+)\"");
+                Assert.True(mine.Success && listing.Contains("\"shop_name\": \"shop\""), listing);
+
+                // The operator's side, as the pipe opens it.
+                var op = new ClientWebSocket();
+                op.Options.SetRequestHeader("x-support-sid", ctl.St.Sid);
+                op.Options.SetRequestHeader("Authorization", "Bearer " + mine.Groups[1].Value);
+                op.ConnectAsync(new Uri("ws" + url.Substring(4) + "/api/support/operator"), CancellationToken.None).Wait(10000);
+                var accept = sshd.AcceptTcpClientAsync();
+                Assert.True(accept.Wait(10000));
+                Assert.True(relay.Tap.Opened.Wait(5000));
+                using (TcpClient leg = accept.Result)
+                {
+                    leg.ReceiveTimeout = 5000;
+                    NetworkStream s = leg.GetStream();
+                    byte[] up = { 0x53, 0x53, 0x48, 0x2D, 7 };
+                    op.SendAsync(new ArraySegment<byte>(up), WebSocketMessageType.Binary, true, CancellationToken.None).Wait(5000);
+                    var got = new byte[up.Length];
+                    int n = 0;
+                    while (n < got.Length) { int k = s.Read(got, n, got.Length - n); Assert.True(k > 0); n += k; }
+                    Assert.Equal(up, got);
+                    byte[] down = { 9, 8, 7 };
+                    s.Write(down, 0, down.Length);
+                    var buf = new byte[16];
+                    var r = op.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None);
+                    Assert.True(r.Wait(5000));
+                    Assert.Equal(down, buf.Take(r.Result.Count).ToArray());
+
+                    // Closing the session ends the tunnel and tells the relay why.
+                    lock (ctl) ctl.Close("user", false);
+                    Assert.True(ops.Clean);
+                    Assert.Equal(0, s.Read(buf, 0, buf.Length));
+                    Assert.True(relay.Tap.Closed.Wait(5000));
+                }
+                using (var http = new HttpClient()) listing = http.GetStringAsync(url + "/api/support/stub/sessions").Result;
+                Assert.Contains("\"closed\": \"user\"", listing);
+            }
+            finally
+            {
+                sshd.Stop();
+                try { relayProc.Kill(); } catch { }
+            }
+        }
+    }
+}
