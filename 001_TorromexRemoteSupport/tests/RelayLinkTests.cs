@@ -15,9 +15,9 @@ using Xunit;
 namespace Torromex.RemoteSupport.Tests
 {
     /// <summary>
-    /// J1 online and the relay tunnel (J11's far end): the session opens through the real Relay client
-    /// against the relay stand-in (stubs/support-relay/relay.py), and an operator connection reaches
-    /// this machine's "sshd" through the control link.
+    /// J1 online and J11: the session opens through the real Relay client against the relay stand-in
+    /// (stubs/support-relay/relay.py), and the operator's "pipe" (ssh's ProxyCommand) reaches this
+    /// machine's "sshd" through the relay and the session's control link.
     /// </summary>
     public class RelayLinkTests
     {
@@ -61,7 +61,7 @@ namespace Torromex.RemoteSupport.Tests
         }
 
         [Fact]
-        public void Session_registers_at_the_relay_and_an_operator_reaches_sshd_through_the_link()
+        public void Operator_pipe_reaches_sshd_through_the_relay_and_the_session_link()
         {
             var relayProc = Process.Start(new ProcessStartInfo("python3", "\"" + RelayScript() + "\" 0")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
@@ -91,37 +91,50 @@ namespace Torromex.RemoteSupport.Tests
                 var mine = System.Text.RegularExpressions.Regex.Match(listing, "\"sid\": \"" + ctl.St.Sid + "\", \"ticket\": \"([^\"]+)\"");
                 Assert.True(mine.Success && listing.Contains("\"shop_name\": \"shop\""), listing);
 
-                // The operator's side, as the pipe opens it.
-                var op = new ClientWebSocket();
-                op.Options.SetRequestHeader("x-support-sid", ctl.St.Sid);
-                op.Options.SetRequestHeader("Authorization", "Bearer " + mine.Groups[1].Value);
-                op.ConnectAsync(new Uri("ws" + url.Substring(4) + "/api/support/operator"), CancellationToken.None).Wait(10000);
-                var accept = sshd.AcceptTcpClientAsync();
-                Assert.True(accept.Wait(10000));
-                Assert.True(relay.Tap.Opened.Wait(5000));
-                using (TcpClient leg = accept.Result)
+                // The operator's ssh runs the ProxyCommand the panel wrote: this exe's "pipe".
+                string exe = typeof(SessionController).Assembly.Location;
+                bool mono = Type.GetType("Mono.Runtime") != null;
+                string args = "pipe --sid " + ctl.St.Sid + " --ticket " + mine.Groups[1].Value + " --url " + url;
+                var pipe = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + args)
+                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+                try
                 {
-                    leg.ReceiveTimeout = 5000;
-                    NetworkStream s = leg.GetStream();
-                    byte[] up = { 0x53, 0x53, 0x48, 0x2D, 7 };
-                    op.SendAsync(new ArraySegment<byte>(up), WebSocketMessageType.Binary, true, CancellationToken.None).Wait(5000);
-                    var got = new byte[up.Length];
-                    int n = 0;
-                    while (n < got.Length) { int k = s.Read(got, n, got.Length - n); Assert.True(k > 0); n += k; }
-                    Assert.Equal(up, got);
-                    byte[] down = { 9, 8, 7 };
-                    s.Write(down, 0, down.Length);
-                    var buf = new byte[16];
-                    var r = op.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None);
-                    Assert.True(r.Wait(5000));
-                    Assert.Equal(down, buf.Take(r.Result.Count).ToArray());
+                    var accept = sshd.AcceptTcpClientAsync();
+                    Assert.True(accept.Wait(15000), "no tunnel reached sshd");
+                    Assert.True(relay.Tap.Opened.Wait(5000));
+                    using (TcpClient leg = accept.Result)
+                    {
+                        leg.ReceiveTimeout = 5000;
+                        NetworkStream s = leg.GetStream();
+                        byte[] up = Encoding.ASCII.GetBytes("SSH-2.0-operator\r\n");
+                        pipe.StandardInput.BaseStream.Write(up, 0, up.Length);
+                        pipe.StandardInput.BaseStream.Flush();
+                        var got = new byte[up.Length];
+                        int n = 0;
+                        while (n < got.Length) { int k = s.Read(got, n, got.Length - n); Assert.True(k > 0); n += k; }
+                        Assert.Equal(up, got);
+                        byte[] down = Encoding.ASCII.GetBytes("SSH-2.0-sshd\r\n");
+                        s.Write(down, 0, down.Length);
+                        var back = new byte[down.Length];
+                        n = 0;
+                        while (n < back.Length)
+                        {
+                            var r = pipe.StandardOutput.BaseStream.ReadAsync(back, n, back.Length - n);
+                            Assert.True(r.Wait(5000) && r.Result > 0, "pipe wrote nothing");
+                            n += r.Result;
+                        }
+                        Assert.Equal(down, back);
 
-                    // Closing the session ends the tunnel and tells the relay why.
-                    lock (ctl) ctl.Close("user", false);
-                    Assert.True(ops.Clean);
-                    Assert.Equal(0, s.Read(buf, 0, buf.Length));
-                    Assert.True(relay.Tap.Closed.Wait(5000));
+                        // Closing the session ends the tunnel, the operator's pipe and tells the relay why.
+                        lock (ctl) ctl.Close("user", false);
+                        Assert.True(ops.Clean);
+                        Assert.Equal(0, s.Read(back, 0, back.Length));
+                        Assert.True(relay.Tap.Closed.Wait(5000));
+                        Assert.True(pipe.WaitForExit(10000), "pipe still running");
+                        Assert.Equal(0, pipe.ExitCode);
+                    }
                 }
+                finally { if (!pipe.HasExited) pipe.Kill(); }
                 using (var http = new HttpClient()) listing = http.GetStringAsync(url + "/api/support/stub/sessions").Result;
                 Assert.Contains("\"closed\": \"user\"", listing);
             }
