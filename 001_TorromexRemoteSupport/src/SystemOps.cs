@@ -338,8 +338,7 @@ namespace Torromex.RemoteSupport
             if (_securityMark < 0) { _securityMark = NewestSecurityRecord(); return found; }
             {
                 var q = new EventLogQuery("Security", PathType.LogName,
-                    $"*[System[(EventID=4624 or EventID=4634) and EventRecordID > {_securityMark}]] " +
-                    "and *[EventData[Data[@Name='TargetUserName']='RalvarexSupport']]");
+                    string.Format(System.Globalization.CultureInfo.InvariantCulture, SecurityLogins.Query, _securityMark, "RalvarexSupport"));
                 using var reader = new EventLogReader(q);
                 for (var ev = reader.ReadEvent(); ev != null; ev = reader.ReadEvent())
                 {
