@@ -12,7 +12,6 @@ using pos_app.Models;
 using Microsoft.EntityFrameworkCore;
 using pos_app.Screens.Purchases.ViewModels;
 using pos_app.Shared;
-using pos_app.Shared.ExceptionHandling;
 using pos_app.Shared.Services.PurchaseEdit;
 using System;
 using System.Collections.Generic;
@@ -168,7 +167,7 @@ namespace pos_app.Shared.Services
         /// <summary>
         /// معاينة التعديل دون أي أثر: تعيد مخطط الأثر الذي سيُنفَّذ عند الحفظ.
         /// </summary>
-        public async Task<(bool ok, string msg, PurchaseEditPlan? plan)> PreviewPurchaseEditAsync(int purchaseId, IEnumerable<PurchaseInvoiceItemViewModel> items, string? notes, PaymentChange? payment = null, PurchaseHeaderChange? header = null)
+        public async Task<(bool ok, string error, PurchaseEditPlan? plan)> PreviewPurchaseEditAsync(int purchaseId, IEnumerable<PurchaseInvoiceItemViewModel> items, string? notes, PaymentChange? payment = null, PurchaseHeaderChange? header = null)
         {
             // Any exception during planning is turned into a failure message, so a preview never
             // throws to the screen.
