@@ -89,7 +89,7 @@ namespace Torromex.RemoteSupport
                     // Starting, the window grows with the rate; after that it leaves room for a
                     // queue of at most HeadroomMs beyond the spread, however long the round trip.
                     if (_phase == Start) w = _rate * (rtt + slack) / 1000.0 * (_restarted ? 2.0 : 2.5);
-                    else w = _rate * (rtt + slack + HeadroomMs) / 1000.0;
+                    else w = _rate * ((rtt + slack) * (_phase == Probe ? 1.25 : 1.0) + HeadroomMs) / 1000.0;
                 }
                 return (int)Math.Max(MinWindow, Math.Min(MaxWindow, w));
             }
@@ -209,7 +209,7 @@ namespace Torromex.RemoteSupport
                 case Drain:
                     // What the probe sent shows now: a line with more room starts the doubling
                     // again.
-                    if (_probeBase > 0 && _rate >= _probeBase * 1.15) { _stalls = 0; _restarted = true; NextRound(Start, now); }
+                    if (_probeBase > 0 && _rate >= _probeBase * 1.12) { _stalls = 0; _restarted = true; NextRound(Start, now); }
                     else if (_queued > StartQueueMs) NextRound(Drain, now);
                     else { _cruise = 2; NextRound(Cruise, now); }
                     _probeBase = 0;
