@@ -21,6 +21,8 @@ namespace Torromex.RemoteSupport
         public const int MaxWindow = 1048576;
         public const double StartRate = 6144;
         public const double MinRate = 1024;
+        /// <summary>2/ln 2: the gain that doubles what is delivered each round trip.</summary>
+        public const double StartGain = 2.885;
         /// <summary>Queueing over which the start ends and a drain goes on.</summary>
         public const int StartQueueMs = 80;
         /// <summary>Queueing above which the rate is cut to what is delivered and the queue drained.</summary>
@@ -69,7 +71,7 @@ namespace Torromex.RemoteSupport
 
         private double Gain
         {
-            get { return _phase == Start ? 2.0 : _phase == Drain ? 0.75 : _phase == Probe ? 1.25 : 1.0; }
+            get { return _phase == Start ? StartGain : _phase == Drain ? 0.75 : _phase == Probe ? 1.25 : 1.0; }
         }
 
         public int Window
@@ -97,15 +99,13 @@ namespace Torromex.RemoteSupport
 
         public bool CanSend(int bytes, long now)
         {
-            // With nothing in flight the line is idle: anything may go.
-            if (Inflight == 0) return true;
-            return Inflight + bytes <= Window && now >= (long)Math.Ceiling(_next);
+            // With nothing in flight the window does not hold anything back; pacing still does.
+            return now >= (long)Math.Ceiling(_next) && (Inflight == 0 || Inflight + bytes <= Window);
         }
 
         /// <summary>Milliseconds until pacing lets the next chunk go; 0 when it may go now.</summary>
         public int WaitMs(long now)
         {
-            if (Inflight == 0) return 0;
             double d = _next - now;
             return d <= 0 ? 0 : (int)Math.Ceiling(d);
         }
