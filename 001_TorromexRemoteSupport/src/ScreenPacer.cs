@@ -88,8 +88,9 @@ namespace Torromex.RemoteSupport
                     // Acks that come late or in bursts need the window to stretch by the spread of
                     // recent round trips.
                     double slack = Math.Max(40, Math.Min(AckSlackMs, _spread));
-                    // Starting, the window grows with the rate; after that it leaves room for a
-                    // queue of at most HeadroomMs beyond the spread, however long the round trip.
+                    // Starting, the window grows with the rate (less so when a probe started it
+                    // again); after that it leaves room for a queue of at most HeadroomMs beyond
+                    // the spread, however long the round trip, and a probe a quarter more.
                     if (_phase == Start) w = _rate * (rtt + slack) / 1000.0 * (_restarted ? 2.0 : 2.5);
                     else w = _rate * ((rtt + slack) * (_phase == Probe ? 1.25 : 1.0) + HeadroomMs) / 1000.0;
                 }
@@ -188,6 +189,7 @@ namespace Torromex.RemoteSupport
             // Between cuts the rate is the best delivery seen: a slower sample only says the
             // sender had less to send. A line that really slows builds a queue, and that cuts.
             if (sample > _rate) _rate = sample;
+            // A queue beyond the usual spread of acks ends the start at once.
             if (_phase == Start && _queued > Math.Max(StartQueueMs, _spread)) { NextRound(Drain, now); return; }
             // A round ends when a chunk sent after it began is acked: one round trip of data.
             if ((int)(seq - _roundSeq) > 0 || now - _roundStart > 4 * Math.Max((long)_srtt, 20)) EndRound(now);
@@ -199,6 +201,8 @@ namespace Torromex.RemoteSupport
             switch (_phase)
             {
                 case Start:
+                    // The start ends when the rate stopped growing by a quarter a round: three
+                    // rounds in a row at first, two when a probe started it again.
                     _stalls = grew ? 0 : _stalls + 1;
                     NextRound(_stalls >= (_restarted ? 2 : 3) ? Drain : Start, now);
                     break;
@@ -207,8 +211,8 @@ namespace Torromex.RemoteSupport
                     NextRound(Drain, now);
                     break;
                 case Drain:
-                    // What the probe sent shows now: a line with more room starts the doubling
-                    // again.
+                    // What the probe sent shows now: a line with room for 12 % more starts the
+                    // doubling again.
                     if (_probeBase > 0 && _rate >= _probeBase * 1.12) { _stalls = 0; _restarted = true; NextRound(Start, now); }
                     else if (_queued > StartQueueMs) NextRound(Drain, now);
                     else { _cruise = 2; NextRound(Cruise, now); }
