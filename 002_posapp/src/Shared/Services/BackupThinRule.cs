@@ -5,6 +5,8 @@
  * and uploads unless the verdict is SkipUpload. FinishAsync, called afterwards, reads that stored
  * verdict and prunes only when it is Normal.
  */
+using System.IO;
+
 namespace pos_app.Shared.Services
 {
     /// <summary>

@@ -9,6 +9,7 @@
  */
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using System.Security.Cryptography;
 
 namespace pos_app.Shared.Services.Mobile;
