@@ -3,9 +3,10 @@
  * mobile-runtime\ beside the app holds the phone server (lanviro-api\server.js): when it is
  * missing it downloads the signed bundle through MobileBundleDownloader, then brings the shipped
  * phone code in through PhoneCodeStep. InstallServicesAsync writes the server's .env
- * (MobileConfigWriter), registers and (re)starts the lanviro-api-mobile Windows service from the
- * bundle's service host, and installs the Cloudflared tunnel service with the tunnel token the
- * cloud handed out. Failures come back as text for the tab, never as exceptions.
+ * (MobileConfigWriter), registers the lanviro-api-mobile Windows service through the bundle's NSSM
+ * (node-portable\node.exe running server.js, automatic start, sc failure restarts) and restarts it,
+ * then installs the Cloudflared tunnel service with the tunnel token the cloud handed out. Failures
+ * come back as text for the tab, never as exceptions.
  */
 using System.Diagnostics;
 using System.IO;
@@ -19,8 +20,9 @@ public static class MobileRuntimeInstaller
     public sealed record RuntimeResult(bool Ready, string Message);
     public sealed record InstallResult(bool Ok, string? Error);
 
-    /// <summary>The bundle's service host for the phone server and its tunnel connector.</summary>
-    private const string ServiceHostExe = "lanviro-api-mobile.exe";
+    /// <summary>The bundle's service manager, Node runtime and tunnel connector.</summary>
+    private const string NssmExe = "nssm.exe";
+    private const string NodeExe = @"node-portable\node.exe";
     private const string CloudflaredExe = "cloudflared.exe";
     private const string TunnelServiceName = "Cloudflared";
 
@@ -53,9 +55,10 @@ public static class MobileRuntimeInstaller
             return new InstallResult(false, "خدمات تطبيق الموبايل تُثبَّت على ويندوز فقط.");
         if (string.IsNullOrWhiteSpace(tunnelToken))
             return new InstallResult(false, "لم تُرسل السحابة رمز النفق.");
-        var host = Path.Combine(RuntimeDir, ServiceHostExe);
+        var nssm = Path.Combine(RuntimeDir, NssmExe);
+        var node = Path.Combine(RuntimeDir, NodeExe);
         var cloudflared = Path.Combine(RuntimeDir, CloudflaredExe);
-        if (!File.Exists(host) || !File.Exists(cloudflared))
+        if (!File.Exists(nssm) || !File.Exists(node) || !File.Exists(cloudflared))
             return new InstallResult(false, "حزمة التشغيل ناقصة (خدمة الخادم أو النفق) — أعد التفعيل.");
         try
         {
@@ -65,13 +68,14 @@ public static class MobileRuntimeInstaller
 
                 var api = MobileCodeUpdater.ServiceName;
                 if (Run("sc.exe", $"query {api}") != 0
-                    && Run("sc.exe", $"create {api} binPath= \"\\\"{host}\\\"\" start= auto") != 0)
+                    && Run(nssm, $"install {api} \"{node}\" server.js") != 0)
                     return new InstallResult(false, "تعذّر تسجيل خدمة خادم الموبايل (تحتاج صلاحية المدير).");
-                Run("sc.exe", $"stop {api}");
-                Thread.Sleep(2000);
-                int started = Run("sc.exe", $"start {api}");
-                if (started != 0 && started != 1056) // 1056: already running
-                    return new InstallResult(false, $"تعذّر تشغيل خدمة خادم الموبايل (رمز {started}).");
+                Run(nssm, $"set {api} AppDirectory \"{ApiDir}\"");
+                Run(nssm, $"set {api} Start SERVICE_AUTO_START");
+                Run("sc.exe", $"failure {api} reset= 86400 actions= restart/5000/restart/5000/restart/5000");
+                Run(nssm, $"stop {api}");
+                if (Run(nssm, $"start {api}") != 0)
+                    return new InstallResult(false, "تعذّر تشغيل خدمة خادم الموبايل.");
 
                 if (Run("sc.exe", $"query {TunnelServiceName}") == 0)
                     Run(cloudflared, "service uninstall");
