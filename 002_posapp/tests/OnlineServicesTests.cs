@@ -137,20 +137,21 @@ public sealed class OnlineFeedTests
     public OnlineFeedTests(OnlineStandInFixture f) => _f = f;
 
     [Fact]
-    public async Task Mobile_runtime_feed_not_signed_by_the_maker_is_refused_before_anything_is_downloaded()
+    public async Task Mobile_runtime_feed_not_signed_by_the_maker_is_refused_and_nothing_is_installed()
     {
         // A real bundle is published on the stand-in; it serves a manifest for it, signed with its own key.
         var folder = Path.Combine(_f.State.DataDir, "updates", "mobile-runtime");
         Directory.CreateDirectory(folder);
         var zipSource = Directory.CreateTempSubdirectory("pos-online-bundle");
-        File.WriteAllText(Path.Combine(zipSource.FullName, "server.js"), "// phone server");
+        Directory.CreateDirectory(Path.Combine(zipSource.FullName, "lanviro-api"));
+        File.WriteAllText(Path.Combine(zipSource.FullName, "lanviro-api", "server.js"), "// phone server");
         System.IO.Compression.ZipFile.CreateFromDirectory(zipSource.FullName, Path.Combine(folder, "mobile-runtime-1.4.0.zip"));
 
-        var dest = Path.Combine(Path.GetTempPath(), "pos-online-runtime-" + Guid.NewGuid().ToString("N"));
-        var ex = await Assert.ThrowsAsync<System.Security.Cryptography.CryptographicException>(
-            () => pos_app.Shared.Services.Mobile.MobileBundleDownloader.DownloadAndExtractAsync(dest));
-        Assert.Contains("توقيع", ex.Message);
-        Assert.False(Directory.Exists(dest));
+        var runtime = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mobile-runtime");
+        var result = await pos_app.Shared.Services.Mobile.MobileRuntimeInstaller.EnsureRuntimeAsync(CancellationToken.None);
+        Assert.False(result.Ready);
+        Assert.Contains("توقيع", result.Message);
+        Assert.False(Directory.Exists(runtime));
     }
 }
 
