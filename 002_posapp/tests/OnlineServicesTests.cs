@@ -30,10 +30,10 @@ public sealed class OnlineStandInFixture : IAsyncLifetime
         WriteServers(BaseUrl);
     }
 
-    /// <summary>Points the app's cloud address at cloud and everything else at the stand-in.</summary>
-    public void WriteServers(string cloud) => File.WriteAllText(_serversFile, new JsonObject
+    /// <summary>Points the app's cloud (and optionally gateway) address elsewhere, the rest at the stand-in.</summary>
+    public void WriteServers(string cloud, string? dpay = null) => File.WriteAllText(_serversFile, new JsonObject
     {
-        ["cloud"] = cloud, ["support"] = BaseUrl, ["backup"] = BaseUrl, ["dpay"] = BaseUrl + "/dpay",
+        ["cloud"] = cloud, ["support"] = BaseUrl, ["backup"] = BaseUrl, ["dpay"] = dpay ?? BaseUrl + "/dpay",
     }.ToJsonString());
 
     public async Task DisposeAsync()
@@ -127,6 +127,33 @@ public sealed class OnlineServicesTests
         // A session the gateway never heard of was never charged: safe to open a new one.
         var none = await DPaySessionResolver.ResolveAsync(client, settings, 987654321, DPayErrorMapper.GatewayKind.Edfali);
         Assert.Equal(DPaySessionState.NotPaid, none.State);
+    }
+
+    [Fact]
+    public async Task DPay_previous_session_still_pending_counts_as_unpaid_but_an_unreachable_gateway_blocks()
+    {
+        var settings = Settings();
+        var client = new DPayApiClient();
+        var open = await client.OpenEdfaliSessionAsync(settings.BaseUrl, settings.ActiveToken, 15m, "0934567890");
+        var delay = DPaySessionResolver.PendingRecheckDelayMs;
+        DPaySessionResolver.PendingRecheckDelayMs = 10;
+        try
+        {
+            var pending = await DPaySessionResolver.ResolveAsync(client, settings, open.Data!.SessionId,
+                DPayErrorMapper.GatewayKind.Edfali, pendingRechecks: 1);
+            Assert.Equal(DPaySessionState.NotPaid, pending.State);
+            Assert.Equal("pending", pending.Status);
+
+            _f.WriteServers(_f.BaseUrl, dpay: "http://127.0.0.1:1/dpay");   // gateway gone
+            var unknown = await DPaySessionResolver.ResolveAsync(client, Settings(), open.Data.SessionId,
+                DPayErrorMapper.GatewayKind.Edfali, pendingRechecks: 1);
+            Assert.Equal(DPaySessionState.Unknown, unknown.State);
+        }
+        finally
+        {
+            DPaySessionResolver.PendingRecheckDelayMs = delay;
+            _f.WriteServers(_f.BaseUrl);
+        }
     }
 }
 
