@@ -30,10 +30,10 @@ public sealed class OnlineStandInFixture : IAsyncLifetime
         WriteServers(BaseUrl);
     }
 
-    /// <summary>Points the app's cloud address at cloud and everything else at the stand-in.</summary>
-    public void WriteServers(string cloud) => File.WriteAllText(_serversFile, new JsonObject
+    /// <summary>Points the app's cloud (and optionally gateway) address elsewhere, the rest at the stand-in.</summary>
+    public void WriteServers(string cloud, string? dpay = null) => File.WriteAllText(_serversFile, new JsonObject
     {
-        ["cloud"] = cloud, ["support"] = BaseUrl, ["backup"] = BaseUrl, ["dpay"] = BaseUrl + "/dpay",
+        ["cloud"] = cloud, ["support"] = BaseUrl, ["backup"] = BaseUrl, ["dpay"] = dpay ?? BaseUrl + "/dpay",
     }.ToJsonString());
 
     public async Task DisposeAsync()
@@ -128,6 +128,33 @@ public sealed class OnlineServicesTests
         var none = await DPaySessionResolver.ResolveAsync(client, settings, 987654321, DPayErrorMapper.GatewayKind.Edfali);
         Assert.Equal(DPaySessionState.NotPaid, none.State);
     }
+
+    [Fact]
+    public async Task DPay_previous_session_still_pending_counts_as_unpaid_but_an_unreachable_gateway_blocks()
+    {
+        var settings = Settings();
+        var client = new DPayApiClient();
+        var open = await client.OpenEdfaliSessionAsync(settings.BaseUrl, settings.ActiveToken, 15m, "0934567890");
+        var delay = DPaySessionResolver.PendingRecheckDelayMs;
+        DPaySessionResolver.PendingRecheckDelayMs = 10;
+        try
+        {
+            var pending = await DPaySessionResolver.ResolveAsync(client, settings, open.Data!.SessionId,
+                DPayErrorMapper.GatewayKind.Edfali, pendingRechecks: 1);
+            Assert.Equal(DPaySessionState.NotPaid, pending.State);
+            Assert.Equal("pending", pending.Status);
+
+            _f.WriteServers(_f.BaseUrl, dpay: "http://127.0.0.1:1/dpay");   // gateway gone
+            var unknown = await DPaySessionResolver.ResolveAsync(client, Settings(), open.Data.SessionId,
+                DPayErrorMapper.GatewayKind.Edfali, pendingRechecks: 1);
+            Assert.Equal(DPaySessionState.Unknown, unknown.State);
+        }
+        finally
+        {
+            DPaySessionResolver.PendingRecheckDelayMs = delay;
+            _f.WriteServers(_f.BaseUrl);
+        }
+    }
 }
 
 [Collection("online stand-in")]
@@ -137,20 +164,21 @@ public sealed class OnlineFeedTests
     public OnlineFeedTests(OnlineStandInFixture f) => _f = f;
 
     [Fact]
-    public async Task Mobile_runtime_feed_not_signed_by_the_maker_is_refused_before_anything_is_downloaded()
+    public async Task Mobile_runtime_feed_not_signed_by_the_maker_is_refused_and_nothing_is_installed()
     {
         // A real bundle is published on the stand-in; it serves a manifest for it, signed with its own key.
         var folder = Path.Combine(_f.State.DataDir, "updates", "mobile-runtime");
         Directory.CreateDirectory(folder);
         var zipSource = Directory.CreateTempSubdirectory("pos-online-bundle");
-        File.WriteAllText(Path.Combine(zipSource.FullName, "server.js"), "// phone server");
+        Directory.CreateDirectory(Path.Combine(zipSource.FullName, "lanviro-api"));
+        File.WriteAllText(Path.Combine(zipSource.FullName, "lanviro-api", "server.js"), "// phone server");
         System.IO.Compression.ZipFile.CreateFromDirectory(zipSource.FullName, Path.Combine(folder, "mobile-runtime-1.4.0.zip"));
 
-        var dest = Path.Combine(Path.GetTempPath(), "pos-online-runtime-" + Guid.NewGuid().ToString("N"));
-        var ex = await Assert.ThrowsAsync<System.Security.Cryptography.CryptographicException>(
-            () => pos_app.Shared.Services.Mobile.MobileBundleDownloader.DownloadAndExtractAsync(dest));
-        Assert.Contains("توقيع", ex.Message);
-        Assert.False(Directory.Exists(dest));
+        var runtime = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mobile-runtime");
+        var result = await pos_app.Shared.Services.Mobile.MobileRuntimeInstaller.EnsureRuntimeAsync(CancellationToken.None);
+        Assert.False(result.Ready);
+        Assert.Contains("توقيع", result.Message);
+        Assert.False(Directory.Exists(runtime));
     }
 }
 
