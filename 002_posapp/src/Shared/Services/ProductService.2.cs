@@ -60,7 +60,7 @@ namespace pos_app.Shared.Services
             var searchWordsArr = searchWords.ToArray();
 
             // 1️⃣ جلب المرشحين من الاستعلام؛ إن أُرجع null نسقط إلى تحميل كل الأصناف النشطة بـ-ToList.
-            var candidateProducts = await TryLoadSearchCandidatesAsync(originalQuery, searchType, searchWords);
+            var candidateProducts = await PrefilterSearchCandidatesAsync(searchWords, null, originalQuery, searchType, false);
             // A null result means no prefilter was applied, so every active product is loaded
             // untracked with its Variants and the switch below decides alone.
             candidateProducts ??= await _context.Products

@@ -7,6 +7,7 @@
  * fields before it is saved.
  */
 using System.Globalization;
+using pos_app.Models;
 
 namespace pos_app.Shared.Services;
 
