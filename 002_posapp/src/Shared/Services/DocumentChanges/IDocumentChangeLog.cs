@@ -46,9 +46,26 @@ public sealed record EditMark(long AuditId, string Kind, int EntityId, string Nu
 
 /// <summary>One archived deletion: archive id, document kind and number, deletion time, who
 /// deleted it, and the document's own date.</summary>
-public sealed record DeleteMark(int ArchiveId, string Kind, string Number, DateTime At, string? User, DateTime? DocumentDate)
+public sealed record DeleteMark(int ArchiveId, string Kind, string Number, DateTime At, string? User, DateTime DocumentDate)
 {
     public ChangeKey Key => new(ChangeKey.Delete, ArchiveId, At);
+}
+
+/// <summary>A change strip's counts for the rows on the page (edited, deleted, moved) and for
+/// older changes outside it, with the ids and keys that open their cards.</summary>
+public sealed class ChangeStripData
+{
+    public int EditedCount { get; init; }
+    public int DeletedCount { get; init; }
+    public int EditedRows { get; init; }
+    public int DeletedRows { get; init; }
+    public int MovedCount { get; init; }
+    public int MovedRows { get; init; }
+    public int OlderCount { get; init; }
+    public List<long> EditIds { get; init; } = new();
+    public List<int> ArchiveIds { get; init; } = new();
+    public List<ChangeKey> Keys { get; init; } = new();
+    public List<ChangeKey> UnreadKeys { get; init; } = new();
 }
 
 /// <summary>The caller's read marks per stream and its unread test, for reading the unread tail
