@@ -22,7 +22,7 @@ public interface IPurchaseReturnService
     /// names the service used when part of the amount goes through a payment channel. Every
     /// optional argument defaults to null or zero.
     /// </summary>
-    Task<(bool success, string message, PurchaseReturn? purchaseReturn)> CreatePurchaseReturnAsync(
+    Task<(bool Success, string Message, PurchaseReturn? PurchaseReturn)> CreatePurchaseReturnAsync(
         IEnumerable<PurchaseReturnInvoiceItemViewModel> items,
         string returnNumber,
         int supplierId,

@@ -27,7 +27,7 @@ public interface IRecurringExpenseService
     /// </summary>
     Task<RecurringPostResult> PostDueAsync(DateTime now);
     /// <summary>حفظ بند فردي من نافذة الإدارة — إضافة (0) أو تعديل؛ الناشئ يعود بمعرّفه.</summary>
-    Task<(bool success, string message, int id)> SaveAsync(RecurringExpense item);
+    Task<(bool Success, string Message, int RecurringId)> SaveAsync(RecurringExpense item);
     /// <summary>حذف البند مع فواتيره المنشورة واسترجاع الرصيد في ترانسكشن واحد.</summary>
     Task<(bool Success, string Message)> DeleteAsync(int id);
     /// <summary>الدفع فوراً سواء دورة أو تسوية سابقة أو بنداً جديداً: فاتورة مصروف

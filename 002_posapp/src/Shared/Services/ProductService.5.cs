@@ -1,5 +1,5 @@
 /*
- * Answers barcode lookups for the catalogue. GetLiveBarcodeOwnerAsync checks variants of active
+ * Answers barcode lookups for the catalogue. FindLiveBarcodeOwnerAsync checks variants of active
  * products first, then active products' own barcodes, and returns the owner with its other live
  * codes so a duplicate can be reported. The two stock methods read separately: one line per active
  * product, and grouped variant quantities summed per product. Every query uses AsNoTracking, so
@@ -24,7 +24,7 @@ public partial class ProductService : IProductService
     /// its variants or through its own barcode. Returns null when no active product
     /// holds it (a free code).
     /// </summary>
-    public async Task<LiveBarcodeOwner?> GetLiveBarcodeOwnerAsync(string code, int exceptProductId = 0)
+    private async Task<LiveBarcodeOwner?> FindLiveBarcodeOwnerAsync(string code, int exceptProductId = 0)
     {
         // 1. A variant of an active product holds the code.
         var holder = await _context.ProductVariants.AsNoTracking()

@@ -114,7 +114,7 @@ namespace pos_app.Shared.Services
         }
 
         /// <summary>حالة توقيع المنتج للتحقق الأخير (مقروءة خفيفاً بمفاتيح المطابقة نفسها).</summary>
-        public async Task<ProductPriceState?> LoadProductPriceStateAsync(int productId)
+        private async Task<ProductPriceState?> LoadProductPriceStateAsync(int productId)
         {
             // تحسين NO-TRACKING: توقيع الإصدار (مفاتيح المطابقة) للقراءة فقط
             var p = await _context.Products.AsNoTracking()
