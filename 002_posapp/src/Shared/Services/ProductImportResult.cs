@@ -10,7 +10,7 @@ namespace pos_app.Shared.Services;
 
 public sealed class ProductImportResult
 {
-    public ProductImport.ImportPlan? ChangedPlan { get; init; }
+    public pos_app.Shared.Helpers.ProductImport.ImportPlan? ChangedPlan { get; init; }
     public bool Success { get; init; }
     public string Message { get; init; } = string.Empty;
     public IReadOnlyList<Product> Added { get; init; } = Array.Empty<Product>();

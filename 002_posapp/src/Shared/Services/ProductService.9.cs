@@ -2,7 +2,7 @@
  * Builds read-only results and writes nothing to the database. PlanProfitMarginAsync loads
  * products and their packagings without tracking. It then sorts each requested id into one row
  * kind (Missing, Locked, NoCost, Unchanged or Change), with ProductEditRule and PackagingRepricer
- * working out the prices. PreviewAdoptProductAsync reads one product and asks AdoptOrderAsync for its
+ * working out the prices. PreviewAdoptProductAsync reads one product and asks CollectAdoptableBarcodesAsync for its
  * barcodes.
  */
 using Microsoft.EntityFrameworkCore;
@@ -104,7 +104,7 @@ public partial class ProductService : IProductService
             Quantity = source.Quantity,
             SalePrice = source.SalePrice,
         };
-        preview.Barcodes = await AdoptOrderAsync(source.Id, source.Barcode);
+        preview.Barcodes = await CollectAdoptableBarcodesAsync(source.Id, source.Barcode);
         preview.PackagingCount = packagingCount;
         return preview;
     }

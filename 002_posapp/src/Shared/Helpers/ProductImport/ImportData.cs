@@ -56,7 +56,7 @@ namespace pos_app.Shared.Helpers.ProductImport
         /// <summary>Pieces per carton; 0 when the row has none.</summary>
         public int Packaging { get; set; }
         public double Quantity { get; set; }
-        public string? Category { get; set; }
+        public string Category { get; set; } = string.Empty;
         public List<string> Errors { get; } = new();
     }
 
