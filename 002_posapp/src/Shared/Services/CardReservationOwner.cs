@@ -5,6 +5,8 @@
  * the machine part therefore finds every reservation from this install, while the full token
  * singles out the current run.
  */
+using System.IO;
+
 namespace pos_app.Shared.Services
 {
     /// <summary>

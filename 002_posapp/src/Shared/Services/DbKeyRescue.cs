@@ -2,6 +2,7 @@
  * Owner command-line tool run through the self-test runner: it unwraps a database key file with a
  * PEM private key via DbKeyEscrow and writes the result to a file.
  */
+using System.IO;
 using pos_app.Shared.Diagnostics;
 
 namespace pos_app.Shared.Services;

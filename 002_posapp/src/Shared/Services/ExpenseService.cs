@@ -7,6 +7,7 @@
  * and notify the administrator; their failures only reach error.log. The Preview methods run the
  * same drawer calculations read-only, so a caller can get a DrawerChoice before writing.
  */
+using System.IO;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.DependencyInjection;

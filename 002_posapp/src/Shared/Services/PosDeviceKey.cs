@@ -7,6 +7,7 @@
  * only then swaps it in. A move to the shop key leaves the old key file in db.key.prev, which
  * RekeyOldBackups uses for backup copies and then deletes.
  */
+using System.IO;
 using System.Data.Common;
 using System.Security.Cryptography;
 using System.Text;

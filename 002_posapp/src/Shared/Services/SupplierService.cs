@@ -8,6 +8,7 @@
  * number. Only after a commit do audit logging and the change event run, each guarded so that its
  * failure cannot turn a saved write into a reported failure.
  */
+using System.IO;
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
 using pos_app.Models;
