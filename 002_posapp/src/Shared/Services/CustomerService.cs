@@ -823,6 +823,44 @@ COMPRESS((SELECT sv.* FROM Services sv FOR JSON PATH))",
         }
 
         /// <summary>
+        /// One attempt: takes the next number, writes the rows <paramref name="buildRows"/> makes
+        /// for it and moves the balance, in one transaction. A clash on the number comes back as
+        /// NumberConflict so the caller can try once more.
+        /// </summary>
+        private async Task<LedgerWrite> WriteLedgerOnceAsync(
+            string operation, string numberCode, int customerId, decimal balanceDelta,
+            Func<string, IEnumerable<CustomerTransaction>> buildRows, int attempt)
+        {
+            await using var tx = await _context.Database.BeginTransactionAsync();
+            string number = string.Empty;
+            try
+            {
+                var customer = await _context.Customers.FirstOrDefaultAsync(c => c.Id == customerId);
+                if (customer == null) return new LedgerWrite(false, "الزبون غير موجود", string.Empty, string.Empty, false);
+                number = await NextTransactionNumberAsync(numberCode);
+                if (SimulateNumberRaceForTest != null) await SimulateNumberRaceForTest(_context, number, attempt);
+                _context.CustomerTransactions.AddRange(buildRows(number));
+                customer.Balance += balanceDelta;
+                customer.UpdatedAt = DateTime.Now;
+                await _context.SaveChangesAsync();
+                await tx.CommitAsync();
+                _context.ChangeTracker.Clear();
+                return new LedgerWrite(true, string.Empty, number, customer.Name, false);
+            }
+            catch (Exception ex)
+            {
+                try { await tx.RollbackAsync(); } catch { }
+                _context.ChangeTracker.Clear();
+                var text = DocumentNumberRule.ErrorText(ex);
+                if (LedgerRules.IsNumberConflict(text))
+                    return new LedgerWrite(false, LedgerRules.NumberConflictMessage(operation), number, string.Empty, true);
+                if (DocumentNumberRule.IsConnectionError(text))
+                    return new LedgerWrite(false, DocumentNumberRule.ConnectionLostMessage(operation), number, string.Empty, false);
+                return new LedgerWrite(false, "تعذّر حفظ " + operation + ": " + ex.GetBaseException().Message, number, string.Empty, false);
+            }
+        }
+
+        /// <summary>
         /// الرقم التالي لحركات حساب الزبائن ضمن بادئة الشهر الحالي.
         /// </summary>
         private async Task<string> NextTransactionNumberAsync(string code)

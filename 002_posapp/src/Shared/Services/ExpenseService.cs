@@ -881,7 +881,7 @@ namespace pos_app.Shared.Services
         /// empty string.
         /// </summary>
         private static Shared.Services.Drawer.DrawerDocument DrawerDocOf(Expense e)
-            => new("Expense", e.Id, e.ExpenseNumber ?? string.Empty);
+            => new("Expense", e.Id, e.ExpenseNumber ?? string.Empty, null);
 
         /// <summary>
         /// Drawer row text uses the trimmed description, or the formatted amount when the

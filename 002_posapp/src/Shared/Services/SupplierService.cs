@@ -353,8 +353,8 @@ namespace pos_app.Shared.Services
         /// <summary>إضافة دين مورد قديم</summary>
         public async Task<(bool success, string message)> AddOldDebtAsync(int supplierId, decimal amount, string notes)
         {
-            // Rejects zero as well, because zeroAllowed is false.
-            var amountError = LedgerRules.OldDebtAmountError(amount, zeroAllowed: false);
+            // Zero is refused, and a supplier's old debt is never cash.
+            var amountError = LedgerRules.OldDebtAmountError(amount, isCash: false);
             if (amountError != null) return (false, amountError);
 
             // الوقت والمعرّف يُثبَّتان خارج الحلقة: إعادة البناء تُنتج حركة واحدة لا اثنتين
@@ -532,6 +532,44 @@ namespace pos_app.Shared.Services
                 // Only a number conflict earns a retry; each new attempt receives its attempt
                 // number, and the number is taken again for it.
                 if (outcome.Committed || !outcome.NumberConflict || attempt >= 2) return outcome;
+            }
+        }
+
+        /// <summary>
+        /// One attempt: takes the next number, writes the rows <paramref name="buildRows"/> makes
+        /// for it and moves the balance, in one transaction. A clash on the number comes back as
+        /// NumberConflict so the caller can try once more.
+        /// </summary>
+        private async Task<LedgerWrite> WriteLedgerOnceAsync(
+            string operation, string numberCode, int supplierId, decimal balanceDelta,
+            Func<string, IEnumerable<SupplierTransaction>> buildRows, int attempt)
+        {
+            await using var tx = await _context.Database.BeginTransactionAsync();
+            string number = string.Empty;
+            try
+            {
+                var supplier = await _context.Suppliers.FirstOrDefaultAsync(c => c.Id == supplierId);
+                if (supplier == null) return new LedgerWrite(false, "المورد غير موجود", string.Empty, string.Empty, false);
+                number = await NextTransactionNumberAsync(numberCode);
+                if (SimulateNumberRaceForTest != null) await SimulateNumberRaceForTest(_context, number, attempt);
+                _context.SupplierTransactions.AddRange(buildRows(number));
+                supplier.Balance += balanceDelta;
+                supplier.UpdatedAt = DateTime.Now;
+                await _context.SaveChangesAsync();
+                await tx.CommitAsync();
+                _context.ChangeTracker.Clear();
+                return new LedgerWrite(true, string.Empty, number, supplier.Name, false);
+            }
+            catch (Exception ex)
+            {
+                try { await tx.RollbackAsync(); } catch { }
+                _context.ChangeTracker.Clear();
+                var text = DocumentNumberRule.ErrorText(ex);
+                if (LedgerRules.IsNumberConflict(text))
+                    return new LedgerWrite(false, LedgerRules.NumberConflictMessage(operation), number, string.Empty, true);
+                if (DocumentNumberRule.IsConnectionError(text))
+                    return new LedgerWrite(false, DocumentNumberRule.ConnectionLostMessage(operation), number, string.Empty, false);
+                return new LedgerWrite(false, "تعذّر حفظ " + operation + ": " + ex.GetBaseException().Message, number, string.Empty, false);
             }
         }
 

@@ -212,12 +212,12 @@ public static class DrawerRules
         // ChangeImpact 0, DirectCash 30. With the new shift open instead: Revert -70, RevertChange
         // -30, both Apply entries null, ChangeImpact 90.
         return new ShiftMove(
-            Revert:       At(oldShift, -(cashOld - back), oldDate),
-            Apply:        At(newShift, cashNew - back, newDate),
-            RevertChange: At(oldShift, -back, oldDate),
-            ApplyChange:  At(newShift, back, newDate),
-            ChangeImpact: changeImpact,
-            DirectCash:   back);
+            Out:        At(oldShift, -(cashOld - back), oldDate),
+            In:         At(newShift, cashNew - back, newDate),
+            PinnedOut:  At(oldShift, -back, oldDate),
+            PinnedIn:   At(newShift, back, newDate),
+            OpenChange: changeImpact,
+            Pinned:     back);
 
         // Builds an impact only for a closed shift and a non-zero delta; otherwise the slot is
         // null, which drops open shifts and zero amounts from the plan. Every impact carries the
