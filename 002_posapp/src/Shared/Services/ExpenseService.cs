@@ -7,6 +7,7 @@
  * and notify the administrator; their failures only reach error.log. The Preview methods run the
  * same drawer calculations read-only, so a caller can get a DrawerChoice before writing.
  */
+using System.IO;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.DependencyInjection;
@@ -880,7 +881,7 @@ namespace pos_app.Shared.Services
         /// empty string.
         /// </summary>
         private static Shared.Services.Drawer.DrawerDocument DrawerDocOf(Expense e)
-            => new("Expense", e.Id, e.ExpenseNumber ?? string.Empty);
+            => new("Expense", e.Id, e.ExpenseNumber ?? string.Empty, null);
 
         /// <summary>
         /// Drawer row text uses the trimmed description, or the formatted amount when the
