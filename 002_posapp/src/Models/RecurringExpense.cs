@@ -16,5 +16,8 @@ namespace pos_app.Models
         public string? LastPostedPeriod { get; set; }
         public DateTime CreatedAt { get; set; }
         public DateTime UpdatedAt { get; set; }
+
+        /// <summary>The branch manager the expense belongs to; null for a shop-wide expense.</summary>
+        public virtual User? User { get; set; }
     }
 }

@@ -14,5 +14,6 @@ public class RecurringExpenseConfiguration : IEntityTypeConfiguration<RecurringE
         builder.ToTable("RecurringExpenses");
         builder.HasKey(x => x.Id);
         builder.Property(e => e.Amount).HasColumnType("decimal(18,3)");
+        builder.HasOne(e => e.User).WithMany().HasForeignKey(e => e.UserId).OnDelete(DeleteBehavior.SetNull);
     }
 }
