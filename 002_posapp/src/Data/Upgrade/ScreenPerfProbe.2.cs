@@ -4,17 +4,15 @@
 using System;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using pos_app.Helpers;
 using pos_app.Shared.Services;
 using pos_app.Shared.Services.Drawer;
-using pos_app.Shared.Services.Locality;
 
 namespace pos_app.Data.Upgrade
 {
     /// <summary>
     /// Measures the first open of the register's main screens.
     /// </summary>
-    public static class ScreenPerfProbe
+    public static partial class ScreenPerfProbe
     {
         /// <summary>
         /// Adapts a delegate to IDbContextFactory&lt;AppDbContext&gt;, so each CreateDbContext call
