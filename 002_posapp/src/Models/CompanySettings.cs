@@ -16,14 +16,14 @@ namespace pos_app.Models
         public string? MachineBindingHash { get; set; }
         public string? BindingSalt { get; set; }
         public decimal DefaultDrawerFloat { get; set; }
-        public decimal PriceRoundingValue { get; set; }
+        public decimal PriceRoundingValue { get; set; } = 0.25m;
         public DateTime CreatedAt { get; set; }
         public DateTime UpdatedAt { get; set; }
         public bool SalesUseLargestPackaging { get; set; }
         public bool ReturnsUseLargestPackaging { get; set; }
         public bool TransferUseLargestPackaging { get; set; }
-        public bool PurchasesUseLargestPackaging { get; set; }
-        public bool PurchaseReturnsUseLargestPackaging { get; set; }
+        public bool PurchasesUseLargestPackaging { get; set; } = true;
+        public bool PurchaseReturnsUseLargestPackaging { get; set; } = true;
         public bool OilChangeFeatureEnabled { get; set; }
         public string? CompanyNameEnglish { get; set; }
         public string? CloudDomain { get; set; }

@@ -29,8 +29,8 @@ namespace pos_app.Models
         public int? ProductId { get; set; }
         public string ProductBarcode { get; set; } = string.Empty;
         public string ProductName { get; set; } = string.Empty;
-        public string Reason { get; set; } = string.Empty;
-        private double _quantity;
+        public string Reason { get; set; } = "انتهاء";
+        private double _quantity = 1;
         public double Quantity
         {
             get => _quantity;
@@ -45,7 +45,7 @@ namespace pos_app.Models
         public decimal SalePrice { get; set; }
         private int? _packagingId;
         public int? PackagingId { get => _packagingId; set => Set(ref _packagingId, value); }
-        private string? _packagingName;
+        private string? _packagingName = "وحدة";
         public string? PackagingName
         {
             get => _packagingName;

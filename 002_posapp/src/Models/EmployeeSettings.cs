@@ -8,7 +8,7 @@ namespace pos_app.Models
     {
         public int Id { get; set; }
         public int? UserId { get; set; }
-        public string SettingsJson { get; set; } = string.Empty;
+        public string SettingsJson { get; set; } = "{}";
         public DateTime CreatedAt { get; set; }
         public DateTime UpdatedAt { get; set; }
         public virtual User? User { get; set; }

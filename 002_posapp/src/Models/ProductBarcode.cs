@@ -10,9 +10,9 @@ namespace pos_app.Models
         public int ProductId { get; set; }
         public string Barcode { get; set; } = string.Empty;
         public string? Label { get; set; }
-        public int Source { get; set; }
+        public int Source { get; set; } = 1;
         public int SortOrder { get; set; }
-        public bool IsActive { get; set; }
+        public bool IsActive { get; set; } = true;
         public DateTime CreatedAt { get; set; }
         public DateTime UpdatedAt { get; set; }
     }

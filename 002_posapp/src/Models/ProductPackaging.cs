@@ -9,13 +9,13 @@ namespace pos_app.Models
         public int Id { get; set; }
         public int ProductId { get; set; }
         public string Name { get; set; } = string.Empty;
-        public int UnitsCount { get; set; }
+        public int UnitsCount { get; set; } = 1;
         public decimal SalePrice { get; set; }
         public string? Barcode { get; set; }
         public bool IsDefault { get; set; }
         public int SortOrder { get; set; }
-        public bool IsActive { get; set; }
-        public bool ShowInPurchases { get; set; }
+        public bool IsActive { get; set; } = true;
+        public bool ShowInPurchases { get; set; } = true;
         public decimal? LockedMargin { get; set; }
         public bool PriceLocked { get; set; }
         public bool IsDefaultPurchases { get; set; }

@@ -12,12 +12,12 @@ namespace pos_app.Models
         public int ProductId { get; set; }
         public string ProductBarcode { get; set; } = string.Empty;
         public string ProductName { get; set; } = string.Empty;
-        public double Quantity { get; set; }
+        public double Quantity { get; set; } = 1;
         public decimal PurchasePrice { get; set; }
         public DateTime CreatedAt { get; set; }
         public int? PackagingId { get; set; }
-        public string? PackagingName { get; set; }
-        public int PackagingUnits { get; set; }
+        public string? PackagingName { get; set; } = "قطعة";
+        public int PackagingUnits { get; set; } = 1;
 
 
         public virtual Purchase? Purchase { get; set; }

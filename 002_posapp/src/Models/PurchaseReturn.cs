@@ -11,7 +11,7 @@ namespace pos_app.Models
         public string ReturnNumber { get; set; } = string.Empty;
         public int SupplierId { get; set; }
         public decimal TotalAmount { get; set; }
-        public string PaymentMethod { get; set; } = string.Empty;
+        public string PaymentMethod { get; set; } = "نقدي";
         public decimal CashAmount { get; set; }
         public decimal CreditAmount { get; set; }
         public decimal ServiceAmount { get; set; }

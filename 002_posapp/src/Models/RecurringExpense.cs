@@ -9,9 +9,9 @@ namespace pos_app.Models
         public int Id { get; set; }
         public string Name { get; set; } = string.Empty;
         public decimal Amount { get; set; }
-        public int DayOfMonth { get; set; }
+        public int DayOfMonth { get; set; } = 1;
         public int PostHour { get; set; }
-        public bool IsActive { get; set; }
+        public bool IsActive { get; set; } = true;
         public int? UserId { get; set; }
         public string? LastPostedPeriod { get; set; }
         public DateTime CreatedAt { get; set; }

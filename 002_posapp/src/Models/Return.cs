@@ -8,7 +8,7 @@ namespace pos_app.Models
         public int Id { get; set; }
         public string ReturnNumber { get; set; } = string.Empty;
         public decimal TotalAmount { get; set; }
-        public string PaymentMethod { get; set; } = string.Empty;
+        public string PaymentMethod { get; set; } = "نقدي";
         public int? CustomerId { get; set; }
         public string? CustomerName { get; set; }
         public string? CustomerPhone { get; set; }

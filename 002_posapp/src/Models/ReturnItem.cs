@@ -29,7 +29,7 @@ namespace pos_app.Models
         public int ProductId { get; set; }
         public string ProductBarcode { get; set; } = string.Empty;
         public string ProductName { get; set; } = string.Empty;
-        private double _quantity;
+        private double _quantity = 1;
         public double Quantity
         {
             get => _quantity;
@@ -54,7 +54,7 @@ namespace pos_app.Models
         public DateTime CreatedAt { get; set; }
         private int? _packagingId;
         public int? PackagingId { get => _packagingId; set => Set(ref _packagingId, value); }
-        private string? _packagingName;
+        private string? _packagingName = "قطعة";
         public string? PackagingName { get => _packagingName; set => Set(ref _packagingName, value); }
         private int _packagingUnits = 1;
         public int PackagingUnits

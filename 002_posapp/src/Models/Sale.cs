@@ -8,7 +8,7 @@ namespace pos_app.Models
         public int Id { get; set; }
         public string InvoiceNumber { get; set; } = string.Empty;
         public decimal TotalAmount { get; set; }
-        public string PaymentMethod { get; set; } = string.Empty;
+        public string PaymentMethod { get; set; } = "نقدي";
         public DateTime SaleDate { get; set; }
         public DateTime CreatedAt { get; set; }
         public DateTime UpdatedAt { get; set; }

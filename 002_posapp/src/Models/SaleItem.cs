@@ -33,7 +33,7 @@ namespace pos_app.Models
         public string ProductBarcode { get => _productBarcode; set => Set(ref _productBarcode, value); }
         private string _productName = string.Empty;
         public string ProductName { get => _productName; set => Set(ref _productName, value); }
-        private double _quantity;
+        private double _quantity = 1;
         public double Quantity
         {
             get => _quantity;
@@ -53,7 +53,7 @@ namespace pos_app.Models
         public string? VarianceFlag { get; set; }
         private int? _packagingId;
         public int? PackagingId { get => _packagingId; set => Set(ref _packagingId, value); }
-        private string? _packagingName;
+        private string? _packagingName = "قطعة";
         public string? PackagingName { get => _packagingName; set => Set(ref _packagingName, value); }
         private int _packagingUnits = 1;
         public int PackagingUnits

@@ -11,7 +11,7 @@ namespace pos_app.Models
         public string MessageType { get; set; } = string.Empty;
         public string Operator { get; set; } = string.Empty;
         public string Status { get; set; } = string.Empty;
-        public int Attempts { get; set; }
+        public int Attempts { get; set; } = 1;
         public decimal? BalanceAfter { get; set; }
         public string? ErrorMessage { get; set; }
         public string? CustomerName { get; set; }

@@ -7,7 +7,7 @@ namespace pos_app.Models
     {
         public int Id { get; set; }
         public string TransferNumber { get; set; } = string.Empty;
-        public string TransferType { get; set; } = string.Empty;
+        public string TransferType { get; set; } = "خروج";
         public string BranchName { get; set; } = string.Empty;
         public decimal TotalAmount { get; set; }
         public DateTime TransferDate { get; set; }

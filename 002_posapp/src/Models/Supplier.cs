@@ -12,7 +12,7 @@ namespace pos_app.Models
         public string Name { get; set; } = string.Empty;
         public string? Phone { get; set; }
         public decimal Balance { get; set; }
-        public bool IsActive { get; set; }
+        public bool IsActive { get; set; } = true;
         public DateTime CreatedAt { get; set; }
         public DateTime UpdatedAt { get; set; }
 

@@ -11,10 +11,10 @@ namespace pos_app.Models
         public string SupplierCode { get; set; } = string.Empty;
         public int ProductId { get; set; }
         public string? SupplierItemName { get; set; }
-        public int PackagingUnits { get; set; }
+        public int PackagingUnits { get; set; } = 1;
         public decimal LastPackPrice { get; set; }
         public int TimesConfirmed { get; set; }
-        public bool IsActive { get; set; }
+        public bool IsActive { get; set; } = true;
         public DateTime CreatedAt { get; set; }
         public DateTime UpdatedAt { get; set; }
     }

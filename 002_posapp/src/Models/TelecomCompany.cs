@@ -8,11 +8,11 @@ namespace pos_app.Models
         public int Id { get; set; }
         public string NameAr { get; set; } = string.Empty;
         public string NameEn { get; set; } = string.Empty;
-        public string PrimaryColor { get; set; } = string.Empty;
-        public string SecondaryColor { get; set; } = string.Empty;
+        public string PrimaryColor { get; set; } = "#22C55E";
+        public string SecondaryColor { get; set; } = "#16A34A";
         public string IconText { get; set; } = string.Empty;
         public int DisplayOrder { get; set; }
-        public bool IsActive { get; set; }
+        public bool IsActive { get; set; } = true;
         public DateTime CreatedAt { get; set; }
         public virtual ICollection<CardDenomination> Denominations { get; set; } = new List<CardDenomination>();
         public virtual ICollection<CardBatch> Batches { get; set; } = new List<CardBatch>();

@@ -9,8 +9,8 @@ namespace pos_app.Models
         public int Id { get; set; }
         public string Username { get; set; } = string.Empty;
         public string Password { get; set; } = string.Empty;
-        public string Role { get; set; } = string.Empty;
-        public bool IsActive { get; set; }
+        public string Role { get; set; } = "Employee";
+        public bool IsActive { get; set; } = true;
         public decimal DefaultDrawerFloat { get; set; }
         public DateTime CreatedAt { get; set; }
         public DateTime UpdatedAt { get; set; }

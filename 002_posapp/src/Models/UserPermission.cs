@@ -6,9 +6,9 @@ namespace pos_app.Models
     public class UserPermission
     {
         public int UserId { get; set; }
-        public bool CanAccessSales { get; set; }
-        public bool CanAccessReturns { get; set; }
-        public bool CanAccessInvoices { get; set; }
+        public bool CanAccessSales { get; set; } = true;
+        public bool CanAccessReturns { get; set; } = true;
+        public bool CanAccessInvoices { get; set; } = true;
         public bool CanAccessInventory { get; set; }
         public bool CanAccessPurchases { get; set; }
         public bool CanAccessCustomers { get; set; }
@@ -22,7 +22,7 @@ namespace pos_app.Models
         public DateTime CreatedAt { get; set; }
         public DateTime UpdatedAt { get; set; }
         public bool CanAccessTreasury { get; set; }
-        public bool CanAddCustomer { get; set; }
-        public bool CanEditCustomer { get; set; }
+        public bool CanAddCustomer { get; set; } = true;
+        public bool CanEditCustomer { get; set; } = true;
     }
 }

@@ -9,7 +9,7 @@ namespace pos_app.Models
         public int CustomerId { get; set; }
         public string Name { get; set; } = string.Empty;
         public string? Notes { get; set; }
-        public bool IsActive { get; set; }
+        public bool IsActive { get; set; } = true;
         public DateTime CreatedAt { get; set; }
         public DateTime UpdatedAt { get; set; }
     }
