@@ -873,7 +873,7 @@ namespace pos_app.Configuration
     public class DatabaseConfig
     {
         /// <summary>"SQLite" or "SqlServer".</summary>
-        public string DatabaseType { get; set; } = "SQLite";
+        public string DatabaseType { get; set; } = string.Empty;
 
         /// <summary>DeploymentMode.SinglePc, Server or Cashier; null in files written before modes existed.</summary>
         public string? Mode { get; set; }
