@@ -12,6 +12,7 @@ using System.Data.Common;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Data.Sqlite;
+using pos_app.Configuration;
 
 namespace pos_app.Shared.Services;
 
