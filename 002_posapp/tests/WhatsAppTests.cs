@@ -1,4 +1,5 @@
 using System.Text.Json;
+using pos_app.Models;
 using pos_app.Shared.Services;
 using WhatsAppBridgeStub;
 using Xunit;
@@ -15,18 +16,34 @@ public sealed class WhatsAppTests : IAsyncLifetime
 {
     private static readonly string BridgeDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "whatsapp-service");
     private Bridge _bridge = null!;
+    private readonly WhatsAppSettings _settings = new()
+    {
+        MinIntervalSeconds = 0,
+        AdminRecipients = { new WhatsAppRecipient { Name = "المدير", Phone = "0911111111" } },
+    };
 
     public async Task InitializeAsync()
     {
         if (Directory.Exists(BridgeDir)) Directory.Delete(BridgeDir, recursive: true);
         _bridge = await Bridge.StartAsync(0, BridgeDir, linkedPhone: "218910000001");
         WhatsAppService.BridgePortForTest = _bridge.Port;
+        WhatsAppService.SettingsForTest = () => _settings;
     }
 
     public async Task DisposeAsync()
     {
         WhatsAppService.BridgePortForTest = null;
+        WhatsAppService.SettingsForTest = null;
         await _bridge.DisposeAsync();
+    }
+
+    /// <summary>Notices leave from a queue: waits until the bridge has kept this many, then a
+    /// little longer so an extra one would show.</summary>
+    private async Task<List<JsonElement>> SentAfterQueueAsync(int count)
+    {
+        for (int i = 0; i < 50 && Sent().Count < count; i++) await Task.Delay(100);
+        await Task.Delay(300);
+        return Sent();
     }
 
     private List<JsonElement> Sent() => File.Exists(_bridge.SentLog)
@@ -128,6 +145,41 @@ public sealed class WhatsAppTests : IAsyncLifetime
         Assert.False(ok);
         Assert.Equal(WhatsAppSendRules.InvalidPhone, error);
         Assert.Empty(Sent());
+    }
+
+    [Fact]
+    public async Task Sale_notice_reaches_the_customer_and_the_admin_only_with_its_switch_on()
+    {
+        _settings.NotifyOnCashSale = false;
+        WhatsAppService.Instance.NotifyCashSale("0922222222", "علي", 150m, 40m,
+            companyName: "محل النور", itemsText: "   • زيت — 150.00 د.ل");
+        WhatsAppService.Instance.NotifyAdminCashSale("S-7", 150m, "علي", null, "محل النور");
+
+        var sent = Assert.Single(await SentAfterQueueAsync(1));
+        Assert.Equal("218922222222", sent.GetProperty("phone").GetString());
+        Assert.Contains("150.00", sent.GetProperty("message").GetString());
+
+        _settings.NotifyOnCashSale = true;
+        WhatsAppService.Instance.NotifyAdminCashSale("S-8", 90m, null, null, null);
+
+        var all = await SentAfterQueueAsync(2);
+        Assert.Equal(2, all.Count);
+        Assert.Equal("218911111111", all[1].GetProperty("phone").GetString());
+        Assert.Contains("S-8", all[1].GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public async Task Debt_reminder_fills_the_template_and_refuses_a_settled_account()
+    {
+        var (ok, reason) = await WhatsAppService.Instance.NotifyDebtReminderAsync(
+            7, "0922222222", "علي", 75.5m, "محل النور", "{الاسم}، عليك {الدين} د.ل لدى {المحل}", userInitiated: true);
+        var (settledOk, settledReason) = await WhatsAppService.Instance.NotifyDebtReminderAsync(
+            7, "0922222222", "علي", 0m, "محل النور", "{الاسم}", userInitiated: true);
+
+        Assert.True(ok, reason);
+        Assert.Equal("علي، عليك 75.50 د.ل لدى محل النور", Assert.Single(Sent()).GetProperty("message").GetString());
+        Assert.False(settledOk);
+        Assert.Equal("no_debt", settledReason);
     }
 
     private static int FreePort()

@@ -1,7 +1,9 @@
 /*
  * The automatic messages: customer notices (sales, returns, payments, old debt, deleted
  * documents), admin notices (to WhatsAppRecipients taking operations), guard alerts (product and
- * document changes, to recipients taking product alerts), debt reminders and the daily report.
+ * document changes, to recipients taking product alerts) and debt reminders. Product alerts are in
+ * WhatsAppService.Products.cs; the settings source, today's count and the daily report in
+ * WhatsAppService.Central.cs.
  * Notices are fire-and-forget: they go on one queue that a single worker sends in order, waiting
  * MinIntervalSeconds between messages, so a sale never waits for WhatsApp. Customer notices are
  * gated by their callers (ShouldNotifyCustomer); admin notices check their NotifyOn* switch here,
@@ -11,7 +13,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Channels;
@@ -28,10 +29,18 @@ namespace pos_app.Shared.Services
         // Tests hand their settings in here (the central store needs the running app's database).
         internal static Func<WhatsAppSettings>? SettingsForTest;
 
+        /// <summary>The shop's central WhatsApp settings (WhatsAppService.Central.cs).</summary>
+        static partial void ReadCentralSettings(ref WhatsAppSettings? settings);
+
         private static WhatsAppSettings Settings()
         {
-            try { return SettingsForTest?.Invoke() ?? WhatsAppCentralSettings.Get() ?? new WhatsAppSettings(); }
-            catch { return new WhatsAppSettings(); }
+            WhatsAppSettings? s = SettingsForTest?.Invoke();
+            if (s == null)
+            {
+                try { ReadCentralSettings(ref s); }
+                catch { /* unreadable settings: everything stays off */ }
+            }
+            return s ?? new WhatsAppSettings();
         }
 
         // ─── the queue ───
@@ -276,36 +285,7 @@ namespace pos_app.Shared.Services
             foreach (var phone in phones ?? new List<string>()) Enqueue(phone, message);
         }
 
-        // ─── guard: products and documents ───
-
-        private static string By(string userName, string? actorOverride) => "👤 بواسطة: " + (actorOverride ?? userName);
-
-        public void NotifyProductAdd(Product product, string userName, string? actorOverride = null)
-            => ToGuard(s => s.EnableProductAddAlerts, Compose(null, "🛡️ صنف جديد",
-                "📦 " + product.Name, "🔖 الباركود: " + product.Barcode,
-                $"💰 سعر البيع: {product.SalePrice:N2}", $"🏷️ سعر الشراء: {product.PurchasePrice:N2}",
-                "📊 الكمية: " + WhatsAppPackText.Stock(product), By(userName, actorOverride),
-                $"🕐 {DateTime.Now:yyyy-MM-dd HH:mm}"));
-
-        public void NotifyProductEdit(Product original, Product updated, string userName, string? actorOverride = null)
-        {
-            var changes = new List<string>();
-            if (original.Name != updated.Name) changes.Add($"الاسم: {original.Name} ← {updated.Name}");
-            if (original.Barcode != updated.Barcode) changes.Add($"الباركود: {original.Barcode} ← {updated.Barcode}");
-            if (original.SalePrice != updated.SalePrice) changes.Add($"سعر البيع: {original.SalePrice:N2} ← {updated.SalePrice:N2}");
-            if (original.PurchasePrice != updated.PurchasePrice) changes.Add($"سعر الشراء: {original.PurchasePrice:N2} ← {updated.PurchasePrice:N2}");
-            if (original.Quantity != updated.Quantity)
-                changes.Add($"الكمية: {WhatsAppPackText.Stock(original)} ← {WhatsAppPackText.Stock(updated)}");
-            if (changes.Count == 0) return;
-            ToGuard(s => s.EnableProductEditAlerts, Compose(null, "🛡️ تعديل صنف",
-                "📦 " + updated.Name, string.Join("\n", changes.Select(c => "  • " + c)),
-                By(userName, actorOverride), $"🕐 {DateTime.Now:yyyy-MM-dd HH:mm}"));
-        }
-
-        public void NotifyProductPackagingChange(Product product, string change, string by, string? actorOverride = null)
-            => ToGuard(s => s.EnableProductPackagingAlerts, Compose(null, "🛡️ تعديل تعبئة",
-                "📦 " + product.Name, "  • " + change, By(by, actorOverride), $"🕐 {DateTime.Now:yyyy-MM-dd HH:mm}"));
-
+        // ─── guard: documents (products: WhatsAppService.Products.cs) ───
         public void NotifyDocumentEdit(string title, string number, string partyLabel, string? partyName,
             string summary, List<string> changes, List<string> warnings, string? user, string? companyName)
             => ToGuard(s => s.EnableProductEditAlerts, DocumentText("✏️ تعديل " + title, number, partyLabel, partyName,
@@ -361,101 +341,10 @@ namespace pos_app.Shared.Services
             return ctx;
         }
 
-        // ─── today's count ───
-
-        private static readonly object CountLock = new();
-
-        partial void CountSent()
-        {
-            _ = Task.Run(() =>
-            {
-                try
-                {
-                    lock (CountLock)
-                    {
-                        var s = WhatsAppCentralSettings.Get();
-                        var c = s.DailyCounter;
-                        if (c.DateLocal.Date != DateTime.Today) { c.DateLocal = DateTime.Today; c.Count = 0; }
-                        c.Count++;
-                        WhatsAppCentralSettings.Save(s);
-                    }
-                }
-                catch { /* the count is informative only */ }
-            });
-        }
-
         public int GetTodayMessageCount()
         {
             var c = Settings().DailyCounter;
             return c.DateLocal.Date == DateTime.Today ? c.Count : 0;
-        }
-
-        // ─── daily report ───
-
-        private readonly object _reportLock = new();
-        private Timer? _reportTimer;
-
-        /// <summary>Builds today's report (DailyReportBuilder) and has the bridge send it to every
-        /// admin taking the daily report. Returns the line to show either way.</summary>
-        public Task<(bool ok, string? error)> SendDailyReportNowAsync() => SendDailyReportAsync(null);
-
-        private async Task<(bool ok, string? error)> SendDailyReportAsync(DateTime? day)
-        {
-            var phones = Recipients(Settings(), r => r.ReceiveDailyReport)
-                .Select(WhatsAppSendRules.NormalizePhone).Where(p => p != null).Distinct().ToList();
-            string text;
-            try { text = await DailyReportBuilder.BuildForTodayAsync(day).ConfigureAwait(false); }
-            catch (Exception ex)
-            {
-                LogExternal("daily report: build failed: " + ex.Message);
-                // Same line the bridge's own build_failed answer gets.
-                var (_, why) = WhatsAppSendNowResult.Interpret("{\"error\":\"build_failed\"}");
-                return (false, why);
-            }
-            var reply = await CallAsync(Endpoint(), HttpMethod.Post, "/daily-report",
-                new { text, phones }, DocumentTimeout).ConfigureAwait(false);
-            // No answer, or the key refused: the service's own reason, not the report's.
-            if (reply.Code == null || reply.Error == "INVALID_API_KEY")
-                return (false, DescribeError(reply.Error, null));
-            var (ok, line) = WhatsAppSendNowResult.Interpret(reply.Body);
-            LogExternal("daily report: " + line);
-            return (ok, line);
-        }
-
-        /// <summary>Arms (or disarms) the daily report for the time in the settings. Only the
-        /// bridge's own machine sends it, so a shop with several cashiers gets it once.</summary>
-        public void RescheduleDailyReport()
-        {
-            lock (_reportLock)
-            {
-                _reportTimer?.Dispose();
-                _reportTimer = null;
-                var s = Settings();
-                if (!s.DailyReportEnabled || Endpoint().Remote) return;
-                var due = NextDailyReport(s.DailyReportHour12, s.DailyReportMinute, s.DailyReportPeriod, DateTime.Now);
-                _reportTimer = new Timer(_ => _ = OnDailyReportDueAsync(due), null, due - DateTime.Now, Timeout.InfiniteTimeSpan);
-                LogExternal($"daily report at {due:yyyy-MM-dd HH:mm}");
-            }
-        }
-
-        private async Task OnDailyReportDueAsync(DateTime due)
-        {
-            try
-            {
-                // A run in the morning (the default is 12:05 AM) closes the day before.
-                var day = due.Hour < 12 ? due.Date.AddDays(-1) : due.Date;
-                await SendDailyReportAsync(day).ConfigureAwait(false);
-            }
-            catch (Exception ex) { LogExternal("daily report: " + ex.Message); }
-            finally { RescheduleDailyReport(); }
-        }
-
-        /// <summary>The next time after now at hour12:minute AM/PM (12 AM is midnight).</summary>
-        internal static DateTime NextDailyReport(int hour12, int minute, string period, DateTime now)
-        {
-            int hour = hour12 % 12 + (string.Equals(period, "PM", StringComparison.OrdinalIgnoreCase) ? 12 : 0);
-            var at = now.Date.AddHours(hour).AddMinutes(minute);
-            return at > now ? at : at.AddDays(1);
         }
     }
 }
