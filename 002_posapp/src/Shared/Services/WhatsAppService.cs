@@ -115,7 +115,7 @@ namespace pos_app.Shared.Services
                     return new Reply(false, "INVALID_API_KEY", res.StatusCode, body);
                 string? error = ErrorWord(body);
                 if (!res.IsSuccessStatusCode)
-                    return new Reply(false, error ?? $"HTTP_{(int)res.StatusCode}", res.StatusCode, body);
+                    return new Reply(false, error ?? $"HTTP {(int)res.StatusCode}", res.StatusCode, body);
                 return new Reply(error == null, error, res.StatusCode, body);
             }
             catch (OperationCanceledException) { return new Reply(false, WhatsAppSendRules.Timeout, null, null); }
