@@ -1,4 +1,5 @@
 using System.Text.Json;
+using pos_app.Configuration;
 using pos_app.Models;
 using pos_app.Shared.Services;
 using WhatsAppBridgeStub;
@@ -10,8 +11,14 @@ namespace pos_app.Tests;
 /// WhatsAppService against the bridge stand-in (stubs/whatsapp-bridge) started here on a free
 /// loopback port. The stand-in keeps its key where the bridge of a real install does
 /// (appDir\whatsapp-service\api-key.txt), which is where the service reads it on this machine.
-/// One class, so the tests that share that folder and the port hook run one at a time.
+/// One class, so the tests that share that folder and the port hook run one at a time, and in a
+/// collection of its own run alone: the service reads the saved connection settings, which other
+/// classes point elsewhere while they run.
 /// </summary>
+[CollectionDefinition("whatsapp bridge", DisableParallelization = true)]
+public sealed class WhatsAppBridgeCollection { }
+
+[Collection("whatsapp bridge")]
 public sealed class WhatsAppTests : IAsyncLifetime
 {
     private static readonly string BridgeDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "whatsapp-service");
@@ -180,6 +187,38 @@ public sealed class WhatsAppTests : IAsyncLifetime
         Assert.Equal("علي، عليك 75.50 د.ل لدى محل النور", Assert.Single(Sent()).GetProperty("message").GetString());
         Assert.False(settledOk);
         Assert.Equal("no_debt", settledReason);
+    }
+
+    [Fact]
+    public async Task Cashier_uses_the_servers_bridge_and_repair_renews_a_refused_key()
+    {
+        string cfgPath = Path.Combine(Path.GetTempPath(), $"wa-dbconfig-{Guid.NewGuid():N}.dat");
+        DatabaseConfigManager.ConfigPathForTest = cfgPath;
+        pos_app.Setup.CashierJoinClient.ServicePortForTest = _bridge.Port;
+        try
+        {
+            Assert.True(DatabaseConfigManager.SaveConfig(new DatabaseConfig
+            {
+                DatabaseType = "SqlServer", Mode = DeploymentMode.Cashier, ServerIP = "127.0.0.1", WhatsAppApiKey = "stale-key",
+            }), DatabaseConfigManager.LastError);
+
+            var before = await WhatsAppService.Instance.ProbeAsync();
+            var repaired = await WhatsAppService.Instance.RepairAsync();
+            var (ok, error) = await WhatsAppService.Instance.SendDirectAsync("0912345678", "من الكاشير");
+
+            Assert.Equal(WhatsAppSilence.KeyRefused, before.Silence);
+            Assert.Equal("127.0.0.1", before.ServerIp);
+            Assert.Equal(WhatsAppSilence.None, repaired.Silence);
+            Assert.Equal(_bridge.ApiKey, DatabaseConfigManager.LoadConfig()!.WhatsAppApiKey);
+            Assert.True(ok, error);
+            Assert.Equal("من الكاشير", Assert.Single(Sent()).GetProperty("message").GetString());
+        }
+        finally
+        {
+            DatabaseConfigManager.ConfigPathForTest = null;
+            pos_app.Setup.CashierJoinClient.ServicePortForTest = null;
+            File.Delete(cfgPath);
+        }
     }
 
     private static int FreePort()
