@@ -102,7 +102,9 @@ namespace pos_app.Shared.Services
         private static async Task<Reply> CallAsync(BridgeEndpoint ep, HttpMethod method, string path,
             object? payload, TimeSpan timeout)
         {
-            if (ep.ApiKey == null) return new Reply(false, "INVALID_API_KEY", null, null);
+            // No key: a cashier was never given one; on this machine the bridge is not installed.
+            if (ep.ApiKey == null)
+                return new Reply(false, ep.Remote ? "INVALID_API_KEY" : WhatsAppSendRules.ServiceDown, null, null);
             using var cts = new CancellationTokenSource(timeout);
             try
             {
