@@ -1,0 +1,131 @@
+// Data services over EF Core on a temporary SQLite file. The schema comes from the program's own
+// AppDbContext model (EnsureCreated, with SQL Server's "(MAX)" column types left to SQLite) until
+// DatabaseUpgradeService builds; the services are the program's, constructed as DI would.
+using Microsoft.EntityFrameworkCore;
+using pos_app.Data;
+using pos_app.Models;
+using pos_app.Shared.Services;
+using Xunit;
+
+namespace pos_app.Tests;
+
+public sealed class DataServicesTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "pos-data-" + Guid.NewGuid().ToString("N"));
+    private readonly DbContextOptions<AppDbContext> _options;
+
+    public DataServicesTests()
+    {
+        SQLitePCL.Batteries_V2.Init();
+        Directory.CreateDirectory(_dir);
+        _options = new DbContextOptionsBuilder<AppDbContext>()
+            .UseSqlite("Data Source=" + Path.Combine(_dir, "pos.db") + ";Pooling=False")
+            .Options;
+        using var db = new SchemaContext(_options);
+        db.Database.EnsureCreated();
+    }
+
+    /// <summary>The program's model, with SQL Server-only column types dropped so SQLite can create it.</summary>
+    private sealed class SchemaContext(DbContextOptions<AppDbContext> options) : AppDbContext(options)
+    {
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            base.OnModelCreating(modelBuilder);
+            foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(e => e.GetProperties()))
+                if (property.GetColumnType()?.Contains("MAX", StringComparison.OrdinalIgnoreCase) == true)
+                    property.SetColumnType(null);
+        }
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    private AppDbContext NewContext() => new(_options);
+
+    private sealed class Factory(DbContextOptions<AppDbContext> options) : IDbContextFactory<AppDbContext>
+    {
+        public AppDbContext CreateDbContext() => new(options);
+    }
+
+    private static Product NewProduct(string barcode, string name, double quantity, decimal purchase, decimal sale) => new()
+    {
+        Barcode = barcode, Name = name, Quantity = quantity, PurchasePrice = purchase, SalePrice = sale,
+        IsActive = true, CreatedAt = DateTime.Now.AddDays(-60), UpdatedAt = DateTime.Now,
+    };
+
+    private static Sale NewSale(string number, DateTime at, params SaleItem[] items) => new()
+    {
+        InvoiceNumber = number, SaleDate = at, CreatedAt = at, UpdatedAt = at, PaymentMethod = "نقدي",
+        TotalAmount = items.Sum(i => i.Total), CashAmount = items.Sum(i => i.Total), Items = items.ToList(),
+    };
+
+    private static SaleItem Line(Product p, double quantity, decimal price, decimal discountShare = 0m) => new()
+    {
+        ProductId = p.Id, ProductBarcode = p.Barcode, ProductName = p.Name, Quantity = quantity,
+        Price = price, PurchasePrice = p.PurchasePrice, DiscountShare = discountShare, PackagingUnits = 1,
+        CreatedAt = DateTime.Now,
+    };
+
+    [Fact]
+    public async Task Sales_net_total_takes_returns_off_the_sales_in_the_range()
+    {
+        using (var db = NewContext())
+        {
+            var p = NewProduct("100", "شاي", 50, 4m, 6m);
+            db.Products.Add(p);
+            await db.SaveChangesAsync();
+            db.Sales.Add(NewSale("S-1", new DateTime(2026, 3, 1, 10, 0, 0), Line(p, 10, 6m)));
+            db.Sales.Add(NewSale("S-2", new DateTime(2026, 3, 2, 23, 30, 0), Line(p, 5, 6m)));
+            db.Sales.Add(NewSale("S-3", new DateTime(2026, 3, 3, 9, 0, 0), Line(p, 1, 6m)));
+            db.Returns.Add(new Return
+            {
+                ReturnNumber = "R-1", ReturnDate = new DateTime(2026, 3, 2, 12, 0, 0), CreatedAt = DateTime.Now,
+                UpdatedAt = DateTime.Now, PaymentMethod = "نقدي", TotalAmount = 12m, CashAmount = 12m,
+            });
+            await db.SaveChangesAsync();
+        }
+
+        var totals = new InvoiceTotalsService(new Factory(_options));
+        // 1 and 2 March (the whole second day): 60 + 30 in sales, 12 back.
+        Assert.Equal(78m, await totals.GetSalesNetTotalAsync(new DateTime(2026, 3, 1), new DateTime(2026, 3, 2, 8, 0, 0), null));
+    }
+
+    [Fact]
+    public async Task Pulse_counts_profit_and_sale_days_per_product_and_ranks_the_steady_seller_first()
+    {
+        var today = DateTime.Today;
+        int steadyId, onceId;
+        using (var db = NewContext())
+        {
+            var steady = NewProduct("200", "سكر", 100, 2m, 3m);
+            var once = NewProduct("300", "أرز", 100, 5m, 9m);
+            db.Products.AddRange(steady, once);
+            await db.SaveChangesAsync();
+            steadyId = steady.Id;
+            onceId = once.Id;
+            // The steady seller sells 4 a day for 8 days (profit 1 each); the other once, 10 units.
+            for (var d = 1; d <= 8; d++)
+                db.Sales.Add(NewSale("S-" + d, today.AddDays(-d).AddHours(12), Line(steady, 4, 3m)));
+            db.Sales.Add(NewSale("S-9", today.AddDays(-3).AddHours(15), Line(once, 10, 9m, discountShare: 0.5m)));
+            await db.SaveChangesAsync();
+        }
+
+        using var ctx = NewContext();
+        var service = new ProductPulseService(ctx);
+        var pulse = await service.GetPulseAsync(90);
+
+        Assert.Equal(8, pulse[steadyId].SaleDays);
+        Assert.Equal(32m, pulse[steadyId].Profit);
+        Assert.Equal(32d, pulse[steadyId].Units);
+        // (9 − 5 − 0.5) × 10
+        Assert.Equal(35m, pulse[onceId].ProfitAll);
+        Assert.Equal(1, pulse[onceId].SaleDays);
+
+        var ranks = await service.GetProfitRanksAsync(pulse);
+        Assert.Equal(1, ranks[steadyId]);
+        // One sale day is too few to be ranked.
+        Assert.False(ranks.ContainsKey(onceId));
+    }
+}
