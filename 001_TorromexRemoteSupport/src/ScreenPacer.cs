@@ -21,6 +21,8 @@ namespace Torromex.RemoteSupport
         public const int MaxWindow = 1048576;
         public const double StartRate = 6144;
         public const double MinRate = 1024;
+        /// <summary>2/ln 2: the gain that doubles what is delivered each round trip.</summary>
+        public const double StartGain = 2.885;
         /// <summary>Queueing over which the start ends and a drain goes on.</summary>
         public const int StartQueueMs = 80;
         /// <summary>Queueing above which the rate is cut to what is delivered and the queue drained.</summary>
@@ -69,7 +71,7 @@ namespace Torromex.RemoteSupport
 
         private double Gain
         {
-            get { return _phase == Start ? 2.0 : _phase == Drain ? 0.75 : _phase == Probe ? 1.25 : 1.0; }
+            get { return _phase == Start ? StartGain : _phase == Drain ? 0.75 : _phase == Probe ? 1.25 : 1.0; }
         }
 
         public int Window
@@ -86,10 +88,11 @@ namespace Torromex.RemoteSupport
                     // Acks that come late or in bursts need the window to stretch by the spread of
                     // recent round trips.
                     double slack = Math.Max(40, Math.Min(AckSlackMs, _spread));
-                    // Starting, the window grows with the rate; after that it leaves room for a
-                    // queue of at most HeadroomMs beyond the spread, however long the round trip.
+                    // Starting, the window grows with the rate (less so when a probe started it
+                    // again); after that it leaves room for a queue of at most HeadroomMs beyond
+                    // the spread, however long the round trip, and a probe a quarter more.
                     if (_phase == Start) w = _rate * (rtt + slack) / 1000.0 * (_restarted ? 2.0 : 2.5);
-                    else w = _rate * (rtt + slack + HeadroomMs) / 1000.0;
+                    else w = _rate * ((rtt + slack) * (_phase == Probe ? 1.25 : 1.0) + HeadroomMs) / 1000.0;
                 }
                 return (int)Math.Max(MinWindow, Math.Min(MaxWindow, w));
             }
@@ -97,15 +100,13 @@ namespace Torromex.RemoteSupport
 
         public bool CanSend(int bytes, long now)
         {
-            // With nothing in flight the line is idle: anything may go.
-            if (Inflight == 0) return true;
-            return Inflight + bytes <= Window && now >= (long)Math.Ceiling(_next);
+            // With nothing in flight the window does not hold anything back; pacing still does.
+            return now >= (long)Math.Ceiling(_next) && (Inflight == 0 || Inflight + bytes <= Window);
         }
 
         /// <summary>Milliseconds until pacing lets the next chunk go; 0 when it may go now.</summary>
         public int WaitMs(long now)
         {
-            if (Inflight == 0) return 0;
             double d = _next - now;
             return d <= 0 ? 0 : (int)Math.Ceiling(d);
         }
@@ -188,6 +189,7 @@ namespace Torromex.RemoteSupport
             // Between cuts the rate is the best delivery seen: a slower sample only says the
             // sender had less to send. A line that really slows builds a queue, and that cuts.
             if (sample > _rate) _rate = sample;
+            // A queue beyond the usual spread of acks ends the start at once.
             if (_phase == Start && _queued > Math.Max(StartQueueMs, _spread)) { NextRound(Drain, now); return; }
             // A round ends when a chunk sent after it began is acked: one round trip of data.
             if ((int)(seq - _roundSeq) > 0 || now - _roundStart > 4 * Math.Max((long)_srtt, 20)) EndRound(now);
@@ -199,6 +201,8 @@ namespace Torromex.RemoteSupport
             switch (_phase)
             {
                 case Start:
+                    // The start ends when the rate stopped growing by a quarter a round: three
+                    // rounds in a row at first, two when a probe started it again.
                     _stalls = grew ? 0 : _stalls + 1;
                     NextRound(_stalls >= (_restarted ? 2 : 3) ? Drain : Start, now);
                     break;
@@ -207,9 +211,9 @@ namespace Torromex.RemoteSupport
                     NextRound(Drain, now);
                     break;
                 case Drain:
-                    // What the probe sent shows now: a line with more room starts the doubling
-                    // again.
-                    if (_probeBase > 0 && _rate >= _probeBase * 1.15) { _stalls = 0; _restarted = true; NextRound(Start, now); }
+                    // What the probe sent shows now: a line with room for 12 % more starts the
+                    // doubling again.
+                    if (_probeBase > 0 && _rate >= _probeBase * 1.12) { _stalls = 0; _restarted = true; NextRound(Start, now); }
                     else if (_queued > StartQueueMs) NextRound(Drain, now);
                     else { _cruise = 2; NextRound(Cruise, now); }
                     _probeBase = 0;
