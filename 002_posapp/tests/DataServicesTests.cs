@@ -1,6 +1,7 @@
-// Data services over EF Core on a temporary SQLite file. The schema comes from the program's own
-// AppDbContext model (EnsureCreated, with SQL Server's "(MAX)" column types left to SQLite) until
-// DatabaseUpgradeService builds; the services are the program's, constructed as DI would.
+// Data services over EF Core on a temporary SQLite file. The schema is made the way the program
+// makes it (DatabaseUpgradeService) once that is in the build; until then it comes from the
+// program's own AppDbContext model (EnsureCreated, SQL Server's "(MAX)" column types left to
+// SQLite). The services are the program's, constructed as DI would construct them.
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
 using pos_app.Models;
@@ -21,6 +22,14 @@ public sealed class DataServicesTests : IDisposable
         _options = new DbContextOptionsBuilder<AppDbContext>()
             .UseSqlite("Data Source=" + Path.Combine(_dir, "pos.db") + ";Pooling=False")
             .Options;
+        var cs = "Data Source=" + Path.Combine(_dir, "pos.db") + ";Pooling=False";
+        var upgrade = typeof(AppDbContext).Assembly.GetType("pos_app.Data.Upgrade.DatabaseUpgradeService");
+        if (upgrade != null)
+        {
+            var up = Activator.CreateInstance(upgrade, cs, false)!;
+            upgrade.GetMethod("UpgradeDatabase")!.Invoke(up, null);
+            return;
+        }
         using var db = new SchemaContext(_options);
         db.Database.EnsureCreated();
     }
