@@ -380,7 +380,7 @@ namespace pos_app.Shared.Services
                                 && d.Status == AiPurchaseDraft.StatusPending
                                 && (d.PurchaseId == null || d.PurchaseId == 0))
                     .ExecuteUpdateAsync(s => s
-                        .SetProperty(d => d.Status, AiPurchaseDraft.StatusCanceled)
+                        .SetProperty(d => d.Status, AiPurchaseDraft.StatusDiscarded)
                         .SetProperty(d => d.UpdatedAt, DateTime.Now));
             }
             catch (Exception) { }

@@ -17,7 +17,7 @@ namespace pos_app.Shared.Services
         /// <summary>
         /// Message defaults to an empty string instead of null.
         /// </summary>
-        public string Message { get; init; } = string.Empty;
+        public string Message { get; set; } = string.Empty;
     }
 
     public sealed record MergedInAfterCount(

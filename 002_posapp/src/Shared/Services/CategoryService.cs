@@ -185,29 +185,9 @@ namespace pos_app.Shared.Services
                 var oldName = category.Name;
                 category.Name = newName;
                 category.UpdatedAt = DateTime.Now;
-                // The category row is saved before the products are touched, so this save stands
-                // even if the product update below fails.
                 await _context.SaveChangesAsync();
 
-                // مزامنة اسم الفئة في المنتجات (سواء من قاعدة البيانات أو من SessionService)
-                var productsWithOldCategory = await _context.Products
-                    .Where(p => p.CategoryId == id || (p.CategoryId == null && p.CategoryName == oldName))
-                    .ToListAsync();
-                
-                // The second save happens only when at least one product matched.
-                if (productsWithOldCategory.Any())
-                {
-                    foreach (var product in productsWithOldCategory)
-                    {
-                        product.CategoryName = newName;
-                        // تحديث CategoryId إذا كان null
-                        if (product.CategoryId == null)
-                        {
-                            product.CategoryId = id;
-                        }
-                    }
-                    await _context.SaveChangesAsync();
-                }
+                // Products point at the category by its id, so they carry the new name at once.
 
                 AuditService.Log("CategoryUpdate", "Product", id, newName,
                     new { oldName, newName });

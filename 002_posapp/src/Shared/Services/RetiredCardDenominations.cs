@@ -31,8 +31,8 @@ namespace pos_app.Shared.Services
                     var rows = db.CardDenominations.Where(d => d.TelecomCompanyId == companyId && d.Value == value && d.IsActive).ToList();
                     foreach (var row in rows)
                     {
-                        // Only retire when no non-deleted card still references it.
-                        if (db.Cards.Any(c => c.CardDenominationId == row.Id && c.Status != CardStatus.Deleted))
+                        // Only retire when no card still references it (a deleted card's row is gone).
+                        if (db.Cards.Any(c => c.CardDenominationId == row.Id))
                             continue;
                         row.IsActive = false;
                         retired++;

@@ -789,7 +789,7 @@ public partial class DocumentEditService : IDocumentEditService
         foreach (var op in plan.Ledger)
         {
             // Kept rows were not written, so they prove nothing and are skipped.
-            if (op.Action == EditRowAction.Keep) continue;
+            if (op.Action == EditRowAction.None) continue;
             var number = op.Number;
             var type = op.Type;
             var rowId = op.RowId.GetValueOrDefault();
