@@ -605,40 +605,21 @@ namespace pos_app.Shared.Services
                 // 2) Copy global settings → Admin account (UserId = -1) + Default Template (UserId = null)
                 AppSettings migrated = new AppSettings
                 {
-                    Sidebar = new SidebarPermissions
+                    Sidebar = new SidebarSettings
                     {
                         ShowInventory = true, ShowSales = true, ShowReturns = true,
                         ShowSuppliers = true, ShowCustomers = true, ShowExpenses = true,
-                        ShowInvoices = true, ShowTreasury = true, ShowUsers = true, ShowStatistics = true
+                        ShowInvoices = true, ShowTreasury = true, ShowStatistics = true
                     },
                     Inventory = new InventorySettings(),
-                    Sales = new SalesSettings(),
+                    Sales = new SalesSettings { AllowNegativeStock = false },
                     Returns = new ReturnsSettings(),
                     Purchases = new PurchasesSettings(),
-                    Customers = new CustomersSettings()
-                    {
-                        AllowDebtLimit = true,
-                        ShowDebtInSales = true,
-                        EnableInstallment = true
-                    },
-
-                    Suppliers = new SuppliersSettings
-                    {
-                        AllowDebtLimit = true,
-                        AllowEditSupplierDefaults = true
-                    },
-                    Expenses = new ExpensesSettings
-                    {
-                        Category1List = "الرواتب\nالإيجار\nالفواتير\nأخرى 1",
-                        Category2List = "صيانة\nنثرية\nنقل\nأخرى 2",
-                        BankExpenseEnabled = true
-                    },
+                    Customers = new CustomersSettings(),
+                    Suppliers = new SuppliersSettings(),
+                    Expenses = new ExpensesSettings(),
                     Invoices = new InvoicesSettings(),
-                    Permissions = new PermissionsSettings
-                    {
-                        CanEditInvoice = true, CanDeleteInvoice = true, CanProcessReturn = true,
-                        AllowNegativeStock = false
-                    }
+                    Permissions = new PermissionsSettings()
                 };
 
                 // Builds a fixed preset and serializes it once. The administrator row and the

@@ -19,7 +19,7 @@ namespace pos_app.Shared.Services;
 public partial class InventoryAuditService : IInventoryAuditService
 {
     /// <summary>بحث الهاتف عن باركود أثناء الجرد: الصنف، رصيده، وعدّه السابق إن وُجد.</summary>
-    public async Task<PhoneLookupResult> LookupForPhoneAsync(int auditId, string? barcode, Func<string?, int?, string?, bool> countedByMe)
+    private async Task<PhoneLookupResult> LookupAsync(int auditId, string? barcode, Func<string?, int?, string?, bool> countedByMe)
     {
         // Any exception becomes a Failed result, so the phone always gets a message instead of an
         // error.

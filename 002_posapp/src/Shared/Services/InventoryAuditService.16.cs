@@ -282,5 +282,18 @@ namespace pos_app.Shared.Services
                 return RewriteOutcome.Gone;
             return RewriteOutcome.Ok;
         }
+
+        /// <summary>This audit's count of the product, as the lookup shows it; null when uncounted.</summary>
+        private Task<LookupCount?> ReadLookupCountAsync(int auditId, int productId)
+            => _context.InventoryAuditItems.AsNoTracking()
+                .Where(i => i.InventoryAuditId == auditId && i.ProductId == productId)
+                .Select(i => new LookupCount(i.ActualQuantity, i.CountedByName, i.CountedById, i.CountedBySource,
+                    i.CountedAt, i.IsApplied, i.StockAtCount, i.CurrentQuantity))
+                .FirstOrDefaultAsync();
+
+        /// <summary>The product's live stock (0 when it is gone).</summary>
+        private Task<double> ReadLookupStockAsync(int productId)
+            => _context.Products.AsNoTracking().Where(p => p.Id == productId)
+                .Select(p => p.Quantity).FirstOrDefaultAsync();
     }
 }

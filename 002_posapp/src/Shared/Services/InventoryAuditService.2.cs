@@ -1,7 +1,7 @@
 /*
  * Reads and interprets stocktake data for one audit: replaced counts, phones paired to it,
  * products counted or still uncounted, and product merges that happened after an item was counted.
- * GetMergeStateAsync and GetMergedInAfterCountAsync both go through MergedProductsSinceAsync and
+ * GetMergeStateAsync and GetMergedInAfterCountAsync both go through GetMergedSinceAsync and
  * keep only merges later than a count stamp. Phone pairing goes through the shared
  * StocktakeWriteGate, so it never overlaps other audit writes. AfterInstantApply runs after a
  * count is applied: it logs, then raises change events so open windows refresh. Most readers
@@ -96,7 +96,7 @@ namespace pos_app.Shared.Services
             // كل عملية مزج منذ أقدم عدّ في الجرد تُفحص: المزج يجوز من خارج الجرد أصلاً
             // (حوسبة المدير أو الفاتورة)، فمع الفلترة على الجرد وحده تفوتنا عمليّات كاملة.
             var since = items.Min(i => i.At);
-            var merged = await MergedProductsSinceAsync(since);
+            var merged = await GetMergedSinceAsync(since);
             if (merged.Count == 0) return StocktakeMergeState.Empty;
             // Merges into a host are reported only while the audit still has the status value
             // checked here. AbsorbedBy below is filled whatever the status.
@@ -140,7 +140,7 @@ namespace pos_app.Shared.Services
             {
                 // The strict "greater than" test drops any merge stamped exactly at the count
                 // time, even if the query since that time returned it.
-                return (await MergedProductsSinceAsync(countedAt.Value))
+                return (await GetMergedSinceAsync(countedAt.Value))
                     .Where(m => m.HostId == productId && m.MergedAt > countedAt.Value)
                     .OrderByDescending(m => m.MergedAt)
                     .Select(m => new MergedInAfterCount(m.AbsorbedId, m.AbsorbedName,
