@@ -2,9 +2,7 @@
  * Builds read-only views of stocktake data for the point-of-sale screens, using queries that turn
  * off change tracking. The preview joins one counted audit item with its product's live quantity
  * and returns either a preview or an error text. The status and device queries report on open
- * audits, where an audit counts as open when its Status equals one fixed string. The overview
- * query fetches open audit ids, gathers item stats in one grouped query, and turns each audit's
- * net count difference into a signed label.
+ * audits, where an audit counts as open when its Status equals one fixed string.
  */
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
@@ -109,75 +107,5 @@ namespace pos_app.Shared.Services
 
         #endregion
 
-        #region Overviews & Listings
-
-        public async Task<List<AuditOverviewRow>> GetStocktakeOverviewsAsync()
-        {
-            // Open audits come back newest id first, and the rows keep that order.
-            var auditIds = await _context.InventoryAudits
-                .AsNoTracking()
-                .Where(a => a.Status == "مفتوح")
-                .OrderByDescending(a => a.Id)
-                .Select(a => a.Id)
-                .ToListAsync();
-
-            var statsMap = new Dictionary<int, (int total, int applied, double movementSum)>();
-            if (auditIds.Count > 0)
-            {
-                // Each item's movement is its counted quantity minus StockAtCount, or minus
-                // CurrentQuantity when StockAtCount is null. For example, counted 8 with no
-                // StockAtCount and CurrentQuantity 10 gives -2.
-                var rawStats = await _context.InventoryAuditItems
-                    .AsNoTracking()
-                    .Where(x => auditIds.Contains(x.InventoryAuditId))
-                    .GroupBy(x => x.InventoryAuditId)
-                    .Select(g => new
-                    {
-                        AuditId = g.Key,
-                        Total = g.Count(),
-                        Applied = g.Count(x => x.IsApplied),
-                        MovementSum = g.Sum(x => x.ActualQuantity - (x.StockAtCount ?? x.CurrentQuantity))
-                    })
-                    .ToListAsync();
-
-                foreach (var r in rawStats)
-                {
-                    statsMap[r.AuditId] = (r.Total, r.Applied, r.MovementSum);
-                }
-            }
-
-            var rows = new List<AuditOverviewRow>();
-            foreach (var id in auditIds)
-            {
-                // Open audits with no items get zero stats, so they still get a row.
-                if (!statsMap.TryGetValue(id, out var stats))
-                    stats = (0, 0, 0);
-
-                // Math.Round uses its default midpoint rounding to even, so a sum of -2.5 becomes
-                // -2 and 3.5 becomes 4.
-                var movement = (int)Math.Round(stats.movementSum);
-                var variance = movement;
-                // True only when at least one item exists and every item is applied.
-                var autoApply = stats.total > 0 && stats.applied >= stats.total;
-
-                string variantText;
-                // An audit with no items gets the zero label, not the no-differences text. A
-                // nonzero variance gets an explicit sign, so -3 shows as a minus followed by 3.
-                if (stats.total == 0)
-                    variantText = "‏0";
-                else if (variance == 0)
-                    variantText = "لا فروقات";
-                else if (variance > 0)
-                    variantText = "‏+" + variance;
-                else
-                    variantText = "‏-" + Math.Abs(variance);
-
-                rows.Add(new AuditOverviewRow(id, variance, variantText, autoApply));
-            }
-
-            return rows;
-        }
-
-        #endregion
     }
 }
