@@ -92,6 +92,10 @@ namespace pos_app.Shared.Services
                 var surpluses = logs.Where(i => pos_app.Shared.Helpers.StockDifference.Kind(i.QuantityDifference) < 0).ToList();
                 // Products merged into a host are listed by their live name, and products with no
                 // usable name are dropped.
+                // A host's live name, read from the counted lines of that product.
+                string? liveName(int productId) => logs.Where(l => l.ProductId == productId)
+                    .Select(l => liveBy.TryGetValue(l.Id, out var v) ? v.Name : null)
+                    .FirstOrDefault(n => !string.IsNullOrEmpty(n));
                 var mergedOut = st.MergedIntoHost.Keys.Select(liveName).Where(n => !string.IsNullOrEmpty(n)).Select(n => n!)
                     .OrderBy(n => n, StringComparer.Ordinal).ToList();
 

@@ -295,5 +295,43 @@ namespace pos_app.Shared.Services
         private Task<double> ReadLookupStockAsync(int productId)
             => _context.Products.AsNoTracking().Where(p => p.Id == productId)
                 .Select(p => p.Quantity).FirstOrDefaultAsync();
+
+        /// <summary>After a product's card price changed, its count line in the audit takes the
+        /// card's purchase and/or sale price, and the line's value differences follow.</summary>
+        private async Task<AuditRepriceResult> RepriceCountCoreAsync(int auditId, int productId, bool purchase, bool sale)
+        {
+            try
+            {
+                var item = await _context.InventoryAuditItems
+                    .FirstOrDefaultAsync(i => i.InventoryAuditId == auditId && i.ProductId == productId);
+                if (item == null) return new AuditRepriceResult();
+                var product = await _context.Products.AsNoTracking().Where(p => p.Id == productId)
+                    .Select(p => new { p.PurchasePrice, p.SalePrice }).FirstOrDefaultAsync();
+                if (product == null) return new AuditRepriceResult { Error = StocktakeRules.GoneFromInventoryText(item.ProductName) };
+
+                var oldPurchase = item.CurrentPurchasePrice;
+                var oldValue = item.PurchasePriceDifference;
+                if (purchase) item.CurrentPurchasePrice = product.PurchasePrice;
+                if (sale) item.CurrentSalePrice = product.SalePrice;
+                item.PurchasePriceDifference = (decimal)item.QuantityDifference * item.CurrentPurchasePrice;
+                item.SalePriceDifference = (decimal)item.QuantityDifference * item.CurrentSalePrice;
+                var changed = _context.ChangeTracker.HasChanges();
+                await _context.SaveChangesAsync();
+                _context.ChangeTracker.Clear();
+                return new AuditRepriceResult
+                {
+                    Changed = changed,
+                    OldPurchasePrice = oldPurchase,
+                    NewPurchasePrice = item.CurrentPurchasePrice,
+                    OldValue = oldValue,
+                    NewValue = item.PurchasePriceDifference,
+                };
+            }
+            catch (Exception ex)
+            {
+                try { _context.ChangeTracker.Clear(); } catch { }
+                return new AuditRepriceResult { Error = DescribeApplyFailure(ex, "إعادة التسعير") };
+            }
+        }
     }
 }

@@ -1,6 +1,6 @@
 /*
  * Builds stock-taking views from the audit tables: an overview of the newest sessions, a closing
- * summary for one session, and per-product totals of counted lines. The overview and the summary
+ * summary for one session. The overview and the summary
  * both use RemainingQuery for the uncounted stock of a session. The summary also needs
  * GetResultReportAsync and GetMergeStateAsync. The overview turns any failure into an empty list,
  * and the summary turns any failure into an error text.
@@ -134,42 +134,5 @@ public partial class InventoryAuditService : IInventoryAuditService
                 ? "تعذّر الوصول إلى قاعدة البيانات — لم تُجهَّز خلاصة الإغلاق. تحقّق من الاتصال ثم أعد المحاولة."
                 : "تعذّر تجهيز خلاصة الإغلاق: " + ex.Message);
         }
-    }
-
-    /// <summary>
-    /// Exceptions are not caught here and reach the caller.
-    /// </summary>
-    public async Task<List<CountedLine>> ResolveCountedLinesAsync(
-        int auditId,
-        IReadOnlyCollection<int> productIds)
-    {
-        var rows = await _context.InventoryAuditItems
-            .AsNoTracking()
-            .Where(i => i.InventoryAuditId == auditId && productIds.Contains(i.ProductId))
-            .AsNoTracking()
-            .Select(i => new
-            {
-                i.ProductId,
-                i.ProductName,
-                i.Barcode,
-                i.EnteredQuantity,
-                i.Unit,
-                i.InputUnitId,
-                i.CountedAt
-            })
-            .ToListAsync();
-
-        // Several rows for one product merge into one line with the quantities summed and the
-        // latest CountedAt.
-        return rows.GroupBy(r => r.ProductId)
-            .Select(g =>
-            {
-                // Name, barcode and units come from whichever row of the group comes first.
-                var f = g.First();
-                return new CountedLine(f.ProductId, f.ProductName, f.Barcode,
-                    g.Sum(r => r.EnteredQuantity), f.Unit,
-                    f.InputUnitId, g.Max(r => r.CountedAt));
-            })
-            .OrderBy(c => c.Name).ToList();
     }
 }
