@@ -38,7 +38,7 @@ public partial class InventoryAuditService : IInventoryAuditService
             var repsByItem = allReps.ToLookup(r => r.InventoryAuditItemId);
 
             var merge = await GetMergeStateAsync(auditId, items);
-            Func<string, int?, bool> mineUser = (src, uid) => SameMemberOrDevice(src, uid, deviceId);
+            Func<string, int?, bool> mineUser = (src, uid) => IsSamePhone(src, uid, deviceId);
 
             var all = new List<CountedListRow>(items.Count);
             foreach (var it in items)
@@ -52,15 +52,15 @@ public partial class InventoryAuditService : IInventoryAuditService
                 // A merger's note takes precedence over an absorbed note. Only mergers get recount
                 // set to true.
                 all.Add(new CountedListRow(it.Id, it.ProductId,
-                    name: lv is null || string.IsNullOrWhiteSpace(lv.Name) ? it.ProductName ?? "" : lv.Name,
-                    barcode: lv is null || string.IsNullOrWhiteSpace(lv.Barcode) ? it.ProductBarcode ?? "" : lv.Barcode,
-                    history: PhoneCountedListRules.History(
+                    Name: lv is null || string.IsNullOrWhiteSpace(lv.Name) ? it.ProductName ?? "" : lv.Name,
+                    Barcode: lv is null || string.IsNullOrWhiteSpace(lv.Barcode) ? it.ProductBarcode ?? "" : lv.Barcode,
+                    History: PhoneCountedListRules.History(
                         repsByItem[it.Id], it.ActualQuantity,
                         it.CountedByName, it.CountedById, it.CountedBySource,
                         it.CountedAt ?? it.CreatedAt, mineUser),
-                    note: isMerger ? StocktakeProductLine.MergedAfterCountHint(mergedInto!.Select(m => m.AbsorbedName))
+                    Note: isMerger ? StocktakeProductLine.MergedAfterCountHint(mergedInto!.Select(m => m.AbsorbedName))
                         : absorbed is { } a ? $"ضُمّ إلى «{a.Item2}»" : null,
-                    recount: isMerger, live: lv is not null));
+                    Recount: isMerger, Live: lv is not null));
             }
 
             var qs = PhoneCountedListRules.MakeQuery(query,
