@@ -19,9 +19,9 @@ public sealed class ProductAdoptPreview {
     public string Name { get; init; } = string.Empty;
     public double Quantity { get; init; }
     public decimal SalePrice { get; init; }
-    public int PackagingCount { get; init; }
+    public int PackagingCount { get; set; }
     /// <summary>
     /// Starts as an empty list, so callers can add barcodes without a null check.
     /// </summary>
-    public List<AdoptBarcode> Barcodes { get; init; } = new();
+    public List<AdoptBarcode> Barcodes { get; set; } = new();
 }

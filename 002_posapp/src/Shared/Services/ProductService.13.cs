@@ -375,5 +375,25 @@ namespace pos_app.Shared.Services
                 };
             }
         }
+
+        /// <summary>The search's database prefilter in the argument order the search paths use.</summary>
+        private Task<List<Product>?> TryLoadSearchCandidatesAsync(string originalQuery, ArabicTextHelper.SearchType searchType,
+            List<string> searchWords, int? categoryId = null, bool numberInNames = false)
+            => PrefilterSearchCandidatesAsync(searchWords, categoryId, originalQuery, searchType, numberInNames);
+
+        private static async Task RollbackQuietlyAsync(Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction? transaction)
+        {
+            if (transaction == null) return;
+            try { await transaction.RollbackAsync(); } catch { }
+        }
+
+        /// <summary>A category clash shows category names rather than ids.</summary>
+        private static ProductEditConflict WithForeignKeyNames(ProductEditConflict conflict, Product seen, Product now, Product mine,
+            IReadOnlyDictionary<int, string> names)
+        {
+            if (conflict.Field != ProductField.CategoryId) return conflict;
+            string Name(int? id) => id is int i && names.TryGetValue(i, out var n) ? n : "بلا تصنيف";
+            return conflict with { Seen = Name(seen.CategoryId), Now = Name(now.CategoryId), Mine = Name(mine.CategoryId) };
+        }
     }
 }

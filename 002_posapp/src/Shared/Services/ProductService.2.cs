@@ -301,7 +301,7 @@ namespace pos_app.Shared.Services
             // Held barcodes and the caller's extra ones go into one list, so InternalBarcode.Next
             // treats barcodes handed out earlier in a batch but not yet saved the same as held
             // ones.
-            var used = await SerialHeldBarcodesAsync();
+            var used = await GetAllBarcodesAsync();
             if (additionalUsedBarcodes != null)
                 used.AddRange(additionalUsedBarcodes);
             return InternalBarcode.Next(used);

@@ -106,41 +106,4 @@ public partial class ProductService : IProductService
         return rows.Select(p => (p.Id, p.Barcode ?? string.Empty, p.IsGrouped, (double)p.Quantity)).ToList();
     }
     #endregion
-
-    #region Variant qty sums
-    // Every grouped variant's qty summed per product.
-    //
-    // productId: optional product-id filter. Null returns every grouped product; a value
-    // answers for one product. Products without rows get no key (not a synthesized zero),
-    // so callers keep their own fallback.
-    public async Task<Dictionary<int, int>> GetGroupedVariantQtySumsAsync(int? productId = null)
-    {
-        // Only variants with a VariantGroup count; the rest are left out of every sum.
-        var query = _context.ProductVariants
-            .AsNoTracking()
-            .Where(v => v.VariantGroup != null);
-
-        if (productId != null)
-        {
-            // The filter is added before the query runs, so only that product's rows are fetched.
-            query = query.Where(v => v.ProductId == productId);
-        }
-
-        var rows = await query
-            .Select(v => new { v.ProductId, v.Qty })
-            .ToListAsync();
-
-        var sums = new Dictionary<int, int>();
-        foreach (var row in rows)
-        {
-            // A null Qty adds 0, and TryGetValue leaves current at 0 for a product's first row;
-            // rows (7, 3), (7, null) and (7, 2) give {7: 5}.
-            var qty = row.Qty ?? 0;
-            sums.TryGetValue(row.ProductId, out var current);
-            sums[row.ProductId] = current + qty;
-        }
-
-        return sums;
-    }
-    #endregion
 }

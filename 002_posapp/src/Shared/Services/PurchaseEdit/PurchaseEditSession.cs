@@ -60,7 +60,7 @@ public sealed class PurchaseEditSession : IDocumentEditSession
         return new EditPreview(true, string.Empty,
             "تأكيد تعديل الفاتورة",
             $"{Document.Title} {Document.Snapshot.Number}\n\n" + PurchaseEditPlanner.DescribeForConfirm(plan),
-            ChangesSignature: plan.ChangesSignature,
+            Token: plan.ChangesSignature,
             Drawer: plan.Drawer,
             DrawerSource: "Purchase");
     });
