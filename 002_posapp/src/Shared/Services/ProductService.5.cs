@@ -1,9 +1,8 @@
 /*
  * Answers barcode lookups for the catalogue. FindLiveBarcodeOwnerAsync checks variants of active
  * products first, then active products' own barcodes, and returns the owner with its other live
- * codes so a duplicate can be reported. The two stock methods read separately: one line per active
- * product, and grouped variant quantities summed per product. Every query uses AsNoTracking, so
- * nothing returned is tracked by _context.
+ * codes so a duplicate can be reported. The stock snapshot reads one line per active product.
+ * Every query uses AsNoTracking, so nothing returned is tracked by _context.
  */
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
