@@ -88,7 +88,7 @@ public partial class TreasuryService : ITreasuryService
 
         return await _context.CashRegisterSessions
                              .AsNoTracking()
-                             .Where(s => userIds.Contains(s.UserId))
+                             .Where(s => s.UserId != null && userIds.Contains(s.UserId.Value))
                              .Select(s => s.Id)
                              .ToListAsync();
     }

@@ -64,7 +64,7 @@ namespace pos_app.Shared.Services
         public async Task<SessionSummary> GetSessionSummaryAsync(int? targetUserId, DateTime? upToDateTime = null)
         {
             var lastClose = await GetLastCloseDateAsync(targetUserId);
-            return await SummaryBetweenAsync(targetUserId, lastClose, upToDateTime);
+            return await CalculateSessionSummaryAsync(lastClose, upToDateTime, targetUserId);
         }
 
         private async Task FillSummaryInParallelAsync(SessionSummary summary,
@@ -74,32 +74,23 @@ namespace pos_app.Shared.Services
             // concurrent operations on one context, so these nine sums can only overlap if each
             // ctx is distinct.
             var sales = SumInOwnContextAsync(ctx =>
-                TotalsRepo.SalesLedger(ctx.Sales, periodStart, upToDateTime, targetUserId, debugLabel: "session_sales_sum"
-            ));
+                CashSalesQuery(ctx, periodStart, upToDateTime, targetUserId));
             var returns = SumInOwnContextAsync(ctx =>
-                TotalsRepo.SalesReturnsLedger(ctx.SaleReturns, periodStart, upToDateTime, targetUserId, debugLabel: "session_returns_sum"
-            ));
+                CashReturnsQuery(ctx, periodStart, upToDateTime, targetUserId));
             var payments = SumInOwnContextAsync(ctx =>
-                TotalsRepo.CustomerPaymentStreamLedger(ctx.CustomerTransactions, periodStart, upToDateTime, targetUserId, debugLabel: "session_payments_sum"
-            ));
+                CustomerPaymentsQuery(ctx, periodStart, upToDateTime, targetUserId));
             var expenses = SumInOwnContextAsync(ctx =>
-                TotalsRepo.ExpensesLedger(ctx.Expenses, periodStart, upToDateTime, targetUserId, debugLabel: "session_expenses_sum_cash"
-            ));
+                ExpensesQuery(ctx, periodStart, upToDateTime, targetUserId));
             var purchases = SumInOwnContextAsync(ctx =>
-                TotalsRepo.PurchasesLedger(ctx.Purchases, periodStart, upToDateTime, targetUserId, debugLabel: "session_purchases_sum"
-            ));
+                CashPurchasesQuery(ctx, periodStart, upToDateTime, targetUserId));
             var purchaseReturns = SumInOwnContextAsync(ctx =>
-                TotalsRepo.PurchaseReturnsLedger(ctx.PurchaseReturns, periodStart, upToDateTime, targetUserId, debugLabel: "session_purchase_returns_sum"
-            ));
+                CashPurchaseReturnsQuery(ctx, periodStart, upToDateTime, targetUserId));
             var oldDebts = SumInOwnContextAsync(ctx =>
-                TotalsRepo.OldDebtPaymentStreamLedger(ctx.SupplierTransactions, periodStart, upToDateTime, targetUserId, debugLabel: "session_old_debt_sum"
-            ));
+                OldDebtCashQuery(ctx, periodStart, upToDateTime, targetUserId));
             var supplierPayments = SumInOwnContextAsync(ctx =>
-                TotalsRepo.SupplierPaymentStreamLedger(ctx.SupplierTransactions, periodStart, upToDateTime, targetUserId, debugLabel: "session_supplier_payment_sum"
-            ));
+                SupplierCashPaymentsQuery(ctx, periodStart, upToDateTime, targetUserId));
             var drawerAdjustments = SumInOwnContextAsync(ctx =>
-                DrawerAdjustmentCalculator.NetEffectLedger(ctx.DrawerAdjustments, periodStart, upToDateTime, "session_drawer_adjustment_sum"
-            ));
+                Drawer.DrawerLedger.CashNowIn(ctx, periodStart, upToDateTime, targetUserId).Select(a => a.Amount));
 
             // If any sum fails, WhenAll throws and the summary is left unfilled; otherwise the
             // .Result reads below do not block.
