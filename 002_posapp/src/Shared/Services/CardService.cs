@@ -638,36 +638,13 @@ namespace pos_app.Shared.Services
             if (card.Status != CardStatus.Reserved)
                 return (false, $"الكرت ليس في حالة حجز (الحالة الحالية: {card.Status})");
 
-            // تسجيل عملية البيع في CardSales
-            CardSale? cardSale = null;
-            // Without a saleId no CardSale row is written, but the card is still marked sold. The
-            // new row is only added to the tracker here and is inserted by the SaveChangesAsync at
-            // the end.
-            if (saleId.HasValue)
-            {
-                // Quantity is always 1, so UnitPrice and TotalPrice both take the denomination's
-                // SalePrice, or 0 if the denomination did not load.
-                cardSale = new CardSale
-                {
-                    SaleId = saleId.Value,
-                    TelecomCompanyId = card.TelecomCompanyId,
-                    CardDenominationId = card.CardDenominationId,
-                    CardId = cardId,
-                    Quantity = 1,
-                    UnitPrice = card.CardDenomination?.SalePrice ?? 0,
-                    TotalPrice = card.CardDenomination?.SalePrice ?? 0,
-                    CardPIN = card.PIN,
-                    SoldAt = now,
-                    SoldByUserId = userId
-                };
-                _context.CardSales.Add(cardSale);
-            }
-
+            // The sale the card went out on is kept on the card row itself.
             // استخدام Update مباشر بدون تحميل الكائن لتجنب DBConcurrencyException
             var updated = await _context.Cards
                 .Where(c => c.Id == cardId)
                 .ExecuteUpdateAsync(s => s
                     .SetProperty(c => c.Status, CardStatus.Sold)
+                    .SetProperty(c => c.SaleId, saleId)
                     .SetProperty(c => c.SoldAt, now)
                     .SetProperty(c => c.SoldByUserId, userId)
                     .SetProperty(c => c.ReservedByUserId, (int?)null)
@@ -681,18 +658,16 @@ namespace pos_app.Shared.Services
                 return (false, "فشل تأكيد البيع - الكرت تغيّرت حالته");
 
             // تحديث عدد الدفعة
-            if (card.BatchId.HasValue)
+            if (card.BatchId > 0)
             {
-                // The batch's SoldCards is raised in memory and saved together with the CardSale
-                // row. A card without a batch, or whose batch row no longer exists, changes no
-                // counter.
-                var batch = await _context.CardBatches.FindAsync(card.BatchId.Value);
+                // The batch's SoldCards is raised in memory and saved below. A card whose batch row
+                // no longer exists changes no counter.
+                var batch = await _context.CardBatches.FindAsync(card.BatchId);
                 if (batch != null)
                     batch.SoldCards++;
             }
 
-            // This save writes the CardSale insert and the batch counter; the card's new status
-            // was already written above.
+            // This save writes the batch counter; the card's new status was already written above.
             await _context.SaveChangesAsync();
 
             AuditService.Log("CardSale", "Card", cardId, card.PIN, new { userId, saleId });
@@ -705,8 +680,8 @@ namespace pos_app.Shared.Services
         /// </summary>
         public async Task<(bool success, string message)> ConfirmCardSaleAsync(int cardId)
         {
-            // Passes userId 0 and no saleId, so no CardSale row is written and SoldByUserId is
-            // stored as 0.
+            // Passes userId 0 and no saleId, so the card keeps no sale and SoldByUserId is stored
+            // as 0.
             return await ConfirmCardSaleAsync(cardId, 0);
         }
 
@@ -733,7 +708,7 @@ namespace pos_app.Shared.Services
                 return (false, "الكرت ليس محجوزاً");
 
             // عشان ما نلغيش حجز شخص ثاني بالغلط
-            if (ownerToken != null && !FreshnessHelper.MatchesOwner(card, ownerToken))
+            if (ownerToken != null && !string.Equals(card.ReservedByMachineId, ownerToken, StringComparison.Ordinal))
                 return (false, "لا يمكن إلغاء حجز كرت مملوك لمستخدم آخر");
 
             // The UPDATE matches on Id only and resets the card to status 0 with its reservation
@@ -933,12 +908,12 @@ namespace pos_app.Shared.Services
         /// </summary>
         public async Task<(bool success, string message)> RecordCardPrintAsync(long cardId)
         {
-            // Writes PrintedAt directly without loading the card, whatever its status. A second
-            // call overwrites the earlier time.
+            // Writes LastPrintedAt and counts the print directly without loading the card, whatever
+            // its status. A second call overwrites the earlier time.
             var now = DateTime.Now;
             var updated = await _context.Cards
                 .Where(c => c.Id == cardId)
-                .ExecuteUpdateAsync(c => c.SetProperty(x => x.PrintedAt, now));
+                .ExecuteUpdateAsync(c => c.SetProperty(x => x.LastPrintedAt, now).SetProperty(x => x.PrintCount, x => x.PrintCount + 1));
 
             // Zero rows updated happens only when no card has this Id.
             return updated == 0
