@@ -565,7 +565,6 @@ namespace pos_app.Shared.Services
                         .SetProperty(e => e.ServiceAmount, finalServiceAmount)
                         .SetProperty(e => e.ServiceId, finalServiceId)
                         .SetProperty(e => e.UpdatedAt, now)
-                        .SetProperty(e => e.EditVersion, e => e.EditVersion + 1)
                     );
 
                 // Zero rows means no expense with this id exists, which also covers the case where
