@@ -548,9 +548,9 @@ namespace pos_app.Shared.Services
                 var finalExpenseDate = resolvedDate.Value;
                 var finalDescription = description?.Trim() ?? string.Empty;
 
-                // The UPDATE below writes straight to the database: it sets every field, stamps
-                // UpdatedAt and increments EditVersion in SQL. The tracker is emptied first so no
-                // tracked instance holds older values.
+                // The UPDATE below writes straight to the database: it sets every field and stamps
+                // UpdatedAt in SQL. The tracker is emptied first so no tracked instance holds older
+                // values.
                 _context.ChangeTracker.Clear();
 
                 // تحديث ذرّي مباشر في قاعدة البيانات
