@@ -670,7 +670,7 @@ namespace pos_app.Shared.Services
             // This save writes the batch counter; the card's new status was already written above.
             await _context.SaveChangesAsync();
 
-            AuditService.Log("CardSale", "Card", cardId, card.PIN, new { userId, saleId });
+            AuditService.Log("CardSale", "Card", (int)cardId, card.PIN, new { userId, saleId });
 
             return (true, "تم تأكيد البيع بنجاح");
         }

@@ -395,5 +395,57 @@ namespace pos_app.Shared.Services
             string Name(int? id) => id is int i && names.TryGetValue(i, out var n) ? n : "بلا تصنيف";
             return conflict with { Seen = Name(seen.CategoryId), Now = Name(now.CategoryId), Mine = Name(mine.CategoryId) };
         }
+
+        /// <summary>One bound value of the search prefilter, of the provider's own parameter type.</summary>
+        private static System.Data.Common.DbParameter CreateSearchParameter(bool isSqlServer, string name, string value)
+            => isSqlServer
+                ? new Microsoft.Data.SqlClient.SqlParameter(name, value)
+                : new Microsoft.Data.Sqlite.SqliteParameter(name, value);
+
+        /// <summary>Every bound word (@w0, @w1 …) appears in the normalized column.</summary>
+        private static string BuildWordsClause(List<string> words, bool isSqlServer, string column)
+        {
+            var normalized = isSqlServer ? SqlNormalizeColumn(column) : SqliteNormalizeColumn(column);
+            var like = isSqlServer ? " LIKE N'%' + @w{0} + N'%'" : " LIKE '%' || @w{0} || '%'";
+            return "(" + string.Join(" AND ", words.Select((_, i) => normalized + string.Format(like, i))) + ")";
+        }
+
+        /// <summary>The words are in the product's name or in one of its variants' names.</summary>
+        private static string BuildNameWordsClause(List<string> words, bool isSqlServer)
+            => "(" + BuildWordsClause(words, isSqlServer, "p.Name")
+               + " OR EXISTS (SELECT 1 FROM ProductVariants v WHERE v.ProductId = p.Id AND v.VariantName IS NOT NULL AND "
+               + BuildWordsClause(words, isSqlServer, "v.VariantName") + "))";
+
+        /// <summary>The piece pack keeps the margin the bulk profit set, at the new piece price.</summary>
+        private async Task<bool> SetPieceMarginLockAsync(int productId, decimal marginPercent, decimal salePrice)
+        {
+            try
+            {
+                var n = await _context.ProductPackagings.Where(k => k.ProductId == productId && k.UnitsCount <= 1)
+                    .ExecuteUpdateAsync(s => s.SetProperty(k => k.LockedMargin, marginPercent).SetProperty(k => k.SalePrice, salePrice));
+                if (n > 0) return true;
+                _context.ProductPackagings.Add(new ProductPackaging
+                {
+                    ProductId = productId, Name = "قطعة", UnitsCount = 1, SalePrice = salePrice, LockedMargin = marginPercent,
+                    IsActive = true, ShowInPurchases = true, SortOrder = 0,
+                });
+                await _context.SaveChangesAsync();
+                return true;
+            }
+            catch (Exception)
+            {
+                _context.ChangeTracker.Clear();
+                return false;
+            }
+        }
+
+        /// <summary>Checks once per process that the packs table answers (the schema upgrade makes
+        /// it); a database without it fails here with the query's own error.</summary>
+        private async Task EnsurePackagingsTableExistsAsync()
+        {
+            if (_packagingsTableKnown) return;
+            await _context.ProductPackagings.AsNoTracking().AnyAsync();
+            _packagingsTableKnown = true;
+        }
     }
 }

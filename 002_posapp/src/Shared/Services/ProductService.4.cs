@@ -20,13 +20,6 @@ namespace pos_app.Shared.Services;
 
 public partial class ProductService : IProductService
 {
-    /// <summary>
-    /// Finds the SetProperty overload whose second parameter is a generic value rather than a
-    /// lambda; Single throws at type initialisation unless exactly one overload fits.
-    /// </summary>
-    private static readonly MethodInfo SetPropertyValueMethod = typeof(SetPropertyCalls<Product>).GetMethods()
-        .Single(m => m.Name == "SetProperty" && m.GetParameters().Length == 2 && m.GetParameters()[1].ParameterType.IsGenericParameter);
-
     internal static int LastSearchCandidateCountForTest = -1;
 
     /// <summary>

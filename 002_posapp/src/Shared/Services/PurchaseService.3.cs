@@ -249,7 +249,7 @@ namespace pos_app.Shared.Services
             plan.OldDate = purchase.PurchaseDate;
             plan.OldSupplierId = purchase.SupplierId;
             if (header == null || plan.BlockingError != null) return;
-            await PlanSupplierAsync(purchase, before, plan, header);
+            await PlanPurchaseEditAsync(header, purchase, plan, before);
             if (plan.BlockingError != null) return;
             await PlanDateAsync(purchase, before, plan, header, oldShift);
         }

@@ -109,16 +109,16 @@ namespace pos_app.Shared.Services
         {
             // Takes the single newest line for the product: latest purchase date first, then the
             // higher PurchaseId when two invoices share a date. The name comes from the linked
-            // supplier, else NewSupplierName, else an empty string.
+            // supplier, else an empty string.
             var lastInfo = await _context.PurchaseItems
                 .AsNoTracking()
                 .Where(pi => pi.ProductId == productId)
                 .OrderByDescending(pi => pi.Purchase!.PurchaseDate)
                 .ThenByDescending(pi => pi.PurchaseId)
                 .Select(pi => new {
-                    SupplierName = pi.Purchase!.Supplier != null ? pi.Purchase.Supplier.Name : (pi.Purchase.NewSupplierName ?? ""),
+                    SupplierName = pi.Purchase!.Supplier != null ? pi.Purchase.Supplier.Name : "",
                     PurchaseDate = (DateTime?)pi.Purchase.PurchaseDate,
-                    Price        = (decimal?)pi.UnitCost
+                    Price        = (decimal?)pi.PurchasePrice
                 })
                 .FirstOrDefaultAsync();
 
