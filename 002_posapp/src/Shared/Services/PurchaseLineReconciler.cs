@@ -46,7 +46,7 @@ public static class PurchaseLineReconciler
             // The barcode is looked up only when there is no live product, so hit is null whenever
             // alive is set.
             if (alive == null && !string.IsNullOrWhiteSpace(line.Barcode))
-                hit = await products.ResolveBarcodeAsync(line.Barcode.Trim(), includeVariant: true);
+                hit = await products.ResolveBarcodeAsync(line.Barcode.Trim());
 
             var owner = new OwnerFacts(
                 alive != null,
@@ -82,7 +82,7 @@ public static class PurchaseLineReconciler
                     // skipped once the line has a product.
                     if (string.Equals(code, line.Barcode?.Trim(), StringComparison.OrdinalIgnoreCase) && lineProductId > 0)
                         continue;
-                    var h = await products.ResolveBarcodeAsync(code, includeVariant: true);
+                    var h = await products.ResolveBarcodeAsync(code);
                     // Variants that DecideVariant marks neither Create nor Conflict are dropped.
                     switch (LineLinkRule.DecideVariant(h?.Kind ?? BarcodeMatchKind.None, h?.Product.Id ?? 0, lineProductId))
                     {

@@ -38,7 +38,7 @@ namespace pos_app.Shared.Services
                 var newS = rows.FirstOrDefault(s => s.Id == wanted);
                 // When the target supplier row is missing, only BlockingError is set, and the
                 // other supplier fields on the plan stay unchanged.
-                if (newS == null) { plan.BlockingError = DocumentEditPlanner.MoveTargetGoneMessage(isMove: false); }
+                if (newS == null) { plan.BlockingError = DocumentEditPlanner.MoveTargetGoneMessage(customerSide: false); }
                 else
                 {
                     // The old supplier may be missing; its name is then null and its balance
@@ -64,7 +64,7 @@ namespace pos_app.Shared.Services
                     var snap = await del.LoadForEditAsync(new DeleteTarget(DeleteTargetKind.Purchase, purchase.Id));
                     plan.MovedSnapshot = snap?.Item2;
                     // أسطر الترحيل في المعاينة
-                    var logs = new List<string> { DocumentEditPlanner.MoveLine(isMove: false, plan.OldSupplierName, plan.NewSupplierName) };
+                    var logs = new List<string> { DocumentEditPlanner.MoveLine(customerSide: false, plan.OldSupplierName, plan.NewSupplierName) };
                     // A balance line is added only for a nonzero delta, and it shows the balance
                     // plus the delta; for example, 500 + (-150) = 350.
                     if (plan.OldSupplierDelta != 0)

@@ -175,7 +175,7 @@ namespace pos_app.Shared.Services
             var decisions = await PurchaseLineReconciler.DecideAsync(_productService ?? new ProductService(_context),
                 itemsList.Select((it, idx) => new LineFacts(idx, it.ProductId, it.Barcode, it.ProductName,
                     it.IsNewProduct, it.LinkedToProductId,
-                    (it.PendingVariants ?? new()).Select(v => (v.Barcode, v.VariantName)).ToList())).ToList(), allowLinking: true);
+                    (it.PendingVariants ?? new()).Select(v => (v.Barcode, v.VariantName)).ToList())).ToList(), allowNew: true);
             // Variants for existing products are held here and attached only after all new
             // products are saved.
             var attachLater = new List<(PurchaseInvoiceItemViewModel Row, List<(string Barcode, string Name)> Variants)>();
