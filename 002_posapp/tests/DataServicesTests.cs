@@ -137,4 +137,43 @@ public sealed class DataServicesTests : IDisposable
         // One sale day is too few to be ranked.
         Assert.False(ranks.ContainsKey(onceId));
     }
+
+    [Fact]
+    public async Task Purchase_autosave_keeps_the_lines_worth_keeping_and_replaces_the_suppliers_previous_one()
+    {
+        int supplierId;
+        using (var db = NewContext())
+        {
+            var supplier = new Supplier { Name = "مورد", IsActive = true, CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
+            db.Suppliers.Add(supplier);
+            await db.SaveChangesAsync();
+            supplierId = supplier.Id;
+        }
+
+        using (var db = NewContext())
+            await new AiPurchaseDraftService(db).SaveAutoDraftAsync(supplierId, "أول",
+                new List<AutoDraftLine> { new() { ProductName = "قديم", Quantity = 1, PackPrice = 1 } });
+
+        int draftId;
+        using (var db = NewContext())
+            draftId = await new AiPurchaseDraftService(db).SaveAutoDraftAsync(supplierId, "ثانٍ", new List<AutoDraftLine>
+            {
+                new() { ProductName = "سكر", Quantity = 2, PackPrice = 10, PackagingUnits = 12 },
+                new() { ProductName = "  ", Quantity = 5, PackPrice = 3 },   // neither linked nor named: dropped
+                new() { ProductId = 7, ProductName = "أرز", Quantity = 1, PackPrice = 5 },
+            });
+
+        using var check = NewContext();
+        var service = new AiPurchaseDraftService(check);
+        var draft = await service.GetAutoDraftAsync(supplierId);
+        Assert.NotNull(draft);
+        Assert.Equal(draftId, draft!.Id);
+        Assert.Equal(25m, draft.PaperTotal);
+        var lines = await service.GetDraftLinesAsync(draftId);
+        Assert.Equal(2, lines.Count);
+        // A line linked to a product comes back confirmed to it; a named line only as a suggestion.
+        Assert.True(lines.Single(l => l.SuggestedProductId == 7).IsConfirmed);
+        Assert.False(lines.Single(l => l.SuggestedProductId != 7).IsConfirmed);
+        Assert.Single(check.AiPurchaseDrafts.Where(d => d.SupplierId == supplierId));
+    }
 }
