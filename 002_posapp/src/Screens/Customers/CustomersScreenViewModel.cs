@@ -2085,7 +2085,7 @@ namespace pos_app.Screens.Customers
                     new DeleteTarget(DeleteTargetKind.CustomerEntry, movement.Id));
                 // A cancelled flow returns without reloading; any other outcome reloads the
                 // ledger.
-                if (result == DocumentDeleteFlow.Outcome.Cancelled)
+                if (result == DeleteFlowOutcome.NotDeleted)
                     return;
 
                 if (customerId.HasValue && SelectedCustomer?.Id == customerId.Value)

@@ -34,7 +34,7 @@ namespace pos_app.Shared.Base
                     // assigned, so SetDeletedShown must be called before the assignment. With no
                     // deleted rows, Rows is the same collection as Invoices.
                     var merged = _deletedShown.Count == 0
-                        ? value
+                        ? (IReadOnlyList<InvoiceDisplayModel>)value
                         : DeletedRows.Merge(value, _deletedShown, i => i.DateTime);
                     Changes.Apply(merged);
                     Rows = merged;

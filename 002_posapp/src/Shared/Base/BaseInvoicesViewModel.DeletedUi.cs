@@ -30,8 +30,8 @@ namespace pos_app.Shared.Base
                 var outcome = custom != null
                     ? await custom
                     : await DocumentDeleteFlow.RunAsync(target, DeleteNoteOf(row));
-                // Any outcome other than Cancelled reloads the list.
-                if (outcome != DeleteFlowOutcome.Cancelled)
+                // Any outcome other than NotDeleted (declined or refused) reloads the list.
+                if (outcome != DeleteFlowOutcome.NotDeleted)
                     await LoadInvoicesAsync();
             }
             catch (Exception ex)

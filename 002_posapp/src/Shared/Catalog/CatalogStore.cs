@@ -6,6 +6,7 @@
  * cache, flags and error are all read and written under Gate. CatalogRow is the compact serialized
  * form of a CatalogItem and rebuilds a CatalogHit from it.
  */
+using System.IO;
 using System.Diagnostics;
 using System.Text.Json.Serialization;
 using pos_app.Shared.Services;

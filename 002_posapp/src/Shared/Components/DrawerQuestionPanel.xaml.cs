@@ -37,16 +37,19 @@ public partial class DrawerQuestionPanel : UserControl
                                     ?? question.Owners[0];
             OwnerRow.Visibility = Visibility.Visible;
         }
+        // Starts on "yes", the landing DialogHelper takes when nothing else is chosen, so a plain
+        // confirm does not record the change as having no cash effect.
+        YesOption.IsChecked = true;
     }
 
     public DrawerQuestion Question { get; }
 
     /// <summary>
-    /// Yes gives a day transfer with the selected owner's id, or the default owner id when none is
+    /// Yes gives cash now with the selected owner's id, or the default owner id when none is
     /// selected; No or no selection gives CorrectionOnly with no owner.
     /// </summary>
     public DrawerChoice Choice => YesOption.IsChecked == true
-        ? new DrawerChoice(DrawerLanding.DayTransfer, (OwnerBox.SelectedItem as DrawerOwner)?.UserId ?? _defaultOwnerId)
+        ? new DrawerChoice(DrawerLanding.CashNow, (OwnerBox.SelectedItem as DrawerOwner)?.UserId ?? _defaultOwnerId)
         : new DrawerChoice(DrawerLanding.CorrectionOnly, null);
 
     /// <summary>تمكين مالكيّ الدرج فقط حين يختار «نعم» — يمنع ترك قيمة غير مؤكَّدة.</summary>

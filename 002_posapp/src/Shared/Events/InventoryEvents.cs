@@ -13,7 +13,6 @@ using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using pos_app.Models;
-using pos_app.Presentation.Views;
 using pos_app.Shared.Services;
 
 namespace pos_app.Shared.Events;

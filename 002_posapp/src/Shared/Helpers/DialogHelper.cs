@@ -387,7 +387,7 @@ namespace pos_app.Shared.Helpers
                     "الخزينة", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes);
                 // Only an explicit No switches to CorrectionOnly; Yes, or any exception, keeps the
                 // starting choice.
-                return answer == MessageBoxResult.No ? new DrawerChoice(DrawerLanding.CorrectionOnly) : startsWith;
+                return answer == MessageBoxResult.No ? new DrawerChoice(DrawerLanding.CorrectionOnly, null) : startsWith;
             }
             catch { return startsWith; }
         }

@@ -161,7 +161,7 @@ public static class FriendlyError
         // Clean's Latin check and its AppLog.Warn entry.
         if (ConnectionErrorPolicy.IsConnectionFailure(message))
         {
-            pos_app.UI.Shell.DialogHelper.ConnectionNotice(message);
+            DialogHelper.ConnectionNotice(message);
             return Rewrite(message,
                 "انقطع الاتصال بخادم البيانات. تحقّق من الشبكة — سيعود العرض تلقائياً عند رجوعها.");
         }

@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using pos_app.UI.Windows;
 
 namespace pos_app.Shared.Helpers;
 

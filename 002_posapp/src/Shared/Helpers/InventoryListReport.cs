@@ -12,6 +12,7 @@ using System.Globalization;
 using System.Linq;
 
 using pos_app.Models;
+using pos_app.Shared.Services;
 
 namespace pos_app.Shared.Helpers;
 

@@ -49,7 +49,7 @@ namespace pos_app.Shared.Helpers
             bool hasName = !string.IsNullOrWhiteSpace(line.Name);
             // The barcode has an owner only when the match kind is known and the owner id is
             // positive, so a known kind with id 0 is treated as no owner.
-            bool existing = owner.OwnerKind != BarcodeMatchKind.Unknown && owner.OwnerProductId > 0;
+            bool existing = owner.OwnerKind != BarcodeMatchKind.None && owner.OwnerProductId > 0;
             // Linked lines are settled first: while the linked product still exists the barcode is
             // never consulted, even if it now belongs to another product.
             if (hasPid && owner.ProductAlive)
@@ -111,7 +111,7 @@ namespace pos_app.Shared.Helpers
         public static VariantFate DecideVariant(BarcodeMatchKind ownerKind,
             int ownerProductId, int lineProductId)
         {
-            if (ownerKind == BarcodeMatchKind.Unknown || ownerProductId <= 0) return VariantFate.Create;
+            if (ownerKind == BarcodeMatchKind.None || ownerProductId <= 0) return VariantFate.Create;
             if (lineProductId <= 0 || ownerProductId != lineProductId) return VariantFate.Conflict;
             return VariantFate.AlreadyThere;
         }

@@ -202,11 +202,11 @@ public static class PrintDoor
             {
                 // These rules fall back to asking the cashier rather than silently using the
                 // default printer.
-                if (job.Rule is PrinterRule.Ask or PrinterRule.Thermal or PrinterRule.ExactOrThermal)
+                if (job.Rule is PrinterRule.Ask or PrinterRule.NamedOrAsk)
                     return new Step(null, Ask: true, Preselect: Match(names, wanted));
-                // An Exact rule with a named printer fails outright. With an empty name it falls
+                // A Named rule with a named printer fails outright. With an empty name it falls
                 // through to the default printer.
-                if (job.Rule == PrinterRule.Exact && wanted.Length > 0)
+                if (job.Rule == PrinterRule.Named && wanted.Length > 0)
                     return Done(PrintOutcome.NoPrinter, wanted);
                 match = spool.DefaultName();
                 if (match is null)
@@ -866,7 +866,7 @@ public static class PrintDoor
             if (queue is null)
                 return d;
             // Widths below 20 or NaN fall back to the thermal paper width.
-            var width = _dialog.PrintTicket?.PageMediaSize?.Width is { } w && !double.IsNaN(w) && w >= 20 ? w : Theme.ThermalPaper.Width;
+            var width = _dialog.PrintTicket?.PageMediaSize?.Width is { } w && !double.IsNaN(w) && w >= 20 ? w : Printing.Theme.ThermalPaper.Width;
             var probe = new PrintTicket { PageMediaSize = new PageMediaSize(width, 12000) };
             var validated = queue.MergeAndValidatePrintTicket(queue.UserPrintTicket, probe);
             return Math.Max(d, validated.ValidatedPrintTicket?.PageMediaSize?.Height ?? 0);
@@ -886,7 +886,7 @@ public static class PrintDoor
                 if (_dialog.PrintableAreaHeight + 1 >= need) return true;
                 var queue = _dialog.PrintQueue;
                 if (queue is null) return false;
-                var width = _dialog.PrintTicket?.PageMediaSize?.Width is { } w && !double.IsNaN(w) && w >= 20 ? w : (mediaWidth > 20 ? mediaWidth : Theme.ThermalPaper.Width);
+                var width = _dialog.PrintTicket?.PageMediaSize?.Width is { } w && !double.IsNaN(w) && w >= 20 ? w : (mediaWidth > 20 ? mediaWidth : Printing.Theme.ThermalPaper.Width);
                 var probe = new PrintTicket { PageMediaSize = new PageMediaSize(width, need) };
                 var validated = queue.MergeAndValidatePrintTicket(queue.UserPrintTicket, probe);
                 if (validated.ValidatedPrintTicket is null) return false;

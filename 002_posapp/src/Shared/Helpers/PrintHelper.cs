@@ -250,14 +250,14 @@ namespace pos_app.Shared.Helpers
         {
             // Wide paper uses PaymentReceiptBuilder; narrow thermal paper uses
             // ThermalReceiptsExtra. The supplier receipt below makes the same choice.
-            if (!Theme.ThermalPaper.IsNarrow)
+            if (!Printing.Theme.ThermalPaper.IsNarrow)
                 return PaymentReceiptBuilder.CreateCustomerReceipt(transaction, customer, remainingDebt);
             return ThermalReceiptsExtra.CustomerPaymentReceipt(transaction, customer, remainingDebt);
         }
 
         public static Grid CreateSupplierPaymentReceiptVisual(SupplierTransaction transaction, Supplier supplier, decimal remainingDebt)
         {
-            if (!Theme.ThermalPaper.IsNarrow)
+            if (!Printing.Theme.ThermalPaper.IsNarrow)
                 return PaymentReceiptBuilder.CreateSupplierReceipt(transaction, supplier, remainingDebt);
             return ThermalReceiptsExtra.SupplierPaymentReceipt(transaction, supplier, remainingDebt);
         }

@@ -323,7 +323,7 @@ public static class PrintHelperExtensions
     /// <summary>
     /// reduce height in list of grid narrow
     /// </summary>
-    public static double ThermalMaxPageHeight() => PrintDoor.MaxPageHeight(SettingsService.Load().Print.ThermalPrinter);
+    public static double ThermalMaxPageHeight() => PrintDoor.MaxPageHeight(SettingsService.Load().Print.ThermalPrinter, PrintTarget.A4Height);
 
     /// <summary>
     /// / print path

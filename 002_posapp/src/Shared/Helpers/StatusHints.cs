@@ -10,9 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using pos_app.Shared.Models;
 using pos_app.Models;
-using pos_app.Services;
 
 namespace pos_app.Shared.Helpers;
 

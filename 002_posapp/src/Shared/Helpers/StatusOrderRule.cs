@@ -21,9 +21,9 @@ public static class StatusOrderRule
     public static readonly System.Collections.Generic.IReadOnlyList<string> OwnOrderLenses =
         new[]
         {
-            ProductStatusRule.Shortage, ProductStatusRule.Forgotten,
-            ProductStatusRule.Stalled, ProductStatusRule.Fresh, ProductStatusRule.Loss,
-            ProductStatusRule.Catalog,
+            ProductStatusRule.StatusShortage, ProductStatusRule.StatusForgotten,
+            ProductStatusRule.StatusStagnant, ProductStatusRule.StatusNew, ProductStatusRule.StatusLoss,
+            ProductStatusRule.StatusCatalog,
         };
 
     /// <summary>One item's frozen money: its quantity at its purchase cost.</summary>
@@ -66,21 +66,21 @@ public static class StatusOrderRule
         // An unknown lens wears no assumed order — the no-lens fallback too.
         lens switch
         {
-            ProductStatusRule.Shortage => scope
+            ProductStatusRule.StatusShortage => scope
                 .OrderByDescending(p => p.PurchasePriority).ThenByDescending(p => p.DailyProfit),
-            ProductStatusRule.Forgotten => scope
+            ProductStatusRule.StatusForgotten => scope
                 .OrderByDescending(p => p.ForgottenRate).ThenByDescending(p => p.ProfitAll),
-            ProductStatusRule.Stalled => scope
+            ProductStatusRule.StatusStagnant => scope
                 .OrderByDescending(p => FrozenValue(p.Quantity, p.PurchasePrice))
                 .ThenByDescending(p => AbsentDays(p.LastSaleDate, today)).ThenBy(p => p.Id),
-            ProductStatusRule.Fresh => scope
+            ProductStatusRule.StatusNew => scope
                 .OrderByDescending(p => ShelfAgeDays(p.CreatedAt, p.FirstSaleAll, today))
                 .ThenByDescending(p => FrozenValue(p.Quantity, p.PurchasePrice)).ThenBy(p => p.Id),
-            ProductStatusRule.Loss => scope
+            ProductStatusRule.StatusLoss => scope
                 .OrderBy(p => p.ProfitRecent)
                 .ThenByDescending(p => UnderpricingPerUnit(p.SalePrice, p.PurchasePrice))
                 .ThenByDescending(p => p.SaleDaysRecent).ThenBy(p => p.Id),
-            ProductStatusRule.Catalog => scope
+            ProductStatusRule.StatusCatalog => scope
                 .OrderByDescending(p => p.DailyProfit).ThenByDescending(p => p.SaleDaysAll)
                 .ThenByDescending(p => p.LastSaleDate ?? System.DateTime.MinValue).ThenBy(p => p.Id),
             _ => hasExpectations
@@ -145,11 +145,11 @@ public static class StatusOrderRule
         // lens.
         return lens switch
         {
-            ProductStatusRule.Shortage => "مرتّبة بأولوية الشراء",
-            ProductStatusRule.Forgotten => "مرتّبة بمعدّل ربح العمر",
-            ProductStatusRule.Stalled => "مرتّبة بالمال المتجمّد",
-            ProductStatusRule.Fresh => "مرتّبة بالأقدم على الرف",
-            ProductStatusRule.Loss => "مرتّبة بالأكبر خسارة",
+            ProductStatusRule.StatusShortage => "مرتّبة بأولوية الشراء",
+            ProductStatusRule.StatusForgotten => "مرتّبة بمعدّل ربح العمر",
+            ProductStatusRule.StatusStagnant => "مرتّبة بالمال المتجمّد",
+            ProductStatusRule.StatusNew => "مرتّبة بالأقدم على الرف",
+            ProductStatusRule.StatusLoss => "مرتّبة بالأكبر خسارة",
             _ => "مرتّبة بمدير المشتريات",
         };
     }

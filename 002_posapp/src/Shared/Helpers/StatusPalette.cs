@@ -26,18 +26,18 @@ public static class StatusPalette
     public static readonly Color Neutral = Color.FromRgb(51, 65, 85);
 
     /// <summary>
-    /// Active and TrialPeriod share green. Shortage, NearlyOut and one literal status string share
+    /// Active and Trial share green. Shortage, RunningOut and one literal status string share
     /// red. The literal status string is matched directly rather than through ProductStatusRule.
     /// </summary>
     public static Color For(string status) => status switch
     {
-        ProductStatusRule.Active or ProductStatusRule.TrialPeriod => Active,
-        ProductStatusRule.New => New,
-        ProductStatusRule.Shortage or "غالباً نافد" or ProductStatusRule.NearlyOut => Shortage,
-        ProductStatusRule.Stalled => Stagnant,
-        ProductStatusRule.Forgotten => Forgotten,
-        ProductStatusRule.Loss => Loss,
-        ProductStatusRule.Catalog => Catalog,
+        ProductStatusRule.StatusActive or ProductStatusRule.StatusTrial => Active,
+        ProductStatusRule.StatusNew => New,
+        ProductStatusRule.StatusShortage or "غالباً نافد" or ProductStatusRule.StatusRunningOut => Shortage,
+        ProductStatusRule.StatusStagnant => Stagnant,
+        ProductStatusRule.StatusForgotten => Forgotten,
+        ProductStatusRule.StatusLoss => Loss,
+        ProductStatusRule.StatusCatalog => Catalog,
         _ => Neutral,
     };
 }

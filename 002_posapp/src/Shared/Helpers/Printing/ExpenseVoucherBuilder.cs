@@ -13,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using pos_app.Helpers;
 using pos_app.Models;
 using pos_app.Shared.Helpers.Printing.Theme;
 using static pos_app.Shared.Helpers.Printing.Theme.InvoiceComponents;

@@ -83,7 +83,7 @@ public static class RemainingListReportBuilder
         var meta = new List<(string, string)>
         {
             ("اسم الجرد", auditName),
-            ("التاريخ", Date(DateTime.Now)),
+            ("التاريخ", Date(System.DateTime.Now)),
             ("الأصناف الباقية", Int(rows.Count)),
             ("كميتها في النظام", packModeOn ? Qty(totalQuantity) + " قطعة" : Qty(totalQuantity))
         };

@@ -62,7 +62,7 @@ public class ShortageReportRow
             if (!LastPurchase.HasValue) return "—";
             // Counts whole calendar days between today and the purchase date; a future date is
             // clamped to 0. Days 3 to 10 and larger counts use different wordings.
-            int days = (int)(DateTime.Now.Date - LastPurchase.Value.Date).TotalDays;
+            int days = (int)(System.DateTime.Now.Date - LastPurchase.Value.Date).TotalDays;
             if (days < 0) days = 0;
             return days switch
             {

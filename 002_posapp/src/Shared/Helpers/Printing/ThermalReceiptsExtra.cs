@@ -17,7 +17,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using pos_app.Models;
 using pos_app.Shared.Helpers.Printing.Theme;
-using pos_app.Shared.Helpers.Printing.Theme.InvoiceComponents;
+using static pos_app.Shared.Helpers.Printing.Theme.InvoiceComponents;
 
 namespace pos_app.Shared.Helpers.Printing;
 

@@ -6,7 +6,7 @@
 namespace pos_app.Shared.Helpers.ProductImport
 {
     /// <summary>One cell as read from the sheet.</summary>
-    public readonly record struct ImportCell(ImportCellKind Kind, string Text, double Number)
+    public readonly record struct ImportCell(ImportCellKind Kind, string Text, double Number, int MergedFromRow = 0)
     {
         public static readonly ImportCell Blank = new(ImportCellKind.Blank, string.Empty, 0);
 
@@ -22,7 +22,7 @@ namespace pos_app.Shared.Helpers.ProductImport
         /// <summary>An error cell whose text is the message to show.</summary>
         public static ImportCell Err(string message) => new(ImportCellKind.Error, message, 0);
         /// <summary>A cell covered by a merge: an error naming the merge, the master row kept as its number.</summary>
-        public static ImportCell Merged(string message, int master) => new(ImportCellKind.Error, message, master);
+        public static ImportCell Merged(string message, int master) => new(ImportCellKind.Error, message, 0, master);
     }
 
     /// <summary>One sheet row: its number in the sheet, whether hidden, and its non-blank cells by column.</summary>
@@ -31,6 +31,9 @@ namespace pos_app.Shared.Helpers.ProductImport
         public int Number { get; init; }
         public bool Hidden { get; init; }
         public Dictionary<int, ImportCell> Cells { get; } = new();
+
+        /// <summary>The cell in that column, or blank when none was read.</summary>
+        public ImportCell this[int column] => Cells.TryGetValue(column, out var c) ? c : ImportCell.Blank;
     }
 
     public sealed class ImportSheet
@@ -56,7 +59,7 @@ namespace pos_app.Shared.Helpers.ProductImport
         /// <summary>Pieces per carton; 0 when the row has none.</summary>
         public int Packaging { get; set; }
         public double Quantity { get; set; }
-        public string? Category { get; set; }
+        public string Category { get; set; } = string.Empty;
         public List<string> Errors { get; } = new();
     }
 

@@ -122,8 +122,19 @@ public static class InvoiceTheme
         FontWeight? weight = null,
         Color? color = null,
         TextAlignment align = TextAlignment.Right,
-        bool noWrap = false)
+        bool noWrap = false,
+        double? size = null, FontWeight? fontWeight = null,
+        TextAlignment? alignment = null, TextAlignment? textAlignment = null,
+        bool? wrap = null, bool? wordWrap = null, bool? single = null)
     {
+        // The builders name the same settings in several ways: size for fontSize, fontWeight for
+        // weight, alignment or textAlignment for align, and wrap / wordWrap false or single true
+        // for noWrap.
+        fontSize = size ?? fontSize;
+        weight = fontWeight ?? weight;
+        align = alignment ?? textAlignment ?? align;
+        if ((wrap ?? wordWrap) is bool wraps) noWrap = !wraps;
+        if (single is bool one) noWrap = one;
         // Null text becomes "". Each call creates a new brush. With noWrap, text stays on one line
         // and is cut with a character ellipsis; otherwise it wraps and is never trimmed.
         return new TextBlock
@@ -148,8 +159,9 @@ public static class InvoiceTheme
         double fontSize = FontSize.TableCell,
         FontWeight? weight = null,
         Color? color = null,
-        TextAlignment align = TextAlignment.Right)
-        => Text(text, fontSize, weight, color, align, noWrap: true);
+        TextAlignment align = TextAlignment.Right,
+        double? size = null, FontWeight? fontWeight = null, TextAlignment? alignment = null)
+        => Text(text, size ?? fontSize, fontWeight ?? weight, color, alignment ?? align, noWrap: true);
 
     /// <summary>
     /// Text that scales down to fit its column instead of wrapping or being
