@@ -579,7 +579,7 @@ namespace pos_app.Shared.Components
                 // Every card in the working list comes from a receipt category, so its Id is
                 // non-null here.
                 var result = await categoryService.SaveCategoryOrderAsync(ordered.Select(c => c.Id!.Value).ToList());
-                if (!result.Success) DialogHelper.ShowError(result.Error!, "خطأ");
+                if (!result.Success) DialogHelper.ShowError(result.Message, "خطأ");
             }
             catch (Exception ex)
             {

@@ -92,7 +92,7 @@ public partial class CardPrintDialog : BaseResponsiveDialog
             // D-284-2: fit against the measured CONTENT box — at a fixed 26
             // a long value bleeds past the right edge.
             FontSize = pos_app.Shared.Helpers.Printing.Theme.ThermalComponents.FitSize(
-                value, preferred: 26, content, weight: FontWeights.Bold, floor: 12),
+                value, 26, content, weight: FontWeights.Bold, min: 12),
             FontWeight = FontWeights.Bold,
             Foreground = Brushes.Black,
             TextAlignment = TextAlignment.Center,

@@ -1839,7 +1839,7 @@ namespace pos_app.Shared.Dialogs
         {
             var isReturnTx = _transactionType == TransactionType.Return || _transactionType == TransactionType.PurchaseReturn;
             var activeStyle = isReturnTx
-                ? FindResource("DangerButton") as Style ?? (Style)FindResource("PrimaryButton")
+                ? TryFindResource("DangerButton") as Style ?? (Style)FindResource("PrimaryButton")
                 : (Style)FindResource("PrimaryButton");
 
             ServicePickerHelper.ApplySelection(ServicesPanel, selected,

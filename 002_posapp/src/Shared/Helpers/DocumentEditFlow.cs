@@ -46,7 +46,7 @@ public static class DocumentEditFlow
         }
 
         var opened = await DocumentEditGateway.OpenAsync(target);
-        if (!opened.Success || opened.Document is null)
+        if (!opened.Ok || opened.Doc is null)
         {
             DialogHelper.ShowWarning(opened.Message, "لا يُعدَّل");
             // Returns true only when the gateway's message is exactly the not-found text; every
@@ -54,7 +54,7 @@ public static class DocumentEditFlow
             return opened.Message == "هذا المستند غير موجود — ربما حُذف من جهازٍ آخر.\nحدّث الشاشة.";
         }
 
-        var document = opened.Document;
+        var document = opened.Doc;
         // الشراء له جلسةٌ مخصّصة؛ البيع والمرتجع وغيرهما على جلسة المستندات.
         IDocumentEditSession session = document.IsPurchase
             ? new PurchaseEditSession(document)
@@ -90,14 +90,14 @@ public static class DocumentEditFlow
         // The document is reopened here rather than taken from the caller's screen, so the line
         // check below runs against the current saved version.
         var opened = await DocumentEditGateway.OpenAsync(target);
-        if (!opened.Success || opened.Document is null)
+        if (!opened.Ok || opened.Doc is null)
         {
             DialogHelper.ShowWarning(opened.Message, "لا يُحذف");
             return opened.Message == "هذا المستند غير موجود — ربما حُذف من جهازٍ آخر.\nحدّث الشاشة."
                 ? DeleteFlowOutcome.Stale : DeleteFlowOutcome.NotDeleted;
         }
 
-        var document = opened.Document;
+        var document = opened.Doc;
 
         // A line id absent from the fresh copy means the screen is out of date; Stale is returned
         // before any preview.

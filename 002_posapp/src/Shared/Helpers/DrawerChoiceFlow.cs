@@ -30,7 +30,7 @@ public static class DrawerChoiceFlow
         // own drawer as the default.
         var manager = AccessGate.IsAdminOrNoLogin(App.CurrentUser);
         // العامل لا يرى قائمة المحافظ.
-        var owners = manager ? await DrawerOwnersGateway.ListAsync() : System.Array.Empty<DrawerOwner>();
+        var owners = manager ? await DrawerOwnersGateway.ListAsync() : new List<DrawerOwner>();
         var question = DrawerRules.QuestionFor(impact, documentType ?? string.Empty, owners);
         if (!manager)
             // الصندوق الافتراضيّ للعامل صندوقه هو.

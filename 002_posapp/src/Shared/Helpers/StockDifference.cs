@@ -23,6 +23,9 @@ public static class StockDifference
     public const string NoneColor = "#6B7280";
 
     /// <summary>1 for a positive difference (a deficit), 0 none, −1 for a negative one (a surplus).</summary>
+    /// <summary>The kinds <see cref="Kind(double)"/> gives: a deficit, a match, a surplus.</summary>
+    public const int Deficit = 1, Match = 0, Surplus = -1;
+
     public static int Kind(double difference) => double.IsNaN(difference) ? 0 : System.Math.Sign(difference);
 
     /// <summary>

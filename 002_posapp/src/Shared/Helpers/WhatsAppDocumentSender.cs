@@ -324,10 +324,10 @@ namespace pos_app.Shared.Helpers
                     return false;
                 }
 
-                // The phone is sent as given, with no trimming, unlike the multi-recipient method.
+                // The phone is trimmed, as in the multi-recipient method.
                 // The error code is used only when ok is false.
                 var (ok, error) = await WhatsAppService.Instance.SendDocumentDirectAsync(
-                    phone, pdfPath, caption, fileName).ConfigureAwait(true);
+                    phone.Trim(), pdfPath, caption, fileName).ConfigureAwait(true);
 
                 if (ok)
                 {

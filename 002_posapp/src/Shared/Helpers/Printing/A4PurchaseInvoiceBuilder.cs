@@ -49,7 +49,7 @@ namespace pos_app.Shared.Helpers.Printing
             return A4PageFit.Build(
                 items,
                 slice => BuildPage(purchase, slice, cashier),
-                perfLabel: 0);
+                paymentRowCount: 0);
         }
 
         // ---------------------------------------------------------------------

@@ -43,7 +43,7 @@ namespace pos_app.Shared.Helpers.Printing
             return A4PageFit.Build(
                 items,
                 slice => BuildPage(ret, slice, cashier),
-                perfLabel: 0);
+                paymentRowCount: 0);
         }
 
         // ---------------------------------------------------------------------

@@ -837,8 +837,8 @@ public static class AnalyticsReportsBuilder
         for (int i = 0; i < totals.Length; i++)
         {
             var cell = InvoiceComponents.InfoCell(totals[i].Label, totals[i].Value,
-                InvoiceTheme.Colors.TextPrimary, compact: true,
-                align: TextAlignment.Center);
+                InvoiceTheme.Colors.TextPrimary,
+                alignment: TextAlignment.Center);
             // The 4 px side margins keep neighbouring total cells apart; they apply only when
             // InfoCell returns a FrameworkElement.
             if (cell is System.Windows.FrameworkElement fe)

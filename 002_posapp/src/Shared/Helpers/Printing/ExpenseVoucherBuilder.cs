@@ -35,7 +35,7 @@ public static class ExpenseVoucherBuilder
         };
 
         var root = new StackPanel { Margin = new Thickness(40, 28, 40, 28) };
-        root.Children.Add(Header(data: null));
+        root.Children.Add(Header());
         root.Children.Add(DocumentTitle("إيصال مَصروف", DocColor.Danger));
 
         // The service name is resolved once and reused by both the badge text and the split

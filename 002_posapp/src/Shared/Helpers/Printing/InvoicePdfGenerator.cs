@@ -111,7 +111,8 @@ public static class InvoicePdfGenerator
     private static void BuildPdf(System.Collections.Generic.List<Grid> pages, string outputPath)
     {
         using var document = new PdfDocument();
-        document.Info.Title   = "فاتورة بيع";
+        // The document is titled by its file name (the senders name each file after its kind and number).
+        document.Info.Title   = Path.GetFileNameWithoutExtension(outputPath);
         document.Info.Creator = "Torromex";
 
         var images  = new System.Collections.Generic.List<XImage>();

@@ -93,7 +93,7 @@ public static class StockTransferVoucherBuilder
         // Only this exact string counts as outbound; null or any other value falls through to the
         // inbound wording and green colour.
         bool isOut = transfer.TransferType == "خروج";
-        var docColor = isOut ? InvoiceComponents.DocColor.Orange : InvoiceComponents.DocColor.Green;
+        var docColor = isOut ? InvoiceComponents.DocColor.Warning : InvoiceComponents.DocColor.Success;
 
         if (slice.IsFirstPage)
         {

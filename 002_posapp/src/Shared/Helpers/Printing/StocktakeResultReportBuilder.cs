@@ -288,7 +288,7 @@ public static class StocktakeResultReportBuilder
             var cell = InvoiceComponents.InfoCell(cells[i].Label, cells[i].Value, cells[i].Color, true);
             // Outer edges get no margin and inner edges get 4. With three cells that gives
             // (0,·,4), (4,·,4) and (4,·,0), so neighbours sit 8 units apart.
-            cell.Margin = new Thickness(i == 0 ? 0 : 4, 0, i == cells.Length - 1 ? 0 : 4, 0);
+            ((FrameworkElement)cell).Margin = new Thickness(i == 0 ? 0 : 4, 0, i == cells.Length - 1 ? 0 : 4, 0);
             Grid.SetColumn(cell, i);
             grid.Children.Add(cell);
         }

@@ -60,9 +60,9 @@ namespace pos_app.Shared.Helpers.Printing
             };
 
             // لون المستند (بيع / مرتجع)
-            var accentColor = isReturn ? InvoiceComponents.DocColor.Return : InvoiceComponents.DocColor.Sale;
+            var accentColor = isReturn ? InvoiceComponents.DocColor.Danger : InvoiceComponents.DocColor.Brand;
             // Both colours currently resolve to the same document colour, chosen only by isReturn.
-            var totalColor = isReturn ? InvoiceComponents.DocColor.Return : InvoiceComponents.DocColor.Sale;
+            var totalColor = isReturn ? InvoiceComponents.DocColor.Danger : InvoiceComponents.DocColor.Brand;
 
             // الترويسة
             content.Children.Add(Header());

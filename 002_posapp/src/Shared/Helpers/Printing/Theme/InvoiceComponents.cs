@@ -49,8 +49,15 @@ public static class InvoiceComponents
     public static UIElement Header(
         string? compactInfo = null,
         bool compact = false,
-        string? qrContent = null)
+        string? qrContent = null,
+        string? pageNumberStr = null, bool continued = false, bool continuation = false,
+        bool showLogo = false, string? qrPayload = null, string? receiptTag = null)
     {
+        // The builders name the same settings in their own words: the page label, the
+        // continuation (compact) page, and the QR text.
+        compactInfo ??= pageNumberStr;
+        compact = compact || continued || continuation || showLogo;
+        qrContent ??= qrPayload ?? receiptTag;
         // Fetch company settings
         string companyName = "منظومة المنارة";
         // These stay null unless a settings row supplies them. Null or blank address and phones
@@ -291,8 +298,9 @@ public static class InvoiceComponents
     /// framed by accent lines above and below. The optional
     /// <paramref name="subtitle"/> renders below the title in muted gray.
     /// </summary>
-    public static UIElement DocumentTitle(string title, DocColor color = DocColor.Brand, string? subtitle = null)
+    public static UIElement DocumentTitle(string title, DocColor color = DocColor.Brand, string? subtitle = null, string? tagline = null)
     {
+        subtitle ??= tagline;
         // band fills the banner, dark colors the title, and accent draws 2-unit rules on the top
         // and bottom only, since the side thickness is zero.
         var (band, dark, accent) = ResolveDocColors(color);
@@ -477,13 +485,18 @@ public static class InvoiceComponents
     /// The amount-in-words block sits on the LEFT, the value block on the RIGHT.
     /// </summary>
     public static UIElement TotalBox(
-        decimal finalAmount,
-        string amountInWords,
+        decimal finalAmount = 0,
+        string amountInWords = "",
         decimal? discount = null,
         decimal? tax      = null,
         DocColor color    = DocColor.Success,
-        string? finalLabel = null)
+        string? finalLabel = null,
+        decimal? total = null, DocColor? accentColor = null,
+        string? totalLabel = null, string? primaryLabel = null, string? label = null)
     {
+        finalAmount = total ?? finalAmount;
+        color = accentColor ?? color;
+        finalLabel ??= totalLabel ?? primaryLabel ?? label;
         // bg fills the box, dark colors the large final amount, and accent draws the 2-unit frame.
         var (bg, dark, accent) = ResolveDocColors(color);
         var grid = new Grid();
@@ -815,8 +828,9 @@ public static class InvoiceComponents
     /// Colored section heading rendered above a list-of-rows block (e.g. the
     /// "بيانات الوثيقة" / "بيانات العميل" / "الجهة المسلِّمة" sections).
     /// </summary>
-    public static UIElement SectionHeader(string title, string? icon = null, DocColor color = DocColor.Brand)
+    public static UIElement SectionHeader(string title, string? icon = null, DocColor color = DocColor.Brand, DocColor? accentColor = null)
     {
+        color = accentColor ?? color;
         // The accent color is discarded: dark is used for the text, the icon and the 1.5-unit
         // bottom rule.
         var (bg, dark, _) = ResolveDocColors(color);

@@ -313,6 +313,9 @@ public static class InvoiceTheme
     /// The sizes are in WPF units of 1/96 inch, where 794 by 1123 matches A4. The content width is
     /// 794 minus two 40-unit margins.
     /// </summary>
+    /// <summary>The width a page's content spans: the A4 content width.</summary>
+    public const double EffectiveWidth = A4.ContentWidth;
+
     public static class A4
     {
         public const double Width = 794;

@@ -99,8 +99,11 @@ public static class SmartItemsTable
     /// Zebra striping is based on each row's position in the given list, not on ItemRow.Index.
     /// Because of this it restarts for every list passed in, such as each page slice.
     /// </summary>
-    public static UIElement Build(IReadOnlyList<ItemRow> items, TableConfig config, double totalWidth)
+    public static UIElement Build(IReadOnlyList<ItemRow> items, TableConfig config, double totalWidth = 0, double? availableWidth = null)
     {
+        // Callers give the width as totalWidth or availableWidth; without either the table takes
+        // the A4 content width.
+        totalWidth = availableWidth ?? (totalWidth > 0 ? totalWidth : InvoiceTheme.EffectiveWidth);
         var panel = new StackPanel { FlowDirection = FlowDirection.RightToLeft };
         panel.Children.Add(BuildHeader(config, totalWidth));
 

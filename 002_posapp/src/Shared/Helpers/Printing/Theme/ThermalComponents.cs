@@ -133,8 +133,10 @@ namespace pos_app.Shared.Helpers.Printing.Theme
         /// Narrow paper is handed to NarrowInfoLine in full, and the grid below is used only on
         /// wide paper.
         /// </summary>
-        public static UIElement InfoLine(string label, string value, FontWeight? valueWeight = null, bool wrapValue = false)
+        public static UIElement InfoLine(string label, string value, FontWeight? valueWeight = null, bool wrapValue = false, bool highlight = false)
         {
+            // A highlighted line prints its value bold.
+            if (highlight) valueWeight ??= FontWeights.Bold;
             if (ThermalPaper.IsNarrow)
             {
                 return NarrowInfoLine(label, value, valueWeight);
@@ -341,8 +343,10 @@ namespace pos_app.Shared.Helpers.Printing.Theme
             grid.Children.Add(block);
         }
 
-        public static UIElement TotalSection(decimal finalAmount, decimal? discount = null, string? amountInWords = null, InvoiceComponents.DocColor color = InvoiceComponents.DocColor.Success, string? finalLabel = null)
+        public static UIElement TotalSection(decimal finalAmount, decimal? discount = null, string? amountInWords = null, InvoiceComponents.DocColor color = InvoiceComponents.DocColor.Success, string? finalLabel = null,
+            string? totalLabel = null, string? title = null)
         {
+            finalLabel ??= totalLabel ?? title;
             // Brand and any value not listed map to Success, unlike Title, where Brand maps to
             // BrandPrimary.
             Color accent = color switch
@@ -432,13 +436,13 @@ namespace pos_app.Shared.Helpers.Printing.Theme
             return panel;
         }
 
-        public static UIElement Separator(double topMargin = 4, double bottomMargin = 4)
+        public static UIElement Separator(double topMargin = 4, double bottomMargin = 4, double thickness = 0.6)
         {
-            // A filled 0.6-high border with no width set, so it stretches across the available
-            // width as a thin rule.
+            // A filled border, 0.6 high unless a thickness is given, with no width set, so it
+            // stretches across the available width as a rule.
             return new Border
             {
-                Height = 0.6,
+                Height = thickness,
                 Background = new SolidColorBrush(InvoiceTheme.Colors.BorderStrong),
                 Margin = new Thickness(0, topMargin, 0, bottomMargin)
             };
@@ -548,7 +552,7 @@ namespace pos_app.Shared.Helpers.Printing.Theme
             return block;
         }
 
-        private static TextBlock Line(string text, double size, FontWeight? weight, Color color, TextAlignment align)
+        private static TextBlock Line(string text, double size, FontWeight? weight = null, Color color = default, TextAlignment align = TextAlignment.Right)
         {
             // The choice between the two InvoiceTheme builders rests only on IsNarrow; callers get
             // a TextBlock either way.
