@@ -12,14 +12,6 @@ using pos_app.Models;
 
 namespace pos_app.Shared.Services.KeyboardShortcuts
 {
-    /// <summary>The action a shortcut asks the host window to perform.</summary>
-    public sealed class ShortcutActionEventArgs : EventArgs
-    {
-        public ShortcutActionEventArgs(ShortcutAction action) => Action = action;
-
-        public ShortcutAction Action { get; }
-    }
-
     public sealed class KeyboardShortcutsService : IKeyboardShortcutsService
     {
         /// <summary>The sidebar's order of screens.</summary>
