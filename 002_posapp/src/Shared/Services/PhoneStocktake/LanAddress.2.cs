@@ -16,7 +16,7 @@ namespace pos_app.Shared.Services.PhoneStocktake;
 /// <summary>
 /// عنوان واحد للخادم على الشبكة المحلية.
 /// </summary>
-public sealed record LanAddress(IPAddress Ip, string InterfaceName, bool HasGateway, bool IsVirtual, bool IsWireless = false, int Metric = int.MaxValue, bool IsHotspot = false)
+public sealed partial record LanAddress(IPAddress Ip, string InterfaceName, bool HasGateway, bool IsVirtual, bool IsWireless = false, int Metric = int.MaxValue, bool IsHotspot = false)
 {
     /// <summary>
     /// The dotted IPv4 form, used as the identity key when two snapshots are compared.

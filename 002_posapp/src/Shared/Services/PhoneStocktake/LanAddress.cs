@@ -9,18 +9,8 @@ namespace pos_app.Shared.Services.PhoneStocktake;
 /// <summary>
 /// عنوان شبكة محلية لهذا الجهاز يمكن للجوّال أن يبلغه، مع نوع واجهته.
 /// </summary>
-public sealed record LanAddress(
-    IPAddress Ip,
-    string InterfaceName,
-    bool HasGateway,
-    bool IsVirtual,
-    bool IsWireless,
-    int Metric,
-    bool IsHotspot = false)
+public sealed partial record LanAddress
 {
-    /// <summary>نص العنوان.</summary>
-    public string Text => Ip.ToString();
-
     /// <summary>
     /// Hotspot takes precedence over wireless, and wireless over virtual. So a virtual wireless
     /// interface reads as Wi-Fi, and only non-wireless virtual ones show their interface name.

@@ -6,6 +6,7 @@
  * in-memory bytes, so a failed save still gives a working certificate. Every load goes through
  * Open, which retries with the machine key store when the first attempt fails.
  */
+using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

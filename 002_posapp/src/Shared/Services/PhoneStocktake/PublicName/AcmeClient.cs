@@ -7,8 +7,10 @@
  * passes through PostRawAsync, which draws nonces from a small queue refilled from each response's
  * Replay-Nonce header and turns server problem documents into AcmeException.
  */
+using System.IO;
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;

@@ -8,7 +8,9 @@
  * through the cloud service's TXT record. Every outcome lands in the shared status properties, is
  * saved to disk and raises Changed; failures go through Fail, which schedules the next attempt.
  */
+using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -89,7 +91,7 @@ public sealed class PublicCertificateService
         return _acmeHttp = h;
     }
     private static IStocktakeCloud DefaultCloud() => new StocktakeCloudClient(
-        StocktakeCloudClient.DefaultBaseUrl(), CloudCredentials.Token,
+        StocktakeCloudClient.DefaultBaseUrl(), DefaultAcmeHttp(),
         () => CloudIdentity.Current(), PhoneStocktakeLog.Write);
 
     /// <summary>للاختبارات والتهيئة فقط: يغيّر مصادر الخادم السحابي/الشبكة/الزمن/مصدّر الشهادة/مهلاتها.</summary>

@@ -4,6 +4,7 @@
  * public-cert.pfx (leaf with its key), public-chain.pem (the issued chain) and public-cert.json
  * (name, issuer, validity). Each file is written through a temporary file and moved in place.
  */
+using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;

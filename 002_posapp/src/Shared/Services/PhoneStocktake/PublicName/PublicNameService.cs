@@ -235,7 +235,7 @@ public sealed class StocktakeCloudClient : IStocktakeCloud
 
     public static string DefaultBaseUrl() => pos_app.Services.ConfigurationService.CloudAddress();
 
-    public async Task<(StocktakeCloudConfig? Cfg, string? Error)> GetConfigAsync(CancellationToken ct)
+    public async Task<(StocktakeCloudConfig? Config, string? Error)> GetConfigAsync(CancellationToken ct)
     {
         var r = await CallAsync("/api/stocktake/config", null, ct).ConfigureAwait(false);
         if (!r.Ok || r.Body == null)
@@ -311,7 +311,7 @@ public sealed class StocktakeCloudClient : IStocktakeCloud
             ["not_after"] = notAfterUtc?.ToString("o"),
             ["issuer"] = issuer,
             ["error"] = error,
-            ["app_version"] = pos_app.Services.UpdateService.GetCurrentVersion(),
+            ["app_version"] = BuildInfo.Version(),
         };
         // The result is discarded, so a failed report leaves no trace beyond the log line
         // CallAsync writes for HTTP errors.
