@@ -75,17 +75,15 @@ public static class PublicNameRules
         return nowUtc - last >= (hasUsableCert ? CheckEveryWithCert : CheckEveryWithoutCert);
     }
 
-    /// <summary>An A record for phones on the shop network: a private or shared IPv4 address only.</summary>
+    /// <summary>An A record for phones on the shop network: a private or shared IPv4 address only
+    /// (not loopback, not link-local).</summary>
     public static bool IsPublishableAddress(IPAddress? ip)
     {
         if (ip is null) return false;
         ip = Plain(ip);
-        if (ip.AddressFamily != AddressFamily.InterNetwork) return false;
+        if (ip.AddressFamily != AddressFamily.InterNetwork || IPAddress.IsLoopback(ip)) return false;
         var b = ip.GetAddressBytes();
-        return b[0] == 10
-               || (b[0] == 172 && b[1] >= 16 && b[1] <= 31)
-               || (b[0] == 192 && b[1] == 168)
-               || (b[0] == 100 && b[1] >= 64 && b[1] <= 127);
+        return !(b[0] == 169 && b[1] == 254) && PhoneStocktakeRules.IsPrivateOrLocal(ip);
     }
 
     /// <summary>

@@ -129,7 +129,7 @@ function count(mode) {
     replace: mode === 'replace', add: mode === 'add',
     seenQuantity: p.alreadyCounted ? p.countedQuantity : null, seenName: p.alreadyCounted ? (p.countedByName || '') : '',
     seenStock: p.stockQuantity, seenBeforeOld: p.stockBeforeCount === undefined ? null : p.stockBeforeCount,
-    label: p.name
+    label: p.name, barcode: p.barcode
   };
   $('card').hidden = true; state.product = null;
   send(item, true);
@@ -146,6 +146,8 @@ function send(item, fresh) {
     if (r.retry) { if (fresh) enqueue(item); say('scanMsg', (r.message || 'لم تُحفظ بعد') + ' — ستُعاد تلقائياً', 'err'); return false; }
     dequeue(item.uuid);
     say('scanMsg', r.message || 'لم تُحفظ', 'err');
+    // Someone else counted it meanwhile: show the product again with its current count.
+    if ((r.conflict || r.stale) && fresh && item.barcode) setTimeout(function () { lookup(item.barcode); }, 1200);
     return false;
   }).catch(function () { if (fresh) enqueue(item); say('scanMsg', 'لا اتصال — العدّة محفوظة في الهاتف وتُعاد', 'err'); return false; });
 }
