@@ -11,7 +11,6 @@ using Microsoft.Extensions.DependencyInjection;
 using pos_app.Shared.Behaviors;
 using pos_app.Models;
 using pos_app.Screens.Returns.Components;
-using pos_app.Screens.Returns.ViewModels;
 using pos_app.Screens.Sales;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Services.KeyboardShortcuts;
@@ -111,7 +110,7 @@ namespace pos_app.Screens.Returns
             {
                 e.Handled = true;
                 ApplyQtyRouterAction(singleDigit
-                    ? _qtyRouter.OnDigit(e.Text[0], shouldQuantityCapture: true)
+                    ? _qtyRouter.OnDigit(e.Text[0], gateOpen: true)
                     : _qtyRouter.OnNonDigitText(e.Text));
                 return;
             }
@@ -132,7 +131,7 @@ namespace pos_app.Screens.Returns
 
             var action = _qtyRouter.OnDigit(e.Text[0], shouldQuantityCapture);
             // Only NotHandled lets the digit through to the TextBox.
-            if (action.Kind != pos_app.Screens.Sales.QuantityKeyRouter.ActionKind.NotHandled)
+            if (action.Kind != pos_app.Screens.Sales.QuantityKeyRouter.ActionKind.None)
             {
                 e.Handled = true;
             }

@@ -1353,6 +1353,8 @@ namespace pos_app.Screens.Returns
                     // by the dialog.
                     ShowDone(createdReturn?.Id ?? 0, paymentMethod,
                         cashAmount + creditAmount + serviceAmount);
+                    // Open lists (invoice tabs, totals, statistics, inventory) refresh on this notice.
+                    if (createdReturn != null) ReturnEvents.RaiseReturnCompleted(createdReturn);
                 }
                 else
                 {
@@ -1489,7 +1491,7 @@ namespace pos_app.Screens.Returns
                         var availableQuantity = (decimal)(product.Quantity + returnedUnits);
                         SearchResults.Add(pos_app.Screens.Sales.BoxStockDisplay.WithBox(
                             new ProductSearchResult { Product = product, AvailableQuantity = availableQuantity },
-                            product, packs, _useLargestPackaging));
+                            product, packs, _useLargestPackaging, stockLimit: null));
                     }
                     HasSearchResults = SearchResults.Count > 0;
                     // The no-match hint appears only when no error message is already occupying

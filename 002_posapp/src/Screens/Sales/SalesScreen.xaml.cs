@@ -121,9 +121,9 @@ public partial class SalesScreen : UserControl
         // allow false.
         bool allow = TopBar.SearchBox.Text.Length == 0 && DataContext is SalesScreenViewModel vm && vm.IsTypedQuantityEnabled && vm.SelectedItem != null;
         QuantityKeyRouter.RouterAction action = _qtyRouter.OnDigit(e.Text[0], allow);
-        // Any answer other than Leave means the router took the digit, so it is kept out of the
+        // Any answer other than None means the router took the digit, so it is kept out of the
         // search text.
-        if (action.Kind != QuantityKeyRouter.ActionKind.Leave)
+        if (action.Kind != QuantityKeyRouter.ActionKind.None)
         {
             e.Handled = true;
         }
@@ -165,14 +165,14 @@ public partial class SalesScreen : UserControl
     }
 
     /// <summary>
-    /// The only place where router decisions reach the UI; every case except Leave stops the timer
+    /// The only place where router decisions reach the UI; every case except None stops the timer
     /// first, so an old window cannot fire after a decision.
     /// </summary>
     private void ApplyQtyRouterAction(QuantityKeyRouter.RouterAction action)
     {
         switch (action.Kind)
         {
-            case QuantityKeyRouter.ActionKind.Leave:
+            case QuantityKeyRouter.ActionKind.None:
                 return;
             case QuantityKeyRouter.ActionKind.SwallowAndArmTimer:
                 // Refresh the window: each press restarts the pairing timer.

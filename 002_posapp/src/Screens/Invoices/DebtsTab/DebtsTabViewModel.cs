@@ -850,8 +850,8 @@ namespace pos_app.Screens.Invoices.DebtsTab
         {
             if (row is not InvoiceDisplayModel m || m.IsDeleted) return null;
             return new(m.CustomerType == "مورد"
-                ? Shared.Services.DocumentDelete.DeleteTargetKind.SupplierPayment
-                : Shared.Services.DocumentDelete.DeleteTargetKind.CustomerPayment,
+                ? Shared.Services.DocumentDelete.DeleteTargetKind.SupplierEntry
+                : Shared.Services.DocumentDelete.DeleteTargetKind.CustomerEntry,
                 m.Id);
         }
         #region فلتر البحث 

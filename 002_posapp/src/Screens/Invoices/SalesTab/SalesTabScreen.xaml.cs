@@ -6,7 +6,6 @@
  * search box and selects its text. Two sort fields remember the last click, so a third click on
  * the same column clears the sort.
  */
-using pos_app.ViewModels.Invoices;
 using System;
 using System.ComponentModel;
 using System.Windows;

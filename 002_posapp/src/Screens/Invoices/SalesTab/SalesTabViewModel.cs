@@ -10,10 +10,8 @@
 using pos_app.Screens.Invoices.Models;
 using pos_app.Screens.Invoices.Dialogs;
 using pos_app.Shared.Base;
-using pos_app.Shared.Commands;
 using pos_app.Shared.Events;
 using pos_app.Shared.Helpers;
-using pos_app.Shared.Models;
 using pos_app.Shared.Services;
 using System;
 using System.Collections.Generic;
@@ -952,7 +950,7 @@ namespace pos_app.Screens.Invoices.SalesTab
             row is InvoiceDisplayModel m && !m.IsDeleted
                 ? new pos_app.Shared.Services.DocumentDelete.DeleteTarget(
                     m.OperationType == "مرتجعات"
-                        ? pos_app.Shared.Services.DocumentDelete.DeleteTargetKind.SalesReturnDoc
+                        ? pos_app.Shared.Services.DocumentDelete.DeleteTargetKind.SaleReturn
                         : pos_app.Shared.Services.DocumentDelete.DeleteTargetKind.Sale, m.Id)
                 : null;
 

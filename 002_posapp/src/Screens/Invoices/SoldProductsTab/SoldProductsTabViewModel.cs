@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using pos_app.Screens.Invoices.Models;
 using pos_app.Shared.Base;
 using pos_app.Shared.Events;
-using pos_app.Shared.Filters;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Services;
 using pos_app.Shared.Services.DocumentDelete;
@@ -330,7 +329,7 @@ namespace pos_app.Screens.Invoices.SoldProductsTab
             SoldProducts = new ObservableCollection<SoldProductDisplayModel>(r.Rows);
             // Deleted rows are merged into the live rows, with DateTime as the merge key, only
             // when there are any; otherwise the grid shares the SoldProducts collection.
-            var withDeleted = r.DeletedRows.Count > 0
+            IReadOnlyList<SoldProductDisplayModel> withDeleted = r.DeletedRows.Count > 0
                 ? DeletedRows.Merge(r.Rows, r.DeletedRows, (SoldProductDisplayModel p) => p.DateTime)
                 : SoldProducts;
             IReadOnlyList<SoldProductDisplayModel> obsSource = withDeleted;
@@ -349,7 +348,7 @@ namespace pos_app.Screens.Invoices.SoldProductsTab
             TotalQuantity = r.Quantity;
 
             var items = new ObservableCollection<SummaryItem>(
-                r.Summary.Select(x => new SummaryItem { Label = x.Label, Amount = x.Amount, IsTotal = x.IsTotal }));
+                r.Summary.Select(x => new SummaryItem { Label = x.Label, Amount = x.Amount, IsTotal = x.IsNet }));
             // Flags the final summary entry so it can be shown differently from the rest.
             if (items.Count > 0) items[^1].IsLast = true;
             SummaryItems = items;
@@ -465,7 +464,7 @@ namespace pos_app.Screens.Invoices.SoldProductsTab
             row is SoldProductDisplayModel p && !p.IsDeleted
                 ? new DeleteTarget(
                     p.OperationType == "مرتجعات"
-                        ? DeleteTargetKind.Return
+                        ? DeleteTargetKind.SaleReturn
                         : DeleteTargetKind.Sale,
                     p.SaleId)
                 : null;

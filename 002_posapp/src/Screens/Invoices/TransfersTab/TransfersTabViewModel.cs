@@ -9,7 +9,6 @@
  */
 using System.Windows.Input;
 using pos_app.Shared.Services;
-using pos_app.Shared.Focus;
 using pos_app.Shared.Base;
 using pos_app.Shared.Components;
 using pos_app.Shared.Events;
@@ -37,7 +36,7 @@ public class TransfersTabViewModel : BaseInvoicesViewModel
     /// The weights add up to 1.00 (0.05+0.15+0.12+0.22+0.18+0.12+0.16), so each one reads as that
     /// column's share of the report width.
     /// </summary>
-    protected override (string Name, double Weight)[] ReportColumns => new[]
+    protected override (string Header, double Width)[] ReportColumns => new[]
     {
         ("#", 0.05), ("الرقم", 0.15), ("النوع", 0.12), ("الفرع", 0.22),
         ("التاريخ", 0.18), ("المنتجات", 0.12), ("المبلغ", 0.16),
