@@ -1049,7 +1049,7 @@ namespace pos_app.Screens.Customers
                 $"المبلغ: {debt:N2} د.ل\n" +
                 $"الرقم: {customerPhone}",
                 title: "تأكيد الإرسال",
-                okLabel: "إرسال");
+                confirmText: "إرسال");
             if (!confirm) return;
 
             try
@@ -1276,7 +1276,7 @@ namespace pos_app.Screens.Customers
                     exclusionLine +
                     "\n\nهل تريد المتابعة؟",
                     title: "تأكيد إرسال المحدَّدين",
-                    okLabel: "إرسال");
+                    confirmText: "إرسال");
                 if (!go) return;
 
                 // This scope lives until the method returns, which is after the whole send loop
@@ -1598,7 +1598,7 @@ namespace pos_app.Screens.Customers
                 "كل المحدَّدين للحذف لم تتحرّك حصيلتهم (بلا آجل أو دين أو سداد).\n" +
                 note + "\nهل أنت متأكد؟",
                 title: "تأكيد حذف الزبائن",
-                okLabel: "حذف");
+                confirmText: "حذف");
             if (!confirm) return;
 
             try
@@ -2083,9 +2083,9 @@ namespace pos_app.Screens.Customers
             {
                 var result = await DocumentDeleteFlow.RunAsync(
                     new DeleteTarget(DeleteTargetKind.CustomerEntry, movement.Id));
-                // A cancelled flow returns without reloading; any other outcome reloads the
-                // ledger.
-                if (result == DocumentDeleteFlow.Outcome.Cancelled)
+                // A flow that deleted nothing (declined or refused) returns without reloading; any
+                // other outcome reloads the ledger.
+                if (result == DeleteFlowOutcome.NotDeleted)
                     return;
 
                 if (customerId.HasValue && SelectedCustomer?.Id == customerId.Value)

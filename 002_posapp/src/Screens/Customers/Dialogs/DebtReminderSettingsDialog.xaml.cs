@@ -151,6 +151,57 @@ public partial class DebtReminderSettingsDialog : Window
         return errors;
     }
 
+    /// <summary>
+    /// Writes the controls back to where Load read them: the global schedule and message, or this
+    /// customer's entry. The schedule fields are checked only while auto-send is on (they are
+    /// hidden otherwise); a bad field keeps the dialog open with one line per field.
+    /// </summary>
+    private void Save_Click(object sender, RoutedEventArgs e)
+    {
+        bool auto = AutoEnabledCheck.IsChecked == true;
+        if (auto)
+        {
+            var errors = ValidateRequiredFields(includeTemplate: !_customerId.HasValue);
+            if (errors.Count > 0)
+            {
+                pos_app.Shared.Helpers.DialogHelper.ShowWarning("يرجى تصحيح الحقول التالية:\n" + string.Join("\n", errors));
+                return;
+            }
+        }
+
+        var settings = SettingsService.Load();
+        var wa = settings.WhatsApp;
+        int? everyDays = IsValidInRange(EveryDaysBox.Text, 1, 365, out var d) ? d : null;
+        int? hour = IsValidInRange(HourBox.Text, 1, 12, out var h) ? h : null;
+        int? minute = IsValidInRange(MinuteBox.Text, 0, 59, out var m) ? m : null;
+        string period = PeriodCodeFromArabic((PeriodCombo.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content as string);
+
+        if (_customerId.HasValue)
+        {
+            wa.DebtReminderPerCustomer[_customerId.Value] = new PerCustomerDebtReminderConfig
+            {
+                AutoEnabled = auto,
+                EveryDaysOverride = everyDays,
+                Hour12Override = hour,
+                MinuteOverride = minute,
+                PeriodOverride = PeriodCombo.SelectedIndex >= 0 ? period : null,
+            };
+        }
+        else
+        {
+            wa.DebtReminderAutoEnabled = auto;
+            if (everyDays.HasValue) wa.DebtReminderEveryDays = everyDays.Value;
+            if (hour.HasValue) wa.DebtReminderHour12 = hour.Value;
+            if (minute.HasValue) wa.DebtReminderMinute = minute.Value;
+            if (PeriodCombo.SelectedIndex >= 0) wa.DebtReminderPeriod = period;
+            if (!string.IsNullOrWhiteSpace(TemplateBox.Text)) wa.DebtReminderTemplate = TemplateBox.Text;
+        }
+
+        SettingsService.Save(settings);
+        DialogResult = true;
+        Close();
+    }
+
     private void Cancel_Click(object sender, RoutedEventArgs e)
     {
         DialogResult = false;

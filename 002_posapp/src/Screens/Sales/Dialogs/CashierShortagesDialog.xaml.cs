@@ -24,7 +24,6 @@ using pos_app.Screens.Sales.Dialogs;
 using pos_app.Shared.Base;
 using pos_app.Shared.Behaviors;
 using pos_app.Shared.Converters;
-using pos_app.Shared.Data;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Helpers.Printing;
 using pos_app.Shared.Services;

@@ -1099,7 +1099,7 @@ namespace pos_app.Screens.Sales.Dialogs
 
             var where = ShowCategoryTabs ? " في «" + tab.Name + "»" : string.Empty;
             SetNotice(
-                added ? ShortageNoticeKind.Added : ShortageNoticeKind.Existing,
+                added ? ShortageNoticeKind.Added : ShortageNoticeKind.Found,
                 added
                     ? $"أُدرج «{row.Item.Name}»{where} — رقم {row.Index}"
                     : $"«{row.Item.Name}» موجودٌ في القائمة{where} — رقم {row.Index}");
