@@ -148,10 +148,10 @@ namespace pos_app.Screens.Sales.Dialogs
                     // Projecting to int? makes FirstOrDefault return null, not 0, when no record
                     // for this customer has a vehicle.
                     lastVehicleId = ctx.OilChangeRecords
+                        .AsNoTracking()
                         .Where(r => r.CustomerId == _customerId && r.VehicleId != null)
                         .OrderByDescending(r => r.CreatedAt)
                         .Select(r => (int?)r.VehicleId.Value)
-                        .AsNoTracking()
                         .FirstOrDefault();
                 }
                 catch (Exception ex) when (IsMissingTable(ex)) { oilRecordCount = -1; }
