@@ -177,6 +177,7 @@ public partial class App
         LocalBackupService.Start();
         RecurringExpensePoster.Start();
         DPayRecoveryWorker.Instance.Start();
+        WhatsAppService.Instance.RescheduleDailyReport();
         _ = PhoneStocktakeHost.Instance.ResumeIfStocktakeRunningAsync();
 
         _stage = StartupStage.Login;
