@@ -211,7 +211,7 @@ namespace pos_app.Shared.Services
                         // variants, or null when the list is empty.
                         if (item.IsNewProduct)
                             item.PendingVariants = decision.VariantsToCreate.Count > 0
-                                ? decision.VariantsToCreate.Select(v => new ProductVariant { Barcode = v.Barcode, VariantName = v.Name }).ToList()
+                                ? decision.VariantsToCreate.Select(v => new ProductVariant { Barcode = v.Barcode, VariantName = v.VariantName }).ToList()
                                 : null;
                         // صنفٌ موجود: تُلحَق به المتغيّرات الجديدة
                         else if (item.ProductId is > 0 && decision.VariantsToCreate.Count > 0)

@@ -357,6 +357,10 @@ LEFT JOIN Products p ON p.Id = a.MasterId";
             return await query.OrderByDescending(s => s.SaleDate).ToListAsync();
         }
 
+        // Shared by every instance: the columns are checked once per process.
+        private static bool _packagingColumnsChecked;
+        private static readonly object _checkLock = new();
+
         // دالة لإضافة الأعمدة المفقودة إلى جدول SaleItems
         public async Task EnsureSaleItemPackagingColumnsAsync()
         {

@@ -285,7 +285,7 @@ namespace pos_app.Shared.Services
                     .Where(p => p.Id == productId)
                     .ExecuteUpdateAsync(s => s
                         .SetProperty(p => p.Quantity, p => p.Quantity + delta)
-                        .SetProperty(p => p.LastUpdatedAt, now));
+                        .SetProperty(p => p.UpdatedAt, now));
 
                 // Zero rows means the product disappeared after ResolveAsync; the first line of
                 // the group is reported, and the whole save rolls back.

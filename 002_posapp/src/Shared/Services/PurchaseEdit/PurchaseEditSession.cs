@@ -62,7 +62,7 @@ public sealed class PurchaseEditSession : IDocumentEditSession
             $"{Document.Title} {Document.Snapshot.Number}\n\n" + PurchaseEditPlanner.DescribeForConfirm(plan),
             Token: plan.ChangesSignature,
             Drawer: plan.Drawer,
-            DrawerSource: "Purchase");
+            DrawerDocType: pos_app.Shared.Services.Drawer.DrawerDocTypes.Purchase);
     });
 
     public Task<(bool Success, string Message)> SaveAsync(DocumentEditRequest request, string token) => InScope(async services =>
@@ -161,7 +161,7 @@ public sealed class PurchaseEditSession : IDocumentEditSession
                     PackagingId = packaging.Value.PackagingId,
                     PackagingName = packaging.Value.PackagingName,
                     PackagingUnits = packaging.Value.PackagingUnits,
-                    StockQuantity = product.Quantity,
+                    StockQuantity = (decimal)product.Quantity,
                     IsGrouped = product.IsGrouped,
                     IsFixedPrice = product.IsFixedPrice
                 };
@@ -171,7 +171,7 @@ public sealed class PurchaseEditSession : IDocumentEditSession
             // For both kept and added lines, only price and quantity come from the request, and
             // IsNewProduct is always cleared.
             row.UnitPrice = line.Price;
-            row.Quantity = line.Quantity;
+            row.Quantity = (decimal)line.Quantity;
             row.IsNewProduct = false;
             items.Add(row);
         }
@@ -232,7 +232,7 @@ public sealed class PurchaseEditSession : IDocumentEditSession
         {
             row.Barcode = product.Barcode;
             row.ProductName = product.Name;
-            row.StockQuantity = product.Quantity;
+            row.StockQuantity = (decimal)product.Quantity;
             row.IsGrouped = product.IsGrouped;
             row.IsFixedPrice = product.IsFixedPrice;
             row.SetCardSalePrice(product.SalePrice);
