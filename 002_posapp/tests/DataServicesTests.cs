@@ -176,4 +176,80 @@ public sealed class DataServicesTests : IDisposable
         Assert.False(lines.Single(l => l.SuggestedProductId != 7).IsConfirmed);
         Assert.Single(check.AiPurchaseDrafts.Where(d => d.SupplierId == supplierId));
     }
+    [Fact]
+    public async Task Customer_ledger_gives_opening_and_closing_balances_of_a_period_from_the_current_balance()
+    {
+        int customerId;
+        using (var db = NewContext())
+        {
+            var c = new Customer { Name = "زبون", Balance = 130m, CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
+            db.Customers.Add(c);
+            await db.SaveChangesAsync();
+            customerId = c.Id;
+            void Tx(string number, string type, decimal amount, DateTime when) => db.CustomerTransactions.Add(new CustomerTransaction
+            {
+                TransactionNumber = number, CustomerId = c.Id, TransactionType = type, Amount = amount,
+                TransactionDate = when, CreatedAt = when,
+            });
+            Tx("T-1", "دين قديم", 100m, new DateTime(2026, 2, 20));   // before the period
+            Tx("T-2", "بيع آجل", 80m, new DateTime(2026, 3, 1, 9, 0, 0));
+            Tx("T-3", "سداد نقدي", 30m, new DateTime(2026, 3, 31, 23, 0, 0)); // last day counts inside
+            Tx("T-4", "بيع آجل", 50m, new DateTime(2026, 4, 2));     // after the period
+            Tx("T-5", "ملاحظة", 999m, new DateTime(2026, 3, 5));      // no effect
+            Tx("T-6", "سداد", 70m, new DateTime(2026, 4, 3));
+            await db.SaveChangesAsync();
+        }
+
+        using var read = NewContext();
+        var customer = await read.Customers.SingleAsync(x => x.Id == customerId);
+        var moves = await read.CustomerTransactions.Where(t => t.CustomerId == customerId)
+            .Select(t => new { t.TransactionDate, t.TransactionType, t.Amount }).ToListAsync();
+        var ledger = moves.Select(m => new LedgerMove(m.TransactionDate, LedgerRules.CustomerEffect(m.TransactionType, m.Amount)));
+        var march = LedgerRules.PeriodBalances(customer.Balance, ledger, new DateTime(2026, 3, 1), new DateTime(2026, 3, 31));
+        // 130 now; April added 50 and took 70 → 150 at the end of March; March added 80 and took 30 → 100 before it.
+        Assert.Equal(new LedgerPeriodBalances(100m, 150m), march);
+    }
+
+    [Fact]
+    public async Task Purchase_numbers_continue_the_months_highest_and_skip_one_already_taken()
+    {
+        using (var db = NewContext())
+        {
+            var s = new Supplier { Name = "مورد", CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
+            var u = new User { Username = "buyer", Password = "x", CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
+            db.Suppliers.Add(s);
+            db.Users.Add(u);
+            await db.SaveChangesAsync();
+            foreach (var n in new[] { "P-202603-00001", "P-202603-00007", "P-202602-00042", "PR-202603-00009", "يدوي-5" })
+                db.Purchases.Add(new Purchase
+                {
+                    PurchaseNumber = n, SupplierId = s.Id, PurchaseDate = new DateTime(2026, 3, 1),
+                    CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now, UserId = u.Id,
+                });
+            await db.SaveChangesAsync();
+        }
+
+        using var read = NewContext();
+        var prefix = DocumentNumberRule.MonthPrefix(DocumentNumberRule.PurchaseKind, new DateTime(2026, 3, 18));
+        var numbers = await read.Purchases.Select(p => p.PurchaseNumber).ToListAsync();
+        var highest = DocumentNumberRule.HighestSequence(prefix, numbers);
+        Assert.Equal(7, highest);
+        // 00008 is held by another machine's unsaved draft: the next free one is 00009.
+        var next = DocumentNumberRule.NextFree(prefix, highest, n => n == "P-202603-00008" || numbers.Contains(n));
+        Assert.Equal("P-202603-00009", next);
+        Assert.True(DocumentNumberRule.IsSystemNumber(next, DocumentNumberRule.PurchaseKind));
+        Assert.False(DocumentNumberRule.IsSystemNumber("PR-202603-00009", DocumentNumberRule.PurchaseKind));
+    }
+
+    [Fact]
+    public async Task A_locked_database_is_a_transient_failure_and_a_missing_table_is_not()
+    {
+        using var db = NewContext();
+        var missing = await Assert.ThrowsAnyAsync<Exception>(() => db.Database.ExecuteSqlRawAsync("SELECT * FROM NoSuchTable"));
+        Assert.False(TransientSqlFailure.IsTransient(missing));
+        Assert.True(TransientSqlFailure.IsTransient(new Exception("outer", new Microsoft.Data.Sqlite.SqliteException("database is locked", 5))));
+        Assert.True(ReadRetryPolicy.AllowsRetry(0, TimeSpan.Zero));
+        Assert.False(ReadRetryPolicy.AllowsRetry(ReadRetryPolicy.MaxRetries, TimeSpan.Zero));
+        Assert.True(ReadRetryPolicy.DelayBefore(2) > ReadRetryPolicy.DelayBefore(1));
+    }
 }
