@@ -252,4 +252,30 @@ public sealed class DataServicesTests : IDisposable
         Assert.False(ReadRetryPolicy.AllowsRetry(ReadRetryPolicy.MaxRetries, TimeSpan.Zero));
         Assert.True(ReadRetryPolicy.DelayBefore(2) > ReadRetryPolicy.DelayBefore(1));
     }
+    [Fact]
+    public async Task Damage_numbers_follow_the_months_last_and_never_reuse_a_deleted_one()
+    {
+        var prefix = $"DG-{DateTime.Now:yyyyMM}-";
+        using (var db = NewContext())
+        {
+            db.DamagedGoods.Add(new DamagedGoods { DamageNumber = prefix + "00003", DamageDate = DateTime.Now, CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now });
+            db.DamagedGoods.Add(new DamagedGoods { DamageNumber = "DG-199001-00090", DamageDate = DateTime.Now, CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now });
+            await db.SaveChangesAsync();
+        }
+        using (var db = NewContext())
+            Assert.Equal(prefix + "00004", await new DamagedGoodsService(db).GenerateDamageNumberAsync());
+
+        using (var db = NewContext())
+        {
+            // 00005 was deleted for good: it stays in the archive and is not handed out again.
+            db.DeletedDocuments.Add(new DeletedDocument
+            {
+                DocumentType = "Damage", DocumentId = 5, DocumentNumber = prefix + "00005", DocumentDate = DateTime.Now,
+                SnapshotJson = "{}", DeletionKey = "k-5", DeletedAt = DateTime.Now,
+            });
+            await db.SaveChangesAsync();
+        }
+        using (var db = NewContext())
+            Assert.Equal(prefix + "00006", await new DamagedGoodsService(db).GenerateDamageNumberAsync());
+    }
 }
