@@ -46,7 +46,7 @@ internal static class LegacyLicenceCheck
             // With no settings row, FirstOrDefault yields null, which IsBindingValid rejects.
             var bindingValid = !checkBinding || IsBindingValid((from s in db.CompanySettings.AsNoTracking() select s.MachineBindingHash).FirstOrDefault());
             var hasOldSales = (from s in db.Sales.AsNoTracking() where s.CreatedAt < LegacyCutoff select s).Any();
-            LastVerdict = bindingValid && hasOldSales ? LegacyVerdict.Clear : LegacyVerdict.Denied;
+            LastVerdict = bindingValid && hasOldSales ? LegacyVerdict.Proven : LegacyVerdict.Denied;
             if (LastVerdict == LegacyVerdict.Denied) StartupLog.Write("LegacyLicence", $"ترخيصٌ قديم بلا دليل: ربط قياسي={bindingValid}، مبيعات قديمة={hasOldSales}");
         }
         catch (Exception ex)
