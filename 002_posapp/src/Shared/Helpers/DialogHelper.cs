@@ -335,10 +335,10 @@ namespace pos_app.Shared.Helpers
         /// <summary>
         /// تأكيد فعل مُخرّب.
         /// </summary>
-        public static bool ConfirmDestructive(string message, string title, string confirmText = "حذف") =>
+        public static bool ConfirmDestructive(string message, string title, string confirmText = "حذف", string okLabel = null) =>
             Silenced("confirm", message)
                 ? SelfTestConfirmDestructiveAnswer
-                : Ask(title, message, confirmText, cancelText: null, alternativeText: null, danger: true)
+                : Ask(title, message, okLabel ?? confirmText, cancelText: null, alternativeText: null, danger: true)
                     == ConfirmChoice.Confirm;
 
         /// <summary>

@@ -60,13 +60,13 @@ namespace pos_app.Shared.Helpers
 
         public FieldScanGateHost(
             FrameworkElement screen,
-            Func<TextBox> searchBox,
-            Func<bool> suspended,
-            Action<string, bool> scan)
+            Func<TextBox> resolve,
+            Func<bool> dialogScansCodes,
+            Action<string, bool> onScan)
         {
-            _searchBox = searchBox;
-            _suspended = suspended;
-            _scan = scan;
+            _searchBox = resolve;
+            _suspended = dialogScansCodes;
+            _scan = onScan;
 
             // The 70 ms interval is longer than the 50 ms gap, so when the timer fires, no later
             // character could still continue the payload.

@@ -139,7 +139,7 @@ public static class AuditColumnFilters
         // With no rows there are no options at all, and the counter column gets no spec.
         if (counter.Count > 0)
             specs[Counter] = new ColumnFilterSpec(Counter, "عدّه", counter,
-                groupLabels: new Dictionary<int, string>
+                GroupCaptions: new Dictionary<int, string>
                 {
                     [0] = "المصدر",
                     [1] = "الموظف",
