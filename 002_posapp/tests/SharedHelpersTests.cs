@@ -1,4 +1,5 @@
 using ClosedXML.Excel;
+using pos_app.Shared.Helpers;
 using pos_app.Shared.Helpers.ProductImport;
 using Xunit;
 
@@ -110,5 +111,25 @@ public sealed class SharedHelpersTests
         var totals = read.Rows[2];
         Assert.Contains(totals.Errors, e => e.Contains("سطر المجموع"));
         Assert.Contains(totals.Errors, e => e.Contains("سطر مجموعٍ لا صنف"));
+    }
+
+    /// <summary>
+    /// The scan gate of the input fields (J16): a scanner's burst ending in Enter is a scan handed
+    /// on with its Enter; a person's slower typing goes back into the field as typed.
+    /// </summary>
+    [Fact]
+    public void Scan_gate_tells_a_scanner_burst_from_typing()
+    {
+        var gate = new FieldScanGate();
+        foreach (var (ch, i) in "6281007".Select((c, i) => (c, i)))
+            Assert.Equal(FieldScanGate.Kind.Hold, gate.OnChar(ch.ToString(), 1000 + i * 8).Kind);
+        var scan = gate.OnEnter();
+        Assert.Equal((FieldScanGate.Kind.Scan, "6281007", true), (scan.Kind, scan.Text, scan.Submit));
+
+        Assert.Equal(FieldScanGate.Kind.Hold, gate.OnChar("ش", 5000).Kind);
+        var typed = gate.OnChar("ا", 5180);
+        Assert.Equal((FieldScanGate.Kind.Release, "ش", true), (typed.Kind, typed.Text, typed.HoldsCurrent));
+        var rest = gate.Flush();
+        Assert.Equal((FieldScanGate.Kind.Release, "ا"), (rest.Kind, rest.Text));
     }
 }
