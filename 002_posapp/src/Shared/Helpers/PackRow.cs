@@ -4,6 +4,6 @@ namespace pos_app.Shared.Helpers;
 public sealed record PackRow(
     int Id, int Units, decimal SalePrice,
     string? Barcode, bool IsDefault, bool ShowInSales, bool ShowInPurchases,
-    decimal? LockedMargin,
+    decimal? LockedMargin = null,
     bool PriceLocked = false,
     bool IsDefaultPurchases = false);

@@ -195,6 +195,9 @@ public static class PhoneCountedListRules
         IReadOnlyList<string> Full, int? ProductId)
     {
         public bool IsEmpty => Raw.Length == 0;
+
+        /// <summary>Whether the row matches this search (<see cref="PhoneCountedListRules.Matches"/>).</summary>
+        public bool Matches(CountedListRow row) => PhoneCountedListRules.Matches(row, this);
     }
 
     /// <summary>

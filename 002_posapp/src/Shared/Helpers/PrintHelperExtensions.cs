@@ -246,7 +246,7 @@ public static class PrintHelperExtensions
     public static void PreviewReport(Func<List<Grid>> pageFactory, string docName, string whatsappCaption)
         => PreviewReport(ReportSource.Whole(pageFactory), docName, whatsappCaption);
 
-    public static void PreviewReport(ReportSource source, string docName, string whatsappCaption)
+    public static void PreviewReport(this ReportSource source, string docName, string whatsappCaption)
     {
         // A large source must be confirmed with its approximate page count. If the user declines,
         // the method returns without opening the preview.
@@ -258,7 +258,7 @@ public static class PrintHelperExtensions
         new Dialogs.ReportPreviewDialog(source, docName, whatsappCaption) { Owner = System.Windows.Application.Current?.MainWindow }.ShowDialog();
     }
     
-    public static void PreviewReport(IReportColumnsChoice columns)
+    public static void PreviewReport(this IReportColumnsChoice columns)
     {
         // The columns choice is built once here to check the report size. That same result is
         // passed to the dialog, so it is not built a second time.
