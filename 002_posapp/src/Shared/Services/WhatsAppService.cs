@@ -102,7 +102,9 @@ namespace pos_app.Shared.Services
         private static async Task<Reply> CallAsync(BridgeEndpoint ep, HttpMethod method, string path,
             object? payload, TimeSpan timeout)
         {
-            if (ep.ApiKey == null) return new Reply(false, "INVALID_API_KEY", null, null);
+            // No key: a cashier was never given one; on this machine the bridge is not installed.
+            if (ep.ApiKey == null)
+                return new Reply(false, ep.Remote ? "INVALID_API_KEY" : WhatsAppSendRules.ServiceDown, null, null);
             using var cts = new CancellationTokenSource(timeout);
             try
             {
@@ -115,7 +117,7 @@ namespace pos_app.Shared.Services
                     return new Reply(false, "INVALID_API_KEY", res.StatusCode, body);
                 string? error = ErrorWord(body);
                 if (!res.IsSuccessStatusCode)
-                    return new Reply(false, error ?? $"HTTP_{(int)res.StatusCode}", res.StatusCode, body);
+                    return new Reply(false, error ?? $"HTTP {(int)res.StatusCode}", res.StatusCode, body);
                 return new Reply(error == null, error, res.StatusCode, body);
             }
             catch (OperationCanceledException) { return new Reply(false, WhatsAppSendRules.Timeout, null, null); }
