@@ -29,8 +29,8 @@ namespace pos_app.Setup
         internal static Func<bool>? NetworkServerForTest;
         internal static Func<string>? ConnectionForTest;
 
-        internal static string LocalFile => Path.Combine(AppPaths.DataDirectory, "pos.db");
-        internal static string SealFile => Path.Combine(AppPaths.DataDirectory, "network-move-offer.done");
+        internal static string LocalFile => Path.Combine(AppPaths.DataFolder, "pos.db");
+        internal static string SealFile => Path.Combine(AppPaths.DataFolder, "network-move-offer.done");
 
         /// <summary>
         /// قرار خالص. <paramref name="shopHasData"/> هو <c>null</c> حين تعذّرت قراءة

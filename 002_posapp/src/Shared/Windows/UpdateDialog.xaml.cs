@@ -213,7 +213,7 @@ namespace pos_app.Shared.Windows
                     result = await svc.ApplyAsync(m, progress, true, _cts.Token);
                 }
 
-                if (result == UpdateApplyResult.Started)
+                if (result == UpdateApplyResult.Launched)
                 {
                     ProgressText.Text = "جاري التثبيت… سيفتح النظام من جديد تلقائيا، يرجى الانتظار.";
                     // The short delay lets the user read the installing message before the
