@@ -1,0 +1,100 @@
+/*
+ * The start of the program, where it runs without WPF: the login gate App consults before it opens
+ * the main window, and the container App builds (AppServices) resolving every data service against
+ * a new SQLite database made the way the start makes it. AppServices and the upgrade service are
+ * reached by name because they join the build only once the services they name compile; until
+ * then the container test fails saying so.
+ */
+using System.Reflection;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using pos_app.Data;
+using pos_app.Shared.Services;
+using Xunit;
+
+namespace pos_app.Tests;
+
+public sealed class StartupTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "pos-start-" + Guid.NewGuid().ToString("N"));
+    private string Cs => "Data Source=" + Path.Combine(_dir, "pos.db") + ";Pooling=False";
+
+    public StartupTests() => Directory.CreateDirectory(_dir);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch { }
+    }
+
+    private static Type ProgramType(string name) =>
+        typeof(AppDbContext).Assembly.GetType(name)
+        ?? throw new Xunit.Sdk.XunitException(name + " is not in the build yet");
+
+    [Fact]
+    public void LoginGateAsksForTheFirstPasswordAndOtherwiseForLogin()
+    {
+        static Task<bool> Yes() => Task.FromResult(true);
+        static Task<bool> No() => Task.FromResult(false);
+
+        Assert.Equal(LoginStartup.NoPasswordsYet, LoginRequirementGate.Decide(LoginRequirementGate.Read(Yes, No, No)));
+        Assert.Equal(LoginStartup.ShowLogin, LoginRequirementGate.Decide(LoginRequirementGate.Read(Yes, No, Yes)));
+        Assert.Equal(LoginStartup.NoLogin, LoginRequirementGate.Decide(LoginRequirementGate.Read(No, No, No)));
+    }
+
+    [Fact]
+    public void LoginGateThatCannotReadTheUsersDoesNotOpenWithoutLogin()
+    {
+        var never = new TaskCompletionSource<bool>();
+        var requirement = LoginRequirementGate.Read(() => never.Task, () => Task.FromResult(true),
+            () => Task.FromResult(true), timeoutMs: 200);
+        Assert.Equal(LoginStartup.Unreadable, LoginRequirementGate.Decide(requirement));
+
+        var failing = LoginRequirementGate.Read(() => throw new InvalidOperationException("database gone"),
+            () => Task.FromResult(true), () => Task.FromResult(true), timeoutMs: 2000);
+        Assert.Equal(LoginStartup.Unreadable, LoginRequirementGate.Decide(failing));
+    }
+
+    [Fact]
+    public void ContainerResolvesEveryDataServiceOnANewDatabase()
+    {
+        var upType = ProgramType("pos_app.Data.Upgrade.DatabaseUpgradeService");
+        var up = Activator.CreateInstance(upType, Cs, false)!;
+        upType.GetMethod("UpgradeDatabase")!.Invoke(up, null);
+
+        var register = ProgramType("pos_app.AppServices").GetMethod("Register", BindingFlags.Public | BindingFlags.Static)!;
+        var services = (IServiceCollection)register.Invoke(null, new object[] { new ServiceCollection(), Cs, false })!;
+        using var root = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = false });
+
+        // The view models load WPF types, so only the data layer is resolved here.
+        var dataServices = services
+            .Where(d => d.ServiceType.Namespace?.StartsWith("pos_app.Shared.Services") == true)
+            .Select(d => d.ServiceType)
+            .Distinct()
+            .ToList();
+        Assert.Contains(dataServices, t => t.Name == "IProductService");
+        Assert.Contains(dataServices, t => t.Name == "IUserService");
+
+        AppDbContext first;
+        using (var scope = root.CreateScope())
+        {
+            var failed = new List<string>();
+            foreach (var type in dataServices)
+            {
+                try { Assert.NotNull(scope.ServiceProvider.GetRequiredService(type)); }
+                catch (Exception ex) { failed.Add(type.Name + ": " + ex.GetBaseException().Message); }
+            }
+            Assert.True(failed.Count == 0, string.Join("\n", failed));
+
+            // One context per scope: the services a scope hands out work on the same context.
+            first = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            Assert.Same(first, scope.ServiceProvider.GetRequiredService<AppDbContext>());
+            Assert.True(first.Database.CanConnect());
+            first.Users.Take(1).ToList();
+        }
+        using (var scope = root.CreateScope())
+            Assert.NotSame(first, scope.ServiceProvider.GetRequiredService<AppDbContext>());
+
+        using var fromFactory = root.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();
+        fromFactory.Users.Take(1).ToList();
+    }
+}
