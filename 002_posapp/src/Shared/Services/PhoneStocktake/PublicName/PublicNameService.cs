@@ -197,7 +197,7 @@ public sealed class CloudIdentity
     {
         try
         {
-            var hw = Licensing.HardwareFingerprintService.GetFingerprint();
+            var hw = HardwareFingerprint.GetHardwareInfo();
             return (hw.CpuId, hw.MotherboardId, hw.DiskId);
         }
         catch
