@@ -9,7 +9,7 @@ using System.Runtime.CompilerServices;
 
 namespace pos_app.Models
 {
-    public class ReturnItem : INotifyPropertyChanged
+    public class ReturnItem : INotifyPropertyChanged, pos_app.Shared.Helpers.ICartLine
     {
         public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -106,6 +106,15 @@ namespace pos_app.Models
         [NotMapped]
         public double ReturnedUnits => Quantity * (PackagingUnits <= 0 ? 1 : PackagingUnits);
 
+        /// <summary>Pieces on this line, summed over a product's other lines by CartLineRule.</summary>
+        [NotMapped]
+        public double BaseUnits => ReturnedUnits;
+
+        /// <summary>Pieces of the same product on the document's other lines (CartLineRule.RefreshShares).</summary>
+        private double _unitsOnOtherLines;
+        [NotMapped]
+        public double UnitsOnOtherLines { get => _unitsOnOtherLines; set => Set(ref _unitsOnOtherLines, value); }
+
         /// <summary>
         /// Moves the line to the next packaging of AvailablePackagings (wrapping to the first) and
         /// takes that packaging's name, units and price.
@@ -123,6 +132,14 @@ namespace pos_app.Models
             PackagingName = p.Name;
             PackagingUnits = p.UnitsCount <= 0 ? 1 : p.UnitsCount;
             Price = p.SalePrice;
+        }
+
+        /// <summary>Takes the packagings read for the product and points the index at the line's own packaging.</summary>
+        public void AttachPackagings(List<ProductPackaging> packagings)
+        {
+            AvailablePackagings = packagings;
+            int i = AvailablePackagings.FindIndex(p => (PackagingId.HasValue && p.Id == PackagingId) || p.UnitsCount == PackagingUnits);
+            CurrentPackagingIndex = Math.Max(0, i);
         }
 
         /// <summary>Puts the line back on single pieces at the given piece price.</summary>

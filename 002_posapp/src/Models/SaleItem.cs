@@ -10,7 +10,7 @@ using System.Runtime.CompilerServices;
 
 namespace pos_app.Models
 {
-    public class SaleItem : INotifyPropertyChanged
+    public class SaleItem : INotifyPropertyChanged, pos_app.Shared.Helpers.ICartLine
     {
         public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -97,6 +97,15 @@ namespace pos_app.Models
         /// <summary>Pieces the line moves: quantity times the units of its packaging.</summary>
         [NotMapped]
         public double SoldUnits => Quantity * (PackagingUnits <= 0 ? 1 : PackagingUnits);
+
+        /// <summary>Pieces on this line, summed over a product's other lines by CartLineRule.</summary>
+        [NotMapped]
+        public double BaseUnits => SoldUnits;
+
+        /// <summary>Pieces of the same product on the document's other lines (CartLineRule.RefreshShares).</summary>
+        private double _unitsOnOtherLines;
+        [NotMapped]
+        public double UnitsOnOtherLines { get => _unitsOnOtherLines; set => Set(ref _unitsOnOtherLines, value); }
 
         /// <summary>
         /// Moves the line to the next packaging of AvailablePackagings (wrapping to the first) and

@@ -275,7 +275,7 @@ namespace pos_app.Screens.Invoices.PurchasesTab
                 // returns only for an admin with no employee chosen.
                 Changes.SetSources(marksTask.Result, deletedTask.Result,
                     _allInvoices.Select(i => i.ChangeNumber).ToHashSet(),
-                    showEmployee: filterUserId == null);
+                    filterUserId == null);
 
                 if (token.IsCancellationRequested) return;
 

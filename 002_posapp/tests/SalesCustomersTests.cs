@@ -1,0 +1,105 @@
+/*
+ * Sales, returns, invoices and customers: the rules under these jobs that run without WPF — the
+ * discount cap's goods profit, the typed-quantity router of the search box, the open invoice's
+ * total and tab title, the invoices screen's day rollover and the oil-change send notice.
+ */
+using System.Collections.ObjectModel;
+using pos_app.Models;
+using pos_app.Screens.Invoices;
+using pos_app.Screens.Sales;
+using pos_app.Screens.Sales.Dialogs;
+using pos_app.Shared.Helpers;
+using Xunit;
+
+namespace pos_app.Tests;
+
+public sealed class SalesCustomersTests
+{
+    private static SaleItem Line(double qty, decimal price, decimal piecePurchase, int units = 1, long? cardId = null) =>
+        new() { Quantity = qty, Price = price, PurchasePrice = piecePurchase, PackagingUnits = units, CardId = cardId };
+
+    // Job 2: the discount is capped at the profit of the goods on the invoice.
+    [Fact]
+    public void GoodsProfitCountsPiecesPerPackAndLeavesOutCardLines()
+    {
+        var items = new[]
+        {
+            Line(2, 60m, 4m, units: 12),        // 2 boxes of 12: 120 - 4*24 = 24
+            Line(3, 5m, 3m),                    // 3 pieces: 15 - 9 = 6
+            Line(1, 1000m, 990m, cardId: 7),    // a prepaid card: not goods
+        };
+
+        Assert.Equal(96m, SaleLineMath.LineCost(4m, 2, 12));
+        Assert.Equal(30m, SaleLineMath.GoodsProfit(items));
+    }
+
+    // Job 1: a lone digit typed into an empty search box becomes a quantity edit, a second digit
+    // goes back to the search text, and a closed gate leaves the key alone.
+    [Fact]
+    public void TypedDigitOpensTheQuantityEditorOrFallsBackToSearch()
+    {
+        var router = new QuantityKeyRouter();
+
+        var first = router.OnDigit('3', gateOpen: true);
+        Assert.Equal(QuantityKeyRouter.ActionKind.SwallowAndArmTimer, first.Kind);
+        var verdict = router.OnTimerElapsed();
+        Assert.Equal(new QuantityKeyRouter.RouterAction(QuantityKeyRouter.ActionKind.OpenEditor, "3"), verdict);
+
+        router.OnDigit('1', gateOpen: true);
+        var flushed = router.OnDigit('2', gateOpen: false);
+        Assert.Equal(new QuantityKeyRouter.RouterAction(QuantityKeyRouter.ActionKind.FlushToSearch, "12"), flushed);
+        Assert.False(router.IsPending);
+
+        Assert.Equal(QuantityKeyRouter.ActionKind.None, router.OnDigit('5', gateOpen: false).Kind);
+        Assert.Equal(QuantityKeyRouter.ActionKind.None, router.OnEnter().Kind);
+    }
+
+    // Job 1: the open invoice follows its lines (added, then re-priced) and its tab is numbered
+    // by its place in the queue until a customer is linked.
+    [Fact]
+    public void OpenInvoiceTotalFollowsItsLinesAndTitleFollowsSlotAndCustomer()
+    {
+        var queue = InvoiceViewModel.WithSlotNumbering(new ObservableCollection<InvoiceViewModel>
+        {
+            new(1057), new(1058),
+        });
+        var invoice = queue[1];
+        Assert.Equal("فاتورة 2", invoice.DisplayTitle);
+
+        var line = Line(2, 5m, 3m);
+        invoice.Items.Add(line);
+        invoice.Items.Add(Line(1, 7.5m, 5m));
+        Assert.Equal(17.5m, invoice.Total);
+        line.Quantity = 4;
+        Assert.Equal(27.5m, invoice.Total);
+
+        queue.RemoveAt(0);
+        Assert.Equal("فاتورة 1", invoice.DisplayTitle);
+        invoice.CustomerId = 42;
+        Assert.Equal("زبون 42", invoice.DisplayTitle);
+    }
+
+    // Job 8: a filter left on yesterday's single day moves to today; a range is kept.
+    [Fact]
+    public void InvoicesDateFilterRollsOverOnlyFromYesterdaysSingleDay()
+    {
+        var today = new DateTime(2026, 3, 10, 0, 5, 0);
+        var yesterday = new DateTime(2026, 3, 9);
+
+        Assert.True(InvoicesDayRollover.ShouldRollToToday(yesterday, yesterday.AddHours(23), today));
+        Assert.False(InvoicesDayRollover.ShouldRollToToday(yesterday.AddDays(-1), yesterday, today));
+        Assert.False(InvoicesDayRollover.ShouldRollToToday(today.Date, today.Date, today));
+        Assert.False(InvoicesDayRollover.ShouldRollToToday(null, yesterday, today));
+    }
+
+    // Job 5: the notice after saving an oil change tells whether the WhatsApp message went out.
+    [Fact]
+    public void OilChangeNoticeSaysWhetherTheMessageWentOut()
+    {
+        Assert.Equal("info", OilChangeSendOutcome.AfterSave(true, null, "").Badge);
+
+        var failed = OilChangeSendOutcome.AfterSave(false, "no session", "الجهاز غير متصل");
+        Assert.Equal("warn", failed.Badge);
+        Assert.Contains("الجهاز غير متصل", failed.Message);
+    }
+}
