@@ -1,11 +1,13 @@
 /*
  * Sales, returns, invoices and customers: the rules under these jobs that run without WPF — the
  * discount cap's goods profit, the typed-quantity router of the search box, the open invoice's
- * total and tab title, the invoices screen's day rollover and the oil-change send notice.
+ * total and tab title, the return invoice and its lines, the invoices screen's day rollover and
+ * the oil-change send notice.
  */
 using System.Collections.ObjectModel;
 using pos_app.Models;
 using pos_app.Screens.Invoices;
+using pos_app.Screens.Returns;
 using pos_app.Screens.Sales;
 using pos_app.Screens.Sales.Dialogs;
 using pos_app.Shared.Helpers;
@@ -101,5 +103,23 @@ public sealed class SalesCustomersTests
         var failed = OilChangeSendOutcome.AfterSave(false, "no session", "الجهاز غير متصل");
         Assert.Equal("warn", failed.Badge);
         Assert.Contains("الجهاز غير متصل", failed.Message);
+    }
+
+    // Job 7: a return invoice totals its lines; a line gives back its total less the cost of the
+    // pieces returned, and reports those pieces as its share for the cart rule.
+    [Fact]
+    public void ReturnInvoiceTotalsLinesAndEachLineCountsItsPieces()
+    {
+        var invoice = new ReturnInvoiceViewModel(9);
+        var box = new ReturnItem { ProductBarcode = "629", Quantity = 1, Price = 60m, PurchasePrice = 4m, PackagingUnits = 12 };
+        invoice.Items.Add(box);
+        invoice.Items.Add(new ReturnItem { ProductBarcode = "629", Quantity = 2, Price = 5m, PurchasePrice = 4m });
+
+        Assert.Equal(70m, invoice.Total);
+        Assert.Equal(12m, box.Loss);
+        Assert.Equal(12, ((ICartLine)box).BaseUnits);
+        box.Quantity = 2;
+        Assert.Equal(130m, invoice.Total);
+        Assert.Equal("مرتجع 9", invoice.DisplayTitle);
     }
 }
