@@ -106,7 +106,7 @@ public class SqliteToSqlServerMigrationService
             Mode = readOnly ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWrite,
         }.ToString());
         connection.Open();
-        if (!DatabaseEncryption.IsEncrypted(path)) DatabaseEncryption.Apply(connection);
+        if (!PosDeviceKey.IsPlaintext(path)) PosDeviceKey.ApplyKey(connection);
         return connection;
     }
 
@@ -223,7 +223,9 @@ public class SqliteToSqlServerMigrationService
                 export.CommandTimeout = CommandTimeoutSeconds;
                 export.ExecuteNonQuery();
             }
-            DatabaseEncryption.MarkNormal(_workPath);
+            // The copy keeps the source's encryption; a plaintext copy takes this device's key,
+            // since the upgrade below opens the copy with that key.
+            CloudBackupService.UnifyEncryption(_workPath);
 
             using var probe = OpenSource(_workPath);
             using var cmd = probe.CreateCommand();

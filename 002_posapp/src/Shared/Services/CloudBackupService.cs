@@ -1548,7 +1548,7 @@ namespace pos_app.Shared.Services
 
         /// <summary>When encryption is enabled and the source is still plaintext, encrypt it with this
         /// machine's key before its content is used.</summary>
-        private static void UnifyEncryption(string sourceDb)
+        internal static void UnifyEncryption(string sourceDb)
         {
             // Does nothing when encryption is disabled or the source is already encrypted.
             var key = PosDeviceKey.HasKey ? PosDeviceKey.KeyHex : null;

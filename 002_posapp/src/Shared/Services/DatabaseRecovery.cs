@@ -76,7 +76,7 @@ namespace pos_app.Shared.Services
 
                 // Null means the header could not be read, and that is not treated as damage, so
                 // the check gives up and start up goes on.
-                var plainHeader = DatabaseCipher.HasPlainHeader(dbPath);
+                var plainHeader = PosDeviceKey.TryIsPlaintext(dbPath);
                 if (plainHeader == null)
                 {
                     Log("تعذّرت قراءة رأس القاعدة، والإقلاع يتابع");
@@ -86,7 +86,7 @@ namespace pos_app.Shared.Services
                 // A non-plain header means an encrypted file. Without a usable key any open would
                 // fail for the wrong reason, so it is reported as NoKey before a connection
                 // exists, instead of being mistaken for corruption.
-                if (!plainHeader.Value && (!DatabaseCipher.KeyConfigured || DatabaseCipher.KeyUnreadable))
+                if (!plainHeader.Value && (!PosDeviceKey.HasKey || PosDeviceKey.EnvelopeUnreadable))
                     return Trouble.NoKey;
 
                 // Pooling is off so that disposing the probe connection closes the file instead of
@@ -95,7 +95,7 @@ namespace pos_app.Shared.Services
                 connection.Open();
                 // The key is applied only after Open and before any query, and only for an
                 // encrypted file; a plain file is read as it is.
-                if (!plainHeader.Value) DatabaseCipher.ApplyKeyChecked(connection);
+                if (!plainHeader.Value) PosDeviceKey.ApplyKey(connection);
 
                 using var command = connection.CreateCommand();
                 // Opening a connection does not yet read the file in SQLite. This query reads the

@@ -57,7 +57,7 @@ namespace pos_app.Shared.Services
             connection.Open();
             // The key is applied right after Open and before the first query, in the same order as
             // the probe in DatabaseRecovery.Classify.
-            DatabaseCipher.ApplyKeyChecked(connection);
+            PosDeviceKey.ApplyKey(connection);
 
             // A missing Products table gives null, which becomes an empty string, so no repair is
             // attempted.

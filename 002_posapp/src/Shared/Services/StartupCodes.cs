@@ -176,7 +176,7 @@ public static class StartupCodes
             var path = CloudBackupService.DbPath;
             // A missing file is treated the same as one without a plain SQLite header, so both
             // lead to WrongKey.
-            return !File.Exists(path) || !SqliteHeader.LooksLikePlainSqlite(path);
+            return !File.Exists(path) || !PosDeviceKey.IsPlaintext(path);
         }
         catch { return false; }
     }
