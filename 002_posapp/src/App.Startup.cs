@@ -155,6 +155,7 @@ public partial class App
         {
             // The key of this PC's SQLite file is settled before its first connection.
             PosDeviceKey.PrepareDeviceKey(new SqliteConnectionStringBuilder(connectionString).DataSource);
+            PosDeviceKey.EncryptExistingDatabase(new SqliteConnectionStringBuilder(connectionString).DataSource);
             PosDeviceKey.StartBackupRekeyInBackground();
         }
         ServiceProvider = AppServices.Register(new ServiceCollection(), connectionString, isSqlServer).BuildServiceProvider();
