@@ -3,6 +3,7 @@
  * counters of a barcode sync.
  */
 using System;
+using System.Linq;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -41,6 +42,18 @@ public static partial class PriceRoundingStore
         catch (Exception)
         {
         }
+    }
+
+    /// <summary>
+    /// Puts the step on the shop's settings row (the first one); with no row yet there is nothing
+    /// to write to, and the step comes from the local settings until one exists.
+    /// </summary>
+    static void Write(AppDbContext db, decimal step)
+    {
+        var row = db.CompanySettings.OrderBy(c => c.Id).FirstOrDefault();
+        if (row == null || row.PriceRoundingValue == step) return;
+        row.PriceRoundingValue = step;
+        db.SaveChanges();
     }
 }
 

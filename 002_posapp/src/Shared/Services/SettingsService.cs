@@ -298,6 +298,25 @@ public partial class SettingsService
         WriteTempThenReplace(json);
     }
 
+    /// <summary>
+    /// Writes the text to a temporary file beside the settings file, flushes it to disk, then puts
+    /// it in place of the settings file in one rename, so a crash leaves either the old file or the
+    /// new one, never half of one.
+    /// </summary>
+    private static void WriteTempThenReplace(string json)
+    {
+        var target = SettingsFilePath;
+        var temp = target + ".tmp";
+        using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
+        using (var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(false)))
+        {
+            writer.Write(json);
+            writer.Flush();
+            stream.Flush(flushToDisk: true);
+        }
+        File.Move(temp, target, overwrite: true);
+    }
+
     public static void Save(AppSettings settings)
     {
         try
