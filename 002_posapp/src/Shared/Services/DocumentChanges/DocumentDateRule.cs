@@ -3,6 +3,7 @@
  * PurchaseDateRule.
  */
 using System;
+using pos_app.Shared.Helpers;
 
 namespace pos_app.Shared.Services.DocumentChanges;
 
