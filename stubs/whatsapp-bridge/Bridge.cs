@@ -1,6 +1,7 @@
 // STAND-IN for the WhatsApp bridge: the HTTP side (see Program.cs for what it is and is not).
 using System.Net;
 using System.Security.Cryptography;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
@@ -23,6 +24,9 @@ public sealed class Bridge : IAsyncDisposable
     private string? _lastDisconnect;
     private int _restarts;
     private int _seq;
+
+    /// <summary>Fires when the host is told to stop (Ctrl+C, SIGTERM).</summary>
+    public CancellationToken Stopping => _app.Lifetime.ApplicationStopping;
 
     public int Port { get; private set; }
     public string Dir { get; }
@@ -234,7 +238,8 @@ public sealed class Bridge : IAsyncDisposable
             entry["at"] = DateTime.UtcNow.ToString("O");
             if (data != null)
                 File.WriteAllBytes(Path.Combine(OutboxDir, id + "-" + entry["fileName"]!.GetValue<string>()), data);
-            string line = entry.ToJsonString();
+            // Arabic stays readable in the files.
+            string line = entry.ToJsonString(new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
             File.WriteAllText(Path.Combine(OutboxDir, id + ".json"), line);
             File.AppendAllText(SentLog, line + "\n");
             return id;

@@ -31,7 +31,7 @@ await using var bridge = await Bridge.StartAsync(port, dir, linked);
 Console.WriteLine($"WhatsApp bridge stand-in on http://127.0.0.1:{bridge.Port}  dir={bridge.Dir}");
 Console.WriteLine($"api key: {bridge.ApiKey}   (Ctrl+C to stop)");
 var done = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.TrySetResult(); };
-AppDomain.CurrentDomain.ProcessExit += (_, _) => done.TrySetResult();
+// The web host takes Ctrl+C and SIGTERM itself and stops; this ends the program then.
+bridge.Stopping.Register(() => done.TrySetResult());
 await done.Task;
 return 0;
