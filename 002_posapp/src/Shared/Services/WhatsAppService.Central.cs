@@ -84,7 +84,9 @@ namespace pos_app.Shared.Services
                 var s = Settings();
                 if (!s.DailyReportEnabled || Endpoint().Remote) return;
                 var due = NextDailyReport(s.DailyReportHour12, s.DailyReportMinute, s.DailyReportPeriod, DateTime.Now);
-                _reportTimer = new Timer(_ => _ = OnDailyReportDueAsync(due), null, due - DateTime.Now, Timeout.InfiniteTimeSpan);
+                var wait = due - DateTime.Now;
+                _reportTimer = new Timer(_ => _ = OnDailyReportDueAsync(due), null,
+                    wait > TimeSpan.Zero ? wait : TimeSpan.Zero, Timeout.InfiniteTimeSpan);
                 LogExternal($"daily report at {due:yyyy-MM-dd HH:mm}");
             }
         }
