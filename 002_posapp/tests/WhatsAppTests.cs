@@ -176,6 +176,30 @@ public sealed class WhatsAppTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Bulk_edit_sends_one_guard_summary_instead_of_an_alert_per_product()
+    {
+        _settings.EnableProductEditAlerts = true;
+        using (WhatsAppService.Instance.BeginBulkSecurityContext("تسعير جماعي (3 منتج)", "أحمد"))
+        {
+            await Task.Run(() =>
+            {
+                for (int i = 0; i < 3; i++)
+                    WhatsAppService.Instance.NotifyProductEdit(
+                        new Product { Name = "زيت", SalePrice = 10m }, new Product { Name = "زيت", SalePrice = 12m }, "أحمد");
+            });
+        }
+        WhatsAppService.Instance.NotifyProductEdit(
+            new Product { Name = "فلتر", SalePrice = 5m }, new Product { Name = "فلتر", SalePrice = 6m }, "أحمد");
+
+        var sent = await SentAfterQueueAsync(2);
+        Assert.Equal(2, sent.Count);
+        string summary = sent[0].GetProperty("message").GetString()!;
+        Assert.Contains("تسعير جماعي", summary);
+        Assert.Contains("مجمّعة: 3", summary);
+        Assert.Contains("فلتر", sent[1].GetProperty("message").GetString());
+    }
+
+    [Fact]
     public async Task Debt_reminder_fills_the_template_and_refuses_a_settled_account()
     {
         var (ok, reason) = await WhatsAppService.Instance.NotifyDebtReminderAsync(
