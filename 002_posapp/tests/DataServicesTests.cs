@@ -278,4 +278,21 @@ public sealed class DataServicesTests : IDisposable
         using (var db = NewContext())
             Assert.Equal(prefix + "00006", await new DamagedGoodsService(db).GenerateDamageNumberAsync());
     }
+    [Fact]
+    public void A_damaged_settings_file_is_read_from_its_copy_and_put_back_whole()
+    {
+        var file = Path.Combine(_dir, "appsettings.json");
+        File.WriteAllText(file, "{ \"Inventory\": { \"PriceRounding");   // cut off mid-write
+        File.WriteAllText(file + ".bak", "{ \"Inventory\": { \"PriceRoundingValue\": 0.5 } }");
+        var before = SettingsService.SettingsFilePathOverride;
+        SettingsService.SettingsFilePathOverride = file;
+        try
+        {
+            Assert.Equal(0.5m, SettingsService.LoadFromFile().Inventory.PriceRoundingValue);
+            // The main file was replaced by the copy in one rename; no temporary file is left.
+            Assert.Equal(File.ReadAllText(file + ".bak"), File.ReadAllText(file));
+            Assert.False(File.Exists(file + ".tmp"));
+        }
+        finally { SettingsService.SettingsFilePathOverride = before; }
+    }
 }
