@@ -16,6 +16,7 @@ using pos_app.Shared.Services.DocumentDelete;
 using pos_app.Shared.Services.PurchaseEdit;
 using pos_app.Shared.Services.DocumentEdit;
 using pos_app.Shared.Helpers;
+using pos_app.Shared.Services.DocumentChanges;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -15,6 +15,7 @@ using System.Text;
 using System.Text.Json;
 using pos_app.Models;
 using pos_app.Shared.Helpers;
+using pos_app.Shared.Services.DocumentChanges;
 using pos_app.Shared.Services.DocumentDelete;
 using pos_app.Shared.Services.Drawer;
 using pos_app.Shared.Services.PurchaseEdit;

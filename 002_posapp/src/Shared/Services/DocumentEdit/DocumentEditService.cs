@@ -15,6 +15,7 @@ using pos_app.Data;
 using pos_app.Models;
 using pos_app.Shared.Events;
 using pos_app.Shared.Helpers;
+using pos_app.Shared.Services.DocumentChanges;
 using pos_app.Shared.Services.DocumentDelete;
 using pos_app.Shared.Services.DPay;
 using pos_app.Shared.Services.Drawer;
