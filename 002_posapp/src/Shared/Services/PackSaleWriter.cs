@@ -1,9 +1,8 @@
 /*
- * Records the sale price of one packaging of a product, found by its units count. It loads all the
- * product's packs, passes every other pack plus the new price to PackagingListRule.Apply to get
- * the lock flag and unit price, and then updates the matching pack. If no pack matches, it adds
- * one, but only for the unit pack. Changes are only tracked here, so the caller's save persists
- * them. Callers get back the pack kind, lock flag and unit sale price.
+ * Records the sale price of one packaging of a product, found by its units count, and says
+ * whether the product's packs now carry a fixed price (PackagingListRule.DeriveFixedPrice). If no
+ * pack matches, it adds one, but only for the piece pack. Changes are only tracked here, so the
+ * caller's save persists them. Callers get back the pack kind, fixed-price flag and piece price.
  */
 using Microsoft.EntityFrameworkCore;
 
@@ -20,6 +19,12 @@ namespace pos_app.Shared.Services
     // save has to have written its packs.
     public static class PackSaleWriter
     {
+        /// <summary>
+        /// Sets the sale price of the product's pack of <paramref name="units"/> pieces and returns
+        /// the pack kind ("Piece" or "Box"), whether the product's packs now carry a fixed price
+        /// (a locked pack or a box not priced in proportion to the piece) and the piece price.
+        /// A missing piece pack is added; a missing box is refused. Changes are tracked only.
+        /// </summary>
         public static async Task<(string Kind, bool FixedNow, decimal ProductSale)> ApplyAsync(
             AppDbContext context, int productId, int units, decimal packPrice, DateTime stamp)
         {
@@ -29,41 +34,33 @@ namespace pos_app.Shared.Services
 
             // When several packs share a units count, only the first one found is written.
             ProductPackaging? pack = packs.FirstOrDefault(p => p.UnitsCount == units);
-            if (pack is null && !PackagingListRule.IsUnit(units))
+            bool isPiece = units <= 1;
+            if (pack is null && !isPiece)
                 throw new InvalidOperationException($"Product {productId} has no packaging of {units} units.");
-
-            // The saved price of every OTHER packaging - the pack being written
-            // is compared by its new price only.
-            List<ProductPackaging> siblings = new(packs);
-            // Remove matches by reference, so only this one entity is excluded from the siblings.
-            if (pack is not null)
-                siblings.Remove(pack);
-            (bool fixedNow, decimal productSale) = PackagingListRule.Apply(siblings, packPrice);
 
             if (pack is null)
             {
-                // An unsaved product (id 0) or a missing product both give a purchase of 0, so the
-                // new pack's cost becomes 0.
-                decimal purchase = productId != 0
-                    ? (await context.Products.FirstOrDefaultAsync(p => p.Id == productId))?.Purchase ?? 0
-                    : 0;
-                context.ProductPackagings.Add(new ProductPackaging
+                pack = new ProductPackaging
                 {
-                    ProductId = productId,
-                    PackagingName = PackagingListRule.DisplayName(units),
-                    UnitsCount = units,
-                    PurchasePrice = Math.Round(purchase * units, 2, MidpointRounding.AwayFromZero),
-                    SalePrice = packPrice,
-                    ModifyDate = stamp,
-                });
+                    ProductId = productId, Name = "قطعة", UnitsCount = 1, SalePrice = packPrice,
+                    IsActive = true, IsDefault = packs.Count == 0, ShowInPurchases = true,
+                };
+                context.ProductPackagings.Add(pack);
+                packs.Add(pack);
             }
             else
             {
                 pack.SalePrice = packPrice;
-                pack.ModifyDate = stamp;
             }
 
-            return (PackagingListRule.KindOf(units), fixedNow, productSale);
+            // The piece price: the one just written, else the piece pack's, else the product's.
+            decimal piece = isPiece
+                ? packPrice
+                : packs.FirstOrDefault(p => p.UnitsCount <= 1)?.SalePrice
+                  ?? (await context.Products.Where(p => p.Id == productId).Select(p => (decimal?)p.SalePrice).FirstOrDefaultAsync())
+                  ?? 0m;
+            bool fixedNow = PackagingListRule.DeriveFixedPrice(piece, packs);
+            return (isPiece ? "Piece" : "Box", fixedNow, piece);
         }
     }
 }

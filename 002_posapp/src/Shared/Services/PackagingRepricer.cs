@@ -3,7 +3,7 @@
  * `Plan` works only in memory: it has PackagingListRule rewrite each row's SalePrice in place,
  * collects the rows whose price changed along with their prior price, and decides the unit price,
  * the lock flag and whether the product row needs writing. `RepriceAsync` loads the rows, runs
- * `Plan` with PackagingDecimals.Step and marks the moved rows for update. It then writes the
+ * `Plan` with PackagingListRule.CurrentStep() and marks the moved rows for update. It then writes the
  * product through ExecuteUpdateAsync, which runs at once, while the pack updates wait for the
  * caller's SaveChanges.
  */
@@ -43,7 +43,7 @@ namespace pos_app.Shared.Services
                 .Where(p => p.ProductId == productId)
                 .ToListAsync();
 
-            RepricePlan plan = Plan(rows, oldPiece, newPiece, newPurchase, wasFixed, PackagingDecimals.Step);
+            RepricePlan plan = Plan(rows, oldPiece, newPiece, newPurchase, wasFixed, PackagingListRule.CurrentStep());
 
             // Only rows whose price changed are marked modified; untouched rows produce no UPDATE.
             foreach ((ProductPackaging row, _) in plan.Moved)
@@ -58,7 +58,7 @@ namespace pos_app.Shared.Services
                     .Where(p => p.Id == productId)
                     .ExecuteUpdateAsync(s => s
                         .SetProperty(p => p.SalePrice, plan.ProductSale)
-                        .SetProperty(p => p.PricingLocked, plan.FixedNow));
+                        .SetProperty(p => p.IsFixedPrice, plan.FixedNow));
             }
         }
 

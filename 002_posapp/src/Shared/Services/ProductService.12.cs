@@ -66,9 +66,21 @@ namespace pos_app.Shared.Services
                 ProductEditRule.Copy(written, edit.Values, product);
                 var stamp = DateTime.Now;
                 if (written != ProductField.None) product.UpdatedAt = stamp;
+                decimal? oldPackPrice = null;
                 if (edit.PackSale != null)
-                    await ApplyPackSaleAsync(product.Id, edit.PackSale, stamp);
+                {
+                    var units = edit.PackSale.Units;
+                    oldPackPrice = await _context.ProductPackagings.AsNoTracking()
+                        .Where(p => p.ProductId == product.Id && p.UnitsCount == units)
+                        .Select(p => (decimal?)p.SalePrice).FirstOrDefaultAsync() ?? (units <= 1 ? product.SalePrice : 0m);
+                    var (_, fixedNow, pieceSale) = await ApplyPackSaleAsync(product.Id, edit.PackSale, stamp);
+                    product.IsFixedPrice = fixedNow;
+                    if (units <= 1) product.SalePrice = pieceSale;
+                    product.UpdatedAt = stamp;
+                }
                 await _context.SaveChangesAsync();
+                if (edit.PackSale != null)
+                    AfterPackSaleWritten(product, edit.PackSale, oldPackPrice ?? 0m, edit.Actor);
 
                 if (written != ProductField.None)
                 {
