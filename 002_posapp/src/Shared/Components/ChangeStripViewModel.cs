@@ -20,6 +20,7 @@ public sealed class ChangeStripViewModel : BaseViewModel
     private IReadOnlyDictionary<int, DeletedDocumentInfo> _deleted = new Dictionary<int, DeletedDocumentInfo>();
     private IReadOnlyCollection<string>? _loadedNumbers;
     private bool _countOlder;
+    private IReadOnlyCollection<string>? _olderKinds;
     private List<IChangeMarkedRow> _shown = new();
     private ChangeStripData _data = new();
 
@@ -41,10 +42,12 @@ public sealed class ChangeStripViewModel : BaseViewModel
     /// <summary>
     /// The marks and the deleted (or moved) documents the screen loaded. <paramref name="loadedNumbers"/>
     /// are all numbers the screen loaded (not only the page); <paramref name="countOlder"/> also counts
-    /// changes to documents outside them. Rows already applied are counted again.
+    /// changes to documents outside them, of <paramref name="olderKinds"/> only when given. Rows
+    /// already applied are counted again.
     /// </summary>
     public void SetSources(ChangeMarks? marks, IEnumerable<DeletedDocumentInfo>? deleted = null,
-        IReadOnlyCollection<string>? loadedNumbers = null, bool countOlder = false)
+        IReadOnlyCollection<string>? loadedNumbers = null, bool countOlder = false,
+        IReadOnlyCollection<string>? olderKinds = null)
     {
         _marks = marks ?? ChangeMarks.Empty;
         var byId = new Dictionary<int, DeletedDocumentInfo>();
@@ -53,6 +56,7 @@ public sealed class ChangeStripViewModel : BaseViewModel
         _deleted = byId;
         _loadedNumbers = loadedNumbers;
         _countOlder = countOlder;
+        _olderKinds = olderKinds;
         Recount();
     }
 
@@ -73,7 +77,7 @@ public sealed class ChangeStripViewModel : BaseViewModel
 
     private void Recount()
     {
-        _data = DocumentChangeRules.Strip(_marks, _shown, _loadedNumbers, _deleted, _countOlder,
+        _data = DocumentChangeRules.Strip(_marks, _shown, _loadedNumbers, _deleted, _countOlder, _olderKinds,
             isUnread: k => !ChangeReadStore.IsRead(k));
         Badge.Set(_data.Keys);
         OnPropertyChanged(nameof(Data));

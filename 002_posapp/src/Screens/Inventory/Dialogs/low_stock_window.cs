@@ -10,10 +10,8 @@
 using Microsoft.EntityFrameworkCore;
 using pos_app.Models;
 using pos_app.Screens.Inventory.Dialogs;
-using pos_app.Screens.Pos.Services;
 using pos_app.Services;
 using pos_app.Shared.Base;
-using pos_app.Shared.Controls;
 using pos_app.Shared.Dialogs;
 using pos_app.Shared.Helpers;
 using System;
@@ -28,7 +26,6 @@ using ClosedXML.Excel;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
-using pos_app.Screens.Products.Dialogs;
 
 namespace pos_app.Screens.Inventory.Dialogs
 {
