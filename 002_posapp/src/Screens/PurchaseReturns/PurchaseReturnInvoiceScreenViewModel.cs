@@ -1443,7 +1443,7 @@ public class PurchaseReturnInvoiceScreenViewModel : BaseViewModel
                 var validItems = nonEmptyItems.Where(i => i.IsValid).ToList();
 
                 var lateDate = PurchaseDateRule.ForService(InvoiceDate, dateDecidedAt);
-                Drawer.DrawerChoice? drawerChoice = null;
+                Shared.Services.Drawer.DrawerChoice? drawerChoice = null;
                 // A non-null late date sends the save through the drawer-choice confirmation, and
                 // its value is passed on as the return date.
                 if (lateDate != null)
@@ -1499,7 +1499,7 @@ public class PurchaseReturnInvoiceScreenViewModel : BaseViewModel
     private async Task<(bool success, string message, PurchaseReturn? returnRecord)> SaveCreateCoreAsync(
         List<PurchaseReturnInvoiceItemViewModel> validItems, string paymentMethod,
         int? serviceId, decimal cashAmount, decimal creditAmount, decimal serviceAmount,
-        DateTime? returnDate, Drawer.DrawerChoice? drawer = null)
+        DateTime? returnDate, Shared.Services.Drawer.DrawerChoice? drawer = null)
     {
         if (_purchaseReturnService == null || Supplier == null)
             return (false, "خطأ: خدمة مرتجع المشتريات أو المورد غير متوفر", null);
@@ -1529,7 +1529,7 @@ public class PurchaseReturnInvoiceScreenViewModel : BaseViewModel
     /// <summary>إنشاء المرتجع بلا واجهة الدفع (للاختبار).</summary>
     public Task<(bool success, string message, PurchaseReturn? returnRecord)> SaveCreateForTestAsync(
         string paymentMethod, int? serviceId = null, decimal cash = 0, decimal credit = 0,
-        decimal service = 0, DateTime? date = null, Drawer.DrawerChoice? drawer = null) =>
+        decimal service = 0, DateTime? date = null, Shared.Services.Drawer.DrawerChoice? drawer = null) =>
         SaveCreateCoreAsync(Items.Where(i => !i.IsEmpty && i.IsValid).ToList(),
                             paymentMethod, serviceId, cash, credit, service, date, drawer);
 

@@ -21,16 +21,12 @@ using System.Windows;
 using System.Windows.Input;
 using pos_app.Data;
 using pos_app.Data.Configurations;
-using pos_app.Data.Repositories;
-using pos_app.Helpers;
 using pos_app.Models;
-using pos_app.Models.DTOs;
 using pos_app.Shared.Base;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Services;
 using pos_app.Screens.Inventory.Dialogs;
 using pos_app.Shared.Catalog;
-using pos_app.Shared.Controls;
 
 namespace pos_app.Screens.Purchases
 {

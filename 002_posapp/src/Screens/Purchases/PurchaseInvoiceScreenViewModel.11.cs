@@ -18,7 +18,6 @@ using System.Windows;
 using pos_app.Data;
 using pos_app.Models;
 using pos_app.Screens.Purchases.ViewModels;
-using pos_app.Screens.Purchases.Views;
 using pos_app.Shared.Base;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Services;

@@ -23,7 +23,6 @@ using pos_app.Data;
 using pos_app.Models;
 using pos_app.Screens.Inventory.Dialogs;
 using pos_app.Screens.Purchases.ViewModels;
-using pos_app.Screens.Purchases.Views;
 using pos_app.Screens.Settings;
 using pos_app.Shared.Base;
 using pos_app.Shared.Drafts;

@@ -9,13 +9,10 @@
  * every removal path unsubscribes them. RestoreDraft rebuilds rows while _isRestoringDraft is set,
  * then starts a relink without awaiting it.
  */
-using pos_app.Shared.Constants;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Services;
 using pos_app.Models;
-using pos_app.Shared.Navigation;
 using pos_app.Shared.Base;
-using pos_app.Screens.Purchases.Services;
 using pos_app.Screens.Purchases.ViewModels;
 using Microsoft.Data.Sqlite;
 using System;

@@ -20,7 +20,6 @@ using pos_app.Models;
 using pos_app.Screens.Inventory.Dialogs;
 using pos_app.Screens.Purchases.ViewModels;
 using pos_app.Shared.Base;
-using pos_app.Shared.AI;
 using pos_app.Shared.Services;
 
 namespace pos_app.Screens.Purchases;

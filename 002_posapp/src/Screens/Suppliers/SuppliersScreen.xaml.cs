@@ -6,8 +6,6 @@
  */
 using System;
 using System.Windows.Controls;
-using pos_app.Screens.Suppliers.Models;
-using pos_app.Shared.Utilities;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace pos_app.Screens.Suppliers

@@ -3047,7 +3047,7 @@ namespace pos_app.Screens.Suppliers
             }
 
             // صلاحية التعديل تُفحص عند العمل لا عند الفتح.
-            if (!PurchaseEditPolicy.CurrentUserMayEdit)
+            if (!pos_app.Shared.Services.DocumentEdit.DocumentEditPlanner.CurrentUserMayEdit)
             {
                 DialogHelper.ShowWarning("تعديل فواتير الشراء المحفوظة صلاحيةُ المدير وحده.", "تحذير");
                 return;

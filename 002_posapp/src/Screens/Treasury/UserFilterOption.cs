@@ -5,7 +5,6 @@
 using pos_app;
 using pos_app.Services;
 using pos_app.Shared.Base;
-using pos_app.Shared.Exceptions;
 using pos_app.Shared.Helpers;
 using pos_app.Screens.Treasury.Dialogs;
 using System.ComponentModel;

@@ -9,7 +9,6 @@ using System;
 using System.Windows;
 using pos_app.Models;
 using pos_app.Services;
-using pos_app.Services.ErrorHandling;
 using pos_app.Shared.Base;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Services;

@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using pos_app.Screens.Purchases.ViewModels;
-using pos_app.Services.Purchases;
 
 namespace pos_app.Screens.Purchases.Components;
 

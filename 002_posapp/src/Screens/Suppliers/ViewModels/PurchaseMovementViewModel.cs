@@ -52,7 +52,7 @@ namespace pos_app.Screens.Suppliers.ViewModels
         /// here whatever the policy says.
         /// </summary>
         public bool CanEdit => PurchaseId.HasValue && !IsReturn && !IsDeleted
-            && pos_app.Shared.Services.PurchaseEdit.PurchaseEditPolicy.CurrentUserMayEdit;
+            && pos_app.Shared.Services.DocumentEdit.DocumentEditPlanner.CurrentUserMayEdit;
         /// <summary>
         /// True only for deletable rows without a PurchaseId, which among live rows means returns;
         /// deleted rows already fail CanDelete.

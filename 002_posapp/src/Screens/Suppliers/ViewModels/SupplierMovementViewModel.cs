@@ -46,7 +46,7 @@ namespace pos_app.Screens.Suppliers.ViewModels
         /// policy; an entry without a PurchaseId is never editable here.
         /// </summary>
         public bool CanEdit => PurchaseId.HasValue && !IsInformational && !IsDeleted
-            && pos_app.Shared.Services.PurchaseEdit.PurchaseEditPolicy.CurrentUserMayEdit;
+            && pos_app.Shared.Services.DocumentEdit.DocumentEditPlanner.CurrentUserMayEdit;
         /// <summary>
         /// Offered only for deletable entries that have no linked purchase; deleted rows fail
         /// CanDelete.

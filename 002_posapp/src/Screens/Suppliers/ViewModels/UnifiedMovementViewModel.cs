@@ -36,7 +36,7 @@ namespace pos_app.Screens.Suppliers.ViewModels
         public int? PurchaseId { get; set; }
 
         /// <summary>هل يمكن تعديل هذا السجل؟ (مرتبط بفاتورة مشتريات، غير محذوف، والمستخدم مخوَّل بالتعديل)</summary>
-        public bool CanEdit => PurchaseId.HasValue && !IsDeleted && PurchaseEditPolicy.CurrentUserMayEdit;
+        public bool CanEdit => PurchaseId.HasValue && !IsDeleted && pos_app.Shared.Services.DocumentEdit.DocumentEditPlanner.CurrentUserMayEdit;
 
         /// <summary>هل هذا عنصر حركة في المشتريات (لتمييزه من الدفع وإلغاء زر تعديل البيانات الخارجي في النافذة)؟</summary>
         public bool IsPurchaseRow { get; set; }
