@@ -525,7 +525,7 @@ namespace pos_app.Screens.Expenses
                             dialog.CashAmount,
                             dialog.ServiceAmount,
                             serviceId: dialog.ServiceId,
-                            drawerChoice: addDrawer);
+                            drawer: addDrawer);
                     }
                     finally
                     {

@@ -1660,7 +1660,7 @@ public class PurchaseReturnInvoiceScreenViewModel : BaseViewModel
 
             var dialog = new Screens.Inventory.Dialogs.ProductBarcodesDialog(
                 productName, variantsForDialog, NewProductBarcode,
-                initialOwnChecked: true, initialOwnPackagingConversionId: 0, initialOwnQuantity: 0m);
+                draft: true);
             dialog.Owner = Application.Current.MainWindow;
             if (dialog.ShowDialog() == true)
             {
@@ -1777,7 +1777,7 @@ public class PurchaseReturnInvoiceScreenViewModel : BaseViewModel
             await _dbLock.WaitAsync();
             try
             {
-                var stockMatch = await _productService.ResolveBarcodeAsync(effectiveBarcode.Trim(), includeProductAttributes: true);
+                var stockMatch = await _productService.ResolveBarcodeAsync(effectiveBarcode.Trim());
                 owner = stockMatch?.Product;
             }
             catch (Exception) { }

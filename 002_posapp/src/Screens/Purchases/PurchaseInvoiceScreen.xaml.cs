@@ -141,12 +141,11 @@ namespace pos_app.Screens.Purchases
                 // nothing selected, focus on the search box.
                 var viewModel = DataContext as PurchaseInvoiceScreenViewModel;
                 if (viewModel != null)
-                    viewModel.SearchText = string.Empty;
+                    viewModel.SearchBarcode = string.Empty;
 
                 if (viewModel != null)
                 {
                     viewModel.ErrorMessage = string.Empty;
-                    viewModel.IsMissingProductPanel = false;
                 }
 
                 var dataGrid = FindDataGrid();

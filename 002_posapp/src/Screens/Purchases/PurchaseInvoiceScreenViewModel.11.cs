@@ -26,7 +26,7 @@ namespace pos_app.Screens.Purchases
 {
     public partial class PurchaseInvoiceScreenViewModel : BaseViewModel
     {
-        private async System.Threading.Tasks.Task OnProductFound(Product product, string? searchedBarcode)
+        private async System.Threading.Tasks.Task AddProductToInvoiceAsync(Product product, string? searchedBarcode)
         {
             ClearDuplicateAlert();   // أ: صنفٌ مختلفٌ الآن ⇒ زِل تحذير التكرار السابق
             // وضع الذكاء: إن أكّد الباركود الممسوح صفاً من صفوف الفاتورة المستخرجة فلا يُضاف صفٌّ جديد؛
@@ -155,7 +155,7 @@ namespace pos_app.Screens.Purchases
                 {
                     // A failure while loading packagings is only logged. The row is still added,
                     // and an empty packaging list leaves the one-unit defaults in place.
-                    Debug.WriteLine($"[OnProductFound] خطأ في تحميل التعبئة: {ex.Message}");
+                    Debug.WriteLine($"[AddProductToInvoiceAsync] خطأ في تحميل التعبئة: {ex.Message}");
                 }
             }
 

@@ -163,8 +163,8 @@ namespace pos_app.Screens.Purchases
             EditProductCommand = new RelayCommand(async p => await EditProductAsync(p as PurchaseInvoiceItemViewModel));
             ManagePackagingCommand = new RelayCommand(async p => await ManagePackagingAsync(p as PurchaseInvoiceItemViewModel));
             ShowBarcodeCommand = new RelayCommand(async p => await ShowBarcodeAsync(p as PurchaseInvoiceItemViewModel));
-            ShowNewProductModeCommand = new RelayCommand(_ => SetAddMode(asFlavor: false));
-            ShowFlavorModeCommand = new RelayCommand(_ => SetAddMode(asFlavor: true));
+            ShowNewProductModeCommand = new RelayCommand(_ => SetAddMode(flavor: false));
+            ShowFlavorModeCommand = new RelayCommand(_ => SetAddMode(flavor: true));
             PickFlavorProductCommand = new RelayCommand(async p => await OpenFlavorsForAsync(p as Product));
             // Cycle button enabled only when both conditions hold (P2)
             CyclePackagingCommand = new RelayCommand(_ => CycleSelectedItemPackaging(),
@@ -673,7 +673,7 @@ namespace pos_app.Screens.Purchases
                 {
                     // Works on a snapshot of Items, so changes to the collection during the await
                     // cannot break enumeration. Reconciliation errors are swallowed.
-                    await ReconcileLinesAsync(Items.ToList(), skipComposition: true);
+                    await ReconcileLinesAsync(Items.ToList(), enrichKept: false);
                 }
                 catch (Exception)
                 {

@@ -249,7 +249,7 @@ namespace pos_app.Screens.Purchases
                             far.Select(x => x.Flag).ToList(), false),
                         "سعر شراء بعيد عن المسجّل", "الأسعار صحيحة — احفظ"))
                 {
-                    SelectedItem = far[0].Row;
+                    SelectedItem = far[0].Item;
                     return;
                 }
 
@@ -344,8 +344,8 @@ namespace pos_app.Screens.Purchases
                             PurchaseDateRule.ConfirmText(InvoiceDate));
                         // Declining the late-purchase confirmation cancels the save after payment
                         // was entered; nothing is written.
-                        if (!ok2.Proceed) return;
-                        drawer = ok2.Choice;
+                        if (!ok2.Confirmed) return;
+                        drawer = ok2.Drawer;
                     }
 
                     var saveResult = await SaveCreateCoreAsync(

@@ -2643,7 +2643,7 @@ namespace pos_app.Screens.Suppliers
             {
                 // Runs without `_dbLock`. The reload below takes the lock itself through
                 // LoadSupplierMovementsAsync.
-                if (await DocumentDeleteFlow.RunAsync(target) == DeleteOutcome.Deleted)
+                if (await DocumentDeleteFlow.RunAsync(target) == DeleteFlowOutcome.Deleted)
                 {
                     if (deletedSupplierId != null && SelectedSupplier?.Id == deletedSupplierId)
                         await LoadSupplierMovementsAsync(deletedSupplierId.Value);

@@ -205,7 +205,12 @@ namespace pos_app.Shared.Services
                 }
 
                 if (success)
+                {
+                    // The suppliers ledger and treasury reload on this event.
+                    if (purchaseReturn != null)
+                        PurchaseService.RaiseOnUiThread(() => pos_app.Shared.Events.SupplierEvents.RaisePurchaseReturnCompleted(purchaseReturn), purchaseReturn.ReturnNumber);
                     return (true, message, purchaseReturn);
+                }
 
                 // Clearing before a retry means the next try starts from an empty tracker instead
                 // of re-adding the rejected rows.

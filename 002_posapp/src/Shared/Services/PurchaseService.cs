@@ -237,7 +237,13 @@ namespace pos_app.Shared.Services
                 }
                 // Success returns straight away, without clearing the tracker or restoring the
                 // items.
-                if (r.ok) return (true, r.msg, r.pur);
+                if (r.ok)
+                {
+                    // The suppliers ledger, treasury and invoice lists reload on this event.
+                    if (r.pur != null)
+                        RaiseOnUiThread(() => pos_app.Shared.Events.SupplierEvents.RaisePurchaseCompleted(r.pur), r.pur.PurchaseNumber);
+                    return (true, r.msg, r.pur);
+                }
 
                 // محاولة لم تُنجز الفاتورة — نُلغي تغييراتها ونستعيد الحالة الأصلية للأصناف
                 // قبل المحاولة التالية.

@@ -20,7 +20,7 @@ namespace pos_app.Screens.PurchaseReturns.Components
         {
             // Does nothing unless the DataContext is the screen view model and a back handler is
             // set.
-            if (DataContext is ViewModels.PurchaseReturnInvoiceScreenViewModel vm)
+            if (DataContext is pos_app.Screens.PurchaseReturns.PurchaseReturnInvoiceScreenViewModel vm)
                 vm.OnBackRequested?.Invoke();
         }
     }

@@ -280,7 +280,7 @@ namespace pos_app.Screens.Purchases.Dialogs
                 {
                     // Aliases are resolved too. A lookup error is swallowed, which leaves owner
                     // null so the text goes on to the digit and name checks.
-                    owner = (await _products.ResolveBarcodeAsync(text, resolveAliases: true))?.Product;
+                    owner = (await _products.ResolveBarcodeAsync(text))?.Product;
                 }
                 catch (Exception) { /* تعود رائحةٌ من الإحالة بحث لا يعصى */ }
                 finally { _gate.Release(); }

@@ -104,7 +104,7 @@ namespace pos_app.Screens.Purchases.ViewModels
             // لا ذاكرة ⇒ حكم المطابقة الصوتية الأولي.
             return new DraftLinkDecision(suggestedProductId, false,
                 suggestedVerdict, savedReason,
-                (suggestedProductId ?? 0) > 0 ? DraftLinkSource.Phonetic : DraftLinkSource.None);
+                (suggestedProductId ?? 0) > 0 ? DraftLinkSource.Suggestion : DraftLinkSource.None);
         }
 
         /// <summary>ربطٌ مرشَّح (رمز مورد أو مطابقة صوتية) لصنفٍ أكّده الموظف في سطرٍ آخر ⇒ يتنازل ويبقى السطر بلا ربط.</summary>
@@ -112,7 +112,7 @@ namespace pos_app.Screens.Purchases.ViewModels
         {
             // Only candidate links from supplier codes or phonetic matching can yield. Confirmed,
             // new-product and unlinked decisions pass through unchanged.
-            if (d.Source is not (DraftLinkSource.SupplierCode or DraftLinkSource.Phonetic))
+            if (d.Source is not (DraftLinkSource.SupplierCode or DraftLinkSource.Suggestion))
                 return d;
             // For example, the supplier code memory proposes product 42, but the clerk has already
             // confirmed 42 on another line. This line then loses its product, verdict and source

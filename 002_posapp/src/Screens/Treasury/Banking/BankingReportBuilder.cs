@@ -61,7 +61,7 @@ public static class BankingReportBuilder
         {
             builds.Add(page);
             page = new PageBuild();
-            page.Add(T.InvoiceComponents.Header(repeated: true));
+            page.Add(T.InvoiceComponents.Header(continuation: true));
         }
 
         page.Add(T.InvoiceComponents.Header());

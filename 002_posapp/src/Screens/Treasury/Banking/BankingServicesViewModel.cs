@@ -32,7 +32,7 @@ namespace pos_app.Screens.Treasury.Banking
         /// load, so before any load it shows an empty list.
         /// </summary>
         public ChangeLogBadge ServiceBadge => _serviceBadge ??= new ChangeLogBadge(new RelayCommand(_ =>
-            DocumentChangesFlow.ShowCards(ChangesLogTitle, _serviceChanges, isLocal: false)));
+            DocumentChangesFlow.ShowCards(ChangesLogTitle, _serviceChanges)));
 
         // تغييرات الخدمات للفترة الظاهرة، وعلامات الأثر تُرسَم على الصفوف المعروضة.
         internal Func<DateTime, DateTime, Task<(List<DocumentChange> service, ChangeMarks lost)>> ChangesLoaderForTest { get; set; }

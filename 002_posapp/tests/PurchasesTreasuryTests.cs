@@ -1,0 +1,73 @@
+using pos_app.Shared.Helpers;
+using Xunit;
+
+namespace pos_app.Tests;
+
+/// <summary>
+/// The rules the purchase save (P3) and purchase-return save (R2) run before the payment dialog:
+/// the document date (PurchaseDateRule) and the purchase-price outlier check
+/// (PurchasePriceSanityRule). No WPF.
+/// </summary>
+public sealed class PurchasesTreasuryTests
+{
+    private static readonly DateTime Now = new(2026, 3, 15, 14, 30, 0);
+
+    [Fact]
+    public void Purchase_date_today_is_stamped_by_the_service_and_a_future_day_is_refused()
+    {
+        var today = Now.Date;
+        Assert.False(PurchaseDateRule.IsFuture(today, Now));
+        Assert.False(PurchaseDateRule.IsBackDated(today, Now));
+        Assert.Null(PurchaseDateRule.ForService(today, Now));
+
+        var tomorrow = Now.Date.AddDays(1);
+        Assert.True(PurchaseDateRule.IsFuture(tomorrow, Now));
+        Assert.NotEqual(PurchaseDateRule.FutureMessage, PurchaseDateRule.PurchaseReturn.FutureMessage);
+    }
+
+    [Fact]
+    public void Back_dated_purchase_keeps_its_day_at_the_current_time_of_day()
+    {
+        var picked = new DateTime(2026, 3, 10);          // the calendar gives midnight
+        Assert.True(PurchaseDateRule.IsBackDated(picked, Now));
+        Assert.Equal(new DateTime(2026, 3, 10, 14, 30, 0), PurchaseDateRule.ForService(picked, Now));
+
+        // A picked instant that already carries a time stays as it is.
+        var withTime = new DateTime(2026, 3, 10, 9, 15, 0);
+        Assert.Equal(withTime, PurchaseDateRule.Resolve(withTime, Now));
+    }
+
+    [Fact]
+    public void Back_date_confirmation_warns_of_a_closed_shift_only_before_the_last_close()
+    {
+        var picked = new DateTime(2026, 3, 10);
+        var closedAfter = new DateTime(2026, 3, 12, 23, 0, 0);
+        var closedBefore = new DateTime(2026, 3, 9, 23, 0, 0);
+        var warning = PurchaseDateRule.ClosedShiftWarning(closedAfter, "x");
+
+        Assert.Contains(warning, PurchaseDateRule.ConfirmMessage(picked, Now, closedAfter));
+        Assert.DoesNotContain("⚠️", PurchaseDateRule.ConfirmMessage(picked, Now, closedBefore));
+        Assert.DoesNotContain("⚠️", PurchaseDateRule.ConfirmMessage(picked, Now, null));
+        Assert.Contains(PurchaseDateRule.PurchaseReturn.Noun,
+            PurchaseDateRule.ConfirmMessage(picked, Now, null, PurchaseDateRule.PurchaseReturn));
+    }
+
+    [Fact]
+    public void Price_far_from_the_last_purchase_is_flagged_and_listed()
+    {
+        // An extra zero (2.5 → 25) and a box price typed per piece (24 → 2) are flagged.
+        var high = PurchasePriceSanityRule.Check("حليب", 25m, 2.5m);
+        var low = PurchasePriceSanityRule.Check("عصير", 2m, 24m);
+        Assert.NotNull(high);
+        Assert.NotNull(low);
+        Assert.Equal(2.5m, high!.Old);
+
+        // An ordinary price move, or no earlier price, is not.
+        Assert.Null(PurchasePriceSanityRule.Check("حليب", 3m, 2.5m));
+        Assert.Null(PurchasePriceSanityRule.Check("حليب", 3m, 0m));
+
+        var message = PurchasePriceSanityRule.Message(new List<PurchasePriceSanityRule.Flag> { high, low! }, false);
+        Assert.Contains("حليب", message);
+        Assert.Contains("عصير", message);
+    }
+}
