@@ -1663,6 +1663,9 @@ namespace pos_app.Screens.Suppliers
         public ICommand NewPurchaseInvoiceCommand { get; }
         public ICommand ClosePurchaseInvoiceCommand { get; }
         public ICommand NewPurchaseReturnInvoiceCommand { get; }
+        /// <summary>Scans the selected supplier's barcodes into a numbered batch (ScanCaptureDialog); the
+        /// batch is saved as a pending draft that "new purchase" then offers.</summary>
+        public ICommand ScanCaptureCommand { get; }
         public ICommand ClosePurchaseReturnInvoiceCommand { get; }
         public ICommand RefreshCommand { get; }
         public ICommand DeleteSelectedSuppliersCommand { get; }
@@ -1788,6 +1791,12 @@ namespace pos_app.Screens.Suppliers
             NewPurchaseInvoiceCommand = new RelayCommand(async _ => await OpenPurchaseInvoiceAsync(), _ => SelectedSupplier != null);
             ClosePurchaseInvoiceCommand = new RelayCommand(async _ => await ClosePurchaseInvoiceAsync());
             NewPurchaseReturnInvoiceCommand = new RelayCommand(async _ => await OpenPurchaseReturnInvoiceAsync(), _ => SelectedSupplier != null);
+            ScanCaptureCommand = new RelayCommand(_ =>
+            {
+                var dialog = new Purchases.Dialogs.ScanCaptureDialog(SelectedSupplier.Id, SelectedSupplier.Name,
+                    _productService, _aiDraftService) { Owner = Application.Current?.MainWindow };
+                dialog.ShowDialog();
+            }, _ => SelectedSupplier != null && _productService != null && _aiDraftService != null);
             ClosePurchaseReturnInvoiceCommand = new RelayCommand(_ => ClosePurchaseReturnInvoice());
             RefreshCommand = new RelayCommand(async _ => await RefreshAllAsync());
             DeleteSelectedSuppliersCommand = new RelayCommand(async _ => await DeleteSelectedSuppliersAsync());

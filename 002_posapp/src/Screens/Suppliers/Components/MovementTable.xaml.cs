@@ -1,5 +1,5 @@
 /*
- * Loads markup holding one data grid with no columns or rows set.
+ * Loads the ledger markup: six tabs (all, credit, cash, services, payments, old debt), each a grid.
  */
 namespace pos_app.Screens.Suppliers.Components;
 
