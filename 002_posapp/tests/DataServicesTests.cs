@@ -295,4 +295,54 @@ public sealed class DataServicesTests : IDisposable
         }
         finally { SettingsService.SettingsFilePathOverride = before; }
     }
+    [Fact]
+    public async Task Stock_by_barcode_reads_active_products_only()
+    {
+        using (var db = NewContext())
+        {
+            db.Products.Add(NewProduct("A1", "أرز", 12.5, 1m, 2m));
+            var gone = NewProduct("B2", "سكر", 40, 1m, 2m);
+            gone.IsActive = false;
+            db.Products.Add(gone);
+            await db.SaveChangesAsync();
+        }
+        using var read = NewContext();
+        var stock = await new ProductService(read).GetStockByBarcodesAsync(new[] { "A1", "B2", "C3", " " });
+        Assert.Equal(new Dictionary<string, double> { ["A1"] = 12.5 }, stock);
+    }
+
+    [Fact]
+    public async Task A_pack_price_off_the_piece_proportion_makes_the_product_fixed_priced_and_a_missing_piece_pack_is_added()
+    {
+        int productId;
+        using (var db = NewContext())
+        {
+            var p = NewProduct("P1", "علبة", 100, 1m, 2m);
+            db.Products.Add(p);
+            await db.SaveChangesAsync();
+            productId = p.Id;
+            db.ProductPackagings.Add(new ProductPackaging { ProductId = p.Id, Name = "كرتونة", UnitsCount = 12, SalePrice = 24m });
+            await db.SaveChangesAsync();
+        }
+
+        using (var db = NewContext())
+        {
+            // The piece pack does not exist yet: it is added with the new piece price; 12 × 2.5 ≠ 24.
+            var (kind, fixedNow, piece) = await PackSaleWriter.ApplyAsync(db, productId, 1, 2.5m, DateTime.Now);
+            await db.SaveChangesAsync();
+            Assert.Equal(("Piece", true, 2.5m), (kind, fixedNow, piece));
+        }
+        using (var db = NewContext())
+        {
+            // The box back in proportion (12 × 2.5 = 30): no fixed price any more.
+            var (kind, fixedNow, piece) = await PackSaleWriter.ApplyAsync(db, productId, 12, 30m, DateTime.Now);
+            await db.SaveChangesAsync();
+            Assert.Equal(("Box", false, 2.5m), (kind, fixedNow, piece));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => PackSaleWriter.ApplyAsync(db, productId, 6, 14m, DateTime.Now));
+        }
+        using var read = NewContext();
+        var packs = await read.ProductPackagings.Where(x => x.ProductId == productId).OrderBy(x => x.UnitsCount)
+            .Select(x => new { x.UnitsCount, x.SalePrice }).ToListAsync();
+        Assert.Equal(new[] { (1, 2.5m), (12, 30m) }, packs.Select(x => (x.UnitsCount, x.SalePrice)));
+    }
 }
