@@ -1,13 +1,11 @@
 /*
- * How often and how long a read is tried again after a transient database failure, and which
- * failures count as transient. A read is retried at most MaxRetries times and never once
+ * How often and how long a read is tried again after a transient database failure (which
+ * failures are transient is TransientSqlFailure's call). A read is retried at most MaxRetries times and never once
  * MaxElapsed has passed since its first try; the wait before retry n grows with n. Before a retry
  * the pool of the failed connection is cleared, so the next try does not pick up a dead socket.
  */
 using System;
 using System.Data.Common;
-using System.IO;
-using System.Net.Sockets;
 using Microsoft.Data.SqlClient;
 using Microsoft.Data.Sqlite;
 using pos_app.Shared.Services.Diagnostics;
@@ -53,40 +51,5 @@ internal static class ReadRetryPolicy
             }
         }
         catch { }
-    }
-}
-
-/// <summary>أخطاء قاعدة البيانات العابرة التي تستحق محاولةً أخرى.</summary>
-internal static class TransientSqlFailure
-{
-    // SQL Server numbers for a lost or refused connection, a timeout, a deadlock victim and the
-    // Azure/throttling family.
-    private static readonly int[] SqlNumbers =
-        { -2, -1, 2, 53, 64, 121, 233, 1205, 4060, 10053, 10054, 10060, 10928, 10929, 40197, 40501, 40613, 49918, 49919, 49920 };
-
-    /// <summary>True when the exception or one of its inner exceptions is a transient failure:
-    /// a SQL Server error with a listed number, a busy or locked SQLite database, a socket or
-    /// timeout error.</summary>
-    internal static bool IsTransient(Exception? ex)
-    {
-        for (var e = ex; e != null; e = e.InnerException)
-        {
-            switch (e)
-            {
-                case SqlException sql:
-                    foreach (SqlError err in sql.Errors)
-                        if (Array.IndexOf(SqlNumbers, err.Number) >= 0) return true;
-                    if (Array.IndexOf(SqlNumbers, sql.Number) >= 0) return true;
-                    break;
-                case SqliteException lite when lite.SqliteErrorCode is 5 or 6: // SQLITE_BUSY, SQLITE_LOCKED
-                    return true;
-                case TimeoutException:
-                case SocketException:
-                    return true;
-                case IOException io when io.InnerException is SocketException:
-                    return true;
-            }
-        }
-        return false;
     }
 }
