@@ -335,10 +335,10 @@ namespace pos_app.Shared.Helpers
         /// <summary>
         /// تأكيد فعل مُخرّب.
         /// </summary>
-        public static bool ConfirmDestructive(string message, string title, string confirmText = "حذف") =>
+        public static bool ConfirmDestructive(string message, string title, string confirmText = "حذف", string okLabel = null) =>
             Silenced("confirm", message)
                 ? SelfTestConfirmDestructiveAnswer
-                : Ask(title, message, confirmText, cancelText: null, alternativeText: null, danger: true)
+                : Ask(title, message, okLabel ?? confirmText, cancelText: null, alternativeText: null, danger: true)
                     == ConfirmChoice.Confirm;
 
         /// <summary>
@@ -387,7 +387,7 @@ namespace pos_app.Shared.Helpers
                     "الخزينة", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes);
                 // Only an explicit No switches to CorrectionOnly; Yes, or any exception, keeps the
                 // starting choice.
-                return answer == MessageBoxResult.No ? new DrawerChoice(DrawerLanding.CorrectionOnly) : startsWith;
+                return answer == MessageBoxResult.No ? new DrawerChoice(DrawerLanding.CorrectionOnly, null) : startsWith;
             }
             catch { return startsWith; }
         }

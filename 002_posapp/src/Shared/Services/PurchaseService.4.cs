@@ -16,6 +16,7 @@ using pos_app.Shared.Services.DocumentDelete;
 using pos_app.Shared.Services.PurchaseEdit;
 using pos_app.Shared.Services.DocumentEdit;
 using pos_app.Shared.Helpers;
+using pos_app.Shared.Services.DocumentChanges;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -175,7 +176,7 @@ namespace pos_app.Shared.Services
             var decisions = await PurchaseLineReconciler.DecideAsync(_productService ?? new ProductService(_context),
                 itemsList.Select((it, idx) => new LineFacts(idx, it.ProductId, it.Barcode, it.ProductName,
                     it.IsNewProduct, it.LinkedToProductId,
-                    (it.PendingVariants ?? new()).Select(v => (v.Barcode, v.VariantName)).ToList())).ToList(), allowLinking: true);
+                    (it.PendingVariants ?? new()).Select(v => (v.Barcode, v.VariantName)).ToList())).ToList(), allowNew: true);
             // Variants for existing products are held here and attached only after all new
             // products are saved.
             var attachLater = new List<(PurchaseInvoiceItemViewModel Row, List<(string Barcode, string Name)> Variants)>();
@@ -211,7 +212,7 @@ namespace pos_app.Shared.Services
                         // variants, or null when the list is empty.
                         if (item.IsNewProduct)
                             item.PendingVariants = decision.VariantsToCreate.Count > 0
-                                ? decision.VariantsToCreate.Select(v => new ProductVariant { Barcode = v.Barcode, VariantName = v.Name }).ToList()
+                                ? decision.VariantsToCreate.Select(v => new ProductVariant { Barcode = v.Barcode, VariantName = v.VariantName }).ToList()
                                 : null;
                         // صنفٌ موجود: تُلحَق به المتغيّرات الجديدة
                         else if (item.ProductId is > 0 && decision.VariantsToCreate.Count > 0)

@@ -109,16 +109,16 @@ namespace pos_app.Shared.Services
         {
             // Takes the single newest line for the product: latest purchase date first, then the
             // higher PurchaseId when two invoices share a date. The name comes from the linked
-            // supplier, else NewSupplierName, else an empty string.
+            // supplier, else an empty string.
             var lastInfo = await _context.PurchaseItems
                 .AsNoTracking()
                 .Where(pi => pi.ProductId == productId)
                 .OrderByDescending(pi => pi.Purchase!.PurchaseDate)
                 .ThenByDescending(pi => pi.PurchaseId)
                 .Select(pi => new {
-                    SupplierName = pi.Purchase!.Supplier != null ? pi.Purchase.Supplier.Name : (pi.Purchase.NewSupplierName ?? ""),
+                    SupplierName = pi.Purchase!.Supplier != null ? pi.Purchase.Supplier.Name : "",
                     PurchaseDate = (DateTime?)pi.Purchase.PurchaseDate,
-                    Price        = (decimal?)pi.UnitCost
+                    Price        = (decimal?)pi.PurchasePrice
                 })
                 .FirstOrDefaultAsync();
 
@@ -237,7 +237,13 @@ namespace pos_app.Shared.Services
                 }
                 // Success returns straight away, without clearing the tracker or restoring the
                 // items.
-                if (r.ok) return (true, r.msg, r.pur);
+                if (r.ok)
+                {
+                    // The suppliers ledger, treasury and invoice lists reload on this event.
+                    if (r.pur != null)
+                        RaiseOnUiThread(() => pos_app.Shared.Events.SupplierEvents.RaisePurchaseCompleted(r.pur), r.pur.PurchaseNumber);
+                    return (true, r.msg, r.pur);
+                }
 
                 // محاولة لم تُنجز الفاتورة — نُلغي تغييراتها ونستعيد الحالة الأصلية للأصناف
                 // قبل المحاولة التالية.

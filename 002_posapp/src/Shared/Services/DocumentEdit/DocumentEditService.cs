@@ -15,6 +15,7 @@ using pos_app.Data;
 using pos_app.Models;
 using pos_app.Shared.Events;
 using pos_app.Shared.Helpers;
+using pos_app.Shared.Services.DocumentChanges;
 using pos_app.Shared.Services.DocumentDelete;
 using pos_app.Shared.Services.DPay;
 using pos_app.Shared.Services.Drawer;
@@ -789,7 +790,7 @@ public partial class DocumentEditService : IDocumentEditService
         foreach (var op in plan.Ledger)
         {
             // Kept rows were not written, so they prove nothing and are skipped.
-            if (op.Action == EditRowAction.Keep) continue;
+            if (op.Action == EditRowAction.None) continue;
             var number = op.Number;
             var type = op.Type;
             var rowId = op.RowId.GetValueOrDefault();
