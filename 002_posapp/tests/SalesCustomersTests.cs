@@ -2,11 +2,14 @@
  * Sales, returns, invoices and customers: the rules under these jobs that run without WPF — the
  * discount cap's goods profit, the typed-quantity router of the search box, the open invoice's
  * total and tab title, the return invoice and its lines, the invoices screen's day rollover and
- * the oil-change send notice.
+ * sold-products totals, a customer ledger row and the oil-change send notice.
  */
 using System.Collections.ObjectModel;
 using pos_app.Models;
+using pos_app.Screens.Customers.ViewModels;
 using pos_app.Screens.Invoices;
+using pos_app.Screens.Invoices.Models;
+using pos_app.Screens.Invoices.SoldProductsTab;
 using pos_app.Screens.Returns;
 using pos_app.Screens.Sales;
 using pos_app.Screens.Sales.Dialogs;
@@ -121,5 +124,56 @@ public sealed class SalesCustomersTests
         box.Quantity = 2;
         Assert.Equal(130m, invoice.Total);
         Assert.Equal("مرتجع 9", invoice.DisplayTitle);
+    }
+
+    // Job 8 (sold products tab): returns come as negative lines; the net takes each line less its
+    // discount share (a return's share the other way); a payment filter narrows the rows; deleted
+    // rows are listed but never totalled.
+    [Fact]
+    public void SoldProductsNetAndSummaryFollowTheFilters()
+    {
+        SoldProductDisplayModel Row(string op, string pay, decimal total, decimal share, int day) => new()
+        {
+            OperationType = op, PaymentMethod = pay, RawPaymentMethod = pay, Total = total,
+            DiscountShare = share, Quantity = 1, DateTime = new DateTime(2026, 3, day), ServiceName = "",
+        };
+        var snapshot = new SoldProductsFilterEngine.Snapshot
+        {
+            Source = { Row("مبيعات", "نقدي", 100m, 5m, 1), Row("مبيعات", "آجل", 40m, 0m, 2), Row("مرتجعات", "نقدي", -20m, 2m, 3) },
+            Deleted = { Row("مبيعات", "نقدي", 500m, 0m, 4) },
+            OpValues = new[] { "الكل", "مبيعات", "مرتجعات" },
+            PayValues = new[] { "الكل", "نقدي", "آجل" },
+        };
+
+        var all = SoldProductsFilterEngine.Compute(snapshot, _ => 0);
+        Assert.Equal(117m, all.NetTotal);
+        Assert.Single(all.DeletedRows);
+        Assert.Equal(new[] { ("مبيعات", 140m, false), ("مرتجعات", -20m, false), ("خصم", -3m, false), ("الصافي", 117m, true) },
+            all.Summary);
+        Assert.Equal(40m, all.PayTotals["آجل"]);
+
+        snapshot.PayFilter = "نقدي";
+        var cash = SoldProductsFilterEngine.Compute(snapshot, _ => 0);
+        Assert.Equal(2, cash.Count);
+        Assert.Equal(77m, cash.NetTotal);
+    }
+
+    // Job 11: a ledger row shows the sale's number without the payment suffix, the type in its
+    // display wording with the service, a 12-hour time and the balance after it.
+    [Fact]
+    public void LedgerRowFromATransaction()
+    {
+        var row = CustomerMovementViewModel.FromTransaction(new CustomerTransaction
+        {
+            Id = 5, TransactionNumber = "183-خدمات", TransactionType = "بيع خدمات", Amount = 70m,
+            TransactionDate = new DateTime(2026, 3, 9, 13, 5, 9), Service = new Service { Name = "زين كاش" },
+        }, remainingAfter: 250m);
+
+        Assert.Equal("183", row.InvoiceNumber);
+        Assert.Equal("مبيعات خدمات - زين كاش", row.PaymentType);
+        Assert.Equal("زين كاش", row.ServiceName);
+        Assert.Equal("2026/03/09", row.Date);
+        Assert.Equal("01:05:09 م", row.Time);
+        Assert.Equal(250m, row.Remaining);
     }
 }
