@@ -1,70 +1,65 @@
 /*
- * The date rule of purchases and purchase returns (and the expense and edit date rules built on
- * it): a future day is refused, today is saved at the current instant, a past day is allowed
- * after an explicit confirmation and is resolved to that day at the current time of day.
+ * The date rule of documents entered by hand (purchases, purchase returns, expenses, edited
+ * documents): a future day is refused, today means now, and a past day is allowed after an explicit
+ * confirmation that names the day (and warns when it falls in a shift already closed). A past day
+ * keeps the time of day it was entered at, so documents of one day stay in entry order.
  */
-using System;
 using System.Globalization;
 
-namespace pos_app.Shared.Helpers;
-
-/// <summary>قاعدة تاريخ فاتورة الشراء ومرتجع الشراء.</summary>
-public static class PurchaseDateRule
+namespace pos_app.Shared.Helpers
 {
-    /// <summary>نوع المستند: اسمه ونصوص رسائله.</summary>
-    public sealed record DocumentKind(string Noun, string FutureMessage, string ConfirmTitle);
-
-    public static readonly DocumentKind Purchase = new("فاتورة الشراء",
-        "لا تُحفظ فاتورة شراءٍ بتاريخٍ لاحقٍ لليوم.\nاختر تاريخ اليوم أو يوماً سابقاً.",
-        "فاتورة شراء بتاريخ سابق");
-
-    public static readonly DocumentKind PurchaseReturn = new("مرتجع الشراء",
-        "لا يُحفظ مرتجع شراءٍ بتاريخٍ لاحقٍ لليوم.\nاختر تاريخ اليوم أو يوماً سابقاً.",
-        "مرتجع شراء بتاريخ سابق");
-
-    public static string FutureMessage => Purchase.FutureMessage;
-    public static string ConfirmTitle => Purchase.ConfirmTitle;
-
-    /// <summary>تاريخٌ لم يُختر (القيمة الافتراضية).</summary>
-    public static bool IsUnset(DateTime d) => d == default;
-
-    /// <summary>يومٌ لاحقٌ لليوم الحالي.</summary>
-    public static bool IsFuture(DateTime d, DateTime now) => !IsUnset(d) && d.Date > now.Date;
-
-    /// <summary>يومٌ سابقٌ لليوم الحالي.</summary>
-    public static bool IsBackDated(DateTime d, DateTime now) => !IsUnset(d) && d.Date < now.Date;
-
-    /// <summary>
-    /// اليوم الحالي ⇒ الآن؛ يومٌ سابق بلا وقت ⇒ ذلك اليوم بوقت الآن؛ يومٌ سابق بوقته ⇒ كما هو.</summary>
-    public static DateTime Resolve(DateTime d, DateTime now)
+    public static class PurchaseDateRule
     {
-        if (IsUnset(d) || d.Date >= now.Date) return now;
-        return d.TimeOfDay == TimeSpan.Zero ? d.Date + now.TimeOfDay : d;
-    }
+        /// <summary>The wording of one kind of document.</summary>
+        public sealed record Kind(string Noun, string FutureMessage, string ConfirmTitle);
 
-    /// <summary>التاريخ المُمرَّر للخدمة: null لليوم (تختم الخدمة الآن)، والتاريخ المحلَّل لليوم السابق.</summary>
-    public static DateTime? ForService(DateTime d, DateTime now)
-        => IsBackDated(d, now) ? Resolve(d, now) : null;
+        public static readonly Kind Purchase = new("فاتورة الشراء",
+            "لا تُحفظ فاتورة شراء بتاريخٍ لاحقٍ لليوم.\nاختر تاريخ اليوم أو يوماً سابقاً.",
+            "شراء بتاريخ سابق");
 
-    /// <summary>نصّ زرّ التأكيد.</summary>
-    public static string ConfirmText(DateTime d)
-        => "نعم، احفظ بتاريخ " + d.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
+        public static readonly Kind PurchaseReturn = new("مرتجع الشراء",
+            "لا يُحفظ مرتجع شراء بتاريخٍ لاحقٍ لليوم.\nاختر تاريخ اليوم أو يوماً سابقاً.",
+            "مرتجع بتاريخ سابق");
 
-    /// <summary>تحذير وقوع التاريخ في ورديةٍ أُقفلت.</summary>
-    public static string ClosedShiftWarning(DateTime lastClose, string clause)
-        => "⚠️ هذا التاريخ يقع في ورديةٍ أُقفلت في "
-           + lastClose.ToString("yyyy/MM/dd HH:mm", CultureInfo.InvariantCulture) + "، " + clause + ".";
+        public static string FutureMessage => Purchase.FutureMessage;
+        public static string ConfirmTitle => Purchase.ConfirmTitle;
 
-    /// <summary>رسالة تأكيد المستند ذي التاريخ السابق.</summary>
-    public static string ConfirmMessage(DateTime d, DateTime now, DateTime? lastClose, DocumentKind? kind = null)
-    {
-        var k = kind ?? Purchase;
-        var days = (now.Date - d.Date).Days;
-        var text = $"تاريخ {k.Noun} {d.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture)} "
-                   + $"سابقٌ لليوم بـ{days} يوم.";
-        // A date inside a closed shift is not counted in the open shift's drawer.
-        if (lastClose is { } close && Resolve(d, now) <= close)
-            text += "\n" + ClosedShiftWarning(close, "فلن يظهر أثره في الوردية المفتوحة");
-        return text + "\n\nهل تريد الحفظ بهذا التاريخ؟";
+        private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
+        /// <summary>A picker left empty gives the default date.</summary>
+        public static bool IsUnset(DateTime day) => day.Date == DateTime.MinValue.Date;
+
+        public static bool IsFuture(DateTime day, DateTime now) => !IsUnset(day) && day.Date > now.Date;
+
+        public static bool IsBackDated(DateTime day, DateTime now) => !IsUnset(day) && day.Date < now.Date;
+
+        /// <summary>Today (or no day) is now; a past day keeps now's time of day.</summary>
+        public static DateTime Resolve(DateTime day, DateTime now) =>
+            IsUnset(day) || day.Date >= now.Date ? now : day.Date + now.TimeOfDay;
+
+        /// <summary>The date the service records for a back-dated document, or null when it is not back-dated.</summary>
+        public static DateTime? ForService(DateTime day, DateTime now) =>
+            IsBackDated(day, now) ? Resolve(day, now) : null;
+
+        /// <summary>The confirm button: «حفظ بتاريخ 2026-12-01».</summary>
+        public static string ConfirmText(DateTime day) => "حفظ بتاريخ " + day.ToString("yyyy-MM-dd", Inv);
+
+        /// <summary>
+        /// The question before a back-dated save: the day and how far back it is, and a warning when
+        /// the day falls in a shift the user already closed.
+        /// </summary>
+        public static string ConfirmMessage(DateTime day, DateTime now, DateTime? lastClose, Kind kind = null)
+        {
+            kind ??= Purchase;
+            int days = (now.Date - day.Date).Days;
+            var text = $"تاريخ {kind.Noun} {day.ToString("yyyy-MM-dd", Inv)} — قبل {days.ToString(Inv)} يوم.";
+            if (lastClose is { } closed && Resolve(day, now) <= closed)
+                text += "\n\n" + ClosedShiftWarning(closed, "سيُسجَّل في الوردية المفتوحة لا في الوردية المغلقة");
+            return text + "\n\nهل تريد الحفظ بهذا التاريخ؟";
+        }
+
+        /// <summary>A day before the user's last shift close: the close time and what follows from it.</summary>
+        public static string ClosedShiftWarning(DateTime lastClose, string clause) =>
+            $"⚠ هذا التاريخ قبل إغلاق ورديتك الأخيرة ({lastClose.ToString("yyyy-MM-dd HH:mm", Inv)}) — {clause}.";
     }
 }
