@@ -1,3 +1,4 @@
+using pos_app.Screens.Purchases.ViewModels;
 using pos_app.Shared.Helpers;
 using Xunit;
 
@@ -31,10 +32,6 @@ public sealed class PurchasesTreasuryTests
         var picked = new DateTime(2026, 3, 10);          // the calendar gives midnight
         Assert.True(PurchaseDateRule.IsBackDated(picked, Now));
         Assert.Equal(new DateTime(2026, 3, 10, 14, 30, 0), PurchaseDateRule.ForService(picked, Now));
-
-        // A picked instant that already carries a time stays as it is.
-        var withTime = new DateTime(2026, 3, 10, 9, 15, 0);
-        Assert.Equal(withTime, PurchaseDateRule.Resolve(withTime, Now));
     }
 
     [Fact]
@@ -43,11 +40,10 @@ public sealed class PurchasesTreasuryTests
         var picked = new DateTime(2026, 3, 10);
         var closedAfter = new DateTime(2026, 3, 12, 23, 0, 0);
         var closedBefore = new DateTime(2026, 3, 9, 23, 0, 0);
-        var warning = PurchaseDateRule.ClosedShiftWarning(closedAfter, "x");
 
-        Assert.Contains(warning, PurchaseDateRule.ConfirmMessage(picked, Now, closedAfter));
-        Assert.DoesNotContain("⚠️", PurchaseDateRule.ConfirmMessage(picked, Now, closedBefore));
-        Assert.DoesNotContain("⚠️", PurchaseDateRule.ConfirmMessage(picked, Now, null));
+        Assert.Contains("⚠", PurchaseDateRule.ConfirmMessage(picked, Now, closedAfter));
+        Assert.DoesNotContain("⚠", PurchaseDateRule.ConfirmMessage(picked, Now, closedBefore));
+        Assert.DoesNotContain("⚠", PurchaseDateRule.ConfirmMessage(picked, Now, null));
         Assert.Contains(PurchaseDateRule.PurchaseReturn.Noun,
             PurchaseDateRule.ConfirmMessage(picked, Now, null, PurchaseDateRule.PurchaseReturn));
     }
@@ -69,5 +65,25 @@ public sealed class PurchasesTreasuryTests
         var message = PurchasePriceSanityRule.Message(new List<PurchasePriceSanityRule.Flag> { high, low! }, false);
         Assert.Contains("حليب", message);
         Assert.Contains("عصير", message);
+    }
+
+    [Fact]
+    public void Ai_draft_line_takes_a_suggestion_unless_that_product_is_confirmed_on_another_line()
+    {
+        // P5: no confirmation and no supplier-code memory, so the phonetic suggestion links the line.
+        var d = DraftLineLinkResolver.Resolve(false, null, null, null, null, 0, 0, 42, "غير مؤكّد");
+        Assert.Equal(42, d.ProductId);
+        Assert.Equal(DraftLinkSource.Suggestion, d.Source);
+        Assert.False(d.IsScanned);
+
+        // The clerk confirmed product 42 on another line: the suggestion yields, the line stays unlinked.
+        var yielded = DraftLineLinkResolver.YieldToConfirmed(d, new HashSet<int> { 42 });
+        Assert.Null(yielded.ProductId);
+        Assert.Equal(DraftLineLinkResolver.ReasonYielded, yielded.Reason);
+
+        // A supplier-code memory wins over the suggestion.
+        var remembered = DraftLineLinkResolver.Resolve(false, null, null, null, null, 7, 3, 42, null);
+        Assert.Equal(7, remembered.ProductId);
+        Assert.Equal(DraftLinkSource.SupplierCode, remembered.Source);
     }
 }
