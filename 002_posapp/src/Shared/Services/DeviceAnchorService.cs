@@ -35,12 +35,12 @@ namespace pos_app.Shared.Services
         /// </summary>
         private static string GetDeviceKey()
         {
-            if (!(DeviceKeyPolicy.UsePerDeviceKey?.Invoke() ?? DeploymentConfig.GetMode() != "single"))
+            if (!(DeviceKeyPolicy.UsePerDeviceKey?.Invoke() ?? pos_app.Configuration.DeploymentMode.Current() != "single"))
             {
                 return SharedDeviceKey;
             }
-            var current = HardwareService.GetHardwareInfo();
-            return VerificationService.ComputeSha256Hex($"{current.CpuId}|{current.MotherboardId}|{current.DiskId}").Substring(0, 32).ToLowerInvariant();
+            var current = HardwareFingerprint.GetHardwareInfo() ?? new HardwareInfo();
+            return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes($"{current.CpuId}|{current.MotherboardId}|{current.DiskId}"))).Substring(0, 32).ToLowerInvariant();
         }
 
         /// <summary>

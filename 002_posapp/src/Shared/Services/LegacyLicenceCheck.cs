@@ -1,6 +1,6 @@
 /*
  * Checks a legacy licence file against the database and records the outcome in LastVerdict.
- * Evaluate leaves the verdict Pending when no usable file exists or a step throws. It gives Clear
+ * Evaluate leaves the verdict Pending when no usable file exists or a step throws. It gives Proven
  * only when the stored binding passes, or is not checked, and some sale predates LegacyCutoff.
  * Every other case gives Denied with a log entry.
  */
@@ -46,7 +46,7 @@ internal static class LegacyLicenceCheck
             // With no settings row, FirstOrDefault yields null, which IsBindingValid rejects.
             var bindingValid = !checkBinding || IsBindingValid((from s in db.CompanySettings.AsNoTracking() select s.MachineBindingHash).FirstOrDefault());
             var hasOldSales = (from s in db.Sales.AsNoTracking() where s.CreatedAt < LegacyCutoff select s).Any();
-            LastVerdict = bindingValid && hasOldSales ? LegacyVerdict.Clear : LegacyVerdict.Denied;
+            LastVerdict = bindingValid && hasOldSales ? LegacyVerdict.Proven : LegacyVerdict.Denied;
             if (LastVerdict == LegacyVerdict.Denied) StartupLog.Write("LegacyLicence", $"ترخيصٌ قديم بلا دليل: ربط قياسي={bindingValid}، مبيعات قديمة={hasOldSales}");
         }
         catch (Exception ex)

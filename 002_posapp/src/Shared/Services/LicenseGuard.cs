@@ -9,6 +9,7 @@
  * _strictMode flag widens the manifest check from a sample to every line.
  */
 using System.Diagnostics;
+using System.IO;
 using System.Globalization;
 using System.Numerics;
 using System.Reflection;

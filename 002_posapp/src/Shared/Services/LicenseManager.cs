@@ -255,7 +255,7 @@ namespace pos_app.Shared.Services
             }
 
             error = validation.ErrorMessage;
-            TrialMarker marker = TrialMarkerStore.Load();
+            TrialMarker marker = TrialClockStoreService.Load();
             // This is how far the device clock ran ahead of the server at the last contact. It is
             // already zero when within the one-day tolerance.
             TimeSpan skew = ClockSkew(marker);
@@ -286,8 +286,8 @@ namespace pos_app.Shared.Services
                     marker.LastRefreshUtc = null;
                     // A failed save is ignored. The reset still applies to this evaluation because
                     // the local skew is set to zero.
-                    try { TrialMarkerStore.Save(marker); } catch { }
-                    TrialClock.RecordSeen(now);
+                    try { TrialClockStoreService.Save(marker); } catch { }
+                    DeviceAnchorService.SetMaxSeen(now);
                     skew = TimeSpan.Zero;
                 }
                 else
@@ -309,22 +309,22 @@ namespace pos_app.Shared.Services
                 try
                 {
                     marker.MaxSeenUtc = now;
-                    TrialMarkerStore.Save(marker);
+                    TrialClockStoreService.Save(marker);
                 }
                 catch { }
-                TrialClock.RecordSeen(now);
+                DeviceAnchorService.SetMaxSeen(now);
             }
 
             // Only a trial whose signature verifies counts here. Otherwise the marker flags and
             // the grace period decide the mode.
-            TrialVerifyResult trial = TrialVerifier.Verify(TrialMarkerStore.ReadSignedTrial());
+            TrialVerifyResult trial = TrialLicenseFileService.Verify(TrialClockStoreService.Read());
             if (trial.IsValid && trial.Payload != null)
             {
                 trialId = trial.Payload.TrialId;
                 edition = trial.Payload.Edition;
                 // The expiry used is what TrialClock.EffectiveExpiry returns for this trial id and
                 // signed end, not the signed end itself.
-                expires = TrialClock.EffectiveExpiry(trialId, trial.Payload.ExpiresUtc.Value);
+                expires = DeviceAnchorService.GetEarliestTrialExpiry(trialId, trial.Payload.ExpiresUtc.Value);
 
                 // A server-reported expiry overrides any days still left by the local clock.
                 if (marker.ServerExpired)

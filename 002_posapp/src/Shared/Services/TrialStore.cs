@@ -97,7 +97,7 @@ public static class TrialStore
         MergeInto(m, ReadFromRegistry());
         // The anchor carries only the two times. Its null server time and zero day count leave the
         // verdict and the counters unchanged.
-        DeviceAnchorData? anchor = DeviceAnchor.Current;
+        DeviceAnchorData? anchor = DeviceAnchorService.Cached;
         if (anchor != null)
             MergeInto(m, new TrialMarker { FirstRunUtc = anchor.FirstRunUtc, MaxSeenUtc = anchor.MaxSeenUtc });
         return m;

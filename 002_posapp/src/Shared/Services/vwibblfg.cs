@@ -3,7 +3,7 @@
  * background one call at a time, folds each server reply into the saved marker, and sends the shop
  * profile when its hash changes. Start and EnsureRefreshAsync both load the marker, call
  * LicenseProofService.FetchAsync and pass the result to Apply. Apply is the only place that writes
- * the trial file and updates the refresh and clock fields. TrialLicenseFileService.Verify checks
+ * the trial file and updates the refresh and clock fields. TrialLicenseFileService.Verify (Licensing/TrialLicenseFile.cs) checks
  * the cached file and every fresh reply in the same way before either is used. Each entry point
  * logs its exceptions instead of throwing them.
  */
@@ -65,7 +65,7 @@ namespace pos_app.Shared.Services
                 // One trusted time reading is used for the whole pass, so the first-run stamp, the
                 // seeding and the rollback check all agree.
                 var trusted = LicenseStateService.TrustedNow;
-                TrialClockGuard.BeginSession();
+                DeviceAnchorService.LoadAnchor();
                 var marker = TrialClockStoreService.Load();
                 var markerChanged = false;
 
@@ -93,7 +93,7 @@ namespace pos_app.Shared.Services
                 // The stored file is re-verified on every start, including the hardware match, so
                 // a file from another machine counts as invalid here.
                 var cached = TrialLicenseFileService.Verify(TrialClockStoreService.Read());
-                TrialClockGuard.Seed(marker.FirstRunUtc.Value, trusted, cached.IsValid ? cached.Payload : null);
+                DeviceAnchorService.RecordObservation(marker.FirstRunUtc.Value, trusted, cached.IsValid ? cached.Payload : null);
 
                 var effectiveNow = trusted - LicenseStateService.ClockOffset(marker);
                 // A rollback means trusted time has fallen behind the highest time ever seen by
@@ -131,7 +131,7 @@ namespace pos_app.Shared.Services
         /// RuntimeModeOverride forces trial mode whatever m is. Otherwise only the three
         /// trial-related modes count.
         /// </summary>
-        public static bool IsTrialMode(LicenseMode m) => LicenseStateService.RuntimeModeOverride || m == LicenseMode.TrialActive || m == LicenseMode.TrialExpired || m == LicenseMode.Restricted;
+        public static bool IsTrialMode(LicenseMode m) => LicenseStateService.RuntimeModeOverride || m == LicenseMode.Trial || m == LicenseMode.TrialExpired || m == LicenseMode.Provisional;
 
         public static async Task EnsureRefreshAsync(bool force = false)
         {
@@ -183,7 +183,7 @@ namespace pos_app.Shared.Services
             // Branches are tried in order: Success, Licensed, Revoked, ServerBusy. Anything else
             // is only logged and changes nothing persistent.
             var now = LicenseStateService.TrustedNow;
-            LicenseStateService.ReportReach(r.WrongDate ? ServerReach.BadDate : r.ServerBusy ? ServerReach.Busy : ServerReach.Online);
+            LicenseStateService.ReportReach(r.WrongDate ? ServerReach.WrongDate : r.ServerBusy ? ServerReach.Busy : ServerReach.Normal);
             if (r.Success)
             {
                 // Payload and signature are rewrapped in the on-disk envelope, so the reply faces
@@ -213,8 +213,8 @@ namespace pos_app.Shared.Services
                 marker.ClockSkewSec = issued.HasValue ? (now - issued.Value).TotalSeconds : 0;
                 // The ceiling is the later of server time and local time, so a fast local clock
                 // raises it too.
-                if (issued.HasValue) { marker.MaxSeenUtc = issued.Value > now ? issued.Value : now; TrialClockGuard.CommitCeiling(marker.MaxSeenUtc.Value); }
-                TrialClockGuard.RecordServer(v.Payload);
+                if (issued.HasValue) { marker.MaxSeenUtc = issued.Value > now ? issued.Value : now; DeviceAnchorService.SetMaxSeen(marker.MaxSeenUtc.Value); }
+                DeviceAnchorService.AttachTrial(v.Payload);
                 // This check only logs: a gap of more than a day between local and server time is
                 // reported but changes nothing.
                 if (issued.HasValue && Math.Abs((issued.Value - now).TotalDays) > 1)
@@ -374,112 +374,3 @@ namespace pos_app.Shared.Services
     }
 }
 
-namespace pos_app.Licensing
-{
-    /// <summary>
-    /// Fields map to the short JSON keys. Missing fields keep the defaults shown, so an absent
-    /// offlineDays reads as 7.
-    /// </summary>
-    public sealed class TrialPayload
-    {
-        [JsonPropertyName("v")] public int Version { get; set; }
-        [JsonPropertyName("kind")] public string Kind { get; set; } = "";
-        [JsonPropertyName("trialId")] public string TrialId { get; set; } = "";
-        [JsonPropertyName("edition")] public string Edition { get; set; } = "single";
-        [JsonPropertyName("fingerprint")] public LicenseFingerprint Fingerprint { get; set; }
-        [JsonPropertyName("startedAt")] public string StartedAt { get; set; } = "";
-        [JsonPropertyName("expiresAt")] public string ExpiresAt { get; set; } = "";
-        [JsonPropertyName("issuedAt")] public string IssuedAt { get; set; } = "";
-        [JsonPropertyName("offlineDays")] public int OfflineDays { get; set; } = 7;
-        [JsonPropertyName("matchThreshold")] public int MatchThreshold { get; set; } = 2;
-        [JsonPropertyName("nonce")] public string Nonce { get; set; } = "";
-
-        /// <summary>
-        /// Date strings are parsed on every read. A null ExpiresUtc makes Verify reject the
-        /// payload.
-        /// </summary>
-        public DateTime? ExpiresUtc => pos_app.Shared.Services.LicenseCryptoService.TryParseUtc(ExpiresAt);
-        public DateTime? StartedUtc => pos_app.Shared.Services.LicenseCryptoService.TryParseUtc(StartedAt);
-        public DateTime? IssuedUtc => pos_app.Shared.Services.LicenseCryptoService.TryParseUtc(IssuedAt);
-    }
-
-    /// <summary>
-    /// Built only through Ok and Fail, so a valid result always carries a payload and a failed one
-    /// always carries a message.
-    /// </summary>
-    public sealed class TrialVerifyResult
-    {
-        public bool IsValid { get; private set; }
-        public TrialPayload Payload { get; private set; }
-        public string ErrorMessage { get; private set; } = "";
-        public static TrialVerifyResult Ok(TrialPayload p) => new() { IsValid = true, Payload = p };
-        public static TrialVerifyResult Fail(string msg) => new() { IsValid = false, ErrorMessage = msg };
-    }
-}
-
-namespace pos_app.Shared.Services
-{
-    public static class TrialLicenseFileService
-    {
-        public static TrialVerifyResult Verify(string jsonContent)
-        {
-            try
-            {
-                // Failures come back as messages, never as exceptions. The order is: empty input,
-                // envelope format, envelope JSON, signature, payload JSON, kind, required fields,
-                // then hardware.
-                if (string.IsNullOrWhiteSpace(jsonContent))
-                    return TrialVerifyResult.Fail("لا ملف تجربة");
-                if (!LicenseCryptoService.IsSignedFormat(jsonContent))
-                    return TrialVerifyResult.Fail("صيغة غير موقّعة");
-
-                SignedEnvelope env;
-                try { env = JsonSerializer.Deserialize<SignedEnvelope>(jsonContent); }
-                catch { return TrialVerifyResult.Fail("غلاف التجربة غير صالح"); }
-
-                if (env == null || string.IsNullOrWhiteSpace(env.Payload) || string.IsNullOrWhiteSpace(env.Sig))
-                    return TrialVerifyResult.Fail("غلاف التجربة ناقص");
-
-                // The signature is checked over the raw payload string, so the payload is parsed
-                // only after it passes.
-                if (!LicenseCryptoService.VerifySignature(env.Payload, env.Sig, out var err))
-                    return TrialVerifyResult.Fail(err);
-
-                TrialPayload p;
-                try { p = JsonSerializer.Deserialize<TrialPayload>(env.Payload); }
-                catch { return TrialVerifyResult.Fail("بيانات التجربة غير صالحة"); }
-                if (p == null) return TrialVerifyResult.Fail("بيانات التجربة فارغة");
-                // Kind is compared ignoring case, so "Trial" passes too.
-                if (!string.Equals(p.Kind, "trial", StringComparison.OrdinalIgnoreCase))
-                    return TrialVerifyResult.Fail("الملف ليس تجربة");
-                // TrialId and a parsable expiry are required. StartedAt and IssuedAt may be
-                // missing.
-                if (string.IsNullOrWhiteSpace(p.TrialId) || p.ExpiresUtc == null)
-                    return TrialVerifyResult.Fail("بيانات التجربة ناقصة");
-
-                if (p.Fingerprint == null)
-                    return TrialVerifyResult.Fail("التجربة بلا بصمة جهاز");
-                // Missing fingerprint parts become empty strings before the comparison.
-                var saved = new HardwareInfo
-                {
-                    CpuId = p.Fingerprint.Cpu ?? "",
-                    MotherboardId = p.Fingerprint.Mb ?? "",
-                    DiskId = p.Fingerprint.Disk ?? ""
-                };
-                var current = FingerprintService.GetHardware();
-                // HardwareMatches must accept the pair and IsDifferentMachine must not flag it.
-                // Either check alone can reject.
-                if (!LicenseCryptoService.HardwareMatches(saved, current) || FingerprintService.IsDifferentMachine(saved, current))
-                    return TrialVerifyResult.Fail("التجربة لجهازٍ آخر");
-
-                return TrialVerifyResult.Ok(p);
-            }
-            catch (Exception ex)
-            {
-                // Any unexpected error, such as one from reading the hardware, becomes a failed
-                // result.
-                return TrialVerifyResult.Fail("خطأ في قراءة التجربة: " + ex.Message);
-            }
-        }
-    }
-}
