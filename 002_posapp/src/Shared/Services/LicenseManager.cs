@@ -549,6 +549,15 @@ namespace pos_app.Shared.Services
 
         #endregion
 
+        /// <summary>The stored licence's type ("CLIENT", …); empty without a licence that verifies.</summary>
+        internal static string GetLicenseType() => GetStoredLicenseState().LicenseData?.LicenseType ?? "";
+
+        /// <summary>The stored licence file checked as at start.</summary>
+        internal static LicenseValidationResult GetStoredLicenseState() => LicenseValidator.ValidateLicense();
+
+        /// <summary>The server database hash the stored licence is bound to; null without one.</summary>
+        internal static string GetStoredServerHash() => GetStoredLicenseState().LicenseData?.ServerDatabaseHash;
+
         /// <summary>
         /// Any exception from the file check counts as no file, so it triggers neither the
         /// activated guard nor bindFatal.
