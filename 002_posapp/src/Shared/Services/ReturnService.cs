@@ -469,12 +469,12 @@ namespace pos_app.Shared.Services
                 // 1. Resolve live scanner/manual rows before inserting the document
                 //    and before any stock change. An unknown product rolls back
                 //    fail-closed instead of saving with ProductId 0.
-                var resolved = await LiveProductResolver.ResolveAsync(_context, items);
+                var resolved = await LiveProductResolver.ResolveAsync(_context, items.Select(i => (i.ProductBarcode ?? string.Empty, i.ProductId)));
                 // 2. Generate return number inside transaction
                 var returnNumber = await GenerateReturnNumberAsync();
 
                 // 3. Get valid user id for this return.
-                var validUserId = SessionManager.CurrentUserId;
+                var validUserId = App.CurrentUser?.Id;
 
                 // 4. Create return record
                 var returnRecord = new Return
@@ -503,7 +503,7 @@ namespace pos_app.Shared.Services
 
                 // The first save gives the header its database Id, which the item rows, customer
                 // transactions and receipt rows all need. If this save fails and
-                // DocumentNumberRule.IsUniqueNumberRace accepts the exception, the attempt is
+                // DocumentNumberRule.IsNumberConflictError accepts the exception, the attempt is
                 // reported as a number conflict.
                 await _context.SaveChangesAsync();
 
@@ -515,7 +515,7 @@ namespace pos_app.Shared.Services
                 foreach (var i in items)
                 {
                     // Normalizes each item before any of its fields are read below.
-                    StockPackagingRule.NormalizeItem(i);
+                    if (i.PackagingUnits <= 0) i.PackagingUnits = 1;
                     // Resolved rows are keyed by barcode, and a null barcode is looked up as the
                     // empty string.
                     var resolvedRow = resolved[i.ProductBarcode ?? string.Empty];
@@ -528,8 +528,8 @@ namespace pos_app.Shared.Services
                     // Spreads the header discount over lines by their share of the total subtotal.
                     // For example, a discount of 10 on subtotals of 30 and 70 gives shares of 3
                     // and 7. With no discount, or a subtotal sum of 0, the share is 0.
-                    i.DiscountShare = discountAmount > 0 && items.Sum(x => x.Subtotal) > 0
-                        ? discountAmount * (i.Subtotal / items.Sum(x => x.Subtotal))
+                    i.DiscountShare = discountAmount > 0 && items.Sum(x => x.Total) > 0
+                        ? discountAmount * (i.Total / items.Sum(x => x.Total))
                         : 0;
                     // Uses the Id set by the first save.
                     i.ReturnId = returnRecord.Id;
@@ -540,41 +540,15 @@ namespace pos_app.Shared.Services
                     totalAmount += i.Total;
 
                     // Return to stock (in memory only, no SaveChanges yet).
-                    // كائن جديد لكل بند (لا يشترك بندان من منتج واحد في كائن واحد).
-                    var trackedProduct = new Product
-                    {
-                        Id = product.Id,
-                        RowVersion = resolvedRow.RowVersion,
-                        QuantityInStock = resolvedRow.Quantity,
-                        IsActive = true
-                    };
-                    // Passes the number of pieces, Quantity × PackagingUnits, to UpdateStock. For
-                    // example, 2 packs of 6 pieces pass 12. The stub carries the row version and
-                    // quantity read at resolve time.
-                    trackedProduct.UpdateStock(i.Quantity * i.PackagingUnits);
+                    // The tracked product row; two lines of one product add to the same row.
+                    var trackedProduct = await _context.Products.FindAsync(product.Id);
+                    // Adds the number of pieces, Quantity × PackagingUnits, back to stock. For
+                    // example, 2 packs of 6 pieces add 12.
+                    trackedProduct!.Quantity += i.ReturnedUnits;
 
                     // Test hook: pause before stock write for racing tests
                     if (TestHookBeforeStockWrite != null)
                         await TestHookBeforeStockWrite();
-
-                    // The stock write takes one of two routes, chosen by
-                    // SyncTriggers.StockWriteRouting.
-                    if (SyncTriggers.StockWriteRouting == SyncTriggers.StockWriteMode.ProductOnly)
-                    {
-                        var productEntry = _context.Entry(trackedProduct);
-                        // In ProductOnly mode the stub's state is set through
-                        // RowVersionGuard.ConsistentState from its current state and Modified. A
-                        // row version that no longer matches then shows up at save as
-                        // DbUpdateConcurrencyException.
-                        productEntry.State = RowVersionGuard.ConsistentState(productEntry.State, EntityState.Modified);
-                    }
-                    else
-                    {
-                        // In the other mode the stub is attached after UpdateStock has already
-                        // run. Its current values count as the original ones, so this save sends
-                        // no product update for it.
-                        _context.Products.Attach(trackedProduct);
-                    }
                 }
 
                 // Save items and stock together in one atomic commit
@@ -738,27 +712,6 @@ namespace pos_app.Shared.Services
                             if (creditAmount > decimal.Zero)
                                 await AddServiceMixedTxAsync(serviceAmount, "_S2");
                         }
-                        // صفوف الإيصال (نقدي/آجل) بمبالغهما الخاصة، لا الإجمالي.
-                        if (isServicePayment)
-                        {
-                            // Receipt rows use negative amounts because money goes back. With a
-                            // service payment, cash and credit each get a row for their own
-                            // amount.
-                            if (cashAmount > decimal.Zero)
-                                CashReceiptPrinter.AddReceiptItems(_context, returnRecord.Id,
-                                    new[] { (SourceItemId: (int?)null, Quantity: 1, Amount: -cashAmount, Name: "مرتجع نقدي", PaymentMethod: cashMethod, ServiceId: serviceId) });
-                            if (creditAmount > decimal.Zero)
-                                CashReceiptPrinter.AddReceiptItems(_context, returnRecord.Id,
-                                    new[] { (SourceItemId: (int?)null, Quantity: 1, Amount: -creditAmount, Name: "مرتجع آجل", PaymentMethod: "آجل", ServiceId: serviceId) });
-                        }
-                        else if (creditAmount > decimal.Zero)
-                            CashReceiptPrinter.AddReceiptItems(_context, returnRecord.Id,
-                                new[] { (SourceItemId: (int?)null, Quantity: 1, Amount: -creditAmount, Name: "مرتجع آجل", PaymentMethod: "آجل", ServiceId: (int?)null) });
-                        // A positive service part always adds its own negative service row under
-                        // the caller's payment method.
-                        if (serviceAmount > decimal.Zero)
-                            CashReceiptPrinter.AddReceiptItems(_context, returnRecord.Id,
-                                new[] { (SourceItemId: (int?)null, Quantity: 1, Amount: -serviceAmount, Name: "مرتجع خدمات", PaymentMethod: paymentMethod, ServiceId: serviceId) });
                     }
                     else if (string.Equals(paymentMethod, "خدمات", StringComparison.Ordinal) ||
                              string.Equals(paymentMethod, "خدمة العملاء", StringComparison.Ordinal))
@@ -775,9 +728,6 @@ namespace pos_app.Shared.Services
                         // by paymentMethod.
                         AddLocalTx("مرتجع", totalAmount, string.IsNullOrEmpty(txServiceName) ? paymentMethod : txServiceName, serviceId,
                             paymentMethod);
-                        // One negative receipt row covers the full total.
-                        CashReceiptPrinter.AddReceiptItems(_context, returnRecord.Id,
-                            new[] { (SourceItemId: (int?)null, Quantity: 1, Amount: -totalAmount, Name: "مرتجع خدمات", PaymentMethod: paymentMethod, ServiceId: serviceId) });
                     }
                     else
                     {
@@ -794,10 +744,6 @@ namespace pos_app.Shared.Services
                             AddLocalTx("مرتجع", serviceAmount, string.IsNullOrEmpty(txServiceName) ? paymentMethod : txServiceName, serviceId,
                                 paymentMethod, "_S0");
                         }
-                        // One negative receipt row for the full total, labeled as cash, with
-                        // cashMethod as its payment method.
-                        CashReceiptPrinter.AddReceiptItems(_context, returnRecord.Id,
-                            new[] { (SourceItemId: (int?)null, Quantity: 1, Amount: -totalAmount, Name: "مرتجع نقدي", PaymentMethod: cashMethod, ServiceId: serviceId) });
                     }
                 }
 
@@ -962,7 +908,7 @@ namespace pos_app.Shared.Services
                 return (true, "تم حفظ المرتجع بنجاح", TestHookBeforeReturnInsert == null ? returnRecord : null, false);
             }
             catch (Exception dbEx) when (
-                DocumentNumberRule.IsUniqueNumberRace(dbEx))
+                DocumentNumberRule.IsNumberConflictError(DocumentNumberRule.ErrorText(dbEx)))
             {
                 // Base and children were rolled back together; retry gets product
                 // rowversions and return numbers again instead of a false success.
@@ -974,14 +920,13 @@ namespace pos_app.Shared.Services
                     "تم حفظ رقم مرتجع مماثل من نقطة بيع أخرى في الوقت نفسه. جارٍ إعادة المحاولة لاختيار رقم جديد.",
                     null, true);
             }
-            catch (InvalidOperationException ex) when (
-                LiveProductResolver.IsUnknownResolvedProductFailure(ex))
+            catch (KeyNotFoundException)
             {
                 // An unknown product is not retryable. The transaction is rolled back and the
                 // resolver's message is returned.
                 try { await transaction.RollbackAsync(); } catch { }
                 _context.ChangeTracker.Clear();
-                return (false, LiveProductResolver.UnknownProductMessage, null, false);
+                return (false, $"صنف غير موجود أو {LiveProductResolver.DeletedMarker}", null, false);
             }
             catch (DbUpdateConcurrencyException)
             {
@@ -999,7 +944,7 @@ namespace pos_app.Shared.Services
                 // shown to the user.
                 try { await transaction.RollbackAsync(); } catch { }
                 _context.ChangeTracker.Clear();
-                return (false, LowDiskGuard.DecorateSaveFailure(ex), null, false);
+                return (false, DocumentNumberRule.ErrorText(ex), null, false);
             }
         }
 

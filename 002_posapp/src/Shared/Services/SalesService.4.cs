@@ -85,15 +85,19 @@ namespace pos_app.Shared.Services
                     .Select(v => new { v.Id, v.ProductId, v.Barcode })
                     .ToListAsync();
 
-                var identity = new BarcodeHistory.Map(
-                    productRecords.Select(p => (p.Id, p.Barcode, p.IsActive)),
-                    variantRecords.Select(v => (v.Id, v.ProductId, v.Barcode))
-                );
                 var productsCatalogById = productRecords.ToDictionary(p => p.Id);
+                // A barcode resolves to its product (active first), or through a variant to the
+                // variant's product; the pair is (product barcode, product name).
+                var byBarcode = productRecords.OrderByDescending(p => p.IsActive).GroupBy(p => p.Barcode).ToDictionary(g => g.Key, g => g.First());
+                var variantOwner = variantRecords.GroupBy(v => v.Barcode).ToDictionary(g => g.Key, g => g.First().ProductId);
 
-                // Each distinct sold barcode is resolved once. Because the keys come from the same
-                // lines that are grouped next, the lookups below always find an entry.
-                var resolved = soldBarcodes.ToDictionary(b => b, b => identity.Resolve(b));
+                // Each distinct sold barcode is resolved once; barcodes no product or variant owns
+                // stay out and group under their own barcode and line name.
+                var resolved = soldBarcodes
+                    .Select(b => (b, p: byBarcode.TryGetValue(b, out var bp) ? bp
+                        : variantOwner.TryGetValue(b, out var pid) && productsCatalogById.TryGetValue(pid, out var vp) ? vp : null))
+                    .Where(x => x.p != null)
+                    .ToDictionary(x => x.b, x => (x.p!.Barcode, x.p.Name));
 
                 // Lines are grouped by the first element of the resolved pair, so lines sold under
                 // different barcodes that resolve to the same identity become one row.
@@ -107,16 +111,15 @@ namespace pos_app.Shared.Services
                 // (10-6-1)*3=9. Discount lowers revenue and profit but not cost.
                 var results = grouped.Select(grp => new ProductSalesStatistics
                 {
-                    ProductBarcode = grp.Key,
+                    Barcode = grp.Key,
                     ProductName = resolved.TryGetValue(grp.First().ProductBarcode, out var entry)
                         ? entry.Item2
                         : grp.First().ProductName,
-                    TotalQuantity = grp.Sum(x => (decimal)x.Quantity / x.PackagingUnits),
-                    TotalRevenue = grp.Sum(x => (x.Price - x.DiscountShare) * (decimal)x.Quantity),
+                    QuantitySold = grp.Sum(x => x.Quantity / x.PackagingUnits),
+                    TotalSales = grp.Sum(x => x.Price * (decimal)x.Quantity),
+                    TotalDiscountShare = grp.Sum(x => x.DiscountShare * (decimal)x.Quantity),
                     TotalCost = grp.Sum(x => x.PurchasePrice * (decimal)x.Quantity),
-                    TotalProfit = grp.Sum(x => (x.Price - x.PurchasePrice - x.DiscountShare) * (decimal)x.Quantity),
-                    MinSaleDate = grp.Min(x => x.SaleDate),
-                    MaxSaleDate = grp.Max(x => x.SaleDate)
+                    LastSaleDate = grp.Max(x => x.SaleDate)
                 }).OrderByDescending(ps => ps.TotalProfit).ToList();
 
                 return results;
@@ -147,7 +150,7 @@ namespace pos_app.Shared.Services
                 // as a subquery, so everything runs in one database round trip.
                 var salesQuery = _context.Sales
                     .AsNoTracking()
-                    .Where(s => s.CashierId == userId.Value);
+                    .Where(s => s.UserId == userId.Value);
 
                 if (invoiceStart.HasValue)
                     salesQuery = salesQuery.Where(s => s.SaleDate >= invoiceStart.Value);
@@ -173,13 +176,6 @@ namespace pos_app.Shared.Services
                 }
             }
 
-            // When a delivery customer with a positive pricing product id exists, lines priced by
-            // that product with a pricing unit are dropped. Lines on that product with no unit are
-            // kept. With no delivery customer, or an id of zero or less, nothing is excluded.
-            var deliveryProductId = Models.DeliveryCustomer.Current?.PricingProductId;
-            if (deliveryProductId is > 0)
-                itemsQuery = itemsQuery.Where(si =>
-                    si.PricingProductId != deliveryProductId || si.PricingUnitId == null);
 
             var items = await itemsQuery
                 .Select(si => new
@@ -193,9 +189,7 @@ namespace pos_app.Shared.Services
 
                     si.PurchasePrice,
 
-                    si.PricingProductId,
-
-                    si.PricingUnitId,
+                    si.PackagingName,
                     Sale = new
                     {
                         si.Sale.Id,
@@ -204,7 +198,7 @@ namespace pos_app.Shared.Services
 
                         si.Sale.SaleDate,
 
-                        si.Sale.CashierName
+                        si.Sale.UserId
                     }
                 })
                 .ToListAsync();
@@ -221,36 +215,19 @@ namespace pos_app.Shared.Services
 
                 var totalQuantity = group.Sum(si => si.Quantity);
                 var avgPrice = group.Average(si => si.Price);
-                var avgPurchasePrice = group.Average(si => si.PurchasePrice);
 
                 // The averages are plain per-line means, not weighted by quantity. Lines at 10×1
-                // and 20×9 average to 15, not 19. Unit and product names are taken from the
+                // and 20×9 average to 15, not 19. Product and packaging names are taken from the
                 // group's first line only.
                 soldProductsList.Add(new SoldProductDisplayModel
                 {
                     ProductBarcode = group.Key,
 
-                    ProductName = (MaterializationCoordinator.Identity.TryGetValue(
-                                firstItem.ProductName, out var liveIdentity))
-                        ? liveIdentity.Name
-                        : firstItem.ProductName,
-                    TotalQuantity = totalQuantity,
-                    AvgPrice = avgPrice,
-                    AvgPurchasePrice = avgPurchasePrice,
-
-                    PricingUnitName = LocalProductService.Current.GetDisplayUnitName(
-                        firstItem.PricingProductId,
-                        firstItem.PricingUnitId,
-                        firstItem.ProductName),
-
-                    PricingProductName = !string.IsNullOrWhiteSpace(firstItem.Sale.CashierName)
-                                         && firstItem.Sale.CashierName != "النظام"
-                                         && firstItem.Sale.CashierName != "0"
-                                         && long.TryParse(firstItem.Sale.CashierName, out var _)
-                        ? firstItem.Sale.CashierName
-                        : LocalProductService.Current.GetDisplayProductName(
-                            firstItem.PricingProductId,
-                            firstItem.ProductName)
+                    ProductName = firstItem.ProductName,
+                    Quantity = totalQuantity,
+                    Price = avgPrice,
+                    PackagingName = firstItem.PackagingName ?? "قطعة",
+                    UserId = firstItem.Sale.UserId
                 });
             }
 

@@ -21,16 +21,6 @@ namespace pos_app.Shared.Services
         public async Task<List<SoldProductDisplayModel>> GetSaleItemsDisplayModelsAsync(int? userId = null, DateTime? fromDate = null, DateTime? toDate = null)
         {
             // نحصل على الفواتير العادية
-            if (_context.Database.IsSqlServer())
-            {
-                // The empty catch swallows any exception from the first routine, so a failure
-                // there silently falls through to the EF Core queries below.
-                try
-                {
-                    return await GetSaleItemsDisplayModelsGzAsync(userId, fromDate, toDate);
-                }
-                catch { }
-            }
 
             var from = fromDate.HasValue ? fromDate.Value.Date : (DateTime?)null;
             // The end date is widened to midnight of the following day and compared with a strict

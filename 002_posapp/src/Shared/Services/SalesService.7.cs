@@ -106,16 +106,6 @@ namespace pos_app.Shared.Services
         {
             // Any exception from the SQL Server method is caught and discarded, so the
             // provider-neutral query below always produces the result in that case.
-            if (_context.Database.IsSqlServer())
-            {
-                try
-                {
-                    return await GetSalesDisplayModelsGzAsync(userId, fromDate, toDate);
-                }
-                catch (Exception)
-                {
-                }
-            }
 
             var fallbackQuery = _context.Sales
                 .AsNoTracking();

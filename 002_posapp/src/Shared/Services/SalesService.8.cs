@@ -67,7 +67,7 @@ public partial class SalesService : ISalesService
         // A null result from the SQL Server query falls through to the in-memory sum below.
         if (_context.Database.IsSqlServer())
         {
-            var scalar = await ScalarDecimalAsync(
+            var scalar = await ExecuteDecimalScalarAsync(
                 @"SELECT SUM(si.PurchasePrice * CAST(si.Quantity * si.PackagingUnits AS decimal(18,3)))
                       FROM SaleItems si INNER JOIN Sales s ON s.Id = si.SaleId
                       WHERE (@from IS NULL OR s.SaleDate >= @from) AND (@to IS NULL OR s.SaleDate < @to)",

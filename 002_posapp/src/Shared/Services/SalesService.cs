@@ -16,6 +16,7 @@ using pos_app.Data;
 using pos_app.Models;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Services.Diagnostics;
+using pos_app.Shared.Services.DocumentDelete;
 
 namespace pos_app.Shared.Services
 {
@@ -198,7 +199,7 @@ namespace pos_app.Shared.Services
             // when no rows match, falls through to the LINQ path below.
             if (_context.Database.IsSqlServer())
             {
-                var rawTotal = await ScalarDecimalAsync(
+                var rawTotal = await ExecuteDecimalScalarAsync(
                     @"SELECT SUM(s.TotalAmount) FROM Sales s
                       WHERE (@from IS NULL OR s.SaleDate >= @from) AND (@to IS NULL OR s.SaleDate < @to)",
                     fromDate, toDate);
@@ -207,22 +208,6 @@ namespace pos_app.Shared.Services
             // Projects only TotalAmount and sums in memory, because the EF Core SQLite provider
             // cannot translate a SUM over decimal columns.
             return (await query.Select(s => s.TotalAmount).ToListAsync()).Sum();
-        }
-
-        /// <summary>تنفيذ استعلام SQL خام يعيد قيمة عشرية واحدة مع مَعلمتي التاريخ.</summary>
-        private async Task<decimal?> ScalarDecimalAsync(string sql, DateTime? fromDate, DateTime? toDate)
-        {
-            // Runs the raw text through SqliteRawScalar with the two optional date parameters.
-            // DBNull becomes null so callers can tell "no rows" from a real zero, and
-            // Convert.ToDecimal accepts whatever numeric type the provider returns.
-            return await SqliteRawScalar.ExecuteAsync<decimal?>(_context.Database, async (cmd, ct) =>
-            {
-                cmd.CommandText = sql;
-                SqliteRawScalar.AddOptionalParameter(cmd, "@from", fromDate);
-                SqliteRawScalar.AddOptionalParameter(cmd, "@to", toDate);
-                var result = await cmd.ExecuteScalarAsync(ct);
-                return result == DBNull.Value ? (decimal?)null : Convert.ToDecimal(result);
-            });
         }
 
         /// <summary>
@@ -253,9 +238,9 @@ namespace pos_app.Shared.Services
         /// </summary>
         public async Task<decimal> GetTotalCostOfSalesAsync(DateTime? fromDate, DateTime? toDate)
         {
-            // SUM(Quantity×Cost) في استعلام SQL واحد.
-            var sales = await ScalarDecimalAsync(
-                @"SELECT SUM(si.Quantity * p.Cost) FROM Sales s
+            // SUM(Quantity×PurchasePrice) في استعلام SQL واحد.
+            var sales = await ExecuteDecimalScalarAsync(
+                @"SELECT SUM(si.Quantity * p.PurchasePrice) FROM Sales s
                   INNER JOIN SaleItems si ON si.SaleId = s.Id
                   INNER JOIN Products p ON p.Id = si.ProductId
                   WHERE (@from IS NULL OR s.SaleDate >= @from)
@@ -263,7 +248,7 @@ namespace pos_app.Shared.Services
                 fromDate, toDate);
 
             // SUM yields NULL when no sale lines match, which becomes 0. The cost uses each
-            // product's current Cost, and lines whose ProductId has no Products row are dropped by
+            // product's current PurchasePrice, and lines whose ProductId has no Products row are dropped by
             // the inner join.
             return sales ?? 0;
         }
@@ -318,7 +303,7 @@ namespace pos_app.Shared.Services
             }
 
             // التحقق من توفر المنتجات (بالوحدات الأساسية)
-            var stockIds = items.Where(i => !i.IsService && i.ProductId > 0).Select(i => i.ProductId).Distinct().ToList();
+            var stockIds = items.Where(i => !i.IsCard && i.ProductId > 0).Select(i => i.ProductId!.Value).Distinct().ToList();
             // Loads all stock-checked products in one query keyed by Id; when no line needs a
             // stock check, no query is issued.
             var stockProductsDict = stockIds.Count == 0
@@ -329,52 +314,49 @@ namespace pos_app.Shared.Services
             // so a rejected request writes nothing.
             foreach (var item in items)
             {
-                if (item.IsService || item.ProductId <= 0)
+                if (item.IsCard || (item.ProductId ?? 0) <= 0)
                     continue; // الخدمات والبنود المخصصة لا تخضع لمراقبة المخزون
 
                 // A product id missing from the dictionary means no Products row exists for it,
                 // which produces the not-found message.
-                var product = stockProductsDict.TryGetValue(item.ProductId, out var p) ? p : null;
+                var product = stockProductsDict.TryGetValue(item.ProductId!.Value, out var p) ? p : null;
 
                 if (product == null)
-                    return (new SaleResult { Success = false, Message = $"المنتج {item.ProductNameAr} غير موجود" }, false);
+                    return (new SaleResult { Success = false, Message = $"المنتج {item.ProductName} غير موجود" }, false);
 
-                var avail = product.Stock;
+                var avail = product.Quantity;
                 // The requested amount is converted to base units. For example, 2 boxes with
-                // UnitConversion 12 give 24, which against Stock 20 triggers the
+                // PackagingUnits 12 give 24, which against Quantity 20 triggers the
                 // unavailable-quantity message.
-                var baseQty = avail <= 0 ? 0m : item.Quantity * item.UnitConversion;
-                if (!product.IsService && baseQty <= 0)
-                    return (new SaleResult { Success = false, Message = $"الكمية المطلوبة من المنتج {item.ProductNameAr} غير صحيحة" }, false);
+                var baseQty = avail <= 0 ? 0d : item.SoldUnits;
+                if (baseQty <= 0)
+                    return (new SaleResult { Success = false, Message = $"الكمية المطلوبة من المنتج {item.ProductName} غير صحيحة" }, false);
 
-                // Only plain stock-tracked products are checked against Stock here; products with
-                // batches or serials skip this quantity check.
-                if (product.TracksStock && !product.HasBatches && !product.HasSerials)
+                // Every stock product is checked against its Quantity here.
                 {
                     if (avail <= 0)
-                        return (new SaleResult { Success = false, Message = $"المنتج {item.ProductNameAr} لا يوجد مخزون متاح" }, false);
+                        return (new SaleResult { Success = false, Message = $"المنتج {item.ProductName} لا يوجد مخزون متاح" }, false);
                     if (baseQty > avail)
-                        return (new SaleResult { Success = false, Message = $"الكمية غير متوفرة في المخزون: المنتج {item.ProductNameAr}، المتاح: {avail}، المطلوب: {baseQty}" }, false);
+                        return (new SaleResult { Success = false, Message = $"الكمية غير متوفرة في المخزون: المنتج {item.ProductName}، المتاح: {avail}، المطلوب: {baseQty}" }, false);
                 }
             }
 
             // توليد رقم الفاتورة
-            var invoiceNumber = await SequenceNumberAllocator.AllocateNextInvoiceNumberAsync(_context.Database);
+            var invoiceNumber = await GenerateInvoiceNumberAsync();
             // 🧪 خطاف اختبار بين حجز الرقم والإدخال.
             var beforeInsert = TestHookBeforeSaleInsert;
             // The hook receives the allocated number after allocation and before the sale row is
             // inserted.
             if (beforeInsert != null) await beforeInsert(invoiceNumber);
             // Totals start at 0 and are filled after the first save. SaleDate falls back to
-            // DateTime.Now while CreatedAt uses DateTimeX.Now.
+            // DateTime.Now, as CreatedAt does.
             var sale = new Sale
             {
                 InvoiceNumber = invoiceNumber,
-                BarCodeNumber = invoiceNumber,
                 SaleDate = saleDate ?? DateTime.Now,
                 TotalAmount = 0, // يُحدّث بعد الكتابة بقيم مُقرّبة
-                CashAmount = 0,
-                CreditAmount = 0,
+                CashAmount = cashAmount,
+                CreditAmount = creditAmount,
                 PaymentMethod = paymentMethod,
                 CustomerId = customerId,
                 ServiceId = serviceId,
@@ -383,15 +365,14 @@ namespace pos_app.Shared.Services
                 ServiceAmount = serviceAmount,
                 PaymentReference = paymentReference,
                 UserId = userId,
-                CreatedAt = DateTimeX.Now
+                CreatedAt = DateTime.Now
             };
 
-            // The sale is added before its items are resolved, because ResolveSaleItemFormulas is
-            // given the sale itself.
+            // The sale is added before its items are resolved; the header discount is spread over
+            // the lines' DiscountShare.
             _context.Sales.Add(sale);
-            items = ResolveSaleItemFormulas(items, sale);
-
-            TestHookSaleResultInjection();
+            items = items.ToList();
+            DistributeDiscount((List<SaleItem>)items, discountAmount, items.Sum(i => i.Total));
 
             // بنود بدون منتج (ProductId=0) لا تُربط بمنتج؛ والمنتجات الموجودة تُرفق مرة واحدة لكل معرّف.
             var productMap = new Dictionary<int, Product>();
@@ -400,22 +381,25 @@ namespace pos_app.Shared.Services
             // FindAsync.
             foreach (var item in items)
             {
-                if (item.ProductId == 0) { item.Product = null!; continue; }
-                if (!productMap.TryGetValue(item.ProductId, out var prod))
+                if ((item.ProductId ?? 0) <= 0) { item.Product = null!; continue; }
+                if (!productMap.TryGetValue(item.ProductId!.Value, out var prod))
                 {
                     prod = _context.Products.Local.FirstOrDefault(p => p.Id == item.ProductId)
                         ?? await _context.Products.FindAsync(item.ProductId);
-                    if (prod != null) productMap[item.ProductId] = prod;
+                    if (prod != null) productMap[item.ProductId.Value] = prod;
                 }
                 // A product that is not tracked is attached, so EF treats it as an existing row
                 // rather than inserting it when the item graph is saved.
                 if (prod != null && _context.Entry(prod).State == EntityState.Detached) _context.Attach(prod);
+                // Stock falls by the pieces sold (Quantity × PackagingUnits), in the same save as
+                // the sale; card lines carry no product.
+                if (prod != null) prod.Quantity -= item.SoldUnits;
             }
             // Materialises the possibly lazy sequence once, so the saved items are the same
             // objects used by every later step.
             sale.Items = items.ToList();
 
-            // The first save writes the sale and its items together and assigns sale.Id, which
+            // The first save writes the sale, its items and the stock together and assigns sale.Id, which
             // every later step needs; from here on the invoice is committed.
             await _context.SaveChangesAsync();
 
@@ -424,61 +408,26 @@ namespace pos_app.Shared.Services
             TestHookAfterSaleCommit?.Invoke();
 
             // الفاتورة محفوظة — تحويل الرقم المعروض المؤقت إلى النهائي، ثم احتساب الاستهلاك وتطابق المدفوع.
-            var parts = ResolveTotalsForSale(items, discountAmount);
-            // Replaces the provisional number with the final one; later log lines and the result
-            // message use this value.
-            invoiceNumber = SaleService.ResolveFinalInvoiceNumber(_context, sale);
-            sale.TotalAmount = Financial.Round(parts.Total);
-            var mtax = _context.MigrationTaxSettings.FirstOrDefault();
-            sale.ConsumptionTax = SaleTaxHelpers.CalculateConsumptionTax(items, mtax, _context.Warehouses.Select(w => new { w.BranchCode, w.UnifiedNumber }).ToList());
-            // The remaining amount is the rounded total minus whatever PaidAmount holds at this
-            // point.
-            sale.RemainingAmount = Financial.Round(sale.TotalAmount - sale.PaidAmount);
+            // The total is the rounded sum of the lines; the discount stays in DiscountAmount.
+            sale.TotalAmount = Math.Round(items.Sum(i => i.Total), 2);
 
             // Bl-1a: التحقق من تطابق الإجمالي مع مجموع البنود
-            var itemsSum = Financial.Round(items.Sum(i => i.Total));
+            var itemsSum = Math.Round(items.Sum(i => i.Total), 2);
             // A mismatch throws after the sale is already saved. The row stays in place, and the
             // exception leaves CreateSaleAsync without a retry.
             if (itemsSum != sale.TotalAmount)
                 throw new InvalidOperationException($"Bl-1a: فشل مطابقة المبلغ الإجمالي. sale.TotalAmount={sale.TotalAmount}, SUM(items.Total)={itemsSum}");
 
-            // cardsAffected starts as the sale total. If any card line exists, the first card
-            // line's Price replaces it when positive; for example, a total of 50 with a card line
-            // priced 20 gives 20.
-            var cardsAffected = sale.TotalAmount;
-            var cardCount = items.Count(i => i.IsCard);
-            if (cardCount > 0)
-            {
-                var paid = items.Where(i => i.IsCard).Select(i => i.Price).Cast<decimal?>().FirstOrDefault();
-                if ((paid ?? 0) > 0) cardsAffected = paid!.Value;
-            }
-
-            var consumableItems = items.Where(i => ShouldRecordConsumption(i, sale.TotalAmount, cardsAffected)).ToList();
-            // A failure to record consumption is logged and swallowed, so the committed sale still
-            // returns as a success.
-            if (consumableItems.Count > 0)
-            {
-                try
-                {
-                    await RecordConsumptionTransactionsAsync(consumableItems, sale.Id, userId);
-                }
-                catch (Exception ex)
-                {
-                    Diagnostics.AppLog.Error("Sales", $"فشل تسجيل حركات الاستهلاك لفاتورة {invoiceNumber}", ex);
-                }
-            }
-
             // 🏪 تثبيت الفاتورة بعد الحفظ.
             try
             {
-                // If finalization fails, the failure is logged and the total is re-rounded for
-                // display; no exception reaches the caller.
+                // Finalization writes the customer's ledger rows; if it fails, the failure is logged
+                // and no exception reaches the caller.
                 SaleFinalizationService.Finalize(_context, sale, items);
             }
             catch (Exception ex)
             {
                 LogSaleAfterCommit("التثبيت", invoiceNumber, ex);
-                sale.TotalAmount = DisplayRounding.Display4(sale.TotalAmount);
             }
 
             try
@@ -504,10 +453,10 @@ namespace pos_app.Shared.Services
                 try
                 {
                     // Before rethrowing, every card already linked to this sale is returned to
-                    // InBatch when it has a batch, or to Available otherwise.
+                    // Available and unlinked.
                     var released = await _context.Cards.Where(c => c.SaleId == sale.Id).ToListAsync();
                     foreach (var card in released)
-                        card.Status = card.BatchId != null ? CardStatus.InBatch : CardStatus.Available;
+                        { card.Status = CardStatus.Available; card.SaleId = null; }
                     await _context.SaveChangesAsync();
                 }
                 catch (Exception ex) { Diagnostics.AppLog.Error("Sales", $"فشل تسليم البطاقات بعد خطأ العملية لفاتورة {invoiceNumber}", ex); }
@@ -515,6 +464,11 @@ namespace pos_app.Shared.Services
                 // second failure is only logged.
                 throw;
             }
+
+            // The saved sale hands on to the background tail (events, notices) and the stamp keeper.
+            SaleStampKeeper.AfterSaleSaved();
+            _ = RunPostSaleTailAsync(sale, invoiceNumber, items.ToList(), paymentMethod, customerId, serviceId,
+                cashAmount, creditAmount, serviceAmount, oilChange);
 
             // The message embeds the final invoice number and the total formatted to two decimals.
             var result = new SaleResult
@@ -549,9 +503,9 @@ namespace pos_app.Shared.Services
             var cardIds = await _context.Cards.AsNoTracking().Where(c => c.SaleId == already.Id).OrderBy(c => c.Id).Select(c => c.Id).ToListAsync();
             foreach (var cid in cardIds)
             {
-                var ci = await ReadCardAsync(cid);
+                var ci = await SnapshotCardAsync(cid);
                 // SalePrice comes from the first card line in the current request with the same
-                // denomination; otherwise it is the price ReadCardAsync reports.
+                // denomination; otherwise it is the price SnapshotCardAsync reports.
                 if (ci != null)
                     reprint.Add(new SoldCardInfo { CardId = cid, CompanyName = ci.CompanyAr, CompanyCode = ci.CompanyEn, Value = ci.DenominationValue, SalePrice = items.Where(i => i.IsCard && i.CardDenominationId == ci.CardDenominationId).Select(i => (decimal?)i.Price).FirstOrDefault() ?? ci.DenominationSalePrice, PIN = ci.PIN ?? string.Empty });
             }
@@ -583,6 +537,25 @@ namespace pos_app.Shared.Services
             catch { }
         }
 
+        /// <summary>Links an oil change entered with the sale to it: one OilChangeRecord carrying SaleId (tracked only).</summary>
+        private void ApplySpecialInvoiceUsage(Sale sale, OilChangeInvoicePayload? oilChange)
+        {
+            if (oilChange == null) return;
+            _context.OilChangeRecords.Add(new OilChangeRecord
+            {
+                SaleId = sale.Id,
+                CustomerId = oilChange.CustomerId ?? sale.CustomerId,
+                VehicleId = oilChange.SelectedVehicleId,
+                CurrentOdometer = oilChange.CurrentOdometer,
+                OilChangeInterval = oilChange.OilChangeInterval,
+                NextChangeOdometer = oilChange.NextChangeOdometer,
+                ChangedOilFilter = oilChange.ChangedOilFilter,
+                ChangedAirFilter = oilChange.ChangedAirFilter,
+                DistanceUnit = oilChange.DistanceUnit,
+                CreatedAt = DateTime.Now,
+            });
+        }
+
         /// <summary>
         /// بيع بطاقات الإنترنت لبنود الفاتورة وإرجاع بياناتها.
         /// </summary>
@@ -594,84 +567,81 @@ namespace pos_app.Shared.Services
             var cardItems = items.Where(i => i.IsCard && i.CardDenominationId.HasValue).ToList();
             if (cardItems.Count == 0) return soldCards;
 
-            var now = DateTimeX.Now;
+            var now = DateTime.Now;
 
             foreach (var ci in cardItems)
             {
                 // A denomination that no longer exists makes its line contribute no cards and
                 // raise no error.
-                var denom = await _context.CardDenominations.AsNoTracking().FirstOrDefaultAsync(d => d.Id == ci.CardDenominationId!.Value);
+                var denom = await _context.CardDenominations.AsNoTracking().Include(d => d.TelecomCompany).FirstOrDefaultAsync(d => d.Id == ci.CardDenominationId!.Value);
                 if (denom == null) continue;
 
-                // A one-card line follows the recoverCards flag. A multi-card line takes this path
-                // when MissingCards plus MachineServicesOffered equals Quantity, for example 2 + 1
-                // for a quantity of 3.
-                var isStatePos = ci.Quantity == 1
-                    ? recoverCards
-                    : ci.MissingCards + ci.MachineServicesOffered == ci.Quantity;
+                // A one-card line follows the recoverCards flag; multi-card lines never take it.
+                var isStatePos = ci.Quantity == 1 && recoverCards;
                 if (isStatePos)
                 {
-                    // Takes the first Missing card of the denomination and marks it sold to this
+                    // Takes the first Reserved card of the denomination and marks it sold to this
                     // sale; if none exists, the line adds nothing.
-                    var missing = await _context.Cards.FirstOrDefaultAsync(c => c.Status == CardStatus.Missing && c.CardDenominationId == ci.CardDenominationId!.Value);
+                    var missing = await _context.Cards.Include(c => c.TelecomCompany).FirstOrDefaultAsync(c => c.Status == CardStatus.Reserved && c.CardDenominationId == ci.CardDenominationId!.Value);
                     if (missing != null)
                     {
                         missing.Status = CardStatus.Sold;
-                        missing.SaleDate = now;
+                        missing.SoldAt = now;
                         missing.SaleId = saleId;
-                        missing.SalesUserId = userId;
-                        // Saved immediately, so the card's new status is stored before its PIN is
-                        // decrypted and its usage is logged.
+                        missing.SoldByUserId = userId;
+                        // Saved immediately, so the card's new status is stored before it is
+                        // reported.
                         await _context.SaveChangesAsync();
-                        var pin = DecryptionHelper.SafeDecrypt(missing.PIN) ?? string.Empty;
-                        var sn = DecryptionHelper.SafeDecrypt(missing.SerialNumber);
-                        CardUsageLogService.Write(_context, CardUsageActions.Sold, missing.Id,
-                            $"بيع بطاقة موجودة — {denom.Company?.NameAr ?? ""} {SerialDisplay.Pad6(sn)}",
-                            userId, saleId, now);
+                        var pin = missing.PIN ?? string.Empty;
                         soldCards.Add(new SoldCardInfo
                         {
                             CardId = missing.Id,
-                            CompanyName = denom.Company?.NameAr ?? "", CompanyCode = denom.Company?.Code ?? "", Value = denom.Value,
-                            SalePrice = ci.Price, PIN = pin, IsExternal = false
+                            CompanyName = missing.TelecomCompany?.NameAr ?? "", CompanyCode = missing.TelecomCompany?.NameEn ?? "", Value = denom.Value,
+                            SalePrice = ci.Price, PIN = pin
                         });
                     }
                     continue;
                 }
 
-                // Asks CardSaleService to reserve Quantity cards of the denomination for this
-                // line.
-                var reserved = await CardSaleService.ReserveAsync(_context, ci.CardDenominationId!.Value, ci.Quantity);
+                // Sells Quantity cards of the denomination for this line: first the cards the
+                // cashier reserved for it, then Available ones, each by a conditional update.
+                var reserved = new List<(long CardId, bool External)>();
+                var held = ci.CardIdsList.Count > 0 ? ci.CardIdsList : (ci.CardId is long one ? new List<long> { one } : new List<long>());
+                foreach (var id in held.Take((int)ci.Quantity))
+                    if (await TrySellAsync(id, CardStatus.Reserved, "", saleId, userId, now)) reserved.Add((id, false));
+                while (reserved.Count < (int)ci.Quantity)
+                {
+                    var free = await _context.Cards.AsNoTracking().Where(c => c.Status == CardStatus.Available && c.CardDenominationId == ci.CardDenominationId!.Value)
+                        .OrderBy(c => c.Id).Select(c => (long?)c.Id).FirstOrDefaultAsync();
+                    if (free == null) break;
+                    if (await TrySellAsync(free.Value, CardStatus.Available, "", saleId, userId, now)) reserved.Add((free.Value, false));
+                }
                 // When nothing could be reserved, a line price that differs from the rounded
                 // current sale price raises a price-mismatch exception; otherwise a no-cards
                 // exception is raised. Both reach the release path in CreateSaleOnceAsync.
                 if (reserved.Count == 0)
                 {
-                    var fresh = Financial.MoneyRound(await _context.CardDenominations.AsNoTracking()
+                    var fresh = Math.Round(await _context.CardDenominations.AsNoTracking()
                         .Where(d => d.Id == ci.CardDenominationId!.Value)
-                        .Select(d => d.SalePrice).FirstOrDefaultAsync());
+                        .Select(d => d.SalePrice).FirstOrDefaultAsync(), 2);
                     if (ci.Price != fresh)
-                        throw new ReservedCardException($"سعر البطاقة ({ci.Price}) لا يطابق السعر الحالي للفئة ({fresh}) — حدّث السطر", Sqlite.SqliteErrorCode.Abort, Sqlite.SqliteExtendedError.UserTrigger);
-                    throw new ReservedCardException($"لا توجد بطاقات متاحة لـ: {denom.Company?.Code ?? ""} / {denom.Value:N0}", Sqlite.SqliteErrorCode.Constraint, Sqlite.SqliteExtendedError.NotNullViolation);
+                        throw new InvalidOperationException($"سعر البطاقة ({ci.Price}) لا يطابق السعر الحالي للفئة ({fresh}) — حدّث السطر");
+                    throw new InvalidOperationException($"لا توجد بطاقات متاحة لـ: {denom.TelecomCompany?.NameEn ?? ""} / {denom.Value:N0}");
                 }
 
                 decimal paidUnitPrice = ci.Price;
-                var companyName = denom.Company?.NameAr ?? "";
-                var companyCode = denom.Company?.Code ?? "";
+                var companyName = denom.TelecomCompany?.NameAr ?? "";
+                var companyCode = denom.TelecomCompany?.NameEn ?? "";
 
-                // Resets SignalLoss on every card of the sale, so the following query returns all
-                // of them.
-                await _context.Database.ExecuteSqlRawAsync("UPDATE Cards SET SignalLoss=0 WHERE SaleId={0}", saleId);
-                var sold = await _context.Cards.Where(c => c.SaleId == saleId && c.SignalLoss == 0).ToListAsync();
+                // Reads back the cards this line just sold to the sale.
+                var lineIds = reserved.Select(r => r.CardId).ToList();
+                var sold = await _context.Cards.AsNoTracking().Where(c => c.SaleId == saleId && lineIds.Contains(c.Id)).ToListAsync();
                 var recoveredIds = new HashSet<long>();
-                // Reserved cards flagged as not External are the operator's own; any card of the
-                // sale outside this set is reported as external.
-                var operatorCardIds = reserved.Where(r => r.External == false).Select(r => r.CardId).ToHashSet();
 
                 foreach (var d in sold)
                 {
                     var cardId = d.Id;
-                    var pin = DecryptionHelper.SafeDecrypt(d.PIN) ?? string.Empty;
-                    var isExternal = !operatorCardIds.Contains(cardId);
+                    var pin = d.PIN ?? string.Empty;
 
                     // recoveredIds stops a card from being reported twice within this line.
                     if (recoveredIds.Contains(cardId))
@@ -681,7 +651,7 @@ namespace pos_app.Shared.Services
                     soldCards.Add(new SoldCardInfo
                     {
                         CardId = cardId, CompanyName = companyName, CompanyCode = companyCode, Value = denom.Value,
-                        SalePrice = paidUnitPrice, PIN = pin, IsExternal = isExternal
+                        SalePrice = paidUnitPrice, PIN = pin
                     });
                 }
             }
@@ -691,78 +661,22 @@ namespace pos_app.Shared.Services
             return soldCards;
         }
 
-        /// <summary>قراءة بيانات بطاقة واحدة مع فئتها وشركتها.</summary>
-        private async Task<CardSnapshot?> ReadCardAsync(long cardId)
-        {
-            // Reads the card row through a raw command, then loads the denomination and its
-            // company with EF inside the same callback.
-            return await SqliteRawScalar.ExecuteAsync<CardSnapshot?>(_context.Database, async (cmd, ct) =>
-            {
-                cmd.CommandText = "SELECT CardDenominationId, PIN, SerialNumber, Price, SaleDate FROM Cards WHERE Id=@id";
-                cmd.Parameters.AddWithValue("@id", cardId);
-                using var reader = await cmd.ExecuteReaderAsync(ct);
-                if (!await reader.ReadAsync(ct)) return null;
-
-                // SQLite returns integer columns as Int64, so the value is unboxed as long before
-                // narrowing to int.
-                var denomId = (int)(long)reader.GetValue(0);
-                var pin = (await reader.IsDBNullAsync(1, ct)) ? null : reader.GetString(1);
-                var serial = (await reader.IsDBNullAsync(2, ct)) ? null : reader.GetString(2);
-                var salePrice = (await reader.IsDBNullAsync(3, ct)) ? 0m : reader.GetDecimal(3);
-                var saleDateStr = (await reader.IsDBNullAsync(4, ct)) ? null : reader.GetString(4);
-
-                var denominationInfo = await _context.CardDenominations.AsNoTracking().Include(d => d.Company)
-                    .FirstOrDefaultAsync(d => d.Id == denomId, ct);
-
-                // The stored sale date is parsed with the invariant culture and round-trip kind; a
-                // missing or unparsable value falls back to the current time.
-                var saleDate = saleDateStr != null && DateTime.TryParse(saleDateStr, System.Globalization.CultureInfo.InvariantCulture,
-                    System.Globalization.DateTimeStyles.RoundtripKind, out var dt) ? dt : DateTimeX.Now;
-
-                // The PIN and serial are decrypted here. The denomination's SalePrice is
-                // preferred, with the card row's Price used only when no denomination is found.
-                return new CardSnapshot(
-                    denominationInfo?.Company?.NameAr ?? "", denominationInfo?.Company?.Code ?? "",
-                    denominationInfo?.Value ?? 0m, denomId,
-                    DecryptionHelper.SafeDecrypt(pin) ?? string.Empty,
-                    DecryptionHelper.SafeDecrypt(serial),
-                    isSold: true, saleDate,
-                    denominationInfo?.SalePrice ?? salePrice);
-            });
-        }
-
         /// <summary>
         /// تحويل حالة بطاقة شرطياً إلى مباعة بتحديث واحد، ثم تسجيل الحركة.
         /// </summary>
         private async Task<bool> TrySellAsync(long cardId, CardStatus required, string owner, int saleId, int? userId, DateTime now)
         {
-            // Maps the required status to the values written. The description, status date and
-            // sale date are set for this sale, and BatchId is cleared.
-            var (status, description, statusDate, saleDate, batchId) = required switch
-            {
-                CardStatus.Sold        => (CardStatus.Sold,        $"بيع العينة إلى رقم فاتورة {saleId}", now, (DateTime?)now, (long?)null),
-                CardStatus.OfflineSold => (CardStatus.OfflineSold, $"بيع العينة إلى رقم فاتورة {saleId}", now, (DateTime?)now, (long?)null),
-            };
+            // The card becomes Sold to this sale, with the sale time and the selling user.
+            var (status, saleDate) = (CardStatus.Sold, (DateTime?)now);
             // The update applies only while the card still has the required status, so two callers
             // racing for one card cannot both succeed.
             var affected = await _context.Database.ExecuteSqlRawAsync(
-                "UPDATE Cards SET Status={0},Description={1},StatusDate={2},SaleDate={3},SaleId={4},SalesUserId={5},BatchId={6} " +
-                "WHERE Id={7} AND Status={8}",
-                new object?[] { (long)status, description, statusDate, saleDate, saleId, userId, batchId, cardId, (long)required });
+                "UPDATE Cards SET Status={0},SoldAt={1},SaleId={2},SoldByUserId={3} " +
+                "WHERE Id={4} AND Status={5}",
+                new object?[] { (int)status, saleDate, saleId, userId, cardId, (int)required });
             // Any row count other than 1 means the card was missing or already moved on; the
-            // method returns false and writes no usage entry.
-            if (affected != 1) return false;
-
-            // Every successful change writes a Sold usage entry with the same description and sale
-            // id.
-            UsageLogRecord? rec = required switch
-            {
-                _ => new(CardUsageActions.Sold, description, saleId),
-            };
-            if (rec != null)
-                CardUsageLogService.Write(_context, rec.Action, cardId, rec.Details, userId, rec.SaleId, now);
-
-            return true;
+            // method returns false.
+            return affected == 1;
         }
     }
 }
