@@ -644,8 +644,12 @@ namespace pos_app.Shared.Services
                     // note spells out all three amounts.
                     if (creditAmount > 0)
                     {
-                        AddLocalTx("مرتجع", creditAmount, mixed ? "مختلط" : cashMethod, serviceId,
+                        // A credit return is "مرتجع آجل" (LedgerRules.CustomerEffect) and lowers the
+                        // customer's balance by its amount.
+                        AddLocalTx("مرتجع آجل", creditAmount, mixed ? "مختلط" : cashMethod, serviceId,
                             mixed ? $"{paymentMethod} — دفع مختلط: نقدي {cashAmount:N2} + آجل {creditAmount:N2} + خدمة {serviceAmount:N2}" : paymentMethod);
+                        var creditCustomer = await _context.Customers.FindAsync(customerId.Value);
+                        if (creditCustomer != null) creditCustomer.Balance -= creditAmount;
                     }
                     // دفع مختلط (خياران أو أكثر): حركة للمتبقي وحركات للخدمة،
                     // وصفوف الإيصال بمبالغها الخاصة.

@@ -348,7 +348,7 @@ namespace pos_app.Shared.Services
             // The hook receives the allocated number after allocation and before the sale row is
             // inserted.
             if (beforeInsert != null) await beforeInsert(invoiceNumber);
-            // Totals start at 0 and are filled after the first save. SaleDate falls back to
+            // TotalAmount starts at 0 and is filled after the first save. SaleDate falls back to
             // DateTime.Now, as CreatedAt does.
             var sale = new Sale
             {
@@ -400,8 +400,27 @@ namespace pos_app.Shared.Services
             sale.Items = items.ToList();
 
             // The first save writes the sale, its items and the stock together and assigns sale.Id, which
-            // every later step needs; from here on the invoice is committed.
-            await _context.SaveChangesAsync();
+            // every later step needs; from here on the invoice is committed. A number taken by another
+            // terminal meanwhile is reported as a conflict (CreateSaleAsync retries); a payment
+            // reference saved meanwhile returns that saved invoice.
+            try
+            {
+                await _context.SaveChangesAsync();
+            }
+            catch (DbUpdateException ex) when (IsSaleNumberConflict(DocumentNumberRule.ErrorText(ex)))
+            {
+                _context.ChangeTracker.Clear();
+                // The lines go back unattached, so the next attempt adds them to its new sale.
+                foreach (var item in items) { item.Sale = null; item.SaleId = 0; item.Id = 0; }
+                return (new SaleResult { Success = false, Message = "تم حفظ رقم فاتورة مماثل من نقطة بيع أخرى في الوقت نفسه" }, true);
+            }
+            catch (DbUpdateException ex) when (paymentReference != null && IsPaymentReferenceConflict(DocumentNumberRule.ErrorText(ex)))
+            {
+                _context.ChangeTracker.Clear();
+                var saved = await LoadAlreadySavedAsync(paymentReference, items);
+                if (saved == null) throw;
+                return (saved, false);
+            }
 
             // The after-commit hook runs right after the first save, before totals, consumption
             // and cards are handled.
