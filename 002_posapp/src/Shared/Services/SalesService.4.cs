@@ -1,9 +1,8 @@
 /*
  * Reports per-product sales from sale lines in two ways. The first totals quantity, revenue, cost
- * and profit over an optional date range and hour/day slice, merging lines under the identity that
- * BarcodeHistory.Map resolves from the whole product and variant catalogue. The second lists
- * quantity and average prices per barcode for an optional cashier and date range, leaving out
- * delivery-fee lines. Both read without change tracking, filter in the database and project only
+ * and profit over an optional date range and hour/day slice, merging lines under the product their
+ * barcode resolves to (the product's own barcode, else a variant's) across the whole catalogue. The
+ * second lists quantity and average price per barcode for an optional cashier and date range. Both read without change tracking, filter in the database and project only
  * the columns they need. They then group and compute in memory after the rows are loaded.
  */
 using System.Linq.Expressions;

@@ -1,10 +1,8 @@
 /*
  * Builds the sold-items report by reading invoice headers and invoice lines in two separate
  * no-tracking queries, both filtered by the same cashier and date rules. It then joins them in
- * memory through a dictionary keyed by sale id. On SQL Server, GetSaleItemsDisplayModelsGzAsync is
- * tried first, and its result is returned as is. The rest of the method runs only when the
- * database is not SQL Server or that call throws. The result is one display row per sold line,
- * ordered newest first.
+ * memory through a dictionary keyed by sale id, on every provider. The result is one display row
+ * per sold line, ordered newest first.
  */
 using System;
 using System.Collections.Generic;

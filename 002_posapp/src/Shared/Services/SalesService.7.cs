@@ -2,9 +2,8 @@
  * Totals the purchase cost of goods sold per day and hour, and builds newest-first invoice display
  * rows with product counts and product search text. Both methods turn the inclusive dates into a
  * half-open range that starts at midnight of fromDate and ends just before midnight after toDate.
- * Cost uses raw SQL on SQL Server and in-memory grouping elsewhere. Invoice rows first try
- * GetSalesDisplayModelsGzAsync on SQL Server, and any exception there falls back to the LINQ
- * queries below. Both methods read through the shared _context.
+ * Cost uses raw SQL on SQL Server and in-memory grouping elsewhere. Invoice rows come from the
+ * LINQ queries below on every provider. Both methods read through the shared _context.
  */
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
@@ -104,9 +103,7 @@ namespace pos_app.Shared.Services
             DateTime? fromDate = null,
             DateTime? toDate = null)
         {
-            // Any exception from the SQL Server method is caught and discarded, so the
-            // provider-neutral query below always produces the result in that case.
-
+            // The provider-neutral query below produces the rows.
             var fallbackQuery = _context.Sales
                 .AsNoTracking();
 
