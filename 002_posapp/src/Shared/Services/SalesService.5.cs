@@ -1,10 +1,8 @@
 /*
  * Builds the sold-items report by reading invoice headers and invoice lines in two separate
  * no-tracking queries, both filtered by the same cashier and date rules. It then joins them in
- * memory through a dictionary keyed by sale id. On SQL Server, GetSaleItemsDisplayModelsGzAsync is
- * tried first, and its result is returned as is. The rest of the method runs only when the
- * database is not SQL Server or that call throws. The result is one display row per sold line,
- * ordered newest first.
+ * memory through a dictionary keyed by sale id, on every provider. The result is one display row
+ * per sold line, ordered newest first.
  */
 using System;
 using System.Collections.Generic;
@@ -21,16 +19,6 @@ namespace pos_app.Shared.Services
         public async Task<List<SoldProductDisplayModel>> GetSaleItemsDisplayModelsAsync(int? userId = null, DateTime? fromDate = null, DateTime? toDate = null)
         {
             // نحصل على الفواتير العادية
-            if (_context.Database.IsSqlServer())
-            {
-                // The empty catch swallows any exception from the first routine, so a failure
-                // there silently falls through to the EF Core queries below.
-                try
-                {
-                    return await GetSaleItemsDisplayModelsGzAsync(userId, fromDate, toDate);
-                }
-                catch { }
-            }
 
             var from = fromDate.HasValue ? fromDate.Value.Date : (DateTime?)null;
             // The end date is widened to midnight of the following day and compared with a strict
