@@ -7,7 +7,6 @@
  * The class raises no change notifications, so computed values follow the raw ones only when a
  * binding reads them again.
  */
-using pos_app.Shared.Infrastructure;
 
 namespace pos_app.Screens.Settings.AuditLog;
 

@@ -27,12 +27,12 @@ namespace pos_app.Screens.Settings.Backup
             DataContext = new BackupSettingsTabViewModel();
         }
 
-        /// <summary>زر Reactivate — يفتح فورم التفعيل في وضع "إعادة ضبط البيانات".</summary>
+        /// <summary>زر Reactivate — يفتح فورم التفعيل في وضع التجديد.</summary>
         private void ReactivateButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
-                var vm = new ActivationDialogViewModel(showResetDataCheckbox: true);
+                var vm = new ActivationDialogViewModel(renew: true);
                 var dlg = new ActivationDialog(vm)
                 {
                     Owner = Window.GetWindow(this),

@@ -729,7 +729,7 @@ public class BackupSettingsTabViewModel : BaseViewModel
         var last = FlashBackupService.LastCopy();
         FlashLastCopyText = last == null
             ? "آخر نسخة على فلاشة: لم تُحفظ بعد"
-            : $"آخر نسخة على فلاشة: {last.Value.Time:yyyy-MM-dd} الساعة {last.Value.Time:HH:mm}";
+            : $"آخر نسخة على فلاشة: {last.Value.Date:yyyy-MM-dd} الساعة {last.Value.Date:HH:mm}";
     }
 
     /// <summary>

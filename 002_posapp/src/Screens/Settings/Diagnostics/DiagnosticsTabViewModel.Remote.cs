@@ -15,7 +15,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using pos_app.Shared.Base;
-using pos_app.Shared.Configuration;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Services.Diagnostics;
 using pos_app.Shared.Services.RemoteSupport;
@@ -291,7 +290,7 @@ public partial class DiagnosticsTabViewModel
         _remoteReconciled = now;
         _ = Task.Run(() =>
         {
-            try { RemoteSupportClient.Host.Start(); }
+            try { RemoteSupportClient.Host.Start(Array.Empty<string>()); }
             catch (Exception ex) { AppLog.Warn("RemoteSupport", "مصالحة المساعد", ex); }
         });
     }

@@ -260,9 +260,9 @@ public class MobileUsersTabViewModel : BaseViewModel
             var submitted = new MobileUserPermission();
             var result = await service.AddAsync(
                 NewUsername, NewPassword, NewUsername, NewIsAdmin, submitted, NewLinkedUserId);
-            if (!result.ok)
+            if (!result.Success)
             {
-                DialogHelper.ShowError(result.message, "خطأ");
+                DialogHelper.ShowError(result.Message, "خطأ");
                 return;
             }
 
@@ -273,8 +273,8 @@ public class MobileUsersTabViewModel : BaseViewModel
             await LoadAsync();
             // Selection happens after the reload so it points at an item in the rebuilt Users. If
             // the Id is not found, the selection is null.
-            SelectedUser = Users.FirstOrDefault(u => u.Id == result.userId);
-            DialogHelper.ShowSuccess(result.message, "نجح");
+            SelectedUser = Users.FirstOrDefault(u => u.Id == result.UserId);
+            DialogHelper.ShowSuccess(result.Message, "نجح");
         }
         catch (Exception ex)
         {
@@ -306,17 +306,17 @@ public class MobileUsersTabViewModel : BaseViewModel
             var result = await service.UpdateAsync(
                 user.Id, user.DisplayName, user.IsAdmin, NewPasswordForSelected,
                 user.Permissions, user.LinkedUserId);
-            if (result.ok)
+            if (result.Success)
             {
                 // Cleared only on success, so a failed save keeps the typed password for a retry.
                 NewPasswordForSelected = string.Empty;
                 // الموظف الموقوف للسلامة يحتاج إعادة التحميل ليظهر وضعه الجديد.
                 if (user.IsStoppedForSafety)
                     await LoadAsync();
-                DialogHelper.ShowSuccess(result.message + "\nتسري على الهاتف بمجرّد إغلاق التطبيق وفتحه.", "نجح");
+                DialogHelper.ShowSuccess(result.Message + "\nتسري على الهاتف بمجرّد إغلاق التطبيق وفتحه.", "نجح");
             }
             else
-                DialogHelper.ShowError(result.message, "خطأ");
+                DialogHelper.ShowError(result.Message, "خطأ");
         }
         catch (Exception ex)
         {
@@ -344,13 +344,13 @@ public class MobileUsersTabViewModel : BaseViewModel
 
             var target = !user.IsActive;
             var result = await service.SetActiveAsync(user.Id, target);
-            if (result.ok)
+            if (result.Success)
                 user.IsActive = target;
             else
             {
                 // نُعيد المفتاح إلى حالة القاعدة
                 user.RefreshActive();
-                DialogHelper.ShowError(result.message, "خطأ");
+                DialogHelper.ShowError(result.Message, "خطأ");
             }
         }
         finally
@@ -378,15 +378,15 @@ public class MobileUsersTabViewModel : BaseViewModel
             using var scope = App.ServiceProvider.CreateScope();
             var result = await scope.ServiceProvider.GetRequiredService<IMobileUserService>()
                 .DeleteAsync(user.Id);
-            if (result.ok)
+            if (result.Success)
             {
                 // The reload removes the deleted row, and the selection becomes null if it was
                 // that user.
                 await LoadAsync();
-                DialogHelper.ShowSuccess(result.message, "نجح");
+                DialogHelper.ShowSuccess(result.Message, "نجح");
             }
             else
-                DialogHelper.ShowError(result.message, "خطأ");
+                DialogHelper.ShowError(result.Message, "خطأ");
         }
         finally
         {

@@ -56,6 +56,9 @@ namespace pos_app.Screens.Settings.Treasury
         /// </summary>
         private void SetAllToggles(bool v)
         {
+            // The same rule as each toggle's setter: only an admin writes (the setters below run
+            // with _isLoading on, which skips their own check).
+            if (!_isAdmin) return;
             _isLoading = true;
             RequireAdminPassword = v;
             ShowExpectedAmount = v;

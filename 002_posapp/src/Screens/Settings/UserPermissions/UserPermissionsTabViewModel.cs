@@ -368,7 +368,7 @@ namespace pos_app.Screens.Settings.UserPermissions
                 // overwrite the tabs back to the previous employee.
                 if (version != _fireVersion) return;
 
-                SettingsEvents.RaiseEmployeeSelectionChanged(userId, settings, persistSelection: true);
+                SettingsEvents.RaiseEmployeeSelectionChanged(userId, settings, useCustomSettings: true);
             }
             catch (Exception)
             {
