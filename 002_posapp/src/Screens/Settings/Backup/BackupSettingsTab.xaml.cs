@@ -53,5 +53,13 @@ namespace pos_app.Screens.Settings.Backup
                     "النسخ الاحتياطي");
             }
         }
+
+        /// <summary>زر «خيارات النسخ» — يفتح نافذة وقت النسخ اليومي، ثم يعيد قراءة الاختيار المحفوظ.</summary>
+        private void OptionsButton_Click(object sender, RoutedEventArgs e)
+        {
+            var dlg = new BackupOptionsDialog { Owner = Window.GetWindow(this) };
+            if (dlg.ShowDialog() == true && DataContext is BackupSettingsTabViewModel vm)
+                vm.ReloadPrefs();
+        }
     }
 }
