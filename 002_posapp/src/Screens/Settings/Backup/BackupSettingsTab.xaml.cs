@@ -27,12 +27,12 @@ namespace pos_app.Screens.Settings.Backup
             DataContext = new BackupSettingsTabViewModel();
         }
 
-        /// <summary>زر Reactivate — يفتح فورم التفعيل في وضع "إعادة ضبط البيانات".</summary>
+        /// <summary>زر Reactivate — يفتح فورم التفعيل في وضع التجديد.</summary>
         private void ReactivateButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
-                var vm = new ActivationDialogViewModel(showResetDataCheckbox: true);
+                var vm = new ActivationDialogViewModel(renew: true);
                 var dlg = new ActivationDialog(vm)
                 {
                     Owner = Window.GetWindow(this),
@@ -52,6 +52,14 @@ namespace pos_app.Screens.Settings.Backup
                     "تعذّر فتح نافذة التفعيل:\n\n" + ex.Message,
                     "النسخ الاحتياطي");
             }
+        }
+
+        /// <summary>زر «خيارات النسخ» — يفتح نافذة وقت النسخ اليومي، ثم يعيد قراءة الاختيار المحفوظ.</summary>
+        private void OptionsButton_Click(object sender, RoutedEventArgs e)
+        {
+            var dlg = new BackupOptionsDialog { Owner = Window.GetWindow(this) };
+            if (dlg.ShowDialog() == true && DataContext is BackupSettingsTabViewModel vm)
+                vm.ReloadPrefs();
         }
     }
 }
