@@ -146,39 +146,9 @@ public partial class PurchaseService : IPurchaseService
     /// </summary>
     public async Task<List<InvoiceDisplayModel>> GetPurchasesDisplayModelsAsync(DateTime? fromDate, DateTime? toDate, int? userId = null)
     {
-        // The filters are built before the projection so they run in the query. A null fromDate,
-        // toDate or userId makes its condition pass and drops that bound.
-        var query = _context.Purchases.AsNoTracking()
-            .Where(p => DbFuncs.Julianday(fromDate) == null || DbFuncs.Julianday(p.Date) >= DbFuncs.Julianday(fromDate!.Value))
-            .Where(p => DbFuncs.Julianday(toDate) == null || DbFuncs.Julianday(p.Date) <= DbFuncs.Julianday(toDate!.Value))
-            .Where(p => userId == null || p.UserId == userId);
-
-        // PartyName and ServiceName read through navigations inside the projection, so no Include
-        // is needed. A purchase with no service gets an empty ServiceName.
-        var purchases = await query
-            .Select(p => new InvoiceDisplayModel
-            {
-                Id = p.Id,
-                InvoiceNumber = p.PurchaseNumber,
-                InvoiceType = "Purchase",
-                Date = p.Date,
-                PartyName = p.Supplier.Name,
-                PartyType = "Supplier",
-                SupplierId = p.SupplierId,
-                Total = p.TotalAmount,
-                PaidAmount = p.PaidAmount,
-                CreditAmount = p.CreditAmount,
-                TotalServiceAmount = p.ServiceAmount,
-                PaymentMethod = p.PaymentMethod,
-                UserId = p.UserId,
-                ServiceName = p.Service == null ? string.Empty : p.Service.Name
-            })
-            .OrderByDescending(m => m.Date)
-            .ToListAsync();
-
-        // The list, already newest first, goes through
-        // PartyBalanceSqlReader.ApplyPurchasePayments, and what that returns is the result.
-        return PartyBalanceSqlReader.ApplyPurchasePayments(purchases);
+        // The list rows are built by GetPurchasesForInvoices, which fills every column the
+        // invoices screen shows.
+        return await GetPurchasesForInvoices(userId, fromDate, toDate);
     }
 
     /// <summary>
@@ -189,10 +159,9 @@ public partial class PurchaseService : IPurchaseService
     {
         // Only the day key and the amount are fetched; the grouping below happens in memory.
         var rows = await _context.Purchases.AsNoTracking()
-            .Where(p => p.Status != "ملغاة" && p.Status != "مسودة" && !(bool)p.IsDeleted)
-            .Where(p => DbFuncs.Julianday(fromDate) == null || DbFuncs.Julianday(p.Date) >= DbFuncs.Julianday(fromDate!.Value))
-            .Where(p => DbFuncs.Julianday(toDate) == null || DbFuncs.Julianday(p.Date) <= DbFuncs.Julianday(toDate!.Value))
-            .Select(p => new { Key = DbFuncs.Day(p.Date), p.TotalAmount })
+            .Where(p => fromDate == null || p.PurchaseDate >= fromDate.Value)
+            .Where(p => toDate == null || p.PurchaseDate <= toDate.Value)
+            .Select(p => new { Key = p.PurchaseDate.Date, p.TotalAmount })
             .ToListAsync();
 
         // Rows that share a day key merge into one point, and the key itself becomes the date.
@@ -216,16 +185,10 @@ public partial class PurchaseService : IPurchaseService
         // grouped. The last known sale price is still read for the id.
         var product = await _context.Products.AsNoTracking()
             .FirstOrDefaultAsync(p => p.Id == productId);
-        var salePrice = await DataHelper.GetLastKnownSalePriceAsync(_context, productId);
-        var latestSalePrice = product?.LatestSalePrice ?? 0m;
         var isFixedPrice = product?.IsFixedPrice == true;
-        return new PurchaseService.ProductPriceState
-        {
-            OldSalePrice = salePrice,
-            OldProductPrice = latestSalePrice,
-            IsFixedPrice = isFixedPrice,
-            IsGrouped = product?.IsGrouped == true,
-        };
+        return new PurchaseService.ProductPriceState(productId, product?.Barcode ?? string.Empty,
+            product?.Name ?? string.Empty, product?.Quantity ?? 0, product?.PurchasePrice ?? 0m,
+            product?.SalePrice ?? 0m, isFixedPrice);
     }
 
     /// <summary>
@@ -287,7 +250,7 @@ public partial class PurchaseService : IPurchaseService
             ProductId = i.ProductId,
             Barcode = i.ProductBarcode,
             Name = i.ProductName,
-            Quantity = i.Quantity,
+            Quantity = (decimal)i.Quantity,
             PackagingUnits = i.PackagingUnits > 0 ? i.PackagingUnits : 1,
             PackagingName = i.PackagingName,
             PackagingId = i.PackagingId,
@@ -462,14 +425,13 @@ public partial class PurchaseService : IPurchaseService
     {
         // Duplicate ids are removed, so each product is read once.
         var ids = productIds.Distinct().ToList();
-        var snapshot = await DataHelper.GetLastKnownSalePricesAsync(_context, ids);
         var rows = await _context.Products.AsNoTracking()
             .Where(p => ids.Contains(p.Id))
-            .Select(p => new { p.Id, p.LatestSalePrice })
+            .Select(p => new { p.Id, p.SalePrice, p.Quantity })
             .ToListAsync();
-        // A null LatestSalePrice becomes 0. Ids with no product row are absent from unit, not set
-        // to zero.
-        var unit = rows.ToDictionary(r => r.Id, r => r.LatestSalePrice ?? 0m);
+        var snapshot = rows.ToDictionary(r => r.Id, r => r.SalePrice);
+        // The second map is the stock in pieces. Ids with no product row are absent from both.
+        var unit = rows.ToDictionary(r => r.Id, r => (decimal)r.Quantity);
         return (snapshot, unit);
     }
 
@@ -490,8 +452,7 @@ public partial class PurchaseService : IPurchaseService
         // Sorted newest purchase first, then newest item, so the first row the loop accepts for
         // each product is its latest.
         var parsed = await (from i in _context.PurchaseItems.AsNoTracking()
-                            where i.ProductId != null
-                                  && ids.Contains(i.ProductId.Value)
+                            where ids.Contains(i.ProductId)
                                   && DeadBarcode.IsDead(i.ProductBarcode)
                             orderby i.PurchaseId descending, i.Id descending
                             select new
