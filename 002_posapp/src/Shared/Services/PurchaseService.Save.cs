@@ -97,7 +97,8 @@ namespace pos_app.Shared.Services
                     });
                     // Stock is kept in pieces: a line of 3 boxes of 12 adds 36.
                     product.Quantity += (double)(item.Quantity * units);
-                    product.PurchasePrice = Math.Round(item.UnitPrice / units, 2);
+                    // Piece cost as PurchaseLineSnapshot.PiecePurchasePrice gives it: a box of 12 at 10 costs 0.833 a piece.
+                    product.PurchasePrice = Math.Round(item.UnitPrice / units, 3);
                     if (item.SalePrice > 0 && await LoadProductPriceStateAsync(product.Id) is { } old)
                         product.SalePrice = await ApplyInvoiceSalePricingAsync(item, old);
                     product.UpdatedAt = now;
@@ -315,8 +316,8 @@ namespace pos_app.Shared.Services
                 }
 
                 // الدرج ونقل الوردية.
-                if (plan.Drawer.NeedsChoice)
-                    DrawerLedger.Add(_context, plan.Drawer, drawer, "LateEdit", DrawerDocumentOf(purchase),
+                // As DocumentEditService does: Add stages nothing when the edit leaves the drawer alone.
+                DrawerLedger.Add(_context, plan.Drawer, drawer, "Edit", DrawerDocumentOf(purchase),
                         PurchaseEditPlanner.Summarize(plan), now);
                 if (plan.MovesShift) AddShiftMoveRows(purchase, plan, now);
 
