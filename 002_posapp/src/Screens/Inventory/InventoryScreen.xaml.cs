@@ -251,7 +251,7 @@ namespace pos_app.Screens.Inventory
                 // through this screen; the default transfer type is the same label the out button
                 // passes.
                 TransferDialogContent?.Initialize(
-                    onExit: () => HideTransferOverlay(),
+                    closeAction: () => HideTransferOverlay(),
                     transferType: transferType);
                 TransferOverlay.Visibility = Visibility.Visible;
                 IsTransferOverlayOpen = true;
@@ -413,7 +413,7 @@ namespace pos_app.Screens.Inventory
                 // Re-initialized on every open with HideDamagedOverlay as its exit callback, so
                 // the dialog closes itself through this screen.
                 DamagedDialogContent?.Initialize(
-                    onExit: () => HideDamagedOverlay());
+                    closeAction: () => HideDamagedOverlay());
                 DamagedOverlay.Visibility = Visibility.Visible;
                 IsDamagedOverlayOpen = true;
             }

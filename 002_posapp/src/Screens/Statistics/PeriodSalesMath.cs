@@ -566,12 +566,12 @@ public static class PeriodSalesMath
             // The first match wins: empty, then high, then low, then partial (not counted toward
             // the average), then rare, then above or below average.
             b.Tone = !b.HasValue ? PeriodBarTone.Empty
-                : ReferenceEquals(b, high) ? PeriodBarTone.High
-                : ReferenceEquals(b, low) ? PeriodBarTone.Low
+                : ReferenceEquals(b, high) ? PeriodBarTone.Highest
+                : ReferenceEquals(b, low) ? PeriodBarTone.Lowest
                 : !countable.Contains(b) ? PeriodBarTone.Partial
                 : b.IsRare ? PeriodBarTone.Rare
                 : b.Value >= average ? PeriodBarTone.Above : PeriodBarTone.Below;
-            b.ValueText = (b.HasValue && (numbers || b.Tone == PeriodBarTone.High || b.Tone == PeriodBarTone.Low))
+            b.ValueText = (b.HasValue && (numbers || b.Tone == PeriodBarTone.Highest || b.Tone == PeriodBarTone.Lowest))
                 ? b.Value.ToString("N0") : string.Empty;
             b.TipValue = b.HasValue ? Money(b.Value) : "لا مبيعات";
             // Approximate counts round away from zero; exact counts use the default rounding,

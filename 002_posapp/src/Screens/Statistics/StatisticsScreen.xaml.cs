@@ -23,7 +23,6 @@ using pos_app.Models;
 using pos_app.Shared.Converters;
 using pos_app.Screens.Inventory.Dialogs;
 using pos_app.Screens.Statistics.Dialogs;
-using pos_app.Shared.Extensions;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Helpers.Printing;
 using pos_app.Shared.Services;

@@ -2103,7 +2103,7 @@ public class StatisticsScreenViewModel : BaseViewModel
                 foreach (var p in snapshot)
                 {
                     if (!string.IsNullOrWhiteSpace(p.Barcode))
-                        byBarcode[p.Barcode] = (p.Id, p.IsGrouped, p.Stock);
+                        byBarcode[p.Barcode] = (p.Id, p.HasVariants, p.TotalStock);
                 }
 
                 foreach (var row in rows)
@@ -2263,8 +2263,8 @@ public class StatisticsScreenViewModel : BaseViewModel
                                 ? "كروت شحن"
                                 : CategoryFilters.FirstOrDefault(c => c.Id == g.Key)?.Name ?? $"تصنيف {g.Key}",
                         QuantitySold = g.Sum(p => p.QuantitySold),
-                        SoldBoxes = PackQuantity.Sum(g.Select(p => (p.QuantitySold, p.PackUnits))).Boxes,
-                        SoldRestPieces = PackQuantity.Sum(g.Select(p => (p.QuantitySold, p.PackUnits))).Pieces,
+                        SoldBoxes = PackQuantity.Sum(g.Select(p => (p.QuantitySold, p.PackUnits))).boxes,
+                        SoldRestPieces = PackQuantity.Sum(g.Select(p => (p.QuantitySold, p.PackUnits))).pieces,
                         TotalPurchasePrice = g.Sum(p => p.TotalCost),
                         TotalSalePrice = g.Sum(p => p.TotalSales),
                         TotalDiscountShare = g.Sum(p => p.TotalDiscountShare)

@@ -96,7 +96,7 @@ public static class AuditColumnFilters
         {
             Opt("cnt.zero", "0 (الرفّ فارغ)", r => r.AuditQuantity == 0),
             Opt("cnt.pos", "فوق 0", r => r.AuditQuantity > 0),
-        }, numeric: true, value: "الكمية", key: r => (decimal)System.Math.Round(((AuditProductRow)r).AuditQuantity, 3));
+        }, HasRange: true, RangeName: "الكمية", RangeOf: r => (decimal)System.Math.Round(((AuditProductRow)r).AuditQuantity, 3));
         specs[Difference] = new ColumnFilterSpec(Difference, "الفرق", new[]
         {
             Opt("dif.deficit", "نقص", r => r.HasDeficit),

@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using pos_app.Shared.Base;
 using Microsoft.Extensions.DependencyInjection;
 using pos_app.Shared.Services;
-using MessageBox = pos_app.Shared.Helpers.WpfMessageBox;
 
 namespace pos_app.Screens.Inventory.Dialogs
 {

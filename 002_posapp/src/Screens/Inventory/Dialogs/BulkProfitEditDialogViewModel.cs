@@ -151,6 +151,14 @@ namespace pos_app.Screens.Inventory.Dialogs
         {
         }
 
+        /// <summary>The products picked in the stock list, priced through the product service.</summary>
+        public BulkProfitEditDialogViewModel(
+            pos_app.Shared.Base.BaseResponsiveDialog dialog,
+            IReadOnlyList<int> productIds)
+            : this(dialog, productIds.ToList(), productIds.Count, null, null)
+        {
+        }
+
         private string _profitPercentage = string.Empty;
         private string _priceRoundingText = "0.25";
         private Task _roundingSave = Task.CompletedTask;

@@ -302,8 +302,7 @@ namespace pos_app.Screens.Inventory.Dialogs
             {
                 // A failure while looking up or saving the product is reported to the user, and
                 // the item stays in both lists.
-                CustomMessageBox.Show($"فشل الإزالة: {ex.Message}", "خطأ",
-                    CustomMessageBoxButton.OK, CustomMessageBoxImage.Error);
+                DialogHelper.ShowError($"فشل الإزالة: {ex.Message}", "خطأ");
             }
         }
     }

@@ -1289,7 +1289,7 @@ namespace pos_app.Screens.Inventory.Dialogs
                 _catalogDirty = false;
 
                 // الكتالوج المخبّأ لا يُجدَّد في الصامت إلا حين تتغيّر الأسعار أو يُبطَل محلّياً.
-                var allProducts = await _productCacheService.GetAllProductsAsync(forceReload: !silent || pricesChanged);
+                var allProducts = await _productCacheService.GetAllProductsAsync(forceRefresh: !silent || pricesChanged);
 
                 // Replaced counts are grouped by audit item id so each row gets only its own list.
                 var replacedByItem = (await GatedAsync(() => _auditService.GetReplacedCountsAsync(auditId)))

@@ -21,7 +21,6 @@ using pos_app.Models;
 using pos_app.Screens.Sales;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Services;
-using pos_app.Shared.Utils;
 
 namespace pos_app.Screens.Inventory.Dialogs;
 
@@ -216,7 +215,7 @@ public sealed class LineStockBadgeConverter : IMultiValueConverter
         var name = values.Length > 3 ? values[3] as string : null;
         // Slot 4 may be any IEnumerable; elements that are not ProductPackaging are filtered out.
         var packs = values.Length > 4 ? (values[4] as System.Collections.IEnumerable)?.OfType<ProductPackaging>() : null;
-        return BoxStockDisplay.LineBadge(qty, units, u, name, packs);
+        return BoxStockDisplay.LineBadge(qty, units, u, name, packs, on);
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)

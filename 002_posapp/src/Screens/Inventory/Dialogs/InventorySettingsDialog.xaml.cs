@@ -16,7 +16,6 @@ using pos_app.Models;
 using pos_app.Shared.Base;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Services;
-using pos_app.Shared.Utils;
 using pos_app.Screens.Settings.Inventory;
 
 namespace pos_app.Screens.Inventory.Dialogs;

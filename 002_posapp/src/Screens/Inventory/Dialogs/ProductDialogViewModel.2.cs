@@ -1738,7 +1738,7 @@ namespace pos_app.Screens.Inventory.Dialogs
         private async Task<string?> SaveNewProductPackagingsAsync(IProductService productService,
             int productId, Product product)
         {
-            IReadOnlyList<CatalogPackaging> packagings = _catalogHit?.Item.Packagings ?? Array.Empty<CatalogPackaging>();
+            IReadOnlyList<CatalogPackaging> packagings = (IReadOnlyList<CatalogPackaging>)_catalogHit?.Item.Packagings ?? Array.Empty<CatalogPackaging>();
             bool typedPack = _packagingEnabled && _pack.HasPack;
             // The `&&` binds first: nothing is saved when there are neither catalog packagings nor
             // a typed pack, or when the product Id is not positive.
@@ -2192,7 +2192,7 @@ namespace pos_app.Screens.Inventory.Dialogs
         /// تعبئات الكتالوج بانتظار الحفظ
         /// </summary>
         internal IReadOnlyList<CatalogPackaging> PendingCatalogPackagings =>
-            _catalogHit?.Item.Packagings ?? Array.Empty<CatalogPackaging>();
+            (IReadOnlyList<CatalogPackaging>)_catalogHit?.Item.Packagings ?? Array.Empty<CatalogPackaging>();
 
         /// <summary>يملأ حقول الصنف الجديد من الكتالوج.</summary>
         private async Task FillFromCatalogAsync(CatalogHit hit)

@@ -530,7 +530,8 @@ public sealed class RemainingProductsDialogViewModel : BaseViewModel
         }
         // The card receives the freshly read stock, not the row's loaded quantity, and its Saved
         // handler from the constructor removes the row.
-        CountCard.Open(new StocktakeCountTarget(_auditId, row.ProductId, row.Name, row.Barcode, stock));
+        CountCard.Open(new StocktakeCountTarget(_auditId, row.ProductId, row.Name, row.Barcode, stock,
+            1, 0, null, null, row.BoxUnits, row.BoxNameText));
     }
 
     // ===== the selection's actions =====

@@ -94,7 +94,7 @@ namespace pos_app.Screens.Inventory.Dialogs
         {
             // العناوين من النظام المشترك (نفس الجرد) — لا تكرار في منطق التسمية.
             var labels = VariantFlavorHelper.BuildLabels(
-                _variants.Select(v => (v.VariantName, v.Barcode)));
+                _variants.Select(v => (v.VariantName, v.Barcode)), forPrint: false);
             var displays = new List<string>();
             int i = 0;
             foreach (var v in _variants)

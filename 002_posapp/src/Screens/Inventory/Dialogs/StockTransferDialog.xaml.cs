@@ -23,7 +23,6 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Windows.Interop;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using pos_app.Screens.ControlPanel;
 
 namespace pos_app.Screens.Inventory.Dialogs
 {

@@ -9,7 +9,6 @@
  */
 using pos_app.Models;
 using pos_app.Shared.Base;
-using pos_app.Shared.Managers;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1447,8 +1447,8 @@ namespace pos_app.Screens.Inventory.ViewModels
                     p.LargestPackagingName = largest.TryGetValue(p.Id, out var cap) ? cap.Name : null;
                     p.LargestPackagingSalePrice = largest.TryGetValue(p.Id, out cap) ? cap.SalePrice : 0m;
                 }
-                p.LargestPackaging = s.Largest;
-                p.PackagingCount = s.Count;
+                p.LargestPackaging = s.Factor;
+                p.PackagingCount = s.Barcodes;
                 p.BarcodeCount = codes.TryGetValue(p.Id, out var n) ? n : 1;
             }
         }

@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using pos_app.Shared.Base;
 using pos_app.Shared.Helpers;
-using pos_app.Shared.Models;
 using pos_app.Shared.Services;
 
 namespace pos_app.Screens.Inventory.Dialogs.ViewModels;
@@ -587,10 +586,10 @@ public sealed class StocktakeCountCardViewModel : BaseViewModel
         {
             var result = await _service.SaveCountAsync(
                 AuditId, ProductId, quantity, _uuid,
-                hadExisting: captured is not null,
-                expectedExisting: captured?.Quantity,
-                expectedByName: captured?.CounterName,
-                add: add);
+                replace: captured is not null,
+                seenQuantity: captured?.Quantity,
+                seenName: captured?.CounterName,
+                addToExisting: add);
 
             if (result.Success)
             {

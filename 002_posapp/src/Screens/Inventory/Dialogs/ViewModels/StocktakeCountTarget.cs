@@ -2,7 +2,6 @@
  * Describes the product a count card opens for, with its audit, live stock, packaging and any
  * earlier count, and the data reported when the card saves a count.
  */
-using pos_app.Shared.Database.Repositories;
 using pos_app.Shared.Services;
 
 namespace pos_app.Screens.Inventory.Dialogs.ViewModels;
