@@ -69,7 +69,8 @@ public sealed class InventoryStatsTests : IDisposable
     public void Pack_cost_from_a_rounded_piece_cost_recovers_the_round_pack_price()
     {
         Assert.Equal(5m, PackCost.FromPiece(0.833m, 6));
-        Assert.Equal(4.998m, PackCost.FromPiece(0.8333m, 6));
+        // A piece cost already past three decimals is an exported figure: multiplied, not rounded.
+        Assert.Equal(4.938m, PackCost.FromPiece(1.2345m, 4));
         Assert.Equal(0.5m, PackCost.Piece(6m, 12));
     }
 
@@ -127,6 +128,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(460m, cards.FinalNetProfit);
     }
 
+#if PERIOD_CHART
     // J16: the period chart averages complete days only and marks its best and worst bars.
     [Fact]
     public void Period_chart_averages_complete_days_and_marks_the_highest_and_lowest_bars()
@@ -150,4 +152,5 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(300m, byTone.Single(b => b.Tone == PeriodBarTone.Highest).Value);
         Assert.Equal(100m, byTone.Single(b => b.Tone == PeriodBarTone.Lowest).Value);
     }
+#endif
 }

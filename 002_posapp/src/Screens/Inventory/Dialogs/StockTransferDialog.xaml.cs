@@ -34,6 +34,12 @@ namespace pos_app.Screens.Inventory.Dialogs
         // وضعیت ویرایش فیلدها
         private bool _isFieldEditing = false;
 
+        /// <summary>
+        /// Keeps the control-wide handlers from being added again on every open, as in
+        /// DamagedGoodsDialog; a second copy would run every shortcut twice.
+        /// </summary>
+        private bool _handlersAttached = false;
+
         public StockTransferDialog()
         {
             InitializeComponent();
@@ -50,11 +56,14 @@ namespace pos_app.Screens.Inventory.Dialogs
             DataContext = new StockTransferDialogViewModel(closeAction, transferType);
             
             // راه‌اندازی سیستم‌های حرفه‌ای
-            InitializeSmartAutoFocusSystem();
-            // Only Initialize registers the text-input, focus and key handlers; ReInitialize skips
-            // both of these calls, so calling it does not attach those handlers to the control a
-            // second time.
-            InitializeKeyboardNavigationSystem();
+            // Only the first Initialize registers the text-input, focus and key handlers;
+            // ReInitialize skips both of these calls.
+            if (!_handlersAttached)
+            {
+                InitializeSmartAutoFocusSystem();
+                InitializeKeyboardNavigationSystem();
+                _handlersAttached = true;
+            }
             
             // راه‌اندازی تایمر و رویدادها
             OnContentLoaded();
