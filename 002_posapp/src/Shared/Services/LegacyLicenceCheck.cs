@@ -1,6 +1,6 @@
 /*
  * Checks a legacy licence file against the database and records the outcome in LastVerdict.
- * Evaluate leaves the verdict Pending when no usable file exists or a step throws. It gives Clear
+ * Evaluate leaves the verdict Pending when no usable file exists or a step throws. It gives Proven
  * only when the stored binding passes, or is not checked, and some sale predates LegacyCutoff.
  * Every other case gives Denied with a log entry.
  */
