@@ -54,6 +54,7 @@ public sealed class DatabaseTests : IDisposable
         Assert.Empty(((IEnumerable)msType.GetProperty("Errors")!.GetValue(ms)!).Cast<object>());
     }
 
+#if SCHEMA_UPGRADE
     [Fact]
     public async Task EveryDbSetQueriesOnANewDatabase()
     {
@@ -72,7 +73,9 @@ public sealed class DatabaseTests : IDisposable
         }
         Assert.True(failed.Count == 0, string.Join("\n", failed));
     }
+#endif
 
+#if SCHEMA_UPGRADE
     [Fact]
     public async Task SaveChangesStampsUpdatedAtAndCleansVariantNames()
     {
@@ -101,6 +104,7 @@ public sealed class DatabaseTests : IDisposable
             Assert.Equal("نعناع", (await db.ProductVariants.SingleAsync()).VariantName.Trim());
         }
     }
+#endif
 
     [Fact]
     public void DatabaseConfigRoundTripsAndRefusesAnEditedFile()

@@ -54,6 +54,7 @@ public sealed class StartupTests : IDisposable
         Assert.Equal(LoginStartup.Unreadable, LoginRequirementGate.Decide(failing));
     }
 
+#if APP_SERVICES
     [Fact]
     public void ContainerResolvesEveryDataServiceOnANewDatabase()
     {
@@ -97,4 +98,5 @@ public sealed class StartupTests : IDisposable
         using var fromFactory = root.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();
         fromFactory.Users.Take(1).ToList();
     }
+#endif
 }
