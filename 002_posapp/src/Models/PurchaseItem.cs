@@ -26,5 +26,9 @@ namespace pos_app.Models
         /// <summary>Line total: quantity times the purchase price of the packaging.</summary>
         [NotMapped]
         public decimal Total => (decimal)Quantity * PurchasePrice;
+
+        /// <summary>Pieces the line moves: quantity times the units of its packaging.</summary>
+        [NotMapped]
+        public double PurchasedUnits => Quantity * (PackagingUnits <= 0 ? 1 : PackagingUnits);
     }
 }

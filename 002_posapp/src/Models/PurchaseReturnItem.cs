@@ -26,5 +26,9 @@ namespace pos_app.Models
         /// <summary>Line total: quantity times the return price of the packaging.</summary>
         [NotMapped]
         public decimal Total => (decimal)Quantity * ReturnPrice;
+
+        /// <summary>Pieces the line moves: quantity times the units of its packaging.</summary>
+        [NotMapped]
+        public double ReturnedUnits => Quantity * (PackagingUnits <= 0 ? 1 : PackagingUnits);
     }
 }

@@ -1449,7 +1449,7 @@ public class PurchaseReturnInvoiceScreenViewModel : BaseViewModel
                 if (lateDate != null)
                 {
                     var (proceed, choice) = await DrawerChoiceFlow.ConfirmLatePurchaseAsync(
-                        returnPurchase: true, lateDate.Value, paymentMethod,
+                        isReturn: true, lateDate.Value, paymentMethod,
                         validItems.Sum(i => i.Total), paymentDialog.CashAmount,
                         PurchaseDateRule.PurchaseReturn.ConfirmTitle,
                         PurchaseDateRule.ConfirmText(InvoiceDate));

@@ -171,7 +171,7 @@ namespace pos_app.Screens.Purchases
             newItem.ProductId = product.Id;
             newItem.Barcode = product.Barcode;
             newItem.ProductName = product.Name;
-            newItem.StockQuantity = product.Quantity;
+            newItem.StockQuantity = (decimal)product.Quantity;
             newItem.IsGrouped = product.IsGrouped;
             newItem.IsFixedPrice = product.IsFixedPrice;
 

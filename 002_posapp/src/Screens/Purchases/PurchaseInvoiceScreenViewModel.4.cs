@@ -334,7 +334,7 @@ public partial class PurchaseInvoiceScreenViewModel : BaseViewModel
         item.Barcode = product.Barcode;
         item.ProductName = product.Name;
         item.IsFixedPrice = product.IsFixedPrice;
-        item.StockQuantity = product.Quantity;
+        item.StockQuantity = (decimal)product.Quantity;
         item.IsGrouped = product.IsGrouped;
         item.IsNewProduct = false;
         item.LinkedToProductId = null;

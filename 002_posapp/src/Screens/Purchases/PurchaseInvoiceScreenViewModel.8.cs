@@ -274,8 +274,8 @@ namespace pos_app.Screens.Purchases
                                     // a catalogue price.
                                     item.SafeUpdateProductData(
                                         isFixedPrice: updatedProduct.IsFixedPrice,
-                                        packagings: packagings,
-                                        salePrice: item.IsNewProduct ? null : (decimal?)updatedProduct.SalePrice);
+                                        freshPackagings: packagings,
+                                        cardPieceSalePrice: item.IsNewProduct ? null : (decimal?)updatedProduct.SalePrice);
                                 }
                                 else
                                 {

@@ -89,7 +89,7 @@ namespace pos_app.Screens.Purchases
                 item.ProductId = product.Id;
                 item.Barcode = product.Barcode;
                 item.ProductName = product.Name;
-                item.StockQuantity = product.Quantity;
+                item.StockQuantity = (decimal)product.Quantity;
                 item.IsGrouped = product.IsGrouped;
                 item.IsFixedPrice = product.IsFixedPrice;
 
@@ -156,7 +156,7 @@ namespace pos_app.Screens.Purchases
             // Price and quantity always come from the saved line, whatever the current catalog
             // holds.
             item.UnitPrice = pi.PurchasePrice;
-            item.Quantity = pi.Quantity;
+            item.Quantity = (decimal)pi.Quantity;
             item.IsNewProduct = false;
             // The rows only report totals, deletions and product lookups through these handlers. A
             // row built without them would not update the invoice.
@@ -226,14 +226,14 @@ namespace pos_app.Screens.Purchases
             (bool success, string message, Purchase purchase) result;
             try
             {
-                // updatedAt = لقطة وقت الفتح. changesSignature = بصمة المعاينة — إن تغيّرت
+                // expectedUpdatedAt = لقطة وقت الفتح. expectedChangesSignature = بصمة المعاينة — إن تغيّرت
                 // الفاتورة بين العرض والحفظ يُرفض الحفظ بنص واضح.
                 result = await _purchaseService.UpdatePurchaseAsync(
                     id, validItems, Notes,
-                    updatedAt: _editingUpdatedAt,
-                    changesSignature: plan.ChangesSignature,
-                    paymentChange: payment,
-                    drawerChoice: drawer);
+                    expectedUpdatedAt: _editingUpdatedAt,
+                    expectedChangesSignature: plan.ChangesSignature,
+                    payment: payment,
+                    drawer: drawer);
             }
             finally { _dbLock.Release(); }
 

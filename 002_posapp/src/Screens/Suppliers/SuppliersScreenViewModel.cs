@@ -2210,9 +2210,9 @@ namespace pos_app.Screens.Suppliers
                 foreach (var r in cashReturns) cashItems.Add(PurchaseMovementViewModel.FromReturn(r));
                 // Multi-with-cash inline portion
                 foreach (var p in purchases.Where(p => p.PaymentMethod == "متعدد" && p.CashAmount > 0))
-                    cashItems.Add(PurchaseMovementViewModel.FromPurchase(p, cashAmount: p.CashAmount, isMulti: "نقدي"));
+                    cashItems.Add(PurchaseMovementViewModel.FromPurchase(p, portionOverride: p.CashAmount, contextMethod: "نقدي"));
                 foreach (var r in returns.Where(r => r.PaymentMethod == "متعدد" && r.CashAmount > 0))
-                    cashItems.Add(PurchaseMovementViewModel.FromReturn(r, cashAmount: r.CashAmount, isMulti: "نقدي"));
+                    cashItems.Add(PurchaseMovementViewModel.FromReturn(r, portionOverride: r.CashAmount, contextMethod: "نقدي"));
                 // Newest first by Date, then Time, matching the order of the ledger rows.
                 _allCashMovements = cashItems.OrderByDescending(m => m.Date).ThenByDescending(m => m.Time).ToList();
                 ApplyCashFilter();
@@ -2225,9 +2225,9 @@ namespace pos_app.Screens.Suppliers
                 foreach (var r in svcReturns) svcItems.Add(PurchaseMovementViewModel.FromReturn(r));
                 // Multi-with-services inline portion
                 foreach (var p in purchases.Where(p => p.PaymentMethod == "متعدد" && p.ServiceAmount > 0))
-                    svcItems.Add(PurchaseMovementViewModel.FromPurchase(p, serviceAmount: p.ServiceAmount, isMulti: "خدمات"));
+                    svcItems.Add(PurchaseMovementViewModel.FromPurchase(p, portionOverride: p.ServiceAmount, contextMethod: "خدمات"));
                 foreach (var r in returns.Where(r => r.PaymentMethod == "متعدد" && r.ServiceAmount > 0))
-                    svcItems.Add(PurchaseMovementViewModel.FromReturn(r, serviceAmount: r.ServiceAmount, isMulti: "خدمات"));
+                    svcItems.Add(PurchaseMovementViewModel.FromReturn(r, portionOverride: r.ServiceAmount, contextMethod: "خدمات"));
                 _allServicesMovements = svcItems.OrderByDescending(m => m.Date).ThenByDescending(m => m.Time).ToList();
                 ApplyServicesFilter();
 
@@ -2821,7 +2821,7 @@ namespace pos_app.Screens.Suppliers
                 {
                     Owner = Application.Current.MainWindow
                 };
-                activeDialog.LoadData(SelectedSupplier, "الكل", "#7c3aed", printRows, true, multiTotals);
+                activeDialog.LoadData(SelectedSupplier, "الكل", "#7c3aed", printRows, true, multiTotals, null, null);
                 // Enable WhatsApp button in toolbar (supplier flow)
                 activeDialog.SetSupplierForWhatsApp(SelectedSupplier);
                 activeDialog.ShowDialog();

@@ -328,8 +328,7 @@ public class RecurringExpenseService : IRecurringExpenseService
     private async Task StampLastPostedAsync(int id, string period, DateTime now)
     {
         await _context.RecurringExpenses.Where(r => r.Id == id).ExecuteUpdateAsync(s => s
-            .SetProperty(r => r.LastPostedPeriod, period)
-            .SetProperty(r => r.LastPostedAt, now));
+            .SetProperty(r => r.LastPostedPeriod, period));   // the table keeps no posting time, only the month
     }
 
     /// <summary>

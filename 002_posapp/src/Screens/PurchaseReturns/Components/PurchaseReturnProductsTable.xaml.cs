@@ -12,6 +12,7 @@ using pos_app.Screens.PurchaseReturns.ViewModels;
 using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 

@@ -605,7 +605,7 @@ namespace pos_app.Screens.PurchaseReturns.ViewModels
                      ProductName = product.Name;
                      SalePrice = product.SalePrice;
                      IsFixedPrice = product.IsFixedPrice;
-                     StockQuantity = product.Quantity;
+                     StockQuantity = (decimal)product.Quantity;
                      
                      // إرسال الحدث
                      ProductFound?.Invoke(this, EventArgs.Empty);

@@ -1126,7 +1126,7 @@ namespace pos_app.Screens.Purchases.ViewModels
                     // SalePrice setter uses the previous IsFixedPrice value.
                     SalePrice = product.SalePrice;
                     IsFixedPrice = product.IsFixedPrice;
-                    StockQuantity = product.Quantity;
+                    StockQuantity = (decimal)product.Quantity;
 
                     // Raised only after every field has been filled.
                     ProductFound?.Invoke(this, EventArgs.Empty);

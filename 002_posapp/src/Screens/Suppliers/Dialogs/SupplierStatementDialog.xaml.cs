@@ -767,7 +767,7 @@ namespace pos_app.Screens.Suppliers.Dialogs
                 });
 
                 // Reports the print result to the user as a manual print.
-                PrintDoor.Announce(result, PrintContext.Manual, successMessage: "تَمَّت الطباعة");
+                PrintDoor.Announce(result, PrintContext.Manual, successText: "تَمَّت الطباعة");
             }
             catch (Exception ex)
             {

@@ -163,5 +163,10 @@ namespace pos_app.Shared.Services.PurchaseEdit
         public string Summary { get; set; } = string.Empty;
         public List<string> Changes { get; set; } = new();
         public List<string> Warnings { get; set; } = new();
+
+        /// <summary>The creation entry (number 1) is the only one not counted as an edit.</summary>
+        public bool IsCreation => Kind == "إنشاء";
+        /// <summary>The time as the document versions dialog writes it (12-hour, culture-free).</summary>
+        public string AtText => new DocumentEdit.DocumentVersionInfo { At = At }.AtText;
     }
 }
