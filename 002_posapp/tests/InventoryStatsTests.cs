@@ -1,12 +1,14 @@
 // Inventory and statistics: the rules the stock list, pack prices, the damaged goods report and the
 // accountant's screen rest on, run without WPF. Services work on a temporary SQLite file whose
 // schema comes from the program's own AppDbContext model.
+using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
 using pos_app.Models;
 using pos_app.Screens.Inventory.Dialogs;
 using pos_app.Screens.Statistics;
 using pos_app.Shared.Helpers;
+using pos_app.Shared.Helpers.ProductImport;
 using pos_app.Shared.Services;
 using Xunit;
 
@@ -43,6 +45,26 @@ public sealed class InventoryStatsTests : IDisposable
     public void Dispose()
     {
         try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    private static Product NewProduct(string barcode, string name, double quantity, decimal purchase, decimal sale) => new()
+    {
+        Barcode = barcode, Name = name, Quantity = quantity, PurchasePrice = purchase, SalePrice = sale,
+        IsActive = true, CreatedAt = DateTime.Now.AddDays(-60), UpdatedAt = DateTime.Now,
+    };
+
+    private async Task<int> AddAsync(Product product)
+    {
+        using var db = new AppDbContext(_options);
+        db.Products.Add(product);
+        await db.SaveChangesAsync();
+        return product.Id;
+    }
+
+    private double StockOf(int productId)
+    {
+        using var db = new AppDbContext(_options);
+        return db.Products.AsNoTracking().Single(p => p.Id == productId).Quantity;
     }
 
     // J1: the status column of the stock list. A proven seller at or under its minimum is a
@@ -127,6 +149,374 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(580m, cards.NetProfit);
         Assert.Equal(460m, cards.FinalNetProfit);
     }
+
+    // J3, J4, J5: a product added from the card gets its piece pack; a carton with its own barcode
+    // and a second barcode are then found by their codes, and neither code can start another product.
+    [Fact]
+    public async Task Product_added_with_a_carton_and_a_second_barcode_is_found_by_every_code()
+    {
+        using var db = new AppDbContext(_options);
+        var service = new ProductService(db);
+        var added = await service.AddProductAsync(new Product { Barcode = "6281001", Name = "شاي", PurchasePrice = 1.5m, SalePrice = 2m, Quantity = 24 });
+        Assert.True(added.Success, added.Message);
+        var id = (await service.ResolveBarcodeAsync("6281001")).Product.Id;
+
+        // The card's typed pack: the list starts with the piece at the product's price.
+        var saved = await service.SaveProductPackagingsAsync(id, new List<ProductPackaging>
+        {
+            new() { Name = "قطعة", UnitsCount = 1, SalePrice = 2m, IsActive = true, ShowInPurchases = true },
+            new() { Name = "كرتونة", UnitsCount = 12, SalePrice = 22m, Barcode = "6281002", IsActive = true, ShowInPurchases = true },
+        }, 2m);
+        Assert.True(saved.success, saved.message);
+        Assert.Equal(new[] { (1, 2m), (12, 22m) }, (await service.GetProductPackagingsAsync(id)).Select(k => (k.UnitsCount, k.SalePrice)));
+        var variant = await service.AddVariantToGroupAsync(id, "6281003", "كبير");
+        Assert.True(variant.Success, variant.Message);
+
+        var carton = await service.ResolveBarcodeAsync("6281002");
+        Assert.True(carton.IsPackaging);
+        Assert.Equal((id, 12), (carton.Product.Id, carton.Packaging.UnitsCount));
+        Assert.Equal(id, (await service.ResolveBarcodeAsync("6281003")).Product.Id);
+        Assert.False((await service.AddProductAsync(new Product { Barcode = "6281002", Name = "آخر", PurchasePrice = 1m, SalePrice = 2m })).Success);
+        Assert.False((await service.AddProductAsync(new Product { Barcode = "6281003", Name = "آخر", PurchasePrice = 1m, SalePrice = 2m })).Success);
+    }
+
+    // J3 (stock adjust): the count typed on the card is refused when the stock moved since the
+    // card opened, and written once the user confirms; the untouched fields stay.
+    [Fact]
+    public async Task Stock_typed_on_the_card_after_a_sale_moved_it_asks_first_and_is_written_when_forced()
+    {
+        var id = await AddAsync(NewProduct("700", "قهوة", 24, 10m, 14m));
+        using var db = new AppDbContext(_options);
+        var service = new ProductService(db);
+        var seen = await db.Products.AsNoTracking().SingleAsync(p => p.Id == id);
+        using (var other = new AppDbContext(_options))
+        {
+            other.Products.Single(p => p.Id == id).Quantity = 20;   // a sale elsewhere
+            await other.SaveChangesAsync();
+        }
+
+        ProductEdit Edit(ProductField force) => new()
+        {
+            ProductId = id, Seen = seen, Force = force,
+            Fields = ProductField.Quantity | ProductField.Name,
+            Values = new Product { Quantity = 30, Name = "قهوة تركية" },
+        };
+        var asked = await service.UpdateProductFieldsAsync(Edit(ProductField.None));
+        Assert.False(asked.Success);
+        Assert.Equal(ProductField.Quantity, Assert.Single(asked.Conflicts).Field);
+        Assert.Equal(20, StockOf(id));
+
+        var forced = await service.UpdateProductFieldsAsync(Edit(ProductField.Quantity));
+        Assert.True(forced.Success, forced.Message);
+        using var read = new AppDbContext(_options);
+        var p = read.Products.AsNoTracking().Single(x => x.Id == id);
+        Assert.Equal((30d, "قهوة تركية", 14m), (p.Quantity, p.Name, p.SalePrice));
+    }
+
+    // J11: a transfer out takes its packs in pieces off the stock, a transfer in puts them back,
+    // each numbered in its own series; a line whose product is gone saves nothing.
+    [Fact]
+    public async Task Branch_transfer_out_and_in_moves_stock_in_pieces_under_their_own_numbers()
+    {
+        var id = await AddAsync(NewProduct("800", "عصير", 20, 1m, 1.5m));
+        StockTransferItem Line(double qty, int units) => new()
+        {
+            ProductId = id, ProductBarcode = "800", ProductName = "عصير", Quantity = qty, Price = 6m, SalePrice = 9m,
+            PackagingUnits = units, PackagingName = units > 1 ? "علبة" : "قطعة",
+        };
+
+        using (var db = new AppDbContext(_options))
+        {
+            var result = await new StockTransferService(db).CreateTransferAsync(
+                new StockTransfer { TransferType = StockTransferService.TypeOut, BranchName = "الفرع 2", Notes = "  " },
+                new List<StockTransferItem> { Line(2, 6) });
+            Assert.True(result.Success, result.Message);
+            Assert.Equal($"TO-{DateTime.Now:yyyyMM}-00001", result.Document.TransferNumber);
+            Assert.Equal(12m, result.Document.TotalAmount);
+            Assert.Null(result.Document.Notes);
+        }
+        Assert.Equal(8, StockOf(id));
+
+        using (var db = new AppDbContext(_options))
+        {
+            var result = await new StockTransferService(db).CreateTransferAsync(
+                new StockTransfer { TransferType = StockTransferService.TypeIn, BranchName = "الفرع 2" },
+                new List<StockTransferItem> { Line(3, 1) });
+            Assert.Equal($"TI-{DateTime.Now:yyyyMM}-00001", result.Document.TransferNumber);
+        }
+        Assert.Equal(11, StockOf(id));
+
+        using (var db = new AppDbContext(_options))
+        {
+            db.Products.Single(p => p.Id == id).IsActive = false;
+            await db.SaveChangesAsync();
+            var refused = await new StockTransferService(db).CreateTransferAsync(
+                new StockTransfer { TransferType = StockTransferService.TypeOut, BranchName = "الفرع 2" },
+                new List<StockTransferItem> { Line(1, 1) });
+            Assert.False(refused.Success);
+            Assert.Equal(0, refused.ProblemLine);
+            Assert.Equal(2, db.StockTransfers.Count());
+        }
+    }
+
+    // J12: recording damaged goods takes them off the stock (packs in pieces) under a damage number.
+    [Fact]
+    public async Task Damaged_goods_come_off_the_stock_in_pieces_under_a_damage_number()
+    {
+        var id = await AddAsync(NewProduct("900", "بيض", 60, 0.5m, 0.75m));
+        using (var db = new AppDbContext(_options))
+        {
+            var result = await new DamagedGoodsService(db).CreateAsync(new DamagedGoods { Notes = " كسر " }, new List<DamagedGoodsItem>
+            {
+                new() { ProductId = id, ProductBarcode = "900", ProductName = "بيض", Quantity = 1, Price = 15m, PackagingUnits = 30 },
+                new() { ProductId = id, ProductBarcode = "900", ProductName = "بيض", Quantity = 4, Price = 0.5m, PackagingUnits = 1 },
+            });
+            Assert.True(result.Success, result.Message);
+            Assert.Equal($"DG-{DateTime.Now:yyyyMM}-00001", result.Document.DamageNumber);
+            Assert.Equal(("كسر", 17m), (result.Document.Notes, result.Document.TotalAmount));
+        }
+        Assert.Equal(26, StockOf(id));
+    }
+
+    // J9, J14: the shop-wide expiry reminder reaches every product, and the near-expiry list then
+    // holds what expires within it or has expired, nearest first.
+    [Fact]
+    public async Task Reminder_days_pushed_to_all_products_put_the_soon_and_the_expired_on_the_expiry_list()
+    {
+        Product Expiring(string barcode, int days)
+        {
+            var p = NewProduct(barcode, "صنف " + barcode, 5, 1m, 2m);
+            var at = DateTime.Today.AddDays(days);
+            (p.ExpiryYear, p.ExpiryMonth, p.ExpiryDay) = (at.Year, at.Month, at.Day);
+            return p;
+        }
+        await AddAsync(Expiring("soon", 10));
+        await AddAsync(Expiring("past", -3));
+        await AddAsync(Expiring("far", 200));
+        await AddAsync(NewProduct("none", "بلا تاريخ", 5, 1m, 2m));
+
+        using (var db = new AppDbContext(_options))
+        {
+            var (affected, message) = await new ProductService(db).SetExpiryReminderDaysForAllAsync(30);
+            Assert.True(affected == 4, message);
+        }
+
+        using var read = new AppDbContext(_options);
+        var listed = read.Products.AsNoTracking().ToList().Where(p => p.IsNearExpiry)
+            .OrderBy(p => p.DaysToExpiry).Select(p => p.Barcode);
+        Assert.Equal(new[] { "past", "soon" }, listed);
+    }
+
+    // J10: a product goes on and off the shortage list by toggling; a proven seller under its
+    // minimum is offered for the list and registered once.
+    [Fact]
+    public async Task Shortage_toggle_and_below_minimum_registration()
+    {
+        var id = await AddAsync(NewProduct("1000", "حليب", 2, 3m, 4m));
+        using var db = new AppDbContext(_options);
+        var shortages = new ShortageService(db);
+
+        Assert.True(await shortages.ToggleAsync(id, "طلب زبون"));
+        Assert.Equal(new[] { id }, await shortages.GetActiveShortageProductIdsAsync());
+        Assert.False(await shortages.ToggleAsync(id));
+        Assert.Empty(await shortages.GetActiveShortageProductIdsAsync());
+
+        // Registering the below-minimum products: the one at its minimum goes on, the one with
+        // stock to spare and the one already listed do not.
+        var low = NewProduct("1001", "خبز", 3, 1m, 1.5m);
+        low.MinimumQuantity = 3;
+        var plenty = NewProduct("1002", "أرز", 30, 1m, 1.5m);
+        plenty.MinimumQuantity = 3;
+        var lowId = await AddAsync(low);
+        var plentyId = await AddAsync(plenty);
+        await shortages.AddAsync(id);
+        Assert.Equal(new[] { lowId }, await shortages.RegisterBelowMinimumAsync(new[] { lowId, plentyId, id, lowId }));
+        Assert.Equal(new[] { id, lowId }, (await shortages.GetActiveShortageProductIdsAsync()).OrderBy(x => x));
+    }
+
+    // J7: categories are added trimmed and in order, a second of the same name is refused, a
+    // rename and a new order are kept, and deleting one takes its products with it.
+    [Fact]
+    public async Task Categories_add_rename_order_and_delete_with_their_products()
+    {
+        using var db = new AppDbContext(_options);
+        var categories = new CategoryService(db);
+        Assert.True((await categories.AddCategoryAsync(" مشروبات ")).Success);
+        Assert.True((await categories.AddCategoryAsync("ألبان")).Success);
+        Assert.False((await categories.AddCategoryAsync("مشروبات")).Success);
+        var all = await categories.GetAllCategoriesAsync();
+        Assert.Equal(new[] { ("مشروبات", 1), ("ألبان", 2) }, all.Select(c => (c.Name, c.SortOrder)));
+        int drinks = all[0].Id, dairy = all[1].Id;
+
+        Assert.False((await categories.UpdateCategoryAsync(dairy, "مشروبات")).Success);
+        Assert.True((await categories.UpdateCategoryAsync(dairy, "ألبان وأجبان")).Success);
+        Assert.True((await categories.SaveCategoryOrderAsync(new[] { dairy, drinks })).Success);
+        Assert.False((await categories.SaveCategoryOrderAsync(new[] { dairy })).Success);
+        Assert.Equal(new[] { "ألبان وأجبان", "مشروبات" }, (await categories.GetAllCategoriesAsync()).Select(c => c.Name));
+
+        var milk = NewProduct("1100", "حليب", 5, 1m, 2m);
+        milk.CategoryId = dairy;
+        await AddAsync(milk);
+        Assert.Equal(1, await categories.GetProductsCountAsync(dairy));
+        Assert.True((await categories.DeleteCategoryAsync(dairy)).Success);
+        using var read = new AppDbContext(_options);
+        Assert.False(read.Products.Any(p => p.Barcode == "1100"));
+        Assert.Equal(new[] { "مشروبات" }, read.Categories.Select(c => c.Name));
+    }
+
+#if PURCHASE_SERVICE
+    // J8: the "last purchase" chip lists the purchase invoices newest first and shows the active
+    // products of the ticked ones, in the order they were bought.
+    [Fact]
+    public async Task Last_purchase_filter_shows_the_active_products_of_the_ticked_invoices()
+    {
+        var tea = await AddAsync(NewProduct("1200", "شاي", 5, 1m, 2m));
+        var sugar = await AddAsync(NewProduct("1201", "سكر", 5, 1m, 2m));
+        var gone = NewProduct("1202", "قديم", 5, 1m, 2m);
+        gone.IsActive = false;
+        var goneId = await AddAsync(gone);
+        int older, newer;
+        using (var db = new AppDbContext(_options))
+        {
+            var s = new Supplier { Name = "مورد", CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
+            var u = new User { Username = "buyer", Password = "x", CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
+            db.AddRange(s, u);
+            await db.SaveChangesAsync();
+            Purchase Bill(string number, DateTime at, params int[] products) => new()
+            {
+                PurchaseNumber = number, SupplierId = s.Id, UserId = u.Id, PurchaseDate = at, CreatedAt = at, UpdatedAt = at,
+                Items = products.Select(p => new PurchaseItem { ProductId = p, ProductBarcode = "x", ProductName = "x", Quantity = 1, CreatedAt = at }).ToList(),
+            };
+            var a = Bill("P-1", DateTime.Today.AddDays(-5), sugar);
+            var b = Bill("P-2", DateTime.Today.AddDays(-1), goneId, tea, sugar);
+            db.Purchases.AddRange(a, b);
+            await db.SaveChangesAsync();
+            (older, newer) = (a.Id, b.Id);
+        }
+
+        using var ctx = new AppDbContext(_options);
+        var products = new ProductService(ctx);
+        var purchases = new PurchaseService(ctx, products);
+        Assert.Equal(new[] { "P-2", "P-1" }, (await purchases.GetPurchaseListAsync()).Select(r => r.PurchaseNumber));
+        var ids = await purchases.GetProductIdsInPurchasesAsync(new[] { newer, older, 0 });
+        Assert.Equal(new[] { sugar, goneId, tea }, ids);
+        Assert.Equal(new[] { tea, sugar }, (await products.GetActiveProductsByIdsAsync(ids)).Select(p => p.Id).OrderBy(i => i));
+    }
+
+#endif
+
+    // J6: rows read from the filled template go into the stock with their category and carton;
+    // a row whose barcode is already in stock is left out, and an add confirmed on an outdated
+    // review is refused with the fresh plan.
+    [Fact]
+    public async Task Excel_import_adds_the_ready_rows_with_category_and_carton()
+    {
+        await AddAsync(NewProduct("6281007000011", "ماء", 5, 1m, 1.5m));
+        using var wb = new XLWorkbook(new MemoryStream(ProductExcelFile.TemplateBytes(new[] { "ألبان" })));
+        var ws = wb.Worksheet(ProductImportRules.ProductsSheetName);
+        object[][] rows =
+        {
+            new object[] { "00123", "حليب كامل", 4.25, 5, 12, 24, "ألبان" },
+            new object[] { "6281007000011", "ماء صغير", 1, 1.5, "", "", "" },
+        };
+        for (var r = 0; r < rows.Length; r++)
+            for (var c = 0; c < rows[r].Length; c++)
+                if (rows[r][c] is not "") ws.Cell(r + 2, c + 1).Value = XLCellValue.FromObject(rows[r][c]);
+        using var ms = new MemoryStream();
+        wb.SaveAs(ms);
+        var read = ProductExcelFile.Read(ms.ToArray());
+
+        using var db = new AppDbContext(_options);
+        var service = new ProductService(db);
+        var stale = await service.ImportProductsAsync(read, "products.xlsx", new[] { 2, 3 });
+        Assert.False(stale.Success);
+        Assert.Equal(new[] { 2 }, stale.ChangedPlan.ReadyLines);
+
+        var result = await service.ImportProductsAsync(read, "products.xlsx", stale.ChangedPlan.ReadyLines);
+        Assert.True(result.Success, result.Message);
+        Assert.Equal(new[] { "ألبان" }, result.CreatedCategories);
+        using var check = new AppDbContext(_options);
+        var milk = check.Products.AsNoTracking().Include(p => p.Category).Single(p => p.Barcode == "00123");
+        Assert.Equal(("حليب كامل", 24d, "ألبان"), (milk.Name, milk.Quantity, milk.Category.Name));
+        Assert.Equal(new[] { (1, 5m), (12, 60m) },
+            check.ProductPackagings.Where(k => k.ProductId == milk.Id).OrderBy(k => k.UnitsCount).AsEnumerable().Select(k => (k.UnitsCount, k.SalePrice)));
+    }
+
+    // J13: a count saved from the desktop sets the stock at once; a second count of the same
+    // product asks before replacing, and "add" puts the new pieces on top of the first count.
+    [Fact]
+    public async Task Stocktake_count_sets_the_stock_asks_before_replacing_and_adds_on_request()
+    {
+        var id = await AddAsync(NewProduct("1300", "زيت", 10, 5m, 7m));
+        int auditId;
+        using (var db = new AppDbContext(_options))
+        {
+            var audit = new InventoryAudit { AuditName = "جرد", AuditDate = DateTime.Now, Status = "مفتوح", CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
+            db.InventoryAudits.Add(audit);
+            await db.SaveChangesAsync();
+            auditId = audit.Id;
+        }
+
+        using var ctx = new AppDbContext(_options);
+        var audits = new InventoryAuditService(ctx);
+        var first = await audits.SaveCountAsync(auditId, id, 7, null);
+        Assert.True(first.Success, first.Message);
+        Assert.Equal(7, StockOf(id));
+
+        var again = await audits.SaveCountAsync(auditId, id, 3, null);
+        Assert.False(again.Success);
+        Assert.True(again.NeedsConfirm);
+        Assert.Equal(7, again.OtherQuantity);
+
+        var added = await audits.SaveCountAsync(auditId, id, 3, null, replace: true, seenQuantity: 7, seenName: again.CountedByName, addToExisting: true);
+        Assert.True(added.Success, added.Message);
+        Assert.Equal((10d, 10d), (added.StoredQuantity, StockOf(id)));
+    }
+
+#if SALES_SERVICE
+    // J16: the product table of the accountant's screen counts packs in pieces, prices sales at
+    // the pack price and cost at the piece cost, and takes each line's discount share once.
+    [Fact]
+    public async Task Product_sales_figures_count_packs_in_pieces_and_the_discount_once()
+    {
+        var category = new Category { Name = "مشروبات", CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
+        using (var db = new AppDbContext(_options))
+        {
+            db.Categories.Add(category);
+            await db.SaveChangesAsync();
+        }
+        var juice = NewProduct("1400", "عصير", 100, 1m, 1.5m);
+        juice.CategoryId = category.Id;
+        await AddAsync(juice);
+        using (var db = new AppDbContext(_options))
+        {
+            var at = new DateTime(2026, 5, 3, 10, 0, 0);
+            SaleItem Line(double qty, int units, decimal price, decimal share) => new()
+            {
+                ProductId = juice.Id, ProductBarcode = "1400", ProductName = "عصير", Quantity = qty, PackagingUnits = units,
+                Price = price, PurchasePrice = 1m, DiscountShare = share, CreatedAt = at,
+            };
+            var lines = new List<SaleItem> { Line(2, 6, 8m, 1m), Line(3, 1, 1.5m, 0m) };
+            db.Sales.Add(new Sale
+            {
+                InvoiceNumber = "S-1", SaleDate = at, CreatedAt = at, UpdatedAt = at, PaymentMethod = "نقدي",
+                TotalAmount = 19.5m, CashAmount = 19.5m, Items = lines,
+            });
+            await db.SaveChangesAsync();
+        }
+
+        using var ctx = new AppDbContext(_options);
+        var rows = await new SalesService(ctx, new ProductService(ctx)).GetProductSalesStatisticsAsync(new DateTime(2026, 5, 1), new DateTime(2026, 5, 31));
+
+        var row = Assert.Single(rows);
+        Assert.Equal(("1400", category.Id), (row.Barcode, row.CategoryId));
+        Assert.Equal(15d, row.QuantitySold);
+        Assert.Equal(20.5m, row.TotalSales);
+        Assert.Equal(15m, row.TotalCost);
+        Assert.Equal(1m, row.TotalDiscountShare);
+        Assert.Equal(4.5m, row.TotalProfit);
+    }
+#endif
 
 #if PERIOD_CHART
     // J16: the period chart averages complete days only and marks its best and worst bars.

@@ -105,19 +105,20 @@ namespace pos_app.Shared.Services
                         ? entry.Item1
                         : si.ProductBarcode);
 
-                // Quantity 12 with PackagingUnits 6 counts as 2. With Price 10, PurchasePrice 6,
-                // DiscountShare 1 and Quantity 3, revenue is (10-1)*3=27, cost is 18 and profit is
-                // (10-6-1)*3=9. Discount lowers revenue and profit but not cost.
+                // As on the server path: Quantity 2 with PackagingUnits 6 counts as 12 pieces, sales
+                // are the pack Price times Quantity, cost the piece PurchasePrice times the pieces,
+                // and DiscountShare is already the line's share, so it is summed as it is.
                 var results = grouped.Select(grp => new ProductSalesStatistics
                 {
                     Barcode = grp.Key,
                     ProductName = resolved.TryGetValue(grp.First().ProductBarcode, out var entry)
                         ? entry.Item2
                         : grp.First().ProductName,
-                    QuantitySold = grp.Sum(x => x.Quantity / x.PackagingUnits),
+                    CategoryId = byBarcode.TryGetValue(grp.Key, out var owner) ? owner.CategoryId : null,
+                    QuantitySold = grp.Sum(x => x.Quantity * x.PackagingUnits),
                     TotalSales = grp.Sum(x => x.Price * (decimal)x.Quantity),
-                    TotalDiscountShare = grp.Sum(x => x.DiscountShare * (decimal)x.Quantity),
-                    TotalCost = grp.Sum(x => x.PurchasePrice * (decimal)x.Quantity),
+                    TotalDiscountShare = grp.Sum(x => x.DiscountShare),
+                    TotalCost = grp.Sum(x => x.PurchasePrice * (decimal)(x.Quantity * x.PackagingUnits)),
                     LastSaleDate = grp.Max(x => x.SaleDate)
                 }).OrderByDescending(ps => ps.TotalProfit).ToList();
 
