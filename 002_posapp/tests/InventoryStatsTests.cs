@@ -388,8 +388,10 @@ public sealed class InventoryStatsTests : IDisposable
                 Items = products.Select(p => new PurchaseItem { ProductId = p, ProductBarcode = "x", ProductName = "x", Quantity = 1, CreatedAt = at }).ToList(),
             };
             var a = Bill("P-1", DateTime.Today.AddDays(-5), sugar);
+            db.Purchases.Add(a);
+            await db.SaveChangesAsync();
             var b = Bill("P-2", DateTime.Today.AddDays(-1), goneId, tea, sugar);
-            db.Purchases.AddRange(a, b);
+            db.Purchases.Add(b);
             await db.SaveChangesAsync();
             (older, newer) = (a.Id, b.Id);
         }
