@@ -213,6 +213,34 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal((30d, "قهوة تركية", 14m), (p.Quantity, p.Name, p.SalePrice));
     }
 
+    // J2: the row actions on a selection: a new profit margin prices what has a cost and counts
+    // what it skipped, and the chosen products move to a category together.
+    [Fact]
+    public async Task Selected_products_take_a_profit_margin_and_a_category_together()
+    {
+        var priced = await AddAsync(NewProduct("1500", "معكرونة", 5, 4m, 4.5m));
+        var free = await AddAsync(NewProduct("1501", "هدية", 5, 0m, 3m));
+        int category;
+        using (var db = new AppDbContext(_options))
+        {
+            var c = new Category { Name = "بقالة", CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
+            db.Categories.Add(c);
+            await db.SaveChangesAsync();
+            category = c.Id;
+        }
+
+        using var ctx = new AppDbContext(_options);
+        var service = new ProductService(ctx);
+        var result = await service.ApplyProfitMarginAsync(new[] { priced, free, 9999 }, 25, lockMargin: false);
+        Assert.Equal((1, 1, 1, 0), (result.Updated, result.SkippedNoCost, result.Missing, result.Failed));
+        var (moved, _) = await service.SetCategoryAsync(new[] { priced, free }, category);
+        Assert.Equal(2, moved);
+
+        using var read = new AppDbContext(_options);
+        var rows = read.Products.AsNoTracking().OrderBy(p => p.Id).Select(p => new { p.SalePrice, p.CategoryId }).ToList();
+        Assert.Equal(new[] { (5m, (int?)category), (3m, (int?)category) }, rows.Select(r => (r.SalePrice, r.CategoryId)));
+    }
+
     // J11: a transfer out takes its packs in pieces off the stock, a transfer in puts them back,
     // each numbered in its own series; a line whose product is gone saves nothing.
     [Fact]
