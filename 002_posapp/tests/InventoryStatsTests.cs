@@ -241,6 +241,26 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(new[] { (5m, (int?)category), (3m, (int?)category) }, rows.Select(r => (r.SalePrice, r.CategoryId)));
     }
 
+    // J2, J15: products put on the quick menu are listed by the place and colour given to them,
+    // the unplaced ones after, and one taken off leaves the list.
+    [Fact]
+    public async Task Quick_menu_lists_its_products_by_their_place_with_their_colour()
+    {
+        var tea = await AddAsync(NewProduct("1600", "شاي", 5, 1m, 2m));
+        var coffee = await AddAsync(NewProduct("1601", "قهوة", 5, 1m, 2m));
+        var salt = await AddAsync(NewProduct("1602", "ملح", 5, 1m, 2m));
+        using var ctx = new AppDbContext(_options);
+        var service = new ProductService(ctx);
+        foreach (var id in new[] { tea, coffee, salt })
+            Assert.True((await service.UpdateProductQuickMenuStatusAsync(id, true)).success);
+        Assert.True((await service.UpdateQuickMenuCustomizationAsync("1602", "#FF8800", 1)).success);
+        Assert.True((await service.UpdateProductQuickMenuStatusAsync(coffee, false)).success);
+
+        var quick = await service.GetQuickListAsync();
+        Assert.Equal(new[] { "ملح", "شاي" }, quick.Select(p => p.Name));
+        Assert.Equal("#FF8800", quick[0].QuickMenuColor);
+    }
+
     // J11: a transfer out takes its packs in pieces off the stock, a transfer in puts them back,
     // each numbered in its own series; a line whose product is gone saves nothing.
     [Fact]
