@@ -565,6 +565,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(15m, row.TotalCost);
         Assert.Equal(1m, row.TotalDiscountShare);
         Assert.Equal(4.5m, row.TotalProfit);
+        Assert.Equal((20.5m / 15, 1m), (row.SalePrice, row.PurchasePrice));
     }
 #endif
 

@@ -121,6 +121,9 @@ namespace pos_app.Shared.Services
                     TotalCost = grp.Sum(x => x.PurchasePrice * (decimal)(x.Quantity * x.PackagingUnits)),
                     LastSaleDate = grp.Max(x => x.SaleDate)
                 }).OrderByDescending(ps => ps.TotalProfit).ToList();
+                // Average piece prices from the sums, as the server path gives them.
+                foreach (var r in results.Where(r => r.QuantitySold > 0))
+                    (r.SalePrice, r.PurchasePrice) = (r.TotalSales / (decimal)r.QuantitySold, r.TotalCost / (decimal)r.QuantitySold);
 
                 return results;
             }
