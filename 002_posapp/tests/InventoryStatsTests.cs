@@ -180,6 +180,22 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.False((await service.AddProductAsync(new Product { Barcode = "6281003", Name = "آخر", PurchasePrice = 1m, SalePrice = 2m })).Success);
     }
 
+    // J2, J3: deleting a product from the list frees its barcode; the card, adding that barcode
+    // again, finds the deleted product by it and may add a new one under it.
+    [Fact]
+    public async Task Deleted_product_frees_its_barcode_and_is_found_by_it_for_the_card()
+    {
+        var id = await AddAsync(NewProduct("1700", "زبدة", 5, 1m, 2m));
+        using var ctx = new AppDbContext(_options);
+        var service = new ProductService(ctx);
+        Assert.True((await service.DeleteProductAsync(id)).success);
+
+        Assert.Null(await service.GetProductByBarcodeAsync("1700"));
+        Assert.Equal(id, (await service.GetDeletedProductByOriginalBarcodeAsync("1700"))?.Id);
+        var again = await service.AddProductAsync(new Product { Barcode = "1700", Name = "زبدة", PurchasePrice = 1m, SalePrice = 2m });
+        Assert.True(again.Success, again.Message);
+    }
+
     // J3 (stock adjust): the count typed on the card is refused when the stock moved since the
     // card opened, and written once the user confirms; the untouched fields stay.
     [Fact]
