@@ -539,6 +539,34 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal((10d, 10d), (added.StoredQuantity, StockOf(id)));
     }
 
+    // J13: what the stocktake did not count is listed as remaining, and "zero the rest" counts
+    // it as nothing, so its stock goes to zero and it leaves the list.
+    [Fact]
+    public async Task Stocktake_remaining_products_are_listed_and_zeroed()
+    {
+        var counted = await AddAsync(NewProduct("1800", "دقيق", 10, 2m, 3m));
+        var missed = await AddAsync(NewProduct("1801", "نشا", 4, 2m, 3m));
+        int auditId;
+        using (var db = new AppDbContext(_options))
+        {
+            var audit = new InventoryAudit { AuditName = "جرد", AuditDate = DateTime.Now, Status = "مفتوح", CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
+            db.InventoryAudits.Add(audit);
+            await db.SaveChangesAsync();
+            auditId = audit.Id;
+        }
+
+        using var ctx = new AppDbContext(_options);
+        var audits = new InventoryAuditService(ctx);
+        Assert.True((await audits.SaveCountAsync(auditId, counted, 9, null)).Success);
+        var remaining = await audits.GetRemainingProductsAsync(auditId);
+        Assert.Equal(new[] { (missed, 4d) }, remaining.Select(r => (r.ProductId, r.Quantity)));
+
+        var zeroed = await audits.ZeroProductsAsync(auditId, remaining.Select(r => r.ProductId).ToList());
+        Assert.Equal(new[] { missed }, zeroed.ZeroedIds);
+        Assert.Equal((9d, 0d), (StockOf(counted), StockOf(missed)));
+        Assert.Empty(await audits.GetRemainingProductsAsync(auditId));
+    }
+
 #if SALES_SERVICE
     // J16: the product table of the accountant's screen counts packs in pieces, prices sales at
     // the pack price and cost at the piece cost, and takes each line's discount share once.
