@@ -35,7 +35,7 @@ public sealed class DataServicesTests : IDisposable
     }
 
     /// <summary>The program's model, with SQL Server-only column types dropped so SQLite can create it.</summary>
-    private sealed class SchemaContext(DbContextOptions<AppDbContext> options) : AppDbContext(options)
+    internal sealed class SchemaContext(DbContextOptions<AppDbContext> options) : AppDbContext(options)
     {
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
@@ -53,7 +53,7 @@ public sealed class DataServicesTests : IDisposable
 
     private AppDbContext NewContext() => new(_options);
 
-    private sealed class Factory(DbContextOptions<AppDbContext> options) : IDbContextFactory<AppDbContext>
+    internal sealed class Factory(DbContextOptions<AppDbContext> options) : IDbContextFactory<AppDbContext>
     {
         public AppDbContext CreateDbContext() => new(options);
     }

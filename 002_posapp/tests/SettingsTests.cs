@@ -2,7 +2,11 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using pos_app.Data;
+using pos_app.Models;
 using pos_app.Screens.Settings.MobileSync;
+using pos_app.Shared.Services;
 using Xunit;
 
 namespace pos_app.Tests;
@@ -41,5 +45,113 @@ public class SettingsTests
         Assert.StartsWith("2026/01/01 11:00", cards[0].LastProductSync);
         Assert.Equal("لم يتم بعد", cards[0].LastSaleSync);
         Assert.Equal("s1", cards[1].SaleSyncDetails);
+    }
+}
+
+/// <summary>
+/// Settings jobs whose services run without WPF, on a temporary SQLite file whose schema comes from
+/// the program's own AppDbContext model (as DataServicesTests makes it); the services are
+/// constructed as DI constructs them.
+/// </summary>
+public sealed class SettingsDataTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "pos-settings-" + Guid.NewGuid().ToString("N"));
+    private readonly DbContextOptions<AppDbContext> _options;
+
+    public SettingsDataTests()
+    {
+        SQLitePCL.Batteries_V2.Init();
+        Directory.CreateDirectory(_dir);
+        _options = new DbContextOptionsBuilder<AppDbContext>()
+            .UseSqlite("Data Source=" + Path.Combine(_dir, "pos.db") + ";Pooling=False").Options;
+        using var db = new DataServicesTests.SchemaContext(_options);
+        db.Database.EnsureCreated();
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    // Employees tab: "add employee" makes the next numbered employee with the default rights; a
+    // toggled right saves the employee's whole permission row (the tab sends all 16 flags), and
+    // the employee list reads back exactly what was saved, still one row per employee.
+    [Fact]
+    public async Task Employee_is_added_with_default_rights_and_saved_rights_are_what_the_list_reads()
+    {
+        int id;
+        using (var db = new AppDbContext(_options))
+        {
+            var added = await new UserService(db).AddEmployeeAsync();
+            id = added.Id;
+            Assert.Equal("موظف 1", added.Username);
+            Assert.True(added.Permission!.CanAccessSales);
+            Assert.False(added.Permission.CanAccessSettings);
+        }
+        using (var db = new AppDbContext(_options))
+        {
+            var service = new UserService(db);
+            Assert.True(await service.SaveEmployeePermissionsAsync(id, new UserPermission
+            {
+                UserId = id, CanAccessSales = false, CanAccessInventory = true, CanAddCustomer = true,
+            }));
+            Assert.False(await service.SaveEmployeePermissionsAsync(id + 1, new UserPermission()));
+        }
+        using (var db = new AppDbContext(_options))
+        {
+            var employee = Assert.Single(await new UserService(db).GetAllEmployeesAsync());
+            Assert.False(employee.Permission!.CanAccessSales);
+            Assert.True(employee.Permission.CanAccessInventory);
+            Assert.True(employee.Permission.CanAddCustomer);
+            Assert.False(employee.Permission.CanViewStock);
+            Assert.Equal(1, await db.UserPermissions.CountAsync(p => p.UserId == id));
+        }
+    }
+
+    // The login rule the employees tab rests on: a new employee is inactive with no password and
+    // cannot log in; once the tab stores a password and activates him he can, with that password
+    // only; deactivated again, he is refused.
+    [Fact]
+    public async Task Employee_logs_in_only_once_active_with_a_password()
+    {
+        using var db = new AppDbContext(_options);
+        var service = new UserService(db);
+        var employee = await service.AddEmployeeAsync();
+        Assert.Null(await service.ValidateEmployeePasswordAsync(employee.Username, ""));
+
+        Assert.True(await service.SaveEmployeePasswordAsync(employee.Id, "1234"));
+        Assert.Null(await service.ValidateEmployeePasswordAsync(employee.Username, "1234"));
+        Assert.True(await service.SetEmployeeActiveStatusAsync(employee.Id, true));
+        Assert.Equal(employee.Id, (await service.ValidateEmployeePasswordAsync(employee.Username, "1234"))?.Id);
+        Assert.Null(await service.ValidateEmployeePasswordAsync(employee.Username, "4321"));
+
+        Assert.True(await service.SetEmployeeActiveStatusAsync(employee.Id, false));
+        Assert.Null(await service.ValidateEmployeePasswordAsync(employee.Username, "1234"));
+    }
+
+    // Branches dialog: add, rename and delete through the branch service; a second branch of the
+    // same name is refused, and an active branch makes the invoices screen show transfers.
+    [Fact]
+    public async Task Branches_are_added_renamed_and_deleted_and_a_name_stands_once()
+    {
+        var service = new BranchService(new DataServicesTests.Factory(_options));
+        Assert.False(await service.ShopUsesTransfersAsync());
+
+        var north = new Branch { Name = "الشمال" };
+        Assert.True((await service.AddAsync(north)).Success);
+        Assert.False((await service.AddAsync(new Branch { Name = "الشمال" })).Success);
+        Assert.True((await service.AddAsync(new Branch { Name = "الجنوب" })).Success);
+        Assert.True(await service.ShopUsesTransfersAsync());
+
+        var stored = (await service.GetByIdAsync(north.Id))!;
+        stored.Name = "الجنوب";
+        Assert.False((await service.UpdateAsync(stored)).Success);
+        stored.Name = "الوسط";
+        Assert.True((await service.UpdateAsync(stored)).Success);
+        Assert.Equal(new[] { "الجنوب", "الوسط" }, (await service.GetAllAsync()).Select(b => b.Name));
+
+        Assert.True((await service.DeleteAsync(north.Id)).Success);
+        Assert.False((await service.DeleteAsync(north.Id)).Success);
+        Assert.Equal(new[] { "الجنوب" }, (await service.GetAllAsync()).Select(b => b.Name));
     }
 }
