@@ -168,6 +168,15 @@ public partial class App
             using var scope = ServiceProvider.CreateScope();
             await PasswordMaintenance.RunAsync(scope.ServiceProvider.GetRequiredService<AppDbContext>());
         });
+        // The settings template and the administrator (user -1 and his settings row) that the
+        // screen options save the shop's choices to; nothing else makes them.
+        _ = Task.Run(async () =>
+        {
+            using var scope = ServiceProvider.CreateScope();
+            var employeeSettings = scope.ServiceProvider.GetRequiredService<IEmployeeSettingsService>();
+            await employeeSettings.EnsureSystemDefaultExistsAsync();
+            await employeeSettings.EnsureAdminSettingsRowAsync();
+        });
         NetworkMoveOffer.PassAtStartup();
 
         _stage = StartupStage.License;

@@ -154,4 +154,80 @@ public sealed class SettingsDataTests : IDisposable
         Assert.False((await service.DeleteAsync(north.Id)).Success);
         Assert.Equal(new[] { "الجنوب" }, (await service.GetAllAsync()).Select(b => b.Name));
     }
+
+    // Screen options: an editor's change with no employee chosen goes to the shop template, which
+    // every employee without options of his own gets; an employee with his own options keeps his.
+    [Fact]
+    public async Task Screen_options_saved_for_the_shop_reach_employees_without_their_own()
+    {
+        int plain, custom;
+        using (var db = new AppDbContext(_options))
+        {
+            var users = new UserService(db);
+            plain = (await users.AddEmployeeAsync()).Id;
+            custom = (await users.AddEmployeeAsync()).Id;
+            await new EmployeeSettingsService(db).SetUseCustomSettingsAsync(custom, true);
+        }
+        using (var db = new AppDbContext(_options))
+        {
+            var service = new EmployeeSettingsService(db);
+            await service.UpdateSettingsSectionAsync(custom, s => s.Sales.AllowPriceEdit = true);
+            await service.UpdateSettingsSectionAsync(null, s => s.Sales.AllowPriceEdit = false);
+        }
+        using (var db = new AppDbContext(_options))
+        {
+            var service = new EmployeeSettingsService(db);
+            Assert.False((await service.GetSystemDefaultSettingsAsync()).Sales.AllowPriceEdit);
+            Assert.False((await service.GetEffectiveSettingsAsync(plain)).Sales.AllowPriceEdit);
+            Assert.True((await service.GetEffectiveSettingsAsync(custom)).Sales.AllowPriceEdit);
+        }
+    }
+
+    // Shop kind: choosing wholesale rewrites every settings row, so the owner's view and an
+    // employee's own options both read wholesale; choosing retail brings both back.
+    [Fact]
+    public async Task Shop_kind_choice_reaches_every_settings_row()
+    {
+        int custom;
+        using (var db = new AppDbContext(_options))
+        {
+            custom = (await new UserService(db).AddEmployeeAsync()).Id;
+            var service = new EmployeeSettingsService(db);
+            await service.SetUseCustomSettingsAsync(custom, true);
+            await service.UpdateSettingsSectionAsync(custom, s => s.Sales.AllowPriceEdit = true);
+        }
+        foreach (var wholesale in new[] { true, false })
+        {
+            using var db = new AppDbContext(_options);
+            var service = new EmployeeSettingsService(db);
+            await service.UpdateAllSettingsRowsAsync(s => ShopKind.Apply(s, wholesale));
+            var expected = wholesale ? ShopKindChoice.Wholesale : ShopKindChoice.Retail;
+            Assert.Equal(expected, ShopKind.Of(await service.GetEffectiveSettingsAsync(-1)));
+            Assert.Equal(expected, ShopKind.Of(await service.GetEffectiveSettingsAsync(custom)));
+            Assert.True((await service.GetEffectiveSettingsAsync(custom)).Sales.AllowPriceEdit);
+        }
+    }
+
+    // The owner's screen options (the screen-options tab edits user -1): once the start has made
+    // the template and the administrator, a section saved for him is kept, and no section can
+    // switch one of his screens off.
+    [Fact]
+    public async Task Owner_screen_options_are_kept_and_never_close_his_screens()
+    {
+        using var db = new AppDbContext(_options);
+        var service = new EmployeeSettingsService(db);
+        await service.EnsureSystemDefaultExistsAsync();
+        await service.EnsureAdminSettingsRowAsync();
+
+        await service.UpdateSettingsSectionAsync(-1, s =>
+        {
+            s.Sales.AllowPriceEdit = true;
+            s.Access.CanAccessTreasury = false;
+        });
+
+        var owner = await service.GetEffectiveSettingsAsync(-1);
+        Assert.True(owner.Sales.AllowPriceEdit);
+        Assert.True(owner.Access.CanAccessTreasury);
+        Assert.False((await service.GetSystemDefaultSettingsAsync()).Sales.AllowPriceEdit);
+    }
 }
