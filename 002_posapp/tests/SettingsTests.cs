@@ -230,4 +230,27 @@ public sealed class SettingsDataTests : IDisposable
         Assert.True(owner.Access.CanAccessTreasury);
         Assert.False((await service.GetSystemDefaultSettingsAsync()).Sales.AllowPriceEdit);
     }
+
+    // Services list: the tab lists active services, newest change first; the dialog's add refuses a
+    // name already listed; delete takes the service off the list but keeps its row for the
+    // reports that name it, and its name is free again.
+    [Fact]
+    public async Task Services_are_listed_renamed_and_deleted_off_the_list_only()
+    {
+        // Each action opens its own scope, as the tab and the dialog do.
+        ServiceManagementService Scope() => new(new AppDbContext(_options));
+        Assert.True((await Scope().AddServiceAsync(new Service { Name = "غسيل" })).Success);
+        Assert.False((await Scope().AddServiceAsync(new Service { Name = "غسيل" })).Success);
+        Assert.True((await Scope().AddServiceAsync(new Service { Name = "تشحيم" })).Success);
+
+        var wash = (await Scope().GetAllAsync()).Single(s => s.Name == "غسيل");
+        wash.Name = "غسيل سيارة";
+        Assert.True((await Scope().UpdateServiceAsync(wash)).Success);
+        Assert.Equal(new[] { "غسيل سيارة", "تشحيم" }, (await Scope().GetAllAsync()).Select(s => s.Name));
+
+        Assert.True((await Scope().DeleteServiceAsync(wash.Id)).Success);
+        Assert.Equal(new[] { "تشحيم" }, (await Scope().GetAllAsync()).Select(s => s.Name));
+        Assert.False((await Scope().GetByIdAsync(wash.Id))!.IsActive);
+        Assert.True((await Scope().AddServiceAsync(new Service { Name = "غسيل سيارة" })).Success);
+    }
 }
