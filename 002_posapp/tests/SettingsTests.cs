@@ -46,6 +46,34 @@ public class SettingsTests
         Assert.Equal("لم يتم بعد", cards[0].LastSaleSync);
         Assert.Equal("s1", cards[1].SaleSyncDetails);
     }
+
+#if DIAGNOSTICS
+    // Diagnostics tab, "collect": the bundle holds the program's logs and the WhatsApp log kept
+    // beside it, and none of the other files there (settings, keys).
+    [Fact]
+    public async Task Diagnostics_bundle_takes_the_logs_and_leaves_the_other_files()
+    {
+        var appDir = AppDomain.CurrentDomain.BaseDirectory;
+        var files = new[] { "settings-test-app.log", "whatsapp_log.txt", "settings-test.pem", "settings-test.json" }
+            .Select(n => Path.Combine(appDir, n)).ToArray();
+        foreach (var f in files) File.WriteAllText(f, "line from " + Path.GetFileName(f));
+        string? zip = null;
+        try
+        {
+            zip = await pos_app.Shared.Services.Diagnostics.DiagnosticsCollector.CollectAsync();
+            using var archive = System.IO.Compression.ZipFile.OpenRead(zip);
+            var names = archive.Entries.Select(e => e.FullName.Replace('\\', '/')).ToList();
+            Assert.Contains("app-logs/settings-test-app.log", names);
+            Assert.Contains("app-logs/whatsapp_log.txt", names);
+            Assert.DoesNotContain(names, n => n.EndsWith("settings-test.pem") || n.EndsWith("settings-test.json"));
+        }
+        finally
+        {
+            foreach (var f in files) File.Delete(f);
+            if (zip != null) File.Delete(zip);
+        }
+    }
+#endif
 }
 
 /// <summary>
