@@ -15,6 +15,7 @@ namespace System.Windows.Threading
     public sealed class Dispatcher
     {
         public bool CheckAccess() => true;
+        public bool HasShutdownStarted => false;
         public DispatcherOperation BeginInvoke(Delegate method, params object[] args) { method.DynamicInvoke(args); return new DispatcherOperation(); }
         public DispatcherOperation BeginInvoke(DispatcherPriority priority, Delegate method) { method.DynamicInvoke(); return new DispatcherOperation(); }
         public DispatcherOperation BeginInvoke(Delegate method, DispatcherPriority priority, params object[] args) { method.DynamicInvoke(args); return new DispatcherOperation(); }
