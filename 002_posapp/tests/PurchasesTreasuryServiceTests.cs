@@ -64,10 +64,10 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
     }
 
 #if PURCHASE_SERVICE
-    private static PurchaseInvoiceItemViewModel BoxLine(Product p, decimal boxes, decimal boxPrice) => new()
+    private static PurchaseInvoiceItemViewModel BoxLine(Product p, decimal boxes, decimal boxPrice, decimal boxSalePrice = 0m) => new()
     {
         ProductId = p.Id, Barcode = p.Barcode, ProductName = p.Name,
-        PackagingName = "كرتونة", PackagingUnits = 12, Quantity = boxes, UnitPrice = boxPrice,
+        PackagingName = "كرتونة", PackagingUnits = 12, Quantity = boxes, UnitPrice = boxPrice, SalePrice = boxSalePrice,
     };
 
     // P3: a saved purchase adds its pieces to stock, puts the piece cost on the card, and writes the
@@ -97,6 +97,42 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.Equal(new[] { ("شراء نقدي", 16m), ("شراء آجل", 20m) }, ledger.Select(t => (t.TransactionType, t.Amount)));
         var line = await read.PurchaseItems.AsNoTracking().SingleAsync();
         Assert.Equal(36d, line.PurchasedUnits);
+    }
+
+    // P4: editing a saved credit purchase down from 3 boxes to 2 takes the 12 pieces back out of
+    // stock and the difference off the supplier; a save against an outdated opening is refused.
+    [Fact]
+    public async Task Edited_purchase_moves_stock_and_supplier_balance_by_the_difference()
+    {
+        var (_, supplier, product) = await SeedAsync();
+        int id;
+        DateTime openedAt;
+        using (var ctx = NewContext())
+        {
+            var purchases = new PurchaseService(ctx, new ProductService(ctx));
+            var (ok, message, saved) = await purchases.CreatePurchaseAsync(
+                new[] { BoxLine(product, 3, 12m) }, await purchases.GenerateInvoiceNumberAsync(), supplier.Id, 36m, "آجل",
+                creditAmount: 36m);
+            Assert.True(ok, message);
+            (id, openedAt) = (saved!.Id, saved.UpdatedAt);
+        }
+
+        using (var ctx = NewContext())
+        {
+            var purchases = new PurchaseService(ctx, new ProductService(ctx));
+            var edited = new[] { BoxLine(product, 2, 12m, 24m) };   // the screen shows the card's sale price
+            var (ok, error, plan) = await purchases.PreviewPurchaseEditAsync(id, edited, null);
+            Assert.True(ok, error);
+            Assert.True(plan!.HasChanges);
+            Assert.False((await purchases.UpdatePurchaseAsync(id, edited, null, openedAt.AddMinutes(-1), plan.ChangesSignature)).success);
+            var (saved, message, _) = await purchases.UpdatePurchaseAsync(id, edited, null, openedAt, plan.ChangesSignature);
+            Assert.True(saved, message);
+        }
+
+        using var read = NewContext();
+        Assert.Equal(5 + 24, (await read.Products.AsNoTracking().SingleAsync(p => p.Id == product.Id)).Quantity);
+        Assert.Equal(24m, (await read.Suppliers.AsNoTracking().SingleAsync(s => s.Id == supplier.Id)).Balance);
+        Assert.Equal(24m, (await read.Purchases.AsNoTracking().SingleAsync(p => p.Id == id)).TotalAmount);
     }
 #endif
 

@@ -453,7 +453,8 @@ public partial class PurchaseService : IPurchaseService
         // each product is its latest.
         var parsed = await (from i in _context.PurchaseItems.AsNoTracking()
                             where ids.Contains(i.ProductId)
-                                  && DeadBarcode.IsDead(i.ProductBarcode)
+                                  && (i.ProductBarcode.StartsWith(DeadBarcode.DeletedPrefix)
+                                      || i.ProductBarcode.StartsWith(DeadBarcode.MergedPrefix))   // IsDead, as SQL
                             orderby i.PurchaseId descending, i.Id descending
                             select new
                             {

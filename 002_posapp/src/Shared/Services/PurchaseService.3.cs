@@ -55,10 +55,11 @@ namespace pos_app.Shared.Services
             var itemsMaterialized = items?.ToList() ?? new List<PurchaseInvoiceItemViewModel>();
 
             // المنتجات المحذوفة من الكتالوج بين أسطر الفاتورة القديمة والجديدة.
-            var dead = await DeadProductsAsync(
+            // DeadProductsAsync answers every id, null for a live one: only the ids it found dead stay.
+            var dead = (await DeadProductsAsync(
                 purchase.Items.Select(i => i.ProductId)
                     .Concat(itemsMaterialized.Where(i => i.ProductId.HasValue && i.ProductId.Value > 0)
-                    .Select(i => i.ProductId!.Value)));
+                    .Select(i => i.ProductId!.Value)))).Where(kv => kv.Value != null).ToDictionary(kv => kv.Key, kv => kv.Value);
             // Dead product ids go in as a set so BuildAfterSnapshot can handle deleted products.
             // newCards lists products created for this edit, each with its sale price, and these
             // are used below.
