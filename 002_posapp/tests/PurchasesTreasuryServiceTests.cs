@@ -4,6 +4,7 @@
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
 using pos_app.Models;
+using pos_app.Screens.Treasury;
 using pos_app.Shared.Services;
 using Xunit;
 #if PURCHASE_SERVICE
@@ -291,6 +292,29 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.Equal(new[] { now.AddMonths(-1).ToString("yyyy-MM"), now.ToString("yyyy-MM") }, periods);
         Assert.Equal(now.ToString("yyyy-MM"), (await read.RecurringExpenses.AsNoTracking().SingleAsync(r => r.Id == id)).LastPostedPeriod);
     }
+
+    // E4: a recurring expense saved from the manager's dialog is listed; "pay now" records this
+    // month once, the poster then leaves that month alone, and the rule can be deleted.
+    [Fact]
+    public async Task Recurring_expense_paid_now_is_recorded_once_and_the_rule_deleted()
+    {
+        var now = DateTime.Now;
+        var period = now.ToString("yyyy-MM");
+        using var ctx = NewContext();
+        var service = new RecurringExpenseService(ctx);
+        var (saved, message, id) = await service.SaveAsync(new RecurringExpense { Name = "إنترنت", Amount = 45m, DayOfMonth = 28, PostHour = 9 });
+        Assert.True(saved, message);
+        Assert.Equal(new[] { "إنترنت" }, (await service.GetAllAsync()).Select(r => r.Name));
+
+        Assert.True((await service.PayNowAsync(id, period, now)).Success);
+        Assert.False((await service.PayNowAsync(id, period, now)).Success);
+        var afterDue = await service.PostDueAsync(new DateTime(now.Year, now.Month, 28, 10, 0, 0));
+        Assert.Empty(afterDue.Posted.Concat(afterDue.Errors));
+        Assert.Equal(45m, (await ctx.Expenses.AsNoTracking().SingleAsync(e => e.RecurringExpenseId == id)).Amount);
+
+        Assert.True((await service.DeleteAsync(id)).Success);
+        Assert.Empty(await service.GetAllAsync());
+    }
 #endif
 
 #if TREASURY_SERVICE
@@ -339,4 +363,22 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.False((await treasury.CloseSessionAsync(user.Id, 0m, "", DateTime.Now, 0m, null)).Item1);
     }
 #endif
+
+    // T4: the cash count's denominations are kept in their file filtered (positive, at most 1000,
+    // each once); a damaged file falls back to the default notes.
+    [Fact]
+    public void Cash_count_denominations_are_saved_filtered_and_a_damaged_file_gives_the_defaults()
+    {
+        var file = Path.Combine(_dir, "cash-denominations.json");
+        var before = CashDenominationsStore.PathOverride;
+        CashDenominationsStore.PathOverride = file;
+        try
+        {
+            CashDenominationsStore.Save(new[] { 50m, 50m, 0m, 1500m, 0.25m });
+            Assert.Equal(new[] { 50m, 0.25m }, CashDenominationsStore.Load());
+            File.WriteAllText(file, "[50, 2");
+            Assert.Equal(CashDenominationsStore.Defaults, CashDenominationsStore.Load());
+        }
+        finally { CashDenominationsStore.PathOverride = before; }
+    }
 }
