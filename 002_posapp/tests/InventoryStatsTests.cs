@@ -1,6 +1,8 @@
-// Inventory and statistics: the rules the stock list, pack prices, the damaged goods report and the
-// accountant's screen rest on, run without WPF. Services work on a temporary SQLite file whose
-// schema comes from the program's own AppDbContext model.
+// Inventory and statistics: one test per job whose service runs without the screens (product card,
+// stock list actions, transfer, damaged goods, expiry, shortages, categories, last-purchase filter,
+// Excel import, stocktake, accountant's figures) and the rules they rest on. Services work on a
+// temporary SQLite file whose schema comes from the program's own AppDbContext model; their reads of
+// App go through the WPF stand-ins (DesktopStandIn.cs).
 using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
