@@ -7,7 +7,8 @@ namespace Torromex.RemoteSupport
     /// Send pacing for the chunk stream. The rate is the best delivery rate
     /// the viewer's acks have shown since the last cut. Chunks leave at that
     /// rate times a gain that goes round in rounds of one round trip of data:
-    /// a start that doubles until a queue shows or growth stops, a drain, two
+    /// a start that doubles until a queue shows or growth stops (the first start
+    /// paces at 1.6 once it has measured a round trip), a drain, two
     /// rounds at the rate, one probing a quarter above it and a drain again; a
     /// probe that found more room starts the doubling again. A queue of more
     /// than 350 ms cuts the rate to what the line delivers and empties the
@@ -23,6 +24,11 @@ namespace Torromex.RemoteSupport
         public const double MinRate = 1024;
         /// <summary>2/ln 2: the gain that doubles what is delivered each round trip.</summary>
         public const double StartGain = 2.885;
+        /// <summary>
+        /// The first start once a round trip is measured: the window lets delivery grow from
+        /// there, and pacing only spreads the sends over the line.
+        /// </summary>
+        public const double MeasuredStartGain = 1.6;
         /// <summary>Queueing over which the start ends and a drain goes on.</summary>
         public const int StartQueueMs = 80;
         /// <summary>Queueing above which the rate is cut to what is delivered and the queue drained.</summary>
@@ -71,7 +77,7 @@ namespace Torromex.RemoteSupport
 
         private double Gain
         {
-            get { return _phase == Start ? StartGain : _phase == Drain ? 0.75 : _phase == Probe ? 1.25 : 1.0; }
+            get { return _phase == Start ? (_restarted || _minRtt < 0 ? StartGain : MeasuredStartGain) : _phase == Drain ? 0.75 : _phase == Probe ? 1.25 : 1.0; }
         }
 
         public int Window
