@@ -521,9 +521,13 @@ namespace pos_app.Shared.Services
                     var resolvedRow = resolved[i.ProductBarcode ?? string.Empty];
                     var product = resolvedRow.Product;
                     // The product Id, sale price and purchase price always come from the resolved
-                    // product. Any prices the caller set on the row are replaced.
+                    // product (a line on a packaging takes that packaging's live price, as the pieces
+                    // it puts back are the packaging's). Any prices the caller set on the row are replaced.
                     i.ProductId = product.Id;
-                    i.Price = product.SalePrice;
+                    var pack = i.PackagingId is int packId
+                        ? await _context.ProductPackagings.AsNoTracking().FirstOrDefaultAsync(p => p.Id == packId && p.ProductId == product.Id)
+                        : null;
+                    i.Price = pack != null ? pack.SalePrice : product.SalePrice;
                     i.PurchasePrice = product.PurchasePrice; // كلفة البضاعة المرتجعة
                     // Spreads the header discount over lines by their share of the total subtotal.
                     // For example, a discount of 10 on subtotals of 30 and 70 gives shares of 3
