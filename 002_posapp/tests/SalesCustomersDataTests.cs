@@ -75,7 +75,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         return p;
     }
 
-    private async Task<int> AddCustomerAsync(string name, string? phone = "0790000000", decimal balance = 0m)
+    private async Task<int> AddCustomerAsync(string name, string? phone = "0912345670", decimal balance = 0m)
     {
         using var db = NewContext();
         var c = new Customer { Name = name, Phone = phone, Balance = balance, CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
@@ -376,6 +376,51 @@ public sealed class SalesCustomersDataTests : IDisposable
         public AppDbContext CreateDbContext() => new(options);
     }
 
+    // Job 10: a new customer starts at a zero balance and its name must be free; a bulk delete
+    // removes the customer with nothing owed and skips the one with a credit sale.
+    [Fact]
+    public async Task Customers_are_added_once_by_name_and_deleted_only_when_clear()
+    {
+        var rice = await AddProductAsync("900", "أرز", 20, 7m, 10m);
+        var clear = new Customer { Name = "جديد", Phone = "0912345671", Balance = 500m };
+        using (var db = NewContext())
+        {
+            var customers = new CustomerService(db);
+            var added = await customers.AddCustomerAsync(clear);
+            Assert.True(added.Success, added.Message);
+            Assert.False((await customers.AddCustomerAsync(new Customer { Name = "جديد", Phone = "0912345672" })).Success);
+        }
+        Assert.Equal(0m, await BalanceOfAsync(clear.Id));
+        var owing = await AddCustomerAsync("مدين");
+        await SellAsync(new[] { Line(rice, 1, 10m) }, "آجل", owing, credit: 10m);
+
+        using (var db = NewContext())
+            Assert.Equal((1, 1), await new CustomerService(db).DeleteCustomersAsync(new[] { clear.Id, owing }));
+
+        using var check = NewContext();
+        Assert.Equal(new[] { owing }, await check.Customers.Select(c => c.Id).ToListAsync());
+    }
+
+    // Job 11: the selected customer's ledger lists the credit sale and the payment, each with its
+    // document number and amount.
+    [Fact]
+    public async Task Customer_ledger_lists_the_credit_sale_and_the_payment()
+    {
+        var rice = await AddProductAsync("901", "أرز", 20, 7m, 10m);
+        var customer = await AddCustomerAsync("صاحب دفتر");
+        var sale = await SellAsync(new[] { Line(rice, 4, 10m) }, "آجل", customer, credit: 40m);
+        using (var db = NewContext())
+            await new CustomerService(db).AddPaymentAsync(customer, 15m, "دفعة");
+
+        using var check = NewContext();
+        var rows = await new CustomerService(check).GetCustomerTransactionsAsync(customer);
+        Assert.Equal(2, rows.Count);
+        var credit = Assert.Single(rows, r => r.SaleId == sale.Sale!.Id);
+        Assert.Equal(40m, credit.Amount);
+        Assert.Equal(sale.Sale.InvoiceNumber, credit.TransactionNumber);
+        Assert.Equal(15m, Assert.Single(rows, r => r.SaleId == null).Amount);
+    }
+
     // Job 12: an old debt raises the balance; a split payment (cash + a service) lowers it once by
     // its amount and writes a row for each part; parts that do not add up are refused.
     [Fact]
@@ -434,7 +479,7 @@ public sealed class SalesCustomersDataTests : IDisposable
     public async Task Debt_reminder_targets_the_stored_customer_and_skips_a_deleted_one()
     {
         var rice = await AddProductAsync("800", "أرز", 20, 7m, 10m);
-        var owing = await AddCustomerAsync("مدين", "0781234567");
+        var owing = await AddCustomerAsync("مدين", "0911234567");
         var gone = await AddCustomerAsync("راحل");
         await SellAsync(new[] { Line(rice, 2, 10m) }, "آجل", owing, credit: 20m);
         using (var db = NewContext())
@@ -443,7 +488,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         using var check = NewContext();
         var customers = new CustomerService(check);
         var target = await CustomersScreenViewModel.ResolveReminderTargetAsync(customers, owing);
-        Assert.Equal((owing, "مدين", "0781234567", 20m), target);
+        Assert.Equal((owing, "مدين", "0911234567", 20m), target);
         Assert.Null(await CustomersScreenViewModel.ResolveReminderTargetAsync(customers, gone));
     }
 #endif
