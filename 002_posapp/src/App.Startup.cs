@@ -32,6 +32,7 @@ using pos_app.Shared.Services.Diagnostics;
 using pos_app.Shared.Services.DocumentChanges;
 using pos_app.Shared.Services.DPay;
 using pos_app.Shared.Services.PhoneStocktake;
+using pos_app.Shared.Services.PhoneStocktake.PublicName;
 using pos_app.Shared.Shell;
 using pos_app.Shared.Windows;
 
@@ -179,7 +180,9 @@ public partial class App
         RecurringExpensePoster.Start();
         DPayRecoveryWorker.Instance.Start();
         WhatsAppService.Instance.RescheduleDailyReport();
-        _ = PhoneStocktakeHost.Instance.ResumeIfStocktakeRunningAsync();
+        // The public name's upkeep starts once the phone stocktake server had its chance to come back.
+        _ = PhoneStocktakeHost.Instance.ResumeIfStocktakeRunningAsync()
+            .ContinueWith(_ => PublicCertificateService.Instance.StartMaintenance(), TaskScheduler.Default);
 
         _stage = StartupStage.Login;
         if (!PassLogin()) return false;

@@ -1,6 +1,6 @@
 /*
  * The start of the program, where it runs without WPF: the login gate App consults before it opens
- * the main window, and the container App builds (AppServices) resolving every data service against
+ * the main window, and the container App builds (AppServices) resolving every registration that needs no WPF against
  * a new SQLite database made the way the start makes it. AppServices and the upgrade service are
  * reached by name because they join the build only once the services they name compile; until
  * then the container test fails saying so.
@@ -66,25 +66,24 @@ public sealed class StartupTests : IDisposable
         var services = (IServiceCollection)register.Invoke(null, new object[] { new ServiceCollection(), Cs, false })!;
         using var root = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = false });
 
-        // The view models load WPF types, so only the data layer is resolved here.
-        var dataServices = services
-            .Where(d => d.ServiceType.Namespace?.StartsWith("pos_app.Shared.Services") == true)
-            .Select(d => d.ServiceType)
-            .Distinct()
-            .ToList();
-        Assert.Contains(dataServices, t => t.Name == "IProductService");
-        Assert.Contains(dataServices, t => t.Name == "IUserService");
+        // Every registration is resolved; one whose type needs WPF (the screens' view models, which
+        // cannot load on Linux) is passed over, any other failure fails the test.
+        var registered = services.Select(d => d.ServiceType).Distinct().ToList();
+        var resolved = new List<Type>();
 
         AppDbContext first;
         using (var scope = root.CreateScope())
         {
             var failed = new List<string>();
-            foreach (var type in dataServices)
+            foreach (var type in registered)
             {
-                try { Assert.NotNull(scope.ServiceProvider.GetRequiredService(type)); }
+                try { Assert.NotNull(scope.ServiceProvider.GetRequiredService(type)); resolved.Add(type); }
+                catch (Exception ex) when (NeedsWpf(ex)) { }
                 catch (Exception ex) { failed.Add(type.Name + ": " + ex.GetBaseException().Message); }
             }
             Assert.True(failed.Count == 0, string.Join("\n", failed));
+            Assert.Contains(resolved, t => t.Name == "IProductService");
+            Assert.Contains(resolved, t => t.Name == "IUserService");
 
             // One context per scope: the services a scope hands out work on the same context.
             first = scope.ServiceProvider.GetRequiredService<AppDbContext>();
@@ -98,5 +97,10 @@ public sealed class StartupTests : IDisposable
         using var fromFactory = root.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();
         fromFactory.Users.Take(1).ToList();
     }
+
+    /// <summary>True when the failure is a WPF assembly that is not on this machine.</summary>
+    private static bool NeedsWpf(Exception ex) =>
+        new[] { "PresentationFramework", "PresentationCore", "WindowsBase", "System.Xaml" }
+            .Any(a => ex.ToString().Contains("assembly '" + a + ","));
 #endif
 }

@@ -11,6 +11,9 @@ namespace pos_app.Models
         public double QuantitySold { get; set; }
         public long SoldBoxes { get; set; }
         public double SoldRestPieces { get; set; }
+
+        /// <summary>Boxes and rest pieces as one phrase; empty without whole boxes, like the screen's box totals.</summary>
+        public string SoldBoxText => SoldBoxes == 0 ? string.Empty : pos_app.Shared.Helpers.PackQuantity.TotalText(SoldBoxes, SoldRestPieces);
         public decimal TotalSalePrice { get; set; }
         public decimal TotalPurchasePrice { get; set; }
         public decimal TotalDiscountShare { get; set; }

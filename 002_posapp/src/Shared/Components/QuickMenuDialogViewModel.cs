@@ -781,9 +781,9 @@ namespace pos_app.Shared.Components
                 var productService = scope.ServiceProvider.GetRequiredService<IProductService>();
                 var result = await productService.SaveQuickMenuOrderAsync(
                     ordered.Select(p => p.Barcode).ToList());
-                if (!result.Success)
+                if (!result.success)
                 {
-                    DialogHelper.ShowError(result.Error!, "خطأ");
+                    DialogHelper.ShowError(result.message, "خطأ");
                 }
             }
             catch (Exception ex)

@@ -104,7 +104,7 @@ public static class FlashBackupService
     /// Two lines: the round-trip time of the last published copy and the folder it went to.
     /// WriteRecord writes it and LastCopy reads it back.
     /// </summary>
-    private static string RecordFile => Path.Combine(FileSystemConstants.AppDataDir, "flash-copy.last");
+    private static string RecordFile => Path.Combine(AppPaths.DataFolder, "flash-copy.last");
 
     #region Finding the drive
 
@@ -122,7 +122,7 @@ public static class FlashBackupService
         var drives = new List<FlashDrive>();
         // Root of the disk holding the app data, for example "C:\". When the path has no root this
         // is empty, and then it matches no drive.
-        string systemRoot = Path.GetPathRoot(FileSystemConstants.AppDataDir) ?? "";
+        string systemRoot = Path.GetPathRoot(AppPaths.DataFolder) ?? "";
         foreach (DriveInfo info in DriveInfo.GetDrives())
         {
             try
@@ -1070,7 +1070,7 @@ public static class FlashBackupService
 
             // RefusalFor returns a sentence when it refuses the copy and null otherwise. The
             // sentence is passed to the screen as it is.
-            string? notOurs = CopyOwnership.RefusalFor(scratch);
+            string? notOurs = DatabaseBindingService.CheckRestoreBinding(scratch);
             if (notOurs != null)
             {
                 DeletePlain(scratch);

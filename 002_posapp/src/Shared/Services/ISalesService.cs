@@ -38,7 +38,8 @@ public interface ISalesService
         string? paymentReference = null, // خاصية الأدراج؛ لا بطاقات في البيع البسيط
         bool recoverCards = false,
         DateTime? saleDate = null, // بيع تجريبي يؤرَّخ بيوم لاحق (نمط بيان العمليات)؛ null = الآن
-        int? userId = null // ختم من لوحة تجريبية؛ null = الجلسة (المسار الإنتاجي)
+        int? userId = null, // ختم من لوحة تجريبية؛ null = الجلسة (المسار الإنتاجي)
+        bool skipStockValidation = false // استرداد بيعٍ مدفوعٍ إلكترونياً: لا يُرفض لنقص المخزون
     );
     Task<List<Customer>> GetActiveCustomersAsync();
     Task<List<Sale>> GetAllSalesAsync();

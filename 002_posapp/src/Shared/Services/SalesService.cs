@@ -260,7 +260,7 @@ namespace pos_app.Shared.Services
             decimal discountAmount = 0m, decimal cashAmount = 0m, decimal creditAmount = 0m, decimal serviceAmount = 0m,
             OilChangeInvoicePayload? oilChange = null,
             string? paymentReference = null, bool recoverCards = false,
-            DateTime? saleDate = null, int? userId = null)
+            DateTime? saleDate = null, int? userId = null, bool skipStockValidation = false)
         {
             // Attempts are numbered from 1. An attempt that reports a conflict is retried until
             // the third, whose result is returned even if it also conflicted; a non-conflicting
@@ -271,7 +271,7 @@ namespace pos_app.Shared.Services
                 var (result, conflict) = await CreateSaleOnceAsync(
                     items, paymentMethod, customerId, serviceId, notes,
                     discountAmount, cashAmount, creditAmount, serviceAmount,
-                    oilChange, paymentReference, recoverCards, saleDate, userId);
+                    oilChange, paymentReference, recoverCards, saleDate, userId, skipStockValidation);
 
                 // Interlocked is used because the counter is static and shared by every instance
                 // and thread.
@@ -290,7 +290,7 @@ namespace pos_app.Shared.Services
             decimal discountAmount, decimal cashAmount, decimal creditAmount, decimal serviceAmount,
             OilChangeInvoicePayload? oilChange,
             string? paymentReference, bool recoverCards,
-            DateTime? saleDate, int? userId)
+            DateTime? saleDate, int? userId, bool skipStockValidation)
         {
             // 💳 دفع إلكتروني: مرجع (Sale.PaymentReference) ثابت لكل بيعة شبكية معيّنة
             if (!string.IsNullOrWhiteSpace(paymentReference))
@@ -323,6 +323,7 @@ namespace pos_app.Shared.Services
 
                 if (product == null)
                     return (new SaleResult { Success = false, Message = $"المنتج {item.ProductName} غير موجود" }, false);
+                if (skipStockValidation) continue;
 
                 var avail = product.Quantity;
                 // The requested amount is converted to base units. For example, 2 boxes with
@@ -332,7 +333,7 @@ namespace pos_app.Shared.Services
                 if (baseQty <= 0)
                     return (new SaleResult { Success = false, Message = $"الكمية المطلوبة من المنتج {item.ProductName} غير صحيحة" }, false);
 
-                // Every stock product is checked against its Quantity here.
+                // Every stock product is checked against its Quantity here, unless skipStockValidation (a paid sale being recovered) skips it above.
                 {
                     if (avail <= 0)
                         return (new SaleResult { Success = false, Message = $"المنتج {item.ProductName} لا يوجد مخزون متاح" }, false);

@@ -14,6 +14,7 @@ using System.Linq;
 using pos_app.Models;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Services.DocumentEdit;
+using pos_app.Shared.Services;
 
 namespace pos_app.Shared.Dialogs.DocumentEdit
 {

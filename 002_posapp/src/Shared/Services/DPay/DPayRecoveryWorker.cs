@@ -112,7 +112,7 @@ namespace pos_app.Shared.Services.DPay
 
         /// <summary>
         /// PaidAtLocal wins. Otherwise QueuedAtUtc is marked as UTC and converted to local time,
-        /// and an unset value yields null, which is passed on as customSaleDate.
+        /// and an unset value yields null, which is passed on as saleDate.
         /// </summary>
         public static DateTime? SaleDateOf(PendingSalePayload p)
         {
@@ -406,7 +406,7 @@ namespace pos_app.Shared.Services.DPay
                 items, p.PaymentMethod, p.CustomerId, p.ServiceId, p.Notes, p.DiscountAmount,
                 p.CashAmount, p.CreditAmount, p.ServiceAmount, p.OilChange, p.PaymentReference,
                 skipStockValidation: true,
-                customSaleDate: DPayRecoveryRules.SaleDateOf(p),
+                saleDate: DPayRecoveryRules.SaleDateOf(p),
                 userId: p.UserId).ConfigureAwait(false);
 
             if (!result.Success)
