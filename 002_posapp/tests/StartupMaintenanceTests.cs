@@ -1,0 +1,134 @@
+/*
+ * Parts the start and the background workers run on a temporary SQLite file: the password upkeep
+ * App starts after the schema upgrade (the seed phone account stopped, plain desktop passwords
+ * hashed; the audit note it leaves goes through App and so needs WPF), and the sale a DPay recovery replays after the customer has paid, which goes through
+ * even when the stock ran out meanwhile while a till sale is still refused.
+ */
+using Microsoft.EntityFrameworkCore;
+using pos_app.Data;
+using pos_app.Models;
+using pos_app.Shared.Services;
+using Xunit;
+
+namespace pos_app.Tests;
+
+public sealed class StartupMaintenanceTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "pos-maint-" + Guid.NewGuid().ToString("N"));
+    private readonly DbContextOptions<AppDbContext> _options;
+
+    public StartupMaintenanceTests()
+    {
+        SQLitePCL.Batteries_V2.Init();
+        Directory.CreateDirectory(_dir);
+        var cs = "Data Source=" + Path.Combine(_dir, "pos.db") + ";Pooling=False";
+        _options = new DbContextOptionsBuilder<AppDbContext>().UseSqlite(cs).Options;
+        var upgrade = typeof(AppDbContext).Assembly.GetType("pos_app.Data.Upgrade.DatabaseUpgradeService");
+        if (upgrade != null)
+        {
+            upgrade.GetMethod("UpgradeDatabase")!.Invoke(Activator.CreateInstance(upgrade, cs, false), null);
+            return;
+        }
+        using var db = new SchemaContext(_options);
+        db.Database.EnsureCreated();
+        // The audit table is made by the upgrade, outside the EF model.
+        db.Database.ExecuteSqlRaw(@"CREATE TABLE IF NOT EXISTS AuditLog (Id INTEGER PRIMARY KEY AUTOINCREMENT,
+            Action TEXT NOT NULL, EntityType TEXT NOT NULL, EntityId INTEGER NULL, EntityName TEXT NULL, Details TEXT NULL,
+            UserId INTEGER NULL, UserName TEXT NULL, Source TEXT NOT NULL DEFAULT 'Desktop', DeviceInfo TEXT NULL,
+            CreatedAt TEXT NOT NULL DEFAULT (datetime('now', 'localtime')))");
+    }
+
+    private sealed class SchemaContext(DbContextOptions<AppDbContext> options) : AppDbContext(options)
+    {
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            base.OnModelCreating(modelBuilder);
+            foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(e => e.GetProperties()))
+                if (property.GetColumnType()?.Contains("MAX", StringComparison.OrdinalIgnoreCase) == true)
+                    property.SetColumnType(null);
+        }
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public async Task StartUpkeepStopsTheSeedPhoneAccountAndHashesDesktopPasswords()
+    {
+        var seedName = "seed-user";
+        var seed = new PasswordMaintenance.SeedAccount(
+            Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(seedName))),
+            PasswordHash.Hash("1234"));
+        var saved = PasswordMaintenance.ActiveSeed;
+        PasswordMaintenance.ActiveSeed = seed;
+        try
+        {
+            using (var db = new AppDbContext(_options))
+            {
+                db.MobileUsers.Add(new MobileUser { Username = seedName, Password = "1234", DisplayName = "الهاتف", IsActive = true });
+                db.MobileUsers.Add(new MobileUser { Username = "other", Password = "1234", DisplayName = "آخر", IsActive = true });
+                db.Users.Add(new User { Username = "cashier", Password = "pass-1", CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now });
+                db.CompanySettings.Add(new CompanySettings { AdminPassword = "admin-1", Logo = Array.Empty<byte>() });
+                db.SaveChanges();
+            }
+
+            using (var db = new AppDbContext(_options))
+                await PasswordMaintenance.RunAsync(db, _dir, seed);
+            Assert.True(PasswordMaintenance.SeedCheckDone.IsCompleted);
+
+            using var check = new AppDbContext(_options);
+            var phone = check.MobileUsers.Single(u => u.Username == seedName);
+            Assert.False(phone.IsActive);
+            Assert.True(await PasswordMaintenance.IsStoppedSeedAsync(phone));
+            Assert.Equal(phone.Id, await PasswordMaintenance.FindStoppedSeedIdAsync(check));
+            Assert.True(check.MobileUsers.Single(u => u.Username == "other").IsActive);
+
+            var cashier = check.Users.Single();
+            Assert.True(PasswordHash.IsHash(cashier.Password));
+            Assert.True(PasswordHash.Verify("pass-1", cashier.Password));
+            var admin = check.CompanySettings.Single().AdminPassword;
+            Assert.True(PasswordHash.IsHash(admin));
+            Assert.True(PasswordHash.Verify("admin-1", admin));
+        }
+        finally
+        {
+            PasswordMaintenance.ActiveSeed = saved;
+        }
+    }
+
+    [Fact]
+    public async Task PaidSaleReplayIsSavedWhenStockRanOutButATillSaleIsRefused()
+    {
+        int productId;
+        using (var db = new AppDbContext(_options))
+        {
+            var product = new Product { Barcode = "600100", Name = "شاحن", Quantity = 0, PurchasePrice = 3m, SalePrice = 5m };
+            db.Products.Add(product);
+            db.SaveChanges();
+            productId = product.Id;
+        }
+        SaleItem Line() => new() { ProductId = productId, ProductBarcode = "600100", ProductName = "شاحن", Quantity = 1, Price = 5m, PurchasePrice = 3m, PackagingUnits = 1 };
+
+        using (var db = new AppDbContext(_options))
+        {
+            var till = await new SalesService(db, new ProductService(db)).CreateSaleAsync(new[] { Line() }, "نقدي", cashAmount: 5m);
+            Assert.False(till.Success);
+        }
+        using (var db = new AppDbContext(_options))
+        {
+            // Once saved, the sale hands on to the screens' tail, which needs WPF and cannot load here.
+            var error = await Record.ExceptionAsync(() => new SalesService(db, new ProductService(db)).CreateSaleAsync(
+                new[] { Line() }, "خدمات", serviceAmount: 5m, paymentReference: "TX-77", skipStockValidation: true,
+                saleDate: new DateTime(2026, 12, 1, 10, 0, 0)));
+            Assert.True(error == null || error.ToString().Contains("assembly 'PresentationFramework,"), error?.ToString());
+        }
+
+        using var check = new AppDbContext(_options);
+        var sale = check.Sales.Single();
+        Assert.Equal("TX-77", sale.PaymentReference);
+        Assert.Equal(new DateTime(2026, 12, 1, 10, 0, 0), sale.SaleDate);
+        Assert.Equal(-1, check.Products.Single().Quantity);
+    }
+}
