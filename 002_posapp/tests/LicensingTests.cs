@@ -102,4 +102,59 @@ public class LicensingTests
         }
         finally { LicenseManager.CleanState(); }
     }
+
+#if TRIAL_SESSION
+    /// <summary>
+    /// The start-up gate on a new install (App.PassLicense below the UI): no licence, the trial
+    /// session asks the stand-in for a trial and is refused, so the state is locked and the
+    /// program goes to the activation window.
+    /// </summary>
+    [Fact]
+    public async Task NewInstall_TrialRefused_GateSendsToActivation()
+    {
+        TrialClockStoreService.MarkerForTest = new TrialMarker();
+        TrialSessionService.TimeOverride = () => null;
+        try
+        {
+            await WithStandIn(() =>
+            {
+                TrialSessionService.Start();
+                LicenseManager.Reevaluate();
+                return Task.CompletedTask;
+            });
+            Assert.True(TrialClockStoreService.MarkerForTest.ServerExpired);
+            Assert.True(LicenseManager.IsLocked);
+            Assert.Equal(LicenseMode.TrialExpired, LicenseService.FocusedStatus);
+            Assert.False(LicenseService.IsActivated);
+        }
+        finally
+        {
+            TrialClockStoreService.MarkerForTest = null;
+            TrialSessionService.TimeOverride = null;
+            LicenseManager.CleanState();
+        }
+    }
+#endif
+
+    /// <summary>
+    /// Activation by card code is refused by the stand-in, and a bundle without the vendor's
+    /// signature is refused offline; no licence file is written either way.
+    /// </summary>
+    [Fact]
+    public async Task Activation_RefusedByStandIn_NoLicenceWritten()
+    {
+        var licence = LicenseStateStore.ClientLicensePath;
+        Assert.False(File.Exists(licence));
+        await WithStandIn(async () =>
+        {
+            var online = await LicenseActivator.ActivateAsync("ABCD1234EFGH5678", "single", "", "", null);
+            Assert.False(online.Success);
+            Assert.Contains("مرفوض", online.ErrorMessage);
+        });
+        var bundle = System.Text.Json.JsonSerializer.Serialize(new SignedEnvelope { Payload = "{\"licenseKey\":\"X\"}", Sig = Convert.ToBase64String(new byte[64]) });
+        var offline = LicenseActivator.ActivateFromBundle(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(bundle)), true);
+        Assert.False(offline.Success);
+        Assert.False(File.Exists(licence));
+        Assert.False(LicenseValidator.ValidateLicense().IsValid);
+    }
 }

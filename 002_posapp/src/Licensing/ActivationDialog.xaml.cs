@@ -8,6 +8,7 @@
  * Detach to unsubscribe. IsBusy gates every activation path, and Succeeded hides code entry once
  * activation completes.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
@@ -471,7 +472,7 @@ public sealed class ActivationDialogViewModel : BaseViewModel
         // call.
         using var scope = App.ServiceProvider.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<Data.AppDbContext>();
-        return await DatabaseBindingService.BindDatabaseAsync(db);
+        return await DatabaseBindingService.EnsureDatabaseBoundSafelyAsync(db);
     }
 
     /// <summary>فكّ الاشتراك (يستدعيه إغلاق النافذة أو التنظيف).</summary>

@@ -48,6 +48,7 @@ namespace pos_app.Licensing
         [JsonPropertyName("licenseKey")] public string LicenseKey { get; set; } = "";
         [JsonPropertyName("businessName")] public string BusinessName { get; set; } = "";
         [JsonPropertyName("edition")] public string Edition { get; set; } = "";
+        [JsonPropertyName("slug")] public string Slug { get; set; } = "";
         [JsonPropertyName("fingerprint")] public LicenseFingerprint Fingerprint { get; set; }
     }
 }
@@ -118,7 +119,16 @@ namespace pos_app.Shared.Services
             {
                 var path = LicenseStateStore.ClientLicensePath;
                 if (!File.Exists(path)) return new LicenseValidationResult { ErrorMessage = "لا يوجد ترخيص" };
-                var json = File.ReadAllText(path);
+                return Validate(File.ReadAllText(path));
+            }
+            catch (Exception ex) { return new LicenseValidationResult { ErrorMessage = "خطأ في قراءة الترخيص: " + ex.Message }; }
+        }
+
+        /// <summary>Checks licence text (the content of license.lic or an activation bundle): signed, verified, and naming this PC.</summary>
+        public static LicenseValidationResult Validate(string json)
+        {
+            try
+            {
                 if (!LicenseCryptoService.IsSignedFormat(json)) return new LicenseValidationResult { ErrorMessage = "ملف الترخيص غير موقّع" };
                 var env = JsonSerializer.Deserialize<SignedEnvelope>(json);
                 if (env == null || !LicenseCryptoService.VerifySignature(env.Payload, env.Sig, out var err))
@@ -160,9 +170,16 @@ namespace pos_app.Shared.Services
     /// <summary>The trial marker (TrialStore) and the server-signed trial file (trial.lic).</summary>
     public static class TrialClockStoreService
     {
-        internal static TrialMarker Load() => TrialStore.Read();
+        /// <summary>Test seam: when set, the marker is kept here instead of TrialStore (whose DPAPI store needs Windows).</summary>
+        internal static TrialMarker MarkerForTest;
 
-        internal static void Save(TrialMarker m) => TrialStore.Write(m);
+        internal static TrialMarker Load() => MarkerForTest?.Clone() ?? TrialStore.Read();
+
+        internal static void Save(TrialMarker m)
+        {
+            if (MarkerForTest != null) MarkerForTest = m.Clone();
+            else TrialStore.Write(m);
+        }
 
         public static string Read()
         {

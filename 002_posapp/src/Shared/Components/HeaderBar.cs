@@ -86,7 +86,7 @@ public static class HeaderBarStatus
         }
 
         // The remaining-days text is computed once here, even for modes that never show it.
-        var left = PeriodicityPolicy.LeftText(daysLeft);
+        var left = LicenseManager.DayWord(daysLeft);
         var wrong = reach == ServerReach.WrongDate;
 
         switch (mode)

@@ -150,7 +150,7 @@ namespace pos_app.Shared.Components
             }
 
             // إذا الترخيص مقفول: المبيعات وحدها هي اللي تضل شغّالة. كل الباقي ينطفي.
-            if (LicenseClient.IsLockedOut)
+            if (LicenseManager.IsLocked)
             {
                 // Applied after both role branches so it overrides them, hiding Settings even for
                 // admins.
@@ -166,7 +166,7 @@ namespace pos_app.Shared.Components
                 // Sales is forced Visible even when the menu flag or the access right had hidden
                 // it.
                 CanAccessSales = Visibility.Visible;
-                Log("  🔒 الترخيص مقفول (" + LicenseClient.LockoutReason + ") — المبيعات وحدها");
+                Log("  🔒 الترخيص مقفول (" + LicenseManager.Mode + ") — المبيعات وحدها");
             }
 
             // Under lockout Sales is Visible, so this is always false. For an admin with all nine

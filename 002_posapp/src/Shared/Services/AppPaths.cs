@@ -9,4 +9,7 @@ namespace pos_app.Shared.Services;
 public static class AppPaths
 {
     public static string DataFolder => AppDomain.CurrentDomain.BaseDirectory;
+
+    /// <summary>The signed record of the edition this PC was set up as (see Shared/Security/ModeFile.cs).</summary>
+    public static string ModeFile => System.IO.Path.Combine(DataFolder, "mode.lic");
 }

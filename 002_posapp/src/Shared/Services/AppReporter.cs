@@ -69,16 +69,16 @@ internal static class AppReporter
 
     private static async Task ReportIfNeededAsync()
     {
-        var fileTampered = FileIntegrity.IsTampered();
-        var kinds = ResolveKinds(LegacyLicense.Verdict == LegacyVerdict.Denied, fileTampered,
-            ReadStoredEdition(), MachineReporter.EditionCode());
+        var fileTampered = ProcessIntegrityCheck.IsSignatureInvalid();
+        var kinds = ResolveKinds(LegacyLicenceCheck.LastVerdict == LegacyVerdict.Denied, fileTampered,
+            ReadStoredEdition(), BuildInfo.Edition());
         // Nothing is gathered or sent when no finding applies.
         if (kinds.Count == 0) return;
 
         // The hash of pos_app.dll beside the executable is computed only for a modified-file
         // finding; otherwise every payload has an empty file_hash.
         var fileHash = fileTampered
-            ? FileIntegrity.ComputeHash(Path.Combine(AppContext.BaseDirectory, "pos_app.dll"))
+            ? ProcessIntegrityCheck.ComputeFileSha256(Path.Combine(AppContext.BaseDirectory, "pos_app.dll"))
             : "";
         var (business, phone, sales) = GatherLogbook();
 
@@ -98,7 +98,7 @@ internal static class AppReporter
         {
             var path = AppPaths.ModeFile;
             // A missing setup, a missing file or a failed signature check gives null.
-            if (!SetupState.IsSetUp || !File.Exists(path) || !ModeFileSignature.Verify(File.ReadAllText(path)))
+            if (!pos_app.Configuration.DatabaseConfigManager.ConfigExists() || !File.Exists(path) || !ModeFileSignature.Verify(File.ReadAllText(path)))
                 return null;
 
             return ModeStore.Read() switch
@@ -119,7 +119,7 @@ internal static class AppReporter
 
     private static (string Business, string Phone, string Sales) GatherLogbook()
     {
-        var (business, phone) = ShopInfoRelay.Read();
+        var (business, phone) = Diagnostics.ShopIdentity.Contact();
         var sales = "";
         try
         {
@@ -153,10 +153,10 @@ internal static class AppReporter
                 ["mb"] = hw.MotherboardId,
                 ["disk"] = hw.DiskId,
             },
-            ["device"] = MachineReporter.DeviceId(),
+            ["device"] = LicenseTrialClient.GetDeviceName(),
             ["business_name"] = business ?? "",
             ["phone"] = phone ?? "",
-            ["app_version"] = MachineReporter.AppVersion(),
+            ["app_version"] = BuildInfo.Version(),
             ["oldest_sale"] = sales ?? "",
             ["file_hash"] = fileHash ?? "",
         });

@@ -170,7 +170,7 @@ namespace pos_app.Shared.Services
                 return false;
             }
         }
-        private static string ReadError(string? body)
+        internal static string ReadError(string? body)
         {
             try
             {

@@ -174,7 +174,7 @@ public sealed class CloudIdentity
 
         try
         {
-            var trialId = TrialManager.Instance.Info.Id;
+            var trialId = LicenseManager.TrialId;
             if (!string.IsNullOrEmpty(trialId))
             {
                 return new CloudIdentity { TrialId = trialId, Fingerprint = Hardware() };
