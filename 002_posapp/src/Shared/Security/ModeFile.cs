@@ -17,8 +17,12 @@ namespace pos_app.Shared.Security
         internal static bool Verify(string text)
         {
             if (!LicenseCryptoService.IsSignedFormat(text)) return false;
-            var envelope = JsonSerializer.Deserialize<SignedEnvelope>(text);
-            return envelope != null && LicenseCryptoService.VerifySignature(envelope.Payload, envelope.Sig, out _);
+            try
+            {
+                var envelope = JsonSerializer.Deserialize<SignedEnvelope>(text);
+                return envelope != null && LicenseCryptoService.VerifySignature(envelope.Payload, envelope.Sig, out _);
+            }
+            catch (JsonException) { return false; }
         }
     }
 
