@@ -85,7 +85,7 @@ internal static class AppReporter
         // Sends run one after another; a false result does not stop the rest.
         foreach (var kind in kinds)
         {
-            var payload = BuildPayload(kind, HardwareId.Current(),
+            var payload = BuildPayload(kind, FingerprintService.GetHardware(),
                 business, phone, sales, fileHash);
             await SendAsync(payload).ConfigureAwait(false);
         }

@@ -248,14 +248,14 @@ namespace pos_app.Shared.Services
 
         private static bool BindingMatches(string bindingHash, string salt, HardwareInfo hardware)
         {
-            if (!MachineSeal.IsSeal(bindingHash))
+            if (!HardwareToken.IsToken(bindingHash))
                 return LicenseBindingService.SealHash(hardware, salt).Equals(bindingHash, StringComparison.OrdinalIgnoreCase);
-            return MachineSeal.Matches(bindingHash, salt, hardware);
+            return HardwareToken.Matches(bindingHash, salt, hardware);
         }
 
         private static bool ShouldDeferToIncompleteIdentity(string? bindingHash, HardwareInfo hardware)
         {
-            return LicenseService.IsIncompleteIdentity(hardware) && !MachineSeal.IsSeal(bindingHash);
+            return HardwareFingerprint.IsIncomplete(hardware) && !HardwareToken.IsToken(bindingHash);
         }
 
         /// <summary>
@@ -281,15 +281,15 @@ namespace pos_app.Shared.Services
             try
             {
                 var existing = await db.CompanySettings.FirstOrDefaultAsync();
-                var hardware = LicenseService.GetHardwareInfo();
+                var hardware = FingerprintService.GetHardware();
                 bool bindingUsable = IsBindingUsable(existing);
 
                 // مربوطة بهذا الجهاز فعلاً: لا شيء لفعله
-                if (bindingUsable && !MachineSeal.IsSeal(existing!.MachineBindingHash) && HardwareMatchesBinding(existing!, hardware))
+                if (bindingUsable && !HardwareToken.IsToken(existing!.MachineBindingHash) && HardwareMatchesBinding(existing!, hardware))
                     return new DatabaseBindingResult { Success = true, Message = "قاعدة البيانات مربوطة بهذا الجهاز بالفعل" };
 
                 // قراءة ناقصة: يؤجَّل الربط إلى تشغيل لاحق
-                if (LicenseService.IsIncompleteIdentity(hardware))
+                if (HardwareFingerprint.IsIncomplete(hardware))
                 {
                     LogBindingDiagnostic("الربط أُجّل: قراءة العتاد ناقصة، ويُربط في تشغيلٍ لاحق");
                     return new DatabaseBindingResult { Success = true, Message = "الربط مؤجّل حتى تكتمل قراءة العتاد" };
@@ -348,7 +348,7 @@ namespace pos_app.Shared.Services
             try
             {
                 var settings = await db.CompanySettings.FirstOrDefaultAsync();
-                var hardware = LicenseService.GetHardwareInfo();
+                var hardware = FingerprintService.GetHardware();
                 bool bindingUsable = IsBindingUsable(settings);
                 bool bindingMatches = bindingUsable && HardwareMatchesBinding(settings!, hardware);
 
@@ -423,13 +423,13 @@ namespace pos_app.Shared.Services
         private static async Task StampFirstRunBindingAsync(AppDbContext db,
             CompanySettings? existing, HardwareInfo hardware)
         {
-            if (LicenseService.IsIncompleteIdentity(hardware))
+            if (HardwareFingerprint.IsIncomplete(hardware))
                 return;
 
             try
             {
                 var salt = LicenseBindingService.RandomSalt(32);
-                var bindingHash = MachineSeal.Compute(hardware, salt);
+                var bindingHash = HardwareToken.Create(hardware, salt);
 
                 if (existing == null)
                 {
@@ -491,7 +491,7 @@ namespace pos_app.Shared.Services
                             }
                         }
 
-                        var hardware = LicenseService.GetHardwareInfo();
+                        var hardware = FingerprintService.GetHardware();
                         bool bindingUsable = !string.IsNullOrEmpty(bindingHash) && !string.IsNullOrEmpty(salt);
                         bool bindingMatches = bindingUsable && BindingMatches(bindingHash!, salt!, hardware);
                         var (customerState, candidateHardware) = bindingMatches
@@ -522,7 +522,7 @@ namespace pos_app.Shared.Services
         /// </summary>
         private static bool SalesPredateFirstRun(SqliteConnection connection)
         {
-            DateTime firstRunUtc = FirstRunStamp.Read().FirstRunUtc ?? LicenseClock.MintTimeUtc;
+            DateTime firstRunUtc = TrialStore.Read().FirstRunUtc ?? BuildInfo.BuildDate.ToUniversalTime();
             using (var command = connection.CreateCommand())
             {
                 command.CommandText = "SELECT MIN(CreatedAt) FROM Sales";

@@ -35,7 +35,7 @@ internal static class HardwareToken
         for (var i = 0; i < parts.Length; i++)
         {
             // Unusable ids are skipped, so only components this machine can report are judged.
-            if (!HardwareId.IsUsable(ids[i])) continue;
+            if (!HardwareFingerprint.IsKnown(ids[i])) continue;
             known++;
             if (Hash(ids[i], salt) == parts[i]) matched++;
         }

@@ -83,7 +83,7 @@ internal static class LicenseGuard
 
     /// <summary>
     /// Reports whether the install is still within 45 days of the earliest of three timestamps: the
-    /// first-run time from InstallInfo, the creation time of one named file, and the creation time
+    /// first-run time from TrialStore, the creation time of one named file, and the creation time
     /// of the base directory. Each source is tried on its own and its failure ignored; if none
     /// could be read, known stays false and the method returns true.
     /// </summary>
@@ -94,7 +94,7 @@ internal static class LicenseGuard
         bool known = false;
         try
         {
-            DateTime? firstRunUtc = InstallInfo.Load().FirstRunUtc;
+            DateTime? firstRunUtc = TrialStore.Read().FirstRunUtc;
             known = true;
             if (firstRunUtc != null)
             {
@@ -1280,7 +1280,7 @@ internal static class LicenseGuard
     }
 
     /// <summary>
-    /// Compares the licence's hardware fields with the values from HardwareInfoProvider.Collect.
+    /// Compares the licence's hardware fields with the values from FingerprintService.GetHardware.
     /// Only pairs where both sides are present and neither starts with the placeholder are
     /// compared. It passes with at least two matches or when every compared pair matches, so zero
     /// comparable pairs also passes. Example: three compared with one match fails, and one compared
@@ -1292,7 +1292,7 @@ internal static class LicenseGuard
         {
             return false;
         }
-        HardwareInfo info = HardwareInfoProvider.Collect();
+        HardwareInfo info = FingerprintService.GetHardware();
         string placeholder = Decode([139, 219, 7, 77, 245, 38, 102, 128]);
         int compared = 0;
         int matched = 0;
