@@ -1,6 +1,7 @@
 // The device key (PosDeviceKey, SQLite3 Multiple Ciphers): a shop file encrypted with this device's
 // key opens only with that key, and the SQL Server move reads both a plaintext and an encrypted shop
-// file with the key applied only where the file needs it. Compiled once PosDeviceKey and the move
+// file with the key applied only where the file needs it; a key file left in the older plain form
+// still keys the shop file. Compiled once PosDeviceKey and the move
 // service are in the program's build (DEVICE_KEY, set in the project file).
 #if DEVICE_KEY
 using Microsoft.Data.Sqlite;
@@ -37,17 +38,20 @@ public sealed class DeviceKeyTests : IDisposable
         return (long)cmd.ExecuteScalar()!;
     }
 
+    private static void CreateShopFile(string db)
+    {
+        using var c = new SqliteConnection("Data Source=" + db + ";Pooling=False");
+        c.Open();
+        using var cmd = c.CreateCommand();
+        cmd.CommandText = "CREATE TABLE Products(Id INTEGER PRIMARY KEY, Name TEXT); INSERT INTO Products(Name) VALUES ('شاي')";
+        cmd.ExecuteNonQuery();
+    }
+
     [Fact]
     public void AnEncryptedShopFileOpensOnlyWithItsKey()
     {
         var db = Path.Combine(_dir, "pos.db");
-        using (var c = new SqliteConnection("Data Source=" + db + ";Pooling=False"))
-        {
-            c.Open();
-            using var cmd = c.CreateCommand();
-            cmd.CommandText = "CREATE TABLE Products(Id INTEGER PRIMARY KEY, Name TEXT); INSERT INTO Products(Name) VALUES ('شاي')";
-            cmd.ExecuteNonQuery();
-        }
+        CreateShopFile(db);
 
         using var key = TestShopKey.UseRandom();
         // A plaintext file is read as it is, with no key sent.
@@ -65,6 +69,36 @@ public sealed class DeviceKeyTests : IDisposable
         }
         using (var keyed = SqliteToSqlServerMigrationService.OpenSource(db))
             Assert.Equal(1, CountProducts(keyed));
+    }
+
+    [Fact]
+    public void APlainKeyFileFromAnEarlierVersionKeysTheShopFile()
+    {
+        var db = Path.Combine(_dir, "pos.db");
+        CreateShopFile(db);
+        var keyHex = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+        Assert.False(File.Exists(PosDeviceKey.KeyFilePath));
+        File.WriteAllText(PosDeviceKey.KeyFilePath, keyHex + "\r\n");
+        try
+        {
+            PosDeviceKey.Reload();
+            Assert.True(PosDeviceKey.HasKey);
+            Assert.True(PosDeviceKey.EncryptExistingDatabase(db));
+
+            using (var keyed = new SqliteConnection("Data Source=" + db + ";Pooling=False"))
+            {
+                keyed.Open();
+                PosDeviceKey.ApplyKey(keyed);
+                Assert.Equal(1, CountProducts(keyed));
+            }
+            // A key kept as plain text is not yet safe, so the plaintext copy stays beside the file.
+            Assert.True(File.Exists(db + ".plain.bak"));
+        }
+        finally
+        {
+            File.Delete(PosDeviceKey.KeyFilePath);
+            PosDeviceKey.Reload();
+        }
     }
 }
 #endif
