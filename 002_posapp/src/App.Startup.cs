@@ -238,6 +238,8 @@ public partial class App
             var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
             LegacyLicenceCheck.Evaluate(db, checkBinding: DatabaseConfigManager.GetCurrentMode() != DeploymentMode.Cashier);
         }
+        // The legacy verdict is known now; the owner is told of any finding in the background.
+        AppReporter.ReportUnlicensed();
         TrialSessionService.Start(SplashHost.Instance.SetStatus);
         LicenseManager.Reevaluate();
         if (LicenseManager.IsLocked)
