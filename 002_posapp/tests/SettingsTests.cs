@@ -2,7 +2,11 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using pos_app.Data;
+using pos_app.Models;
 using pos_app.Screens.Settings.MobileSync;
+using pos_app.Shared.Services;
 using Xunit;
 
 namespace pos_app.Tests;
@@ -41,5 +45,240 @@ public class SettingsTests
         Assert.StartsWith("2026/01/01 11:00", cards[0].LastProductSync);
         Assert.Equal("لم يتم بعد", cards[0].LastSaleSync);
         Assert.Equal("s1", cards[1].SaleSyncDetails);
+    }
+
+#if DIAGNOSTICS
+    // Diagnostics tab, "collect": the bundle holds the program's logs and the WhatsApp log kept
+    // beside it, and none of the other files there (settings, keys).
+    [Fact]
+    public async Task Diagnostics_bundle_takes_the_logs_and_leaves_the_other_files()
+    {
+        var appDir = AppDomain.CurrentDomain.BaseDirectory;
+        var files = new[] { "settings-test-app.log", "whatsapp_log.txt", "settings-test.pem", "settings-test.json" }
+            .Select(n => Path.Combine(appDir, n)).ToArray();
+        foreach (var f in files) File.WriteAllText(f, "line from " + Path.GetFileName(f));
+        string? zip = null;
+        try
+        {
+            zip = await pos_app.Shared.Services.Diagnostics.DiagnosticsCollector.CollectAsync();
+            using var archive = System.IO.Compression.ZipFile.OpenRead(zip);
+            var names = archive.Entries.Select(e => e.FullName.Replace('\\', '/')).ToList();
+            Assert.Contains("app-logs/settings-test-app.log", names);
+            Assert.Contains("app-logs/whatsapp_log.txt", names);
+            Assert.DoesNotContain(names, n => n.EndsWith("settings-test.pem") || n.EndsWith("settings-test.json"));
+        }
+        finally
+        {
+            foreach (var f in files) File.Delete(f);
+            if (zip != null) File.Delete(zip);
+        }
+    }
+#endif
+}
+
+/// <summary>
+/// Settings jobs whose services run without WPF, on a temporary SQLite file whose schema comes from
+/// the program's own AppDbContext model (as DataServicesTests makes it); the services are
+/// constructed as DI constructs them.
+/// </summary>
+public sealed class SettingsDataTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "pos-settings-" + Guid.NewGuid().ToString("N"));
+    private readonly DbContextOptions<AppDbContext> _options;
+
+    public SettingsDataTests()
+    {
+        SQLitePCL.Batteries_V2.Init();
+        Directory.CreateDirectory(_dir);
+        _options = new DbContextOptionsBuilder<AppDbContext>()
+            .UseSqlite("Data Source=" + Path.Combine(_dir, "pos.db") + ";Pooling=False").Options;
+        using var db = new DataServicesTests.SchemaContext(_options);
+        db.Database.EnsureCreated();
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    // Employees tab: "add employee" makes the next numbered employee with the default rights; a
+    // toggled right saves the employee's whole permission row (the tab sends all 16 flags), and
+    // the employee list reads back exactly what was saved, still one row per employee.
+    [Fact]
+    public async Task Employee_is_added_with_default_rights_and_saved_rights_are_what_the_list_reads()
+    {
+        int id;
+        using (var db = new AppDbContext(_options))
+        {
+            var added = await new UserService(db).AddEmployeeAsync();
+            id = added.Id;
+            Assert.Equal("موظف 1", added.Username);
+            Assert.True(added.Permission!.CanAccessSales);
+            Assert.False(added.Permission.CanAccessSettings);
+        }
+        using (var db = new AppDbContext(_options))
+        {
+            var service = new UserService(db);
+            Assert.True(await service.SaveEmployeePermissionsAsync(id, new UserPermission
+            {
+                UserId = id, CanAccessSales = false, CanAccessInventory = true, CanAddCustomer = true,
+            }));
+            Assert.False(await service.SaveEmployeePermissionsAsync(id + 1, new UserPermission()));
+        }
+        using (var db = new AppDbContext(_options))
+        {
+            var employee = Assert.Single(await new UserService(db).GetAllEmployeesAsync());
+            Assert.False(employee.Permission!.CanAccessSales);
+            Assert.True(employee.Permission.CanAccessInventory);
+            Assert.True(employee.Permission.CanAddCustomer);
+            Assert.False(employee.Permission.CanViewStock);
+            Assert.Equal(1, await db.UserPermissions.CountAsync(p => p.UserId == id));
+        }
+    }
+
+    // The login rule the employees tab rests on: a new employee is inactive with no password and
+    // cannot log in; once the tab stores a password and activates him he can, with that password
+    // only; deactivated again, he is refused.
+    [Fact]
+    public async Task Employee_logs_in_only_once_active_with_a_password()
+    {
+        using var db = new AppDbContext(_options);
+        var service = new UserService(db);
+        var employee = await service.AddEmployeeAsync();
+        Assert.Null(await service.ValidateEmployeePasswordAsync(employee.Username, ""));
+
+        Assert.True(await service.SaveEmployeePasswordAsync(employee.Id, "1234"));
+        Assert.Null(await service.ValidateEmployeePasswordAsync(employee.Username, "1234"));
+        Assert.True(await service.SetEmployeeActiveStatusAsync(employee.Id, true));
+        Assert.Equal(employee.Id, (await service.ValidateEmployeePasswordAsync(employee.Username, "1234"))?.Id);
+        Assert.Null(await service.ValidateEmployeePasswordAsync(employee.Username, "4321"));
+
+        Assert.True(await service.SetEmployeeActiveStatusAsync(employee.Id, false));
+        Assert.Null(await service.ValidateEmployeePasswordAsync(employee.Username, "1234"));
+    }
+
+    // Branches dialog: add, rename and delete through the branch service; a second branch of the
+    // same name is refused, and an active branch makes the invoices screen show transfers.
+    [Fact]
+    public async Task Branches_are_added_renamed_and_deleted_and_a_name_stands_once()
+    {
+        var service = new BranchService(new DataServicesTests.Factory(_options));
+        Assert.False(await service.ShopUsesTransfersAsync());
+
+        var north = new Branch { Name = "الشمال" };
+        Assert.True((await service.AddAsync(north)).Success);
+        Assert.False((await service.AddAsync(new Branch { Name = "الشمال" })).Success);
+        Assert.True((await service.AddAsync(new Branch { Name = "الجنوب" })).Success);
+        Assert.True(await service.ShopUsesTransfersAsync());
+
+        var stored = (await service.GetByIdAsync(north.Id))!;
+        stored.Name = "الجنوب";
+        Assert.False((await service.UpdateAsync(stored)).Success);
+        stored.Name = "الوسط";
+        Assert.True((await service.UpdateAsync(stored)).Success);
+        Assert.Equal(new[] { "الجنوب", "الوسط" }, (await service.GetAllAsync()).Select(b => b.Name));
+
+        Assert.True((await service.DeleteAsync(north.Id)).Success);
+        Assert.False((await service.DeleteAsync(north.Id)).Success);
+        Assert.Equal(new[] { "الجنوب" }, (await service.GetAllAsync()).Select(b => b.Name));
+    }
+
+    // Screen options: an editor's change with no employee chosen goes to the shop template, which
+    // every employee without options of his own gets; an employee with his own options keeps his.
+    [Fact]
+    public async Task Screen_options_saved_for_the_shop_reach_employees_without_their_own()
+    {
+        int plain, custom;
+        using (var db = new AppDbContext(_options))
+        {
+            var users = new UserService(db);
+            plain = (await users.AddEmployeeAsync()).Id;
+            custom = (await users.AddEmployeeAsync()).Id;
+            await new EmployeeSettingsService(db).SetUseCustomSettingsAsync(custom, true);
+        }
+        using (var db = new AppDbContext(_options))
+        {
+            var service = new EmployeeSettingsService(db);
+            await service.UpdateSettingsSectionAsync(custom, s => s.Sales.AllowPriceEdit = true);
+            await service.UpdateSettingsSectionAsync(null, s => s.Sales.AllowPriceEdit = false);
+        }
+        using (var db = new AppDbContext(_options))
+        {
+            var service = new EmployeeSettingsService(db);
+            Assert.False((await service.GetSystemDefaultSettingsAsync()).Sales.AllowPriceEdit);
+            Assert.False((await service.GetEffectiveSettingsAsync(plain)).Sales.AllowPriceEdit);
+            Assert.True((await service.GetEffectiveSettingsAsync(custom)).Sales.AllowPriceEdit);
+        }
+    }
+
+    // Shop kind: choosing wholesale rewrites every settings row, so the owner's view and an
+    // employee's own options both read wholesale; choosing retail brings both back.
+    [Fact]
+    public async Task Shop_kind_choice_reaches_every_settings_row()
+    {
+        int custom;
+        using (var db = new AppDbContext(_options))
+        {
+            custom = (await new UserService(db).AddEmployeeAsync()).Id;
+            var service = new EmployeeSettingsService(db);
+            await service.SetUseCustomSettingsAsync(custom, true);
+            await service.UpdateSettingsSectionAsync(custom, s => s.Sales.AllowPriceEdit = true);
+        }
+        foreach (var wholesale in new[] { true, false })
+        {
+            using var db = new AppDbContext(_options);
+            var service = new EmployeeSettingsService(db);
+            await service.UpdateAllSettingsRowsAsync(s => ShopKind.Apply(s, wholesale));
+            var expected = wholesale ? ShopKindChoice.Wholesale : ShopKindChoice.Retail;
+            Assert.Equal(expected, ShopKind.Of(await service.GetEffectiveSettingsAsync(-1)));
+            Assert.Equal(expected, ShopKind.Of(await service.GetEffectiveSettingsAsync(custom)));
+            Assert.True((await service.GetEffectiveSettingsAsync(custom)).Sales.AllowPriceEdit);
+        }
+    }
+
+    // The owner's screen options (the screen-options tab edits user -1): once the start has made
+    // the template and the administrator, a section saved for him is kept, and no section can
+    // switch one of his screens off.
+    [Fact]
+    public async Task Owner_screen_options_are_kept_and_never_close_his_screens()
+    {
+        using var db = new AppDbContext(_options);
+        var service = new EmployeeSettingsService(db);
+        await service.EnsureSystemDefaultExistsAsync();
+        await service.EnsureAdminSettingsRowAsync();
+
+        await service.UpdateSettingsSectionAsync(-1, s =>
+        {
+            s.Sales.AllowPriceEdit = true;
+            s.Access.CanAccessTreasury = false;
+        });
+
+        var owner = await service.GetEffectiveSettingsAsync(-1);
+        Assert.True(owner.Sales.AllowPriceEdit);
+        Assert.True(owner.Access.CanAccessTreasury);
+        Assert.False((await service.GetSystemDefaultSettingsAsync()).Sales.AllowPriceEdit);
+    }
+
+    // Services list: the tab lists active services, newest change first; the dialog's add refuses a
+    // name already listed; delete takes the service off the list but keeps its row for the
+    // reports that name it, and its name is free again.
+    [Fact]
+    public async Task Services_are_listed_renamed_and_deleted_off_the_list_only()
+    {
+        // Each action opens its own scope, as the tab and the dialog do.
+        ServiceManagementService Scope() => new(new AppDbContext(_options));
+        Assert.True((await Scope().AddServiceAsync(new Service { Name = "غسيل" })).Success);
+        Assert.False((await Scope().AddServiceAsync(new Service { Name = "غسيل" })).Success);
+        Assert.True((await Scope().AddServiceAsync(new Service { Name = "تشحيم" })).Success);
+
+        var wash = (await Scope().GetAllAsync()).Single(s => s.Name == "غسيل");
+        wash.Name = "غسيل سيارة";
+        Assert.True((await Scope().UpdateServiceAsync(wash)).Success);
+        Assert.Equal(new[] { "غسيل سيارة", "تشحيم" }, (await Scope().GetAllAsync()).Select(s => s.Name));
+
+        Assert.True((await Scope().DeleteServiceAsync(wash.Id)).Success);
+        Assert.Equal(new[] { "تشحيم" }, (await Scope().GetAllAsync()).Select(s => s.Name));
+        Assert.False((await Scope().GetByIdAsync(wash.Id))!.IsActive);
+        Assert.True((await Scope().AddServiceAsync(new Service { Name = "غسيل سيارة" })).Success);
     }
 }
