@@ -236,6 +236,40 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
     }
 #endif
 
+#if PURCHASE_SERVICE && SUPPLIER_SERVICE
+    // T8: the banking tab lists what went out through a service account: the service part of a
+    // split purchase and of a split supplier payment, under the service's name; cash parts stay out.
+    [Fact]
+    public async Task Banking_lists_the_service_parts_of_a_split_purchase_and_a_split_payment()
+    {
+        var (_, supplier, product) = await SeedAsync();
+        int walletId;
+        using (var db = NewContext())
+        {
+            var wallet = new Service { Name = "محفظة", CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
+            db.Add(wallet);
+            await db.SaveChangesAsync();
+            walletId = wallet.Id;
+        }
+        string number;
+        using (var ctx = NewContext())
+        {
+            var purchases = new PurchaseService(ctx, new ProductService(ctx));
+            number = await purchases.GenerateInvoiceNumberAsync();
+            Assert.True((await purchases.CreatePurchaseAsync(new[] { BoxLine(product, 3, 12m) }, number, supplier.Id, 36m, "متعدد",
+                walletId, cashAmount: 16m, serviceAmount: 20m)).Success);
+            Assert.True((await new SupplierService(ctx).AddPaymentAsync(supplier.Id, 100m, null, "متعدد", walletId, 60m, 40m)).success);
+        }
+
+        using var read = NewContext();
+        var moves = await new pos_app.Shared.Services.Banking.BankingServicesService(read)
+            .GetMovementsAsync(DateTime.Today, DateTime.Today.AddDays(1));
+        Assert.Equal(new[] { (number, 20m), ("سداد مورد", 40m) },
+            moves.OrderBy(m => m.Out).Select(m => (m.Kind == "مشتريات" ? m.DocNumber : m.Kind, m.Out)));
+        Assert.All(moves, m => Assert.Equal(("محفظة", 0m), (m.ServiceName, m.In)));
+    }
+#endif
+
 #if EXPENSE_SERVICE
     // E1-E2: an expense is added for the logged-in cashier and listed; a future date is refused; a
     // deleted expense leaves the list.
