@@ -270,6 +270,36 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
     }
 #endif
 
+#if PURCHASE_SERVICE && SUPPLIER_SERVICE
+    // S5: the supplier's ledger tab, read the way the screen reads it: each movement shows the balance
+    // right after it, counted back from the current balance, and the opening balance comes out zero.
+    [Fact]
+    public async Task Supplier_ledger_shows_the_running_balance_after_each_movement()
+    {
+        var (_, supplier, product) = await SeedAsync();
+        using (var ctx = NewContext())
+        {
+            var suppliers = new SupplierService(ctx);
+            Assert.True((await suppliers.AddOldDebtAsync(supplier.Id, 500m, null)).success);
+            var purchases = new PurchaseService(ctx, new ProductService(ctx));
+            Assert.True((await purchases.CreatePurchaseAsync(new[] { BoxLine(product, 3, 12m) },
+                await purchases.GenerateInvoiceNumberAsync(), supplier.Id, 36m, "آجل", creditAmount: 36m)).Success);
+            Assert.True((await suppliers.AddPaymentAsync(supplier.Id, 120m, null)).success);
+        }
+
+        using var read = NewContext();
+        var service = new SupplierService(read);
+        var transactions = await service.GetSupplierTransactionsAsync(supplier.Id);
+        var (rows, opening) = pos_app.Screens.Suppliers.SuppliersScreenViewModel.AnchorMovements(
+            transactions, await service.GetSupplierBalanceAsync(supplier.Id));
+        Assert.Equal(0m, opening);
+        Assert.Equal(new[] { 416m, 536m, 500m }, rows.Select(r => r.Remaining));
+        var timeline = pos_app.Screens.Suppliers.SuppliersScreenViewModel.BuildTimeline(rows, opening,
+            new List<Purchase>(), new List<PurchaseReturn>(), new List<Purchase>(), new List<PurchaseReturn>());
+        Assert.Equal(new[] { 416m, 536m, 500m }, timeline.Select(m => m.RunningBalance));
+    }
+#endif
+
 #if EXPENSE_SERVICE
     // E1-E2: an expense is added for the logged-in cashier and listed; a future date is refused; a
     // deleted expense leaves the list.
