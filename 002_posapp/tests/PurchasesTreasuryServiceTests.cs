@@ -5,6 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
 using pos_app.Models;
 using pos_app.Screens.Treasury;
+using pos_app.Shared.Drafts;
 using pos_app.Shared.Services;
 using Xunit;
 #if PURCHASE_SERVICE
@@ -427,6 +428,32 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.False((await treasury.CloseSessionAsync(user.Id, 0m, "", DateTime.Now, 0m, null)).Item1);
     }
 #endif
+
+    // P2: the purchase screen's draft for a supplier comes back whole after a save; a delayed save
+    // that is cleared (the invoice was saved) before it fires does not bring the draft back.
+    [Fact]
+    public async Task Purchase_draft_comes_back_and_a_cleared_delayed_save_stays_gone()
+    {
+        var key = "purchases-test-" + Guid.NewGuid().ToString("N");
+        DraftDocument Bill(double boxes) => new()
+        {
+            SupplierId = 7, SupplierName = "مورد الشاي",
+            Lines = { new DraftLine { Barcode = "6200", Name = "شاي", Quantity = boxes, PurchasePrice = 12m, PackagingUnits = 12, ProductId = 1 } },
+        };
+        try
+        {
+            DraftStore.SaveNow(key, new ScreenDraft { Documents = { Bill(3) } });
+            var back = DraftStore.Load<ScreenDraft>(key);
+            var line = Assert.Single(Assert.Single(back!.Documents).Lines);
+            Assert.Equal((3d, 12m, 12), (line.Quantity, line.PurchasePrice, line.PackagingUnits));
+
+            DraftStore.ScheduleSave(key, new ScreenDraft { Documents = { Bill(5) } });
+            DraftStore.Clear(key);
+            await Task.Delay(1500);
+            Assert.False(DraftStore.Exists(key));
+        }
+        finally { DraftStore.Clear(key); }
+    }
 
     // T4: the cash count's denominations are kept in their file filtered (positive, at most 1000,
     // each once); a damaged file falls back to the default notes.
