@@ -427,6 +427,40 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         // A second close against the close the first screen saw is refused.
         Assert.False((await treasury.CloseSessionAsync(user.Id, 0m, "", DateTime.Now, 0m, null)).Item1);
     }
+    // T6: a closed shift in the history can have its counted cash corrected (the difference follows),
+    // and opening it recounts the period: a sale saved late into it shows as a late change.
+    [Fact]
+    public async Task Closed_shift_is_corrected_and_its_recount_shows_a_sale_saved_late()
+    {
+        var (user, _, _) = await SeedAsync();
+        var at = DateTime.Now.AddHours(-2);
+        Sale CashSale(string number, decimal amount) => new()
+        {
+            InvoiceNumber = number, SaleDate = at, CreatedAt = at, UpdatedAt = at, PaymentMethod = "نقدي",
+            TotalAmount = amount, CashAmount = amount, UserId = user.Id,
+        };
+        using (var db = NewContext())
+        {
+            db.Sales.Add(CashSale("S-1", 100m));
+            await db.SaveChangesAsync();
+        }
+        using var ctx = NewContext();
+        var treasury = new TreasuryService(ctx, new DataServicesTests.Factory(_options));
+        Assert.True((await treasury.CloseSessionAsync(user.Id, 100m, "", DateTime.Now.AddHours(-1), 0m, null)).Item1);
+        var id = Assert.Single(await treasury.GetSessionsByUserAsync(user.Id)).Id;
+
+        Assert.True((await treasury.UpdateSessionAsync(id, 90m, "عدّ ثانٍ")).Success);
+        using (var db = NewContext())
+        {
+            var s = await db.CashRegisterSessions.AsNoTracking().SingleAsync(x => x.Id == id);
+            Assert.Equal((90m, -10m, "عدّ ثانٍ"), (s.ActualAmount, s.Difference, s.Notes));
+            db.Sales.Add(CashSale("S-2", 25m));
+            await db.SaveChangesAsync();
+        }
+        var closed = await treasury.GetClosedSessionSummaryAsync(id);
+        Assert.Equal(125m, closed.Summary.TotalCashSales);
+        Assert.Equal(25m, closed.LateChange);
+    }
 #endif
 
     // P2: the purchase screen's draft for a supplier comes back whole after a save; a delayed save
