@@ -1,7 +1,7 @@
 /*
  * Parts the start and the background workers run on a temporary SQLite file: the password upkeep
  * App starts after the schema upgrade (the seed phone account stopped, plain desktop passwords
- * hashed; the audit note it leaves goes through App and so needs WPF), and the sale a DPay recovery replays after the customer has paid, which goes through
+ * hashed, and the note left for the administrator), and the sale a DPay recovery replays after the customer has paid, which goes through
  * even when the stock ran out meanwhile while a till sale is still refused.
  */
 using Microsoft.EntityFrameworkCore;
@@ -84,6 +84,9 @@ public sealed class StartupMaintenanceTests : IDisposable
             Assert.True(await PasswordMaintenance.IsStoppedSeedAsync(phone));
             Assert.Equal(phone.Id, await PasswordMaintenance.FindStoppedSeedIdAsync(check));
             Assert.True(check.MobileUsers.Single(u => u.Username == "other").IsActive);
+            var notes = check.Database.SqlQueryRaw<string>(
+                "SELECT Details AS \"Value\" FROM AuditLog WHERE EntityId = {0}", phone.Id).ToList();
+            Assert.Contains(notes, d => d.Contains(PasswordMaintenance.StopNote));
 
             var cashier = check.Users.Single();
             Assert.True(PasswordHash.IsHash(cashier.Password));
@@ -118,11 +121,9 @@ public sealed class StartupMaintenanceTests : IDisposable
         }
         using (var db = new AppDbContext(_options))
         {
-            // Once saved, the sale hands on to the screens' tail, which needs WPF and cannot load here.
-            var error = await Record.ExceptionAsync(() => new SalesService(db, new ProductService(db)).CreateSaleAsync(
-                new[] { Line() }, "خدمات", serviceAmount: 5m, paymentReference: "TX-77", skipStockValidation: true,
-                saleDate: new DateTime(2026, 12, 1, 10, 0, 0)));
-            Assert.True(error == null || error.ToString().Contains("assembly 'PresentationFramework,"), error?.ToString());
+            var replay = await new SalesService(db, new ProductService(db)).CreateSaleAsync(new[] { Line() }, "خدمات",
+                serviceAmount: 5m, paymentReference: "TX-77", skipStockValidation: true, saleDate: new DateTime(2026, 12, 1, 10, 0, 0));
+            Assert.True(replay.Success, replay.Message);
         }
 
         using var check = new AppDbContext(_options);

@@ -98,9 +98,13 @@ public sealed class StartupTests : IDisposable
         fromFactory.Users.Take(1).ToList();
     }
 
-    /// <summary>True when the failure is a WPF assembly that is not on this machine.</summary>
+    /// <summary>
+    /// True when the failure is WPF that this machine lacks: an assembly that is not here, or a type or
+    /// member the tests' WPF stand-ins do not hold.
+    /// </summary>
     private static bool NeedsWpf(Exception ex) =>
         new[] { "PresentationFramework", "PresentationCore", "WindowsBase", "System.Xaml" }
-            .Any(a => ex.ToString().Contains("assembly '" + a + ","));
+            .Any(a => ex.ToString().Contains("assembly '" + a + ","))
+        || ex.ToString().Contains("Method not found: '") && ex.ToString().Contains("System.Windows.");
 #endif
 }
