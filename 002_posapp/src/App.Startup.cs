@@ -169,6 +169,15 @@ public partial class App
             using var scope = ServiceProvider.CreateScope();
             await PasswordMaintenance.RunAsync(scope.ServiceProvider.GetRequiredService<AppDbContext>());
         });
+        // The settings template and the administrator (user -1 and his settings row) that the
+        // screen options save the shop's choices to; nothing else makes them.
+        _ = Task.Run(async () =>
+        {
+            using var scope = ServiceProvider.CreateScope();
+            var employeeSettings = scope.ServiceProvider.GetRequiredService<IEmployeeSettingsService>();
+            await employeeSettings.EnsureSystemDefaultExistsAsync();
+            await employeeSettings.EnsureAdminSettingsRowAsync();
+        });
         NetworkMoveOffer.PassAtStartup();
 
         _stage = StartupStage.License;
@@ -241,6 +250,8 @@ public partial class App
             var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
             LegacyLicenceCheck.Evaluate(db, checkBinding: DatabaseConfigManager.GetCurrentMode() != DeploymentMode.Cashier);
         }
+        // The legacy verdict is known now; the owner is told of any finding in the background.
+        AppReporter.ReportUnlicensed();
         TrialSessionService.Start(SplashHost.Instance.SetStatus);
         LicenseManager.Reevaluate();
         if (LicenseManager.IsLocked)
