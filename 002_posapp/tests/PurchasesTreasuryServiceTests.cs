@@ -4,6 +4,8 @@
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
 using pos_app.Models;
+using pos_app.Screens.Treasury;
+using pos_app.Shared.Drafts;
 using pos_app.Shared.Services;
 using Xunit;
 #if PURCHASE_SERVICE
@@ -64,10 +66,10 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
     }
 
 #if PURCHASE_SERVICE
-    private static PurchaseInvoiceItemViewModel BoxLine(Product p, decimal boxes, decimal boxPrice) => new()
+    private static PurchaseInvoiceItemViewModel BoxLine(Product p, decimal boxes, decimal boxPrice, decimal boxSalePrice = 0m) => new()
     {
         ProductId = p.Id, Barcode = p.Barcode, ProductName = p.Name,
-        PackagingName = "كرتونة", PackagingUnits = 12, Quantity = boxes, UnitPrice = boxPrice,
+        PackagingName = "كرتونة", PackagingUnits = 12, Quantity = boxes, UnitPrice = boxPrice, SalePrice = boxSalePrice,
     };
 
     // P3: a saved purchase adds its pieces to stock, puts the piece cost on the card, and writes the
@@ -97,6 +99,42 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.Equal(new[] { ("شراء نقدي", 16m), ("شراء آجل", 20m) }, ledger.Select(t => (t.TransactionType, t.Amount)));
         var line = await read.PurchaseItems.AsNoTracking().SingleAsync();
         Assert.Equal(36d, line.PurchasedUnits);
+    }
+
+    // P4: editing a saved credit purchase down from 3 boxes to 2 takes the 12 pieces back out of
+    // stock and the difference off the supplier; a save against an outdated opening is refused.
+    [Fact]
+    public async Task Edited_purchase_moves_stock_and_supplier_balance_by_the_difference()
+    {
+        var (_, supplier, product) = await SeedAsync();
+        int id;
+        DateTime openedAt;
+        using (var ctx = NewContext())
+        {
+            var purchases = new PurchaseService(ctx, new ProductService(ctx));
+            var (ok, message, saved) = await purchases.CreatePurchaseAsync(
+                new[] { BoxLine(product, 3, 12m) }, await purchases.GenerateInvoiceNumberAsync(), supplier.Id, 36m, "آجل",
+                creditAmount: 36m);
+            Assert.True(ok, message);
+            (id, openedAt) = (saved!.Id, saved.UpdatedAt);
+        }
+
+        using (var ctx = NewContext())
+        {
+            var purchases = new PurchaseService(ctx, new ProductService(ctx));
+            var edited = new[] { BoxLine(product, 2, 12m, 24m) };   // the screen shows the card's sale price
+            var (ok, error, plan) = await purchases.PreviewPurchaseEditAsync(id, edited, null);
+            Assert.True(ok, error);
+            Assert.True(plan!.HasChanges);
+            Assert.False((await purchases.UpdatePurchaseAsync(id, edited, null, openedAt.AddMinutes(-1), plan.ChangesSignature)).success);
+            var (saved, message, _) = await purchases.UpdatePurchaseAsync(id, edited, null, openedAt, plan.ChangesSignature);
+            Assert.True(saved, message);
+        }
+
+        using var read = NewContext();
+        Assert.Equal(5 + 24, (await read.Products.AsNoTracking().SingleAsync(p => p.Id == product.Id)).Quantity);
+        Assert.Equal(24m, (await read.Suppliers.AsNoTracking().SingleAsync(s => s.Id == supplier.Id)).Balance);
+        Assert.Equal(24m, (await read.Purchases.AsNoTracking().SingleAsync(p => p.Id == id)).TotalAmount);
     }
 #endif
 
@@ -199,6 +237,70 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
     }
 #endif
 
+#if PURCHASE_SERVICE && SUPPLIER_SERVICE
+    // T8: the banking tab lists what went out through a service account: the service part of a
+    // split purchase and of a split supplier payment, under the service's name; cash parts stay out.
+    [Fact]
+    public async Task Banking_lists_the_service_parts_of_a_split_purchase_and_a_split_payment()
+    {
+        var (_, supplier, product) = await SeedAsync();
+        int walletId;
+        using (var db = NewContext())
+        {
+            var wallet = new Service { Name = "محفظة", CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
+            db.Add(wallet);
+            await db.SaveChangesAsync();
+            walletId = wallet.Id;
+        }
+        string number;
+        using (var ctx = NewContext())
+        {
+            var purchases = new PurchaseService(ctx, new ProductService(ctx));
+            number = await purchases.GenerateInvoiceNumberAsync();
+            Assert.True((await purchases.CreatePurchaseAsync(new[] { BoxLine(product, 3, 12m) }, number, supplier.Id, 36m, "متعدد",
+                walletId, cashAmount: 16m, serviceAmount: 20m)).Success);
+            Assert.True((await new SupplierService(ctx).AddPaymentAsync(supplier.Id, 100m, null, "متعدد", walletId, 60m, 40m)).success);
+        }
+
+        using var read = NewContext();
+        var moves = await new pos_app.Shared.Services.Banking.BankingServicesService(read)
+            .GetMovementsAsync(DateTime.Today, DateTime.Today.AddDays(1));
+        Assert.Equal(new[] { (number, 20m), ("سداد مورد", 40m) },
+            moves.OrderBy(m => m.Out).Select(m => (m.Kind == "مشتريات" ? m.DocNumber : m.Kind, m.Out)));
+        Assert.All(moves, m => Assert.Equal(("محفظة", 0m), (m.ServiceName, m.In)));
+    }
+#endif
+
+#if PURCHASE_SERVICE && SUPPLIER_SERVICE
+    // S5: the supplier's ledger tab, read the way the screen reads it: each movement shows the balance
+    // right after it, counted back from the current balance, and the opening balance comes out zero.
+    [Fact]
+    public async Task Supplier_ledger_shows_the_running_balance_after_each_movement()
+    {
+        var (_, supplier, product) = await SeedAsync();
+        using (var ctx = NewContext())
+        {
+            var suppliers = new SupplierService(ctx);
+            Assert.True((await suppliers.AddOldDebtAsync(supplier.Id, 500m, null)).success);
+            var purchases = new PurchaseService(ctx, new ProductService(ctx));
+            Assert.True((await purchases.CreatePurchaseAsync(new[] { BoxLine(product, 3, 12m) },
+                await purchases.GenerateInvoiceNumberAsync(), supplier.Id, 36m, "آجل", creditAmount: 36m)).Success);
+            Assert.True((await suppliers.AddPaymentAsync(supplier.Id, 120m, null)).success);
+        }
+
+        using var read = NewContext();
+        var service = new SupplierService(read);
+        var transactions = await service.GetSupplierTransactionsAsync(supplier.Id);
+        var (rows, opening) = pos_app.Screens.Suppliers.SuppliersScreenViewModel.AnchorMovements(
+            transactions, await service.GetSupplierBalanceAsync(supplier.Id));
+        Assert.Equal(0m, opening);
+        Assert.Equal(new[] { 416m, 536m, 500m }, rows.Select(r => r.Remaining));
+        var timeline = pos_app.Screens.Suppliers.SuppliersScreenViewModel.BuildTimeline(rows, opening,
+            new List<Purchase>(), new List<PurchaseReturn>(), new List<Purchase>(), new List<PurchaseReturn>());
+        Assert.Equal(new[] { 416m, 536m, 500m }, timeline.Select(m => m.RunningBalance));
+    }
+#endif
+
 #if EXPENSE_SERVICE
     // E1-E2: an expense is added for the logged-in cashier and listed; a future date is refused; a
     // deleted expense leaves the list.
@@ -255,6 +357,29 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.Equal(new[] { now.AddMonths(-1).ToString("yyyy-MM"), now.ToString("yyyy-MM") }, periods);
         Assert.Equal(now.ToString("yyyy-MM"), (await read.RecurringExpenses.AsNoTracking().SingleAsync(r => r.Id == id)).LastPostedPeriod);
     }
+
+    // E4: a recurring expense saved from the manager's dialog is listed; "pay now" records this
+    // month once, the poster then leaves that month alone, and the rule can be deleted.
+    [Fact]
+    public async Task Recurring_expense_paid_now_is_recorded_once_and_the_rule_deleted()
+    {
+        var now = DateTime.Now;
+        var period = now.ToString("yyyy-MM");
+        using var ctx = NewContext();
+        var service = new RecurringExpenseService(ctx);
+        var (saved, message, id) = await service.SaveAsync(new RecurringExpense { Name = "إنترنت", Amount = 45m, DayOfMonth = 28, PostHour = 9 });
+        Assert.True(saved, message);
+        Assert.Equal(new[] { "إنترنت" }, (await service.GetAllAsync()).Select(r => r.Name));
+
+        Assert.True((await service.PayNowAsync(id, period, now)).Success);
+        Assert.False((await service.PayNowAsync(id, period, now)).Success);
+        var afterDue = await service.PostDueAsync(new DateTime(now.Year, now.Month, 28, 10, 0, 0));
+        Assert.Empty(afterDue.Posted.Concat(afterDue.Errors));
+        Assert.Equal(45m, (await ctx.Expenses.AsNoTracking().SingleAsync(e => e.RecurringExpenseId == id)).Amount);
+
+        Assert.True((await service.DeleteAsync(id)).Success);
+        Assert.Empty(await service.GetAllAsync());
+    }
 #endif
 
 #if TREASURY_SERVICE
@@ -303,4 +428,48 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.False((await treasury.CloseSessionAsync(user.Id, 0m, "", DateTime.Now, 0m, null)).Item1);
     }
 #endif
+
+    // P2: the purchase screen's draft for a supplier comes back whole after a save; a delayed save
+    // that is cleared (the invoice was saved) before it fires does not bring the draft back.
+    [Fact]
+    public async Task Purchase_draft_comes_back_and_a_cleared_delayed_save_stays_gone()
+    {
+        var key = "purchases-test-" + Guid.NewGuid().ToString("N");
+        DraftDocument Bill(double boxes) => new()
+        {
+            SupplierId = 7, SupplierName = "مورد الشاي",
+            Lines = { new DraftLine { Barcode = "6200", Name = "شاي", Quantity = boxes, PurchasePrice = 12m, PackagingUnits = 12, ProductId = 1 } },
+        };
+        try
+        {
+            DraftStore.SaveNow(key, new ScreenDraft { Documents = { Bill(3) } });
+            var back = DraftStore.Load<ScreenDraft>(key);
+            var line = Assert.Single(Assert.Single(back!.Documents).Lines);
+            Assert.Equal((3d, 12m, 12), (line.Quantity, line.PurchasePrice, line.PackagingUnits));
+
+            DraftStore.ScheduleSave(key, new ScreenDraft { Documents = { Bill(5) } });
+            DraftStore.Clear(key);
+            await Task.Delay(1500);
+            Assert.False(DraftStore.Exists(key));
+        }
+        finally { DraftStore.Clear(key); }
+    }
+
+    // T4: the cash count's denominations are kept in their file filtered (positive, at most 1000,
+    // each once); a damaged file falls back to the default notes.
+    [Fact]
+    public void Cash_count_denominations_are_saved_filtered_and_a_damaged_file_gives_the_defaults()
+    {
+        var file = Path.Combine(_dir, "cash-denominations.json");
+        var before = CashDenominationsStore.PathOverride;
+        CashDenominationsStore.PathOverride = file;
+        try
+        {
+            CashDenominationsStore.Save(new[] { 50m, 50m, 0m, 1500m, 0.25m });
+            Assert.Equal(new[] { 50m, 0.25m }, CashDenominationsStore.Load());
+            File.WriteAllText(file, "[50, 2");
+            Assert.Equal(CashDenominationsStore.Defaults, CashDenominationsStore.Load());
+        }
+        finally { CashDenominationsStore.PathOverride = before; }
+    }
 }
