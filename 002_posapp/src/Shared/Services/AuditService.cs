@@ -97,8 +97,8 @@ namespace pos_app.Shared.Services
             {
                 // The id and the name fall back independently, each to App.CurrentUser when its
                 // own override is null. With no override and no login, both stay null.
-                int? userId = overrideUserId ?? LoggedIn()?.Id;
-                string? userName = overrideUserName ?? LoggedIn()?.Username;
+                int? userId = overrideUserId ?? App.CurrentUser?.Id;
+                string? userName = overrideUserName ?? App.CurrentUser?.Username;
 
                 string? detailsJson = null;
                 if (details != null)
@@ -120,7 +120,7 @@ namespace pos_app.Shared.Services
                 // declaration permits. Otherwise a fresh DI scope supplies its own AppDbContext,
                 // so a write started by Log and still running after Log returns does not share a
                 // context with the caller's work.
-                using var scope = ContextFactoryOverride == null ? NewScope() : null;
+                using var scope = ContextFactoryOverride == null ? App.ServiceProvider.CreateScope() : null;
                 // The context is disposed when the method ends, whichever branch produced it, so
                 // ContextFactoryOverride must hand back a new instance on each call rather than a
                 // shared one.
@@ -141,11 +141,6 @@ namespace pos_app.Shared.Services
                 LastError = ex.ToString();
             }
         }
-
-        // App is reached through these two so that where App cannot load (no WPF: the Linux tests)
-        // the failure comes inside LogInternalAsync's try, not when that method is compiled.
-        private static Models.User? LoggedIn() => App.CurrentUser;
-        private static IServiceScope NewScope() => App.ServiceProvider.CreateScope();
 
         /// <summary>
         /// helper لبناء تفاصيل الحقل — يرجع object جاهز للمرور إلى Log.
