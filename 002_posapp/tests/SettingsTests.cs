@@ -6,6 +6,7 @@ using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
 using pos_app.Models;
 using pos_app.Screens.Settings.MobileSync;
+using pos_app.Screens.Settings.WhatsApp;
 using pos_app.Shared.Services;
 using Xunit;
 
@@ -47,6 +48,27 @@ public class SettingsTests
         Assert.Equal("s1", cards[1].SaleSyncDetails);
     }
 
+    // WhatsApp tab, save: what the screen edits is taken from the screen (recipients' numbers
+    // trimmed), the rest is kept as stored, and a customer message left unset follows the master
+    // switch while one switched off stays off.
+    [Fact]
+    public void WhatsApp_save_takes_the_screens_values_and_keeps_the_rest()
+    {
+        var stored = new WhatsAppSettings { MinIntervalSeconds = 30, DailyReportHour12 = 9 };
+        var screen = WhatsAppScreenRules.Clone(stored);
+        screen.EnableNotifications = true;
+        screen.NotifyCustomerOnCreditSale = false;
+        screen.MinIntervalSeconds = 1;
+        screen.AdminRecipients.Add(new WhatsAppRecipient { Name = " المدير ", Phone = " 0912345678 " });
+
+        var saved = WhatsAppScreenRules.Merge(stored, screen);
+
+        Assert.Equal((30, 9), (saved.MinIntervalSeconds, saved.DailyReportHour12));
+        Assert.Equal(("المدير", "0912345678"), (saved.AdminRecipients[0].Name, saved.AdminRecipients[0].Phone));
+        Assert.True(saved.ShouldNotifyCustomer("فاتورة نقدية"));
+        Assert.False(saved.ShouldNotifyCustomer("فاتورة آجلة"));
+        Assert.Empty(stored.AdminRecipients);
+    }
 #if DIAGNOSTICS
     // Diagnostics tab, "collect": the bundle holds the program's logs and the WhatsApp log kept
     // beside it, and none of the other files there (settings, keys).
