@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Text;
+using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
@@ -8,6 +10,10 @@ using pos_app.Models;
 using pos_app.Screens.Settings.MobileSync;
 using pos_app.Screens.Settings.WhatsApp;
 using pos_app.Shared.Services;
+#if REMOTE_SUPPORT
+using pos_app.Shared.Services.PhoneStocktake.PublicName;
+using pos_app.Shared.Services.RemoteSupport;
+#endif
 using Xunit;
 
 namespace pos_app.Tests;
@@ -93,6 +99,43 @@ public class SettingsTests
         {
             foreach (var f in files) File.Delete(f);
             if (zip != null) File.Delete(zip);
+        }
+    }
+#endif
+
+#if REMOTE_SUPPORT
+    // Diagnostics tab, remote support (the 001 agent, a Windows service): "open" starts the stopped
+    // service with "open" and the base64 JSON {auth, meta} cut in pieces a service argument can
+    // carry (the agent joins them back); while it runs the card reads the state the agent writes,
+    // extend and close send its commands 129 and 128, and a second open is refused as busy.
+    [Fact]
+    public void Remote_support_starts_the_agent_with_the_shops_identity_then_extends_and_closes()
+    {
+        var host = new StubRemoteHost(RemoteServiceStatus.Stopped);
+        RemoteSupportClient.HostForTest = host;
+        CloudIdentity.Override = () => new CloudIdentity { LicensePayload = new string('p', 2500), LicenseSig = "sig" };
+        try
+        {
+            Assert.Equal("", RemoteSupportClient.Open());
+            var args = Assert.Single(host.Starts);
+            Assert.Equal("open", args[0]);
+            Assert.True(args.Length > 2 && args.Skip(1).All(a => a.Length <= RemoteSupportClient.ArgChunkChars));
+            var envelope = JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(string.Concat(args.Skip(1)))))!;
+            Assert.Equal(2500, envelope["auth"]!["license"]!["payload"]!.GetValue<string>().Length);
+            Assert.NotNull(envelope["meta"]!["shop_name"]);
+
+            host.Service = RemoteServiceStatus.Running;
+            host.State = "{\"status\":\"open\",\"internet\":\"online\"}";
+            Assert.True(RemoteSupportClient.Read().State.IsOpen);
+            Assert.Equal("", RemoteSupportClient.Extend());
+            Assert.Equal("", RemoteSupportClient.Close());
+            Assert.Equal(new[] { RemoteSupportClient.CmdExtend, RemoteSupportClient.CmdClose }, host.Commands);
+            Assert.Equal(RemoteSupportClient.BusyServiceText, RemoteSupportClient.Open());
+        }
+        finally
+        {
+            RemoteSupportClient.HostForTest = null;
+            CloudIdentity.Override = null;
         }
     }
 #endif
