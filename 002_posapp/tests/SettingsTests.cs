@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
@@ -10,8 +11,10 @@ using pos_app.Models;
 using pos_app.Screens.Settings.MobileSync;
 using pos_app.Screens.Settings.WhatsApp;
 using pos_app.Shared.Services;
-#if REMOTE_SUPPORT
+#if REMOTE_SUPPORT || PHONE_PAIRING
 using pos_app.Shared.Services.PhoneStocktake.PublicName;
+#endif
+#if REMOTE_SUPPORT
 using pos_app.Shared.Services.RemoteSupport;
 #endif
 using Xunit;
@@ -347,3 +350,51 @@ public sealed class SettingsDataTests : IDisposable
         Assert.True((await Scope().AddServiceAsync(new Service { Name = "غسيل سيارة" })).Success);
     }
 }
+
+#if PHONE_PAIRING
+/// <summary>Phone tab, pairing, against the cloud stand-in (stubs/online) that servers.json points at.</summary>
+[Collection("online stand-in")]
+public sealed class PhonePairingTests
+{
+    private readonly OnlineStandInFixture _f;
+    public PhonePairingTests(OnlineStandInFixture f) => _f = f;
+
+    // Activating provisions the shop on the cloud and shows its pairing QR; a phone that pairs
+    // with the QR's code is listed; revoking it leaves it listed as inactive; a new QR makes the
+    // old code useless.
+    [Fact]
+    public async Task Phone_pairs_with_the_shops_qr_and_is_listed_then_revoked()
+    {
+        CloudIdentity.Override = () => new CloudIdentity { Token = OnlineStandInFixture.ShopToken };
+        using var http = new HttpClient();
+        Task<HttpResponseMessage> PhonePairs(Uri qr, string label)
+        {
+            var q = System.Web.HttpUtility.ParseQueryString(qr.Query);
+            return http.PostAsJsonAsync(_f.BaseUrl + "/api/mobile/pair", new { slug = q["slug"], code = q["code"], label });
+        }
+        try
+        {
+            var pair = MobilePairService.Instance;
+            var provisioned = await pair.ProvisionAsync(CancellationToken.None);
+            Assert.True(provisioned.Success, provisioned.Error);
+            Assert.Equal(provisioned.PairQr, pair.GetLocalState()!.PairQr);
+            var qr = new Uri(provisioned.PairQr!);
+
+            Assert.True((await PhonePairs(qr, "هاتف علي")).IsSuccessStatusCode);
+            var phone = Assert.Single((await pair.ListDevicesAsync(CancellationToken.None)).Devices, d => d.Label == "هاتف علي");
+            Assert.True(phone.IsActive);
+            Assert.Equal((true, (string?)null), await pair.RevokeDeviceAsync(phone.Id));
+            Assert.False((await pair.ListDevicesAsync(CancellationToken.None)).Devices.Single(d => d.Id == phone.Id).IsActive);
+
+            var (rotated, error, _) = await pair.RotateQrAsync(CancellationToken.None);
+            Assert.True(rotated, error);
+            Assert.Equal(System.Net.HttpStatusCode.Forbidden, (await PhonePairs(qr, "هاتف قديم")).StatusCode);
+        }
+        finally
+        {
+            CloudIdentity.Override = null;
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mobile-pair.json"));
+        }
+    }
+}
+#endif
