@@ -349,6 +349,44 @@ public sealed class SettingsDataTests : IDisposable
         Assert.False((await Scope().GetByIdAsync(wash.Id))!.IsActive);
         Assert.True((await Scope().AddServiceAsync(new Service { Name = "غسيل سيارة" })).Success);
     }
+
+    // Phone price report: lines a phone rep sold or took back at a price off the server's by more
+    // than the tolerance are listed, newest first, with the rep's phone name and the flag's note;
+    // a line within the tolerance and a sale outside the dates are left out.
+    [Fact]
+    public async Task Phone_price_report_lists_the_reps_lines_off_the_servers_price_in_the_dates()
+    {
+        var day = new DateTime(2026, 3, 10);
+        using var db = new AppDbContext(_options);
+        var oil = new Product { Barcode = "1", Name = "زيت", Quantity = 10, PurchasePrice = 5, SalePrice = 10, IsActive = true, CreatedAt = day, UpdatedAt = day };
+        db.Products.Add(oil);
+        await db.SaveChangesAsync();
+        SaleItem Sold(decimal price, string flag) => new()
+        {
+            ProductId = oil.Id, ProductBarcode = "1", ProductName = oil.Name, Quantity = 1, Price = price, PurchasePrice = 5,
+            PackagingUnits = 1, CreatedAt = day, ServerSalePriceAtSync = 10, HasPriceVariance = true, VarianceFlag = flag,
+        };
+        Sale Sale(string number, DateTime at, params SaleItem[] items) => new()
+        {
+            InvoiceNumber = number, SaleDate = at, CreatedAt = at, UpdatedAt = at, PaymentMethod = "نقدي",
+            MobileUserName = "علي", Items = items.ToList(),
+        };
+        db.Sales.AddRange(Sale("S1", day.AddHours(9), Sold(7, "LARGE"), Sold(10.0005m, "LARGE")),
+                          Sale("S0", day.AddDays(-3), Sold(0, "ZERO")));
+        db.Returns.Add(new Return
+        {
+            ReturnNumber = "R1", ReturnDate = day.AddHours(11), CreatedAt = day, UpdatedAt = day, MobileUserName = "سارة",
+            Items = { new ReturnItem { ProductId = oil.Id, ProductBarcode = "1", ProductName = oil.Name, Quantity = 1, Price = 4,
+                PurchasePrice = 5, PackagingUnits = 1, CreatedAt = day, ServerSalePriceAtSync = 10, HasPriceVariance = true,
+                VarianceFlag = "BELOW_COST" } },
+        });
+        await db.SaveChangesAsync();
+
+        var rows = (await new PhonePriceDifferenceService(db).GetAsync(day, day)).Rows;
+
+        Assert.Equal(new[] { ("R1", true, "سارة", "تحت التكلفة", 4m), ("S1", false, "علي", "فرقٌ كبير", 7m) },
+            rows.Select(r => (r.Number, r.IsReturn, r.Employee, r.Note, r.InvoicePrice)));
+    }
 }
 
 #if PHONE_PAIRING
