@@ -387,6 +387,33 @@ public sealed class SettingsDataTests : IDisposable
         Assert.Equal(new[] { ("R1", true, "سارة", "تحت التكلفة", 4m), ("S1", false, "علي", "فرقٌ كبير", 7m) },
             rows.Select(r => (r.Number, r.IsReturn, r.Employee, r.Note, r.InvoicePrice)));
     }
+#if MOBILE_USERS
+    // Phone staff: a login is added with its rights and cannot be added twice; an edit saves the
+    // name, role and rights and keeps the login; a blocked account is listed blocked and can be let
+    // back; delete takes it off the list.
+    [Fact]
+    public async Task Phone_staff_are_added_edited_blocked_and_deleted()
+    {
+        // Each action opens its own scope, as the tab does.
+        MobileUserService Scope() => new(new AppDbContext(_options));
+        var (added, message, id) = await Scope().AddAsync("ali", "pass-1", "علي", false,
+            new MobileUserPermission { CanAccessInventory = true });
+        Assert.True(added, message);
+        Assert.False((await Scope().AddAsync("ali", "pass-2", "آخر", false, new MobileUserPermission())).Success);
+
+        Assert.True((await Scope().UpdateAsync(id, "علي أحمد", true, null,
+            new MobileUserPermission { CanAccessPurchases = true })).Success);
+        var row = Assert.Single(await Scope().GetAllAsync());
+        Assert.Equal(("ali", "علي أحمد", true), (row.User.Username, row.User.DisplayName, row.User.IsAdmin));
+        Assert.Equal((false, true), (row.Permissions.CanAccessInventory, row.Permissions.CanAccessPurchases));
+
+        Assert.True((await Scope().SetActiveAsync(id, false)).Success);
+        Assert.False((await Scope().GetAllAsync())[0].User.IsActive);
+        Assert.True((await Scope().SetActiveAsync(id, true)).Success);
+        Assert.True((await Scope().DeleteAsync(id)).Success);
+        Assert.Empty(await Scope().GetAllAsync());
+    }
+#endif
 }
 
 #if PHONE_PAIRING
