@@ -6,11 +6,13 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using pos_app.Data;
 using pos_app.Models;
 using pos_app.Screens.Settings.MobileSync;
 using pos_app.Screens.Settings.WhatsApp;
 using pos_app.Shared.Services;
+using pos_app.Shared.Services.DPay;
 #if REMOTE_SUPPORT || PHONE_PAIRING
 using pos_app.Shared.Services.PhoneStocktake.PublicName;
 #endif
@@ -386,6 +388,39 @@ public sealed class SettingsDataTests : IDisposable
 
         Assert.Equal(new[] { ("R1", true, "سارة", "تحت التكلفة", 4m), ("S1", false, "علي", "فرقٌ كبير", 7m) },
             rows.Select(r => (r.Number, r.IsReturn, r.Employee, r.Note, r.InvoicePrice)));
+    }
+
+    // Payments tab (hidden): the gateway settings go on the shop's settings row with the tokens
+    // encrypted, and come back whole; a token kept in the old single slot is read as production.
+    [Fact]
+    public void DPay_settings_are_kept_with_the_tokens_encrypted_and_read_back()
+    {
+        var before = App.ServiceProvider;
+        App.ServiceProvider = new ServiceCollection().AddScoped(_ => new AppDbContext(_options)).BuildServiceProvider();
+        try
+        {
+            DPaySettingsStore.Save(new DPaySettings
+            {
+                EdfaliEnabled = true, SandboxMode = true, ProductionToken = "live-token", SandboxToken = "test-token",
+            });
+            DPaySettingsStore.Invalidate();
+            var read = DPaySettingsStore.Get();
+            Assert.Equal((true, "live-token", "test-token"), (read.EdfaliEnabled, read.ProductionToken, read.ActiveToken));
+            using (var db = new AppDbContext(_options))
+            {
+                var row = db.CompanySettings.Single();
+                Assert.DoesNotContain("live-token", row.DPaySettingsJson);
+                row.DPaySettingsJson = "{\"ApiToken\":\"" + EncryptionService.Encrypt("old-token") + "\"}";
+                db.SaveChanges();
+            }
+            DPaySettingsStore.Invalidate();
+            Assert.Equal("old-token", DPaySettingsStore.Get().ProductionToken);
+        }
+        finally
+        {
+            App.ServiceProvider = before;
+            DPaySettingsStore.Invalidate();
+        }
     }
 #if MOBILE_USERS
     // Phone staff: a login is added with its rights and cannot be added twice; an edit saves the
