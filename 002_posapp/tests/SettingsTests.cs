@@ -9,8 +9,11 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using pos_app.Data;
 using pos_app.Models;
+using pos_app.Screens.Settings.Backup;
 using pos_app.Screens.Settings.MobileSync;
+using pos_app.Screens.Settings.PrintSettings;
 using pos_app.Screens.Settings.WhatsApp;
+using pos_app.Shared.Helpers;
 using pos_app.Shared.Services;
 using pos_app.Shared.Services.DPay;
 #if REMOTE_SUPPORT || PHONE_PAIRING
@@ -23,7 +26,7 @@ using Xunit;
 
 namespace pos_app.Tests;
 
-/// <summary>Settings jobs that run without WPF or App.</summary>
+/// <summary>Settings jobs that run without WPF (the tests' WPF stand-ins in place of the real one).</summary>
 public class SettingsTests
 {
     // Phone sync status: the latest phone sync per user and kind, read from AuditLog (SQLite DDL
@@ -80,6 +83,60 @@ public class SettingsTests
         Assert.False(saved.ShouldNotifyCustomer("فاتورة آجلة"));
         Assert.Empty(stored.AdminRecipients);
     }
+    /// <summary>Points the settings file (appsettings.json beside the program) at a file of the test's own.</summary>
+    private static void WithSettingsFile(Action test)
+    {
+        var file = Path.Combine(Path.GetTempPath(), "pos-settings-" + Guid.NewGuid().ToString("N") + ".json");
+        var before = SettingsService.SettingsFilePathOverride;
+        SettingsService.SettingsFilePathOverride = file;
+        SettingsService.Reload();
+        try { test(); }
+        finally
+        {
+            SettingsService.SettingsFilePathOverride = before;
+            SettingsService.Reload();
+            foreach (var f in new[] { file, file + ".bak" }) File.Delete(f);
+        }
+    }
+
+    // Printers tab: each choice (receipt, A4 and label printer, 58 mm paper) is saved at once, the
+    // receipt printer also as the default printer, and the tab opened again shows them. The
+    // program's self-test switch keeps the printer list off Windows' print spooler.
+    [Fact]
+    public void Printer_choices_are_saved_at_once_and_shown_again() => WithSettingsFile(() =>
+    {
+        DialogHelper.SelfTestSilence = true;
+        try
+        {
+            var tab = new PrintSettingsTabViewModel
+            {
+                ThermalPrinter = "Receipt-80", A4Printer = "Office A4", LabelPrinter = "Labels",
+            };
+            tab.SetPaperCommand.Execute("58");
+
+            var print = SettingsService.Reload().Print;
+            Assert.Equal(("Receipt-80", "Office A4", "Labels", "Receipt-80", 58),
+                (print.ThermalPrinter, print.A4Printer, print.LabelPrinter, print.DefaultPrinter, print.ThermalPaperMm));
+            var reopened = new PrintSettingsTabViewModel();
+            Assert.Equal(("Receipt-80", true), (reopened.ThermalPrinter, reopened.IsPaper58));
+        }
+        finally { DialogHelper.SelfTestSilence = false; }
+    });
+
+    // Backup tab, daily copy time: a chosen hour is saved at once and the tab opened again shows
+    // it; "automatic" saves -1.
+    [Fact]
+    public void Daily_backup_hour_is_saved_at_once_and_shown_again() => WithSettingsFile(() =>
+    {
+        var tab = new BackupSettingsTabViewModel();
+        tab.SelectedDailyHour = tab.DailyHourChoices.Single(c => c.Value == 20);
+        Assert.Equal(20, SettingsService.Reload().Backup.DailyHour);
+        var reopened = new BackupSettingsTabViewModel();
+        Assert.Equal(20, reopened.SelectedDailyHour.Value);
+        reopened.SelectedDailyHour = reopened.DailyHourChoices[0];
+        Assert.Equal(-1, SettingsService.Reload().Backup.DailyHour);
+    });
+
 #if DIAGNOSTICS
     // Diagnostics tab, "collect": the bundle holds the program's logs and the WhatsApp log kept
     // beside it, and none of the other files there (settings, keys).
