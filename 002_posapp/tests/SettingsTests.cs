@@ -508,17 +508,18 @@ public sealed class SettingsDataTests : IDisposable
 #endif
 }
 
-#if PHONE_PAIRING
-/// <summary>Phone tab, pairing, against the cloud stand-in (stubs/online) that servers.json points at.</summary>
+#if PHONE_PAIRING || REMOTE_SUPPORT
+/// <summary>Settings jobs against the online stand-in (stubs/online) that servers.json points at.</summary>
 [Collection("online stand-in")]
-public sealed class PhonePairingTests
+public sealed class SettingsOnlineTests
 {
     private readonly OnlineStandInFixture _f;
-    public PhonePairingTests(OnlineStandInFixture f) => _f = f;
+    public SettingsOnlineTests(OnlineStandInFixture f) => _f = f;
 
-    // Activating provisions the shop on the cloud and shows its pairing QR; a phone that pairs
-    // with the QR's code is listed; revoking it leaves it listed as inactive; a new QR makes the
-    // old code useless.
+#if PHONE_PAIRING
+    // Phone tab, pairing: activating provisions the shop on the cloud and shows its pairing QR; a
+    // phone that pairs with the QR's code is listed; revoking it leaves it listed as inactive; a
+    // new QR makes the old code useless.
     [Fact]
     public async Task Phone_pairs_with_the_shops_qr_and_is_listed_then_revoked()
     {
@@ -553,5 +554,31 @@ public sealed class PhonePairingTests
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mobile-pair.json"));
         }
     }
+#endif
+
+#if REMOTE_SUPPORT && DIAGNOSTICS
+    // Diagnostics tab, "send by email": the collected bundle reaches the support server with the
+    // shop's identity; the stand-in keeps it (it has no mail relay) and the tab says it arrived.
+    [Fact]
+    public async Task Diagnostics_bundle_sent_by_email_reaches_the_support_server()
+    {
+        CloudIdentity.Override = () => new CloudIdentity { Token = OnlineStandInFixture.ShopToken };
+        string? zip = null;
+        try
+        {
+            zip = await pos_app.Shared.Services.Diagnostics.DiagnosticsCollector.CollectAsync();
+            var (ok, route) = await pos_app.Shared.Services.Diagnostics.DiagnosticsSender.SendEmailAsync(zip);
+            Assert.True(ok, route);
+            Assert.Equal(pos_app.Shared.Services.Diagnostics.DiagnosticsSender.EmailStoredText, route);
+            var kept = Directory.GetFiles(Path.Combine(_f.State.DataDir, "support"), "diagnostics.zip", SearchOption.AllDirectories);
+            Assert.Contains(kept, f => File.ReadAllBytes(f).SequenceEqual(File.ReadAllBytes(zip)));
+        }
+        finally
+        {
+            CloudIdentity.Override = null;
+            if (zip != null) File.Delete(zip);
+        }
+    }
+#endif
 }
 #endif
