@@ -137,6 +137,49 @@ public class SettingsTests
         Assert.Equal(-1, SettingsService.Reload().Backup.DailyHour);
     });
 
+    // Backup tab, restore and undo: a copy chosen for restore (the USB card hands its opened copy
+    // to the same staging) is put in place of the data at the next start, with a safety copy of
+    // what was there; "undo" stages that safety copy and the next start brings the old data back.
+    [Fact]
+    public void Restored_copy_replaces_the_data_at_the_next_start_and_undo_brings_it_back()
+    {
+        var live = CloudBackupService.DbPath;   // pos.db beside the program, as on a single PC
+        var copy = Path.Combine(Path.GetTempPath(), "pos-copy-" + Guid.NewGuid().ToString("N") + ".db");
+        long Sales(string file, string sql)
+        {
+            using var cn = new SqliteConnection("Data Source=" + file + ";Pooling=False");
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = sql;
+            return Convert.ToInt64(cmd.ExecuteScalar() ?? 0L);
+        }
+        CloudBackupService.ModeOverride = "SinglePc";
+        try
+        {
+            Sales(live, "CREATE TABLE Sales (Id INTEGER PRIMARY KEY, SaleDate TEXT); INSERT INTO Sales (SaleDate) VALUES ('2026-03-01');");
+            Sales(copy, "CREATE TABLE Sales (Id INTEGER PRIMARY KEY, SaleDate TEXT); INSERT INTO Sales (SaleDate) VALUES ('2026-02-01'), ('2026-02-02');");
+
+            Assert.True(FlashBackupService.StageForRestore(copy, new DateTime(2026, 2, 2)).Success);
+            Assert.Equal((true, (string?)null), CloudBackupService.ApplyPendingRestoreIfAny());
+            Assert.Equal(2, Sales(live, "SELECT COUNT(*) FROM Sales"));
+            Assert.Equal("flash/2026-02-02.bak", CloudBackupService.AppliedRestoreKey);
+            Assert.True(CloudBackupService.UndoAvailable);
+
+            Assert.True(CloudBackupService.StageUndoRestore().Ok);
+            Assert.Equal((true, (string?)null), CloudBackupService.ApplyPendingRestoreIfAny());
+            Assert.Equal(1, Sales(live, "SELECT COUNT(*) FROM Sales"));
+            Assert.Null(CloudBackupService.AppliedRestoreKey);
+        }
+        finally
+        {
+            CloudBackupService.ModeOverride = null;
+            SqliteConnection.ClearAllPools();
+            foreach (var f in new[] { live, live + "-wal", live + "-shm", copy }
+                         .Concat(Directory.GetFiles(Path.GetDirectoryName(live)!, "pos.db.pre-restore*")))
+                File.Delete(f);
+        }
+    }
+
 #if DIAGNOSTICS
     // Diagnostics tab, "collect": the bundle holds the program's logs and the WhatsApp log kept
     // beside it, and none of the other files there (settings, keys).
