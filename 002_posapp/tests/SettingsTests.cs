@@ -1,17 +1,32 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using pos_app.Data;
 using pos_app.Models;
+using pos_app.Screens.Settings.Backup;
 using pos_app.Screens.Settings.MobileSync;
+using pos_app.Screens.Settings.PrintSettings;
+using pos_app.Screens.Settings.WhatsApp;
+using pos_app.Shared.Helpers;
 using pos_app.Shared.Services;
+using pos_app.Shared.Services.DPay;
+#if REMOTE_SUPPORT || PHONE_PAIRING
+using pos_app.Shared.Services.PhoneStocktake.PublicName;
+#endif
+#if REMOTE_SUPPORT
+using pos_app.Shared.Services.RemoteSupport;
+#endif
 using Xunit;
 
 namespace pos_app.Tests;
 
-/// <summary>Settings jobs that run without WPF or App.</summary>
+/// <summary>Settings jobs that run without WPF (the tests' WPF stand-ins in place of the real one).</summary>
 public class SettingsTests
 {
     // Phone sync status: the latest phone sync per user and kind, read from AuditLog (SQLite DDL
@@ -47,6 +62,124 @@ public class SettingsTests
         Assert.Equal("s1", cards[1].SaleSyncDetails);
     }
 
+    // WhatsApp tab, save: what the screen edits is taken from the screen (recipients' numbers
+    // trimmed), the rest is kept as stored, and a customer message left unset follows the master
+    // switch while one switched off stays off.
+    [Fact]
+    public void WhatsApp_save_takes_the_screens_values_and_keeps_the_rest()
+    {
+        var stored = new WhatsAppSettings { MinIntervalSeconds = 30, DailyReportHour12 = 9 };
+        var screen = WhatsAppScreenRules.Clone(stored);
+        screen.EnableNotifications = true;
+        screen.NotifyCustomerOnCreditSale = false;
+        screen.MinIntervalSeconds = 1;
+        screen.AdminRecipients.Add(new WhatsAppRecipient { Name = " المدير ", Phone = " 0912345678 " });
+
+        var saved = WhatsAppScreenRules.Merge(stored, screen);
+
+        Assert.Equal((30, 9), (saved.MinIntervalSeconds, saved.DailyReportHour12));
+        Assert.Equal(("المدير", "0912345678"), (saved.AdminRecipients[0].Name, saved.AdminRecipients[0].Phone));
+        Assert.True(saved.ShouldNotifyCustomer("فاتورة نقدية"));
+        Assert.False(saved.ShouldNotifyCustomer("فاتورة آجلة"));
+        Assert.Empty(stored.AdminRecipients);
+    }
+    /// <summary>Points the settings file (appsettings.json beside the program) at a file of the test's own.</summary>
+    private static void WithSettingsFile(Action test)
+    {
+        var file = Path.Combine(Path.GetTempPath(), "pos-settings-" + Guid.NewGuid().ToString("N") + ".json");
+        var before = SettingsService.SettingsFilePathOverride;
+        SettingsService.SettingsFilePathOverride = file;
+        SettingsService.Reload();
+        try { test(); }
+        finally
+        {
+            SettingsService.SettingsFilePathOverride = before;
+            SettingsService.Reload();
+            foreach (var f in new[] { file, file + ".bak" }) File.Delete(f);
+        }
+    }
+
+    // Printers tab: each choice (receipt, A4 and label printer, 58 mm paper) is saved at once, the
+    // receipt printer also as the default printer, and the tab opened again shows them. The
+    // program's self-test switch keeps the printer list off Windows' print spooler.
+    [Fact]
+    public void Printer_choices_are_saved_at_once_and_shown_again() => WithSettingsFile(() =>
+    {
+        DialogHelper.SelfTestSilence = true;
+        try
+        {
+            var tab = new PrintSettingsTabViewModel
+            {
+                ThermalPrinter = "Receipt-80", A4Printer = "Office A4", LabelPrinter = "Labels",
+            };
+            tab.SetPaperCommand.Execute("58");
+
+            var print = SettingsService.Reload().Print;
+            Assert.Equal(("Receipt-80", "Office A4", "Labels", "Receipt-80", 58),
+                (print.ThermalPrinter, print.A4Printer, print.LabelPrinter, print.DefaultPrinter, print.ThermalPaperMm));
+            var reopened = new PrintSettingsTabViewModel();
+            Assert.Equal(("Receipt-80", true), (reopened.ThermalPrinter, reopened.IsPaper58));
+        }
+        finally { DialogHelper.SelfTestSilence = false; }
+    });
+
+    // Backup tab, daily copy time: a chosen hour is saved at once and the tab opened again shows
+    // it; "automatic" saves -1.
+    [Fact]
+    public void Daily_backup_hour_is_saved_at_once_and_shown_again() => WithSettingsFile(() =>
+    {
+        var tab = new BackupSettingsTabViewModel();
+        tab.SelectedDailyHour = tab.DailyHourChoices.Single(c => c.Value == 20);
+        Assert.Equal(20, SettingsService.Reload().Backup.DailyHour);
+        var reopened = new BackupSettingsTabViewModel();
+        Assert.Equal(20, reopened.SelectedDailyHour.Value);
+        reopened.SelectedDailyHour = reopened.DailyHourChoices[0];
+        Assert.Equal(-1, SettingsService.Reload().Backup.DailyHour);
+    });
+
+    // Backup tab, restore and undo: a copy chosen for restore (the USB card hands its opened copy
+    // to the same staging) is put in place of the data at the next start, with a safety copy of
+    // what was there; "undo" stages that safety copy and the next start brings the old data back.
+    [Fact]
+    public void Restored_copy_replaces_the_data_at_the_next_start_and_undo_brings_it_back()
+    {
+        var live = CloudBackupService.DbPath;   // pos.db beside the program, as on a single PC
+        var copy = Path.Combine(Path.GetTempPath(), "pos-copy-" + Guid.NewGuid().ToString("N") + ".db");
+        long Sales(string file, string sql)
+        {
+            using var cn = new SqliteConnection("Data Source=" + file + ";Pooling=False");
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = sql;
+            return Convert.ToInt64(cmd.ExecuteScalar() ?? 0L);
+        }
+        CloudBackupService.ModeOverride = "SinglePc";
+        try
+        {
+            Sales(live, "CREATE TABLE Sales (Id INTEGER PRIMARY KEY, SaleDate TEXT); INSERT INTO Sales (SaleDate) VALUES ('2026-03-01');");
+            Sales(copy, "CREATE TABLE Sales (Id INTEGER PRIMARY KEY, SaleDate TEXT); INSERT INTO Sales (SaleDate) VALUES ('2026-02-01'), ('2026-02-02');");
+
+            Assert.True(FlashBackupService.StageForRestore(copy, new DateTime(2026, 2, 2)).Success);
+            Assert.Equal((true, (string?)null), CloudBackupService.ApplyPendingRestoreIfAny());
+            Assert.Equal(2, Sales(live, "SELECT COUNT(*) FROM Sales"));
+            Assert.Equal("flash/2026-02-02.bak", CloudBackupService.AppliedRestoreKey);
+            Assert.True(CloudBackupService.UndoAvailable);
+
+            Assert.True(CloudBackupService.StageUndoRestore().Ok);
+            Assert.Equal((true, (string?)null), CloudBackupService.ApplyPendingRestoreIfAny());
+            Assert.Equal(1, Sales(live, "SELECT COUNT(*) FROM Sales"));
+            Assert.Null(CloudBackupService.AppliedRestoreKey);
+        }
+        finally
+        {
+            CloudBackupService.ModeOverride = null;
+            SqliteConnection.ClearAllPools();
+            foreach (var f in new[] { live, live + "-wal", live + "-shm", copy }
+                         .Concat(Directory.GetFiles(Path.GetDirectoryName(live)!, "pos.db.pre-restore*")))
+                File.Delete(f);
+        }
+    }
+
 #if DIAGNOSTICS
     // Diagnostics tab, "collect": the bundle holds the program's logs and the WhatsApp log kept
     // beside it, and none of the other files there (settings, keys).
@@ -71,6 +204,43 @@ public class SettingsTests
         {
             foreach (var f in files) File.Delete(f);
             if (zip != null) File.Delete(zip);
+        }
+    }
+#endif
+
+#if REMOTE_SUPPORT
+    // Diagnostics tab, remote support (the 001 agent, a Windows service): "open" starts the stopped
+    // service with "open" and the base64 JSON {auth, meta} cut in pieces a service argument can
+    // carry (the agent joins them back); while it runs the card reads the state the agent writes,
+    // extend and close send its commands 129 and 128, and a second open is refused as busy.
+    [Fact]
+    public void Remote_support_starts_the_agent_with_the_shops_identity_then_extends_and_closes()
+    {
+        var host = new StubRemoteHost(RemoteServiceStatus.Stopped);
+        RemoteSupportClient.HostForTest = host;
+        CloudIdentity.Override = () => new CloudIdentity { LicensePayload = new string('p', 2500), LicenseSig = "sig" };
+        try
+        {
+            Assert.Equal("", RemoteSupportClient.Open());
+            var args = Assert.Single(host.Starts);
+            Assert.Equal("open", args[0]);
+            Assert.True(args.Length > 2 && args.Skip(1).All(a => a.Length <= RemoteSupportClient.ArgChunkChars));
+            var envelope = JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(string.Concat(args.Skip(1)))))!;
+            Assert.Equal(2500, envelope["auth"]!["license"]!["payload"]!.GetValue<string>().Length);
+            Assert.NotNull(envelope["meta"]!["shop_name"]);
+
+            host.Service = RemoteServiceStatus.Running;
+            host.State = "{\"status\":\"open\",\"internet\":\"online\"}";
+            Assert.True(RemoteSupportClient.Read().State.IsOpen);
+            Assert.Equal("", RemoteSupportClient.Extend());
+            Assert.Equal("", RemoteSupportClient.Close());
+            Assert.Equal(new[] { RemoteSupportClient.CmdExtend, RemoteSupportClient.CmdClose }, host.Commands);
+            Assert.Equal(RemoteSupportClient.BusyServiceText, RemoteSupportClient.Open());
+        }
+        finally
+        {
+            RemoteSupportClient.HostForTest = null;
+            CloudIdentity.Override = null;
         }
     }
 #endif
@@ -281,4 +451,177 @@ public sealed class SettingsDataTests : IDisposable
         Assert.False((await Scope().GetByIdAsync(wash.Id))!.IsActive);
         Assert.True((await Scope().AddServiceAsync(new Service { Name = "غسيل سيارة" })).Success);
     }
+
+    // Phone price report: lines a phone rep sold or took back at a price off the server's by more
+    // than the tolerance are listed, newest first, with the rep's phone name and the flag's note;
+    // a line within the tolerance and a sale outside the dates are left out.
+    [Fact]
+    public async Task Phone_price_report_lists_the_reps_lines_off_the_servers_price_in_the_dates()
+    {
+        var day = new DateTime(2026, 3, 10);
+        using var db = new AppDbContext(_options);
+        var oil = new Product { Barcode = "1", Name = "زيت", Quantity = 10, PurchasePrice = 5, SalePrice = 10, IsActive = true, CreatedAt = day, UpdatedAt = day };
+        db.Products.Add(oil);
+        await db.SaveChangesAsync();
+        SaleItem Sold(decimal price, string flag) => new()
+        {
+            ProductId = oil.Id, ProductBarcode = "1", ProductName = oil.Name, Quantity = 1, Price = price, PurchasePrice = 5,
+            PackagingUnits = 1, CreatedAt = day, ServerSalePriceAtSync = 10, HasPriceVariance = true, VarianceFlag = flag,
+        };
+        Sale Sale(string number, DateTime at, params SaleItem[] items) => new()
+        {
+            InvoiceNumber = number, SaleDate = at, CreatedAt = at, UpdatedAt = at, PaymentMethod = "نقدي",
+            MobileUserName = "علي", Items = items.ToList(),
+        };
+        db.Sales.AddRange(Sale("S1", day.AddHours(9), Sold(7, "LARGE"), Sold(10.0005m, "LARGE")),
+                          Sale("S0", day.AddDays(-3), Sold(0, "ZERO")));
+        db.Returns.Add(new Return
+        {
+            ReturnNumber = "R1", ReturnDate = day.AddHours(11), CreatedAt = day, UpdatedAt = day, MobileUserName = "سارة",
+            Items = { new ReturnItem { ProductId = oil.Id, ProductBarcode = "1", ProductName = oil.Name, Quantity = 1, Price = 4,
+                PurchasePrice = 5, PackagingUnits = 1, CreatedAt = day, ServerSalePriceAtSync = 10, HasPriceVariance = true,
+                VarianceFlag = "BELOW_COST" } },
+        });
+        await db.SaveChangesAsync();
+
+        var rows = (await new PhonePriceDifferenceService(db).GetAsync(day, day)).Rows;
+
+        Assert.Equal(new[] { ("R1", true, "سارة", "تحت التكلفة", 4m), ("S1", false, "علي", "فرقٌ كبير", 7m) },
+            rows.Select(r => (r.Number, r.IsReturn, r.Employee, r.Note, r.InvoicePrice)));
+    }
+
+    // Payments tab (hidden): the gateway settings go on the shop's settings row with the tokens
+    // encrypted, and come back whole; a token kept in the old single slot is read as production.
+    [Fact]
+    public void DPay_settings_are_kept_with_the_tokens_encrypted_and_read_back()
+    {
+        var before = App.ServiceProvider;
+        App.ServiceProvider = new ServiceCollection().AddScoped(_ => new AppDbContext(_options)).BuildServiceProvider();
+        try
+        {
+            DPaySettingsStore.Save(new DPaySettings
+            {
+                EdfaliEnabled = true, SandboxMode = true, ProductionToken = "live-token", SandboxToken = "test-token",
+            });
+            DPaySettingsStore.Invalidate();
+            var read = DPaySettingsStore.Get();
+            Assert.Equal((true, "live-token", "test-token"), (read.EdfaliEnabled, read.ProductionToken, read.ActiveToken));
+            using (var db = new AppDbContext(_options))
+            {
+                var row = db.CompanySettings.Single();
+                Assert.DoesNotContain("live-token", row.DPaySettingsJson);
+                row.DPaySettingsJson = "{\"ApiToken\":\"" + EncryptionService.Encrypt("old-token") + "\"}";
+                db.SaveChanges();
+            }
+            DPaySettingsStore.Invalidate();
+            Assert.Equal("old-token", DPaySettingsStore.Get().ProductionToken);
+        }
+        finally
+        {
+            App.ServiceProvider = before;
+            DPaySettingsStore.Invalidate();
+        }
+    }
+#if MOBILE_USERS
+    // Phone staff: a login is added with its rights and cannot be added twice; an edit saves the
+    // name, role and rights and keeps the login; a blocked account is listed blocked and can be let
+    // back; delete takes it off the list.
+    [Fact]
+    public async Task Phone_staff_are_added_edited_blocked_and_deleted()
+    {
+        // Each action opens its own scope, as the tab does.
+        MobileUserService Scope() => new(new AppDbContext(_options));
+        var (added, message, id) = await Scope().AddAsync("ali", "pass-1", "علي", false,
+            new MobileUserPermission { CanAccessInventory = true });
+        Assert.True(added, message);
+        Assert.False((await Scope().AddAsync("ali", "pass-2", "آخر", false, new MobileUserPermission())).Success);
+
+        Assert.True((await Scope().UpdateAsync(id, "علي أحمد", true, null,
+            new MobileUserPermission { CanAccessPurchases = true })).Success);
+        var row = Assert.Single(await Scope().GetAllAsync());
+        Assert.Equal(("ali", "علي أحمد", true), (row.User.Username, row.User.DisplayName, row.User.IsAdmin));
+        Assert.Equal((false, true), (row.Permissions.CanAccessInventory, row.Permissions.CanAccessPurchases));
+
+        Assert.True((await Scope().SetActiveAsync(id, false)).Success);
+        Assert.False((await Scope().GetAllAsync())[0].User.IsActive);
+        Assert.True((await Scope().SetActiveAsync(id, true)).Success);
+        Assert.True((await Scope().DeleteAsync(id)).Success);
+        Assert.Empty(await Scope().GetAllAsync());
+    }
+#endif
 }
+
+#if PHONE_PAIRING || REMOTE_SUPPORT
+/// <summary>Settings jobs against the online stand-in (stubs/online) that servers.json points at.</summary>
+[Collection("online stand-in")]
+public sealed class SettingsOnlineTests
+{
+    private readonly OnlineStandInFixture _f;
+    public SettingsOnlineTests(OnlineStandInFixture f) => _f = f;
+
+#if PHONE_PAIRING
+    // Phone tab, pairing: activating provisions the shop on the cloud and shows its pairing QR; a
+    // phone that pairs with the QR's code is listed; revoking it leaves it listed as inactive; a
+    // new QR makes the old code useless.
+    [Fact]
+    public async Task Phone_pairs_with_the_shops_qr_and_is_listed_then_revoked()
+    {
+        CloudIdentity.Override = () => new CloudIdentity { Token = OnlineStandInFixture.ShopToken };
+        using var http = new HttpClient();
+        Task<HttpResponseMessage> PhonePairs(Uri qr, string label)
+        {
+            var q = System.Web.HttpUtility.ParseQueryString(qr.Query);
+            return http.PostAsJsonAsync(_f.BaseUrl + "/api/mobile/pair", new { slug = q["slug"], code = q["code"], label });
+        }
+        try
+        {
+            var pair = MobilePairService.Instance;
+            var provisioned = await pair.ProvisionAsync(CancellationToken.None);
+            Assert.True(provisioned.Success, provisioned.Error);
+            Assert.Equal(provisioned.PairQr, pair.GetLocalState()!.PairQr);
+            var qr = new Uri(provisioned.PairQr!);
+
+            Assert.True((await PhonePairs(qr, "هاتف علي")).IsSuccessStatusCode);
+            var phone = Assert.Single((await pair.ListDevicesAsync(CancellationToken.None)).Devices, d => d.Label == "هاتف علي");
+            Assert.True(phone.IsActive);
+            Assert.Equal((true, (string?)null), await pair.RevokeDeviceAsync(phone.Id));
+            Assert.False((await pair.ListDevicesAsync(CancellationToken.None)).Devices.Single(d => d.Id == phone.Id).IsActive);
+
+            var (rotated, error, _) = await pair.RotateQrAsync(CancellationToken.None);
+            Assert.True(rotated, error);
+            Assert.Equal(System.Net.HttpStatusCode.Forbidden, (await PhonePairs(qr, "هاتف قديم")).StatusCode);
+        }
+        finally
+        {
+            CloudIdentity.Override = null;
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mobile-pair.json"));
+        }
+    }
+#endif
+
+#if REMOTE_SUPPORT && DIAGNOSTICS
+    // Diagnostics tab, "send by email": the collected bundle reaches the support server with the
+    // shop's identity; the stand-in keeps it (it has no mail relay) and the tab says it arrived.
+    [Fact]
+    public async Task Diagnostics_bundle_sent_by_email_reaches_the_support_server()
+    {
+        CloudIdentity.Override = () => new CloudIdentity { Token = OnlineStandInFixture.ShopToken };
+        string? zip = null;
+        try
+        {
+            zip = await pos_app.Shared.Services.Diagnostics.DiagnosticsCollector.CollectAsync();
+            var (ok, route) = await pos_app.Shared.Services.Diagnostics.DiagnosticsSender.SendEmailAsync(zip);
+            Assert.True(ok, route);
+            Assert.Equal(pos_app.Shared.Services.Diagnostics.DiagnosticsSender.EmailStoredText, route);
+            var kept = Directory.GetFiles(Path.Combine(_f.State.DataDir, "support"), "diagnostics.zip", SearchOption.AllDirectories);
+            Assert.Contains(kept, f => File.ReadAllBytes(f).SequenceEqual(File.ReadAllBytes(zip)));
+        }
+        finally
+        {
+            CloudIdentity.Override = null;
+            if (zip != null) File.Delete(zip);
+        }
+    }
+#endif
+}
+#endif
