@@ -216,3 +216,128 @@ public sealed class InternetMonitorTests
         finally { _f.WriteServers(_f.BaseUrl); }
     }
 }
+
+#if SUPPORT_SENDER
+[Collection("online stand-in")]
+public sealed class SupportServerTests
+{
+    private readonly OnlineStandInFixture _f;
+    public SupportServerTests(OnlineStandInFixture f) => _f = f;
+
+    [Fact]
+    public async Task Diagnostics_bundle_reaches_the_support_server_which_keeps_it_but_an_unknown_shop_is_refused()
+    {
+        var zip = Path.Combine(Path.GetTempPath(), $"diag-{Guid.NewGuid():N}.zip");
+        using (var z = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
+        using (var w = new StreamWriter(z.CreateEntry("diagnostics.log").Open())) w.Write("سطر التشخيص");
+        var support = Path.Combine(_f.State.DataDir, "support");
+        string[] Kept() => Directory.Exists(support)
+            ? Directory.GetFiles(support, "diagnostics.zip", SearchOption.AllDirectories) : Array.Empty<string>();
+        var before = Kept();
+        pos_app.Shared.Services.PhoneStocktake.PublicName.CloudIdentity.Override =
+            () => new pos_app.Shared.Services.PhoneStocktake.PublicName.CloudIdentity { Token = OnlineStandInFixture.ShopToken };
+        try
+        {
+            Assert.True(await pos_app.Shared.Services.Diagnostics.DiagnosticsSender.CanReachSupportServerAsync());
+            var (ok, route) = await pos_app.Shared.Services.Diagnostics.DiagnosticsSender.SendEmailAsync(zip);
+            Assert.True(ok, route);
+            var kept = Assert.Single(Kept().Except(before));
+            Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(kept));
+
+            pos_app.Shared.Services.PhoneStocktake.PublicName.CloudIdentity.Override =
+                () => new pos_app.Shared.Services.PhoneStocktake.PublicName.CloudIdentity { Token = "not-a-shop" };
+            var (refused, _) = await pos_app.Shared.Services.Diagnostics.DiagnosticsSender.SendEmailAsync(zip);
+            Assert.False(refused);
+            Assert.Single(Kept().Except(before));
+        }
+        finally
+        {
+            pos_app.Shared.Services.PhoneStocktake.PublicName.CloudIdentity.Override = null;
+            File.Delete(zip);
+        }
+    }
+}
+#endif
+
+#if UPDATE_FEED
+[Collection("online stand-in")]
+public sealed class UpdateFeedTests
+{
+    private readonly OnlineStandInFixture _f;
+    public UpdateFeedTests(OnlineStandInFixture f) => _f = f;
+
+    // The stand-in publishes a release with a manifest signed by its own key: the check fetches it
+    // from the cloud address (so it is an error, not "offline") and takes nothing from it.
+    [Fact]
+    public async Task Update_check_reaches_the_feed_and_refuses_a_manifest_not_signed_by_the_maker()
+    {
+        var folder = Path.Combine(_f.State.DataDir, "updates", "singlepc");
+        Directory.CreateDirectory(folder);
+        var setup = Path.Combine(folder, "Setup-99.0.0.exe");
+        File.WriteAllBytes(setup, new byte[] { 0x4D, 0x5A, 1, 2, 3 });
+        try
+        {
+            var service = pos_app.Shared.Services.UpdateService.Instance;
+            Assert.Equal(pos_app.Shared.Services.UpdateCheckResult.Error, await service.CheckAsync());
+            Assert.Null(service.Latest);
+        }
+        finally { File.Delete(setup); }
+    }
+}
+#endif
+
+#if STOCKTAKE_CLOUD
+[Collection("online stand-in")]
+public sealed class StocktakeCloudTests
+{
+    private readonly OnlineStandInFixture _f;
+    public StocktakeCloudTests(OnlineStandInFixture f) => _f = f;
+
+    private static string FindUp(string relative)
+    {
+        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+            if (File.Exists(Path.Combine(d.FullName, relative))) return Path.Combine(d.FullName, relative);
+        throw new FileNotFoundException(relative);
+    }
+
+    // The public name's address goes to the stocktake cloud stand-in (stubs/stocktake-cloud) that the
+    // cloud address names; an address outside the shop's network is refused before any call.
+    [Fact]
+    public async Task Shop_address_is_published_to_the_stocktake_cloud_the_settings_name()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        var psi = new System.Diagnostics.ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
+        foreach (var a in new[] { FindUp("stubs/stocktake-cloud/stocktake_cloud.py"), "--port", port.ToString(),
+                     "--state", Path.Combine(_f.State.DataDir, "stocktake-cloud.json") })
+            psi.ArgumentList.Add(a);
+        using var cloud = System.Diagnostics.Process.Start(psi)!;
+        await cloud.StandardOutput.ReadLineAsync();   // printed once it listens
+        var svc = pos_app.Shared.Services.PhoneStocktake.PublicName.PublicCertificateService.Instance;
+        svc.Configure(dataDir: Path.Combine(_f.State.DataDir, "stocktake"));
+        pos_app.Shared.Services.PhoneStocktake.PublicName.CloudIdentity.Override =
+            () => new pos_app.Shared.Services.PhoneStocktake.PublicName.CloudIdentity { Token = OnlineStandInFixture.ShopToken };
+        _f.WriteServers($"http://127.0.0.1:{port}");
+        try
+        {
+            var published = await svc.PublishAddressAsync(System.Net.IPAddress.Parse("192.168.1.20"));
+            var refused = await svc.PublishAddressAsync(System.Net.IPAddress.Parse("8.8.8.8"));
+
+            Assert.True(published.Ok, published.Error);
+            Assert.False(refused.Ok);
+            using var http = new HttpClient();
+            var records = JsonNode.Parse(await http.GetStringAsync($"http://127.0.0.1:{port}/records"))!.AsObject();
+            Assert.Equal("192.168.1.20", (string?)Assert.Single(records).Value!["A"]);
+        }
+        finally
+        {
+            pos_app.Shared.Services.PhoneStocktake.PublicName.CloudIdentity.Override = null;
+            _f.WriteServers(_f.BaseUrl);
+            svc.ResetToDefaults();
+            cloud.Kill();
+        }
+    }
+}
+#endif
