@@ -4,7 +4,6 @@
 // program's hardware fingerprint for this session (HardwareFingerprint), set here to stand for one
 // PC or another; no license.lic sits beside the tests. Compiled once DatabaseBindingService is in the
 // program's build (DB_BINDING, set in the project file).
-#if DB_BINDING
 using System.Reflection;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -124,4 +123,3 @@ public sealed class DatabaseBindingTests : IDisposable
         Assert.Null(DatabaseBindingService.CheckRestoreBinding(backup));
     }
 }
-#endif

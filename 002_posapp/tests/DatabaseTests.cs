@@ -11,6 +11,8 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using pos_app.Configuration;
 using pos_app.Data;
+using pos_app.Data.Upgrade;
+using pos_app.Shared.Services;
 using pos_app.Models;
 using Xunit;
 
@@ -32,29 +34,20 @@ public sealed class DatabaseTests : IDisposable
     private AppDbContext Context() =>
         new(new DbContextOptionsBuilder<AppDbContext>().UseSqlite(Cs).Options);
 
-    private static Type ProgramType(string name) =>
-        typeof(AppDbContext).Assembly.GetType(name)
-        ?? throw new Xunit.Sdk.XunitException(name + " is not in the build yet");
-
     /// <summary>Builds the schema as start-up does: the upgrade, then the migration safety net.</summary>
     private void BuildSchema()
     {
-        var upType = ProgramType("pos_app.Data.Upgrade.DatabaseUpgradeService");
-        var up = Activator.CreateInstance(upType, Cs, false)!;
-        var result = upType.GetMethod("UpgradeDatabase")!.Invoke(up, null)!;
-        var ok = (bool)result.GetType().GetProperty("IsSuccess")!.GetValue(result)!;
-        var failures = (IEnumerable)upType.GetProperty("Failures")!.GetValue(up)!;
-        Assert.True(ok, (string)result.GetType().GetProperty("Message")!.GetValue(result)!);
-        Assert.Empty(failures.Cast<object>());
+        var up = new DatabaseUpgradeService(Cs, false);
+        var result = up.UpgradeDatabase();
+        Assert.True(result.IsSuccess, result.Message);
+        Assert.Empty(up.Failures);
 
         using var db = Context();
-        var msType = ProgramType("pos_app.Shared.Services.DatabaseMigrationService");
-        var ms = Activator.CreateInstance(msType, db)!;
-        ((Task)msType.GetMethod("MigrateAsync")!.Invoke(ms, null)!).GetAwaiter().GetResult();
-        Assert.Empty(((IEnumerable)msType.GetProperty("Errors")!.GetValue(ms)!).Cast<object>());
+        var ms = new DatabaseMigrationService(db);
+        ms.MigrateAsync().GetAwaiter().GetResult();
+        Assert.Empty(ms.Errors);
     }
 
-#if SCHEMA_UPGRADE
     [Fact]
     public async Task EveryDbSetQueriesOnANewDatabase()
     {
@@ -73,9 +66,7 @@ public sealed class DatabaseTests : IDisposable
         }
         Assert.True(failed.Count == 0, string.Join("\n", failed));
     }
-#endif
 
-#if SCHEMA_UPGRADE
     [Fact]
     public async Task SaveChangesStampsUpdatedAtAndCleansVariantNames()
     {
@@ -104,7 +95,6 @@ public sealed class DatabaseTests : IDisposable
             Assert.Equal("نعناع", (await db.ProductVariants.SingleAsync()).VariantName.Trim());
         }
     }
-#endif
 
     [Fact]
     public void DatabaseConfigRoundTripsAndRefusesAnEditedFile()

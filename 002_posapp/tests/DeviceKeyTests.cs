@@ -3,7 +3,6 @@
 // file with the key applied only where the file needs it; a key file left in the older plain form
 // still keys the shop file. Compiled once PosDeviceKey and the move
 // service are in the program's build (DEVICE_KEY, set in the project file).
-#if DEVICE_KEY
 using Microsoft.Data.Sqlite;
 using pos_app.Data.Upgrade;
 using pos_app.Shared.Services;
@@ -101,4 +100,3 @@ public sealed class DeviceKeyTests : IDisposable
         }
     }
 }
-#endif

@@ -430,7 +430,6 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(new[] { "مشروبات" }, read.Categories.Select(c => c.Name));
     }
 
-#if PURCHASE_SERVICE
     // J8: the "last purchase" chip lists the purchase invoices newest first and shows the active
     // products of the ticked ones, in the order they were bought.
     [Fact]
@@ -471,7 +470,6 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(new[] { tea, sugar }, (await products.GetActiveProductsByIdsAsync(ids)).Select(p => p.Id).OrderBy(i => i));
     }
 
-#endif
 
     // J6: rows read from the filled template go into the stock with their category and carton;
     // a row whose barcode is already in stock is left out, and an add confirmed on an outdated
@@ -569,7 +567,6 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Empty(await audits.GetRemainingProductsAsync(auditId));
     }
 
-#if SALES_SERVICE
     // J16: the product table of the accountant's screen counts packs in pieces, prices sales at
     // the pack price and cost at the piece cost, and takes each line's discount share once.
     [Fact]
@@ -613,9 +610,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(4.5m, row.TotalProfit);
         Assert.Equal((20.5m / 15, 1m), (row.SalePrice, row.PurchasePrice));
     }
-#endif
 
-#if PERIOD_CHART
     // J16: the period chart averages complete days only and marks its best and worst bars.
     [Fact]
     public void Period_chart_averages_complete_days_and_marks_the_highest_and_lowest_bars()
@@ -639,5 +634,4 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(300m, byTone.Single(b => b.Tone == PeriodBarTone.Highest).Value);
         Assert.Equal(100m, byTone.Single(b => b.Tone == PeriodBarTone.Lowest).Value);
     }
-#endif
 }

@@ -103,7 +103,6 @@ public class LicensingTests
         finally { LicenseManager.CleanState(); }
     }
 
-#if TRIAL_SESSION
     /// <summary>
     /// The start-up gate on a new install (App.PassLicense below the UI): no licence, the trial
     /// session asks the stand-in for a trial and is refused, so the state is locked and the
@@ -134,7 +133,6 @@ public class LicensingTests
             LicenseManager.CleanState();
         }
     }
-#endif
 
     /// <summary>
     /// Activation by card code is refused by the stand-in, and a bundle without the vendor's

@@ -217,7 +217,6 @@ public sealed class InternetMonitorTests
     }
 }
 
-#if SUPPORT_SENDER
 [Collection("online stand-in")]
 public sealed class SupportServerTests
 {
@@ -257,9 +256,7 @@ public sealed class SupportServerTests
         }
     }
 }
-#endif
 
-#if UPDATE_FEED
 [Collection("online stand-in")]
 public sealed class UpdateFeedTests
 {
@@ -284,9 +281,7 @@ public sealed class UpdateFeedTests
         finally { File.Delete(setup); }
     }
 }
-#endif
 
-#if STOCKTAKE_CLOUD
 [Collection("online stand-in")]
 public sealed class StocktakeCloudTests
 {
@@ -340,4 +335,3 @@ public sealed class StocktakeCloudTests
         }
     }
 }
-#endif

@@ -8,12 +8,8 @@ using pos_app.Screens.Treasury;
 using pos_app.Shared.Drafts;
 using pos_app.Shared.Services;
 using Xunit;
-#if PURCHASE_SERVICE
 using pos_app.Screens.Purchases.ViewModels;
-#endif
-#if PURCHASE_RETURN_SERVICE
 using pos_app.Screens.PurchaseReturns.ViewModels;
-#endif
 
 namespace pos_app.Tests;
 
@@ -65,7 +61,6 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         return (user, supplier, product);
     }
 
-#if PURCHASE_SERVICE
     private static PurchaseInvoiceItemViewModel BoxLine(Product p, decimal boxes, decimal boxPrice, decimal boxSalePrice = 0m) => new()
     {
         ProductId = p.Id, Barcode = p.Barcode, ProductName = p.Name,
@@ -136,9 +131,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.Equal(24m, (await read.Suppliers.AsNoTracking().SingleAsync(s => s.Id == supplier.Id)).Balance);
         Assert.Equal(24m, (await read.Purchases.AsNoTracking().SingleAsync(p => p.Id == id)).TotalAmount);
     }
-#endif
 
-#if PURCHASE_RETURN_SERVICE
     // R2: a purchase return takes its pieces out of stock and its credit part off what the shop owes.
     [Fact]
     public async Task Purchase_return_takes_its_pieces_out_of_stock_and_lowers_the_supplier_balance()
@@ -174,9 +167,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.Equal(("مرتجع آجل", 20m), (row.TransactionType, row.Amount));
         Assert.Equal(24d, (await read.PurchaseReturnItems.AsNoTracking().SingleAsync()).ReturnedUnits);
     }
-#endif
 
-#if SUPPLIER_SERVICE
     // S1-S4: a supplier is added and found, a second one of the same name is refused, an edit is
     // kept, and a bulk delete removes only the supplier with no movement.
     [Fact]
@@ -235,9 +226,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.Equal(280m, balance);
         Assert.Equal(4, moves.Count);
     }
-#endif
 
-#if PURCHASE_SERVICE && SUPPLIER_SERVICE
     // T8: the banking tab lists what went out through a service account: the service part of a
     // split purchase and of a split supplier payment, under the service's name; cash parts stay out.
     [Fact]
@@ -269,9 +258,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
             moves.OrderBy(m => m.Out).Select(m => (m.Kind == "مشتريات" ? m.DocNumber : m.Kind, m.Out)));
         Assert.All(moves, m => Assert.Equal(("محفظة", 0m), (m.ServiceName, m.In)));
     }
-#endif
 
-#if PURCHASE_SERVICE && SUPPLIER_SERVICE
     // S5: the supplier's ledger tab, read the way the screen reads it: each movement shows the balance
     // right after it, counted back from the current balance, and the opening balance comes out zero.
     [Fact]
@@ -299,9 +286,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
             new List<Purchase>(), new List<PurchaseReturn>(), new List<Purchase>(), new List<PurchaseReturn>());
         Assert.Equal(new[] { 416m, 536m, 500m }, timeline.Select(m => m.RunningBalance));
     }
-#endif
 
-#if EXPENSE_SERVICE
     // E1-E2: an expense is added for the logged-in cashier and listed; a future date is refused; a
     // deleted expense leaves the list.
     [Fact]
@@ -380,9 +365,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.True((await service.DeleteAsync(id)).Success);
         Assert.Empty(await service.GetAllAsync());
     }
-#endif
 
-#if TREASURY_SERVICE
     // T2-T3: the shift summary counts the cashier's cash sale and cash expense since the last close;
     // closing stores the expected and counted cash and starts a new, empty shift.
     [Fact]
@@ -461,7 +444,6 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.Equal(125m, closed.Summary.TotalCashSales);
         Assert.Equal(25m, closed.LateChange);
     }
-#endif
 
     // P2: the purchase screen's draft for a supplier comes back whole after a save; a delayed save
     // that is cleared (the invoice was saved) before it fires does not bring the draft back.

@@ -12,12 +12,8 @@ using pos_app.Models;
 using pos_app.Screens.Sales;
 using pos_app.Shared.Services;
 using Xunit;
-#if SALES_SERVICES
 using pos_app.Shared.Services.DocumentDelete;
-#endif
-#if CUSTOMERS_SCREEN
 using pos_app.Screens.Customers;
-#endif
 
 namespace pos_app.Tests;
 
@@ -131,7 +127,6 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Equal("", form.NextChangeOdometerDisplay);
     }
 
-#if SALES_SERVICES
     private static SaleItem Line(Product p, double quantity, decimal price, int units = 1) => new()
     {
         ProductId = p.Id, ProductBarcode = p.Barcode, ProductName = p.Name, Quantity = quantity, Price = price,
@@ -472,7 +467,6 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Equal(new[] { -30m, 40m, 50m }, moves.Select(m => m.Effect).OrderBy(e => e));
     }
 
-#if CUSTOMERS_SCREEN
     // Job 14: the reminder goes to the customer as stored now (name, phone, current balance); a
     // customer deleted meanwhile gives no target.
     [Fact]
@@ -491,6 +485,4 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Equal((owing, "مدين", "0911234567", 20m), target);
         Assert.Null(await CustomersScreenViewModel.ResolveReminderTargetAsync(customers, gone));
     }
-#endif
-#endif
 }

@@ -3,7 +3,6 @@
  * and the migration service alone brings an older database (a later table and column missing) back
  * to the shape the model queries.
  */
-#if SCHEMA_UPGRADE
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
@@ -74,4 +73,3 @@ public sealed class SchemaUpgradeTests : IDisposable
         }
     }
 }
-#endif

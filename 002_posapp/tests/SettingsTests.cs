@@ -16,12 +16,8 @@ using pos_app.Screens.Settings.WhatsApp;
 using pos_app.Shared.Helpers;
 using pos_app.Shared.Services;
 using pos_app.Shared.Services.DPay;
-#if REMOTE_SUPPORT || PHONE_PAIRING
 using pos_app.Shared.Services.PhoneStocktake.PublicName;
-#endif
-#if REMOTE_SUPPORT
 using pos_app.Shared.Services.RemoteSupport;
-#endif
 using Xunit;
 
 namespace pos_app.Tests;
@@ -180,7 +176,6 @@ public class SettingsTests
         }
     }
 
-#if DIAGNOSTICS
     // Diagnostics tab, "collect": the bundle holds the program's logs and the WhatsApp log kept
     // beside it, and none of the other files there (settings, keys).
     [Fact]
@@ -206,9 +201,7 @@ public class SettingsTests
             if (zip != null) File.Delete(zip);
         }
     }
-#endif
 
-#if REMOTE_SUPPORT
     // Diagnostics tab, remote support (the 001 agent, a Windows service): "open" starts the stopped
     // service with "open" and the base64 JSON {auth, meta} cut in pieces a service argument can
     // carry (the agent joins them back); while it runs the card reads the state the agent writes,
@@ -243,7 +236,6 @@ public class SettingsTests
             CloudIdentity.Override = null;
         }
     }
-#endif
 }
 
 /// <summary>
@@ -522,7 +514,6 @@ public sealed class SettingsDataTests : IDisposable
             DPaySettingsStore.Invalidate();
         }
     }
-#if MOBILE_USERS
     // Phone staff: a login is added with its rights and cannot be added twice; an edit saves the
     // name, role and rights and keeps the login; a blocked account is listed blocked and can be let
     // back; delete takes it off the list.
@@ -548,10 +539,8 @@ public sealed class SettingsDataTests : IDisposable
         Assert.True((await Scope().DeleteAsync(id)).Success);
         Assert.Empty(await Scope().GetAllAsync());
     }
-#endif
 }
 
-#if PHONE_PAIRING || REMOTE_SUPPORT
 /// <summary>Settings jobs against the online stand-in (stubs/online) that servers.json points at.</summary>
 [Collection("online stand-in")]
 public sealed class SettingsOnlineTests
@@ -559,7 +548,6 @@ public sealed class SettingsOnlineTests
     private readonly OnlineStandInFixture _f;
     public SettingsOnlineTests(OnlineStandInFixture f) => _f = f;
 
-#if PHONE_PAIRING
     // Phone tab, pairing: activating provisions the shop on the cloud and shows its pairing QR; a
     // phone that pairs with the QR's code is listed; revoking it leaves it listed as inactive; a
     // new QR makes the old code useless.
@@ -597,9 +585,7 @@ public sealed class SettingsOnlineTests
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mobile-pair.json"));
         }
     }
-#endif
 
-#if REMOTE_SUPPORT && DIAGNOSTICS
     // Diagnostics tab, "send by email": the collected bundle reaches the support server with the
     // shop's identity; the stand-in keeps it (it has no mail relay) and the tab says it arrived.
     [Fact]
@@ -622,6 +608,4 @@ public sealed class SettingsOnlineTests
             if (zip != null) File.Delete(zip);
         }
     }
-#endif
 }
-#endif

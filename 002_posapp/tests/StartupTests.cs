@@ -5,10 +5,10 @@
  * reached by name because they join the build only once the services they name compile; until
  * then the container test fails saying so.
  */
-using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using pos_app.Data;
+using pos_app.Data.Upgrade;
 using pos_app.Shared.Services;
 using Xunit;
 
@@ -25,10 +25,6 @@ public sealed class StartupTests : IDisposable
     {
         try { Directory.Delete(_dir, true); } catch { }
     }
-
-    private static Type ProgramType(string name) =>
-        typeof(AppDbContext).Assembly.GetType(name)
-        ?? throw new Xunit.Sdk.XunitException(name + " is not in the build yet");
 
     [Fact]
     public void LoginGateAsksForTheFirstPasswordAndOtherwiseForLogin()
@@ -54,16 +50,12 @@ public sealed class StartupTests : IDisposable
         Assert.Equal(LoginStartup.Unreadable, LoginRequirementGate.Decide(failing));
     }
 
-#if APP_SERVICES
     [Fact]
     public void ContainerResolvesEveryDataServiceOnANewDatabase()
     {
-        var upType = ProgramType("pos_app.Data.Upgrade.DatabaseUpgradeService");
-        var up = Activator.CreateInstance(upType, Cs, false)!;
-        upType.GetMethod("UpgradeDatabase")!.Invoke(up, null);
+        new DatabaseUpgradeService(Cs, false).UpgradeDatabase();
 
-        var register = ProgramType("pos_app.AppServices").GetMethod("Register", BindingFlags.Public | BindingFlags.Static)!;
-        var services = (IServiceCollection)register.Invoke(null, new object[] { new ServiceCollection(), Cs, false })!;
+        var services = AppServices.Register(new ServiceCollection(), Cs, false);
         using var root = services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = false });
 
         // Every registration is resolved; one whose type needs WPF (the screens' view models, which
@@ -106,5 +98,4 @@ public sealed class StartupTests : IDisposable
         new[] { "PresentationFramework", "PresentationCore", "WindowsBase", "System.Xaml" }
             .Any(a => ex.ToString().Contains("assembly '" + a + ","))
         || ex.ToString().Contains("Method not found: '") && ex.ToString().Contains("System.Windows.");
-#endif
 }
