@@ -1,7 +1,5 @@
-// Data services over EF Core on a temporary SQLite file. The schema is made the way the program
-// makes it (DatabaseUpgradeService) once that is in the build; until then it comes from the
-// program's own AppDbContext model (EnsureCreated, SQL Server's "(MAX)" column types left to
-// SQLite). The services are the program's, constructed as DI would construct them.
+// Data services over EF Core on a temporary SQLite file, its schema made the way the program makes it
+// (DatabaseUpgradeService). The services are the program's, constructed as DI would construct them.
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
 using pos_app.Models;
@@ -17,33 +15,7 @@ public sealed class DataServicesTests : IDisposable
 
     public DataServicesTests()
     {
-        SQLitePCL.Batteries_V2.Init();
-        Directory.CreateDirectory(_dir);
-        _options = new DbContextOptionsBuilder<AppDbContext>()
-            .UseSqlite("Data Source=" + Path.Combine(_dir, "pos.db") + ";Pooling=False")
-            .Options;
-        var cs = "Data Source=" + Path.Combine(_dir, "pos.db") + ";Pooling=False";
-        var upgrade = typeof(AppDbContext).Assembly.GetType("pos_app.Data.Upgrade.DatabaseUpgradeService");
-        if (upgrade != null)
-        {
-            var up = Activator.CreateInstance(upgrade, cs, false)!;
-            upgrade.GetMethod("UpgradeDatabase")!.Invoke(up, null);
-            return;
-        }
-        using var db = new SchemaContext(_options);
-        db.Database.EnsureCreated();
-    }
-
-    /// <summary>The program's model, with SQL Server-only column types dropped so SQLite can create it.</summary>
-    internal sealed class SchemaContext(DbContextOptions<AppDbContext> options) : AppDbContext(options)
-    {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            base.OnModelCreating(modelBuilder);
-            foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(e => e.GetProperties()))
-                if (property.GetColumnType()?.Contains("MAX", StringComparison.OrdinalIgnoreCase) == true)
-                    property.SetColumnType(null);
-        }
+        _options = TestDatabase.In(_dir);
     }
 
     public void Dispose()

@@ -23,25 +23,7 @@ public sealed class InventoryStatsTests : IDisposable
 
     public InventoryStatsTests()
     {
-        SQLitePCL.Batteries_V2.Init();
-        Directory.CreateDirectory(_dir);
-        _options = new DbContextOptionsBuilder<AppDbContext>()
-            .UseSqlite("Data Source=" + Path.Combine(_dir, "pos.db") + ";Pooling=False")
-            .Options;
-        using var db = new SchemaContext(_options);
-        db.Database.EnsureCreated();
-    }
-
-    /// <summary>The program's model, with SQL Server-only column types dropped so SQLite can create it.</summary>
-    private sealed class SchemaContext(DbContextOptions<AppDbContext> options) : AppDbContext(options)
-    {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            base.OnModelCreating(modelBuilder);
-            foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(e => e.GetProperties()))
-                if (property.GetColumnType()?.Contains("MAX", StringComparison.OrdinalIgnoreCase) == true)
-                    property.SetColumnType(null);
-        }
+        _options = TestDatabase.In(_dir);
     }
 
     public void Dispose()

@@ -21,19 +21,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
 
     public PurchasesTreasuryServiceTests()
     {
-        SQLitePCL.Batteries_V2.Init();
-        Directory.CreateDirectory(_dir);
-        var cs = "Data Source=" + Path.Combine(_dir, "pos.db") + ";Pooling=False";
-        _options = new DbContextOptionsBuilder<AppDbContext>().UseSqlite(cs).Options;
-        var upgrade = typeof(AppDbContext).Assembly.GetType("pos_app.Data.Upgrade.DatabaseUpgradeService");
-        if (upgrade != null)
-        {
-            var up = Activator.CreateInstance(upgrade, cs, false)!;
-            upgrade.GetMethod("UpgradeDatabase")!.Invoke(up, null);
-            return;
-        }
-        using var db = new DataServicesTests.SchemaContext(_options);
-        db.Database.EnsureCreated();
+        _options = TestDatabase.In(_dir);
     }
 
     public void Dispose()

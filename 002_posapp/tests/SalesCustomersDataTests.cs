@@ -24,31 +24,7 @@ public sealed class SalesCustomersDataTests : IDisposable
 
     public SalesCustomersDataTests()
     {
-        SQLitePCL.Batteries_V2.Init();
-        Directory.CreateDirectory(_dir);
-        var cs = "Data Source=" + Path.Combine(_dir, "pos.db") + ";Pooling=False";
-        _options = new DbContextOptionsBuilder<AppDbContext>().UseSqlite(cs).Options;
-        var upgrade = typeof(AppDbContext).Assembly.GetType("pos_app.Data.Upgrade.DatabaseUpgradeService");
-        if (upgrade != null)
-        {
-            var up = Activator.CreateInstance(upgrade, cs, false)!;
-            upgrade.GetMethod("UpgradeDatabase")!.Invoke(up, null);
-            return;
-        }
-        using var db = new SchemaContext(_options);
-        db.Database.EnsureCreated();
-    }
-
-    /// <summary>The program's model, with SQL Server-only column types dropped so SQLite can create it.</summary>
-    private sealed class SchemaContext(DbContextOptions<AppDbContext> options) : AppDbContext(options)
-    {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            base.OnModelCreating(modelBuilder);
-            foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(e => e.GetProperties()))
-                if (property.GetColumnType()?.Contains("MAX", StringComparison.OrdinalIgnoreCase) == true)
-                    property.SetColumnType(null);
-        }
+        _options = TestDatabase.In(_dir);
     }
 
     public void Dispose()
@@ -344,7 +320,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         using (var db = NewContext())
             await new ReturnService(db, new ProductService(db)).CreateReturnAsync(
                 new[] { new ReturnItem { ProductBarcode = "600", ProductName = "شاي", Quantity = 2, PackagingUnits = 1 } }, "نقدي", cashAmount: 4m);
-        var totals = new InvoiceTotalsService(new Factory(_options));
+        var totals = new InvoiceTotalsService(new DataServicesTests.Factory(_options));
         var today = DateTime.Today;
         Assert.Equal(26m, await totals.GetSalesNetTotalAsync(today, today, null));
 
@@ -364,11 +340,6 @@ public sealed class SalesCustomersDataTests : IDisposable
         var gone = Assert.Single(await new DocumentDeleteService(check).GetDeletedInRangeAsync(today, today));
         Assert.Equal(second.Sale.InvoiceNumber, gone.Number);
         Assert.NotEqual(first.Sale!.InvoiceNumber, gone.Number);
-    }
-
-    private sealed class Factory(DbContextOptions<AppDbContext> options) : IDbContextFactory<AppDbContext>
-    {
-        public AppDbContext CreateDbContext() => new(options);
     }
 
     // Job 10: a new customer starts at a zero balance and its name must be free; a bulk delete

@@ -250,12 +250,7 @@ public sealed class SettingsDataTests : IDisposable
 
     public SettingsDataTests()
     {
-        SQLitePCL.Batteries_V2.Init();
-        Directory.CreateDirectory(_dir);
-        _options = new DbContextOptionsBuilder<AppDbContext>()
-            .UseSqlite("Data Source=" + Path.Combine(_dir, "pos.db") + ";Pooling=False").Options;
-        using var db = new DataServicesTests.SchemaContext(_options);
-        db.Database.EnsureCreated();
+        _options = TestDatabase.In(_dir);
     }
 
     public void Dispose()

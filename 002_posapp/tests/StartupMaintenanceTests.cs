@@ -19,34 +19,7 @@ public sealed class StartupMaintenanceTests : IDisposable
 
     public StartupMaintenanceTests()
     {
-        SQLitePCL.Batteries_V2.Init();
-        Directory.CreateDirectory(_dir);
-        var cs = "Data Source=" + Path.Combine(_dir, "pos.db") + ";Pooling=False";
-        _options = new DbContextOptionsBuilder<AppDbContext>().UseSqlite(cs).Options;
-        var upgrade = typeof(AppDbContext).Assembly.GetType("pos_app.Data.Upgrade.DatabaseUpgradeService");
-        if (upgrade != null)
-        {
-            upgrade.GetMethod("UpgradeDatabase")!.Invoke(Activator.CreateInstance(upgrade, cs, false), null);
-            return;
-        }
-        using var db = new SchemaContext(_options);
-        db.Database.EnsureCreated();
-        // The audit table is made by the upgrade, outside the EF model.
-        db.Database.ExecuteSqlRaw(@"CREATE TABLE IF NOT EXISTS AuditLog (Id INTEGER PRIMARY KEY AUTOINCREMENT,
-            Action TEXT NOT NULL, EntityType TEXT NOT NULL, EntityId INTEGER NULL, EntityName TEXT NULL, Details TEXT NULL,
-            UserId INTEGER NULL, UserName TEXT NULL, Source TEXT NOT NULL DEFAULT 'Desktop', DeviceInfo TEXT NULL,
-            CreatedAt TEXT NOT NULL DEFAULT (datetime('now', 'localtime')))");
-    }
-
-    private sealed class SchemaContext(DbContextOptions<AppDbContext> options) : AppDbContext(options)
-    {
-        protected override void OnModelCreating(ModelBuilder modelBuilder)
-        {
-            base.OnModelCreating(modelBuilder);
-            foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(e => e.GetProperties()))
-                if (property.GetColumnType()?.Contains("MAX", StringComparison.OrdinalIgnoreCase) == true)
-                    property.SetColumnType(null);
-        }
+        _options = TestDatabase.In(_dir);
     }
 
     public void Dispose()
