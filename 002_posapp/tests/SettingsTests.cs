@@ -22,7 +22,9 @@ using Xunit;
 
 namespace pos_app.Tests;
 
-/// <summary>Settings jobs that run without WPF (the tests' WPF stand-ins in place of the real one).</summary>
+/// <summary>Settings jobs that run without WPF (the tests' WPF stand-ins in place of the real one). In the
+/// online stand-in's collection because its restore test and the cloud backup test share pos.db beside the program.</summary>
+[Collection("online stand-in")]
 public class SettingsTests
 {
     // Phone sync status: the latest phone sync per user and kind, read from AuditLog (SQLite DDL
@@ -578,6 +580,47 @@ public sealed class SettingsOnlineTests
         {
             CloudIdentity.Override = null;
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mobile-pair.json"));
+        }
+    }
+
+    // Backup tab, "back up now" then "restore": the snapshot goes encrypted to the backup portal and
+    // comes back down and opens with the shop key. The key and token are kept DPAPI-protected
+    // (Windows only), so they are handed to the steps that run once the credentials are read.
+    [Fact]
+    public async Task Cloud_backup_uploads_an_encrypted_copy_that_restore_downloads_and_opens()
+    {
+        string keyHex = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+        string token = OnlineStandInFixture.ShopToken, date = "2026-03-01";
+        var live = CloudBackupService.DbPath;
+        var back = Path.Combine(Path.GetTempPath(), "pos-cloud-" + Guid.NewGuid().ToString("N"));
+        Task<T> Step<T>(string name, params object?[] args) => (Task<T>)typeof(CloudBackupService)
+            .GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, args)!;
+        long Sales(string file, string sql)
+        {
+            using var cn = new SqliteConnection("Data Source=" + file + ";Pooling=False");
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = sql;
+            return Convert.ToInt64(cmd.ExecuteScalar() ?? 0L);
+        }
+        try
+        {
+            Sales(live, "CREATE TABLE Sales (Id INTEGER PRIMARY KEY, SaleDate TEXT); INSERT INTO Sales (SaleDate) VALUES ('2026-03-01'), ('2026-03-01');");
+            // The list before the upload needs the stored credentials, so the thin rule keeps the old copies.
+            Assert.Equal(BackupThinRule.Verdict.KeepOld, await Step<BackupThinRule.Verdict>("BackupOnceAsync", keyHex, token, date, CancellationToken.None));
+            var stored = Directory.GetFiles(Path.Combine(_f.State.DataDir, "backup"), date + ".bak.enc", SearchOption.AllDirectories).Single();
+            Assert.False(File.ReadAllBytes(stored).AsSpan().StartsWith("SQLite format 3"u8));
+
+            var key = OnlineStandIn.State.ShopId(token) + "/" + date + ".bak.enc";
+            Assert.StartsWith("تعذر طلب التنزيل (401)", await Step<string?>("DownloadBackupAsync", "other-shop", key, back + ".enc", null, CancellationToken.None));
+            Assert.Null(await Step<string?>("DownloadBackupAsync", token, key, back + ".enc", null, CancellationToken.None));
+            CloudBackupService.DecryptBackupFile(back + ".enc", back + ".db", keyHex);
+            Assert.Equal(2, Sales(back + ".db", "SELECT COUNT(*) FROM Sales"));
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            foreach (var f in new[] { live, live + "-wal", live + "-shm", back + ".enc", back + ".db" }) File.Delete(f);
         }
     }
 
