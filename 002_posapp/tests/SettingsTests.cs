@@ -245,6 +245,7 @@ public class SettingsTests
 /// the program's own AppDbContext model (as DataServicesTests makes it); the services are
 /// constructed as DI constructs them.
 /// </summary>
+[Collection("app services")]
 public sealed class SettingsDataTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "pos-settings-" + Guid.NewGuid().ToString("N"));

@@ -1,17 +1,20 @@
 /*
  * Parts the start and the background workers run on a temporary SQLite file: the password upkeep
  * App starts after the schema upgrade (the seed phone account stopped, plain desktop passwords
- * hashed, and the note left for the administrator), and the sale a DPay recovery replays after the customer has paid, which goes through
- * even when the stock ran out meanwhile while a till sale is still refused.
+ * hashed, and the note left for the administrator), and a DPay sale the checkout could not save for stock, which
+ * the recovery worker replays since the customer has paid.
  */
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
 using pos_app.Models;
+using Microsoft.Extensions.DependencyInjection;
 using pos_app.Shared.Services;
+using pos_app.Shared.Services.DPay;
 using Xunit;
 
 namespace pos_app.Tests;
 
+[Collection("app services")]
 public sealed class StartupMaintenanceTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "pos-maint-" + Guid.NewGuid().ToString("N"));
@@ -75,7 +78,7 @@ public sealed class StartupMaintenanceTests : IDisposable
     }
 
     [Fact]
-    public async Task PaidSaleReplayIsSavedWhenStockRanOutButATillSaleIsRefused()
+    public async Task PaidSaleTheCheckoutCouldNotSaveIsReplayedByRecoveryWhenStockRanOut()
     {
         int productId;
         using (var db = new AppDbContext(_options))
@@ -87,16 +90,33 @@ public sealed class StartupMaintenanceTests : IDisposable
         }
         SaleItem Line() => new() { ProductId = productId, ProductBarcode = "600100", ProductName = "شاحن", Quantity = 1, Price = 5m, PurchasePrice = 3m, PackagingUnits = 1 };
 
-        using (var db = new AppDbContext(_options))
+        // Checkout: the customer has paid 5 by wallet; the sale is refused for stock as at the till and
+        // kept in the vault, and the recovery worker (a minute later) replays it with stock checks off.
+        var before = (App.ServiceProvider, DPayEmergencyVault.DirectoryOverride);
+        App.ServiceProvider = AppServices.Register(new ServiceCollection(),
+            "Data Source=" + Path.Combine(_dir, "pos.db") + ";Pooling=False", false).BuildServiceProvider();
+        DPayEmergencyVault.DirectoryOverride = Path.Combine(_dir, "vault");
+        DPaySaleCoordinator.DelaysOverrideMs = new[] { 0 };
+        try
         {
-            var till = await new SalesService(db, new ProductService(db)).CreateSaleAsync(new[] { Line() }, "نقدي", cashAmount: 5m);
-            Assert.False(till.Success);
+            var paid = new DateTime(2026, 12, 1, 10, 0, 0);
+            var commit = await DPaySaleCoordinator.CommitAsync(new DPaySaleCoordinator.SaveRequest
+            {
+                PaymentReference = "TX-77", Items = new[] { Line() }, PaymentMethod = "خدمات",
+                ServiceAmount = 5m, TotalAmount = 5m, ChargedAmount = 5m, GatewayAmount = 5m, PaidAtLocal = paid,
+            });
+            Assert.Equal(DPaySaleCoordinator.SaveStatus.QueuedForRecovery, commit.Status);
+            Assert.Single(DPayEmergencyVault.LoadAll());
+
+            DPayRecoveryWorker.UtcNowForTest = () => DateTime.UtcNow.AddMinutes(2);
+            await DPayRecoveryWorker.Instance.DrainAsync();
+            Assert.Empty(DPayEmergencyVault.LoadAll());
         }
-        using (var db = new AppDbContext(_options))
+        finally
         {
-            var replay = await new SalesService(db, new ProductService(db)).CreateSaleAsync(new[] { Line() }, "خدمات",
-                serviceAmount: 5m, paymentReference: "TX-77", skipStockValidation: true, saleDate: new DateTime(2026, 12, 1, 10, 0, 0));
-            Assert.True(replay.Success, replay.Message);
+            (App.ServiceProvider, DPayEmergencyVault.DirectoryOverride) = before;
+            DPaySaleCoordinator.DelaysOverrideMs = null;
+            DPayRecoveryWorker.UtcNowForTest = null;
         }
 
         using var check = new AppDbContext(_options);

@@ -10,6 +10,7 @@ namespace System.Windows.Threading
     public class DispatcherOperation
     {
         public Task Task { get; } = Task.CompletedTask;
+        public System.Runtime.CompilerServices.TaskAwaiter GetAwaiter() => Task.GetAwaiter();
     }
 
     public sealed class Dispatcher
