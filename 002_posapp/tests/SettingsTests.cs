@@ -135,6 +135,16 @@ public class SettingsTests
         Assert.Equal(-1, SettingsService.Reload().Backup.DailyHour);
     });
 
+    /// <summary>Runs one statement on a SQLite file and gives its scalar; the restore tests count sales with it.</summary>
+    internal static long Sales(string file, string sql)
+    {
+        using var cn = new SqliteConnection("Data Source=" + file + ";Pooling=False");
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = sql;
+        return Convert.ToInt64(cmd.ExecuteScalar() ?? 0L);
+    }
+
     // Backup tab, restore and undo: a copy chosen for restore (the USB card hands its opened copy
     // to the same staging) is put in place of the data at the next start, with a safety copy of
     // what was there; "undo" stages that safety copy and the next start brings the old data back.
@@ -143,14 +153,6 @@ public class SettingsTests
     {
         var live = CloudBackupService.DbPath;   // pos.db beside the program, as on a single PC
         var copy = Path.Combine(Path.GetTempPath(), "pos-copy-" + Guid.NewGuid().ToString("N") + ".db");
-        long Sales(string file, string sql)
-        {
-            using var cn = new SqliteConnection("Data Source=" + file + ";Pooling=False");
-            cn.Open();
-            using var cmd = cn.CreateCommand();
-            cmd.CommandText = sql;
-            return Convert.ToInt64(cmd.ExecuteScalar() ?? 0L);
-        }
         CloudBackupService.ModeOverride = "SinglePc";
         try
         {
@@ -596,17 +598,9 @@ public sealed class SettingsOnlineTests
         var back = Path.Combine(Path.GetTempPath(), "pos-cloud-" + Guid.NewGuid().ToString("N"));
         Task<T> Step<T>(string name, params object?[] args) => (Task<T>)typeof(CloudBackupService)
             .GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, args)!;
-        long Sales(string file, string sql)
-        {
-            using var cn = new SqliteConnection("Data Source=" + file + ";Pooling=False");
-            cn.Open();
-            using var cmd = cn.CreateCommand();
-            cmd.CommandText = sql;
-            return Convert.ToInt64(cmd.ExecuteScalar() ?? 0L);
-        }
         try
         {
-            Sales(live, "CREATE TABLE Sales (Id INTEGER PRIMARY KEY, SaleDate TEXT); INSERT INTO Sales (SaleDate) VALUES ('2026-03-01'), ('2026-03-01');");
+            SettingsTests.Sales(live, "CREATE TABLE Sales (Id INTEGER PRIMARY KEY, SaleDate TEXT); INSERT INTO Sales (SaleDate) VALUES ('2026-03-01'), ('2026-03-01');");
             // The list before the upload needs the stored credentials, so the thin rule keeps the old copies.
             Assert.Equal(BackupThinRule.Verdict.KeepOld, await Step<BackupThinRule.Verdict>("BackupOnceAsync", keyHex, token, date, CancellationToken.None));
             var stored = Directory.GetFiles(Path.Combine(_f.State.DataDir, "backup"), date + ".bak.enc", SearchOption.AllDirectories).Single();
@@ -616,7 +610,7 @@ public sealed class SettingsOnlineTests
             Assert.StartsWith("تعذر طلب التنزيل (401)", await Step<string?>("DownloadBackupAsync", "other-shop", key, back + ".enc", null, CancellationToken.None));
             Assert.Null(await Step<string?>("DownloadBackupAsync", token, key, back + ".enc", null, CancellationToken.None));
             CloudBackupService.DecryptBackupFile(back + ".enc", back + ".db", keyHex);
-            Assert.Equal(2, Sales(back + ".db", "SELECT COUNT(*) FROM Sales"));
+            Assert.Equal(2, SettingsTests.Sales(back + ".db", "SELECT COUNT(*) FROM Sales"));
         }
         finally
         {
