@@ -45,6 +45,15 @@ public sealed class InventoryStatsTests : IDisposable
         return product.Id;
     }
 
+    private async Task<int> OpenAuditAsync()
+    {
+        using var db = new AppDbContext(_options);
+        var audit = new InventoryAudit { AuditName = "جرد", AuditDate = DateTime.Now, Status = "مفتوح", CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
+        db.InventoryAudits.Add(audit);
+        await db.SaveChangesAsync();
+        return audit.Id;
+    }
+
     private double StockOf(int productId)
     {
         using var db = new AppDbContext(_options);
@@ -496,14 +505,7 @@ public sealed class InventoryStatsTests : IDisposable
     public async Task Stocktake_count_sets_the_stock_asks_before_replacing_and_adds_on_request()
     {
         var id = await AddAsync(NewProduct("1300", "زيت", 10, 5m, 7m));
-        int auditId;
-        using (var db = new AppDbContext(_options))
-        {
-            var audit = new InventoryAudit { AuditName = "جرد", AuditDate = DateTime.Now, Status = "مفتوح", CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
-            db.InventoryAudits.Add(audit);
-            await db.SaveChangesAsync();
-            auditId = audit.Id;
-        }
+        var auditId = await OpenAuditAsync();
 
         using var ctx = new AppDbContext(_options);
         var audits = new InventoryAuditService(ctx);
@@ -528,14 +530,7 @@ public sealed class InventoryStatsTests : IDisposable
     {
         var counted = await AddAsync(NewProduct("1800", "دقيق", 10, 2m, 3m));
         var missed = await AddAsync(NewProduct("1801", "نشا", 4, 2m, 3m));
-        int auditId;
-        using (var db = new AppDbContext(_options))
-        {
-            var audit = new InventoryAudit { AuditName = "جرد", AuditDate = DateTime.Now, Status = "مفتوح", CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
-            db.InventoryAudits.Add(audit);
-            await db.SaveChangesAsync();
-            auditId = audit.Id;
-        }
+        var auditId = await OpenAuditAsync();
 
         using var ctx = new AppDbContext(_options);
         var audits = new InventoryAuditService(ctx);
