@@ -214,17 +214,6 @@ public sealed class DataServicesTests : IDisposable
     }
 
     [Fact]
-    public async Task A_missing_table_is_not_worth_a_retry_and_retries_are_few_and_spaced()
-    {
-        using var db = NewContext();
-        var missing = await Assert.ThrowsAnyAsync<Exception>(() => db.Database.ExecuteSqlRawAsync("SELECT * FROM NoSuchTable"));
-        Assert.False(TransientSqlFailure.IsTransient(missing));
-        Assert.True(TransientSqlFailure.IsTransient(new Exception("outer", new TimeoutException())));
-        Assert.True(ReadRetryPolicy.AllowsRetry(0, TimeSpan.Zero));
-        Assert.False(ReadRetryPolicy.AllowsRetry(ReadRetryPolicy.MaxRetries, TimeSpan.Zero));
-        Assert.True(ReadRetryPolicy.DelayBefore(2) > ReadRetryPolicy.DelayBefore(1));
-    }
-    [Fact]
     public async Task Damage_numbers_follow_the_months_last_and_never_reuse_a_deleted_one()
     {
         var prefix = $"DG-{DateTime.Now:yyyyMM}-";

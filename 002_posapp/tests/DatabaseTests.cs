@@ -2,9 +2,7 @@
  * Data layer: a new SQLite database is made the way the program makes it (DatabaseUpgradeService,
  * then DatabaseMigrationService), every DbSet of AppDbContext must query on it, and SaveChanges
  * must stamp UpdatedAt and clean variant names. Also the dbconfig.dat round trip and its tamper
- * check, the carrying of unknown settings members on save, and the statistics slice filter. The
- * two upgrade services are reached by name because they join the build only once the
- * key and recovery helpers they call compile; until then the first test fails saying so.
+ * check, the carrying of unknown settings members on save, and the statistics slice filter.
  */
 using System.Collections;
 using System.Text.Json;

@@ -240,6 +240,7 @@ public sealed class SupportServerTests
             Assert.True(await pos_app.Shared.Services.Diagnostics.DiagnosticsSender.CanReachSupportServerAsync());
             var (ok, route) = await pos_app.Shared.Services.Diagnostics.DiagnosticsSender.SendEmailAsync(zip);
             Assert.True(ok, route);
+            Assert.Equal(pos_app.Shared.Services.Diagnostics.DiagnosticsSender.EmailStoredText, route);
             var kept = Assert.Single(Kept().Except(before));
             Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(kept));
 

@@ -1,6 +1,5 @@
 // Purchases, purchase returns, suppliers, expenses and the treasury through the program's own
-// services on a temporary SQLite file, made the way DataServicesTests makes it. Each block compiles
-// once its service is in the program's build (switches in pos_app.Tests.csproj).
+// services on a temporary SQLite file made by TestDatabase.
 using Microsoft.EntityFrameworkCore;
 using pos_app.Data;
 using pos_app.Models;

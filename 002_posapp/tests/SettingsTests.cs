@@ -618,27 +618,4 @@ public sealed class SettingsOnlineTests
             foreach (var f in new[] { live, live + "-wal", live + "-shm", back + ".enc", back + ".db" }) File.Delete(f);
         }
     }
-
-    // Diagnostics tab, "send by email": the collected bundle reaches the support server with the
-    // shop's identity; the stand-in keeps it (it has no mail relay) and the tab says it arrived.
-    [Fact]
-    public async Task Diagnostics_bundle_sent_by_email_reaches_the_support_server()
-    {
-        CloudIdentity.Override = () => new CloudIdentity { Token = OnlineStandInFixture.ShopToken };
-        string? zip = null;
-        try
-        {
-            zip = await pos_app.Shared.Services.Diagnostics.DiagnosticsCollector.CollectAsync();
-            var (ok, route) = await pos_app.Shared.Services.Diagnostics.DiagnosticsSender.SendEmailAsync(zip);
-            Assert.True(ok, route);
-            Assert.Equal(pos_app.Shared.Services.Diagnostics.DiagnosticsSender.EmailStoredText, route);
-            var kept = Directory.GetFiles(Path.Combine(_f.State.DataDir, "support"), "diagnostics.zip", SearchOption.AllDirectories);
-            Assert.Contains(kept, f => File.ReadAllBytes(f).SequenceEqual(File.ReadAllBytes(zip)));
-        }
-        finally
-        {
-            CloudIdentity.Override = null;
-            if (zip != null) File.Delete(zip);
-        }
-    }
 }

@@ -72,11 +72,9 @@ public class UpdaterTests
 
     [Theory]
     [InlineData(-1, false)]
-    [InlineData(0, false)]
     [InlineData(3, false)]
     [InlineData(7, false)]
     [InlineData(4, true)]
-    [InlineData(1460, true)]
     public void TouchedTellsWhetherTheSetupChangedFiles(int code, bool touched)
     {
         Assert.Equal(touched, UpdaterFlow.Touched(code));

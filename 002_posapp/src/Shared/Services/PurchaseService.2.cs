@@ -153,7 +153,7 @@ public partial class PurchaseService : IPurchaseService
 
     /// <summary>
     /// بيانات المشتريات اليومية مجمّعة حسب اليوم.
-    /// يستبعد المشتريات الملغاة والمسودات، ويعيد القائمة مرتّبة (الأحدث أولاً).
+    /// يعيد القائمة مرتّبة (الأحدث أولاً).
     /// </summary>
     public async Task<List<(DateTime Date, decimal Total)>> GetPurchasesChartDataAsync(DateTime? fromDate, DateTime? toDate)
     {
