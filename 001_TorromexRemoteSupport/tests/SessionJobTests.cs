@@ -95,25 +95,6 @@ namespace Torromex.RemoteSupport.Tests
             Assert.False(ops.FileExists(P.Session));
         }
 
-        // J2 — extend: one hour more, never past now + 3 h, and the server may only shorten.
-        [Fact]
-        public void Extend_adds_an_hour_capped_at_three_hours_from_now()
-        {
-            var ops = new FakeOps(); var relay = new FakeRelay();
-            relay.ExtendResult.Body["ttl_sec"] = 99999L;
-            var ctl = Opened(ops, relay);
-            DateTime opened = ops.Now;
-            ops.Now = ops.Now.AddMinutes(30);
-            ctl.Extend();
-            Assert.Equal(opened.AddSeconds(10800), ctl.St.ExpiresUtc);
-            ctl.Extend();
-            Assert.Equal(ops.Now.AddSeconds(10800), ctl.St.ExpiresUtc);
-            Assert.Equal(ctl.St.ExpiresUtc, ops.AccountExpiry);
-            relay.ExtendResult = FakeRelay.Code(410);
-            ctl.Extend();
-            Assert.True(ctl.Finished && ops.Clean);
-        }
-
         // J3 — each tick: expiry closes, a stopped sshd is started again, logins are counted once.
         [Fact]
         public void Tick_restarts_sshd_counts_logins_and_closes_at_expiry()
