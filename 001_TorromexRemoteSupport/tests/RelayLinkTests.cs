@@ -33,6 +33,23 @@ namespace Torromex.RemoteSupport.Tests
             throw new FileNotFoundException("stubs/support-relay/relay.py");
         }
 
+        /// <summary>Starts the relay stand-in on a free port; url is the address it prints.</summary>
+        internal static Process StartRelay(out string url)
+        {
+            var p = Process.Start(new ProcessStartInfo("python3", "\"" + RelayScript() + "\" 0")
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            p.ErrorDataReceived += (s, e) => { };
+            p.BeginErrorReadLine();
+            url = p.StandardOutput.ReadLine().Split(' ')[1];
+            return p;
+        }
+
+        /// <summary>The stand-in's listing of its sessions, each with an operator ticket.</summary>
+        internal static string Sessions(string url)
+        {
+            using (var http = new HttpClient()) return http.GetStringAsync(url + "/api/support/stub/sessions").Result;
+        }
+
         /// <summary>The sink the controller is, seen from the test: it forwards and records.</summary>
         sealed class Tap : ILinkSink
         {
@@ -63,15 +80,12 @@ namespace Torromex.RemoteSupport.Tests
         [Fact]
         public void Operator_pipe_reaches_sshd_through_the_relay_and_the_session_link()
         {
-            var relayProc = Process.Start(new ProcessStartInfo("python3", "\"" + RelayScript() + "\" 0")
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            relayProc.ErrorDataReceived += (s, e) => { };
-            relayProc.BeginErrorReadLine();
+            string url;
+            var relayProc = StartRelay(out url);
             var sshd = new TcpListener(IPAddress.Loopback, 0);
             sshd.Start();
             try
             {
-                string url = relayProc.StandardOutput.ReadLine().Split(' ')[1];
                 var ops = new FakeOps();
                 var relay = new TappedRelay(new Relay(url, ops.Log, ((IPEndPoint)sshd.LocalEndpoint).Port));
                 var ctl = new SessionController(ops, relay, P, null);
@@ -86,8 +100,7 @@ namespace Torromex.RemoteSupport.Tests
                 Assert.True(relay.Tap.Connected.Wait(10000), string.Join(" | ", ops.LogLines));
                 lock (ctl) Assert.Equal("connected", Json.Str(Json.Obj(ops.Files[P.State]), "internet"));
 
-                string listing;
-                using (var http = new HttpClient()) listing = http.GetStringAsync(url + "/api/support/stub/sessions").Result;
+                string listing = Sessions(url);
                 var mine = System.Text.RegularExpressions.Regex.Match(listing, "\"sid\": \"" + ctl.St.Sid + "\", \"ticket\": \"([^\"]+)\"");
                 Assert.True(mine.Success && listing.Contains("\"shop_name\": \"shop\""), listing);
 
@@ -135,7 +148,7 @@ namespace Torromex.RemoteSupport.Tests
                     }
                 }
                 finally { if (!pipe.HasExited) pipe.Kill(); }
-                using (var http = new HttpClient()) listing = http.GetStringAsync(url + "/api/support/stub/sessions").Result;
+                listing = Sessions(url);
                 Assert.Contains("\"closed\": \"user\"", listing);
             }
             finally

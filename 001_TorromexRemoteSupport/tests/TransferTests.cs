@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Torromex.RemoteSupport;
@@ -84,15 +84,19 @@ namespace Torromex.RemoteSupport.Tests
         }
 
         [Fact]
-        public void Push_then_pull_through_the_remote_helper_and_the_relay_store_give_the_same_file()
+        public void Push_then_pull_through_the_remote_helper_and_the_relay_stand_in_give_the_same_file()
         {
-            using (var relay = new XferRelay())
+            string url;
+            Process relay = RelayLinkTests.StartRelay(out url);
+            try
             {
-                string alias = "alm-" + relay.Sid.Substring(0, 8);
+                string sid = new Relay(url, null, 22).Open("{\"license\":\"L-1\"}", new Dictionary<string, object>()).Sid;
+                string ticket = Regex.Match(RelayLinkTests.Sessions(url), "\"ticket\": \"([^\"]+)\"").Groups[1].Value;
+                string alias = "alm-" + sid.Substring(0, 8);
                 string cfg = Path.Combine(_dir, "config");
                 File.WriteAllText(cfg, "Host " + alias + "\r\n  HostName " + alias + "\r\n" +
                     "  ProxyCommand \"C:/Program Files/TorromexRemoteSupport/Torromex.RemoteSupport.exe\" pipe --sid " +
-                    relay.Sid + " --ticket " + relay.Ticket + " --url " + relay.Base + "\r\n");
+                    sid + " --ticket " + ticket + " --url " + url + "\r\n");
                 var runner = new HelperRunner(_dir);
                 var lines = new List<string>();
                 var o = new XferOperatorOptions
@@ -102,7 +106,7 @@ namespace Torromex.RemoteSupport.Tests
                     RelaunchBase = TimeSpan.FromMilliseconds(200), NeedCheck = TimeSpan.FromMilliseconds(200),
                     Engine = () => Fast(),
                 };
-                string src = MakeFile("push.src", 5 * Chunk + 321, 1);
+                string src = MakeFile("push.src", 48 * Chunk + 321, 1);
                 // Off Windows the helper's drive-letter path is relative: folder "C:" in its own
                 // folder. A forward slash keeps Mono's half-working MONO_IOMAP out of it.
                 string remote = OnMono ? "C:/far.bin" : Path.Combine(_dir, "far.bin");
@@ -112,7 +116,7 @@ namespace Torromex.RemoteSupport.Tests
                 int push = XferOperator.Command("push", src, remote, false, alias, cfg, o, CancellationToken.None);
                 Assert.True(push == 0, string.Join("\n", lines));
                 Assert.Equal(Sha(src), Sha(far));
-                Assert.Equal(0, relay.Count);
+                Assert.Contains("\"xfer_blobs\": 0", RelayLinkTests.Sessions(url));
                 Assert.Empty(Directory.GetFiles(o.StateDir));
 
                 string back = Path.Combine(_dir, "pulled.bin");
@@ -123,6 +127,7 @@ namespace Torromex.RemoteSupport.Tests
                 Assert.Contains("xfer-recv", runner.Modes);
                 Assert.Contains("xfer-send", runner.Modes);
             }
+            finally { try { relay.Kill(); } catch { } }
         }
 
         [Fact]
@@ -265,100 +270,6 @@ namespace Torromex.RemoteSupport.Tests
                 return RemoteProc.Start("/bin/sh", "-c \"cd '" + _dir + "' && exec mono '" + Exe + "' " + mode + " " + arg + "\"",
                                         onOut, onErr);
             }
-        }
-
-        /// <summary>
-        /// The relay's transfer routes on 127.0.0.1: /start mints a token for this session's
-        /// ticket; the store keeps objects per xid and wants that token.
-        /// </summary>
-        sealed class XferRelay : IDisposable
-        {
-            readonly HttpListener _l = new HttpListener();
-            readonly Dictionary<string, byte[]> _objects = new Dictionary<string, byte[]>();
-            readonly HashSet<string> _tokens = new HashSet<string>();
-            public readonly string Base, Sid = NewId(), Ticket = "4102444800." + XferC.B64Url(Key()).Substring(0, 43);
-
-            public XferRelay()
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                Base = "http://127.0.0.1:" + port;
-                _l.Prefixes.Add(Base + "/");
-                _l.Start();
-                new Thread(Loop) { IsBackground = true }.Start();
-            }
-
-            public int Count { get { lock (_objects) return _objects.Count; } }
-
-            void Loop()
-            {
-                while (_l.IsListening)
-                {
-                    HttpListenerContext ctx;
-                    try { ctx = _l.GetContext(); }
-                    catch (Exception) { break; }
-                    ThreadPool.QueueUserWorkItem(_ =>
-                    {
-                        try { Serve(ctx); }
-                        catch (Exception) { }
-                        finally { try { ctx.Response.Close(); } catch (Exception) { } }
-                    });
-                }
-            }
-
-            void Serve(HttpListenerContext ctx)
-            {
-                var q = ctx.Request;
-                byte[] body;
-                using (var ms = new MemoryStream()) { q.InputStream.CopyTo(ms); body = ms.ToArray(); }
-                string[] seg = q.Url.AbsolutePath.Split('/');
-                string xid = seg.Length > 4 ? seg[4] : "", name = seg.Length > 5 ? seg[5] : null;
-                string auth = q.Headers["Authorization"] ?? "";
-                string bearer = auth.StartsWith("Bearer ", StringComparison.Ordinal) ? auth.Substring(7) : "";
-                if (q.Headers["x-support-sid"] != Sid) { Reply(ctx, 401, null); return; }
-                if (xid == "start")
-                {
-                    if (bearer != Ticket) { Reply(ctx, 401, null); return; }
-                    string id = Json.Str(XferC.ObjOf(body), "xid") ?? NewId();
-                    string token = "4102444800." + XferC.B64Url(Key()).Substring(0, 43);
-                    lock (_tokens) _tokens.Add(token);
-                    Reply(ctx, 200, XferC.Utf8(new Dictionary<string, object> { { "xid", id }, { "token", token }, { "exp", 4102444800L } }));
-                    return;
-                }
-                lock (_tokens) if (!_tokens.Contains(bearer)) { Reply(ctx, 401, null); return; }
-                lock (_objects)
-                {
-                    string prefix = xid + "/";
-                    if (name == null && q.HttpMethod == "GET")
-                        Reply(ctx, 200, XferC.Utf8(new Dictionary<string, object>
-                            { { "names", _objects.Keys.Where(k => k.StartsWith(prefix, StringComparison.Ordinal)).Select(k => k.Substring(prefix.Length)).ToArray() } }));
-                    else if (name == null && q.HttpMethod == "DELETE")
-                    {
-                        foreach (string k in _objects.Keys.Where(k => k.StartsWith(prefix, StringComparison.Ordinal)).ToList()) _objects.Remove(k);
-                        Reply(ctx, 200, null);
-                    }
-                    else if (q.HttpMethod == "PUT") { _objects[prefix + name] = body; Reply(ctx, 200, null); }
-                    else if (q.HttpMethod == "GET")
-                    {
-                        byte[] o;
-                        Reply(ctx, _objects.TryGetValue(prefix + name, out o) ? 200 : 404, o);
-                    }
-                    else if (q.HttpMethod == "DELETE") { _objects.Remove(prefix + name); Reply(ctx, 200, null); }
-                    else Reply(ctx, 405, null);
-                }
-            }
-
-            static void Reply(HttpListenerContext ctx, int status, byte[] body)
-            {
-                body = body ?? new byte[0];
-                ctx.Response.StatusCode = status;
-                ctx.Response.ContentLength64 = body.Length;
-                ctx.Response.OutputStream.Write(body, 0, body.Length);
-            }
-
-            public void Dispose() { try { _l.Stop(); _l.Close(); } catch (Exception) { } }
         }
     }
 }

@@ -5,6 +5,9 @@
 #   WS   /api/support/agent                    the agent's control link ({"t":"open","n":N}, ping/pong)
 #   WS   /api/support/agent/stream?n=N          the agent's side of tunnel N
 #   WS   /api/support/operator                  an operator connection (x-support-sid + "Bearer <ticket>")
+#   POST /api/support/xfer/start                a transfer token from the operator's ticket ({xid?} -> xid, token, exp)
+#   GET|DELETE /api/support/xfer/<xid>, PUT|GET|DELETE /api/support/xfer/<xid>/<name>
+#                                               the transfer store (XferHttp), x-support-sid + "Bearer <token>"
 #   GET  /api/support/stub/sessions            (stand-in only) the sessions with a ticket for each
 # Sessions live in memory. Start: python3 relay.py [port]  (0 or none = a free port; the first line printed
 # is "relay http://127.0.0.1:<port>").
@@ -15,7 +18,7 @@ from urllib.parse import urlparse, parse_qs
 OPEN_SEC, EXTEND_SEC, MAX_AHEAD_SEC = 7200, 3600, 10800
 SECRET = secrets.token_bytes(32)
 lock = threading.Lock()
-sessions = {}          # sid -> dict(key, auth, meta, expires, closed, events, control, next_n, waiting)
+sessions = {}          # sid -> dict(key, auth, meta, expires, closed, events, control, next_n, waiting, xfer)
 
 
 def ticket_for(sid, exp):
@@ -117,6 +120,8 @@ class Handler(BaseHTTPRequestHandler):
         except ValueError:
             return self.reply(400, {"error": "bad json"})
         verb = urlparse(self.path).path.rsplit("/", 1)[-1]
+        if urlparse(self.path).path == "/api/support/xfer/start":
+            return self.xfer_start(body)
         if not urlparse(self.path).path.startswith("/api/support/session/"):
             return self.reply(404, {"error": "not_found"})
         now = time.time()
@@ -126,7 +131,7 @@ class Handler(BaseHTTPRequestHandler):
             sid, key = secrets.token_hex(16), base64.urlsafe_b64encode(secrets.token_bytes(32)).decode().rstrip("=")
             with lock:
                 sessions[sid] = dict(key=key, auth=body["auth"], meta=body.get("meta") or {}, expires=now + OPEN_SEC,
-                                     closed=None, events=[], control=None, next_n=1, waiting={})
+                                     closed=None, events=[], control=None, next_n=1, waiting={}, xfer={})
             return self.reply(200, {"sid": sid, "key": key, "ttl_sec": OPEN_SEC})
         s, status = self.session()
         if s is None:
@@ -153,8 +158,11 @@ class Handler(BaseHTTPRequestHandler):
             with lock:
                 out = [{"sid": sid, "ticket": ticket_for(sid, int(now) + 3600), "open": not s["closed"] and s["expires"] > now,
                         "closed": s["closed"], "ttl_sec": max(0, int(s["expires"] - now)), "meta": s["meta"],
-                        "events": s["events"], "linked": s["control"] is not None} for sid, s in sessions.items()]
+                        "events": s["events"], "linked": s["control"] is not None,
+                        "xfer_blobs": sum(map(len, s["xfer"].values()))} for sid, s in sessions.items()]
             return self.reply(200, out)
+        if u.path.startswith("/api/support/xfer/"):
+            return self.xfer("GET")
         if (self.headers.get("Upgrade") or "").lower() != "websocket":
             return self.reply(404, {"error": "not_found"})
         sid = self.headers.get("x-support-sid")
@@ -188,6 +196,63 @@ class Handler(BaseHTTPRequestHandler):
                 slot["done"].wait()
         elif u.path == "/api/support/operator":
             self.operator(s, sock)
+
+    # -------------------------------------------------------------- the transfer store (XferHttp)
+
+    def xfer_start(self, body):
+        """A token for one transfer of this session, minted from the operator's ticket and ending with it."""
+        sid, ticket = self.headers.get("x-support-sid") or "", self.bearer() or ""
+        with lock:
+            s = sessions.get(sid)
+        if s is None or not ticket_ok(sid, ticket):
+            return self.reply(401, {"error": "unauthorized"})
+        if s["closed"] or s["expires"] <= time.time():
+            return self.reply(410, {"error": "ended"})
+        xid = body.get("xid") or secrets.token_hex(16)
+        if not isinstance(xid, str) or len(xid) != 32 or xid.strip("0123456789abcdef"):
+            return self.reply(400, {"error": "bad xid"})
+        exp = int(ticket.split(".", 1)[0])
+        return self.reply(200, {"xid": xid, "token": ticket_for(sid + "/" + xid, exp), "exp": exp})
+
+    def xfer(self, method):
+        """The blobs of transfer <xid>, kept per session; each call carries that transfer's token."""
+        data = self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        path = urlparse(self.path).path
+        parts = path.split("/")[4:]
+        if not path.startswith("/api/support/xfer/") or len(parts) not in (1, 2) or (len(parts) == 1 and method == "PUT"):
+            return self.reply(404, {"error": "not_found"})
+        sid, xid, name = self.headers.get("x-support-sid") or "", parts[0], (parts[1:] or [None])[0]
+        with lock:
+            s = sessions.get(sid)
+        if s is None or not ticket_ok(sid + "/" + xid, self.bearer() or ""):
+            return self.reply(401, {"error": "unauthorized"})
+        if s["closed"] or s["expires"] <= time.time():
+            return self.reply(410, {"error": "ended"})
+        with lock:
+            blobs = s["xfer"].setdefault(xid, {}) if method == "PUT" else s["xfer"].get(xid, {})
+            if name is None:
+                out = {"names": sorted(blobs)} if method == "GET" else {"ok": True, "deleted": len(s["xfer"].pop(xid, {}))}
+            elif method == "PUT":
+                blobs[name], out = data, {"ok": True, "size": len(data)}
+            else:
+                out = blobs.get(name) if method == "GET" else blobs.pop(name, None)
+        if name is None or method == "PUT":
+            return self.reply(200, out)
+        if out is None:
+            return self.reply(404, {"error": "not_found"})
+        if method == "DELETE":
+            return self.reply(200, {"ok": True})
+        self.send_response(200)
+        self.send_header("Content-Type", "application/octet-stream")
+        self.send_header("Content-Length", str(len(out)))
+        self.end_headers()
+        self.wfile.write(out)
+
+    def do_PUT(self):
+        return self.xfer("PUT")
+
+    def do_DELETE(self):
+        return self.xfer("DELETE")
 
     def control(self, s, sock):
         with lock:
