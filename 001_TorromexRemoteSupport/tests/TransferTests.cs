@@ -117,6 +117,9 @@ namespace Torromex.RemoteSupport.Tests
                 Assert.True(push == 0, string.Join("\n", lines));
                 Assert.Equal(Sha(src), Sha(far));
                 Assert.Contains("\"xfer_blobs\": 0", RelayLinkTests.Sessions(url));
+                // A token the relay did not mint is refused as an authorisation failure.
+                Assert.Equal(XferErrKind.Auth, Assert.Throws<XferStoreException>(() =>
+                    new HttpXferStore(url, sid, new string('0', 32), ticket).List(CancellationToken.None)).Kind);
                 Assert.Empty(Directory.GetFiles(o.StateDir));
 
                 string back = Path.Combine(_dir, "pulled.bin");
