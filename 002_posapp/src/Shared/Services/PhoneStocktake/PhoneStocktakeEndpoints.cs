@@ -515,6 +515,8 @@ internal static class PhoneStocktakeEndpoints
             return Fail(409, reason ?? "pairFailed", conflict!);
 
         host.NoteDeviceActivity(device.Id);
+        // The desktop's phone count follows the pairing (and any same-name phone it replaced).
+        InventoryAuditEvents.RaisePhonesChanged(auditId);
         // The device is read back by hash for its audit name and open flag. If that read returns
         // null, the reply falls back to an empty name and open set to true.
         var dev = await lease.Service.FindPhoneByTokenHashAsync(device.TokenHash);
