@@ -1,8 +1,7 @@
 // The device key (PosDeviceKey, SQLite3 Multiple Ciphers): a shop file encrypted with this device's
 // key opens only with that key, and the SQL Server move reads both a plaintext and an encrypted shop
 // file with the key applied only where the file needs it; a key file left in the older plain form
-// still keys the shop file. Compiled once PosDeviceKey and the move
-// service are in the program's build (DEVICE_KEY, set in the project file).
+// still keys the shop file.
 using Microsoft.Data.Sqlite;
 using pos_app.Data.Upgrade;
 using pos_app.Shared.Services;
