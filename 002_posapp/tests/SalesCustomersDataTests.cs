@@ -103,9 +103,10 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Equal("", form.NextChangeOdometerDisplay);
     }
 
+    // A line as the sales screen builds it: the product's barcode, no ProductId.
     private static SaleItem Line(Product p, double quantity, decimal price, int units = 1) => new()
     {
-        ProductId = p.Id, ProductBarcode = p.Barcode, ProductName = p.Name, Quantity = quantity, Price = price,
+        ProductBarcode = p.Barcode, ProductName = p.Name, Quantity = quantity, Price = price,
         PurchasePrice = p.PurchasePrice, PackagingUnits = units, CreatedAt = DateTime.Now,
     };
 

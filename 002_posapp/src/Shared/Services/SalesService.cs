@@ -3,10 +3,10 @@
  * by computing revenue, cost of goods and the number of selling days over a date range. That range
  * starts at the first day's midnight and ends just before the midnight after the last day.
  * CreateSaleAsync repeats CreateSaleOnceAsync up to three times while an attempt reports an
- * invoice-number conflict. Each attempt checks for an existing payment reference, validates stock,
- * allocates a number, saves the sale with its items, then runs the post-save steps: totals,
- * consumption, finalization, special usage and card selling. The static hook fields are shared by
- * all instances and are read at fixed points inside an attempt.
+ * invoice-number conflict. Each attempt checks for an existing payment reference, allocates a number,
+ * finds its lines' products, validates stock, saves the sale with its items, then runs the post-save
+ * steps: totals, consumption, finalization, special usage and card selling. The static hook fields
+ * are shared by all instances and are read at fixed points inside an attempt.
  */
 using System.Runtime.InteropServices;
 using System.Text;
@@ -302,6 +302,38 @@ namespace pos_app.Shared.Services
                     return (await LoadAlreadySavedAsync(paymentReference!, items)!, false);
             }
 
+            // توليد رقم الفاتورة
+            var invoiceNumber = await GenerateInvoiceNumberAsync();
+            // 🧪 خطاف اختبار بين حجز الرقم والإدخال.
+            var beforeInsert = TestHookBeforeSaleInsert;
+            // The hook receives the allocated number after allocation and before the sale row is
+            // inserted.
+            if (beforeInsert != null) await beforeInsert(invoiceNumber);
+            // TotalAmount starts at 0 and is filled after the first save. SaleDate falls back to
+            // DateTime.Now, as CreatedAt does.
+            var sale = new Sale
+            {
+                InvoiceNumber = invoiceNumber,
+                SaleDate = saleDate ?? DateTime.Now,
+                TotalAmount = 0, // يُحدّث بعد الكتابة بقيم مُقرّبة
+                CashAmount = cashAmount,
+                CreditAmount = creditAmount,
+                PaymentMethod = paymentMethod,
+                CustomerId = customerId,
+                ServiceId = serviceId,
+                Notes = notes,
+                DiscountAmount = discountAmount,
+                ServiceAmount = serviceAmount,
+                PaymentReference = paymentReference,
+                UserId = userId,
+                CreatedAt = DateTime.Now
+            };
+
+            // Each line's product is found (by its ProductId, or else its ProductBarcode as the sales
+            // screen sends it) and the line linked to the sale, so the stock check and the decrement
+            // below reach every product line.
+            items = ResolveSaleItemFormulas(items, sale);
+
             // التحقق من توفر المنتجات (بالوحدات الأساسية)
             var stockIds = items.Where(i => !i.IsCard && i.ProductId > 0).Select(i => i.ProductId!.Value).Distinct().ToList();
             // Loads all stock-checked products in one query keyed by Id; when no line needs a
@@ -342,35 +374,8 @@ namespace pos_app.Shared.Services
                 }
             }
 
-            // توليد رقم الفاتورة
-            var invoiceNumber = await GenerateInvoiceNumberAsync();
-            // 🧪 خطاف اختبار بين حجز الرقم والإدخال.
-            var beforeInsert = TestHookBeforeSaleInsert;
-            // The hook receives the allocated number after allocation and before the sale row is
-            // inserted.
-            if (beforeInsert != null) await beforeInsert(invoiceNumber);
-            // TotalAmount starts at 0 and is filled after the first save. SaleDate falls back to
-            // DateTime.Now, as CreatedAt does.
-            var sale = new Sale
-            {
-                InvoiceNumber = invoiceNumber,
-                SaleDate = saleDate ?? DateTime.Now,
-                TotalAmount = 0, // يُحدّث بعد الكتابة بقيم مُقرّبة
-                CashAmount = cashAmount,
-                CreditAmount = creditAmount,
-                PaymentMethod = paymentMethod,
-                CustomerId = customerId,
-                ServiceId = serviceId,
-                Notes = notes,
-                DiscountAmount = discountAmount,
-                ServiceAmount = serviceAmount,
-                PaymentReference = paymentReference,
-                UserId = userId,
-                CreatedAt = DateTime.Now
-            };
-
-            // The sale is added before its items are resolved; the header discount is spread over
-            // the lines' DiscountShare.
+            // The sale is added once its lines have passed the check; the header discount is spread
+            // over the lines' DiscountShare.
             _context.Sales.Add(sale);
             items = items.ToList();
             DistributeDiscount((List<SaleItem>)items, discountAmount, items.Sum(i => i.Total));
@@ -499,6 +504,22 @@ namespace pos_app.Shared.Services
                 Message = $"تم إنشاء الفاتورة بنجاح\nرقم الفاتورة: {invoiceNumber}\nالمجموع: {sale.TotalAmount:F2}"
             };
             return (result, false);
+        }
+
+        /// <summary>
+        /// Links each line to the sale and gives a line without a ProductId the id of the product
+        /// with its ProductBarcode; card lines, and lines whose barcode names no product, stay without one.
+        /// </summary>
+        private List<SaleItem> ResolveSaleItemFormulas(IEnumerable<SaleItem> items, Sale sale)
+        {
+            var list = items.ToList();
+            foreach (var item in list)
+            {
+                item.Sale = sale;
+                if (item.IsCard || (item.ProductId ?? 0) > 0) continue;
+                item.ProductId = _context.Products.Where(p => p.Barcode == item.ProductBarcode).Select(p => (int?)p.Id).FirstOrDefault();
+            }
+            return list;
         }
 
         /// <summary>كشف تعارض تفرّد PaymentReference.</summary>
