@@ -183,8 +183,8 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Equal(17, await StockOfAsync(rice.Id));
     }
 
-    // Job 3: a prepaid card held by the cashier is sold to the invoice; the other card of the
-    // denomination stays available, and no goods stock moves.
+    // Job 3: a prepaid card the cashier reserves (as CardsDialog does) is sold to the invoice; the
+    // other card of the denomination stays available, and no goods stock moves.
     [Fact]
     public async Task Card_sale_sells_the_reserved_card_to_the_invoice()
     {
@@ -201,11 +201,12 @@ public sealed class SalesCustomersDataTests : IDisposable
             var batch = new CardBatch { TelecomCompanyId = company.Id, CardDenominationId = denomination.Id, Name = "B1", TotalCards = 2 };
             db.CardBatches.Add(batch);
             await db.SaveChangesAsync();
-            var a = new Card { BatchId = batch.Id, TelecomCompanyId = company.Id, CardDenominationId = denomination.Id, PIN = "1111", Status = CardStatus.Reserved, ReservedAt = DateTime.Now };
+            var a = new Card { BatchId = batch.Id, TelecomCompanyId = company.Id, CardDenominationId = denomination.Id, PIN = "1111", Status = CardStatus.Available };
             var b = new Card { BatchId = batch.Id, TelecomCompanyId = company.Id, CardDenominationId = denomination.Id, PIN = "2222", Status = CardStatus.Available };
             db.Cards.AddRange(a, b);
             await db.SaveChangesAsync();
-            (held, spare, denominationId) = (a.Id, b.Id, denomination.Id);
+            var reserved = await new CardService(db).ReserveCardAsync(denomination.Id, null);
+            (held, spare, denominationId) = (reserved.CardId, b.Id, denomination.Id);
         }
         var line = new SaleItem
         {

@@ -476,8 +476,12 @@ namespace pos_app.Shared.Services
             var result = new CardReservationResult();
 
             // حجز آمن: نظف الحجوزات المنتهية، ثم رشح واحداً بـ WHERE على الـ Id نفسه
-            await _context.Database.ExecuteSqlRawAsync(
-                "UPDATE Cards SET Status = 0, ReservedAt = NULL, ReservedByUserId = NULL, ReservedByMachineId = NULL WHERE Status = 1 AND ReservedAt < DATEADD(minute, -5, GETDATE())");
+            // (SQLite has no DATEADD: there ReleaseOlderThanAsync releases the same five minutes.)
+            if (_context.Database.IsSqlServer())
+                await _context.Database.ExecuteSqlRawAsync(
+                    "UPDATE Cards SET Status = 0, ReservedAt = NULL, ReservedByUserId = NULL, ReservedByMachineId = NULL WHERE Status = 1 AND ReservedAt < DATEADD(minute, -5, GETDATE())");
+            else
+                await ReleaseOlderThanAsync(TimeSpan.FromMinutes(5), legacyOnly: false);
 
             // userId يجب أن يكون موجوداً
             int? userIdValue = userId > 0 ? userId : null;
@@ -505,6 +509,8 @@ namespace pos_app.Shared.Services
             string sql = machineId != null
                 ? "UPDATE Cards SET Status = 1, ReservedAt = GETDATE(), ReservedByUserId = {0}, ReservedByMachineId = {1} WHERE Id = {2} AND Status = 0"
                 : "UPDATE Cards SET Status = 1, ReservedAt = GETDATE(), ReservedByUserId = {0}, ReservedByMachineId = NULL WHERE Id = {1} AND Status = 0";
+            // SQLite has no GETDATE(): there the database's local clock stands in, as in ReleaseOlderThanAsync.
+            if (!_context.Database.IsSqlServer()) sql = sql.Replace("GETDATE()", "datetime('now', 'localtime')");
 
             // The parameter order must match the placeholders of the chosen statement: user,
             // machine, card Id, or else user, card Id.
@@ -562,8 +568,12 @@ namespace pos_app.Shared.Services
             var result = new CardReservationResult();
 
             // حجز آمن: نظف الحجوزات المنتهية، ثم رشح واحداً بـ WHERE على الـ Id نفسه
-            await _context.Database.ExecuteSqlRawAsync(
-                "UPDATE Cards SET Status = 0, ReservedAt = NULL, ReservedByUserId = NULL, ReservedByMachineId = NULL WHERE Status = 1 AND ReservedAt < DATEADD(minute, -5, GETDATE())");
+            // (SQLite has no DATEADD: there ReleaseOlderThanAsync releases the same five minutes.)
+            if (_context.Database.IsSqlServer())
+                await _context.Database.ExecuteSqlRawAsync(
+                    "UPDATE Cards SET Status = 0, ReservedAt = NULL, ReservedByUserId = NULL, ReservedByMachineId = NULL WHERE Status = 1 AND ReservedAt < DATEADD(minute, -5, GETDATE())");
+            else
+                await ReleaseOlderThanAsync(TimeSpan.FromMinutes(5), legacyOnly: false);
 
             // userId يجب أن يكون موجوداً
             int? userIdValue = userId.HasValue && userId.Value > 0 ? userId.Value : null;
@@ -583,8 +593,10 @@ namespace pos_app.Shared.Services
             }
 
             // This statement always has three placeholders: user, this computer's name, card Id.
-            var affected = await _context.Database.ExecuteSqlRawAsync(
-                "UPDATE Cards SET Status = 1, ReservedAt = GETDATE(), ReservedByUserId = {0}, ReservedByMachineId = {1} WHERE Id = {2} AND Status = 0",
+            // SQLite has no GETDATE(): there the database's local clock stands in, as in ReleaseOlderThanAsync.
+            var affected = await _context.Database.ExecuteSqlRawAsync(_context.Database.IsSqlServer()
+                ? "UPDATE Cards SET Status = 1, ReservedAt = GETDATE(), ReservedByUserId = {0}, ReservedByMachineId = {1} WHERE Id = {2} AND Status = 0"
+                : "UPDATE Cards SET Status = 1, ReservedAt = datetime('now', 'localtime'), ReservedByUserId = {0}, ReservedByMachineId = {1} WHERE Id = {2} AND Status = 0",
                 userIdValue!, Environment.MachineName, availableCard.Id);
 
             // نجح الحجز فقط إذا تغيّرت صف واحدة
