@@ -1,5 +1,7 @@
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using pos_app.Configuration;
+using pos_app.Data;
 using pos_app.Models;
 using pos_app.Shared.Services;
 using WhatsAppBridgeStub;
@@ -252,6 +254,39 @@ public sealed class WhatsAppTests : IAsyncLifetime
         int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
         return port;
+    }
+
+    [Fact]
+    public async Task Count_of_a_send_keeps_the_settings_saved_meanwhile()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), $"wa-count-{Guid.NewGuid():N}");
+        var options = TestDatabase.In(dir);
+        var before = App.ServiceProvider;
+        App.ServiceProvider = new ServiceCollection().AddScoped(_ => new AppDbContext(options)).BuildServiceProvider();
+        WhatsAppSettings Stored()
+        {
+            using var db = new AppDbContext(options);
+            return JsonSerializer.Deserialize<WhatsAppSettings>(db.CompanySettings.First().WhatsAppSettingsJson!)!;
+        }
+        try
+        {
+            var send = WhatsAppService.Instance.SendDirectAsync("0912345678", "x");
+            WhatsAppCentralSettings.Save(new WhatsAppSettings
+            {
+                AdminRecipients = { new WhatsAppRecipient { Name = "المحاسب", Phone = "0933333333" } },
+            });
+            Assert.True((await send).ok);
+            for (int i = 0; i < 50 && Stored().DailyCounter.Count == 0; i++) await Task.Delay(100);
+
+            var stored = Stored();
+            Assert.Equal(1, stored.DailyCounter.Count);
+            Assert.Equal("0933333333", Assert.Single(stored.AdminRecipients).Phone);
+        }
+        finally
+        {
+            App.ServiceProvider = before;
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
     }
 
     // ── rules the sends rest on ──

@@ -133,18 +133,27 @@ namespace pos_app.Shared.Services
         }
 
         /// <summary>
-        /// The database write comes first and runs outside the lock. If it throws, the cache and
-        /// seed flag stay as they were.
+        /// Held by Save and by today's count (WhatsAppService.Central.cs), so a count never writes
+        /// back settings older than the last save.
+        /// </summary>
+        internal static readonly object SaveLock = new();
+
+        /// <summary>
+        /// The database write comes first and runs outside the cache lock. If it throws, the cache
+        /// and seed flag stay as they were.
         /// </summary>
         public static void Save(WhatsAppSettings settings)
         {
             if (settings == null) throw new ArgumentNullException(nameof(settings));
-            SaveToDb(settings);
-            lock (_lock)
+            lock (SaveLock)
             {
-                _cache = settings;
-                _cacheExpiry = DateTime.UtcNow.Add(CacheTtl);
-                _seedAttempted = true;
+                SaveToDb(settings);
+                lock (_lock)
+                {
+                    _cache = settings;
+                    _cacheExpiry = DateTime.UtcNow.Add(CacheTtl);
+                    _seedAttempted = true;
+                }
             }
         }
 
@@ -158,7 +167,7 @@ namespace pos_app.Shared.Services
             lock (_lock) { _cacheExpiry = DateTime.MinValue; }
         }
 
-        private static WhatsAppSettings? LoadFromDb()
+        internal static WhatsAppSettings? LoadFromDb()
         {
             try
             {

@@ -20,17 +20,17 @@ namespace pos_app.Shared.Services
 
         // ─── today's count ───
 
-        private static readonly object CountLock = new();
-
         partial void CountSent()
         {
             _ = Task.Run(() =>
             {
                 try
                 {
-                    lock (CountLock)
+                    // Under the save's lock and from the stored copy, so every other setting stays
+                    // as the last save left it.
+                    lock (WhatsAppCentralSettings.SaveLock)
                     {
-                        var s = WhatsAppCentralSettings.Get();
+                        var s = WhatsAppCentralSettings.LoadFromDb() ?? WhatsAppCentralSettings.Get();
                         var c = s.DailyCounter;
                         if (c.DateLocal.Date != DateTime.Today) { c.DateLocal = DateTime.Today; c.Count = 0; }
                         c.Count++;
