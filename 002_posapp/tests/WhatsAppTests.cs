@@ -10,10 +10,10 @@ using Xunit;
 namespace pos_app.Tests;
 
 /// <summary>
-/// WhatsAppService against the bridge stand-in (stubs/whatsapp-bridge) started here on a free
-/// loopback port. The stand-in keeps its key where the bridge of a real install does
+/// WhatsAppService against the bridge stand-in (stubs/whatsapp-bridge) started here on the
+/// bridge's own port, 3367. The stand-in keeps its key where the bridge of a real install does
 /// (appDir\whatsapp-service\api-key.txt), which is where the service reads it on this machine.
-/// One class, so the tests that share that folder and the port hook run one at a time, and in a
+/// One class, so the tests that share that folder and the port run one at a time, and in a
 /// collection of its own run alone: the service reads the saved connection settings, which other
 /// classes point elsewhere while they run.
 /// </summary>
@@ -34,14 +34,12 @@ public sealed class WhatsAppTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         if (Directory.Exists(BridgeDir)) Directory.Delete(BridgeDir, recursive: true);
-        _bridge = await Bridge.StartAsync(0, BridgeDir, linkedPhone: "218910000001");
-        WhatsAppService.BridgePortForTest = _bridge.Port;
+        _bridge = await Bridge.StartAsync(3367, BridgeDir, linkedPhone: "218910000001");
         WhatsAppService.SettingsForTest = () => _settings;
     }
 
     public async Task DisposeAsync()
     {
-        WhatsAppService.BridgePortForTest = null;
         WhatsAppService.SettingsForTest = null;
         await _bridge.DisposeAsync();
     }
@@ -135,7 +133,7 @@ public sealed class WhatsAppTests : IAsyncLifetime
     [Fact]
     public async Task Silent_bridge_gives_service_down_not_an_exception()
     {
-        WhatsAppService.BridgePortForTest = FreePort();
+        await _bridge.DisposeAsync();
 
         var (ok, error) = await WhatsAppService.Instance.SendDirectAsync("0912345678", "x");
         var probe = await WhatsAppService.Instance.ProbeAsync();
@@ -245,15 +243,6 @@ public sealed class WhatsAppTests : IAsyncLifetime
             pos_app.Setup.CashierJoinClient.ServicePortForTest = null;
             File.Delete(cfgPath);
         }
-    }
-
-    private static int FreePort()
-    {
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     [Fact]

@@ -37,9 +37,6 @@ namespace pos_app.Shared.Services
         /// <summary>This machine, used when the settings name no other server.</summary>
         private const string LocalHost = "127.0.0.1";
 
-        // Production port; tests aim the service at a stand-in on a free port.
-        internal static int? BridgePortForTest;
-
         private static readonly HttpClient Http = new(new SocketsHttpHandler
         {
             PooledConnectionLifetime = TimeSpan.FromMinutes(2),
@@ -81,7 +78,7 @@ namespace pos_app.Shared.Services
             bool remote = !string.IsNullOrWhiteSpace(serverIp);
             if (!remote) key = ReadLocalKey();
             return new BridgeEndpoint(remote ? serverIp!.Trim() : LocalHost,
-                BridgePortForTest ?? BridgePort, string.IsNullOrWhiteSpace(key) ? null : key.Trim(), remote);
+                BridgePort, string.IsNullOrWhiteSpace(key) ? null : key.Trim(), remote);
         }
 
         /// <summary>The key the bridge on this machine keeps beside itself; null when absent.</summary>
