@@ -1,5 +1,7 @@
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using pos_app.Configuration;
+using pos_app.Data;
 using pos_app.Models;
 using pos_app.Shared.Services;
 using WhatsAppBridgeStub;
@@ -8,10 +10,10 @@ using Xunit;
 namespace pos_app.Tests;
 
 /// <summary>
-/// WhatsAppService against the bridge stand-in (stubs/whatsapp-bridge) started here on a free
-/// loopback port. The stand-in keeps its key where the bridge of a real install does
+/// WhatsAppService against the bridge stand-in (stubs/whatsapp-bridge) started here on the
+/// bridge's own port, 3367. The stand-in keeps its key where the bridge of a real install does
 /// (appDir\whatsapp-service\api-key.txt), which is where the service reads it on this machine.
-/// One class, so the tests that share that folder and the port hook run one at a time, and in a
+/// One class, so the tests that share that folder and the port run one at a time, and in a
 /// collection of its own run alone: the service reads the saved connection settings, which other
 /// classes point elsewhere while they run.
 /// </summary>
@@ -32,14 +34,12 @@ public sealed class WhatsAppTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         if (Directory.Exists(BridgeDir)) Directory.Delete(BridgeDir, recursive: true);
-        _bridge = await Bridge.StartAsync(0, BridgeDir, linkedPhone: "218910000001");
-        WhatsAppService.BridgePortForTest = _bridge.Port;
+        _bridge = await Bridge.StartAsync(3367, BridgeDir, linkedPhone: "218910000001");
         WhatsAppService.SettingsForTest = () => _settings;
     }
 
     public async Task DisposeAsync()
     {
-        WhatsAppService.BridgePortForTest = null;
         WhatsAppService.SettingsForTest = null;
         await _bridge.DisposeAsync();
     }
@@ -133,7 +133,7 @@ public sealed class WhatsAppTests : IAsyncLifetime
     [Fact]
     public async Task Silent_bridge_gives_service_down_not_an_exception()
     {
-        WhatsAppService.BridgePortForTest = FreePort();
+        await _bridge.DisposeAsync();
 
         var (ok, error) = await WhatsAppService.Instance.SendDirectAsync("0912345678", "x");
         var probe = await WhatsAppService.Instance.ProbeAsync();
@@ -245,13 +245,37 @@ public sealed class WhatsAppTests : IAsyncLifetime
         }
     }
 
-    private static int FreePort()
+    [Fact]
+    public async Task Count_of_a_send_keeps_the_settings_saved_meanwhile()
     {
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
+        string dir = Path.Combine(Path.GetTempPath(), $"wa-count-{Guid.NewGuid():N}");
+        var options = TestDatabase.In(dir);
+        var before = App.ServiceProvider;
+        App.ServiceProvider = new ServiceCollection().AddScoped(_ => new AppDbContext(options)).BuildServiceProvider();
+        WhatsAppSettings Stored()
+        {
+            using var db = new AppDbContext(options);
+            return JsonSerializer.Deserialize<WhatsAppSettings>(db.CompanySettings.First().WhatsAppSettingsJson!)!;
+        }
+        try
+        {
+            var send = WhatsAppService.Instance.SendDirectAsync("0912345678", "x");
+            WhatsAppCentralSettings.Save(new WhatsAppSettings
+            {
+                AdminRecipients = { new WhatsAppRecipient { Name = "المحاسب", Phone = "0933333333" } },
+            });
+            Assert.True((await send).ok);
+            for (int i = 0; i < 50 && Stored().DailyCounter.Count == 0; i++) await Task.Delay(100);
+
+            var stored = Stored();
+            Assert.Equal(1, stored.DailyCounter.Count);
+            Assert.Equal("0933333333", Assert.Single(stored.AdminRecipients).Phone);
+        }
+        finally
+        {
+            App.ServiceProvider = before;
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
     }
 
     // ── rules the sends rest on ──
