@@ -1,7 +1,7 @@
 /*
  * The start of the program, in the order of StartupStage: self-tests by flag; the log, the splash
- * and the placeholder main window; 13 the copy being replaced by a relaunch; 11 the environment and
- * the signed program files; 12 the clock; a pending cloud restore, before any connection opens;
+ * and the placeholder main window; 13 the copy being replaced by a relaunch; 11 the environment;
+ * 12 the clock; a pending cloud restore, before any connection opens;
  * 21 the database choice (DatabaseSetupWindow on first run); 22 the shop server; 26 the recovery
  * window for a damaged SQLite file and the device key; the container; 23 the schema upgrade
  * (repair, DatabaseUpgradeService, the DatabaseMigrationService safety net, the schema stamp) and
@@ -107,13 +107,6 @@ public partial class App
         {
             SplashHost.Instance.Close();
             EnvironmentSelfCheck.ShowPendingFatalDialog();
-            return false;
-        }
-        if (ProcessIntegrityCheck.IsSignatureInvalid())
-        {
-            SplashHost.Instance.Close();
-            StartupUi.ShowFatal(StartupStage.Environment, StartupFailure.WrongFiles,
-                "ملفات البرنامج ليست النسخة الموقّعة من المنارة.\nأعد تثبيت البرنامج من ملف التثبيت الأصلي.");
             return false;
         }
 

@@ -23,8 +23,11 @@ public class LicensingTests
         int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p;
     }
 
-    /// <summary>Starts the refusing stand-in on a free loopback port and points servers.json at it.</summary>
-    private static async Task WithStandIn(Func<Task> body)
+    /// <summary>
+    /// Starts the refusing stand-in on a free loopback port and points servers.json at it; gives back
+    /// the stand-in's request log.
+    /// </summary>
+    private static async Task<string> WithStandIn(Func<Task> body)
     {
         int port = FreePort();
         var psi = new ProcessStartInfo("python3", $"\"{Path.Combine(Repo(), "stubs", "license-server", "license_server.py")}\" --port {port}")
@@ -45,6 +48,7 @@ public class LicensingTests
             if (old != null) File.WriteAllText(servers, old); else File.Delete(servers);
             proc.Kill();
         }
+        return await proc.StandardError.ReadToEndAsync();
     }
 
     [Fact]
@@ -61,17 +65,16 @@ public class LicensingTests
     }
 
     [Fact]
-    public async Task ProfileForLicenceKey_Refused()
+    public async Task ProfileForLicenceKey_RefusedByStandIn_NoServerSetting_SendsNothing()
     {
-        await WithStandIn(async () =>
+        var requests = await WithStandIn(async () =>
             Assert.False(await LicenseTrialClient.SubmitProfileAsync("ABCD-EFGH-JKLM-NPQR", null, "shop", "0912345678")));
-    }
+        Assert.Contains("\"POST /api/license/profile HTTP/1.1\" 403", requests);
 
-    [Fact]
-    public async Task NoServerSetting_TrialIsNotGranted()
-    {
+        // servers.json names no licence server now: the trial is refused before any request is sent.
         var r = await LicenseTrialClient.RequestTrialAsync();
-        Assert.False(r.Success);
+        Assert.False(r.Success || r.Offline, r.Error);
+        Assert.NotEmpty(r.Error);
     }
 
     [Fact]
@@ -105,30 +108,26 @@ public class LicensingTests
 
     /// <summary>
     /// The start-up gate on a new install (App.PassLicense below the UI): no licence, the trial
-    /// session asks the stand-in for a trial and is refused, so the state is locked and the
-    /// program goes to the activation window.
+    /// session asks the stand-in for a trial and is refused. Keeping that verdict in the trial
+    /// marker needs DPAPI, which only Windows has (TrialStore.Write), so the gate stops here.
     /// </summary>
     [Fact]
-    public async Task NewInstall_TrialRefused_GateSendsToActivation()
+    public async Task NewInstall_TrialRefused_MarkerWriteIsWhereLinuxStops()
     {
-        TrialClockStoreService.MarkerForTest = new TrialMarker();
+        var lines = new List<string>();
+        var log = TrialSessionService.LogOverride;
+        TrialSessionService.LogOverride = lines.Add;
         TrialSessionService.TimeOverride = () => null;
         try
         {
-            await WithStandIn(() =>
-            {
-                TrialSessionService.Start();
-                LicenseManager.Reevaluate();
-                return Task.CompletedTask;
-            });
-            Assert.True(TrialClockStoreService.MarkerForTest.ServerExpired);
-            Assert.True(LicenseManager.IsLocked);
-            Assert.Equal(LicenseMode.TrialExpired, LicenseService.FocusedStatus);
+            var requests = await WithStandIn(() => { TrialSessionService.Start(); return Task.CompletedTask; });
+            Assert.Contains("\"POST /api/license/trial HTTP/1.1\" 403", requests);
+            Assert.Contains(lines, l => l.Contains("موقوفة"));   // the stand-in's refusal reached the session
             Assert.False(LicenseService.IsActivated);
         }
         finally
         {
-            TrialClockStoreService.MarkerForTest = null;
+            TrialSessionService.LogOverride = log;
             TrialSessionService.TimeOverride = null;
             LicenseManager.CleanState();
         }

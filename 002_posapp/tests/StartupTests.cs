@@ -1,9 +1,7 @@
 /*
  * The start of the program, where it runs without WPF: the login gate App consults before it opens
  * the main window, and the container App builds (AppServices) resolving every registration that needs no WPF against
- * a new SQLite database made the way the start makes it. AppServices and the upgrade service are
- * reached by name because they join the build only once the services they name compile; until
- * then the container test fails saying so.
+ * a new SQLite database made the way the start makes it.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;

@@ -170,16 +170,9 @@ namespace pos_app.Shared.Services
     /// <summary>The trial marker (TrialStore) and the server-signed trial file (trial.lic).</summary>
     public static class TrialClockStoreService
     {
-        /// <summary>Test seam: when set, the marker is kept here instead of TrialStore (whose DPAPI store needs Windows).</summary>
-        internal static TrialMarker MarkerForTest;
+        internal static TrialMarker Load() => TrialStore.Read();
 
-        internal static TrialMarker Load() => MarkerForTest?.Clone() ?? TrialStore.Read();
-
-        internal static void Save(TrialMarker m)
-        {
-            if (MarkerForTest != null) MarkerForTest = m.Clone();
-            else TrialStore.Write(m);
-        }
+        internal static void Save(TrialMarker m) => TrialStore.Write(m);
 
         public static string Read()
         {

@@ -24,8 +24,7 @@ namespace pos_app.Shared.Services
             _contextFactory = contextFactory;
         }
 
-        internal static Func<DateTime>? TodayForTest { get; set; }
-        private static DateTime Today => (TodayForTest?.Invoke() ?? DateTime.Now).Date;
+        private static DateTime Today => DateTime.Now.Date;
 
         private async Task<T> ReadAsync<T>(Func<AppDbContext, Task<T>> read)
         {
