@@ -476,12 +476,7 @@ namespace pos_app.Shared.Services
             var result = new CardReservationResult();
 
             // حجز آمن: نظف الحجوزات المنتهية، ثم رشح واحداً بـ WHERE على الـ Id نفسه
-            // (SQLite has no DATEADD: there ReleaseOlderThanAsync releases the same five minutes.)
-            if (_context.Database.IsSqlServer())
-                await _context.Database.ExecuteSqlRawAsync(
-                    "UPDATE Cards SET Status = 0, ReservedAt = NULL, ReservedByUserId = NULL, ReservedByMachineId = NULL WHERE Status = 1 AND ReservedAt < DATEADD(minute, -5, GETDATE())");
-            else
-                await ReleaseOlderThanAsync(TimeSpan.FromMinutes(5), legacyOnly: false);
+            await ReleaseStaleReservationsAsync();
 
             // userId يجب أن يكون موجوداً
             int? userIdValue = userId > 0 ? userId : null;
@@ -568,12 +563,7 @@ namespace pos_app.Shared.Services
             var result = new CardReservationResult();
 
             // حجز آمن: نظف الحجوزات المنتهية، ثم رشح واحداً بـ WHERE على الـ Id نفسه
-            // (SQLite has no DATEADD: there ReleaseOlderThanAsync releases the same five minutes.)
-            if (_context.Database.IsSqlServer())
-                await _context.Database.ExecuteSqlRawAsync(
-                    "UPDATE Cards SET Status = 0, ReservedAt = NULL, ReservedByUserId = NULL, ReservedByMachineId = NULL WHERE Status = 1 AND ReservedAt < DATEADD(minute, -5, GETDATE())");
-            else
-                await ReleaseOlderThanAsync(TimeSpan.FromMinutes(5), legacyOnly: false);
+            await ReleaseStaleReservationsAsync();
 
             // userId يجب أن يكون موجوداً
             int? userIdValue = userId.HasValue && userId.Value > 0 ? userId.Value : null;
@@ -594,10 +584,9 @@ namespace pos_app.Shared.Services
 
             // This statement always has three placeholders: user, this computer's name, card Id.
             // SQLite has no GETDATE(): there the database's local clock stands in, as in ReleaseOlderThanAsync.
-            var affected = await _context.Database.ExecuteSqlRawAsync(_context.Database.IsSqlServer()
-                ? "UPDATE Cards SET Status = 1, ReservedAt = GETDATE(), ReservedByUserId = {0}, ReservedByMachineId = {1} WHERE Id = {2} AND Status = 0"
-                : "UPDATE Cards SET Status = 1, ReservedAt = datetime('now', 'localtime'), ReservedByUserId = {0}, ReservedByMachineId = {1} WHERE Id = {2} AND Status = 0",
-                userIdValue!, Environment.MachineName, availableCard.Id);
+            var sql = "UPDATE Cards SET Status = 1, ReservedAt = GETDATE(), ReservedByUserId = {0}, ReservedByMachineId = {1} WHERE Id = {2} AND Status = 0";
+            if (!_context.Database.IsSqlServer()) sql = sql.Replace("GETDATE()", "datetime('now', 'localtime')");
+            var affected = await _context.Database.ExecuteSqlRawAsync(sql, userIdValue!, Environment.MachineName, availableCard.Id);
 
             // نجح الحجز فقط إذا تغيّرت صف واحدة
             if (affected != 1)
@@ -791,6 +780,19 @@ namespace pos_app.Shared.Services
         /// rounded and held to at least 1, e.g. 30 seconds rounds to 0 and becomes 1, 90 seconds
         /// gives 2, and 10 minutes gives 10.
         /// </summary>
+        /// <summary>
+        /// Both ReserveCardAsync overloads start here: holds older than five minutes go back into stock.
+        /// SQLite has no DATEADD: there ReleaseOlderThanAsync releases the same five minutes.
+        /// </summary>
+        private async Task ReleaseStaleReservationsAsync()
+        {
+            if (_context.Database.IsSqlServer())
+                await _context.Database.ExecuteSqlRawAsync(
+                    "UPDATE Cards SET Status = 0, ReservedAt = NULL, ReservedByUserId = NULL, ReservedByMachineId = NULL WHERE Status = 1 AND ReservedAt < DATEADD(minute, -5, GETDATE())");
+            else
+                await ReleaseOlderThanAsync(TimeSpan.FromMinutes(5), legacyOnly: false);
+        }
+
         private Task<int> ReleaseOlderThanAsync(TimeSpan maxAge, bool legacyOnly)
         {
             // minute granularity؛ أرضيّة دقيقة واحدة
