@@ -118,7 +118,8 @@ namespace Torromex.RemoteSupport
                     // offset in any order. This is also the length checked when resuming.
                     _fs = new FileStream(part, FileMode.OpenOrCreate, FileAccess.ReadWrite,
                                          FileShare.Read, 1 << 16);
-                    _fs.SetLength(m.Size);
+                    try { _fs.SetLength(m.Size); }
+                    catch { _fs.Dispose(); throw; }
                 }
                 catch (DirectoryNotFoundException) { throw new XferFail("io", "target folder missing"); }
                 catch (Exception e) { throw XferIo.Fail(e, "part"); }
