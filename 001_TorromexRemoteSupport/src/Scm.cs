@@ -118,8 +118,9 @@ namespace Torromex.RemoteSupport {
                     if (svc == IntPtr.Zero) throw Err("CreateService " + name);
                 } else if (!ChangeServiceConfig(svc, OwnProcess, start ?? NoChange,
                         ErrorNormal, binPath, null, IntPtr.Zero, null, "LocalSystem", null, display)) {
+                    var e = Err("ChangeServiceConfig " + name);
                     CloseServiceHandle(svc);
-                    throw Err("ChangeServiceConfig " + name);
+                    throw e;
                 }
                 try {
                     var desc = new ServiceDescription { Text = description };
