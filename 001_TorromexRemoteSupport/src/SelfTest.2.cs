@@ -373,7 +373,7 @@ namespace Torromex.RemoteSupport
                 new { Name = "حافّةٌ ناقصة 37×19", W = 37, H = 19, Colours = 0, Seed = 7, Want = new[] { -1, -1, -1, 5 } },
                 new { Name = "حافّةٌ ناقصة بلونين 5×3", W = 5, H = 3, Colours = 2, Seed = 8, Want = new[] { -1, -1, -1, 1 } },
             })
-                for (var level = 1; level <= 3; level++)
+                for (var level = 0; level <= 3; level++)
                 {
                     int got;
                     // Each level gets a different seed and so a different image. A Want entry of
