@@ -54,7 +54,7 @@ namespace Torromex.RemoteSupport
                 bool made = client != null && accept.Wait(5000) && accept.Result;
                 Check("العميل يتّصل والخادم يراه", made, null);
                 // Returns early, which skips the later pipe sections.
-                if (!made) return;
+                if (!made) { client?.Dispose(); return; }
                 using (client)
                 {
                     int myPid = System.Diagnostics.Process.GetCurrentProcess().Id; // هذا العملية على الطرفين
@@ -111,7 +111,7 @@ namespace Torromex.RemoteSupport
             {
                 Task<bool> accept = Task.Run(() => ScreenPipe.WaitClient(server2, 5000));
                 NamedPipeClientStream client2 = ScreenPipe.Connect(name2, 3000);
-                if (client2 == null || !accept.Wait(5000)) { Check("العميل الثاني يتّصل", false, null); return; }
+                if (client2 == null || !accept.Wait(5000)) { client2?.Dispose(); Check("العميل الثاني يتّصل", false, null); return; }
                 ManualResetEventSlim never = new ManualResetEventSlim();
                 byte[] data = Pattern(1048576, 3);
                 CollectStream out2 = new CollectStream(data.Length);
