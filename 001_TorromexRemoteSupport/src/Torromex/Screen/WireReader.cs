@@ -17,7 +17,7 @@ namespace Torromex.Screen {
 
         public WireReader(byte[] b, int off, int len)
         {
-            if (b == null || off < 0 || len < 0 || off + len > b.Length)
+            if (b == null || off < 0 || len < 0 || off > b.Length || len > b.Length - off)
             {
                 throw new ScreenProtocolException("bad slice", 6);
             }
