@@ -87,11 +87,15 @@ namespace pos_app.Configuration
         public static string BuildConnectionString(string serverIP, string password, string instance)
         {
             string server = ServerPart(serverIP, instance);
+            var csb = new SqlConnectionStringBuilder
+            {
+                DataSource = server,
+                InitialCatalog = DatabaseName,
+                UserID = Username,
+                Password = password ?? string.Empty
+            };
             return (
-                $"Server={server};" +
-                $"Database={DatabaseName};" +
-                $"User Id={Username};" +
-                $"Password={password};" +
+                csb.ConnectionString + ";" +
                 "TrustServerCertificate=True;" +
                 "MultipleActiveResultSets=True;" +
                 "Pooling=true;" +
