@@ -48,7 +48,8 @@ namespace pos_app.Data.Configurations
 
             // Is Active - Default true
             builder.Property(p => p.IsActive)
-                .HasDefaultValue(true);
+                .HasDefaultValue(true)
+                .ValueGeneratedNever();
 
             // Is Quick - Default false
             builder.Property(p => p.IsQuick)
@@ -73,7 +74,8 @@ namespace pos_app.Data.Configurations
 
             // Reorder Boxes - Default 1
             builder.Property(p => p.ReorderBoxes)
-                .HasDefaultValue(1);
+                .HasDefaultValue(1)
+                .ValueGeneratedNever();
 
             // QuickMenuColor - Max 20 characters
             builder.Property(p => p.QuickMenuColor)
