@@ -86,7 +86,7 @@ namespace pos_app.Data.Upgrade
                     // code and the loop goes on with the remaining codes.
                     try
                     {
-                        ExecuteNonQuery(sql);
+                        updatedCount += ExecuteNonQuery(sql);
                     }
                     catch (Exception ex)
                     {

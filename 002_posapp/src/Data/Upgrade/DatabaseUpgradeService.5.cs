@@ -156,8 +156,8 @@ namespace pos_app.Data.Upgrade
         /// <summary>
         /// A timeout of 0 leaves the provider's default command timeout in place.
         /// </summary>
-        private void ExecuteNonQuery(string sql) => ExecuteNonQuery(sql, 0);
-        private void ExecuteNonQuery(string sql, int timeoutSeconds)
+        private int ExecuteNonQuery(string sql) => ExecuteNonQuery(sql, 0);
+        private int ExecuteNonQuery(string sql, int timeoutSeconds)
         {
             if (_isSqlServer)
             {
@@ -167,7 +167,7 @@ namespace pos_app.Data.Upgrade
                 cmd.CommandText = sql;
                 // The timeout is applied only on SQL Server, and the SQLite branch ignores it.
                 if (timeoutSeconds > 0) cmd.CommandTimeout = timeoutSeconds;
-                cmd.ExecuteNonQuery();
+                return cmd.ExecuteNonQuery();
             }
             else
             {
@@ -176,7 +176,7 @@ namespace pos_app.Data.Upgrade
                 PosDeviceKey.ApplyKey(conn);
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = sql;
-                cmd.ExecuteNonQuery();
+                return cmd.ExecuteNonQuery();
             }
         }
         /// <summary>
