@@ -158,7 +158,7 @@ internal sealed class RoundTripStats : DbConnectionInterceptor, IDbCommandInterc
     /// </summary>
     private readonly object _gate = new();
     /// <summary>
-    /// Tuples are filled positionally in Finished: cleaned SQL, cub, measured ms, kind label and
+    /// Tuples are filled positionally in Finished: cleaned SQL, measured ms, cub, kind label and
     /// context id.
     /// </summary>
     private readonly List<(string Sql, long Ms, long CubCount, string Kind, Guid Context)> _commands = new();
@@ -227,7 +227,7 @@ internal sealed class RoundTripStats : DbConnectionInterceptor, IDbCommandInterc
         if (_stacks.TryGetValue(command, out var st) && st!.Length > 0) kind += " [" + st + "]";
         // Guid.Empty when no context id was stored.
         var ctx = _ctxs.TryGetValue(command, out var c) && c is Guid g ? g : Guid.Empty;
-        lock (_gate) _commands.Add((sql, cub, ms, kind, ctx));
+        lock (_gate) _commands.Add((sql, ms, cub, kind, ctx));
     }
 
     public long LastActivityAgoMs => Environment.TickCount64 - Volatile.Read(ref _lastActivity);
