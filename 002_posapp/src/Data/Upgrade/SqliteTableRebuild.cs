@@ -68,7 +68,7 @@ internal static class SqliteTableRebuild
         Step(table, "copy");
         // Only the old table's column names are listed, so columns the new definition adds take
         // their defaults.
-        Exec(connection, tx, $"INSERT INTO {Quote(temp)} ({columns}) SELECT {columns} FROM {Quote(table)}");
+        Exec(connection, tx, $"INSERT INTO {Quote(temp)} (rowid, {columns}) SELECT rowid, {columns} FROM {Quote(table)}");
         Step(table, "verify");
         string expected = Fingerprint(connection, tx, table);
         string actual = Fingerprint(connection, tx, temp);
