@@ -184,8 +184,8 @@ namespace pos_app
             // Delegate to the existing navigation handler
             OnNavigationRequested(sender, screenName);
             // OnNavigationRequested sets this only when access is granted. This line sets the
-            // behavior's current screen to the requested name either way.
-            GlobalKeyboardShortcutsBehavior.SetCurrentScreen(this, screenName);
+            // behavior's current screen to the sidebar's active screen either way.
+            GlobalKeyboardShortcutsBehavior.SetCurrentScreen(this, Sidebar.ViewModel.ActiveScreen);
         }
 
         private void OnShortcutActionRequested(object? sender, ShortcutActionEventArgs e)
@@ -210,9 +210,10 @@ namespace pos_app
             MaxWidth = workWidth;
             MaxHeight = workHeight;
 
-            // Only a maximized window is moved and resized, and it is pinned to the work area of
-            // the monitor it is on.
-            if (WindowState == WindowState.Maximized)
+            // Only a maximized window whose restore size no longer fits the work area is moved and
+            // resized, and it is pinned to the work area of the monitor it is on.
+            if (WindowState == WindowState.Maximized
+                && (RestoreBounds.Width > workWidth || RestoreBounds.Height > workHeight))
             {
                 Left = area.Left;
                 Top = area.Top;
@@ -385,6 +386,13 @@ namespace pos_app
         private void OnClosed(object? sender, EventArgs e)
         {
             SystemParameters.StaticPropertyChanged -= OnSystemParametersChanged;
+            SettingsEvents.SettingsChanged -= OnSettingsChangedForNavigation;
+            UserSessionEvents.CurrentUserChanged -= OnCurrentUserChanged;
+            if (_keyboardShortcutsService != null)
+            {
+                _keyboardShortcutsService.NavigationRequested -= OnShortcutNavigationRequested;
+                _keyboardShortcutsService.ActionRequested -= OnShortcutActionRequested;
+            }
         }
 
         /// <summary>
@@ -433,6 +441,7 @@ namespace pos_app
                 else
                 {
                     // إخفاء رسالة جميع التبويبات معطلة
+                    bool wasShowingMessage = AllTabsDisabledMessage.Visibility == Visibility.Visible;
                     AllTabsDisabledMessage.Visibility = Visibility.Collapsed;
 
                     // Refresh keyboard shortcut availability whenever settings change.
@@ -448,6 +457,10 @@ namespace pos_app
                     {
                         // التنقل إلى أول شاشة مسموح بها
                         NavigateToFirstAllowedScreen();
+                    }
+                    else if (wasShowingMessage)
+                    {
+                        OnNavigationRequested(this, currentScreen);
                     }
                 }
             });
