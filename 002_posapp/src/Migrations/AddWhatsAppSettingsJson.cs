@@ -22,7 +22,7 @@ namespace pos_app.Migrations
             migrationBuilder.AddColumn<string>(
                 name: "WhatsAppSettingsJson",
                 table: "CompanySettings",
-                type: "NVARCHAR(MAX)",
+                type: "TEXT",
                 nullable: true);
         }
 
