@@ -1135,9 +1135,8 @@ namespace pos_app.Screens.Customers
         }
 
         /// <summary>
-        /// Probes connectivity with a DNS lookup limited to 3000 ms, then a second host with the
-        /// same limit. WaitAsync abandons only the wait, not the lookup, so a hung lookup simply
-        /// completes in the background. Any exception, including the timeout, counts as
+        /// Probes connectivity with a TCP connection to port 443 limited to 3000 ms, then a second
+        /// address with the same limit. Any exception, including the timeout, counts as
         /// unreachable.
         /// </summary>
         private static async Task<bool> IsInternetReachableAsync()
@@ -1145,7 +1144,8 @@ namespace pos_app.Screens.Customers
             try
             {
                 using var cts = new CancellationTokenSource(3000);
-                await System.Net.Dns.GetHostAddressesAsync("1.1.1.1").WaitAsync(cts.Token);
+                using var tcp = new System.Net.Sockets.TcpClient();
+                await tcp.ConnectAsync("1.1.1.1", 443, cts.Token);
                 return true;
             }
             catch
@@ -1153,7 +1153,8 @@ namespace pos_app.Screens.Customers
                 try
                 {
                     using var cts2 = new CancellationTokenSource(3000);
-                    await System.Net.Dns.GetHostAddressesAsync("8.8.8.8").WaitAsync(cts2.Token);
+                    using var tcp2 = new System.Net.Sockets.TcpClient();
+                    await tcp2.ConnectAsync("8.8.8.8", 443, cts2.Token);
                     return true;
                 }
                 catch { return false; }
@@ -1297,6 +1298,7 @@ namespace pos_app.Screens.Customers
                 dialog.Activate();
 
                 int queued = 0, dropped = 0;
+                var sentAt = new Dictionary<int, DateTime>();
 
                 // Each customer's balance is re-read right before the send; customers whose debt
                 // has reached zero (or who lost their phone) are skipped. Random.Next max is exclusive → 5000–8999 ms.
@@ -1326,9 +1328,9 @@ namespace pos_app.Screens.Customers
 
                         if (success)
                         {
-                            // Written on the settings object loaded before the loop; the whole
-                            // dictionary is persisted once after the loop.
-                            cfg.DebtReminderLastSent[c.Id] = DateTime.UtcNow;
+                            // Collected here and merged into freshly loaded settings once after
+                            // the loop.
+                            sentAt[c.Id] = DateTime.UtcNow;
                             queued++;
                             dialog.AddSuccess(c.Name, c.Phone);
                             Log($"  ✓ sent to {c.Name} ({c.Phone})");
@@ -1354,7 +1356,12 @@ namespace pos_app.Screens.Customers
 
                 // Nothing is saved when every send failed, since no entry changed.
                 if (queued > 0)
-                    SettingsService.Save(settings);
+                {
+                    var latest = SettingsService.Load();
+                    foreach (var kv in sentAt)
+                        latest.WhatsApp.DebtReminderLastSent[kv.Key] = kv.Value;
+                    SettingsService.Save(latest);
+                }
 
                 // Marks the dialog as done only after the summary is logged and settings are
                 // saved.
@@ -2293,7 +2300,7 @@ namespace pos_app.Screens.Customers
                         .Where(m => m.PaymentType == "دين قديم")
                         .Sum(m => m.Total);
                     decimal totalPayment = currentFilteredMovements
-                        .Where(m => m.PaymentType == "سداد" || m.PaymentType == "سداد نقدي" || m.PaymentType.StartsWith("سداد خدمات"))
+                        .Where(m => m.PaymentType == "سداد" || m.PaymentType == "سداد نقدي" || m.PaymentType.StartsWith("سداد خدمات") || m.PaymentType.StartsWith("سداد متعدد"))
                         .Sum(m => m.Total);
                     decimal totalReturns = currentFilteredMovements
                         .Where(m => m.PaymentType == "مرتجعات آجل")
