@@ -157,6 +157,14 @@ namespace pos_app.Screens.Customers.Dialogs
             // ApplyDetails changes the same StatementRow objects that were given to the view
             // model, so the next render shows the items without loading the rows again.
             ApplyDetails(details, statementRows);
+            if (_showDetails)
+            {
+                foreach (var row in _vm.GetFilteredRows())
+                {
+                    if (row.HasDetails)
+                        row.IsExpanded = true;
+                }
+            }
 
             // الرصيد = رصيد آخر قيد في دفتر الأستاذ
             _ledgerBalance = details.CurrentBalance;
@@ -444,15 +452,15 @@ namespace pos_app.Screens.Customers.Dialogs
 
         /// <summary>
         /// Keywords are tested in a fixed order and the first match wins, so a label that contains
-        /// both a sale keyword and the return keyword resolves to Sale; null, empty or unmatched
+        /// both a sale keyword and the return keyword resolves to Return; null, empty or unmatched
         /// text gives Other.
         /// </summary>
         private static StatementKind ResolveKind(string type)
         {
             if (string.IsNullOrEmpty(type)) return StatementKind.Other;
             type = type.Trim();
-            if (type.Contains("مبيعات") || type.Contains("بيع")) return StatementKind.Sale;
             if (type.Contains("مرتجع")) return StatementKind.Return;
+            if (type.Contains("مبيعات") || type.Contains("بيع")) return StatementKind.Sale;
             if (type.Contains("سداد")) return StatementKind.Payment;
             if (type.Contains("دين قديم")) return StatementKind.OldDebt;
             return StatementKind.Other;
