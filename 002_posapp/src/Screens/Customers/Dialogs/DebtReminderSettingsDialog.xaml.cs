@@ -127,6 +127,7 @@ public partial class DebtReminderSettingsDialog : Window
     private static bool IsValidInRange(string? text, int min, int max, out int value)
     {
         value = 0;
+        if (text != null) text = new string(Array.ConvertAll(text.ToCharArray(), c => c >= '٠' && c <= '٩' ? (char)('0' + (c - '٠')) : c));
         return int.TryParse(text, out value) && value >= min && value <= max;
     }
 
