@@ -220,7 +220,8 @@ namespace pos_app.Screens.Customers.Dialogs
             }
 
             // إعادة التركيز
-            _paymentButtons[index].Focus();
+            if (method != "متعدد")
+                _paymentButtons[index].Focus();
         }
 
         /// <summary>
