@@ -106,9 +106,15 @@ namespace pos_app.Screens.Expenses.Dialogs
             }
             catch
             {
-                // Any failure is treated as "no services", which hides the service and split modes
-                // instead of surfacing an error.
+                // Any failure is treated as "no services", which hides the service and split modes.
+                // An edited service or split expense is not rewritten as cash: the dialog warns and closes.
                 _services = new List<Service>();
+                if (_editing != null && (_editing.PaymentMethod == "خدمات" || _editing.PaymentMethod == "متعدد"))
+                {
+                    DialogHelper.ShowWarning("تعذّر تحميل الخدمات، لا يمكن تعديل هذا المصروف الآن", "تحذير");
+                    Close();
+                    return;
+                }
             }
 
             // With no services, only cash remains selectable. `ApplyEditingPayment` then falls
