@@ -376,6 +376,8 @@ namespace pos_app.Screens.Expenses
             try { await pos_app.Shared.Services.RecurringExpensePoster.RunOnceAsync(); } catch { }
 
             // Wait for lock then load (prevents parallel execution from SearchCommand and Query event)
+            if (_isDisposed)
+                return;
             await _dbLock.WaitAsync();
             // The recurring poster runs outside the lock and its failures are ignored; only the
             // list read runs under the lock.
