@@ -207,10 +207,15 @@ namespace pos_app.Screens.Inventory.Components
             DataContext = new InventoryProductTableViewModel();
             HookQuantityWidth();
 
-            // 焦点请求只在构造时订阅一次：Loaded 每次显示该控件都会触发
+            // 焦点请求在构造时订阅；Loaded 每次显示该控件都会触发，故先退订再订阅，保证只挂一份
             ProductsDataGrid.Loaded += (_, _) => HookViewForRenumber();
             ProductsDataGrid.DataContextChanged += (_, _) => HookViewForRenumber();
             InventoryEvents.FocusProductRowRequested += OnFocusProductRow;
+            Loaded += (_, _) =>
+            {
+                InventoryEvents.FocusProductRowRequested -= OnFocusProductRow;
+                InventoryEvents.FocusProductRowRequested += OnFocusProductRow;
+            };
             Unloaded += (_, _) => InventoryEvents.FocusProductRowRequested -= OnFocusProductRow;
 
             // VM 要求「选择」时关闭招出的筛选弹窗
