@@ -113,8 +113,9 @@ namespace pos_app.Screens.Inventory.Dialogs
                     HasActiveBranch = branches!.Any(b => b.IsActive);
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DialogHelper.SafeShow("حدث خطأ: " + ex.Message, "خطأ", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
         }
 
