@@ -175,7 +175,10 @@ namespace pos_app.Screens.Inventory.Dialogs
                     foreach (var i in items) Categories.Add(i);
                 });
             }
-            catch (Exception) { /* Silent catch */ }
+            catch (Exception ex)
+            {
+                DialogHelper.SafeShow($"حدث خطأ: {ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         /// <summary>
