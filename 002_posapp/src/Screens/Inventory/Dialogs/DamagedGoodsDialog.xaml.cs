@@ -75,7 +75,7 @@ namespace pos_app.Screens.Inventory.Dialogs
             };
             _autoFocusTimer.Tick += (s, args) =>
             {
-                _autoFocusTimer.Stop();
+                ((DispatcherTimer)s).Stop();
                 ReturnFocusToSearchBox();
             };
 
