@@ -72,6 +72,10 @@ namespace pos_app.Screens.Inventory.Dialogs
         /// clearing the box raises the counter to 4.
         /// </summary>
         private int _searchGeneration;
+        /// <summary>
+        /// Trimmed query whose matches are currently listed in SearchResults.
+        /// </summary>
+        private string _searchResultsQuery = string.Empty;
 
         /// <summary>
         /// Debounces typing. Each call cancels the previous delay, and text with fewer than two
@@ -397,6 +401,7 @@ namespace pos_app.Screens.Inventory.Dialogs
                     if (generation != _searchGeneration) return;
 
                     SearchResults.Clear();
+                    _searchResultsQuery = trimmedQuery;
                     foreach (var product in products)
                     {
                         // Available quantity subtracts what the list already claims for that
@@ -416,10 +421,12 @@ namespace pos_app.Screens.Inventory.Dialogs
                     HasSearchResults = SearchResults.Count > 0;
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                if (generation != _searchGeneration) return;
                 SearchResults.Clear();
                 HasSearchResults = false;
+                ErrorMessage = "خطأ في البحث: " + ex.Message;
             }
             finally
             {
@@ -464,6 +471,13 @@ namespace pos_app.Screens.Inventory.Dialogs
                     }
                 }
             }
+            catch (Exception ex)
+            {
+                ErrorMessage = "خطأ في البحث عن المنتج: " + ex.Message;
+                if (_enableSounds) SoundManager.PlayError();
+                SelectSearchText();
+                return;
+            }
             finally
             {
                 // The lock is released before AddProductToListAsync, which waits on the same
@@ -473,7 +487,7 @@ namespace pos_app.Screens.Inventory.Dialogs
 
             // Lets a name typed in the box be added in one step when a search has already listed
             // matches.
-            if (product == null && SearchResults.Any())
+            if (product == null && SearchResults.Any() && _searchResultsQuery == originalSearchText)
             {
                 product = SearchResults.First().Product;
             }
