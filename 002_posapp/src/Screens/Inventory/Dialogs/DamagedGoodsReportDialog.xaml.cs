@@ -305,7 +305,13 @@ namespace pos_app.Screens.Inventory.Dialogs
         /// </summary>
         public Task? LastLoad { get; private set; }
 
-        public Task LoadAsync() => LastLoad = LoadCoreAsync();
+        public Task LoadAsync() => LastLoad = LoadAfterAsync(LastLoad);
+
+        private async Task LoadAfterAsync(Task? previous)
+        {
+            if (previous != null) await previous;
+            await LoadCoreAsync();
+        }
 
         private async Task LoadCoreAsync()
         {
@@ -336,8 +342,9 @@ namespace pos_app.Screens.Inventory.Dialogs
                     ApplyFilter();
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DialogHelper.ShowError("خطأ في تحميل تقرير التوالف: " + ex.Message, "خطأ");
             }
             finally { IsLoading = false; }
         }
@@ -421,8 +428,9 @@ namespace pos_app.Screens.Inventory.Dialogs
                         SelectedOperationItems.Add(item);
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DialogHelper.ShowError("خطأ في تحميل عناصر عملية التوالف: " + ex.Message, "خطأ");
             }
         }
     }
