@@ -1269,6 +1269,8 @@ namespace pos_app.Screens.Inventory.Dialogs
                 // Merge state is fetched before deciding, since a merge can change rows without
                 // touching items or prices.
                 var merge = await GatedAsync(() => _auditService.GetMergeStateAsync(auditId, auditedItems));
+                if (SelectedAudit?.Id != auditId)
+                    return;
                 var mergeHash = MergeHash(merge);
                 // A local catalog edit counts as a price change. Stored hashes are compared only
                 // once they exist, so the first load never counts as changed through them.
@@ -1295,6 +1297,8 @@ namespace pos_app.Screens.Inventory.Dialogs
                 var replacedByItem = (await GatedAsync(() => _auditService.GetReplacedCountsAsync(auditId)))
                     .GroupBy(r => r.InventoryAuditItemId)
                     .ToDictionary(g => g.Key, g => (IReadOnlyList<StocktakeReplacedCount>)g.ToList());
+                if (SelectedAudit?.Id != auditId)
+                    return;
 
                 // Catalog products by id for joining details to items; an item whose product is
                 // absent gets a row built from the item alone.
