@@ -178,8 +178,8 @@ public class InventorySettingsDialogViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// The setters start this without awaiting it; any exception is dropped, and the property keeps
-    /// its new value whether or not the write succeeded.
+    /// The setters start this without awaiting it; any exception is shown to the user, and the form
+    /// is then refilled from the stored settings.
     /// </summary>
     private async void SaveShopWide(Action<InventorySettings> change)
     {
@@ -193,7 +193,11 @@ public class InventorySettingsDialogViewModel : BaseViewModel
             // أعِد تعبئة الإعدادات الفعّالة ثم أخبر الشاشات.
             await SettingsService.RefreshEffectiveAndNotifyAsync();
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            DialogHelper.ShowError($"حدث خطأ أثناء حفظ الإعدادات: {ex.Message}", "خطأ");
+            LoadCurrent();
+        }
     }
 
     private void OpenManageBranchesDialog(Window? owner)
