@@ -612,11 +612,11 @@ public class ProductBarcodesDialogViewModel : BaseViewModel
         // re-querying commands disables Save while the writes run.
         _busy = true;
         RefreshDirty();
+        var done = 0;
         try
         {
             using var scope = App.ServiceProvider.CreateScope();
             var service = scope.ServiceProvider.GetRequiredService<IProductService>();
-            var done = 0;
 
             // Writes run in a fixed order: pending deletes, then barcode and name changes on saved
             // rows, then new rows. The first failure shows its message and stops, so later changes
@@ -653,23 +653,36 @@ public class ProductBarcodesDialogViewModel : BaseViewModel
                     done++;
                 }
             }
+            var addedRows = new List<ProductBarcodeRow>();
             foreach (var row in Rows.Where(r => r.IsNew).ToList())
             {
                 // New rows are added to this product's group with their trimmed barcode and name.
                 // A failure stops the loop, and the row stays marked new for the next attempt.
+                // Rows already added in this loop are re-read so they are no longer new.
                 var (ok, message) = await service.AddVariantToGroupAsync(_productId,
                     (row.Barcode ?? "").Trim(), (row.Name ?? "").Trim());
-                if (!ok) { SetStatus(message, true); return; }
+                if (!ok)
+                {
+                    if (addedRows.Count > 0)
+                    {
+                        var keep = Rows.Where(r => r.IsNew && !addedRows.Contains(r)).ToList();
+                        await ReloadAsync(service);
+                        foreach (var k in keep)
+                            if (!Rows.Any(r => string.Equals(r.Barcode, k.Barcode, StringComparison.Ordinal))) Rows.Add(k);
+                    }
+                    SetStatus(message, true);
+                    return;
+                }
+                addedRows.Add(row);
                 done++;
             }
 
-            if (done > 0) HasChanges = true; // شاشة المخزون تعيد القراءة
             // The product and its variants are re-read and matched against the rows, then IsDirty
             // is raised again. The status shows the number of writes; for example, one delete plus
             // one rename shows 2.
+            SetStatus(done > 0 ? $"حُفظت التعديلات ({done})" : "لا تعديلات للحفظ", false);
             await ReloadAsync(service);
             RefreshDirty();
-            SetStatus(done > 0 ? $"حُفظت التعديلات ({done})" : "لا تعديلات للحفظ", false);
         }
         catch (Exception ex)
         {
@@ -679,6 +692,7 @@ public class ProductBarcodesDialogViewModel : BaseViewModel
         {
             // Runs on every exit from the try block, including the early returns after a failed
             // write, so _busy never stays set after a save.
+            if (done > 0) HasChanges = true; // شاشة المخزون تعيد القراءة
             _busy = false;
             RefreshDirty();
         }
