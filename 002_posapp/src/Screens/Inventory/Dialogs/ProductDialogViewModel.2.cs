@@ -1998,6 +1998,8 @@ namespace pos_app.Screens.Inventory.Dialogs
             ExpiryDay = string.Empty;
             ExpiryMonth = string.Empty;
             ExpiryYear = string.Empty;
+            int reminderDays = SettingsService.Load().Inventory.DefaultExpiryReminderDays;
+            ExpiryReminderDays = reminderDays > 0 ? reminderDays.ToString() : string.Empty;
             SelectedCategoryId = null;
             IsGrouped = false;
             Variants.Clear();
@@ -2019,8 +2021,15 @@ namespace pos_app.Screens.Inventory.Dialogs
                 Variants = new ObservableCollection<ProductVariant>(variants);
                 OnPropertyChanged(nameof(GroupButtonText));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // Editing a grouped product without its stored variants could overwrite them, so
+                // the dialog is closed after telling the user.
+                AppLog.Warn("Inventory", "تعذّر تحميل باركودات المنتج المجمع", ex);
+                DialogHelper.ShowWarning(
+                    "تعذّر تحميل باركودات المنتج المجمع — أعد فتح التعديل بعد لحظة.",
+                    "تعديل منتج");
+                _dialog.Dispatcher.BeginInvoke(new Action(_dialog.Close));
             }
         }
 
@@ -2272,6 +2281,11 @@ namespace pos_app.Screens.Inventory.Dialogs
                 if (old == null)
                 {
                     return false;
+                }
+                // تغيّر الباركود أثناء البحث
+                if (!string.Equals((Barcode ?? string.Empty).Trim(), barcode.Trim(), StringComparison.Ordinal))
+                {
+                    return true;
                 }
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
