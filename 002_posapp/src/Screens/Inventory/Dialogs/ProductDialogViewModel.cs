@@ -630,10 +630,17 @@ namespace pos_app.Screens.Inventory.Dialogs
         }
 
         /// <summary>يُعيد حقل صفّ تعارض إلى ما كان عليه في الحفظ الأخير.</summary>
-        public void Revert(bool barcodeField) => Sync(
-            barcodeField ? SavedBarcode : Barcode,
-            barcodeField ? Name : SavedName,
-            IsOwn);
+        public void Revert(bool barcodeField)
+        {
+            var savedBarcode = SavedBarcode;
+            var savedName = SavedName;
+            Sync(
+                barcodeField ? SavedBarcode : Barcode,
+                barcodeField ? Name : SavedName,
+                IsOwn);
+            SavedBarcode = savedBarcode;
+            SavedName = savedName;
+        }
 
         public string Barcode
         {
