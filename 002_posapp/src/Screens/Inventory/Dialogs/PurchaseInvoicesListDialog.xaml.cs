@@ -462,7 +462,10 @@ namespace pos_app.Screens.Inventory.Dialogs
 
         private void OnCloseClick(object sender, RoutedEventArgs e)
         {
-            DialogResult = false;
+            if (ComponentDispatcher.IsThreadModal)
+            {
+                DialogResult = false;
+            }
             Close();
         }
 
