@@ -291,7 +291,7 @@ namespace pos_app.Screens.Inventory.Dialogs
 
                 // أعِد البناء مع الحفاظ على التحديد الحالي.
                 var pre = _lines.Where(l => l.Box.IsChecked == true)
-                                .Select(l => l.Label.Text).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                                .Select(l => VariantFlavorHelper.StripEmoji(l.Label.Text)).ToHashSet(StringComparer.OrdinalIgnoreCase);
                 // The selection is carried over by label text, so a row stays checked only if its
                 // label reads the same after the rename.
                 BuildRows(pre);
