@@ -153,11 +153,11 @@ namespace pos_app.Screens.Inventory.Dialogs
         private void SetZoom(double z)
         {
             // Clamps to the range 0.3 to 2.0, so at 2.0 another step stays at 2.0. The label
-            // truncates the value, so 1.3 shows as "130%".
+            // rounds the value to the nearest percent, so 1.3 shows as "130%".
             _zoom = Math.Max(0.3, Math.Min(z, 2.0));
             ZoomTransform.ScaleX = _zoom;
             ZoomTransform.ScaleY = _zoom;
-            ZoomPercentage.Text = $"{(int)(_zoom * 100)}%";
+            ZoomPercentage.Text = $"{(int)Math.Round(_zoom * 100)}%";
         }
 
         private void PreviewScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
