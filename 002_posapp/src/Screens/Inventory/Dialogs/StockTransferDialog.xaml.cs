@@ -93,6 +93,7 @@ namespace pos_app.Screens.Inventory.Dialogs
         private void OnContentLoaded()
         {
             // راه‌اندازی تایمر فوکوس هوشمند
+            _autoFocusTimer?.Stop();
             _autoFocusTimer = new DispatcherTimer
             {
                 Interval = TimeSpan.FromSeconds(1.5)
@@ -101,7 +102,7 @@ namespace pos_app.Screens.Inventory.Dialogs
             // one tick, 1.5 seconds after the last restart.
             _autoFocusTimer.Tick += (s, args) =>
             {
-                _autoFocusTimer.Stop();
+                ((DispatcherTimer)s!).Stop();
                 // فقط اگر فیلدی در حال ویرایش نباشد، برگرد به باکس جستجو
                 if (!_isFieldEditing)
                 {
