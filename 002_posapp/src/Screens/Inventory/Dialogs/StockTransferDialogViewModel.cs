@@ -44,7 +44,7 @@ namespace pos_app.Screens.Inventory.Dialogs
         public bool IsOutgoing => _transferType == "خروج";
         public string ConfirmButtonText => IsOutgoing ? "خروج" : "دخول";
 
-        public string BranchLabel => IsOutgoing ? "الفرع المرسل" : "الفرع المستقبل";
+        public string BranchLabel => IsOutgoing ? "الفرع المستقبل" : "الفرع المرسل";
 
         private string _searchBarcode = string.Empty;
         public string SearchBarcode
@@ -390,9 +390,9 @@ namespace pos_app.Screens.Inventory.Dialogs
         /// <summary>
         /// The transfer type defaults to the outgoing value. Order matters here. Settings load
         /// first because packaging and sounds read them. Branches start loading without being
-        /// awaited. The draft is restored before the PropertyChanged and CollectionChanged handlers
-        /// are attached, so the restore does not fire them, and RestoreDraft recalculates totals
-        /// itself.
+        /// awaited. The draft is restored after the PropertyChanged and CollectionChanged handlers
+        /// are attached, so restored rows are watched. Draft saves are skipped during the restore,
+        /// and RestoreDraft recalculates totals itself.
         /// </summary>
         public StockTransferDialogViewModel(Action closeAction, string transferType = "خروج")
         {
@@ -468,7 +468,6 @@ namespace pos_app.Screens.Inventory.Dialogs
 
             // Each transfer direction keeps its own draft.
             DraftStore.RegisterFlush(DraftKey, SaveDraftNow);
-            RestoreDraft();
             // Branch and note changes are saved to the draft. Line changes reach the draft through
             // RecalculateTotals instead.
             PropertyChanged += (_, e) =>
@@ -511,6 +510,8 @@ namespace pos_app.Screens.Inventory.Dialogs
                     }
                 }
             };
+
+            RestoreDraft();
         }
 
         /// <summary>
@@ -1091,8 +1092,8 @@ namespace pos_app.Screens.Inventory.Dialogs
                 // LoadBranchesAsync applies this id once the list arrives.
                 _pendingDraftBranchId = int.TryParse(doc.GetContext("branchId"), out var bid) ? bid : null;
                 // Cleared before RecalculateTotals, so that call saves the restored cart again.
-                // The CollectionChanged handler is not attached yet, so without this call the
-                // totals would stay at zero.
+                // The handlers skipped the draft save while restoring, so this call writes it
+                // with the final totals.
                 _isRestoringDraft = false;
                 RecalculateTotals();
             }
