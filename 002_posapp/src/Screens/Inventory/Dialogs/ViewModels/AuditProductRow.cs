@@ -398,6 +398,7 @@ public class AuditProductRow : BaseViewModel
             {
                 OnPropertyChanged(nameof(SaveStatusIcon));
                 OnPropertyChanged(nameof(SaveStatusColor));
+                OnPropertyChanged(nameof(IsAudited));
             }
         }
     }
