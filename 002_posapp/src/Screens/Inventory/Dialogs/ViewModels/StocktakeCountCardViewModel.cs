@@ -506,7 +506,7 @@ public sealed class StocktakeCountCardViewModel : BaseViewModel
         }
         // Unparseable text steps from 0, and the result is clamped at 0: "4" with −1 gives "3",
         // and "0" with −1 stays "0".
-        var typed = double.TryParse(QuantityText, NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : 0;
+        var typed = double.TryParse((QuantityText ?? string.Empty).Trim().Replace('٫', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : 0;
         typed = Math.Max(0, typed + delta);
         QuantityText = StocktakeProgressRules.Qty(typed);
     }
