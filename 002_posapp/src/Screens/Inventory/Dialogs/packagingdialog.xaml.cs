@@ -135,7 +135,7 @@ namespace pos_app.Screens.Inventory.Dialogs
         return;
       }
 
-      if (!(FindChild<TextBox>(source) is TextBox textBox) || textBox.IsReadOnly)
+      if (!(FindChild<TextBox>(source, box => !box.IsReadOnly) is TextBox textBox))
       {
         return;
       }
@@ -165,17 +165,17 @@ namespace pos_app.Screens.Inventory.Dialogs
     /// Depth-first search in child order, returning the first match. Returns null when the subtree
     /// has no match.
     /// </summary>
-    private static T FindChild<T>(DependencyObject parent) where T : DependencyObject
+    private static T FindChild<T>(DependencyObject parent, Func<T, bool> match) where T : DependencyObject
     {
       int childrenCount = VisualTreeHelper.GetChildrenCount(parent);
       for (int i = 0; i < childrenCount; i++)
       {
         DependencyObject child = VisualTreeHelper.GetChild(parent, i);
-        if (child is T result)
+        if (child is T result && match(result))
         {
           return result;
         }
-        T val = FindChild<T>(child);
+        T val = FindChild(child, match);
         if (val != null)
         {
           return val;
