@@ -264,7 +264,7 @@ namespace pos_app.Screens.Inventory
             {
                 TransferOverlay.Visibility = Visibility.Collapsed;
                 IsTransferOverlayOpen = false;
-                ReturnFocusToSearchBox();
+                TopBar?.SearchBox?.Focus();
             }
         }
 
@@ -425,7 +425,7 @@ namespace pos_app.Screens.Inventory
             {
                 DamagedOverlay.Visibility = Visibility.Collapsed;
                 IsDamagedOverlayOpen = false;
-                ReturnFocusToSearchBox();
+                TopBar?.SearchBox?.Focus();
             }
         }
 
