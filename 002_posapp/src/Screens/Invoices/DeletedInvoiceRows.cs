@@ -135,7 +135,8 @@ public static class DeletedInvoiceRows
             CreditAmount = sign * s.Credit,
             ServiceAmount = sign * s.Service,
             ProductSearchText = string.Join(" ",
-                s.Lines.Select(l => l.Name + " " + l.Barcode))
+                s.Lines.Select(l => l.Name + " " + l.Barcode)),
+            UserId = s.UserId
         };
         return Gone(row, info);
     }
