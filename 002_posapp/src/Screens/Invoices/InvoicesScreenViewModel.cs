@@ -401,11 +401,12 @@ public class InvoicesScreenViewModel : BaseViewModel
                 {
                     _totalsDebounceTimer.Stop();
                     // Overlapping event storms (e.g. batches) are coalesced,
-                    // not queued: one refresh cycle always reads fresh data.
+                    // with at most one cycle queued: each cycle reads fresh data.
                     if (_totalsRefreshing)
                     {
-                        // When a cycle is still running as the timer fires, this tick is dropped
-                        // and no second cycle is queued behind it.
+                        // When a cycle is still running as the timer fires, the wait restarts so
+                        // one more cycle follows once the running one has finished.
+                        _totalsDebounceTimer.Start();
                         return;
                     }
 
@@ -818,6 +819,8 @@ public class InvoicesScreenViewModel : BaseViewModel
             
             // Set default - don't trigger refresh (no tabs loaded yet)
             _selectedEmployeeFilter = allEmployeesItem;
+            foreach (var tab in GetAllTabViewModels())
+                tab.SetEmployeeFilterSilent(allEmployeesItem.EmployeeId);
             // If GetAllEmployeesAsync throws, the catch runs before this point. The two fixed
             // entries stay in the list, and the earlier selection field is left as it was.
             OnPropertyChanged(nameof(SelectedEmployeeFilter));
