@@ -90,7 +90,7 @@ namespace pos_app.Screens.Invoices.PurchasesTab
 
         private void OnAnyControlLostFocus(object sender, RoutedEventArgs e)
         {
-            if (e.OriginalSource is TextBox && SearchBox != null && e.OriginalSource != SearchBox)
+            if (e.OriginalSource is TextBox lostTb && !lostTb.IsReadOnly && SearchBox != null && e.OriginalSource != SearchBox)
             {
                 _autoReturnFocusTimer?.Stop();
                 _autoReturnFocusTimer?.Start();
