@@ -146,7 +146,7 @@ namespace pos_app.Screens.Invoices.SalesTab
             // Clearing _isDataLoaded makes the next EnsureDataLoadedAsync fetch again. The grid
             // and the deleted rows are emptied now so no old data shows until then.
             _isDataLoaded = false;
-            _allInvoices.Clear();
+            _allInvoices = new List<InvoiceDisplayModel>();
             _allDeleted = new List<InvoiceDisplayModel>();
             SetDeletedShown(Array.Empty<InvoiceDisplayModel>());
             Invoices = new System.Collections.ObjectModel.ObservableCollection<InvoiceDisplayModel>();
@@ -328,6 +328,9 @@ namespace pos_app.Screens.Invoices.SalesTab
                     ret.OperationType = "مرتجعات";
                     // Povraćaji se uvek iskazuju u minusu, bez obzira na znak upisa.
                     ret.TotalAmount = -Math.Abs(ret.TotalAmount);
+                    ret.CashAmount = -Math.Abs(ret.CashAmount);
+                    ret.CreditAmount = -Math.Abs(ret.CreditAmount);
+                    ret.ServiceAmount = -Math.Abs(ret.ServiceAmount);
                 }
                 // Checked again before the master lists are replaced, so a cancelled load never
                 // leaves a partial result.
