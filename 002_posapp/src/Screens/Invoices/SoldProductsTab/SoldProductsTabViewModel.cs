@@ -121,7 +121,7 @@ namespace pos_app.Screens.Invoices.SoldProductsTab
         public void InvalidateDataCache()
         {
             _isDataLoaded    = false;
-            _allProducts.Clear();
+            _allProducts     = new List<SoldProductDisplayModel>();
             // A new list rather than Clear, since the list last assigned may still be referenced
             // by a filter snapshot.
             _allDeleted      = new List<SoldProductDisplayModel>();
