@@ -1098,6 +1098,7 @@ public class PurchaseReturnInvoiceScreenViewModel : BaseViewModel
 
             // The lock is released before the re-add, because AddProductToInvoiceAsync is called
             // through LockedAsync and takes the lock itself.
+            bool saved;
             await _dbLock.WaitAsync();
             try
             {
@@ -1105,12 +1106,20 @@ public class PurchaseReturnInvoiceScreenViewModel : BaseViewModel
                     product!.Id,
                     newPackagings,
                     product!.SalePrice);
+                saved = success;
+                if (!success)
+                {
+                    SoundManager.PlayError();
+                    ErrorMessage = string.IsNullOrWhiteSpace(errorMessage) ? "تعذّر حفظ العبوات" : errorMessage;
+                }
             }
             finally { _dbLock.Release(); }
 
             CleanupQuickPackagingDialog();
 
+            if (!saved) _skipQuickPackagingForProduct = product!.Id;
             await LockedAsync(() => AddProductToInvoiceAsync(product!, searchedBarcode));
+            _skipQuickPackagingForProduct = null;
         }
         catch (Exception)
         {
