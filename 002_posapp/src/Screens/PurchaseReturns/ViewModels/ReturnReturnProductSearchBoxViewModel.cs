@@ -23,6 +23,7 @@ namespace pos_app.Screens.PurchaseReturns.ViewModels
         private readonly IProductService? _productService;
         private string _searchText = string.Empty;
         private ObservableCollection<Product> _searchResults = new ObservableCollection<Product>();
+        private int _searchVersion;
 
         #endregion
 
@@ -77,6 +78,7 @@ namespace pos_app.Screens.PurchaseReturns.ViewModels
         /// </summary>
         private async System.Threading.Tasks.Task SearchProductsAsync()
         {
+            var version = ++_searchVersion;
             var query = SearchText?.Trim();
 
             if (string.IsNullOrWhiteSpace(query))
@@ -94,6 +96,10 @@ namespace pos_app.Screens.PurchaseReturns.ViewModels
             {
                 var products = await _productService.SearchProductsAsync(query);
 
+                // A newer search has started since this one; its results take precedence.
+                if (version != _searchVersion)
+                    return;
+
                 // The collection is cleared and refilled in place rather than replaced, so
                 // anything bound to it keeps the same instance.
                 SearchResults.Clear();
@@ -110,7 +116,8 @@ namespace pos_app.Screens.PurchaseReturns.ViewModels
             }
             catch (Exception)
             {
-                SearchResults.Clear();
+                if (version == _searchVersion)
+                    SearchResults.Clear();
             }
         }
         #endregion
