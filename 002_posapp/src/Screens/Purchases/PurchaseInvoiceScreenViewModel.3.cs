@@ -368,6 +368,12 @@ namespace pos_app.Screens.Purchases
 
                 // The flag is set before clearing and is cleared both on success and in the catch.
                 _isRestoringDraft = true;
+                foreach (var old in Items.ToList())
+                {
+                    old.TotalChanged -= OnItemTotalChanged;
+                    old.DeleteRequested -= OnItemDeleteRequested;
+                    old.ProductFound -= OnItemProductFound;
+                }
                 Items.Clear();
 
                 foreach (var line in draft.Lines)
