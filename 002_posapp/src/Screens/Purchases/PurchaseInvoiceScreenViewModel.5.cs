@@ -542,7 +542,12 @@ namespace pos_app.Screens.Purchases
                 // The draft record is touched only when a draft id is present.
                 if (draftId is int did) await _aiDraftService.TouchDraftAsync(did);
             }
-            catch (Exception) { /* Expected exception suppressed */ }
+            catch (Exception ex)
+            {
+                // The ids go back into the queue so the next flush writes these lines again.
+                lock (_dirtyLines) foreach (var r in rows) _dirtyLines.Add(r.Id);
+                ErrorMessage = "تعذّر حفظ أسطر المسوّدة: " + ex.Message;
+            }
             finally { _dbLock.Release(); }
         }
 
@@ -566,7 +571,7 @@ namespace pos_app.Screens.Purchases
             await _dbLock.WaitAsync();
             // Deletion also waits on _dbLock, so it never overlaps a draft flush.
             try { await _aiDraftService.DeleteDraftLineAsync(lineId); }
-            catch (Exception) { /* Expected exception suppressed */ }
+            catch (Exception ex) { ErrorMessage = "تعذّر حذف السطر من المسوّدة: " + ex.Message; }
             finally { _dbLock.Release(); }
         }
 
