@@ -291,9 +291,10 @@ namespace pos_app.Screens.Purchases
                                     }
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
-                                // Error handling without logging
+                                // The failure is shown to the user, so the row's stale data is not silent.
+                                ErrorMessage = "تعذّر تحديث تغليفات الصنف: " + ex.Message;
                             }
                         }
                         else
