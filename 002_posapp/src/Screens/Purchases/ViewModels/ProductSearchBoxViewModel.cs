@@ -16,6 +16,7 @@ public class ProductSearchBoxViewModel : BaseViewModel
     private string _searchText = string.Empty;
     private ObservableCollection<Product> _searchResults = new ObservableCollection<Product>();
     private readonly IProductService _productService;
+    private int _searchVersion;
 
     public string SearchText
     {
@@ -51,6 +52,7 @@ public class ProductSearchBoxViewModel : BaseViewModel
 
     private async Task SearchProductsAsync()
     {
+        var version = ++_searchVersion;
         var query = SearchText?.Trim();
         // Blank or whitespace-only text empties the results without calling the service.
         if (string.IsNullOrWhiteSpace(query))
@@ -65,6 +67,8 @@ public class ProductSearchBoxViewModel : BaseViewModel
         try
         {
             var results = await _productService.SearchProductsAsync(query);
+            if (version != _searchVersion)
+                return;
             SearchResults.Clear();
             if (results != null)
             {
@@ -79,7 +83,8 @@ public class ProductSearchBoxViewModel : BaseViewModel
         catch
         {
             // Any exception from the service leaves the list empty instead of propagating.
-            SearchResults.Clear();
+            if (version == _searchVersion)
+                SearchResults.Clear();
         }
     }
 }
