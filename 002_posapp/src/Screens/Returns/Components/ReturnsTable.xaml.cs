@@ -559,7 +559,7 @@ namespace pos_app.Screens.Returns.Components
             if (e.Key == Key.Delete)
             {
                 var selectedItem = viewModel.SelectedItem;
-                if (selectedItem != null && viewModel.RemoveSelectedItemCommand.CanExecute(null))
+                if (selectedItem != null && e.OriginalSource is not TextBox && viewModel.RemoveSelectedItemCommand.CanExecute(null))
                 {
                     viewModel.RemoveSelectedItemCommand.Execute(null);
                     e.Handled = true;
