@@ -45,7 +45,22 @@ namespace pos_app.Screens.Returns
                     _items.CollectionChanged += (s, e) =>
                     {
                         UpdateCalculatedProperties();
+
+                        if (e.NewItems != null)
+                        {
+                            foreach (ReturnItem item in e.NewItems)
+                            {
+                                WatchItemTotal(item);
+                            }
+                        }
                     };
+
+                    foreach (var item in _items)
+                    {
+                        WatchItemTotal(item);
+                    }
+
+                    UpdateCalculatedProperties();
                 }
             }
         }
@@ -180,6 +195,17 @@ namespace pos_app.Screens.Returns
             {
                 DisplayTitle = "مرتجع " + InvoiceNumber;
             }
+        }
+
+        private void WatchItemTotal(ReturnItem item)
+        {
+            item.PropertyChanged += (sender, args) =>
+            {
+                if (args.PropertyName == nameof(ReturnItem.Total))
+                {
+                    UpdateCalculatedProperties();
+                }
+            };
         }
 
         public void UpdateCalculatedProperties()
