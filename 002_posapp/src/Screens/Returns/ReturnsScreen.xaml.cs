@@ -48,6 +48,12 @@ namespace pos_app.Screens.Returns
         private readonly pos_app.Screens.Sales.QuantityKeyRouter _qtyRouter = new();
 
         /// <summary>
+        /// The view model whose handlers are already attached, so a repeated Loaded does not
+        /// attach them again.
+        /// </summary>
+        private ReturnsScreenViewModel? _wiredViewModel;
+
+        /// <summary>
         /// InitializeComponent must run first because every later step uses the named TopBar,
         /// TotalBar and ReturnsTableContent elements.
         /// </summary>
@@ -339,8 +345,9 @@ namespace pos_app.Screens.Returns
         {
             // Nothing is wired if DataContext is not a ReturnsScreenViewModel when Loaded fires.
             var viewModel = DataContext as ReturnsScreenViewModel;
-            if (viewModel != null)
+            if (viewModel != null && viewModel != _wiredViewModel)
             {
+                _wiredViewModel = viewModel;
                 viewModel.PropertyChanged += ViewModel_PropertyChanged;
 
                 // The invoice events do nothing when args.Invoice is null.
