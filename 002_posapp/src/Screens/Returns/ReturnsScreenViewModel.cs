@@ -100,7 +100,8 @@ namespace pos_app.Screens.Returns
         private bool _shouldSelectSearchText;
         private bool _canEditPrice = true;
         private bool _canViewStock = true;
-        public bool IsTypedQuantityEnabled { get; private set; } = true;
+        private bool _isTypedQuantityEnabled = true;
+        public bool IsTypedQuantityEnabled { get => _isTypedQuantityEnabled; private set => SetProperty(ref _isTypedQuantityEnabled, value); }
 
         private const string DraftKey = "returns";
         private const string SelectedRowKey = "SelectedRow";
@@ -1169,9 +1170,12 @@ namespace pos_app.Screens.Returns
             }
 
             ReturnInvoiceViewModel? replacement = null;
-            // The left neighbour replaces the deleted invoice, or the second one when the first is
+            // Deleting an invoice that is not selected keeps the current selection. Otherwise the
+            // left neighbour replaces the deleted invoice, or the second one when the first is
             // deleted. In [1,2,3], deleting 1 selects 2 and deleting 3 selects 2.
-            if (Invoices.Count > 1)
+            if (SelectedInvoice != null && !ReferenceEquals(SelectedInvoice, invoice))
+                replacement = SelectedInvoice;
+            else if (Invoices.Count > 1)
             {
                 if (index > 0) replacement = Invoices[index - 1];
                 else replacement = Invoices[1];
