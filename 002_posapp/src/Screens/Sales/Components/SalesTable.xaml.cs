@@ -247,9 +247,9 @@ namespace pos_app.Screens.Sales.Components
             // the overlay and highlights the box; assigning Text afterwards replaces the whole
             // content.
             qtyBox.Focus();
-            qtyBox.Text      = seed;
+            qtyBox.Text      = seed ?? string.Empty;
             // Putting the caret after the seed makes the next typed digits append to it.
-            qtyBox.CaretIndex = seed.Length;
+            qtyBox.CaretIndex = qtyBox.Text.Length;
             return true;
         }
 
