@@ -8,6 +8,7 @@
  */
 using pos_app.Screens.Sales;
 using System;
+using System.ComponentModel;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
@@ -30,30 +31,36 @@ namespace pos_app.Screens.Sales.Components
             DataContextChanged += OnDataContextChanged;
         }
 
+        private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs args)
+        {
+            if (sender is SalesScreenViewModel vm && args.PropertyName == nameof(SalesScreenViewModel.DiscountAmount))
+            {
+                // Skipping the refresh while the box is focused keeps a view model change
+                // from overwriting digits the cashier is still typing.
+                if (!DiscountTextBox.IsFocused)
+                {
+                    DiscountTextBox.Text = vm.DiscountAmount > 0
+                        ? vm.DiscountAmount.ToString("F2")
+                        : string.Empty;
+                }
+            }
+        }
+
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            if (e.OldValue is SalesScreenViewModel oldVm)
+            {
+                oldVm.PropertyChanged -= OnViewModelPropertyChanged;
+            }
             if (e.NewValue is SalesScreenViewModel vm)
             {
-                vm.PropertyChanged += (s, args) =>
-                {
-                    if (args.PropertyName == nameof(SalesScreenViewModel.DiscountAmount))
-                    {
-                        // Skipping the refresh while the box is focused keeps a view model change
-                        // from overwriting digits the cashier is still typing.
-                        if (!DiscountTextBox.IsFocused)
-                        {
-                            DiscountTextBox.Text = vm.DiscountAmount > 0
-                                ? vm.DiscountAmount.ToString("N2")
-                                : string.Empty;
-                        }
-                    }
-                };
+                vm.PropertyChanged += OnViewModelPropertyChanged;
 
                 // Shows the current value at once, because no change notification will arrive for
                 // a value that is already set; zero or less gives an empty box, and 12.5 shows as
                 // 12.50.
                 DiscountTextBox.Text = vm.DiscountAmount > 0
-                    ? vm.DiscountAmount.ToString("N2")
+                    ? vm.DiscountAmount.ToString("F2")
                     : string.Empty;
             }
         }
@@ -74,7 +81,7 @@ namespace pos_app.Screens.Sales.Components
                 }
                 // Rewrites the box from the stored value, so typing "7" leaves "7.00" in the box.
                 DiscountTextBox.Text = vm.DiscountAmount > 0
-                    ? vm.DiscountAmount.ToString("N2")
+                    ? vm.DiscountAmount.ToString("F2")
                     : string.Empty;
             }
         }
@@ -94,7 +101,7 @@ namespace pos_app.Screens.Sales.Components
                 if (DataContext is SalesScreenViewModel vm)
                 {
                     DiscountTextBox.Text = vm.DiscountAmount > 0
-                        ? vm.DiscountAmount.ToString("N2")
+                        ? vm.DiscountAmount.ToString("F2")
                         : string.Empty;
                 }
                 DiscountFieldCompleted?.Invoke();
