@@ -713,7 +713,7 @@ public partial class CashierShortagesDialog : BaseResponsiveDialog
     }
 
     /// <summary>
-    /// Checks node itself first, then its visual parents only.
+    /// Checks node itself first, then its visual parents, or logical parents for non-visuals.
     /// </summary>
     private static T? FindAncestor<T>(DependencyObject? node) where T : DependencyObject
     {
@@ -723,7 +723,9 @@ public partial class CashierShortagesDialog : BaseResponsiveDialog
             {
                 return typed;
             }
-            node = VisualTreeHelper.GetParent(node);
+            node = node is Visual or System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(node)
+                : LogicalTreeHelper.GetParent(node);
         }
         return null;
     }
