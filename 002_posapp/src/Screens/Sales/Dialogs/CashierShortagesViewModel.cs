@@ -345,7 +345,7 @@ namespace pos_app.Screens.Sales.Dialogs
                         var tab = new CashierShortageTab
                         {
                             Name = group.Key,
-                            CategoryId = group.Select(x => x.Product.CategoryId).FirstOrDefault(id => id.HasValue)
+                            CategoryId = categoriesOn ? group.Select(x => x.Product.CategoryId).FirstOrDefault(id => id.HasValue) : null
                         };
                         var index = 0;
                         // Rows are ranked by highest PurchasePriority, then lowest Quantity, then
@@ -1016,6 +1016,14 @@ namespace pos_app.Screens.Sales.Dialogs
             {
                 SetNotice(ShortageNoticeKind.Error, "تعذّر إدراج «" + product.Name + "» في النواقص: " + ex.Message);
                 PlayWarning();
+                return;
+            }
+
+            // A sync may have inserted the same product during the await, so check again.
+            var inserted = FindOnScreen(product.Id);
+            if (inserted.HasValue)
+            {
+                Reveal(inserted.Value.Tab, inserted.Value.Row, true);
                 return;
             }
 
