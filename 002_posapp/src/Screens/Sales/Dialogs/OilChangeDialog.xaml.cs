@@ -156,12 +156,11 @@ namespace pos_app.Screens.Sales.Dialogs
                 }
                 catch (Exception ex) when (IsMissingTable(ex)) { oilRecordCount = -1; }
                 // When the newest record points to a vehicle that is no longer active, the
-                // selection is left as it is, and the first-vehicle fallback in the else branch
-                // does not run.
-                if (lastVehicleId.HasValue)
+                // first-vehicle fallback in the else branch runs instead.
+                var last = lastVehicleId.HasValue ? vehicles.FirstOrDefault(v => v.Id == lastVehicleId.Value) : null;
+                if (last != null)
                 {
-                    var last = vehicles.FirstOrDefault(v => v.Id == lastVehicleId.Value);
-                    if (last != null) _form.SelectedVehicle = last;
+                    _form.SelectedVehicle = last;
                 }
                 else if (vehicles.Count > 0 && _form.SelectedVehicle == null)
                 {
@@ -760,6 +759,8 @@ namespace pos_app.Screens.Sales.Dialogs
                     ctx.Vehicles.Add(vehicle);
                     ctx.SaveChanges();
                 }
+                var inList = _form.CustomerVehicles.FirstOrDefault(v => v.Id == vehicle.Id);
+                if (inList != null) _form.CustomerVehicles.Remove(inList);
                 _form.CustomerVehicles.Insert(0, vehicle);
                 _form.SelectedVehicle = vehicle;
             }
