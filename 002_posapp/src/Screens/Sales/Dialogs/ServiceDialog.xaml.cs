@@ -65,6 +65,7 @@ public partial class ServiceDialog : BaseResponsiveDialog
         // Save stays disabled while the call is awaited so a second click cannot submit twice;
         // every failure path turns it back on.
         SaveButton.IsEnabled = false;
+        var previousName = _existingService?.Name;
 
         try
         {
@@ -92,7 +93,7 @@ public partial class ServiceDialog : BaseResponsiveDialog
                 // تحديث
                 _existingService.Name = name;
                 // The new name is already written into the caller's Service object before this
-                // call, so that object keeps the new name even if the update fails.
+                // call, and the previous name is put back if the update fails.
                 var (success, message) = await _serviceManagementService.UpdateServiceAsync(_existingService);
 
                 if (success)
@@ -104,6 +105,7 @@ public partial class ServiceDialog : BaseResponsiveDialog
                 }
                 else
                 {
+                    _existingService.Name = previousName!;
                     DialogHelper.ShowError(message, "خطأ");
                     SaveButton.IsEnabled = true;
                 }
@@ -111,6 +113,7 @@ public partial class ServiceDialog : BaseResponsiveDialog
         }
         catch (Exception ex)
         {
+            if (_existingService != null) _existingService.Name = previousName!;
             DialogHelper.ShowError($"خطأ: {ex.Message}", "خطأ");
             SaveButton.IsEnabled = true;
         }
