@@ -85,10 +85,14 @@ namespace pos_app.Screens.Sales
                 // removing lines on it recomputes Total and ItemsCount.
                 if (SetProperty(ref _items, value))
                 {
+                    foreach (SaleItem item in _items) WatchItemTotal(item);
                     _items.CollectionChanged += (s, e) => 
                     {
                         UpdateCalculatedProperties();
+                        if (e.NewItems != null)
+                            foreach (SaleItem item in e.NewItems) WatchItemTotal(item);
                     };
+                    UpdateCalculatedProperties();
                 }
             }
         }
@@ -221,6 +225,15 @@ namespace pos_app.Screens.Sales
             // ItemsCount counts lines, not quantities.
             Total = Items.Sum(i => i.Total);
             ItemsCount = Items.Count;
+        }
+
+        private void WatchItemTotal(SaleItem item)
+        {
+            item.PropertyChanged += (sender, args) =>
+            {
+                if (args.PropertyName == nameof(SaleItem.Total))
+                    UpdateCalculatedProperties();
+            };
         }
 
         public void ClearCustomerLink()
