@@ -172,6 +172,7 @@ namespace pos_app.Screens.Sales
  if (r.OilChangeInterval.HasValue && r.OilChangeInterval.Value >0 && string.IsNullOrWhiteSpace(_oilChangeInterval))
  {
  OilChangeInterval = r.OilChangeInterval.Value.ToString();
+ IsIntervalKilometers = r.DistanceUnit != "mi";
  }
  IsKilometers = r.DistanceUnit != "mi";
  }
