@@ -46,6 +46,10 @@ public partial class SalesScreen : UserControl
     /// last buffered press.
     /// </summary>
     private static readonly TimeSpan QtyVerdictDelay = TimeSpan.FromMilliseconds(45);
+    /// <summary>
+    /// The view model whose events are already wired, so a later Loaded does not wire them again.
+    /// </summary>
+    private SalesScreenViewModel? _wiredViewModel;
 
     public SalesScreen()
     {
@@ -397,8 +401,9 @@ public partial class SalesScreen : UserControl
     {
         // Wiring happens only if the DataContext is already a SalesScreenViewModel when Loaded
         // fires; the lambdas capture that view model instance.
-        if (DataContext is SalesScreenViewModel viewModel)
+        if (DataContext is SalesScreenViewModel viewModel && !ReferenceEquals(viewModel, _wiredViewModel))
         {
+            _wiredViewModel = viewModel;
             // Subscribe to property changes on the view model
             viewModel.PropertyChanged += ViewModel_PropertyChanged;
 
@@ -519,6 +524,10 @@ public partial class SalesScreen : UserControl
             // to the later checks and then to the focused control.
             if (!hasSearchResults && !hasError && !editorCellHasFocus)
             {
+                if (_qtyRouter.IsPending)
+                {
+                    CancelQtyPending();
+                }
                 TopBar.SearchBox.Focus();
                 TopBar.SearchBox.SelectAll();
                 e.Handled = true;
