@@ -3118,15 +3118,13 @@ namespace pos_app.Screens.Sales
             CheckPriceEditPermission();
         }
 
-        private void CloseAllExtraInvoices()
+        private async void CloseAllExtraInvoices()
         {
-            // Removes from the end until one invoice remains, then makes the remaining first
-            // invoice current.
-            while (Invoices.Count > 1)
-            {
-                var last = Invoices[^1];
-                Invoices.Remove(last);
-            }
+            // Deletes from the end through DeleteInvoiceCoreAsync, which releases reserved cards
+            // and keeps invoices with an unsaved electronic payment, then makes the remaining
+            // first invoice current.
+            foreach (var extra in Invoices.Skip(1).Reverse().ToList())
+                await DeleteInvoiceCoreAsync(extra);
 
             if (Invoices.Count == 1)
                 SwitchInvoice(Invoices[0]);
@@ -3523,6 +3521,9 @@ namespace pos_app.Screens.Sales
             // Read before switching, because SelectedItem changes during the switch rewrite the
             // stored index through CaptureSelectedRow.
             int targetRow = invoice.SelectedItemIndex;
+            // The incoming invoice's own discount is loaded before the switch, so the setter's
+            // recalculation caps that discount rather than the outgoing one.
+            _discountAmount = invoice.DiscountAmount;
 
             SelectedInvoice = invoice;
             SelectedInvoice.IsSelected = true;
