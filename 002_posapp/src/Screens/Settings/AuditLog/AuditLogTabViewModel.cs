@@ -66,6 +66,7 @@ namespace pos_app.Screens.Settings.AuditLog
         /// the pager and the query always agree.
         /// </summary>
         private const int PageSize = 100;
+        private int _loadVersion;
 
         #region Properties
 
@@ -712,6 +713,7 @@ namespace pos_app.Screens.Settings.AuditLog
         {
             // Cleared in the finally block, so the indicator turns off on both success and
             // failure.
+            int version = Interlocked.Increment(ref _loadVersion);
             IsLoading = true;
             try
             {
@@ -822,6 +824,7 @@ namespace pos_app.Screens.Settings.AuditLog
                     try { count = Convert.ToInt32(await countCmd.ExecuteScalarAsync()); } catch { count = 0; }
                 }
 
+                if (version != Volatile.Read(ref _loadVersion)) return;
                 TotalCount = count;
                 // Rounds up to whole pages, with a minimum of 1. For example, 250 rows gives 3
                 // pages, 100 rows gives 1, and 0 rows gives 1.
@@ -915,6 +918,7 @@ namespace pos_app.Screens.Settings.AuditLog
                 // Entries is bound to the view, so it is replaced on the UI dispatcher.
                 await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                 {
+                    if (version != Volatile.Read(ref _loadVersion)) return;
                     Entries.Clear();
                     foreach (var e in entries) Entries.Add(e);
                     IsEmpty = entries.Count == 0;
@@ -932,13 +936,14 @@ namespace pos_app.Screens.Settings.AuditLog
                 _ = ex;
                 await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                 {
+                    if (version != Volatile.Read(ref _loadVersion)) return;
                     Entries.Clear();
                     IsEmpty = true;
                 });
             }
             finally
             {
-                IsLoading = false;
+                if (version == Volatile.Read(ref _loadVersion)) IsLoading = false;
             }
         }
 
