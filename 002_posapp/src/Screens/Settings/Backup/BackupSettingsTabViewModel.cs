@@ -443,6 +443,7 @@ public class BackupSettingsTabViewModel : BaseViewModel
         IsBusy = true;
         BusyText = "جاري إنشاء نسخة احتياطية ورفعها...";
         ErrorMessage = "";
+        string? failure = null;
         try
         {
             // The service call is moved off the UI thread so that building and uploading the copy
@@ -450,7 +451,8 @@ public class BackupSettingsTabViewModel : BaseViewModel
             var r = await Task.Run(() => CloudBackupService.BackupNowAsync());
             if (!r.Success)
             {
-                ErrorMessage = r.Error ?? "تعذر النسخ.";
+                failure = r.Error ?? "تعذر النسخ.";
+                ErrorMessage = failure;
                 return;
             }
             DialogHelper.ShowSuccess("تمت النسخة الاحتياطية ورفعها بنجاح.", "النسخ الاحتياطي");
@@ -461,8 +463,9 @@ public class BackupSettingsTabViewModel : BaseViewModel
             BusyText = "";
             // IsBusy is cleared before this call because RefreshAsync sets and clears it itself.
             // The refresh runs after success and failure alike, so the last-backup line and the
-            // list stay current.
+            // list stay current. A backup failure reason is shown again after the refresh clears it.
             await RefreshAsync();
+            if (failure != null && string.IsNullOrEmpty(ErrorMessage)) ErrorMessage = failure;
         }
     }
 
