@@ -103,7 +103,7 @@ namespace pos_app.Screens.Settings.BusinessInfo
 
         /// <summary>
         /// Holds the phones parsed at load time. FillPhoneSlots copies them into PhoneSlots, and
-        /// saving reads the slots, not this list.
+        /// saving reads the slots, then any phones past the sixth from this list.
         /// </summary>
         public ObservableCollection<string> PhoneNumbers { get; } = new();
 
@@ -285,7 +285,8 @@ namespace pos_app.Screens.Settings.BusinessInfo
             CompanyNameError = string.Empty;
 
             // لقطة في خيط الواجهة قبل الانتظار، فلا تتغيّر الخانات أثناء الحفظ.
-            var phoneSnapshot = PhoneSlots.Where(s => s.IsVisible).Select(s => s.Text).ToArray();
+            var phoneSnapshot = PhoneSlots.Where(s => s.IsVisible).Select(s => s.Text)
+                .Concat(PhoneNumbers.Skip(PhoneSlots.Count)).ToArray();
 
             try
             {
