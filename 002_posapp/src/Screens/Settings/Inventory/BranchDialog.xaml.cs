@@ -84,6 +84,7 @@ namespace pos_app.Screens.Settings.Inventory
             // Disabled during the await so a second click can't send a duplicate add or update.
             // Every failure path below re-enables it; success closes the dialog instead.
             SaveButton.IsEnabled = false;
+            var previousName = _existingBranch?.Name;
 
             try
             {
@@ -127,6 +128,7 @@ namespace pos_app.Screens.Settings.Inventory
                     }
                     else
                     {
+                        _existingBranch.Name = previousName!;
                         DialogHelper.ShowError(message, "خطأ");
                         SaveButton.IsEnabled = true;
                     }
@@ -136,6 +138,8 @@ namespace pos_app.Screens.Settings.Inventory
             {
                 // Exceptions are shown here rather than rethrown, because an exception leaving an
                 // async void handler has no awaiting caller.
+                if (_existingBranch != null)
+                    _existingBranch.Name = previousName!;
                 DialogHelper.ShowError("خطأ: " + ex.Message, "خطأ");
                 SaveButton.IsEnabled = true;
             }
