@@ -48,7 +48,7 @@ namespace pos_app.Screens.Settings.MobileApp.Pair
         /// <summary>
         /// Neither this nor HasDevices is raised by the IsLoadingDevices or DevicesError setters.
         /// Only LoadDevicesAsync and RevokeDeviceAsync notify them explicitly, after they change
-        /// Devices.
+        /// Devices or when a load fails.
         /// </summary>
         public bool ShowEmptyState => !IsLoadingDevices && !HasDevicesError && Devices.Count == 0;
 
@@ -332,6 +332,7 @@ namespace pos_app.Screens.Settings.MobileApp.Pair
             if (!list.Success)
             {
                 DevicesError = list.Error;
+                Notify(nameof(ShowEmptyState));
                 return;
             }
             // الأحدث تجربةً أولاً — ثم تُفلتَر المكررات: في الوضع اليدوي كانت كل
