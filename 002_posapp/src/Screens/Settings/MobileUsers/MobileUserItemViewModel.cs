@@ -35,8 +35,8 @@ public class MobileUserItemViewModel : BaseViewModel
             if (SetProperty(ref _isAdmin, value))
             {
                 OnPropertyChanged(nameof(RoleText));
-                // Admins get no permission section, because ShowPermissions is simply the inverse
-                // of IsAdmin.
+                // Admins get no permission section, because ShowPermissions is false whenever
+                // IsAdmin is true.
                 OnPropertyChanged(nameof(ShowPermissions));
                 OnPropertyChanged(nameof(SubtitleText));
             }
@@ -95,7 +95,7 @@ public class MobileUserItemViewModel : BaseViewModel
     /// </summary>
     public void RefreshActive() => OnPropertyChanged(nameof(IsActive));
 
-    public bool ShowPermissions => !IsAdmin;
+    public bool ShowPermissions => !IsAdmin && !IsLinked;
 
     public MobileUserItemViewModel(MobileUser user, MobileUserPermission permissions,
         bool stoppedForSafety = false)
