@@ -76,7 +76,11 @@ namespace pos_app.Screens.Settings.ScreenOptions
                 // owner's values as editable and save them under -1.
                 SettingsEvents.RaiseEmployeeSelectionChanged(AdminUserId, settings, true);
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                if (mine == _activation)
+                    DialogHelper.ShowError("تعذّر تحميل إعدادات المحل: " + FriendlyError.Clean(ex.Message), "خطأ");
+            }
         }
 
         /// <summary>الإعدادات المحفوظة للمالك — لا التصميم المحمّل في الذاكرة، أو لا نُريهم ما لم يُحفظ قطّ.</summary>
