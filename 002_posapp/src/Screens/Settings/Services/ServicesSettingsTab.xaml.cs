@@ -46,8 +46,9 @@ namespace pos_app.Screens.Settings.Services
                 // message as they were.
                 EmptyMessage.Visibility = list.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             }
-            catch
+            catch (Exception ex)
             {
+                DialogHelper.ShowError($"تعذّر تحميل الخدمات.\n\n{ex.Message}", "خطأ");
             }
             finally
             {
