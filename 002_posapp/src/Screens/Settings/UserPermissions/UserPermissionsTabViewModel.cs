@@ -351,8 +351,8 @@ namespace pos_app.Screens.Settings.UserPermissions
             // for.
             int userId = emp.UserId;
 
-            // Any exception from the read or from the event's handlers is caught and dropped, so
-            // that selection raises no event.
+            // Any exception from the read or from the event's handlers is caught and shown to the
+            // admin while that selection is still current; that selection raises no event.
             try
             {
                 // Task.Run moves the read off the UI thread. The await resumes on the captured UI
@@ -370,8 +370,11 @@ namespace pos_app.Screens.Settings.UserPermissions
 
                 SettingsEvents.RaiseEmployeeSelectionChanged(userId, settings, useCustomSettings: true);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                if (version == _fireVersion)
+                    DialogHelper.SafeShow($"تَعَذَّر تَحميل إعدادات المُوَظَّف.\n\n{ex.Message}",
+                        "خَطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
