@@ -709,6 +709,7 @@ public class WhatsAppSettingsTabViewModel : INotifyPropertyChanged
             }
             catch (Exception ex) { LogError("Guard self-monitor error: " + ex.Message); }
         }
+        catch (Exception ex) { LogError("SaveSettings error: " + ex.Message); }
         finally { PendingSaves--; }
     }
 
