@@ -210,14 +210,14 @@ public partial class PaymentDialog : BaseResponsiveDialog
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             // التنقل بين الدفع (نقدي | خدمات | متعدد) بالأسهم
-            if (e.Key == Key.Left)
+            if (e.Key == Key.Left && !NotesTextBox.IsFocused)
             {
                 // With FlowDirection RightToLeft the first button (cash) sits at the right, so
                 // Left moves forward through the list and Right moves back.
                 NavigatePaymentMethod(1);
                 e.Handled = true;
             }
-            else if (e.Key == Key.Right)
+            else if (e.Key == Key.Right && !NotesTextBox.IsFocused)
             {
                 NavigatePaymentMethod(-1);
                 e.Handled = true;
