@@ -61,7 +61,7 @@ public sealed class CashCountViewModel : BaseViewModel
     public string TotalDisplay => Total.ToString("N2");
 
     /// <summary>المجموع نصًّا بلا فواصل آلاف.</summary>
-    public string TotalText => Total.ToString("0.##");
+    public string TotalText => Total.ToString("0.###");
 
     /// <summary>هل في أيّ صفّ خطأٌ الآن؟</summary>
     public bool HasErrors => Rows.Any(r => r.HasError);
