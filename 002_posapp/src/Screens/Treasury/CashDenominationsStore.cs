@@ -117,8 +117,8 @@ public static class CashDenominationsStore
 
         // These word checks run before numeric parsing, so such input skips the range and
         // precision tests; both values already pass them.
-        if (s.Contains("نصف")) return 0.5m;
-        if (s.Contains("ربع")) return 0.25m;
+        if (s.Split(' ').Contains("نصف")) return 0.5m;
+        if (s.Split(' ').Contains("ربع")) return 0.25m;
         // NumberStyles.Number allows surrounding whitespace, a sign and a decimal point, but no
         // exponent; zero and negative values are rejected here.
         if (!decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal v) ||
