@@ -821,6 +821,7 @@ namespace pos_app.Screens.Treasury
             // A stored value of zero or less shows as an empty field. G29 drops trailing zeros, so
             // 150.50 shows as "150.5".
             var v = await TreasuryDbAsync(s => s.GetDefaultDrawerFloatAsync(targetUserId));
+            if (targetUserId != TargetUserId) return;
             DrawerFloatText = v > 0 ? v.ToString("G29") : "";
         }
 
@@ -1015,7 +1016,8 @@ namespace pos_app.Screens.Treasury
             filters.Add(new UserFilterOption { UserId = null, DisplayName = "مدير النظام" });
             // Marks options in place before they are put into the collection, so each entry shows
             // its open-since note from the start.
-            await MarkOpenShiftsAsync(filters);
+            try { await MarkOpenShiftsAsync(filters); }
+            catch { _isLoadingFilters = false; throw; }
 
             EmployeeFilters = new ObservableCollection<UserFilterOption>(filters);
 
@@ -1051,8 +1053,8 @@ namespace pos_app.Screens.Treasury
             else
                 _selectedSessionFilter = SessionEmployeeFilters.FirstOrDefault();
             OnPropertyChanged(nameof(SelectedSessionFilter));
-            // Not reached if an earlier await throws, in which case the filter setters keep
-            // ignoring changes.
+            // The open-shift read above also clears the flag if it throws, so the filter setters
+            // respond to changes again.
             _isLoadingFilters = false;
         }
 
