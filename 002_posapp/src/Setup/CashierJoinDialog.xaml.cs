@@ -86,6 +86,9 @@ public partial class CashierJoinDialog : Window
         }
         catch (Exception ex)
         {
+            _timer.Stop();
+            CountdownText.Text = "";
+            TryDeletePinFile();
             PinText.Text = "— — —";
             pos_app.Shared.Services.StartupLog.Write("رمز الانضمام: خطأ", ex.Message);
             ShowStatus("تعذّر إنشاء الرمز. أعد المحاولة، وإن تكرّر تواصل مع الدعم الفني على واتساب 0900000000");
