@@ -292,6 +292,13 @@ namespace pos_app.Setup
             => new string((JoinPinTextBox.Text ?? "").Where(char.IsDigit).ToArray());
 
         /// <summary>
+        /// True when the address or PIN changed while a test was awaiting, so its result no longer
+        /// belongs to what the boxes hold.
+        /// </summary>
+        private bool IsStaleTest(string serverIP, string pin)
+            => ServerIPTextBox.Text.Trim() != serverIP || PinDigits() != pin;
+
+        /// <summary>
         /// The address counts as this device when it is one of this machine's LAN addresses or a
         /// loopback name; anything else is treated as a cashier reaching another machine.
         /// </summary>
@@ -349,6 +356,7 @@ namespace pos_app.Setup
                     // reasons fall through and the connection is tried with the credentials the
                     // result carries.
                     var join = await System.Threading.Tasks.Task.Run(() => CashierJoinClient.Join(serverIP, pin));
+                    if (IsStaleTest(serverIP, pin)) return;
                     if (CashierJoinClient.IsPinError(join.Reason))
                     {
                         ShowError(CashierJoinClient.PinErrorMessage(join.Reason));
@@ -370,6 +378,7 @@ namespace pos_app.Setup
                 // Opening the connection is the whole test; the using declaration disposes it when
                 // the try block ends.
                 await connection.OpenAsync();
+                if (IsStaleTest(serverIP, pin)) return;
 
                 // نجاح الاتصال
                 _connectionTested = true;
@@ -378,6 +387,7 @@ namespace pos_app.Setup
             }
             catch (SqlException sqlEx)
             {
+                if (IsStaleTest(serverIP, pin)) return;
                 _connectionTested = true;
                 _connectionSuccessful = false;
 
@@ -407,6 +417,7 @@ namespace pos_app.Setup
             }
             catch (Exception ex)
             {
+                if (IsStaleTest(serverIP, pin)) return;
                 _connectionTested = true;
                 _connectionSuccessful = false;
                 ShowConnectionStatus("تعذّر الاتصال بالسيرفر. أعد المحاولة، وإن تكرّر تواصل مع الدعم الفني على واتساب 0900000000", false);
