@@ -98,6 +98,7 @@ namespace pos_app.Setup
         /// the source is a plain file; DropFlashCopy deletes the file and resets this to null.
         /// </summary>
         internal string? OpenedFlashCopy { get; private set; }
+        private bool _closed;
 
         public MigrationWindow()
         {
@@ -110,7 +111,7 @@ namespace pos_app.Setup
             Closing += (_, e) => { if (_cancellationTokenSource != null) e.Cancel = true; };
 
             // الملف المفكوك عن نسخة الفلاشة لا يُترك على القرص
-            Closed += (_, _) => DropFlashCopy();
+            Closed += (_, _) => { _closed = true; DropFlashCopy(); };
 
             // Preselects the standard local pos.db when it exists, so the user usually only has to
             // test the server.
@@ -175,6 +176,11 @@ namespace pos_app.Setup
 
             // فكّ الملف ثقيل، فيبقى خارج خيط الواجهة.
             var opened = await Task.Run(() => FlashBackupService.OpenToPlainFile(path));
+            if (_closed)
+            {
+                if (opened.PlainPath != null) FlashBackupService.DeletePlainFile(opened.PlainPath);
+                return;
+            }
             BrowseButton.IsEnabled = true;
 
             // A null PlainPath means decoding failed. The service's error, or the generic
