@@ -68,6 +68,7 @@ namespace pos_app.Shared.Base
                 _selectedPaymentMethodFilter = "الكل";
                 newFilters.First().IsSelected = true;
                 OnPropertyChanged(nameof(IsPaymentMethodFiltered));
+                OnPropertyChanged(nameof(ShowServiceTypeFilter));
             }
 
             PaymentMethodFilters = newFilters;
