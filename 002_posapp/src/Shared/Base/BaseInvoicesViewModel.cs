@@ -657,8 +657,14 @@ namespace pos_app.Shared.Base
                 _selectedUserFilter = allUsersItem;
                 OnPropertyChanged(nameof(SelectedUserFilter));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                AppLog.Warn("Invoices", "فشل تحميل قائمة الموظفين", ex);
+                if (UserFilters.Count > 0 && _selectedUserFilter == null)
+                {
+                    _selectedUserFilter = UserFilters[0];
+                    OnPropertyChanged(nameof(SelectedUserFilter));
+                }
             }
         }
 
