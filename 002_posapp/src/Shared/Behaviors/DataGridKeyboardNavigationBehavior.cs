@@ -525,8 +525,8 @@ public static class DataGridKeyboardNavigationBehavior
     }
 
     /// <summary>
-    /// Returns DisplayIndex, the column's on-screen position, of the cell that holds keyboard
-    /// focus. Callers compare it with indices into Columns. Focus outside any cell falls back to
+    /// Returns the index in Columns of the cell that holds keyboard focus, the same kind of
+    /// index callers compare it with. Focus outside any cell falls back to
     /// the first navigable column.
     /// </summary>
     private static int GetCurrentColumnIndex(DataGrid dataGrid, List<int> editableColumns)
@@ -543,7 +543,7 @@ public static class DataGridKeyboardNavigationBehavior
         {
             var headerDebug = cell.Column.Header?.ToString();
             System.Diagnostics.Debug.WriteLine($"[GetCurrentColumnIndex] header='{headerDebug}', DisplayIndex={cell.Column.DisplayIndex}");
-            return cell.Column.DisplayIndex;
+            return dataGrid.Columns.IndexOf(cell.Column);
         }
 
         return editableColumns.FirstOrDefault();
