@@ -132,7 +132,8 @@ public static class GlobalKeyboardShortcutsBehavior
         var currentScreen = GetCurrentScreen(window);
 
         // En inventory, con un overlay abierto las teclas F3-F8 no se manejan aqui
-        switch (e.Key)
+        // F10 llega como tecla de sistema; se toma de SystemKey
+        switch (e.Key == Key.System && e.SystemKey == Key.F10 ? Key.F10 : e.Key)
         {
             // F1 - Pantalla siguiente
             case Key.F1:
