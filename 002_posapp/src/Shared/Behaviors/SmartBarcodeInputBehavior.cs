@@ -148,6 +148,8 @@ public static class SmartBarcodeInputBehavior
             state.TotalTimer.Start();
             state.LastCharTime = state.TotalTimer.ElapsedMilliseconds;
             state.CharacterCount = textBox.Text.Length;
+            // Text left from an earlier window doesn't count toward this burst.
+            state.BurstBaseCount = textBox.Text.Length - 1;
             return;
         }
 
@@ -187,7 +189,7 @@ public static class SmartBarcodeInputBehavior
 
         // Detection rule 2: 3+ chars arrived in a sub-200ms window.
         long totalElapsed = state.TotalTimer.ElapsedMilliseconds;
-        // Chars added since the burst began; a fresh state has base 0, so text going from 1 to 3
+        // Chars added since the burst began; a state opened on the first char has base 0, so text going from 1 to 3
         // chars within 200 ms of the first change fires this rule.
         long burstLength = state.CharacterCount - state.BurstBaseCount;
         if (burstLength >= MinCharactersForDetection && totalElapsed < MaxTotalTimeMs)
