@@ -37,6 +37,10 @@ public static class CatalogStore
     /// is not retried until Reset.
     /// </summary>
     private static bool _loaded;
+    /// <summary>
+    /// Advanced by Reset, so a load started before it does not publish its result.
+    /// </summary>
+    private static int _generation;
 
     /// <summary>مسار بديل لملف الكتالوج (للاختبار).</summary>
     public static string? PathOverride { get; set; }
@@ -87,6 +91,8 @@ public static class CatalogStore
         // The measured time covers the background read and the index build and is stored as
         // LastLoadTime.
         var sw = Stopwatch.StartNew();
+        int generation;
+        lock (Gate) generation = _generation;
         CatalogIndex? index = null;
         string? error = null;
         try
@@ -108,6 +114,7 @@ public static class CatalogStore
         // pairs the new index with results cached from the old one.
         lock (Gate)
         {
+            if (generation != _generation) return;
             _index = index;
             _recent.Clear();
             _loaded = true;
@@ -169,6 +176,7 @@ public static class CatalogStore
         // possibly of a new PathOverride file.
         lock (Gate)
         {
+            _generation++;
             _loaded = false;
             _load = null;
             _index = null;
