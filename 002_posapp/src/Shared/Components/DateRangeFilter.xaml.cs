@@ -301,6 +301,7 @@ namespace pos_app.Shared.Components
                 ToDate = monthEnd;
             }
 
+            SetActiveButton(MonthButton);
             UpdateMonthButtonText();
             UpdateMonthNavigation();
             OnDateRangeChanged();
@@ -381,6 +382,7 @@ namespace pos_app.Shared.Components
                 ToDate = new DateTime(year, 12, 31);
             }
 
+            SetActiveButton(YearButton);
             UpdateYearButtonText();
             UpdateYearNavigation();
             OnDateRangeChanged();
