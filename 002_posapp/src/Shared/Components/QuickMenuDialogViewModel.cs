@@ -145,7 +145,7 @@ namespace pos_app.Shared.Components
             get => _isLoading;
             // IsEmptyList depends on IsLoading, so a list only counts as empty once loading has
             // finished.
-            set { if (SetProperty(ref _isLoading, value)) OnPropertyChanged(nameof(IsEmptyList)); }
+            set { if (SetProperty(ref _isLoading, value)) { OnPropertyChanged(nameof(IsEmptyList)); OnPropertyChanged(nameof(IsProductsLevel)); } }
         }
 
         public bool IsEmptyList => _allProducts.Count == 0 && !IsLoading;
