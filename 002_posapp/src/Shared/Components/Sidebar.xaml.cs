@@ -76,7 +76,23 @@ namespace pos_app.Shared.Components
             // no settings change ever fires.
             UpdatePermissions();
 
-            SettingsEvents.SettingsChanged += OnSettingsChanged;
+            SubscribeWeakly(this);
+        }
+
+        /// <summary>
+        /// Listens to SettingsChanged through a weak reference so a discarded view model can be
+        /// collected; the relay detaches itself once its target is gone.
+        /// </summary>
+        private static void SubscribeWeakly(SidebarViewModel vm)
+        {
+            var weak = new WeakReference<SidebarViewModel>(vm);
+            EventHandler<SettingsChangedEventArgs>? handler = null;
+            handler = (s, e) =>
+            {
+                if (weak.TryGetTarget(out var target)) target.OnSettingsChanged(s, e);
+                else SettingsEvents.SettingsChanged -= handler;
+            };
+            SettingsEvents.SettingsChanged += handler;
         }
 
         private void OnSettingsChanged(object? sender, SettingsChangedEventArgs e)
