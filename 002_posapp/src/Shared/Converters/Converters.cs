@@ -559,7 +559,7 @@ public class ZeroToEmptyStringConverter : IValueConverter
 
         if (decimalValue == Math.Floor(decimalValue))
         {
-            return ((int)decimalValue).ToString(CultureInfo.InvariantCulture);
+            return decimalValue.ToString("0", CultureInfo.InvariantCulture);
         }
 
         return decimalValue.ToString("0.###", CultureInfo.InvariantCulture);
