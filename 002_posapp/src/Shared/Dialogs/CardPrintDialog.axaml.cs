@@ -324,7 +324,7 @@ public partial class CardPrintDialog : BaseResponsiveDialog
             if (printed)
             {
                 // الطباعة OK → إبلاغ المستدعي
-                OnPrinted?.Invoke();
+                await (OnPrinted?.Invoke() ?? Task.CompletedTask);
             }
         }
         catch (Exception ex)
