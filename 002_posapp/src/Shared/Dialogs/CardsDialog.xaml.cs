@@ -497,7 +497,7 @@ namespace pos_app.Shared.Dialogs
                     return;
                 }
 
-                // Exceptions during loading are swallowed below, so the panel keeps whatever rows
+                // Exceptions during loading are reported below; the panel keeps whatever rows
                 // were added before the failure.
                 foreach (var card in recentCards)
                 {
@@ -505,8 +505,9 @@ namespace pos_app.Shared.Dialogs
                     RecentCardsPanel.Children.Add(cardRow);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DialogHelper.ShowError("خطأ في تحميل الكروت: " + ex.Message, "خطأ");
             }
         }
 
