@@ -112,6 +112,12 @@ namespace pos_app.Shared.Dialogs.DPay
         private bool _leaving;
 
         /// <summary>
+        /// Set while the current session can no longer be confirmed; SetBusy then keeps the
+        /// confirm button and code box disabled.
+        /// </summary>
+        private bool _sessionClosed;
+
+        /// <summary>
         /// Set only when the gateway reports the session paid with a non-empty transaction id. That
         /// can come from verify, from the poll or from EnsureSessionNotPaidAsync.
         /// </summary>
@@ -215,7 +221,7 @@ namespace pos_app.Shared.Dialogs.DPay
         protected override void OnEscapePressed()
         {
             // إذا كان هناك طلب قيد التنفيذ، نتجاهل Esc
-            if (_activeRequestCts != null) return;
+            if (_activeRequestCts != null || _isReopening) return;
 
             // إذا كانت العملية ناجحة، لا نسمح بالإغلاق عبر Esc
             if (_stage == Stage.Result && (DialogResult ?? false)) return;
@@ -560,6 +566,7 @@ namespace pos_app.Shared.Dialogs.DPay
 
                     if (terminal)
                     {
+                        _sessionClosed = true;
                         PrimaryButton.IsEnabled = false;
                         OtpTextBox.IsEnabled = false;
                         // A terminal status means the session was not paid, so later steps need
@@ -813,6 +820,7 @@ namespace pos_app.Shared.Dialogs.DPay
 
             StageIndicatorText.Text = "الخَطوة 1 من 2";
             PrimaryButton.Content = "إرسال رَمز التَّحقُّق";
+            _sessionClosed = false;
             PrimaryButton.IsEnabled = true;
 
             _countdownTimer.Stop();
@@ -847,6 +855,8 @@ namespace pos_app.Shared.Dialogs.DPay
             ResultStagePanel.Visibility = Visibility.Visible;
 
             HideError(ApiErrorBorder);
+            _sessionClosed = false;
+            PrimaryButton.IsEnabled = true;
 
             StageIndicatorText.Text = success ? "اكتَمَلَت" : "فَشَلَت";
             StageIndicatorBorder.Background = success
@@ -1136,6 +1146,7 @@ namespace pos_app.Shared.Dialogs.DPay
                         ?? result.Data.Code
                         ?? "فَشَلَت العَملية فَوراً مِن جانِب البَوّابة.";
                     ShowError(ApiErrorBorder, ApiErrorText, reason);
+                    _sessionClosed = true;
                     PrimaryButton.IsEnabled = false;
                     OtpTextBox.IsEnabled = false;
                     return false;
@@ -1154,6 +1165,7 @@ namespace pos_app.Shared.Dialogs.DPay
 
                 // تجهيز حقول OTP
                 OtpTextBox.Text = "";
+                _sessionClosed = false;
                 OtpTextBox.IsEnabled = true;
                 PrimaryButton.IsEnabled = true;
                 OtpNoReceiveHintBorder.Visibility = Visibility.Collapsed;
@@ -1242,14 +1254,15 @@ namespace pos_app.Shared.Dialogs.DPay
         private void SetBusy(bool busy, string? message = null)
         {
             // A null message keeps the previous busy text. Every input and both links follow the
-            // busy flag; the header close button does not.
+            // busy flag, and the confirm button and code box also stay off while _sessionClosed
+            // is set; the header close button does not.
             BusyIndicatorPanel.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
             if (message != null) BusyMessageText.Text = message;
 
-            PrimaryButton.IsEnabled = !busy;
+            PrimaryButton.IsEnabled = !busy && !_sessionClosed;
             CancelButton.IsEnabled = !busy;
             CardTextBox.IsEnabled = !busy;
-            OtpTextBox.IsEnabled = !busy;
+            OtpTextBox.IsEnabled = !busy && !_sessionClosed;
             ChangeCardLink.IsEnabled = !busy;
             ResendOtpLink.IsEnabled = !busy;
         }
