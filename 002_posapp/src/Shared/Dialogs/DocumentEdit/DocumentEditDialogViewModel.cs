@@ -92,15 +92,14 @@ namespace pos_app.Shared.Dialogs.DocumentEdit
             _discountText = Number(s.Discount);
 
             // Entry documents only. Amount starts at the saved total. The split parts come from
-            // the first ledger row of each type, and only when the document is a split payment;
+            // the sum of the ledger rows of each type, and only when the document is a split payment;
             // otherwise they start at "0".
             if (!HasLines)
             {
-                var cashRow = s.Ledger.FirstOrDefault(r => r.Type == "سداد نقدي");
-                var serviceRow = s.Ledger.FirstOrDefault(r => r.Type == "سداد خدمات");
+                var saved = SavedEntryPayment();
                 _amountText = Number(s.Total);
-                _cashPartText = Number(IsSplitPayment ? cashRow?.Amount ?? 0m : 0m);
-                _servicePartText = Number(IsSplitPayment ? serviceRow?.Amount ?? 0m : 0m);
+                _cashPartText = Number(IsSplitPayment ? saved.Cash : 0m);
+                _servicePartText = Number(IsSplitPayment ? saved.Service : 0m);
                 _notesText = s.Notes ?? string.Empty;
             }
 
