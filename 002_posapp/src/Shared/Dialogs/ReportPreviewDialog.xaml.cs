@@ -68,6 +68,8 @@ public partial class ReportPreviewDialog : Window
 
     // خِلال بِناء المُعاينة/الطِّباعة/واتساب: الزِّران مُعَطَّلان فَقط (لا مُؤَشِّر — DEC-045).
     private bool _busy;
+    // True while a print or WhatsApp job runs, so a preview rebuild leaves the buttons disabled.
+    private bool _jobBusy;
 
     // تَغليفات للاختبار (Print + WhatsApp).
     internal static Func<List<Grid>, string, bool>? PrintForTest;
@@ -223,7 +225,7 @@ public partial class ReportPreviewDialog : Window
         {
             // Only the current build clears busy. An overtaken build leaves the state that the
             // newer build set.
-            if (generation == _buildGeneration) SetBusy(false);
+            if (generation == _buildGeneration && !_jobBusy) SetBusy(false);
         }
     }
 
@@ -344,6 +346,7 @@ public partial class ReportPreviewDialog : Window
         // restored in finally.
         var before = PageCountText.Text;
         SetBusy(true);
+        _jobBusy = true;
         // Printing branches on IsLarge rather than on the sign of TotalPages. The large path
         // reports progress text through the callback.
         try
@@ -363,6 +366,7 @@ public partial class ReportPreviewDialog : Window
         finally
         {
             PageCountText.Text = before;
+            _jobBusy = false;
             SetBusy(false);
         }
     }
@@ -370,12 +374,15 @@ public partial class ReportPreviewDialog : Window
     private async void WhatsApp_Click(object sender, RoutedEventArgs e)
     {
         if (_busy) return; // القَفل نَفسه الذي يَمنَع تَشغيل بثّين مُتَوازيَين
+        var source = _source;
+        var docName = _docName;
+        var caption = _whatsappCaption;
         // The limit is checked against the reported TotalPages before any page is built.
         const int MaxPages = 100;
-        if (_source.TotalPages > MaxPages)
+        if (source.TotalPages > MaxPages)
         {
             DialogHelper.ShowWarning(
-                $"التقرير أكبر من أن يُرسل عبر واتساب ({_source.TotalPages:N0} صفحة، والحدّ {MaxPages}).\n\n" +
+                $"التقرير أكبر من أن يُرسل عبر واتساب ({source.TotalPages:N0} صفحة، والحدّ {MaxPages}).\n\n" +
                 "ضيّق الفترة أو الفلتر، أو اطبعه.", "تحذير");
             return;
         }
@@ -398,22 +405,23 @@ public partial class ReportPreviewDialog : Window
 
         var before = PageCountText.Text;
         SetBusy(true);
+        _jobBusy = true;
         try
         {
             // نَبني كُل الصَّفَحات ونَضُمَّها في PDF واحِد ثمّ نُرسله (مَحصور بـ MaxPages فَوق).
             List<Grid> pages;
-            if (_source.TotalPages < 0)
+            if (source.TotalPages < 0)
             {
-                pages = _source.BuildAll();
+                pages = source.BuildAll();
             }
             else
             {
                 // Capacity is the page count, though Build may add more than one Grid per index.
-                pages = new List<Grid>(_source.TotalPages);
-                for (int i = 0; i < _source.TotalPages; i++)
+                pages = new List<Grid>(source.TotalPages);
+                for (int i = 0; i < source.TotalPages; i++)
                 {
-                    PageCountText.Text = $"تجهيز ملف الواتساب… {i + 1:N0} / {_source.TotalPages:N0}";
-                    pages.AddRange(_source.Build(i, 1));
+                    PageCountText.Text = $"تجهيز ملف الواتساب… {i + 1:N0} / {source.TotalPages:N0}";
+                    pages.AddRange(source.Build(i, 1));
                     // Yields after each page so the progress text gets painted.
                     await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Loaded);
                 }
@@ -423,12 +431,12 @@ public partial class ReportPreviewDialog : Window
             // failure path.
             PageCountText.Text = before;
             // The name is the cleaned title, a dash, the local time to the minute, and ".pdf".
-            var fileName = SafeFileName(_docName) + "-" + DateTime.Now.ToString("yyyyMMdd-HHmm") + ".pdf";
+            var fileName = SafeFileName(docName) + "-" + DateTime.Now.ToString("yyyyMMdd-HHmm") + ".pdf";
             Task<(int sent, int failed)> sendTask;
             // The test hook receives the same pages, file name, caption and phones as the real
             // sender.
-            if (SendForTest != null) sendTask = SendForTest(pages, fileName, _whatsappCaption, phones);
-            else sendTask = WhatsAppDocumentSender.SendVisualPagesToManyAsync(pages, fileName, _whatsappCaption, phones, this);
+            if (SendForTest != null) sendTask = SendForTest(pages, fileName, caption, phones);
+            else sendTask = WhatsAppDocumentSender.SendVisualPagesToManyAsync(pages, fileName, caption, phones, this);
             await sendTask;
         }
         catch (Exception ex)
@@ -438,6 +446,7 @@ public partial class ReportPreviewDialog : Window
         finally
         {
             PageCountText.Text = before;
+            _jobBusy = false;
             SetBusy(false);
         }
     }
