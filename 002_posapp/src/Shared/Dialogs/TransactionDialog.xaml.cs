@@ -122,6 +122,11 @@ namespace pos_app.Shared.Dialogs
             DialogHelper.ShowWarning(LockedMessage, "الدفع الإلكتروني تمّ");
 
         /// <summary>
+        /// True while a wallet charge flow is running, so a second one cannot start.
+        /// </summary>
+        private bool _dpayBusy;
+
+        /// <summary>
         /// Charge flow: refuse a second charge, check the amount against the total, run the cart
         /// preflight and the gate with the button disabled, open the wizard, and hand a result with
         /// a TxId to OnDPayCharged. Each refusal returns before any state changes.
@@ -131,6 +136,7 @@ namespace pos_app.Shared.Dialogs
             // Only one wallet charge per dialog: an existing reference means the customer was
             // already charged.
             if (!string.IsNullOrEmpty(PaymentReference)) { WarnDPayLocked(); return; }
+            if (_dpayBusy) return;
 
             // In single mode this is the whole total; in split mode it is the service box, which
             // may be 0 when that box is empty or invalid.
@@ -148,6 +154,7 @@ namespace pos_app.Shared.Dialogs
             // Disabled across the awaits so the same button can't start a second charge while the
             // checks run; the finally re-enables it whether the checks pass, fail or throw.
             button.IsEnabled = false;
+            _dpayBusy = true;
             DPayPreflightGate.Result gate;
             DPayWizardResult charge;
             try
@@ -169,7 +176,11 @@ namespace pos_app.Shared.Dialogs
             finally
             {
                 button.IsEnabled = true;
+                _dpayBusy = false;
             }
+
+            // The dialog may have been closed while the checks were awaited.
+            if (_closedForLoads) return;
 
             // A failed gate shows its own message, or a generic one when it gave none, and leaves
             // the dialog unchanged.
@@ -1422,11 +1433,11 @@ namespace pos_app.Shared.Dialogs
         }
 
         /// <summary>
-        /// Parses with the current culture; empty, invalid, zero or negative text gives 0.
+        /// Parses with the invariant culture; empty, invalid, zero or negative text gives 0.
         /// </summary>
         private static decimal ParseSplitAmount(string text)
         {
-            if (decimal.TryParse(text, out decimal amount) && amount > 0)
+            if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal amount) && amount > 0)
                 return amount;
             return 0;
         }
@@ -1823,7 +1834,7 @@ namespace pos_app.Shared.Dialogs
         {
             if (_isSplitMode)
             {
-                if (decimal.TryParse(SplitServiceTextBox.Text, out decimal amount) && amount > 0)
+                if (decimal.TryParse(SplitServiceTextBox.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal amount) && amount > 0)
                     return amount;
                 return 0m;
             }
