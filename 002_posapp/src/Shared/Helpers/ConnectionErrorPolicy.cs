@@ -43,7 +43,7 @@ public static class ConnectionErrorPolicy {
         "transport-level error", "connection is broken", "connection was forcibly closed",
         "no such host is known", "network path was not found", "failed to connect",
         "the wait operation timed out", "timeout expired",
-        "sqlexception", "sni_pn11",
+        "sni_pn11",
         "unable to connect", "لم يتم العثور على الخادم",
     ];
 
