@@ -23,7 +23,13 @@ public static class DateHelper {
     /// <summary>
     /// Culture objects are created once and reused by every formatting call.
     /// </summary>
-    private static readonly CultureInfo ArabicCulture = new("ar-SA");
+    private static readonly CultureInfo ArabicCulture = CreateArabicCulture();
+
+    private static CultureInfo CreateArabicCulture() {
+        var culture = new CultureInfo("ar-SA");
+        culture.DateTimeFormat.Calendar = new GregorianCalendar();
+        return culture;
+    }
     private static readonly CultureInfo LibyanCulture = new("ar-LY");
 
     /// <summary>Formats as <c>yyyy/MM/dd</c>.</summary>
