@@ -461,10 +461,12 @@ namespace pos_app.Shared.Helpers
             Action<ConfirmDialog> prepare = null, Action<ConfirmDialog> done = null)
         {
             var app = Application.Current;
-            // These initial values only matter when app is null, in which case the finally block
-            // restores nothing.
+            // The shutdown mode's initial value only matters when app is null, in which case the
+            // finally block restores nothing. The main window is read before the dialog exists,
+            // because WPF makes the first window created the MainWindow when none is set. A
+            // HiddenMainWindow is not remembered, so it is not put back as MainWindow afterwards.
             var previousShutdown = ShutdownMode.OnMainWindowClose;
-            Window previousMain = null;
+            Window previousMain = app?.MainWindow is HiddenMainWindow ? null : app?.MainWindow;
             bool redirected = false;
             try
             {
@@ -482,9 +484,6 @@ namespace pos_app.Shared.Helpers
                 if (!ReferenceEquals(dialog.Owner, owner)) dialog.Topmost = true;
                 if (app is not null)
                 {
-                    // A HiddenMainWindow is not remembered, so it is not put back as MainWindow
-                    // afterwards.
-                    previousMain = app.MainWindow is HiddenMainWindow ? null : app.MainWindow;
                     previousShutdown = app.ShutdownMode;
                     // While the modal is open, the application may only shut down explicitly. WPF
                     // makes the first window created the MainWindow when none is set, and closing
