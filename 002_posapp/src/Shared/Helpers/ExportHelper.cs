@@ -326,7 +326,7 @@ namespace pos_app.Shared.Helpers
                 DialogHelper.ShowSuccess($"تم تصدير {products.Count} منتج بنجاح", "نجح");
 
                 // فتح الملف في المتصفح
-                Process.Start(new ProcessStartInfo { FileName = filePath, UseShellExecute = true });
+                try { Process.Start(new ProcessStartInfo { FileName = filePath, UseShellExecute = true }); } catch (Exception) { }
                 return true;
             }
             catch (Exception ex)
@@ -424,7 +424,7 @@ namespace pos_app.Shared.Helpers
                 DialogHelper.ShowSuccess($"تم تصدير تقرير {invoiceCount} فاتورة بنجاح", "نجح");
 
                 // فتح الملف في المتصفح
-                Process.Start(new ProcessStartInfo { FileName = filePath, UseShellExecute = true });
+                try { Process.Start(new ProcessStartInfo { FileName = filePath, UseShellExecute = true }); } catch (Exception) { }
                 return true;
             }
             catch (Exception ex)
