@@ -102,7 +102,7 @@ public static class DeliveryNoteBuilder
                     "📝 مُلاحظات:", 10, System.Windows.FontWeights.Bold,
                     InvoiceTheme.Colors.TextSecondary, System.Windows.TextAlignment.Right));
                 notesPanel.Children.Add(InvoiceTheme.Text(data.Notes, 12, null,
-                    InvoiceTheme.Colors.TextPrimary, InvoiceTheme.AutoAlign(data.Notes), wordWrap: false));
+                    InvoiceTheme.Colors.TextPrimary, InvoiceTheme.AutoAlign(data.Notes), wordWrap: true));
                 var notesBorder = new System.Windows.Controls.Border
                 {
                     Background    = new System.Windows.Media.SolidColorBrush(InvoiceTheme.Colors.HeaderBg),
