@@ -118,7 +118,7 @@ public static class ExpenseVoucherBuilder
             string.IsNullOrWhiteSpace(expense.Description) ? "—" : expense.Description,
             13, null, InvoiceTheme.Colors.TextPrimary,
             InvoiceTheme.AutoAlign(string.IsNullOrWhiteSpace(expense.Description) ? "—" : expense.Description),
-            wrap: false);
+            wrap: true);
         root.Children.Add(descCard);
 
         // A failure while converting the amount to words is swallowed and leaves the string empty,
