@@ -132,7 +132,7 @@ public static class QuotationBuilder
             {
                 termsPanel.Children.Add(InvoiceTheme.Text(
                     "• " + data.Notes, 10, null, InvoiceTheme.Colors.TextSecondary,
-                    InvoiceTheme.AutoAlign(data.Notes), wordWrap: false));
+                    InvoiceTheme.AutoAlign(data.Notes), wordWrap: true));
             }
             var termsBorder = new System.Windows.Controls.Border
             {
