@@ -137,6 +137,9 @@ public static class ShortagesReportBuilder
         // This counts the rows already placed on earlier pages. It is passed to BuildA4Page only
         // in merged mode, so numbering carries on across pages there.
         int startNumber = 0;
+        // Rows of the current category already placed on earlier pages, used by a page that
+        // opens with a continuation bar.
+        int contStart = 0;
         string heading = merged ? HeadingCategory(rows) : null;
 
         var pages = new System.Collections.Generic.List<Grid>();
@@ -149,6 +152,7 @@ public static class ShortagesReportBuilder
         {
             // لا يُترك عنوان التصنيف وحيداً آخر الصفحة: يُرحل مع أول ثلاثة أصناف
             int catCost = 2;
+            int inBlock = 0;
             // The cost to start a category is its 2-unit bar plus its first three rows. If that
             // does not fit, the page is flushed before the bar, so a bar never ends a page with
             // fewer than three of its rows after it.
@@ -159,13 +163,13 @@ public static class ShortagesReportBuilder
             {
                 // Page numbers are 1-based, and the count of pages already built gives the next
                 // one.
-                pages.Add(BuildA4Page(items, pages.Count + 1, merged ? startNumber : 0, rows.Count, heading));
+                pages.Add(BuildA4Page(items, pages.Count + 1, merged ? startNumber : contStart, rows.Count, heading));
                 // Only ShortageReportRow items are counted; category header strings do not add to
                 // the numbering.
                 startNumber += items.Count(x => x is ShortageReportRow);
                 // Every flush resets both the item list and the unit counter, and switches to the
                 // larger budget for pages after the first.
-                items = new System.Collections.Generic.List<object>(); used = 0; budget = 39;
+                items = new System.Collections.Generic.List<object>(); used = 0; budget = 39; contStart = 0;
             }
             if (!string.IsNullOrEmpty(block.CategoryName))
             {
@@ -181,23 +185,24 @@ public static class ShortagesReportBuilder
                 // onto a page that already has only the bar.
                 if (used + need > budget)
                 {
-                    pages.Add(BuildA4Page(items, pages.Count + 1, merged ? startNumber : 0, rows.Count, heading));
+                    pages.Add(BuildA4Page(items, pages.Count + 1, merged ? startNumber : contStart, rows.Count, heading));
                     startNumber += items.Count(x => x is ShortageReportRow);
                     items = new System.Collections.Generic.List<object>(); used = 0; budget = 39;
+                    contStart = inBlock;
                     if (!string.IsNullOrEmpty(block.CategoryName))
                     {
                         // The new page opens with the same category name plus a continuation
-                        // suffix, and this also costs 2 units. Because BuildTable resets numbering
-                        // at every header string, the numbers restart after this bar.
+                        // suffix, and this also costs 2 units. The page's start number carries
+                        // the category's numbering on after this bar.
                         items.Add(block.CategoryName + " (تكملة)"); used += 2;
                     }
                 }
-                items.Add(p); used += need;
+                items.Add(p); used += need; inBlock++;
             }
         }
         // This adds the last, partly filled page. A run that ended with a flush has an empty item
         // list here, so no blank page is added.
-        if (items.Count > 0) pages.Add(BuildA4Page(items, pages.Count + 1, merged ? startNumber : 0, rows.Count, heading));
+        if (items.Count > 0) pages.Add(BuildA4Page(items, pages.Count + 1, merged ? startNumber : contStart, rows.Count, heading));
         // Empty input, or a merged list with no rows, still yields one page that shows a zero
         // count.
         if (pages.Count == 0) pages.Add(BuildA4Page(new System.Collections.Generic.List<object>(), 1, 0, 0, heading));
@@ -298,9 +303,9 @@ public static class ShortagesReportBuilder
         {
             if (item is string catHeader)
             {
-                // Every category bar, including a continuation bar, restarts the row numbers at 1
-                // and the zebra striping with them.
-                rowNum = 0;
+                // Every category bar after the first item restarts the row numbers at 1 and the
+                // zebra striping with them; a bar that opens the page continues from startNumber.
+                if (container.Children.Count > 1) rowNum = 0;
                 container.Children.Add(new Border
                 {
                     Background = new SolidColorBrush(InvoiceTheme.Colors.StripeBg),
