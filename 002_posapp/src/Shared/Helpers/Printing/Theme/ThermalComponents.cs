@@ -155,7 +155,7 @@ namespace pos_app.Shared.Helpers.Printing.Theme
             // wrapValue switches the value from TextSingle to Text; the weight defaults to Normal
             // in either case.
             var valueBlock = wrapValue
-                ? InvoiceTheme.Text(value, 10, valueWeight ?? FontWeights.Normal, InvoiceTheme.Colors.TextPrimary, TextAlignment.Left, wrap: false)
+                ? InvoiceTheme.Text(value, 10, valueWeight ?? FontWeights.Normal, InvoiceTheme.Colors.TextPrimary, TextAlignment.Left, wrap: true)
                 : InvoiceTheme.TextSingle(value, 10, valueWeight ?? FontWeights.Normal, InvoiceTheme.Colors.TextPrimary, TextAlignment.Left);
             Grid.SetColumn(valueBlock, 1);
 
@@ -595,7 +595,7 @@ namespace pos_app.Shared.Helpers.Printing.Theme
             // to itself.
             var stack = new StackPanel { Margin = new Thickness(0, 1, 0, 1), FlowDirection = FlowDirection.RightToLeft };
             stack.Children.Add(Whole(labelText, 10, weight, InvoiceTheme.Colors.TextSecondary));
-            stack.Children.Add(InvoiceTheme.Text(value, 10, valueWeight ?? FontWeights.Normal, InvoiceTheme.Colors.TextPrimary, TextAlignment.Left, wrap: false));
+            stack.Children.Add(Whole(value, 10, valueWeight ?? FontWeights.Normal, InvoiceTheme.Colors.TextPrimary, TextAlignment.Left));
             return stack;
         }
 
@@ -615,7 +615,7 @@ namespace pos_app.Shared.Helpers.Printing.Theme
             Grid.SetColumn(number, 0);
 
             var label = new StackPanel();
-            label.Children.Add(InvoiceTheme.Text(name, 10, FontWeights.SemiBold, InvoiceTheme.Colors.TextPrimary, TextAlignment.Left, wrap: false));
+            label.Children.Add(Whole(name, 10, FontWeights.SemiBold, InvoiceTheme.Colors.TextPrimary, TextAlignment.Left));
             if (tag != null)
             {
                 // The tag goes under the name rather than beside it, so a long name never competes
