@@ -98,10 +98,10 @@ public static class ProductImportColumns
         // would drop their colons or asterisks but keep their words. Each mark becomes a space, so
         // "اسم المنتج (إجباري)" keeps only a trailing space, and that space is then collapsed.
         var stripped = text
-            .Replace(RequiredMark, " ")
-            .Replace("(اختياري)", " ")
             .Replace("（", "(")
-            .Replace("）", ")");
+            .Replace("）", ")")
+            .Replace(RequiredMark, " ")
+            .Replace("(اختياري)", " ");
 
         var sb = new System.Text.StringBuilder(stripped.Length);
         foreach (var ch in stripped)
