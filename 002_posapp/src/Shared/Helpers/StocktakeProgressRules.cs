@@ -107,7 +107,7 @@ namespace pos_app.Shared.Helpers
             // the hours branch, where hours are floored and give one hour.
             var minutes = (int)Math.Round(age.TotalMinutes);
             if (minutes < 60) return "قبل " + Plural(minutes, "دقيقة", "دقيقتين", "دقائق", "دقيقة");
-            var hours = (int)Math.Floor(age.TotalHours);
+            var hours = Math.Max(1, (int)Math.Floor(age.TotalHours));
             if (hours < 24) return "قبل " + Plural(hours, "ساعة", "ساعتين", "ساعات", "ساعة");
             // From 24 hours on, the absolute date and time of at is shown instead of a relative
             // age.
