@@ -1,6 +1,6 @@
 /*
  * Shows a short message in a small borderless popup window near the bottom of the main window, or
- * of the screen work area when the main window is hidden or minimised. Show hands the work to the
+ * of the screen work area when the main window is hidden, minimised or maximised. Show hands the work to the
  * UI thread; Render closes any earlier popup, styles the card by ToastKind, opens the window
  * without taking focus and starts a timer that closes it. The open window and its timer sit in
  * static fields, so only one popup shows at a time.
@@ -123,7 +123,7 @@ namespace pos_app.Shared.Helpers
                         Window? main = Application.Current?.MainWindow;
                         double left;
                         double top;
-                        if (main != null && main.IsVisible && main.WindowState != WindowState.Minimized)
+                        if (main != null && main.IsVisible && main.WindowState == WindowState.Normal)
                         {
                             // Anchors on the middle of the main window's bottom edge.
                             left = main.Left + main.Width / 2;
