@@ -228,9 +228,19 @@ namespace pos_app.Shared.Services
 
                 // Wrap the cascade delete in an explicit transaction so that
                 // if SaveChangesAsync fails, the changes are automatically rolled back
-                using var transaction = await _context.Database.BeginTransactionAsync();
-                await _context.SaveChangesAsync();
-                await transaction.CommitAsync();
+                try
+                {
+                    using var transaction = await _context.Database.BeginTransactionAsync();
+                    await _context.SaveChangesAsync();
+                    await transaction.CommitAsync();
+                }
+                catch
+                {
+                    // The removals (and the variants they cascade to) must not stay staged for a
+                    // later save on this context.
+                    _context.ChangeTracker.Clear();
+                    throw;
+                }
 
                 AuditService.Log("CategoryDelete", "Product", id, deletedName,
                     new { deletedName, productCount = products.Count });
