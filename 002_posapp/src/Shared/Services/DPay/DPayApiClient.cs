@@ -496,9 +496,9 @@ namespace pos_app.Shared.Services.DPay
                 try { parsed = JsonSerializer.Deserialize<T>(body, Json); }
                 catch (Exception ex) { directFailure = ex; }
 
-                // Fallback: unwrap common envelope keys (DPay services
+                // Prefer an object under a common envelope key when one is present (DPay services
                 // sometimes return { data: {...} } or { result: {...} }).
-                if (parsed == null) parsed = TryUnwrapData<T>(body);
+                parsed = TryUnwrapData<T>(body) ?? parsed;
 
                 // Both the direct parse and every envelope key failed.
                 if (parsed == null)
