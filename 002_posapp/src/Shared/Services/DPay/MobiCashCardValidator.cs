@@ -23,7 +23,7 @@ namespace pos_app.Shared.Services.DPay
         public static string Sanitize(string raw)
         {
             if (string.IsNullOrEmpty(raw)) return "";
-            return new string(raw.Where(char.IsDigit).ToArray());
+            return new string(raw.Where(c => c >= '0' && c <= '9').ToArray());
         }
 
         public static bool IsValid(string raw)
