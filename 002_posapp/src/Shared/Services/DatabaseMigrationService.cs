@@ -145,12 +145,12 @@ namespace pos_app.Shared.Services
                 await MigratePackagingDefaultsAsync(isSqlServer);
                 await MigrateProductExpiryDateAsync(isSqlServer);
                 await MigrateEmployeeSettingsAsync(isSqlServer);
+                await CreateMobileUsersTableAsync(isSqlServer);
                 // Its SQL Server statement only creates the table when MobileUsers already exists
-                // at this point; CreateMobileUsersTableAsync is awaited two calls later, so on a
-                // database lacking MobileUsers this step creates nothing.
+                // at this point; CreateMobileUsersTableAsync is awaited just before it so that
+                // MobileUsers is present for this step.
                 await CreateMobileUserPermissionsTableAsync(isSqlServer);
                 await MigrateMobilePermissionColumnsAsync(isSqlServer);
-                await CreateMobileUsersTableAsync(isSqlServer);
                 await MigratePriceVarianceColumnsAsync(isSqlServer);
                 await CreateMobileSyncLogTableAsync(isSqlServer);
                 await MigrateMobileUserTrackingAsync(isSqlServer);
@@ -1566,23 +1566,24 @@ WHERE EXISTS (SELECT 1 FROM Purchases p
             // left alone and a second run changes nothing. Example: a sale with TotalAmount 150
             // and the cash PaymentMethod label gets CashAmount 150, while one with CashAmount 100
             // and CreditAmount 50 keeps its split.
-            await SafeExecuteAsync(@"UPDATE Sales SET CashAmount = TotalAmount
-                WHERE PaymentMethod = 'نقدي' AND CashAmount = 0 AND CreditAmount = 0 AND ServiceAmount = 0");
+            var N = isSqlServer ? "N" : "";
+            await SafeExecuteAsync($@"UPDATE Sales SET CashAmount = TotalAmount
+                WHERE PaymentMethod = {N}'نقدي' AND CashAmount = 0 AND CreditAmount = 0 AND ServiceAmount = 0");
             // The credit label moves the whole total into CreditAmount; a PaymentMethod matching
             // none of the three labels leaves all three parts at zero.
-            await SafeExecuteAsync(@"UPDATE Sales SET CreditAmount = TotalAmount
-                WHERE PaymentMethod = 'آجل' AND CashAmount = 0 AND CreditAmount = 0 AND ServiceAmount = 0");
-            await SafeExecuteAsync(@"UPDATE Sales SET ServiceAmount = TotalAmount
-                WHERE PaymentMethod = 'خدمات' AND CashAmount = 0 AND CreditAmount = 0 AND ServiceAmount = 0");
+            await SafeExecuteAsync($@"UPDATE Sales SET CreditAmount = TotalAmount
+                WHERE PaymentMethod = {N}'آجل' AND CashAmount = 0 AND CreditAmount = 0 AND ServiceAmount = 0");
+            await SafeExecuteAsync($@"UPDATE Sales SET ServiceAmount = TotalAmount
+                WHERE PaymentMethod = {N}'خدمات' AND CashAmount = 0 AND CreditAmount = 0 AND ServiceAmount = 0");
 
             // Returns get the same three-way split; a return with TotalAmount 0 stays all zeros
             // and is matched again on each run with no change.
-            await SafeExecuteAsync(@"UPDATE Returns SET CashAmount = TotalAmount
-                WHERE PaymentMethod = 'نقدي' AND CashAmount = 0 AND CreditAmount = 0 AND ServiceAmount = 0");
-            await SafeExecuteAsync(@"UPDATE Returns SET CreditAmount = TotalAmount
-                WHERE PaymentMethod = 'آجل' AND CashAmount = 0 AND CreditAmount = 0 AND ServiceAmount = 0");
-            await SafeExecuteAsync(@"UPDATE Returns SET ServiceAmount = TotalAmount
-                WHERE PaymentMethod = 'خدمات' AND CashAmount = 0 AND CreditAmount = 0 AND ServiceAmount = 0");
+            await SafeExecuteAsync($@"UPDATE Returns SET CashAmount = TotalAmount
+                WHERE PaymentMethod = {N}'نقدي' AND CashAmount = 0 AND CreditAmount = 0 AND ServiceAmount = 0");
+            await SafeExecuteAsync($@"UPDATE Returns SET CreditAmount = TotalAmount
+                WHERE PaymentMethod = {N}'آجل' AND CashAmount = 0 AND CreditAmount = 0 AND ServiceAmount = 0");
+            await SafeExecuteAsync($@"UPDATE Returns SET ServiceAmount = TotalAmount
+                WHERE PaymentMethod = {N}'خدمات' AND CashAmount = 0 AND CreditAmount = 0 AND ServiceAmount = 0");
         }
 
         /// <summary>
