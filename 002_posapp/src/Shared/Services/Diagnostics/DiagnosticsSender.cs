@@ -212,11 +212,14 @@ public static class DiagnosticsSender
             return new HttpClient(EmailHandlerForTest(), disposeHandler: true)
             { Timeout = Timeout.InfiniteTimeSpan };
         if (_emailHttp != null) return _emailHttp;
-        _emailHttp = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+        var created = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         // The User-Agent is added only once, at creation, because the shared client's default
         // headers persist across requests.
-        _emailHttp.DefaultRequestHeaders.UserAgent.ParseAdd("Torromex-Support");
-        return _emailHttp;
+        created.DefaultRequestHeaders.UserAgent.ParseAdd("Torromex-Support");
+        var prior = Interlocked.CompareExchange(ref _emailHttp, created, null);
+        if (prior == null) return created;
+        created.Dispose();
+        return prior;
     }
 
     /// <summary>Timeout for the whole upload, POST → response body.</summary>
