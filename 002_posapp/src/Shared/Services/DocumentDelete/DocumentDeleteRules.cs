@@ -388,14 +388,15 @@ public static class DocumentDeleteRules
         // Invariant culture and, for doubles, the round-trip format keep the text identical across
         // machines, so only a real change alters the hash.
         b.Append(s.Kind).Append('|').Append(s.Id).Append('|').Append(s.Number).Append('|')
-         .Append(s.Total.ToString(inv)).Append('|').Append(s.PaymentMethod).Append('|')
+         .Append(s.Total.ToString(inv)).Append('|').Append(s.PaymentMethod).Append('|').Append(s.Cash.ToString(inv)).Append('|')
          .Append(s.PartyType).Append('|').Append(s.PartyId).Append('|')
          .Append(s.BalanceBefore.ToString(inv)).Append('|').Append(s.BalanceAfter.ToString(inv)).Append('\n');
         foreach (var l in s.Lines)
             b.Append("L:").Append(l.Id).Append(':').Append(l.ProductId).Append(':')
              .Append(l.Quantity.ToString("R", inv)).Append(':').Append(l.Price.ToString(inv)).Append(':').Append(l.PackagingUnits).Append('\n');
         foreach (var t in s.Ledger)
-            b.Append("T:").Append(t.Id).Append(':').Append(t.Type).Append(':').Append(t.Amount.ToString(inv)).Append('\n');
+            b.Append("T:").Append(t.Id).Append(':').Append(t.Type).Append(':').Append(t.Amount.ToString(inv))
+             .Append(':').Append(t.CashAmount.ToString(inv)).Append(':').Append(t.PaymentMethod).Append('\n');
         foreach (var m in s.Stock)
             b.Append("S:").Append(m.ProductId).Append(':').Append(m.Units.ToString("R", inv)).Append(':').Append(m.After.ToString("R", inv)).Append('\n');
         foreach (var p in s.Prices)
