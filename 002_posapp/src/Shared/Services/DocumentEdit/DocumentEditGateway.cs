@@ -490,10 +490,11 @@ namespace pos_app.Shared.Services.DocumentEdit
             {
                 return await RunAsync(s => s.SearchProductsAsync(text, 12));
             }
-            catch
+            catch (Exception ex)
             {
-                // Unlike VersionsAsync, a failed search is dropped without a log entry, and the
-                // screen simply sees no matches.
+                // Like VersionsAsync, a failed search is logged, and the screen simply sees no
+                // matches.
+                try { AppLog.Warn("Edit", "تعذّر البحث عن المنتجات", ex); } catch { }
                 return new List<EditProductState>();
             }
         }
