@@ -670,6 +670,18 @@ public static class DocumentEditPlanner
         // the user sees the attempted changes next to the message.
         plan.BlockingError = block;
         DescribeLines(plan, customerSide);
+        // Notes are compared after trimming, with blank treated as null, as for account entries.
+        if (request.NotesSet)
+        {
+            string? next = string.IsNullOrWhiteSpace(request.Notes) ? null : request.Notes.Trim();
+            string? old = string.IsNullOrWhiteSpace(before.Notes) ? null : before.Notes.Trim();
+            if (!string.Equals(next, old, StringComparison.Ordinal))
+            {
+                plan.NotesChanged = true;
+                plan.NewNotes = next;
+                plan.Changes.Add($"الملاحظات من «{Trunc(old)}» إلى «{Trunc(next)}»");
+            }
+        }
     }
 
     /// <summary>أثر المستند في الخزينة بإجماليٍّ ونقدٍ وطريقةٍ معيّنة.</summary>
