@@ -174,7 +174,7 @@ public static class DraftStore
     {
         CancelPending(key);
         NextGeneration(key);           // حفظ معلّق يصير قديماً فلا يُكتب
-        TryDelete(PathOf(key));
+        lock (_ioLock) TryDelete(PathOf(key));
     }
 
     /// <summary>هل توجد مسودّة محفوظة لهذا المفتاح؟</summary>
