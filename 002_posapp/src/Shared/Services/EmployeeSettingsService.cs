@@ -389,7 +389,7 @@ namespace pos_app.Shared.Services
                     // template without touching either row's JSON.
                     user.UseCustomSettings = useCustom;
                     await _context.SaveChangesAsync();
-                    AuditService.Log("SetUseCustomSettings", "User", userId, $"تَخصيص إعدادات: {user.Username}", $@"{{""UseCustomSettings"":{useCustom}}}");
+                    AuditService.Log("SetUseCustomSettings", "User", userId, $"تَخصيص إعدادات: {user.Username}", $@"{{""UseCustomSettings"":{(useCustom ? "true" : "false")}}}");
                 }
             }
             finally
@@ -660,6 +660,13 @@ namespace pos_app.Shared.Services
 
                 userId ??= row?.UserId;
 
+                // A stored row this build cannot read is left exactly as it is.
+                if (row != null && !CanRead(row.SettingsJson))
+                {
+                    Log($"UpdateSettingsSection: صَفّ {row.Id} لا يُقرَأ، تُرِكَ كما هو");
+                    return;
+                }
+
                 // With no row, the updater starts from built-in defaults, and the result is
                 // inserted under the requested id.
                 AppSettings settings = row == null ? new AppSettings() : DeserializeSettings(row.SettingsJson);
@@ -738,6 +745,12 @@ namespace pos_app.Shared.Services
 
                 foreach (var row in rows)
                 {
+                    // Rows that cannot be read are left untouched, as in normalization.
+                    if (!CanRead(row.SettingsJson))
+                    {
+                        Log($"UpdateAllSettingsRows: صَفّ {row.Id} لا يُقرَأ، تُرِكَ كما هو");
+                        continue;
+                    }
                     // Each row is read through DeserializeSettings, so policy fixes and kept
                     // defaults apply before the updater sees the settings.
                     AppSettings settings = DeserializeSettings(row.SettingsJson);
