@@ -864,7 +864,9 @@ public static class FlashBackupService
 
         if (full)
         {
-            return FlashFullMessage;
+            // While verifying, only the local scratch file is being written, so a full disk is
+            // this machine's disk.
+            return phase == Phase.Verifying ? LocalDiskFullMessage : FlashFullMessage;
         }
 
         // These codes are read as the drive having gone away during the copy.
