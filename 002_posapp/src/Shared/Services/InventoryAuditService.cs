@@ -165,7 +165,7 @@ namespace pos_app.Shared.Services
         {
             try
             {
-                // Lines come back in insertion order by Id, and any failure gives an empty list.
+                // Lines come back in insertion order by Id, and any failure reaches the caller.
                 return await _context.InventoryAuditItems
                     .AsNoTracking()
                     .Where(item => item.InventoryAuditId == auditId)
@@ -174,7 +174,7 @@ namespace pos_app.Shared.Services
             }
             catch (Exception)
             {
-                return new List<InventoryAuditItem>();
+                throw;
             }
         }
 
