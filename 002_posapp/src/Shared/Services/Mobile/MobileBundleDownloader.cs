@@ -151,9 +151,11 @@ aeiZ173k0Sbum3Ri4f6rEeHmCJspsObFQG1mMspel9QMazvG+DEtexCPmQ==
 
                     // الخادم قد يتجاهل طلب النطاق ويعيد الملف كاملاً؛ عندها نبدأ من الصفر.
                     bool resuming = existing > 0 && resp.StatusCode == System.Net.HttpStatusCode.PartialContent;
-                    // Any reply other than 206 to a range request is taken as the full file, and
-                    // FileMode.Create below rewrites the part file from scratch.
-                    if (existing > 0 && !resuming)
+                    // Any other success reply to a range request is taken as the full file, and
+                    // FileMode.Create below rewrites the part file from scratch; a 416 also drops it,
+                    // while other error replies keep it for the next attempt.
+                    if (existing > 0 && !resuming
+                        && (resp.IsSuccessStatusCode || resp.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable))
                     {
                         existing = 0;
                         SafeDelete(partPath);
