@@ -474,7 +474,9 @@ public sealed class StocktakeTls
         // The public context is used only when SNI matches and the leaf passes the usability rule
         // right now. So once that rule rejects the certificate, handshakes fall back to
         // self-signed without SetPublic being called again.
-        var ctx = (_public is { } p && WantsPublic(serverName) && IsLive(p.Leaf))
+        var ctx = (_public is { } p && !string.IsNullOrEmpty(serverName)
+                   && string.Equals(serverName.TrimEnd('.'), p.Name, StringComparison.OrdinalIgnoreCase)
+                   && IsLive(p.Leaf))
             ? p.Context
             : _selfSigned;
 
