@@ -16,6 +16,8 @@ namespace pos_app.Shared.Services
         private static List<Product>? _cachedProducts;
         private static DateTime _lastCacheTime = DateTime.MinValue;
         private static readonly TimeSpan CacheValidityDuration = TimeSpan.FromMinutes(5);
+        private static readonly object _cacheLock = new object();
+        private static int _cacheVersion;
 
         public ProductCacheService(IDbContextFactory<AppDbContext> contextFactory)
         {
@@ -34,15 +36,23 @@ namespace pos_app.Shared.Services
                 return _cachedProducts;
             }
 
+            var version = Volatile.Read(ref _cacheVersion);
             using var context = await _contextFactory.CreateDbContextAsync();
-            _cachedProducts = await context.Products
+            var products = await context.Products
                 .AsNoTracking()
                 .Where(p => p.IsActive)
                 .OrderBy(p => p.Name)
                 .ToListAsync();
-            _lastCacheTime = DateTime.Now;
+            lock (_cacheLock)
+            {
+                if (version == _cacheVersion)
+                {
+                    _cachedProducts = products;
+                    _lastCacheTime = DateTime.Now;
+                }
+            }
 
-            return _cachedProducts;
+            return products;
         }
 
         public async Task<Product?> SearchProductByBarcodeOrNameAsync(string query)
@@ -69,8 +79,12 @@ namespace pos_app.Shared.Services
 
         public void InvalidateCache()
         {
-            _cachedProducts = null;
-            _lastCacheTime = DateTime.MinValue;
+            lock (_cacheLock)
+            {
+                _cacheVersion++;
+                _cachedProducts = null;
+                _lastCacheTime = DateTime.MinValue;
+            }
         }
     }
 }
