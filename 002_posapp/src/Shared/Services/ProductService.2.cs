@@ -332,7 +332,7 @@ namespace pos_app.Shared.Services
 
                 // التحقق من أن الباركود غير مستعمل من قبل كمنتج
                 var existingProduct = await _context.Products.AsNoTracking()
-                    .FirstOrDefaultAsync(p => p.Barcode == product.Barcode && p.IsActive);
+                    .FirstOrDefaultAsync(p => p.Barcode == barcode && p.IsActive);
 
                 // Only active products block the barcode, so a barcode left on a deactivated
                 // product can be reused.
@@ -342,7 +342,7 @@ namespace pos_app.Shared.Services
                 // التحقق من أن الباركود غير مستعمل من قبل كتنويع
                 var existingVariant = await _context.ProductVariants.AsNoTracking()
                     .Include(v => v.Product)
-                    .FirstOrDefaultAsync(v => v.Barcode == product.Barcode && v.Product.IsActive);
+                    .FirstOrDefaultAsync(v => v.Barcode == barcode && v.Product.IsActive);
 
                 // A variant blocks the barcode only when its parent product is active.
                 if (existingVariant != null)
@@ -351,7 +351,7 @@ namespace pos_app.Shared.Services
                 // التحقق من أن الباركود غير مستعمل من قبل كتعبئة
                 var existingPackaging = await _context.ProductPackagings.AsNoTracking()
                     .Include(p => p.Product)
-                    .FirstOrDefaultAsync(p => p.Barcode == product.Barcode && p.Product.IsActive);
+                    .FirstOrDefaultAsync(p => p.Barcode == barcode && p.Product.IsActive);
 
                 // A packaging blocks the barcode only when its product is active. This is the last
                 // of the three duplicate checks.
