@@ -434,6 +434,7 @@ namespace pos_app.Shared.Services
                     if (await _context.ProductPackagings.AsNoTracking()
                             .AnyAsync(p => p.Barcode == variant.Barcode && p.Product.IsActive))
                     {
+                        _context.ChangeTracker.Clear();
                         return (false, $"الباركود {variant.Barcode} مستخدم كباركود تعبئة", 0);
                     }
                 }
