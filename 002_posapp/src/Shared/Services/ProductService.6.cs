@@ -51,7 +51,7 @@ namespace pos_app.Shared.Services
                 // 3. Products without variants get no entry.
                 return rows.ToDictionary(r => r.ProductId, r => r.Count + (r.Own > 0 ? 0 : 1));
             }
-            catch (Exception) { return new Dictionary<int, int>(); }
+            catch (Exception) { throw; }
         }
 
         public async Task<ImportFacts> GetImportFactsAsync()
