@@ -30,7 +30,7 @@ public partial class ProductService : IProductService
             .Where(si => si.Sale.SaleDate >= from)
             .GroupBy(si => si.ProductBarcode)
             .Select(g => new { Barcode = g.Key, Units = g.Sum(si => si.Quantity * si.PackagingUnits) })
-            .ToListAsync();
+            .ToListAsync(ct);
         // Grouping already yields one row per barcode, so the dictionary receives no duplicate
         // keys.
         return rows.ToDictionary(r => r.Barcode, r => r.Units);
