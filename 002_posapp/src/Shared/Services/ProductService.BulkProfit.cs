@@ -44,7 +44,7 @@ public partial class ProductService : IProductService
             // The own barcode is held back instead of added, so it lands last even if its variant
             // came first.
             if (SameCode(code, own))
-                ownEntry = entry;
+                ownEntry ??= entry;
             else
                 result.Add(entry);
         }
