@@ -28,9 +28,13 @@ namespace pos_app.Shared.Services
         {
             lock (Gate)
             {
-                return ReadAll().TryGetValue(reportId, out var list)
-                    ? new HashSet<string>(list, StringComparer.Ordinal)
-                    : new HashSet<string>(StringComparer.Ordinal);
+                try
+                {
+                    return ReadAll().TryGetValue(reportId, out var list)
+                        ? new HashSet<string>(list, StringComparer.Ordinal)
+                        : new HashSet<string>(StringComparer.Ordinal);
+                }
+                catch (Exception) { return new HashSet<string>(StringComparer.Ordinal); }
             }
         }
 
@@ -64,16 +68,17 @@ namespace pos_app.Shared.Services
 
         private static Dictionary<string, List<string>> ReadAll()
         {
-            try
-            {
-                var path = FilePath;
-                if (!File.Exists(path)) return new Dictionary<string, List<string>>(StringComparer.Ordinal);
-                var obj = JsonSerializer.Deserialize<Dictionary<string, List<string>>>(File.ReadAllText(path));
-                // Entries whose list is null are dropped, so every returned value can be used
-                // without null checks.
-                return obj == null ? new Dictionary<string, List<string>>(StringComparer.Ordinal) : new Dictionary<string, List<string>>(obj.Where(kv => kv.Value != null), StringComparer.Ordinal);
-            }
-            catch { return new Dictionary<string, List<string>>(StringComparer.Ordinal); }
+            var path = FilePath;
+            if (!File.Exists(path)) return new Dictionary<string, List<string>>(StringComparer.Ordinal);
+            var text = File.ReadAllText(path);
+            // A file that cannot be read stops a save; one that does not parse counts as empty, so
+            // the next save replaces it.
+            Dictionary<string, List<string>>? obj;
+            try { obj = JsonSerializer.Deserialize<Dictionary<string, List<string>>>(text); }
+            catch (JsonException) { obj = null; }
+            // Entries whose list is null are dropped, so every returned value can be used
+            // without null checks.
+            return obj == null ? new Dictionary<string, List<string>>(StringComparer.Ordinal) : new Dictionary<string, List<string>>(obj.Where(kv => kv.Value != null), StringComparer.Ordinal);
         }
     }
 }
