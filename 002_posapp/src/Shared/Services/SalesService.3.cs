@@ -366,7 +366,7 @@ LEFT JOIN Products p ON p.Id = a.MasterId";
         {
             // This is an unlocked fast path. The flag is set inside the lock before any SQL runs,
             // so only the first caller does the work, a concurrent caller returns at once without
-            // waiting for it, and the flag stays set even if the work fails.
+            // waiting for it, and the flag is cleared again if adding the columns fails.
             if (_packagingColumnsChecked) return;
             lock (_checkLock) { if (_packagingColumnsChecked) return; _packagingColumnsChecked = true; }
 
@@ -420,6 +420,8 @@ LEFT JOIN Products p ON p.Id = a.MasterId";
                                 ALTER TABLE SaleItems ADD PackagingUnits INT DEFAULT 1;
                             END
 
+                        ");
+                        await _context.Database.ExecuteSqlRawAsync(@"
                             -- ✅ تحديث السجلات القديمة التي لديها قيم NULL
                             UPDATE SaleItems SET PackagingName = N'وحدة' WHERE PackagingName IS NULL;
                             UPDATE SaleItems SET PackagingUnits = 1 WHERE PackagingUnits IS NULL;
@@ -444,6 +446,7 @@ LEFT JOIN Products p ON p.Id = a.MasterId";
                 }
                 catch (Exception)
                 {
+                    lock (_checkLock) { _packagingColumnsChecked = false; }
                 }
             }
         }
