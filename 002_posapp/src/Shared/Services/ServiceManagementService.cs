@@ -132,6 +132,8 @@ namespace pos_app.Shared.Services
                 // ignored.
                 if (existing.Name != service.Name)
                 {
+                    if (existing.IsActive && await NameExistsAsync(service.Name, existing.Id))
+                        return (false, "يوجد خدمة بنفس الاسم مسبقاً");
                     existing.Name = service.Name;
                     hasChanges = true;
                 }
