@@ -28,6 +28,10 @@ public static class SoundManager
 
     private static MediaPlayer? _successPlayer;
     /// <summary>
+    /// Holds the most recent async tone player so its loaded sound data stays alive while it plays.
+    /// </summary>
+    private static SoundPlayer? _asyncPlayer;
+    /// <summary>
     /// Set only when the MP3 exists and opens without throwing. While it is false, PlaySuccess
     /// plays nothing and has no fallback tone.
     /// </summary>
@@ -149,7 +153,8 @@ public static class SoundManager
 
         try
         {
-            using var player = new SoundPlayer(wavStream);
+            var player = new SoundPlayer(wavStream);
+            _asyncPlayer = player;
             // Play returns without waiting for the sound to finish. Any error is swallowed so it
             // never reaches the calling method.
             player.Play();
