@@ -161,7 +161,7 @@ public static class StartupCodes
         8 => StartupFailure.AccessDenied,
         14 => StartupFailure.MissingFile,
         11 => StartupFailure.DamagedDatabase,
-        26 => DatabaseFileLooksEncrypted() ? StartupFailure.WrongKey : StartupFailure.DiskFull,
+        26 => DatabaseFileLooksEncrypted() ? StartupFailure.WrongKey : StartupFailure.DamagedDatabase,
         _ => StartupFailure.Other,
     };
 
