@@ -702,7 +702,7 @@ aeiZ173k0Sbum3Ri4f6rEeHmCJspsObFQG1mMspel9QMazvG+DEtexCPmQ==
             return UpdateCheckResult.TooOldForUpdate;
         }
         if (!Version.TryParse(m.Version, out var remote)) return UpdateCheckResult.Error;
-        var r = new Version(remote.Major, remote.Minor, remote.Build);
+        var r = new Version(remote.Major, remote.Minor, Math.Max(0, remote.Build));
         return r > current ? UpdateCheckResult.UpdateAvailable : UpdateCheckResult.UpToDate;
     }
 
