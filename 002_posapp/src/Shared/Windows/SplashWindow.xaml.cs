@@ -89,6 +89,9 @@ public partial class SplashWindow : Window
         }
         _closeAllowed = allowed;
         CloseButton.IsEnabled = allowed;
+        // A close request refused during a blocked step leaves the closing label; it goes back
+        // with the button so the user can ask again.
+        if (allowed) CloseButton.Content = "إغلاق";
         CloseButton.ToolTip = allowed
             ? null
             : "خطوةٌ حسّاسة للبيانات — تنتهي خلال لحظات ثم يمكنك الإغلاق";
@@ -118,7 +121,7 @@ public partial class SplashWindow : Window
         // Also covers invocations that bypass the disabled button.
         if (!_closeAllowed) return;
         // Disabled and relabelled so a close is requested only once. Only a later
-        // SetCloseAllowed(true) re-enables it.
+        // SetCloseAllowed(true) re-enables it and restores the label.
         CloseButton.IsEnabled = false;
         CloseButton.Content = "جارٍ الإغلاق…";
         CloseRequested?.Invoke(this, EventArgs.Empty);
