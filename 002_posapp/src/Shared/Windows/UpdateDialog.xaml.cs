@@ -48,7 +48,7 @@ namespace pos_app.Shared.Windows
             var cached = svc.Latest;
             if (cached != null && !svc.IsTooOld(cached)
                 && Version.TryParse(cached.Version, out var v)
-                && new Version(v.Major, v.Minor, v.Build) > svc.CurrentVersion)
+                && new Version(v.Major, v.Minor, Math.Max(0, v.Build)) > svc.CurrentVersion)
             {
                 ShowAvailable(cached);
                 _preShown = true;
