@@ -125,10 +125,14 @@ namespace pos_app.Configuration
 
         public static string BuildMasterConnectionString(string serverIP, string password, string instance)
         {
-            return
-                $"Server={ServerPart(serverIP, instance)};Database=master;" +
-                $"User Id={Username};Password={password};" +
-                "TrustServerCertificate=True;Connection Timeout=15;";
+            var csb = new SqlConnectionStringBuilder
+            {
+                DataSource = ServerPart(serverIP, instance),
+                InitialCatalog = "master",
+                UserID = Username,
+                Password = password ?? string.Empty
+            };
+            return csb.ConnectionString + ";TrustServerCertificate=True;Connection Timeout=15;";
         }
     }
 
