@@ -22,7 +22,7 @@ namespace pos_app.Migrations
             migrationBuilder.AddColumn<string>(
                 name: "DPaySettingsJson",
                 table: "CompanySettings",
-                type: "NVARCHAR(MAX)",
+                type: "TEXT",
                 nullable: true);
 
             // Holds at most 100 characters; existing sales rows start as NULL.
