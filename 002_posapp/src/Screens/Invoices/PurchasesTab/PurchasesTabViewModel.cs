@@ -111,7 +111,7 @@ namespace pos_app.Screens.Invoices.PurchasesTab
             // visible rows and deleted rows are emptied right away, so no stale data shows in the
             // meantime.
             _isDataLoaded = false;
-            _allInvoices.Clear();
+            _allInvoices = new List<InvoiceDisplayModel>();
             _allDeleted = new List<InvoiceDisplayModel>();
             SetDeletedShown(System.Array.Empty<InvoiceDisplayModel>());
             Invoices = new ObservableCollection<InvoiceDisplayModel>();
