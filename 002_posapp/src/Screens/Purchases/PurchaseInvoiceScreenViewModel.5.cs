@@ -251,11 +251,15 @@ namespace pos_app.Screens.Purchases
 
                 // By this point every default flag has been cleared, so none of the saved
                 // packagings is marked as default.
+                bool saved;
                 await _dbLock.WaitAsync();
                 try
                 {
-                    // Both values returned by the save are discarded.
-                    var (_, _) = await _productService.SaveProductPackagingsAsync(product.Id, newPackagings, product.SalePrice);
+                    // A refused save is shown, and the add below then skips the dialog.
+                    var (success, errorMessage) = await _productService.SaveProductPackagingsAsync(product.Id, newPackagings, product.SalePrice);
+                    saved = success;
+                    if (!success)
+                        ErrorMessage = string.IsNullOrWhiteSpace(errorMessage) ? "تعذّر حفظ العبوات" : errorMessage;
                 }
                 finally
                 {
@@ -266,7 +270,9 @@ namespace pos_app.Screens.Purchases
                 CleanupQuickPackagingDialog();
                 // The add runs under LockedAsync only after _dbLock was released by the save
                 // above.
+                if (!saved) _skipQuickPackagingForProduct = product.Id;
                 await LockedAsync(() => AddProductToInvoiceAsync(product, searchedBarcode));
+                _skipQuickPackagingForProduct = null;
             }
             catch (Exception)
             {
