@@ -81,6 +81,12 @@ public partial class PurchaseInvoiceScreenViewModel : BaseViewModel
             ActiveDraftId = draft.Id;
             ClearLastSupplierCache();
             IsBulkLoading = true;
+            foreach (var old in Items.ToList())
+            {
+                old.TotalChanged -= OnItemTotalChanged;
+                old.DeleteRequested -= OnItemDeleteRequested;
+                old.ProductFound -= OnItemProductFound;
+            }
             Items.Clear();
             foreach (var line in lines)
             {
