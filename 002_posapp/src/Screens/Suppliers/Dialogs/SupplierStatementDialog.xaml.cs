@@ -452,8 +452,8 @@ namespace pos_app.Screens.Suppliers.Dialogs
             // two kinds takes the earlier kind. Empty or unmatched labels become Other.
             if (string.IsNullOrEmpty(type)) return StatementKind.Other;
             type = type.Trim();
-            if (type.Contains("شراء") || type.Contains("مشتريات")) return StatementKind.Sale;
              if (type.Contains("مرتجع"))                             return StatementKind.Return;
+            if (type.Contains("شراء") || type.Contains("مشتريات")) return StatementKind.Sale;
              if (type.Contains("دفع")  || type.Contains("سداد"))    return StatementKind.Payment;
             if (type.Contains("دين قديم"))                          return StatementKind.OldDebt;
             return StatementKind.Other;
