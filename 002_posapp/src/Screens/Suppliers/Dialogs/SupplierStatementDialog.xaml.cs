@@ -200,6 +200,9 @@ namespace pos_app.Screens.Suppliers.Dialogs
             }
 
             ApplyDetails(details, statementRows);
+            if (_showDetails)
+                foreach (var r in _vm.GetFilteredRows())
+                    if (r.HasDetails) r.IsExpanded = true;
 
             _ledgerBalance = details.CurrentBalance;
             _ledgerMoves = details.Moves;
