@@ -286,12 +286,12 @@ public partial class ReportPreviewDialog : Window
     private void SetZoom(double z)
     {
         // Clamped to [0.25, 2.0]. From 0.30, zooming out gives 0.20, which is stored as 0.25. From
-        // 1.0, zooming in gives 1.1, shown as "110%" because the percentage is truncated to an
-        // int.
+        // 1.0, zooming in gives 1.1, shown as "110%" because the percentage is rounded to the
+        // nearest int.
         _zoom = Math.Max(MinZoom, Math.Min(z, MaxZoom));
         ZoomTransform.ScaleX = _zoom;
         ZoomTransform.ScaleY = _zoom;
-        ZoomPercentage.Text = $"{(int)(_zoom * 100)}%";
+        ZoomPercentage.Text = $"{(int)Math.Round(_zoom * 100)}%";
     }
 
     private void PreviewScrollViewer_PreviewMouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
