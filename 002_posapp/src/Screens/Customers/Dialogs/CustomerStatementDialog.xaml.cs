@@ -591,10 +591,10 @@ namespace pos_app.Screens.Customers.Dialogs
         private void SetZoom(double z)
         {
             // Clamped to the limits, so zooming out from 0.25 gives 0.15, which becomes 0.25. The
-            // percentage is truncated toward zero.
+            // percentage is rounded to the nearest int.
             _zoom = Math.Max(MinZoom, Math.Min(z, MaxZoom));
             if (_pageItems != null) foreach (var item in _pageItems) item.SetZoom(_zoom);
-            ZoomPercentage.Text = $"{(int)(_zoom * 100)}%";
+            ZoomPercentage.Text = $"{(int)Math.Round(_zoom * 100)}%";
         }
 
         private void PreviewScrollViewer_PreviewMouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
