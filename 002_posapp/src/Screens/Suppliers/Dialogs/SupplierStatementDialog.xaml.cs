@@ -596,8 +596,8 @@ namespace pos_app.Screens.Suppliers.Dialogs
                     page.SetZoom(_zoom);
             }
 
-            // The percentage is truncated to an int, not rounded.
-            ZoomPercentage.Text = $"{(int)(_zoom * 100)}%";
+            // The percentage is rounded to the nearest int.
+            ZoomPercentage.Text = $"{(int)Math.Round(_zoom * 100)}%";
         }
 
         private void PreviewScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
