@@ -641,8 +641,8 @@ public partial class InvoicePrintPreviewDialog : BaseResponsiveDialog
 
     private void UpdateZoomDisplay()
     {
-        // The cast truncates toward zero, so any fraction of a percent is dropped from the label.
-        int percentage = (int)(_currentZoom * 100);
+        // Rounded to the nearest percent, so step rounding errors do not drop a percent.
+        int percentage = (int)Math.Round(_currentZoom * 100);
         ZoomPercentage.Text = $"{percentage}%";
     }
 
