@@ -551,9 +551,9 @@ namespace pos_app.Screens.Inventory.Dialogs
                     }
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // ignored
+                ErrorMessage = "تعذّر تحميل الفروع: " + ex.Message;
             }
         }
 
