@@ -344,6 +344,7 @@ namespace pos_app.Screens.Inventory.Dialogs
         // Name search tracking
         private System.Threading.CancellationTokenSource? _typingCts;   // debounces name-search keystrokes
         private int _searchGeneration;                                  // bumps per query; drops stale results
+        private string _searchResultsQuery = string.Empty;              // trimmed query of the listed results
 
         // Draft restore state
         private bool _isRestoringDraft;
@@ -646,6 +647,7 @@ namespace pos_app.Screens.Inventory.Dialogs
                     if (generation != _searchGeneration) return; // re-check: generation may bump while queued
 
                     SearchResults.Clear();
+                    _searchResultsQuery = trimmedQuery;
 
                     foreach (var product in products)
                     {
@@ -669,11 +671,12 @@ namespace pos_app.Screens.Inventory.Dialogs
                     HasSearchResults = SearchResults.Count > 0;
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // A failed search only empties the dropdown and shows no error.
+                if (generation != _searchGeneration) return;
                 SearchResults.Clear();
                 HasSearchResults = false;
+                ErrorMessage = "خطأ في البحث: " + ex.Message;
             }
             finally
             {
@@ -718,14 +721,21 @@ namespace pos_app.Screens.Inventory.Dialogs
                     }
                 }
             }
+            catch (Exception ex)
+            {
+                ErrorMessage = "خطأ في البحث عن المنتج: " + ex.Message;
+                if (_enableSounds) SoundManager.PlayError();
+                SelectSearchText();
+                return;
+            }
             finally
             {
                 _dbLock.Release();
             }
 
             // When the text matches no barcode, the top entry of the name-search dropdown is added
-            // instead.
-            if (product == null && SearchResults.Any())
+            // instead, if the dropdown lists the matches of this very text.
+            if (product == null && SearchResults.Any() && _searchResultsQuery == searchText)
             {
                 product = SearchResults.First().Product;
             }
