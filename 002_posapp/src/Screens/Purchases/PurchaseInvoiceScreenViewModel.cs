@@ -87,6 +87,8 @@ public partial class PurchaseInvoiceScreenViewModel : BaseViewModel
     /// </summary>
     private CancellationTokenSource? _typingCts;
     private int _searchGeneration;
+    /// <summary>Trimmed query whose matches SearchResults lists.</summary>
+    private string _searchResultsQuery = string.Empty;
 
     private bool _hasSearchResults;
     private Product? _selectedSearchResult;
