@@ -693,15 +693,18 @@ namespace pos_app.Screens.Purchases
                     if (generation != _searchGeneration)
                         return;
                     SearchResults.Clear();
+                    _searchResultsQuery = trimmed;
                     foreach (var product in products)
                         SearchResults.Add(product);
                     HasSearchResults = SearchResults.Any();
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                if (generation != _searchGeneration) return;
                 SearchResults.Clear();
                 HasSearchResults = false;
+                ErrorMessage = "خطأ في البحث: " + ex.Message;
             }
             finally
             {
@@ -770,7 +773,7 @@ namespace pos_app.Screens.Purchases
                     return;
                 }
 
-                if (SearchResults.Any())
+                if (SearchResults.Any() && _searchResultsQuery == searchedBarcode)
                 {
                     await AddProductToInvoiceAsync(SearchResults.First(), searchedBarcode);
                     ClearSearch();
