@@ -224,6 +224,8 @@ public class PurchaseReturnInvoiceScreenViewModel : BaseViewModel
     /// overwrite newer results.
     /// </summary>
     private int _searchGeneration;
+    /// <summary>Trimmed query whose matches SearchResults lists.</summary>
+    private string _searchResultsQuery = string.Empty;
 
     /// <summary>
     /// Debounces name search. It cancels the previous wait and clears results for text shorter than
@@ -1901,15 +1903,18 @@ public class PurchaseReturnInvoiceScreenViewModel : BaseViewModel
             {
                 if (generation != _searchGeneration) return;
                 SearchResults.Clear();
+                _searchResultsQuery = typed;
                 foreach (var product in products)
                     SearchResults.Add(product);
                 HasSearchResults = SearchResults.Any();
             });
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            if (generation != _searchGeneration) return;
             SearchResults.Clear();
             HasSearchResults = false;
+            ErrorMessage = "خطأ في البحث: " + ex.Message;
         }
         finally { _dbLock.Release(); }
     }
@@ -1974,7 +1979,7 @@ public class PurchaseReturnInvoiceScreenViewModel : BaseViewModel
             await AddProductToInvoiceAsync(product, searchedBarcode);
             ClearSearch();
         }
-        else if (SearchResults.Any())
+        else if (SearchResults.Any() && _searchResultsQuery == searchedBarcode)
         {
             await AddProductToInvoiceAsync(SearchResults.First(), searchedBarcode);
             ClearSearch();
