@@ -523,6 +523,16 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal((10d, 10d), (added.StoredQuantity, StockOf(id)));
     }
 
+    // J13: plus on the count card steps from a count typed with the Arabic decimal separator,
+    // which saving reads the same way.
+    [Fact]
+    public void Stocktake_card_steps_a_count_typed_with_the_arabic_decimal_separator()
+    {
+        var card = new pos_app.Screens.Inventory.Dialogs.ViewModels.StocktakeCountCardViewModel(null) { QuantityText = "2٫5" };
+        card.PlusCommand.Execute(null);
+        Assert.Equal("3.5", card.QuantityText);
+    }
+
     // J13: what the stocktake did not count is listed as remaining, and "zero the rest" counts
     // it as nothing, so its stock goes to zero and it leaves the list.
     [Fact]
