@@ -3716,10 +3716,13 @@ namespace pos_app.Screens.Sales
             }
 
             InvoiceViewModel? next = null;
-            // The next invoice is the left neighbour, or the second invoice when the first is
+            // Deleting an invoice that is not selected keeps the current selection. Otherwise the
+            // next invoice is the left neighbour, or the second invoice when the first is
             // deleted; for example, deleting the first of [1, 2, 3] moves to 2, and deleting 3
             // moves to 2.
-            if (Invoices.Count > 1)
+            if (SelectedInvoice != null && SelectedInvoice != invoice)
+                next = SelectedInvoice;
+            else if (Invoices.Count > 1)
                 next = currentIndex > 0 ? Invoices[currentIndex - 1] : Invoices[1];
 
             invoice.IsSelected = false;
