@@ -665,9 +665,9 @@ namespace pos_app.Screens.Sales.Components
             // Remove selected item with Delete key
             if (e.Key == Key.Delete)
             {
-                // Delete is marked handled only when a line is selected and the command can run;
-                // otherwise the grid sees the key as usual.
-                if (viewModel.SelectedItem != null && viewModel.RemoveSelectedItemCommand.CanExecute(null))
+                // Delete is marked handled only when a line is selected, the key was not typed in a
+                // cell box and the command can run; otherwise the key goes on as usual.
+                if (viewModel.SelectedItem != null && e.OriginalSource is not TextBox && viewModel.RemoveSelectedItemCommand.CanExecute(null))
                 {
                     viewModel.RemoveSelectedItemCommand.Execute(null);
                     e.Handled = true;
