@@ -1100,6 +1100,9 @@ namespace pos_app.Screens.Returns
             // Read before SelectedInvoice changes, because a grid reset of SelectedItem afterwards
             // would capture -1 into the new invoice through the setter.
             var row = invoice.SelectedItemIndex;
+            // The incoming invoice's own discount is loaded before the switch, so the setter's
+            // recalculation caps that discount rather than the outgoing one.
+            _discountAmount = invoice.DiscountAmount;
             SelectedInvoice = invoice;
             SelectedInvoice.IsSelected = true;
             // Loaded without the setter's checks; UpdateTotal then re-caps it against the incoming
