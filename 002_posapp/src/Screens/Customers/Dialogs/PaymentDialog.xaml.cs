@@ -256,7 +256,7 @@ namespace pos_app.Screens.Customers.Dialogs
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             // سهم يسار - التنقل للاختيار التالي
-            if (e.Key == Key.Left)
+            if (e.Key == Key.Left && !NotesTextBox.IsFocused)
             {
                 // Left adds 1 and Right subtracts 1. NavigatePaymentMethod wraps at both ends.
                 NavigatePaymentMethod(1);
@@ -265,7 +265,7 @@ namespace pos_app.Screens.Customers.Dialogs
             }
 
             // سهم يمين - التنقل للاختيار السابق
-            if (e.Key == Key.Right)
+            if (e.Key == Key.Right && !NotesTextBox.IsFocused)
             {
                 NavigatePaymentMethod(-1);
                 e.Handled = true;
