@@ -1,6 +1,6 @@
 /*
  * Keeps the discount text box in step with the view model's DiscountAmount, which is shown with
- * the N2 format or as an empty box when it is zero or less. Enter and focus loss parse the text
+ * the F2 format or as an empty box when it is zero or less. Enter and focus loss parse the text
  * and store it, Escape restores the stored value, and each of the three raises
  * DiscountFieldCompleted. Typing is filtered to digits and at most one dot. Changes from the view
  * model are copied in only while the box lacks focus, so they never overwrite text being typed.
@@ -24,24 +24,30 @@ public partial class ReturnsTotalBar : UserControl
         DataContextChanged += OnDataContextChanged;
     }
 
+    private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
+    {
+        // A change pushed from the view model is skipped while the box is focused, so the
+        // user's partial entry is not replaced.
+        if (sender is ReturnsScreenViewModel vm && args.PropertyName == nameof(ReturnsScreenViewModel.DiscountAmount) && !DiscountTextBox.IsFocused)
+        {
+            DiscountTextBox.Text = vm.DiscountAmount > 0 
+                ? vm.DiscountAmount.ToString("F2") 
+                : string.Empty;
+        }
+    }
+
     private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
+        if (e.OldValue is ReturnsScreenViewModel oldVm)
+        {
+            oldVm.PropertyChanged -= OnViewModelPropertyChanged;
+        }
         if (e.NewValue is ReturnsScreenViewModel vm)
         {
-            // A change pushed from the view model is skipped while the box is focused, so the
-            // user's partial entry is not replaced.
-            vm.PropertyChanged += (s, args) =>
-            {
-                if (args.PropertyName == nameof(ReturnsScreenViewModel.DiscountAmount) && !DiscountTextBox.IsFocused)
-                {
-                    DiscountTextBox.Text = vm.DiscountAmount > 0 
-                        ? vm.DiscountAmount.ToString("N2") 
-                        : string.Empty;
-                }
-            };
+            vm.PropertyChanged += OnViewModelPropertyChanged;
             // Shows the current amount as soon as the view model is attached.
             DiscountTextBox.Text = vm.DiscountAmount > 0 
-                ? vm.DiscountAmount.ToString("N2") 
+                ? vm.DiscountAmount.ToString("F2") 
                 : string.Empty;
         }
     }
@@ -64,7 +70,7 @@ public partial class ReturnsTotalBar : UserControl
             
             // Rewrites the text from the stored value, so what stays visible is what was saved.
             DiscountTextBox.Text = vm.DiscountAmount > 0 
-                ? vm.DiscountAmount.ToString("N2") 
+                ? vm.DiscountAmount.ToString("F2") 
                 : string.Empty;
         }
     }
@@ -85,7 +91,7 @@ public partial class ReturnsTotalBar : UserControl
             {
                 // Escape throws away the typed text and writes nothing to the view model.
                 DiscountTextBox.Text = vm.DiscountAmount > 0 
-                    ? vm.DiscountAmount.ToString("N2") 
+                    ? vm.DiscountAmount.ToString("F2") 
                     : string.Empty;
             }
             DiscountFieldCompleted?.Invoke();
