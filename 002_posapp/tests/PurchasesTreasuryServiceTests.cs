@@ -475,4 +475,15 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         }
         finally { CashDenominationsStore.PathOverride = before; }
     }
+
+    // T4: a denomination typed as the word for half or quarter is read as such; the word for four
+    // holds the letters of quarter and is refused, not taken as a quarter dinar.
+    [Fact]
+    public void Cash_count_denomination_words_half_and_quarter_are_read_and_four_is_refused()
+    {
+        Assert.Equal(0.5m, CashDenominationsStore.Parse("نصف دينار", out _));
+        Assert.Equal(0.25m, CashDenominationsStore.Parse("ربع", out _));
+        Assert.Null(CashDenominationsStore.Parse("أربعة", out var error));
+        Assert.NotEqual("", error);
+    }
 }
