@@ -101,6 +101,12 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Equal("58047", form.NextChangeOdometerDisplay);
         form.OilChangeInterval = "";
         Assert.Equal("", form.NextChangeOdometerDisplay);
+
+        // The last record was kept in miles: its interval is taken in miles, not converted again.
+        var last = new OilChangeFormViewModel();
+        last.SetLastChange(new OilChangeRecord { DistanceUnit = "mi", CurrentOdometer = 30000, OilChangeInterval = 3000 });
+        last.CurrentOdometer = "33000";
+        Assert.Equal("36000", last.NextChangeOdometerDisplay);
     }
 
     // A line as the sales screen builds it: the product's barcode, no ProductId.
