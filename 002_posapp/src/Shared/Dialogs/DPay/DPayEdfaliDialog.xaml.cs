@@ -117,6 +117,12 @@ public partial class DPayEdfaliDialog : BaseResponsiveDialog
     // قُفل مَنع double-close: لو الزَّبون ضَغَط Escape/Cancel/X في نَفس اللَّحظة.
     private bool _leaving;
 
+    /// <summary>
+    /// Set while the current session can no longer be confirmed; SetBusy then keeps the confirm
+    /// button and code box disabled.
+    /// </summary>
+    private bool _sessionClosed;
+
     // ────────────────────────── الخَصائِص القابِلَة للقراءة ──────────────────────────
 
     public string? TxId { get; private set; }
@@ -232,7 +238,7 @@ public partial class DPayEdfaliDialog : BaseResponsiveDialog
     protected override void OnEscapePressed()
     {
         // Escape يَعمل بِنَفس سُلوك زَر الإلغاء (مَشروط بِـ SessionId لو Verify فَشل جُزئيَّاً).
-        if (_activeRequestCts != null) return;
+        if (_activeRequestCts != null || _isReopening) return;
         // After a successful result, DialogResult is already true and an automatic close is
         // pending, so Escape does nothing.
         if (_stage == Stage.Result && DialogResult == true) return;
@@ -561,6 +567,7 @@ public partial class DPayEdfaliDialog : BaseResponsiveDialog
                 if (noRetry)
                 {
                     // حالة نهائيَّة — لا نُعيد polling.
+                    _sessionClosed = true;
                     PrimaryButton.IsEnabled = false;
                     OtpTextBox.IsEnabled = false;
                     // The session is finished, so later cancel, change-phone or resend actions
@@ -810,6 +817,7 @@ public partial class DPayEdfaliDialog : BaseResponsiveDialog
 
         PrimaryButton.Content = "إرسال رَمز التَّحقُّق";
         // Re-enabled explicitly, because terminal verify or reopen outcomes may have disabled it.
+        _sessionClosed = false;
         PrimaryButton.IsEnabled = true;
         _countdownTimer.Stop();
         _otpHintTimer.Stop();
@@ -844,6 +852,8 @@ public partial class DPayEdfaliDialog : BaseResponsiveDialog
         OtpStagePanel.Visibility = Visibility.Collapsed;
         ResultStagePanel.Visibility = Visibility.Visible;
         HideError(ApiErrorBorder);
+        _sessionClosed = false;
+        PrimaryButton.IsEnabled = true;
 
         StageIndicatorText.Text = success ? "اكتَمَلَت" : "فَشَلَت";
         // Every call parses fresh brushes from hex strings; success and failure each get their own
@@ -1166,6 +1176,7 @@ public partial class DPayEdfaliDialog : BaseResponsiveDialog
                     ?? result.Data.Code
                     ?? "فَشَلَت العَملية فَوراً مِن جانِب البَوّابة.";
                 ShowError(ApiErrorBorder, ApiErrorText, errMsg);
+                _sessionClosed = true;
                 PrimaryButton.IsEnabled = false;
                 OtpTextBox.IsEnabled = false;
                 return false;
@@ -1180,6 +1191,7 @@ public partial class DPayEdfaliDialog : BaseResponsiveDialog
             _sessionExpiresAtUtc = result.Data.ExpiredAt?.ToUniversalTime() ?? DateTime.UtcNow.AddMinutes(5);
             _wrongOtpInCurrentSession = 0;
             OtpTextBox.Text = "";
+            _sessionClosed = false;
             OtpTextBox.IsEnabled = true;
             PrimaryButton.IsEnabled = true;
             OtpNoReceiveHintBorder.Visibility = Visibility.Collapsed;
@@ -1267,10 +1279,10 @@ public partial class DPayEdfaliDialog : BaseResponsiveDialog
         if (message != null) BusyMessageText.Text = message;
         // Disables every input, including both links; the Enter key still reaches
         // PrimaryButton_Click, which is why that method checks _activeRequestCts.
-        PrimaryButton.IsEnabled = !busy;
+        PrimaryButton.IsEnabled = !busy && !_sessionClosed;
         CancelButton.IsEnabled = !busy;
         PhoneTextBox.IsEnabled = !busy;
-        OtpTextBox.IsEnabled = !busy;
+        OtpTextBox.IsEnabled = !busy && !_sessionClosed;
         ChangePhoneLink.IsEnabled = !busy;
         ResendOtpLink.IsEnabled = !busy;
     }
