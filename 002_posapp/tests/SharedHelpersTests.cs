@@ -95,6 +95,21 @@ public sealed class SharedHelpersTests
     }
 
     [Fact]
+    public void Import_headers_written_with_full_width_brackets_still_match_their_columns()
+    {
+        var read = ProductExcelFile.Read(Filled(ws =>
+        {
+            foreach (var cell in ws.Row(1).CellsUsed())
+                cell.Value = cell.GetString().Replace("(", "（").Replace(")", "）");
+            Row(ws, 2, "111", "أرز", 2, 3);
+        }));
+
+        Assert.Null(read.FileError);
+        var rice = Assert.Single(read.Rows);
+        Assert.Equal(("111", "أرز", 2m, 3m), (rice.Barcode, rice.Name, rice.PurchasePrice, rice.SalePrice));
+    }
+
+    [Fact]
     public void Import_totals_row_is_refused_not_added_as_a_product()
     {
         var read = ProductExcelFile.Read(Filled(ws =>
