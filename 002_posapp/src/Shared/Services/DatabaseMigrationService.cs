@@ -1612,7 +1612,7 @@ WHERE EXISTS (SELECT 1 FROM Purchases p
             }
             // Repairs NULLs left in any of the three columns, for example where the column already
             // existed without a default.
-            await SafeExecuteAsync("UPDATE Expenses SET PaymentMethod = 'نقدي' WHERE PaymentMethod IS NULL");
+            await SafeExecuteAsync($"UPDATE Expenses SET PaymentMethod = {(isSqlServer ? "N" : "")}'نقدي' WHERE PaymentMethod IS NULL");
             await SafeExecuteAsync("UPDATE Expenses SET CashAmount = 0 WHERE CashAmount IS NULL");
             await SafeExecuteAsync("UPDATE Expenses SET ServiceAmount = 0 WHERE ServiceAmount IS NULL");
         }
