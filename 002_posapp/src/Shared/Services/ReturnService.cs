@@ -101,7 +101,8 @@ namespace pos_app.Shared.Services
                             BEGIN
                                 ALTER TABLE ReturnItems ADD PackagingUnits INT DEFAULT 1;
                             END
-
+                        ");
+                        await _context.Database.ExecuteSqlRawAsync(@"
                             UPDATE ReturnItems SET PackagingName = N'وحدة' WHERE PackagingName IS NULL;
                             UPDATE ReturnItems SET PackagingUnits = 1 WHERE PackagingUnits IS NULL;
                         ");
