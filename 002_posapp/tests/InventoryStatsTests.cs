@@ -392,7 +392,8 @@ public sealed class InventoryStatsTests : IDisposable
     }
 
     // J7: categories are added trimmed and in order, a second of the same name is refused, a
-    // rename and a new order are kept, and deleting one takes its products with it.
+    // rename and a new order are kept, deleting one takes its products with it, and a delete that a
+    // product's history refuses leaves later saves working.
     [Fact]
     public async Task Categories_add_rename_order_and_delete_with_their_products()
     {
@@ -419,6 +420,17 @@ public sealed class InventoryStatsTests : IDisposable
         using var read = new AppDbContext(_options);
         Assert.False(read.Products.Any(p => p.Barcode == "1100"));
         Assert.Equal(new[] { "مشروبات" }, read.Categories.Select(c => c.Name));
+
+        // A product with history blocks its category's delete; the refused delete leaves nothing
+        // staged, so the next save on the same screen goes through.
+        var tea = NewProduct("1101", "شاي", 5, 1m, 2m);
+        tea.CategoryId = drinks;
+        var teaId = await AddAsync(tea);
+        read.ProductHistory.Add(new ProductHistory { ProductId = teaId, ProductBarcode = "1101", ProductName = "شاي", Action = "تعديل", CreatedAt = DateTime.Now });
+        await read.SaveChangesAsync();
+        Assert.False((await categories.DeleteCategoryAsync(drinks)).Success);
+        Assert.True((await categories.AddCategoryAsync("منظفات")).Success);
+        Assert.True(read.Products.Any(p => p.Id == teaId));
     }
 
     // J8: the "last purchase" chip lists the purchase invoices newest first and shows the active
