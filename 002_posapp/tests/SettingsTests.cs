@@ -398,6 +398,31 @@ public sealed class SettingsDataTests : IDisposable
         }
     }
 
+    // A settings row this build cannot read (one a newer build wrote) is left as it is by a
+    // section save and by a change made for every row, instead of being replaced with defaults.
+    [Fact]
+    public async Task A_settings_row_this_build_cannot_read_is_kept()
+    {
+        const string newer = "{\"Sales\":{\"AllowPriceEdit\":\"later\"}}";
+        int custom;
+        using (var db = new AppDbContext(_options))
+        {
+            custom = (await new UserService(db).AddEmployeeAsync()).Id;
+            var service = new EmployeeSettingsService(db);
+            await service.SetUseCustomSettingsAsync(custom, true);
+            await service.UpdateSettingsSectionAsync(custom, s => s.Sales.AllowPriceEdit = true);
+            db.EmployeeSettings.Single(r => r.UserId == custom).SettingsJson = newer;
+            await db.SaveChangesAsync();
+        }
+        using (var db = new AppDbContext(_options))
+        {
+            var service = new EmployeeSettingsService(db);
+            await service.UpdateSettingsSectionAsync(custom, s => s.Sales.AllowPriceEdit = false);
+            await service.UpdateAllSettingsRowsAsync(s => ShopKind.Apply(s, true));
+            Assert.Equal(newer, db.EmployeeSettings.AsNoTracking().Single(r => r.UserId == custom).SettingsJson);
+        }
+    }
+
     // The owner's screen options (the screen-options tab edits user -1): once the start has made
     // the template and the administrator, a section saved for him is kept, and no section can
     // switch one of his screens off.
