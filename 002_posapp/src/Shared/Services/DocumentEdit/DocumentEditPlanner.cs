@@ -439,7 +439,7 @@ public static class DocumentEditPlanner
             parts.Add($"L{l.Id}:{l.ProductId}:{l.Quantity.ToString("R", inv)}:{N(l.Price)}:{N(l.DiscountShare)}:{l.PackagingUnits}"
                 + (l.Reason == null ? string.Empty : ":" + l.Reason));
         foreach (var r in s.Ledger)
-            parts.Add($"R{r.Id}:{r.Type}:{r.Number}:{N(r.Amount)}:{N(r.CashAmount)}:{N(r.ServiceAmount)}:{r.Notes}");
+            parts.Add($"R{r.Id}:{r.Type}:{r.Number}:{N(r.Amount)}:{N(r.CashAmount)}:{N(r.ServiceAmount)}:{r.PaymentMethod}:{r.Notes}");
         // The parts are joined with pipes into one comparable string. Callers compare two
         // signatures as plain strings.
         return string.Join("|", parts);
