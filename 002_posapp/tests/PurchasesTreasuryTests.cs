@@ -1,5 +1,7 @@
 using pos_app.Screens.Purchases.ViewModels;
 using pos_app.Shared.Helpers;
+using pos_app.Shared.Services.DocumentDelete;
+using pos_app.Shared.Services.DocumentEdit;
 using Xunit;
 
 namespace pos_app.Tests;
@@ -85,5 +87,27 @@ public sealed class PurchasesTreasuryTests
         var remembered = DraftLineLinkResolver.Resolve(false, null, null, null, null, 7, 3, 42, null);
         Assert.Equal(7, remembered.ProductId);
         Assert.Equal(DraftLinkSource.SupplierCode, remembered.Source);
+    }
+
+    [Fact]
+    public void Delete_confirmed_before_the_cash_share_of_a_split_payment_changed_no_longer_matches()
+    {
+        // A split sale of 100 with 40 in cash, then 70 in cash: the delete takes other cash out of the drawer.
+        DeletedDocumentSnapshot Sale(decimal cash) => new()
+        {
+            Kind = "Sale", Id = 7, Number = "S-7", Total = 100m, PaymentMethod = "متعدد", Cash = cash,
+        };
+        Assert.NotEqual(DocumentDeleteRules.DrawerDelta(Sale(40m)), DocumentDeleteRules.DrawerDelta(Sale(70m)));
+        Assert.NotEqual(DocumentDeleteRules.Signature(Sale(40m), null), DocumentDeleteRules.Signature(Sale(70m), null));
+
+        // A customer settlement whose cash part or method changes, for the delete and for the edit.
+        DeletedDocumentSnapshot Entry(string method, decimal cashPart) => new()
+        {
+            Kind = "CustomerEntry", Id = 8, Number = "E-8",
+            Ledger = { new SnapshotLedgerRow { Id = 3, Type = "سداد متعدد", Amount = 50m, PaymentMethod = method, CashAmount = cashPart } },
+        };
+        Assert.NotEqual(DocumentDeleteRules.Signature(Entry("متعدد", 20m), null), DocumentDeleteRules.Signature(Entry("متعدد", 30m), null));
+        Assert.NotEqual(DocumentDeleteRules.Signature(Entry("متعدد", 20m), null), DocumentDeleteRules.Signature(Entry("نقدي", 20m), null));
+        Assert.NotEqual(DocumentEditPlanner.StateSignature(Entry("متعدد", 20m)), DocumentEditPlanner.StateSignature(Entry("نقدي", 20m)));
     }
 }
