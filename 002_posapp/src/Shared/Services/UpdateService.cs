@@ -289,9 +289,10 @@ aeiZ173k0Sbum3Ri4f6rEeHmCJspsObFQG1mMspel9QMazvG+DEtexCPmQ==
                 // Only a 206 reply counts as a resume; a 200 reply to a range request carries the
                 // whole file, so the partial file is dropped and rewritten from the start.
                 bool resuming = existing > 0 && resp.StatusCode == System.Net.HttpStatusCode.PartialContent;
-                if (existing > 0 && !resuming) { existing = 0; SafeDelete(partPath); } // السيرفر لم يجب الجزء → تنزيل كامل
-                // Called after the resume decision, so an error reply to a range request, such as
-                // 416, has already deleted the partial file before the retry.
+                if (existing > 0 && !resuming && (resp.IsSuccessStatusCode || resp.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable))
+                { existing = 0; SafeDelete(partPath); } // السيرفر لم يجب الجزء → تنزيل كامل
+                // Called after the resume decision, so a 416 reply to a range request has already
+                // deleted the partial file before the retry; other error replies keep it.
                 resp.EnsureSuccessStatusCode();
 
                 long? contentLen = resp.Content.Headers.ContentLength;
