@@ -81,7 +81,7 @@ namespace Torromex.RemoteSupport
                 var m = Manifest = WaitManifest();
                 R.Sha = m.Sha;
                 R.Size = m.Size;
-                string part = PartOf(_dest), almx = StateOf(_dest);
+                string part = PartOf(_dest), statePath = StateOf(_dest);
                 // A destination that already hashes to the manifest counts as delivered: the
                 // sidecar files are removed and "done" is posted so the sender stops. Without
                 // replace, a differing file fails before anything is written.
@@ -92,14 +92,14 @@ namespace Torromex.RemoteSupport
                     catch (Exception e) { throw XferIo.Fail(e, "target"); }
                     if (got == m.Sha)
                     {
-                        XferIo.TryDelete(part); XferIo.TryDelete(almx);
+                        XferIo.TryDelete(part); XferIo.TryDelete(statePath);
                         PutSignal("done", XferSignal.Done(got, m.Size));
                         Stop(XferOutcome.Done);
                         return;
                     }
                     if (!_replace) throw new XferFail("exists", "target differs");
                 }
-                XferState st = XferState.Load(almx);
+                XferState st = XferState.Load(statePath);
                 // Resume only when the saved state matches this manifest and the part file exists
                 // at full size; otherwise start over. Free space is checked only on a fresh start,
                 // since a full-size part already holds it.
@@ -125,7 +125,7 @@ namespace Torromex.RemoteSupport
                 catch (Exception e) { throw XferIo.Fail(e, "part"); }
                 using (_fs)
                 {
-                    st.Save(almx);
+                    st.Save(statePath);
                     // Each chunk may fail the final pass once. A second failure after a refetch
                     // ends the transfer instead of looping.
                     var refetched = new bool[m.Count];
@@ -133,7 +133,7 @@ namespace Torromex.RemoteSupport
                     {
                         // When resuming with every bit already set, nothing is downloaded and the
                         // file goes straight to verification.
-                        if (!XferBits.All(st.Bits, m.Count)) Download(m, almx);
+                        if (!XferBits.All(st.Bits, m.Count)) Download(m, statePath);
                         // Flush(true) pushes written data to disk before it is hashed.
                         _fs.Flush(true);
                         O.BeforeFinalPass?.Invoke(_fs);
@@ -156,14 +156,14 @@ namespace Torromex.RemoteSupport
                             XferBits.Set(st.Bits, i, false);
                             R.Refetched++;
                         }
-                        st.Save(almx);
+                        st.Save(statePath);
                     }
                 }
                 // The file is placed only after every chunk and the whole-file hash check out. If
                 // the run stops before the state file is deleted, the next run finds a matching
                 // destination and cleans up.
                 Place(part);
-                XferIo.TryDelete(almx);
+                XferIo.TryDelete(statePath);
                 PutSignal("done", XferSignal.Done(R.Sha, m.Size));
                 Stop(XferOutcome.Done);
             }
@@ -199,7 +199,7 @@ namespace Torromex.RemoteSupport
             if (free < size) throw new XferFail("nodisk", "need " + size + " free " + free);
         }
 
-        private void Download(XferManifest m, string almx)
+        private void Download(XferManifest m, string statePath)
         {
             lock (_gate)
             {
@@ -212,7 +212,7 @@ namespace Torromex.RemoteSupport
             // The need signal lists the chunks not yet held, so the sender can limit what it
             // uploads.
             PutSignal("need", XferSignal.Need(m.Sha, XferBits.Invert(_st.Bits, m.Count)));
-            RunWorkers(O.Parallel, () => Worker(m, almx), () => Lister(m));
+            RunWorkers(O.Parallel, () => Worker(m, statePath), () => Lister(m));
         }
 
         /// <summary>
@@ -264,7 +264,7 @@ namespace Torromex.RemoteSupport
             }
         }
 
-        private void Worker(XferManifest m, string almx)
+        private void Worker(XferManifest m, string statePath)
         {
             using (var sha = new System.Security.Cryptography.SHA256Cng())
             {
@@ -286,7 +286,7 @@ namespace Torromex.RemoteSupport
                         i = _queue.Dequeue();
                     }
                     bool got = false;
-                    try { got = Fetch(m, i, almx, sha); }
+                    try { got = Fetch(m, i, statePath, sha); }
                     finally
                     {
                         // Any exit without a written chunk, including an exception, releases the
@@ -297,7 +297,7 @@ namespace Torromex.RemoteSupport
             }
         }
 
-        private bool Fetch(XferManifest m, int i, string almx, System.Security.Cryptography.SHA256 sha)
+        private bool Fetch(XferManifest m, int i, string statePath, System.Security.Cryptography.SHA256 sha)
         {
             string name = XferC.ChunkName(i);
             byte[] blob = Call(ct => Store.Get(name, ct));
@@ -334,7 +334,7 @@ namespace Torromex.RemoteSupport
             {
                 XferBits.Set(_st.Bits, i, true);
                 // Saves run under _gate, so workers never write the state file at the same time.
-                try { _st.Save(almx); }
+                try { _st.Save(statePath); }
                 catch (Exception e) { throw XferIo.Fail(e, "state"); }
                 marked = ++_marked;
                 Monitor.PulseAll(_gate);
