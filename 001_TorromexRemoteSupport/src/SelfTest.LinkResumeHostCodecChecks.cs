@@ -64,7 +64,7 @@ namespace Torromex.RemoteSupport
 
         private static void LinkChecks()
         {
-            var S = new S141();
+            var S = new LinkCheckState();
             Console.WriteLine("F194 ت7 وصلة التحكّم");
 
             S.t0 = new DateTime(2026, 12, 4, 10, 0, 0, DateTimeKind.Utc).Ticks;

@@ -12,7 +12,7 @@ namespace Torromex.RemoteSupport
     internal static partial class SelfTest
     {
         /// <summary>LinkChecks' state: the clock origin, the sink, the relay's log lines and the "link down" signal.</summary>
-        private sealed class S141
+        private sealed class LinkCheckState
         {
             public long t0;
             public LinkSink sink;
