@@ -316,14 +316,14 @@ namespace Torromex.RemoteSupport
         /// <summary>ذهابٌ وعودة لمربّع: يرجع نصّ الخلل أو null، ويُخرج النمط المختار.</summary>
         private static string TileTrip(int[] src, int stride, int x0, int y0, int w, int h, int level, out int pattern)
         {
-            var w_ = new WireWriter(256);
-            pattern = level == 0 ? ScreenCodec.EncodeHalf(src, stride, x0, y0, w, h, w_, new TileScratch()) : ScreenCodec.EncodeTile(src, stride, x0, y0, w, h, level, w_, new TileScratch());
+            var writer = new WireWriter(256);
+            pattern = level == 0 ? ScreenCodec.EncodeHalf(src, stride, x0, y0, w, h, writer, new TileScratch()) : ScreenCodec.EncodeTile(src, stride, x0, y0, w, h, level, writer, new TileScratch());
             // A level-0 tile decodes at half size, rounded up. For example, 43×71 gives 22×36 =
             // 792 pixels.
             var hw = (w + 1) / 2; var hh = (h + 1) / 2;
             var n = level == 0 ? hw * hh : w * h;
             var dst = new int[n];
-            var rd = new WireReader(w_.Raw, 0, w_.Length);
+            var rd = new WireReader(writer.Raw, 0, writer.Length);
             var p = ScreenCodec.DecodeTile(rd, level, n, dst, new TileScratch());
             rd.End();
             if (p != pattern) return "pattern " + p + " != " + pattern;

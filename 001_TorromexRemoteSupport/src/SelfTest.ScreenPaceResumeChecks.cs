@@ -60,15 +60,15 @@ namespace Torromex.RemoteSupport
                         ratio >= 0.6 && ratio <= 1.5);
                 }
             Console.WriteLine("F193 الخطّ الوهمي — الانطلاق على خطٍّ سريع (شبكة المحلّ)");
-            foreach (int[] case_ in new[] {
+            foreach (int[] line in new[] {
                 new[] {1000, 2}, new[] {1000, 20}, new[] {100, 20},
             }) {
                 var est = new List<double>();
                 // The same applies to the 3000 ms sample: the estimate must reach 60% of a fast
                 // link within 3 s of start.
-                RunPace((double)case_[0], case_[1], false, 3001, -1, 0, -1, -1, est, new long[] {3000});
-                double ratio = est[0] / (case_[0] * 1024.0);
-                Check($"★ {case_[0]} ك.ب/ث · دورة {case_[1]/1000.0}: التقدير بعد 3 ثوانٍ = {ratio*100:0}% من الحقيقي (لا يبقى عند بداية الخطّ الضعيف)",
+                RunPace((double)line[0], line[1], false, 3001, -1, 0, -1, -1, est, new long[] {3000});
+                double ratio = est[0] / (line[0] * 1024.0);
+                Check($"★ {line[0]} ك.ب/ث · دورة {line[1]/1000.0}: التقدير بعد 3 ثوانٍ = {ratio*100:0}% من الحقيقي (لا يبقى عند بداية الخطّ الضعيف)",
                     ratio >= 0.6 && ratio <= 1.5);
             }
             Console.WriteLine("F193 الخطّ الوهمي — الهدوء لا يُنزل التقدير");

@@ -220,11 +220,11 @@ namespace Torromex.RemoteSupport {
             floor.RunUntilComplete(20000);
             floor.Run(BackCoverMax); floor.S.ExpectChange();
             bool floorFast = floor.S.IdleDelayMs == 25;
-            int floorGapen = floor.S.CaptureIntervalMs;
+            int floorInterval = floor.S.CaptureIntervalMs;
             base1 = floor.Screen.Captures;
             floor.Run(600);
-            Check("★ ث20: الإسراع لا يكسر «الربع»: الالتقاط يكلّف 40 ⇒ الفترة " + floorGapen + " لا 25، و" + (floor.Screen.Captures - base1) + " التقاطاتٍ في 0.6 ثانية (≤ 4)",
-                floorFast && floorGapen == 160 && floor.Screen.Captures - base1 <= 4);
+            Check("★ ث20: الإسراع لا يكسر «الربع»: الالتقاط يكلّف 40 ⇒ الفترة " + floorInterval + " لا 25، و" + (floor.Screen.Captures - base1) + " التقاطاتٍ في 0.6 ثانية (≤ 4)",
+                floorFast && floorInterval == 160 && floor.Screen.Captures - base1 <= 4);
 
             Console.WriteLine("F194 عدّادات الجلسة (ت5)");
             SessLink cnt = new SessLink(640, 384, Desktop(640, 384, 34), 5, 300);

@@ -102,7 +102,7 @@ namespace Torromex.RemoteSupport
             // ألف رسالةٍ عشوائية لكل سطح وهجوم: إما تفكيك نظيف أو استثناء البروتوكول
             Console.WriteLine("F193 ألف رسالةٍ عشوائية (ث11)");
             string ffirst;
-            int frog = Fuzz(0x29, 1000, delegate(byte[] b) { DecodeAnyTile(b); }, out ffirst)
+            int escaped = Fuzz(0x29, 1000, delegate(byte[] b) { DecodeAnyTile(b); }, out ffirst)
                 + Fuzz(0x2A, 1000, delegate(byte[] b) { InputBatch.Decode(b); }, out ffirst)
                 + Fuzz(0x2B, 1000, delegate(byte[] b) { HelloMsg.Decode(b); }, out ffirst)
                 + Fuzz(0x2C, 1000, delegate(byte[] b) { ViewerStateMsg.Decode(b); }, out ffirst)
@@ -113,7 +113,7 @@ namespace Torromex.RemoteSupport
                 + Fuzz(0x2E, 1000, delegate(byte[] b) { FuzzOps(b); }, out ffirst)
                 + Fuzz(0x2F, 1000, delegate(byte[] b) { var cv = new ScreenCanvas();
                     cv.Apply(b); }, out ffirst);
-            Check("لا استثناء غير استثناء البروتوكول يفلت (7 أهداف × 1000)", frog == 0, ffirst);
+            Check("لا استثناء غير استثناء البروتوكول يفلت (7 أهداف × 1000)", escaped == 0, ffirst);
         }
         private static void DecodeAnyTile(byte[] b)
         {
@@ -230,16 +230,16 @@ namespace Torromex.RemoteSupport
             var e = new HostRig();
             e.Send(new ViewerStateMsg { Control = true }.Frame());
             e.Send(Batch(1, new InputEvent[] { InputEvent.KeyOf(0x10, 42, true, false) }).Frame());
-            bool abv = e.StepUntil(delegate { return e.Sink.Log.Count == 1; }, 3000);
+            bool pressed = e.StepUntil(delegate { return e.Sink.Log.Count == 1; }, 3000);
             e.End();
             // After end of stream a step must return negative, and the stop reason must be "eof".
-            int edr = e.Core.Step();
+            int endStep = e.Core.Step();
             e.Core.Finish();
             List<string> ups = e.Sink.Log.Where(delegate(string l) { return l.StartsWith("K 16 "); }).ToList();
             // The Shift press plus the release added at finish gives exactly two entries, and bit
             // 0x2 of the last field marks the second one as an up.
             Check("★ ث9: انقطع الخطّ والمفتاح مضغوط ⇒ يُرفع عند النهاية (لا Shift عالقٌ عند الزبون)",
-                abv && edr < 0 && e.Core.StopReason == "eof"
+                pressed && endStep < 0 && e.Core.StopReason == "eof"
                 && ups.Count == 2 && (uint.Parse(ups[1].Split(' ')[3]) & 0x2u) != 0,
                 string.Join(" | ", e.Sink.Log));
 

@@ -183,9 +183,9 @@ internal static partial class SelfTest
         Check("نصٌّ ليس base64 يُرفض", StartArgs.Parse("not base64!!", out err) == null, null);
         Check("JSON ليس كائناً يُرفض", StartArgs.Parse(Convert.ToBase64String(Encoding.UTF8.GetBytes("[1,2]")), out err) == null, null);
         Check("فارغٌ يُرفض", StartArgs.Parse("", out err) == null && StartArgs.Parse(null, out err) == null, null);
-        var long_ = StartArgs.Parse(Arg(Payload(true, new string('م', 500))), out err);
+        var longName = StartArgs.Parse(Arg(Payload(true, new string('م', 500))), out err);
         // 500 characters are expected to come back as exactly 120.
-        Check("قيمةٌ طويلة تُقصّ إلى 120 حرفاً", long_ != null && long_.Meta["shop_name"].Length == 120, null);
+        Check("قيمةٌ طويلة تُقصّ إلى 120 حرفاً", longName != null && longName.Meta["shop_name"].Length == 120, null);
         var logged_o = StartArgs.Parse(Arg(Payload(false)), out err);
         Check("بلا هويّة ⇐ AuthJson فارغ (الشبكة المحلية وحدها)", logged_o != null && logged_o.AuthJson == null, null);
 
@@ -201,8 +201,8 @@ internal static partial class SelfTest
             && StartArgs.JoinOpen(new[] { "probe", enc }) == null && StartArgs.JoinOpen(new[] { "OPEN", enc }) == null);
         // 40 × 1000 = 40000 characters together exceed the cap. JoinOpen must return an empty
         // string rather than null, so this counts as a rejected open and not as a non-open.
-        var huge_ = new[] { "open" }.Concat(Enumerable.Repeat(new string('A', 1000), 40)).ToArray();
-        Check("قطعٌ تتجاوز السقف معاً ⇐ فتحٌ مرفوض (لا مصالحة)", StartArgs.JoinOpen(huge_) == "" && StartArgs.Parse(StartArgs.JoinOpen(huge_), out err) == null);
+        var overCap = new[] { "open" }.Concat(Enumerable.Repeat(new string('A', 1000), 40)).ToArray();
+        Check("قطعٌ تتجاوز السقف معاً ⇐ فتحٌ مرفوض (لا مصالحة)", StartArgs.JoinOpen(overCap) == "" && StartArgs.Parse(StartArgs.JoinOpen(overCap), out err) == null);
 
         var fat = Arg(new Dictionary<string, object> {
             ["auth"] = new Dictionary<string, object> {
