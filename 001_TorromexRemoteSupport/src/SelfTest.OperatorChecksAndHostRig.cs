@@ -56,7 +56,7 @@ namespace Torromex.RemoteSupport
             r.Send(Batch(4, Keys(66, 48)).Frame());
             // Needs the ack for batch 4 and at least one chunk sent before the idle delay is read.
             if (!r.StepUntil(() => r.HasK(4) && r.Core.Session.Chunks > 0, 3000)) return -3;
-            r.Clock.T += StepExactMax;
+            r.Clock.T += 6000;
             // The idle delay must be 250 after the first batch, or the run returns -1.
             if (r.Core.Session.IdleDelayMs != 250) return -1;
             r.Send(Batch(5, evs).Frame());
@@ -259,7 +259,7 @@ namespace Torromex.RemoteSupport
                     prog.Count > 3 && bad.Count == 0, string.Join(" ‖ ", bad));
                 List<string> leaks = c.secrets.Where(c.Leaked).Select(s => s.Key).Distinct().ToList();
                 Check("★ المخرَج كلّه (" + c.lines.Count + " سطراً) بلا تذكرةٍ ولا توكنٍ ولا مفتاح (b64url وhex) ولا وسيطٍ بعيد — " + c.secrets.Count + " سرّاً",
-                    leaks.Count == 0 && c.secrets.Count > BenchCaptures, string.Join(",", leaks));
+                    leaks.Count == 0 && c.secrets.Count > 20, string.Join(",", leaks));
             }
         }
         private sealed class LinkSink : ILinkSink

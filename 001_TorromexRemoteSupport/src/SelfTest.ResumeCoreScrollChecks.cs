@@ -278,9 +278,9 @@ internal static partial class SelfTest {
     Check("5 ك.ب/ث ودورة 1.5: تمام الأخيرة " + burstPlain.Exact + " ⟵ " + burstCopy.Exact + " جزءاً (الحدّ " +
       burstPlain.Exact * 12 / 10 + ": لا أسوأ من +20%) · البايتات " + Kb(burstPlain.Bytes) + " ⟵ " + Kb(burstCopy.Bytes) + " ك.ب",
       burstPlain.Exact > 0 && burstCopy.Exact > 0 && burstCopy.Exact <= burstPlain.Exact * 12 / 10);
-    var burstPlainFast = ScrollBurst(BenchCaptures, 300, false);
-    var burstCopyFast = ScrollBurst(BenchCaptures, 300, true);
-    Check("★ " + BenchCaptures + " ك.ب/ث ودورة 0.3: تمام الأخيرة " + burstPlainFast.Exact + " ⟵ " +
+    var burstPlainFast = ScrollBurst(20, 300, false);
+    var burstCopyFast = ScrollBurst(20, 300, true);
+    Check("★ 20 ك.ب/ث ودورة 0.3: تمام الأخيرة " + burstPlainFast.Exact + " ⟵ " +
       burstCopyFast.Exact + " جزءاً (الحدّ " + BurstExactMax + ") · البايتات " + Kb(burstPlainFast.Bytes) + " ⟵ " +
       Kb(burstCopyFast.Bytes) + " ك.ب (الحدّ " + Kb(BurstBytesMax) + ")",
       burstCopyFast.Exact > 0 && burstCopyFast.Exact <= BurstExactMax && burstCopyFast.Bytes <= BurstBytesMax &&
@@ -295,7 +295,7 @@ internal static partial class SelfTest {
   /// ومرآةُ الجلسة بلا أخطاء، والنهاية مطابقةٌ للمصدر بالبكسل.
   private static void ScrollTorture() {
     Console.WriteLine("F194 ت2 اختبار العذاب: 60 عملية على كل خطّ (ث13 · ث17)");
-    foreach (int[] t in new[] { new[] { 5, 1500 }, new[] { BenchCaptures, 300 }, new[] { 100, 300 }, new[] { 1000, 20 } }) {
+    foreach (int[] t in new[] { new[] { 5, 1500 }, new[] { 20, 300 }, new[] { 100, 300 }, new[] { 1000, 20 } }) {
       // The seed depends on the link speed, so each link replays the same 60 operations on every
       // run.
       var rnd = new Random(4321 + t[0]);

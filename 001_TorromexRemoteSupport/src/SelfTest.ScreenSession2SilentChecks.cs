@@ -32,7 +32,7 @@ namespace Torromex.RemoteSupport {
                 "ta=" + tBack + " cached=" + cachedOps + " fresh=" + freshColour);
 
             // 5000 مربّعٍ تتغيّر، والعودة لصورةٍ محفوظة كل أربع جولات، حتى يلتفّ دوران الذاكرة.
-            SessLink wrap = new SessLink(320, 192, Desktop(320, 192, 30), 1000, BenchCaptures);
+            SessLink wrap = new SessLink(320, 192, Desktop(320, 192, 30), 1000, 20);
             wrap.RunUntilComplete(20000);
             Random wr = new Random(77);
             List<int[]> saved = new List<int[]>();
@@ -158,7 +158,7 @@ namespace Torromex.RemoteSupport {
             sized.OnChunk = delegate(ChunkHeader h, byte[] body) { if (h.OpCount > 0) ++opChunks; else ++beats; };
             sized.S.OnViewerState(new ViewerStateMsg { Paused = true, X = 65535, Y = 65535 });
             sized.Screen.Img = Desktop(500, 300, 29);
-            sized.Run(BackExactMax);
+            sized.Run(3000);
             Check("موقوفٌ مؤقّتاً ⇒ لا صورة، نبضاتٌ فقط (" + beats + ")",
                 opChunks == 0 && beats >= 2 && beats <= 4);
             // Leaving Paused out resumes the session.
@@ -176,9 +176,9 @@ namespace Torromex.RemoteSupport {
 
             // الإيقاع التكيّفي: السكون يُهدّئ والإدخال المحقون يُسرّع؛ «الربع» فوقهما (ث20).
             Console.WriteLine("F194 إيقاع الالتقاط: أهدأ والشاشة ساكنة (ت4) · أسرع بعد إدخالٍ حُقن (ت6) · و«الربع» فوقهما (ث20)");
-            SessLink adapt = new SessLink(640, 384, Desktop(640, 384, 32), 1000, BenchCaptures);
+            SessLink adapt = new SessLink(640, 384, Desktop(640, 384, 32), 1000, 20);
             adapt.RunUntilComplete(20000);
-            adapt.Run(StepExactMax); // هدوء
+            adapt.Run(6000); // هدوء
             // At 250 ms, 10 s gives about 40 captures, and one keep-alive per second gives about
             // 10.
             bool quiet = adapt.S.IdleDelayMs == 250 && adapt.S.CaptureIntervalMs == 250;
@@ -193,15 +193,15 @@ namespace Torromex.RemoteSupport {
             // Fifty moves 200 ms apart cover 10 s, which is about 100 captures at the 100 ms pace.
             for (int i = 0; i < 50; ++i) { adapt.S.OnPointer(100 + i, 50); adapt.Run(200); }
             int moving = adapt.Screen.Captures - base0;
-            adapt.Run(StepExactMax); // هدوء مجدّداً
+            adapt.Run(6000); // هدوء مجدّداً
             bool calmAgain = adapt.S.IdleDelayMs == 250;
             base0 = adapt.Screen.Captures;
             // Each value differs from the previous one, so every step shows a cursor move.
-            for (int i = 0; i < 50; ++i) { adapt.Screen.Cx = BenchCaptures + i; adapt.Run(200); }
+            for (int i = 0; i < 50; ++i) { adapt.Screen.Cx = 20 + i; adapt.Run(200); }
             int movingCustomer = adapt.Screen.Captures - base0;
             Check("ت4: فأرة المشغّل تتحرّك ⇒ يبقى كل 100 (" + moving + " في 10 ثوانٍ)، ثم يهدأ، وفأرة الزبون تتحرّك ⇒ يعود 100 (" + movingCustomer + ")",
                 moving >= 95 && moving <= 101 && calmAgain && movingCustomer >= 93 && movingCustomer <= 101);
-            adapt.Run(StepExactMax); // هدوء
+            adapt.Run(6000); // هدوء
             adapt.S.ExpectChange(); // إدخالٌ محقون هذا الجزء
             bool fast = adapt.S.IdleDelayMs == 25 && adapt.S.CaptureIntervalMs == 25;
             int base1 = adapt.Screen.Captures;
@@ -212,13 +212,13 @@ namespace Torromex.RemoteSupport {
                 fast && captures >= 23 && captures <= 25 && adapt.S.IdleDelayMs == 100,
                 "fast=" + fast + " after=" + adapt.S.IdleDelayMs);
             // ث20: الإسراع لا يكسر حدّ «الربع»: الالتقاط يُكلّف 40 مدّة ⇒ «الربع» يُمدّد الفترة لا الإسراع.
-            SessLink floor = new SessLink(640, 384, Desktop(640, 384, 33), 1000, BenchCaptures);
+            SessLink floor = new SessLink(640, 384, Desktop(640, 384, 33), 1000, 20);
             // Sharing the link clock makes each capture cost 40 ms of session time. The expected
             // interval of 160 is four times that cost, so the 25 ms fast pace cannot apply. That
             // gives 600 / 160, about 3.75, so at most 4 captures.
             floor.Screen.Clock = floor.Clock; floor.Screen.CostMs = 40;
             floor.RunUntilComplete(20000);
-            floor.Run(BackCoverMax); floor.S.ExpectChange();
+            floor.Run(2000); floor.S.ExpectChange();
             bool floorFast = floor.S.IdleDelayMs == 25;
             int floorInterval = floor.S.CaptureIntervalMs;
             base1 = floor.Screen.Captures;
@@ -273,7 +273,7 @@ namespace Torromex.RemoteSupport {
             Deliver(r, new ViewerStateMsg { Control = true }.Frame());
             // Time is moved forward before the presses, so a silence counted from session start
             // would already be due. The release must wait 5 s from this message instead.
-            r.Clock.T += BackExactMax;
+            r.Clock.T += 3000;
             Deliver(r, Batch(1, new[] { InputEvent.KeyOf(16, 42, true, false), InputEvent.Btn(1, true, 5, 5, 65535) }).Frame());
             long hints = r.Clock.T;
             bool pressed = r.Sink.Log.Count == 2 && r.Sink.Log[0] == "K 16 42 0" && r.Sink.Log[1].StartsWith("M ");
@@ -340,7 +340,7 @@ namespace Torromex.RemoteSupport {
             Deliver(q, Batch(1, new[] { InputEvent.KeyOf(16, 42, true, false) }).Frame());
             // The clock jumps without stepping the core, as if the machine were frozen. The
             // waiting message is then delivered before any step can judge silence.
-            q.Clock.T += StepExactMax;
+            q.Clock.T += 6000;
             Deliver(q, Batch(2, new[] { InputEvent.Move(7, 9) }).Frame());
             Check("★ ت9: جهازٌ تجمّد 6 ثوانٍ ورسالة النافذة تنتظر ⇒ تُقرأ قبل الحكم فلا رفع (النافذة لم تصمت)",
                 q.Sink.Log.Count == 2 && q.Sink.Log[1].StartsWith("M ") && lift(q) == 0, string.Join(" | ", q.Sink.Log));

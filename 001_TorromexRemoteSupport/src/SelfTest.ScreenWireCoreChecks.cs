@@ -79,7 +79,7 @@ namespace Torromex.RemoteSupport
             Check("د0 على مرساةٍ فردية ⇒ خطأ", badMsg(delegate(WireWriter o)
             { o.U8(1); o.U16(1); o.U8(0); o.U8(0); o.U8(5); }) == null, null);
             Check("فهرسٌ خارج الشاشة ⇒ خطأ", badMsg(delegate(WireWriter o)
-            { o.U8(1); o.U16(BenchCaptures); o.U8(3); o.U8(0); o.U8(1); o.U8(2); o.U8(3); }) == null, null);
+            { o.U8(1); o.U16(20); o.U8(3); o.U8(0); o.U8(1); o.U8(2); o.U8(3); }) == null, null);
             Check("خانة ذاكرةٍ فارغة ⇒ خطأ", badMsg(delegate(WireWriter o)
             { o.U8(2); o.U16(0); o.U16(7); }) == null, null);
             Check("عملية نسخٍ مقطوعة (5 بايتات من 11) ⇒ خطأ", badMsg(delegate(WireWriter o)

@@ -109,7 +109,7 @@ namespace Torromex.RemoteSupport {
             Func<int, int, int> ch = (c, rw) => (int)((uint)((c * 131 + rw + 1) * -1640531535) >> 8) & 0xFFFFFF;
             int[] big = new int[128 * 4160];
             for (int i = 0; i < 128; i++) for (int j = 0; j < 4160; j++) big[i * 4160 + j] = ch(j / 64, i);
-            var full = new SessLink(4160, 128, big, 1000, BenchCaptures);
+            var full = new SessLink(4160, 128, big, 1000, 20);
             // The first run only settles the start picture. Copies are counted on the second run.
             full.S.OnViewerState(new ViewerStateMsg { Copy = true, X = ushort.MaxValue, Y = ushort.MaxValue });
             long ft = full.RunUntilComplete(120_000);
@@ -242,7 +242,7 @@ namespace Torromex.RemoteSupport {
                 link.S.Cache.Next + " vs " + link.Canvas.Cache.Next);
             var chunks = new List<List<int[]>>();
             link.OnChunk = (h, body) => { var ops = OpsOf(body, 640, 384); if (ops.Count > 0) chunks.Add(ops); };
-            link.Run(BackExactMax);
+            link.Run(3_000);
             Check("لا تغيّر 3 ثوانٍ ⇒ لا قطعة فيها عمليات (نبضاتٌ فارغة فقط)",
                 chunks.Count == 0, chunks.Count.ToString());
             // ٢ تغيّر بكسلٍ واحد في آخر صفّ المربّع ⇒ قطعةٌ واحدة عمليتها مربّع 13 بدرجة 3:
@@ -267,7 +267,7 @@ namespace Torromex.RemoteSupport {
             // This is an 8×14 block at (330,200), small enough to be sent at full degree 3
             // straight away on a 5 kB/s link.
             for (int y = 200; y < 214; y++) for (int x = 330; x < 338; x++) slow.Screen.Img[y * 640 + x] = 0x202020;
-            slow.Run(BackExactMax);
+            slow.Run(3_000);
             // The clock counts ticks, and messages show ticks/1000 as seconds.
             Check("تغيّرٌ صغير على 5 ك.ب/ث يذهب د3 فوراً في أوّل قطعة (بعد " + (firstAt - t0) + " جزءاً)",
                 after.Count >= 1 && after[0].All(o => o[0] == 2 || o[2] == 3) && firstAt - t0 <= 1000 && slow.Same(), null);
@@ -291,7 +291,7 @@ namespace Torromex.RemoteSupport {
                 slow.RefineViolations + "/" + link.RefineViolations + "/" + fresh.RefineViolations);
 
             Console.WriteLine("F193 الجلسة: الالتقاط لا يأخذ أكثر من ربع الخيط (شد)");
-            var busy = new SessLink(640, 384, Desktop(640, 384, 4), 1000, BenchCaptures);
+            var busy = new SessLink(640, 384, Desktop(640, 384, 4), 1000, 20);
             busy.Screen.Clock = busy.Clock;
             busy.Screen.CostMs = 40;
             long start = busy.Clock.T;
