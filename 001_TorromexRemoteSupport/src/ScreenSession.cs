@@ -318,7 +318,7 @@ namespace Torromex.RemoteSupport
             if (_epoch != 1 || Copies != 0 || m.Width != _w || m.Height != _h
                 || m.Hashes.Length != _tiles) return;
             // 64*64 ints: one full tile of scratch.
-            if (_resumeTmp == null) _resumeTmp = new int[ScrollMaxRects * ScrollMaxRects];
+            if (_resumeTmp == null) _resumeTmp = new int[64 * 64];
             for (int t = 0; t < _tiles; t++)
             {
                 if (_lvl[t] != 0) continue;
@@ -353,7 +353,7 @@ namespace Torromex.RemoteSupport
         {
             int[] px = _cur.Px;
             // Tile rows; a height of 1080 gives (1080+63)/64 = 17.
-            int sw = (_h + ScrollMaxRects - 1) / ScrollMaxRects;
+            int sw = (_h + 64 - 1) / 64;
             if (_spanA == null || _spanA.Length != _tx)
             { _spanA = new int[_tx]; _spanB = new int[_tx]; }
             if (_touched == null || _touched.Length != _tiles) _touched = new bool[_tiles];
@@ -367,8 +367,8 @@ namespace Torromex.RemoteSupport
                     { if (lo < 0) lo = t; hi = t; }
                 _spanA[s] = _spanB[s] = 0;
                 if (lo < 0) continue;
-                int y0 = lo * ScrollMaxRects;
-                int y1 = Math.Min(_h, (hi + 1) * ScrollMaxRects);
+                int y0 = lo * 64;
+                int y1 = Math.Min(_h, (hi + 1) * 64);
                 // Spans shorter than 48 rows are not scanned.
                 if (y1 - y0 < 48) continue;
                 _spanA[s] = y0; _spanB[s] = y1; voteable++;
@@ -381,7 +381,7 @@ namespace Torromex.RemoteSupport
             {
                 if (_spanB[s] == 0 || seen++ % stride != 0) continue;
                 int y0 = _spanA[s], y1 = _spanB[s];
-                int x0 = s * ScrollMaxRects, w = Math.Min(ScrollMaxRects, _w - x0);
+                int x0 = s * 64, w = Math.Min(64, _w - x0);
                 _rowOf.Clear();
                 for (int y = y0; y < y1; y++)
                 {
@@ -416,8 +416,8 @@ namespace Torromex.RemoteSupport
                 int yy0 = 0, yy1 = 0;
                 if (s < _tx && _spanB[s] > _spanA[s])
                 {
-                    int x0 = s * ScrollMaxRects;
-                    int tw = Math.Min(ScrollMaxRects, _w - x0);
+                    int x0 = s * 64;
+                    int tw = Math.Min(64, _w - x0);
                     int start = -1;
                     // The extra step at `_spanB` never matches, which ends a run reaching the
                     // bottom of the span.
@@ -425,7 +425,7 @@ namespace Torromex.RemoteSupport
                     {
                         int prev = y - bestDy;
                         bool match = y < _spanB[s] && prev >= 0 && prev < _h
-                            && _lvl[prev / ScrollMaxRects * _tx + s] == 4
+                            && _lvl[prev / 64 * _tx + s] == 4
                             && RowEq(px, y * _w + x0, _sent, prev * _w + x0, tw);
                         if (match) { if (start < 0) start = y; }
                         else if (start >= 0)
@@ -448,8 +448,8 @@ namespace Torromex.RemoteSupport
                 }
                 if (yy1 > 0)
                 {
-                    int w = Math.Min(ScrollMaxRects, _w - s * ScrollMaxRects);
-                    if (runX < 0) { runX = s * ScrollMaxRects; run0 = yy0; run1 = yy1; runW = w; }
+                    int w = Math.Min(64, _w - s * 64);
+                    if (runX < 0) { runX = s * 64; run0 = yy0; run1 = yy1; runW = w; }
                     else runW += w;
                 }
             }
@@ -480,12 +480,12 @@ namespace Torromex.RemoteSupport
                 for (int r = y; r < y + h; r++)
                     Array.Copy(_sent, (r - dy) * _w + x, _sent, r * _w + x, w);
             }
-            for (int tx = x / ScrollMaxRects; tx * ScrollMaxRects < x + w; tx++)
-                for (int ty = y / ScrollMaxRects; ty * ScrollMaxRects < y + h; ty++)
+            for (int tx = x / 64; tx * 64 < x + w; tx++)
+                for (int ty = y / 64; ty * 64 < y + h; ty++)
                 {
                     int t = ty * _tx + tx;
-                    int ty0 = ty * ScrollMaxRects;
-                    int ty1 = Math.Min(_h, ty0 + ScrollMaxRects);
+                    int ty0 = ty * 64;
+                    int ty1 = Math.Min(_h, ty0 + 64);
                     // A tile the copy covers top to bottom is exact again.
                     if (y <= ty0 && y + h >= ty1) _lvl[t] = 4;
                     // Partly covered tiles keep their level but are rechecked below against the
@@ -595,8 +595,8 @@ namespace Torromex.RemoteSupport
         {
             ScreenGeometryCheck.Dimensions(f.Width, f.Height);
             _w = f.Width; _h = f.Height;
-            _tx = (_w + ScrollMaxRects - 1) / ScrollMaxRects;
-            _tiles = _tx * ((_h + ScrollMaxRects - 1) / ScrollMaxRects);
+            _tx = (_w + 64 - 1) / 64;
+            _tiles = _tx * ((_h + 64 - 1) / 64);
             // Old contents of a reused buffer are never trusted. Every tile starts dirty at level
             // 0, and level 0 forces a resend wherever dirtiness is recomputed.
             if (_sent == null || _sent.Length != _w * _h) _sent = new int[_w * _h];
@@ -628,10 +628,10 @@ namespace Torromex.RemoteSupport
 
         private void TileRect(int t, out int x0, out int y0, out int w, out int h)
         {
-            x0 = (t % _tx) * ScrollMaxRects;
-            y0 = (t / _tx) * ScrollMaxRects;
-            w = Math.Min(ScrollMaxRects, _w - x0);
-            h = Math.Min(ScrollMaxRects, _h - y0);
+            x0 = (t % _tx) * 64;
+            y0 = (t / _tx) * 64;
+            w = Math.Min(64, _w - x0);
+            h = Math.Min(64, _h - y0);
         }
 
         private bool Same(int[] a, int[] b, int x0, int y0, int w, int h)
@@ -681,7 +681,7 @@ namespace Torromex.RemoteSupport
             int py = _ptrY >= 0 && _ptrY < _h ? _ptrY : _h / 2;
             // Larger axis offset in whole tiles: 200 px across and 70 down gives 200/64 = 3.
             return Math.Max(Math.Abs(x0 + w / 2 - px),
-                Math.Abs(y0 + h / 2 - py)) / ScrollMaxRects;
+                Math.Abs(y0 + h / 2 - py)) / 64;
         }
 
         // Changed tiles, nearest the pointer first, up to what one chunk
@@ -696,7 +696,7 @@ namespace Torromex.RemoteSupport
                 // Nearest first, and flat tiles before busy ones at the
                 // same distance.
                 _keys[count] = (Distance(x0, y0, w, h) << 20)
-                    | ((_solid[t] ? 0L : 1L) << ChunkTileOps) | (uint)t;
+                    | ((_solid[t] ? 0L : 1L) << 16) | (uint)t;
                 _order[count++] = t;
             }
             if (count == 0) return 0;
@@ -729,11 +729,11 @@ namespace Torromex.RemoteSupport
         // clean and already above the coarsest level.
         private bool SendHalf(int t, long now, ref int ops, ref int tileOps)
         {
-            int hw = 2 * ScrollMaxRects;
+            int hw = 2 * 64;
             // Clearing the low bit gives the block's top-left tile. At the right or bottom edge
             // the block may be one tile wide or tall.
             int tx = (t % _tx) & ~1, ty = (t / _tx) & ~1;
-            int sw0 = (_h + ScrollMaxRects - 1) / ScrollMaxRects;
+            int sw0 = (_h + 64 - 1) / 64;
             for (int dy = ty; dy < Math.Min(ty + 2, sw0); dy++)
                 for (int dx = tx; dx < Math.Min(tx + 2, _tx); dx++)
                 {
@@ -741,7 +741,7 @@ namespace Torromex.RemoteSupport
                     if (!_dirty[i] && _lvl[i] > 1) return false;
                 }
             int top = ty * _tx + tx;
-            int x0 = tx * ScrollMaxRects, y0 = ty * ScrollMaxRects;
+            int x0 = tx * 64, y0 = ty * 64;
             int w = Math.Min(hw, _w - x0), h = Math.Min(hw, _h - y0);
             long key = ScreenCodec.Hash(_cur.Px, _w, x0, y0, w, h, 0);
             int oh = _cache.Find(key);
