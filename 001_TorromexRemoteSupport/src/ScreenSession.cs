@@ -116,12 +116,12 @@ namespace Torromex.RemoteSupport
             get
             {
                 long now = _clock.NowMs;
-                if (now - _expectAt < 600)
-                    return 25;
+                if (now - _expectAt < FastCaptureForMs)
+                    return FastCaptureMs;
                 if (now - _anyChangeAt < 1000)
                     return 50;
-                if (now - Math.Max(_anyChangeAt, _activityAt) >= 5000)
-                    return 250;
+                if (now - Math.Max(_anyChangeAt, _activityAt) >= CalmAfterMs)
+                    return CalmCaptureMs;
                 return 100;
             }
         }
@@ -133,7 +133,7 @@ namespace Torromex.RemoteSupport
             get
             {
                 // A cost of 30 ms gives a 120 ms interval, so capture is a quarter of the time.
-                return Math.Max(IdleDelayMs, (int)(_captureCost * 4));
+                return Math.Max(IdleDelayMs, (int)(_captureCost * CaptureDutyDivisor));
             }
         }
 
