@@ -22,7 +22,7 @@ namespace Torromex.RemoteSupport {
         public const int UfNormalAccount = 0x0200;
         public const int UfDontExpirePasswd = 0x10000;
         /// <summary>New accounts are created disabled.</summary>
-        public const int NewAccountFlags = 0x0001 | 0x0002 | 0x0200 | 0x10000 | 0x0040;
+        public const int NewAccountFlags = UfScript | UfAccountDisable | UfNormalAccount | UfDontExpirePasswd | UfPasswdCantChange;
 
         private const int UserPrivUser = 1;
         private const int NerrSuccess = 0;

@@ -448,10 +448,10 @@ namespace Torromex.RemoteSupport
             try
             {
                 // Start type 3 is the value SetOwnStartAuto uses for non-automatic start.
-                Scm.Ensure("TorromexSupportSSH", "Torromex Support SSH", SshdBinPath(p), 3,
+                Scm.Ensure("TorromexSupportSSH", "Torromex Support SSH", SshdBinPath(p), Scm.DemandStart,
                            SshDescription, SshdPrivileges);
             }
-            catch (System.ComponentModel.Win32Exception we) when (we.NativeErrorCode == 1072)
+            catch (System.ComponentModel.Win32Exception we) when (we.NativeErrorCode == Scm.ErrMarkedForDelete)
             {
                 // PP-023: marked for deletion by a previous life — the admin must reboot, by name.
                 throw new AgentException("أعد تشغيل الجهاز ثم افتح الدخول مرّةً أخرى", we);
@@ -628,7 +628,7 @@ namespace Torromex.RemoteSupport
             if (left.Count > 0) throw new Exception("still running: " + string.Join(", ", left.Select(x => x.Name + ":" + x.Pid)));
         }
 
-        public void SetOwnStartAuto(bool auto) => Scm.SetStartType("TorromexRemoteSupport", (uint)(auto ? 2 : 3));
+        public void SetOwnStartAuto(bool auto) => Scm.SetStartType("TorromexRemoteSupport", auto ? Scm.AutoStart : Scm.DemandStart);
 
         /// <summary>Bounded read — nothing is read whole, so a planted log at any size is inert.</summary>
         public string ReadSmallFile(string path, int maxBytes)
