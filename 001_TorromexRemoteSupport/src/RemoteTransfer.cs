@@ -352,7 +352,7 @@ namespace Torromex.RemoteSupport
             var bad = new List<int>();
             // The buffer holds one chunk, with at least one byte so a zero-length file still gets
             // a buffer.
-            byte[] buf = new byte[Math.Max(1, (int)Math.Min((long)m.Chunk, m.Size))];
+            byte[] buf = new byte[Math.Max(1, (int)Math.Min(m.Chunk, m.Size))];
             using (var fsha = new System.Security.Cryptography.SHA256Cng())
             using (var csha = new System.Security.Cryptography.SHA256Cng())
             {
@@ -520,7 +520,7 @@ namespace Torromex.RemoteSupport
         {
             var m = Manifest;
             // An empty file has no chunks, so no source stream is opened for it.
-            byte[] buf = new byte[Math.Max(1, (int)Math.Min((long)m.Chunk, m.Size))];
+            byte[] buf = new byte[Math.Max(1, (int)Math.Min(m.Chunk, m.Size))];
             using (var sha = new System.Security.Cryptography.SHA256Cng())
             using (var fs = m.Count == 0 ? null : OpenSource())
             {

@@ -66,7 +66,7 @@ namespace Torromex.RemoteSupport
                 var est = new List<double>();
                 // The same applies to the 3000 ms sample: the estimate must reach 60% of a fast
                 // link within 3 s of start.
-                RunPace((double)line[0], line[1], false, 3001, -1, 0, -1, -1, est, new long[] {3000});
+                RunPace(line[0], line[1], false, 3001, -1, 0, -1, -1, est, new long[] {3000});
                 double ratio = est[0] / (line[0] * 1024.0);
                 Check($"★ {line[0]} ك.ب/ث · دورة {line[1]/1000.0}: التقدير بعد 3 ثوانٍ = {ratio*100:0}% من الحقيقي (لا يبقى عند بداية الخطّ الضعيف)",
                     ratio >= 0.6 && ratio <= 1.5);
@@ -84,7 +84,7 @@ namespace Torromex.RemoteSupport
                 // الشاشة كلّها على 5 ك.ب/ث ودورة 1.5 ث
                 var sl = Shop.Link(Shop.Screen(480), 5, 1500);
                 long done = sl.RunUntilComplete(120000);
-                var est = (double)sl.S.Pacer.Rate / 5120.0;
+                var est = sl.S.Pacer.Rate / 5120.0;
                 Check($"★ شاشة المحل كلّها على 5 ك.ب/ث ودورة 1.5: التقدير عند التمام {est*100:0.0}% من الخطّ (الحدّ 60%؛ كان 31%)، والتمام بعد {done} جزءاً "
                       + $"(الحدّ 24000؛ كان 28794)", done > 0 && est >= 0.6 && est <= 1.5 && done <= 24000);
                 var pacer = new ScreenPacer();
@@ -128,7 +128,7 @@ namespace Torromex.RemoteSupport
                 // Only the first chunk sets these: its time, bit 8 of its flags (the completion
                 // bit the checks read), whether it carried no operations, and whether the canvas
                 // had adopted its seed by then.
-                if (r.First < 0) { r.First = (long)L.Clock.T; r.FirstComplete = (hd.Flags & 8) != 0;
+                if (r.First < 0) { r.First = L.Clock.T; r.FirstComplete = (hd.Flags & 8) != 0;
                     r.FirstEmpty = hd.OpCount == 0; r.Adopted = L.Canvas.Adopted; }
                 var rc = L.Canvas.Rects;
                 // Rects is a flat list of x, y, width, height. Each rectangle marks every 64-pixel
@@ -139,7 +139,7 @@ namespace Torromex.RemoteSupport
                         for (int tx2 = rc[o] / 64; tx2 <= (rc[o] + rc[o + 2] - 1) / 64; tx2++)
                             r.Painted.Add(ty * tx + tx2);
             };
-            r.Exact = (long)L.RunUntilComplete(120000); return r;
+            r.Exact = L.RunUntilComplete(120000); return r;
         }
         // المربّعات (64×64 س محاذيةً) التي يختلف محتواها بين صورتين
         private static HashSet<int> TilesThatDiffer(int[] a, int[] b, int w, int h) {

@@ -108,7 +108,7 @@ internal static partial class SelfTest
             long ms = L.RunUntilComplete(secs * 1000L);
             // A negative result means the line did not finish, so the whole simulated span is used
             // as the divisor instead.
-            double line_ms = ms > 0 ? ms : (double)(secs * 1000L);
+            double line_ms = ms > 0 ? ms : secs * 1000L;
             double copyMs = (L.NextTime.Elapsed - L.Screen.CopyTime.Elapsed).TotalMilliseconds;
             // Each simulated capture is charged the average capture time measured on the real
             // screen above, and the total is a percentage of the line's duration.
