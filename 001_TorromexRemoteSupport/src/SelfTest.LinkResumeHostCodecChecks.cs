@@ -17,7 +17,7 @@ namespace Torromex.RemoteSupport
     /// </summary>
     internal static partial class SelfTest
     {
-        // ============ F194 ت7: اختبارات وصلة التحكّم = C1 (استئناف الخطّ يبقى) ============
+        // ============ اختبارات وصلة التحكّم (استئناف الخطّ يبقى) ============
 
         /// <summary>النفق فعلاً: قناةٌ طرفٌ إليها لا يُسقطها فقدُ وصلة التحكّم.</summary>
         private static string TunnelFlow(WebSocket relaySide, TcpClient leg)
@@ -111,7 +111,7 @@ namespace Torromex.RemoteSupport
                 // instead of hanging the run.
                 leg.ReceiveTimeout = 3000;
 
-                // ★ ت7: إسقاط وصلة التحكّم نفسه. النفق رمزه {sid,key} رمز الحلقة؛ نهاية الوصلة لا تمسّه.
+                // ★ إسقاط وصلة التحكّم نفسه. النفق رمزه {sid,key} رمز الحلقة؛ نهاية الوصلة لا تمسّه.
                 fl.ControlWs.Abort();
                 string failed = S.linkDown.Wait(5000) ? null : "لم يُكتب «link down» خلال 5 ثوانٍ";
                 // This gives a wrongly triggered tunnel close time to land before Closed is
@@ -140,7 +140,7 @@ namespace Torromex.RemoteSupport
             }
         }
 
-        // ============ س1: الاستئناف بعد إعادة التشغيل ============
+        // ============ الاستئناف بعد إعادة التشغيل ============
 
         private static Rig WithSaved(Func<FakeOps, AgentState> make)
         {
@@ -264,7 +264,7 @@ namespace Torromex.RemoteSupport
             Check("وسيطٌ غير open ⇐ لا فتح (مصالحةٌ فقط)", stopped4.Wait(5000) && o4.Calls.All(TeardownOrder.Contains), o4.Trace);
         }
 
-        // ============ B2+B4: الترميز =================================================================
+        // ============ الترميز =================================================================
 
         /// <summary>
         /// المرجع: قناةٌ مقطوعة إلى bits بتّاً ثم مُمدّدة إلى 8 بتكرار بتّاتها.
@@ -390,7 +390,7 @@ namespace Torromex.RemoteSupport
             Check("د0 حافّةٌ فردية 43×71", TileTrip(photo, 300, 256, 128, 43, 71, 0, out _) == null, TileTrip(photo, 300, 256, 128, 43, 71, 0, out _));
             Check("د3 مربّعٌ داخل صورة (stride ≠ العرض) يطابق", TileTrip(photo, 300, 64, 64, 64, 64, 3, out _) == null);
 
-            // B2: مثالٌ 3×3 بلونين في الدرجة 3.
+            // مثالٌ 3×3 بلونين في الدرجة 3.
             var c1 = 0x102030; var c2 = 0x405060;
             var art = new[] { c1, c2, c1, c2, c1, c2, c1, c1, c1 };
             var w = new WireWriter(256);

@@ -56,7 +56,7 @@ internal static partial class SelfTest {
       r4.Core.StopReason + " " + r4.Error);
   }
 
-  // ---- ت2 ---------------------------------------------------------------
+  // --------------------------------------------------------------------
   /// تمرير كتالوج المتجر (متجانس الأعمدة وإلاّ فالقائمة بلا أرقام). ضغطةٌ =
   /// 72 بكسلاً من صفوف العشرين، فكل ضغطاتها أنظفُ ممّا طُلب منه.
   private static SessLink ScrollLink(int off, int kbps, int rtt, bool copy) {
@@ -145,7 +145,7 @@ internal static partial class SelfTest {
     return errs;
   }
 
-  /// ت2 — العقد وقوى المشغّل والمطابقة والمرآة والصحّة والأداء والممنوع.
+  /// العقد وقوى المشغّل والمطابقة والمرآة والصحّة والأداء والممنوع.
   private static void ScreenScrollChecks() {
     Console.WriteLine("F194 ت2 العقد: حالة النافذة تحمل «أنسخ»، والعملية 3 عند النافذة بحدودها (ث11 · ث17)");
     var v = ViewerStateMsg.Decode(HostBody(new ViewerStateMsg { Copy = true, Control = true, Quality = 1, X = 7, Y = 9 }.Frame()));
@@ -236,7 +236,7 @@ internal static partial class SelfTest {
       foreach (var o in chunk) if (o[0] == 3) { ops3++; rows3 += o[4]; }
       // Skipping the leading copies and then finding another copy means a copy came after some
       // other op in the same chunk, which counts as late.
-      if (chunk.SkipWhile(o => o[0] == 3).Any(o => o[0] == 3)) late++; // النسخ أوّل ما في قطعته (ث17)
+      if (chunk.SkipWhile(o => o[0] == 3).Any(o => o[0] == 3)) late++; // النسخ أوّل ما في قطعته
     };
     var sCopy = ScrollSteps(copy, 480, 1);
     // A canvas that has not caught up yields -1, which fails the mirror check instead of being
@@ -290,7 +290,7 @@ internal static partial class SelfTest {
     ScrollResumeChecks();
     ScrollCoreChecks();
   }
-  /// 60 عملية على كل خطّ (ث13): ضغطاتٌ متفاوتة المقدار وعكسها، وقفزاتٌ بعيدة،
+  /// 60 عملية على كل خطّ: ضغطاتٌ متفاوتة المقدار وعكسها، وقفزاتٌ بعيدة،
   /// ورسومٌ صغيرة وكتلٌ متغيّرة فوق القائمة. على كل خطٍّ: كل مجموعةٍ تكتمل،
   /// ومرآةُ الجلسة بلا أخطاء، والنهاية مطابقةٌ للمصدر بالبكسل.
   private static void ScrollTorture() {

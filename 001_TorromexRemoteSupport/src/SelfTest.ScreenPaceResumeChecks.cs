@@ -98,7 +98,7 @@ namespace Torromex.RemoteSupport
             }
         }
 
-        // === استئناف الصورة بعد العودة (ف194 ش6 · ت3 · ث18 · ث11) ===
+        // === استئناف الصورة بعد العودة ===
         // الشاشة من الاختبار الثاني (تغييرات صغيرة كصاحبة المحل) وانقطاع خفيف على رابطٍ هادئ
         // تُعيد التوضيح كاملاً إن لم يُطبّق الاستئناف؛ والتحقّق قطعةً قطعة: ما أُرسل قُبيل الانقطاع
         // لا يُرسل ثانيةً، وما لم يُرسل يُرسل (فلا تبطل عودة الحركة)
@@ -183,7 +183,7 @@ namespace Torromex.RemoteSupport
             Check("★ `R` تذهب وتعود: الأبعاد و264 بصمة كما هي، في 2123 بايتاً",
                 bt == 'R' && body.Length == 2123 && d.Width == 1366 && d.Height == 768
                 && d.Hashes.SequenceEqual(msg.Hashes), body.Length.ToString());
-            // ث11: رسائل معطوبة ⇒ خطأ البروتوكول وحده
+            // رسائل معطوبة ⇒ خطأ البروتوكول وحده
             var cut = new byte[raw.Length - 1]; Buffer.BlockCopy(raw, 0, cut, 0, cut.Length);
             var more = new byte[raw.Length + 1]; Buffer.BlockCopy(raw, 0, more, 0, raw.Length);
             var fewer = (byte[])raw.Clone(); fewer[4] = 7; fewer[5] = 1;                 // عددٌ لا يطابق الأبعاد
@@ -209,7 +209,7 @@ namespace Torromex.RemoteSupport
                   + "كما كانت)؛ وبكسلاتٌ لا تطابق الأبعاد ⇒ لا بصمات",
                 ResumeMsg.Fits(7680, 4320) && !ResumeMsg.Fits(8192, 4096)
                 && ResumeMsg.Of(new int[10], 5, 3) == null && ResumeMsg.Of(null, 5, 3) == null);
-            // ث18: درجة ما يُعرض من الصورة — مربّعٌ مصدره كذا ثمّ اصفرّ ثمّ إلى النصف ثمّ فُقد
+            // درجة ما يُعرض من الصورة — مربّعٌ مصدره كذا ثمّ اصفرّ ثمّ إلى النصف ثمّ فُقد
             var b64 = Noise(64, 64, 21);
             Func<int, int[]> show = lv => b64.Select(p => ScreenCodec.Display(ScreenCodec.Code(p, lv), lv)).ToArray();
             Func<int[], long> bhash = px => ScreenCodec.Hash(px, 64, 0, 0, 64, 64, 3);
@@ -306,7 +306,7 @@ namespace Torromex.RemoteSupport
             Check("★ ث18: بصماتٌ عشوائية ⇒ لا مربّع يُبقى والصورة كاملة = المصدر؛ و`R` ثانيةٌ (صحيحة) "
                   + "تُهمل: الأولى وحدها", rwrong.L.S.Resumed == 0 && rwrong.Exact > 0 && rwrong.L.Same()
                   && rwrong.Painted.Count == 264, "resumed=" + rwrong.L.S.Resumed);
-            // مربّع أُبقي ثمّ صار أسود ⇒ يصل أسود (ث13)
+            // مربّع أُبقي ثمّ صار أسود ⇒ يصل أسود
             var rdark = AfterCut(src, src, 1366, 768, 1000, 20, 0);
             // Blacks out pixels 256–319 × 128–191, which is tile column 4, row 2: 2 × 22 + 4 = 48,
             // the only tile expected afterwards.

@@ -16,8 +16,8 @@ namespace Torromex.RemoteSupport
     internal static partial class SelfTest
     {
 
-        /// <summary>أنبوب المشاهدة ثلاثة جسورٍ في صفٍّ بلا إطار (ث4): نموذجه الآمن والأذون وضمّ الطرفين.
-        /// لا يفتح الأمر عملية اللاقط؛ فهو تابعٌ لقرارٍ مشترك والاختبار للنموذج ولمسارَي إنشائه (ث16).</summary>
+        /// <summary>أنبوب المشاهدة ثلاثة جسورٍ في صفٍّ بلا إطار: نموذجه الآمن والأذون وضمّ الطرفين.
+        /// لا يفتح الأمر عملية اللاقط؛ فهو تابعٌ لقرارٍ مشترك والاختبار للنموذج ولمسارَي إنشائه.</summary>
         private static void ScreenPipeChecks()
         {
             Console.WriteLine("F193 شب الأنبوب (ث4)");
@@ -39,7 +39,7 @@ namespace Torromex.RemoteSupport
             // Both ends run in this process, so both peers must report this assembly's file.
             string expected = typeof(Program).Assembly.Location;
 
-            //=== جسرٌ حقيقي بنقلٍ كامل: 5 م.ب في اتجاهَين معاً ثم النهايتان (ث4 العمود٨ + ث12 العمود٩)
+            //=== جسرٌ حقيقي بنقلٍ كامل: 5 م.ب في اتجاهَين معاً ثم النهايتان
             string name = "torromex-screen-selftest-" + Guid.NewGuid().ToString("N");
             using (NamedPipeServerStream server = ScreenPipe.CreateServer(name, sddl))
             {
@@ -75,13 +75,13 @@ namespace Torromex.RemoteSupport
                     CollectStream outSink = new CollectStream(down.Length);
                     MemoryStream got = new MemoryStream();
                     bool hostEof = false;
-                    Thread host = new Thread(() => // نهاية الدخل ⇒ المشغّل ينتظر اللاقط (ث12)
+                    Thread host = new Thread(() => // نهاية الدخل ⇒ المشغّل ينتظر اللاقط
                     {
                         byte[] b = new byte[XChunk];
                         try { int n; while ((n = server.Read(b, 0, b.Length)) > 0) got.Write(b, 0, n); hostEof = true; }
                         catch (IOException) { }
                     }) { IsBackground = true };
-                    Thread screen = new Thread(() => // نهاية الخرج ⇒ اللاقط يضمّ طرفيه (ث4 العمود٨)
+                    Thread screen = new Thread(() => // نهاية الخرج ⇒ اللاقط يضمّ طرفيه
                     {
                         try { for (int i = 0; i < down.Length; i += XChunk) server.Write(down, i, Math.Min(XChunk, down.Length - i)); }
                         catch (IOException) { }
@@ -95,7 +95,7 @@ namespace Torromex.RemoteSupport
                     bool ok = pump.Join(15000) & host.Join(5000) & screen.Join(5000);
                     // Disposing both ends breaks any blocked Read or Write, so the background
                     // threads leave through their IOException handlers.
-                    if (!ok) { client.Dispose(); server.Dispose(); } // مع بطء النقل لا يخنق الطرفان بعضهما (ث12) ويُكسَّر الاتصال ليخرج
+                    if (!ok) { client.Dispose(); server.Dispose(); } // مع بطء النقل لا يخنق الطرفان بعضهما ويُكسَّر الاتصال ليخرج
                     Check("★ الأنبوب الحقيقي يحمل 5 م.ب بالاتجاهين معاً كما هي (لا تعليق كـE192)",
                           ok && SameBytes(got.ToArray(), up) && SameBytes(outSink.Bytes(), down),
                           got.Length + " / " + outSink.Length + " in " + sw.ElapsedMilliseconds + " ms");
@@ -105,7 +105,7 @@ namespace Torromex.RemoteSupport
                 }
             }
 
-            //=== انتهاء اللاقط ⇒ الجسر يعود بعد أن يصل كل ما وصله (ث4 العمود٨ طرفاً ب)
+            //=== انتهاء اللاقط ⇒ الجسر يعود بعد أن يصل كل ما وصله
             string name2 = "torromex-screen-selftest-" + Guid.NewGuid().ToString("N");
             using (NamedPipeServerStream server2 = ScreenPipe.CreateServer(name2, sddl))
             {
@@ -130,7 +130,7 @@ namespace Torromex.RemoteSupport
                       flushed && back && SameBytes(out2.Bytes(), data), null);
             }
 
-            //=== أذون الإنتاج بالاسم الفعلي: «النظام كاملاً والمدراء». المنشأ يرسم الـDACL، فيُفحَص عبر العميل بتلك الأذون (ث16)
+            //=== أذون الإنتاج بالاسم الفعلي: «النظام كاملاً والمدراء». المنشأ يرسم الـDACL، فيُفحَص عبر العميل بتلك الأذون
             string name3 = "torromex-screen-selftest-" + Guid.NewGuid().ToString("N");
             // This is the production DACL. Whether Connect succeeds depends on whether this
             // process is elevated, so the expected outcome is chosen after the fact.
@@ -156,7 +156,7 @@ namespace Torromex.RemoteSupport
             return b;
         }
 
-        /// <summary>موضع (x,y) عند ضبط الحاقن مطلقاً على الشاشة الافتراضية ثم فكّه المشغّل = الفارق بين عميلَي الافتراضية والشبكة (ث8/ث15 العمود٣).</summary>
+        /// <summary>موضع (x,y) عند ضبط الحاقن مطلقاً على الشاشة الافتراضية ثم فكّه المشغّل = الفارق بين عميلَي الافتراضية والشبكة.</summary>
         private static string MoveTo(ScreenGeometry g, int x, int y)
         {
             FakeSink s = new FakeSink();
@@ -166,7 +166,7 @@ namespace Torromex.RemoteSupport
             return p[1] + "," + p[2];
         }
 
-        /// <summary>كل بكسلٍ طبيعيٍّ عندنا يعود بـremote=floor(.) إلى نفسه بالطريقة التي يفعلها المشغّل (ث15 العمود٣).</summary>
+        /// <summary>كل بكسلٍ طبيعيٍّ عندنا يعود بـremote=floor(.) إلى نفسه بالطريقة التي يفعلها المشغّل.</summary>
         private static string EveryPixelRoundTrips(ScreenGeometry g)
         {
             int denX = 65535, denY = 65535;                          // الكسر الواقع: تدرّج جهةٍ AbsoluteMousePositionX
@@ -204,7 +204,7 @@ namespace Torromex.RemoteSupport
             foreach (ScreenGeometry g in new[] { MonA, MonB, MonTopNeg })
                 Check("كل بكسلٍ يعود إلى نفسه بالطريقتين (" + g.MonLeft + "," + g.MonTop + ")", EveryPixelRoundTrips(g) == null, EveryPixelRoundTrips(g));
 
-            //=== مشاهدة فقط (ث8)
+            //=== مشاهدة فقط
             Console.WriteLine("F193 مشاهدة فقط (ث8) ورفع المضغوط (ث9)");
             FakeSink s = new FakeSink();
             ScreenInputLogic logic = new ScreenInputLogic(s) { Geometry = MonA };
@@ -232,7 +232,7 @@ namespace Torromex.RemoteSupport
                   string.Join(" | ", s.Log) == "K 163 29 3 | K 65 30 2 | M " + MoveTo(MonA, 10, 10).Replace(",", " ") + " C004 0 | M " + MoveTo(MonA, 10, 10).Replace(",", " ") + " C100 1", string.Join(" | ", s.Log));
             Check("لا مضغوط بعد الرفع", logic.PressedCount == 0, null);
 
-            //=== إطفاء التحكّم يرفع المضغوط أيضاً (لا يُترك ضغطٌ معلّق — 3.13)
+            //=== إطفاء التحكّم يرفع المضغوط أيضاً (لا يُترك ضغطٌ معلّق)
             logic.Apply(Batch(5, InputEvent.KeyOf(16, 42, true, false), InputEvent.Btn(2, true, 1, 1, 65535)));
             s.Log.Clear();
             logic.Control = false;
@@ -240,7 +240,7 @@ namespace Torromex.RemoteSupport
                   s.Log.Count == 2 && s.Log[0] == "K 16 42 2" && s.Log[1].EndsWith(" C010 0") && logic.PressedCount == 0,
                   string.Join(" | ", s.Log));
 
-            //=== يد المشغّل كما فعلها (ث15) وتتابع النقر (ث16)
+            //=== يد المشغّل كما فعلها وتتابع النقر
             Console.WriteLine("F193 يد المشغّل كما فعلها (ث15 · ث16)");
             s = new FakeSink(); logic = new ScreenInputLogic(s) { Geometry = MonA, Control = true };
             List<string> expectVk = new List<string>();
@@ -270,7 +270,7 @@ namespace Torromex.RemoteSupport
                 InputEvent.KeyOf(17, 29, true, false), InputEvent.TextOf("اب😀"), InputEvent.KeyOf(17, 29, false, false),
                 InputEvent.Btn(1, false, 101, 50, 65535),
                 InputEvent.WheelBy(-120, false, 101, 50), InputEvent.WheelBy(240, true, 101, 50)).Frame())));
-            // الحركة تُحصر على الشاشة الافتراضية (ث15 العمود٤): اللاقط يرى (100 و101,50) وما وراءه فيحصره، وشاشة المشغّل كشاشته لا تختلفان إلا قليلاً
+            // الحركة تُحصر على الشاشة الافتراضية: اللاقط يرى (100 و101,50) وما وراءه فيحصره، وشاشة المشغّل كشاشته لا تختلفان إلا قليلاً
             string moveA = MoveTo(MonA, 100, 50).Replace(",", " "), moveB = MoveTo(MonA, 101, 50).Replace(",", " ");
             // ا is U+0627 (1575) and ب is U+0628 (1576). 😀 is U+1F600, which is sent as the
             // surrogate pair 55357 and 56832, each as its own down and up.
@@ -289,14 +289,14 @@ namespace Torromex.RemoteSupport
             Check("الترتيب محفوظ ولا حدث زائد: حركة · ضغط · Ctrl · نصّ عربي ورمز · رفع · عجلتان",
                   s.Log.SequenceEqual(want), string.Join(" | ", s.Log));
 
-            //=== وقت النقرة على أن طول التدفّق واصل (ث16)
+            //=== وقت النقرة على أن طول التدفّق واصل
             s = new FakeSink(); logic = new ScreenInputLogic(s) { Geometry = MonA, Control = true };
             s.Tick = 100000;
             logic.Apply(Batch(1, InputEvent.Btn(1, true, 9, 9, 65535)));   // ما قبلها غير معروف
             s.Tick = 100030;
             // Unknown prior time is 65535. Previous plus 80 would be 100080, which is later than
             // now (100030), so the event is stamped now.
-            logic.Apply(Batch(2, InputEvent.Btn(1, false, 9, 9, 80)));     // تصل 30 ms بعد الاستقبال: نقرةٌ تقدّر حساب نفسها (ث9 الخطوة١١)
+            logic.Apply(Batch(2, InputEvent.Btn(1, false, 9, 9, 80)));     // تصل 30 ms بعد الاستقبال: نقرةٌ تقدّر حساب نفسها
             s.Tick = 101530;
             // Previous plus 150 is 100180, which is earlier than now (101530), so that time is
             // used. It is counted from the stamped 100030, not from the arrival tick.
@@ -310,7 +310,7 @@ namespace Torromex.RemoteSupport
             Check("وقت النقرة: أوّلها الآن · المبكّرة الآن · المتأخّرة 1500 = السابقة + 150 · زرٌّ آخر سلسلته وحده · «منذ» > 1000 الآن",
                   string.Join(",", s.Times) == "100000,100030,100180,101600,103000", string.Join(",", s.Times));
 
-            //=== رسالة الإدخال — المشغّل يبنيها ويتحقّق (ث16 العمود٢)
+            //=== رسالة الإدخال — المشغّل يبنيها ويتحقّق
             Console.WriteLine("F193 رسالة الإدخال وتأكيدها (ث16)");
             Func<Action<WireWriter>, string> Err = f => { WireWriter w = new WireWriter(256); f(w); return Spe(() => InputBatch.Decode(w.ToArray())); };
             Check("عددٌ صفر ⇒ خطأ", Err(w => { w.U16(1); w.U8(0); }) == null, null);
@@ -328,7 +328,7 @@ namespace Torromex.RemoteSupport
             // The count fits in a byte, so 256 events cannot be framed.
             Check("أكثر من 255 حدثاً لا تُبنى رسالةً واحدة", Spe(() => { var big = new InputBatch(); for (int i = 0; i < 256; i++) big.Events.Add(InputEvent.Move(1, 1)); big.Frame(); }) == null, null);
 
-            //=== التأكيد: الدَين يُسدّد جميعه بآخر تسلسلٍ ضروري ع50 (3.13)
+            //=== التأكيد: الدَين يُسدّد جميعه بآخر تسلسلٍ ضروري
             InputAckGate gate = new InputAckGate();
             gate.Owe(5, 0);
             // Ten ms after the debt and with no chunk to ride on, nothing is sent.
@@ -354,8 +354,8 @@ namespace Torromex.RemoteSupport
         /// </summary>
         private static int ChunkSize(int i) => 1000 + (i * 7919) % 1500;
 
-        /// <summary>يُشغّل المولّد في الزمن المضغوط؛ البطء (stepAt) لتينك الفترتين ثانيتَين (ث12
-        /// «من 10 إلى 25·2 م.ب/ث في 30 ث»، ث19 «حتى 600 kbps بعد ضعف المضيق»).</summary>
+        /// <summary>يُشغّل المولّد في الزمن المضغوط؛ البطء (stepAt) لتينك الفترتين ثانيتَين (
+        /// «من 10 إلى 25·2 م.ب/ث في 30 ث»، «حتى 600 kbps بعد ضعف المضيق»).</summary>
         private static PaceSim RunPace(double kbps, int rtt, bool bursty, long end,
                                        long stepAt = -1, double stepKbps = 0, long lightFrom = -1, long lightTo = -1,
                                        List<double> rateAt = null, long[] probes = null)

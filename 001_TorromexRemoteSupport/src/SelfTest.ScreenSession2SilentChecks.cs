@@ -174,7 +174,7 @@ namespace Torromex.RemoteSupport {
             arc.Run(40000);
             Check("«أسرع»: التوضيح يقف عند د2 فلا د3 ولا «اكتملت»", exactOps == 0 && !everComplete, exactOps.ToString());
 
-            // الإيقاع التكيّفي: السكون يُهدّئ والإدخال المحقون يُسرّع؛ «الربع» فوقهما (ث20).
+            // الإيقاع التكيّفي: السكون يُهدّئ والإدخال المحقون يُسرّع؛ «الربع» فوقهما.
             Console.WriteLine("F194 إيقاع الالتقاط: أهدأ والشاشة ساكنة (ت4) · أسرع بعد إدخالٍ حُقن (ت6) · و«الربع» فوقهما (ث20)");
             SessLink adapt = new SessLink(640, 384, Desktop(640, 384, 32), 1000, 20);
             adapt.RunUntilComplete(20000);
@@ -211,7 +211,7 @@ namespace Torromex.RemoteSupport {
             Check("★ ت6: إدخالٌ حُقن ⇒ الالتقاط كل 25 مدّة 0.6 ثانية (" + captures + " التقاطاً؛ كان 6)، ثم يرجع 100",
                 fast && captures >= 23 && captures <= 25 && adapt.S.IdleDelayMs == 100,
                 "fast=" + fast + " after=" + adapt.S.IdleDelayMs);
-            // ث20: الإسراع لا يكسر حدّ «الربع»: الالتقاط يُكلّف 40 مدّة ⇒ «الربع» يُمدّد الفترة لا الإسراع.
+            // الإسراع لا يكسر حدّ «الربع»: الالتقاط يُكلّف 40 مدّة ⇒ «الربع» يُمدّد الفترة لا الإسراع.
             SessLink floor = new SessLink(640, 384, Desktop(640, 384, 33), 1000, 20);
             // Sharing the link clock makes each capture cost 40 ms of session time. The expected
             // interval of 160 is four times that cost, so the 25 ms fast pace cannot apply. That
@@ -262,7 +262,7 @@ namespace Torromex.RemoteSupport {
         /// </summary>
         private static void Silence(HostRig r, long to) { while (r.Clock.T + 10 <= to) { r.Clock.T += 10; r.Core.Step(); } }
 
-        // ش4ب: صمت النافذة 5 ثوانٍ يرفع ما حقنّاه وهو مضغوط، مرّةً واحدة، ولا يمسّ غيره.
+        // صمت النافذة 5 ثوانٍ يرفع ما حقنّاه وهو مضغوط، مرّةً واحدة، ولا يمسّ غيره.
         private static void ScreenSilentChecks() {
             Console.WriteLine("F194 ش4ب القلب: صمت النافذة 5 ثوانٍ يرفع كل مضغوط (ت9 · ث9) — مرّةً واحدة، ولا يمسّ ما لم نحقنه (ث10)");
             // Log is counted while holding its lock.

@@ -12,7 +12,7 @@ namespace Torromex.RemoteSupport
         private static void ScreenSvcChecks()
         {
             Console.WriteLine("F193 شب الخدمة: الأمر 131 وملفّ الطلب");
-            // ث1: لا جلسة مفتوحة ⇒ لا لاقطٌ ولا قتل
+            // لا جلسة مفتوحة ⇒ لا لاقطٌ ولا قتل
             Rig f1 = new Rig();
             f1.Ops.Files[P.ScreenReq] = ReqText(f1, SelfTest.NonceA, 0, 1, null);
             f1.Ctl.ScreenRequest();
@@ -25,12 +25,12 @@ namespace Torromex.RemoteSupport
             Rig rig = SelfTest.ScreenRig((Rig r) => SelfTest.ReqText(r, SelfTest.NonceA, 0, 1, null));
             rig.Ctl.ScreenRequest();
             Check("★ طلبٌ سليم ⇒ لاقطٌ واحد بالرمز نفسه", rig.Ops.ScreenStarts.SequenceEqual(new string[] { SelfTest.NonceA }) && rig.Ops.ScreenHosts == 1, rig.Ops.Trace);
-            // ث2: الطلب يُحذف قبل التشغيل
+            // الطلب يُحذف قبل التشغيل
             Check("★ ث2: الطلب يُحذف قبل التشغيل (لا يُستعمل مرّتين)", !rig.Ops.ReqPresentAtStart && !rig.Ops.FileExists(P.ScreenReq), null);
             // القتل قبل التشغيل
             List<string> calls = rig.Ops.Calls;
             Check("القتل قبل التشغيل — مشاهدٌ واحد في المرّة", calls.LastIndexOf("KillScreenHost") >= 0 && calls.LastIndexOf("KillScreenHost") < calls.LastIndexOf("StartScreenHost"), rig.Ops.Trace);
-            // ث7: الرمز لا يُكتب في السجلّ
+            // الرمز لا يُكتب في السجلّ
             Check("★ ث7: الرمز لا يُكتب في السجلّ", !rig.Ops.LogLines.Any((string l) => l.Contains(SelfTest.NonceA)), string.Join(" | ", rig.Ops.LogLines));
             void Case(string name, Func<Rig, string> text, bool accept)
             {
@@ -106,13 +106,13 @@ namespace Torromex.RemoteSupport
             knosess.Ops.NoConsole = true;
             knosess.Ctl.ScreenRequest();
             Check("لا أحد على الشاشة ⇒ سطرٌ في السجلّ ولا لاقط والجلسة باقية", knosess.Ops.ScreenHosts == 0 && knosess.Ops.LogLines.Any((string l) => l.Contains("no console session")) && knosess.Status == "open", string.Join(" | ", knosess.Ops.LogLines));
-            // ث5: الإغلاق يقتل اللاقط أولاً ويحذف الطلب المعلّق
+            // الإغلاق يقتل اللاقط أولاً ويحذف الطلب المعلّق
             Rig fx = SelfTest.ScreenRig((Rig r) => SelfTest.ReqText(r, SelfTest.NonceA, 0, 1, null));
             fx.Ctl.ScreenRequest();
             fx.Ops.Files[P.ScreenReq] = SelfTest.ReqText(fx, SelfTest.NonceB, 0, 1, null);
             fx.Ctl.Close("user", false);
             Check("★ ث5: الإغلاق يقتل اللاقط أوّلاً ويحذف طلباً معلّقاً", SelfTest.TornDown(fx) && fx.Ops.ScreenHosts == 0 && !fx.Ops.FileExists(P.ScreenReq), fx.Ops.Trace);
-            // ث5: الإزالة تقتله أوّلاً ثم الباقي
+            // الإزالة تقتله أوّلاً ثم الباقي
             List<string> xsteps = new List<string>();
             FakeOps xz = new FakeOps();
             Registrar.Cleanup(xz, P, (n, a) => { xsteps.Add(n); a(); });
@@ -166,7 +166,7 @@ namespace Torromex.RemoteSupport
             int selfPid = Process.GetCurrentProcess().Id;
             string read = ScreenLaunch.CommandLineOfPid(selfPid);
             Check("★ سطر أمر عمليةٍ يُقرأ من ويندوز كما هو", read == Environment.CommandLine && ScreenLaunch.FirstArg(read) == "--selftest", read);
-            // F248: «ناغل» يُطفأ قبل أي اتصال — في المساعد وفي أنبوب المشغّل معاً
+            // «ناغل» يُطفأ قبل أي اتصال — في المساعد وفي أنبوب المشغّل معاً
             Console.WriteLine("F193 شب إطفاء «ناغل»");
             System.Net.ServicePointManager.UseNagleAlgorithm = true;
             new Relay("https://admin.example", null, 3322);
@@ -234,7 +234,7 @@ namespace Torromex.RemoteSupport
 
         private static void OpenChecks()
         {
-            // س1: الفتح بالترتيب
+            // الفتح بالترتيب
             Console.WriteLine("س1 الفتح");
             Rig o1 = new Rig().Opened(true);
             List<string> oc = o1.Ops.Calls;
@@ -249,7 +249,7 @@ namespace Torromex.RemoteSupport
             string state = o1.Ops.Files[P.State];
             Check("state.json (يقرؤه المستخدم) بلا مفتاح الجلسة ولا الهويّة", !state.Contains("k3y-k3y-k3y-k3y-k3y-k3y-k3y-k3y-k3y-k3y-k3y") && !state.Contains("L-123") && !state.Contains("\"key\""), state);
             Check("session.json (الخاصّ) فيه المفتاح والهويّة للاستئناف", o1.Ops.Files[P.Session].Contains("k3y-k3y-k3y-k3y-k3y-k3y-k3y-k3y-k3y-k3y-k3y") && o1.Ops.Files[P.Session].Contains("L-123"), null);
-            // E189: بدءٌ بـ«open» ثم الطلب مقطّعاً قطعاً من 50 حرفاً
+            // بدءٌ بـ«open» ثم الطلب مقطّعاً قطعاً من 50 حرفاً
             string blob = SelfTest.Arg(SelfTest.Payload(true, "محل الاختبار"));
             List<string> eargs = new List<string> { "open" };
             for (int ci = 0; ci < blob.Length; ci += 50)

@@ -10,7 +10,7 @@ namespace Torromex.RemoteSupport
     {
         // ─── فيديو الشاشة ───
         //
-        // F193: كل إطارٍ من التيّار يمرّ بالقارئ الحدّي الذي يرفض الصغير
+        // كل إطارٍ من التيّار يمرّ بالقارئ الحدّي الذي يرفض الصغير
         // والكبير والمبتور، والتفكيك لا يصل إليه إلا جسمٌ كاملٌ ومتناسقٌ.
         // لا ألفَ صورةٍ عشوائية توقف الوكيل: إمّا تفكيكٌ نظيفٌ أو استثناء
         // البروتوكول الوحيد.
@@ -31,7 +31,7 @@ namespace Torromex.RemoteSupport
                 // The header alone declares more than the 2 MiB limit and no body follows, so the
                 // rejection has to come before any buffer for that length is allocated.
                 ScreenFrames.TryRead(new MemoryStream(new byte[] { 0x55, 0x00, 0x00, 0x40, 0x00 }), 2 * 1024 * 1024, out q, out qb); }) == null, null);
-            // ت12: الحدّ يُحسَب على الإطار الكامل، وعند الحدّ نفسه يُقبل
+            // الحدّ يُحسَب على الإطار الكامل، وعند الحدّ نفسه يُقبل
             var env = ScreenFrames.Build(0x55, new byte[100], 0, 100);
             // Limits of 99 and 100 pin the boundary: the limit equal to this frame's counted size
             // passes, and one less fails.
@@ -45,13 +45,13 @@ namespace Torromex.RemoteSupport
             var crlf = (byte[])ScreenWire.Prologue.Clone(); crlf[6] = 0x0A; // LF
             Check("مقدّمةٌ غيّرها وسيطٌ نصّي ⇒ خطأ", Spe(delegate { ScreenFrames.ReadPrologue(
                 new MemoryStream(crlf)); }) == null, null);
-            // ث11: مقدّمةٌ تسبقها BOM أو وسيطٌ — لا خادم يحقن بايتاتٍ في
+            // مقدّمةٌ تسبقها BOM أو وسيطٌ — لا خادم يحقن بايتاتٍ في
             // بداية التيّار — تُرفض أيضاً
             var bom = new byte[] { 0xEF, 0xBB, 0xBF, 0x41, 0x4C, 0x53, 0x31, 0x00, 0xFF, 0x0D, 0x0A, 0x1A };
             Check("مقدّمةٌ تسبقها BOM ⇒ خطأ", Spe(delegate { ScreenFrames.ReadPrologue(
                 new MemoryStream(bom)); }) == null, null);
 
-            // ── صورة النافذة: ث11 شديد — كل تسلسلٍ أو بعدٍ خاطئ = إغلاق ──
+            // ── صورة النافذة: شديد — كل تسلسلٍ أو بعدٍ خاطئ = إغلاق ──
             Console.WriteLine("F193 صورة النافذة ترفض (ث11)");
             var canvas = new ScreenCanvas();
             var none = new WireWriter(256);
@@ -174,13 +174,13 @@ namespace Torromex.RemoteSupport
             return new[] { InputEvent.KeyOf(vk, scan, true, false), InputEvent.KeyOf(vk, scan, false, false) };
         }
 
-        // ث7 · ث8 · ث9 · ث11: كل ما يشغّله القلب وهو يحقن ويلتقط:
+        // كل ما يشغّله القلب وهو يحقن ويلتقط:
         // الترحاب على الشاشة الحالية؛ المشاهدة لا تحقن شيئاً؛
         // المفتاح أو الزرّ المضغوط يُرفع عند النهاية أو إطفاء التحكّم؛
         // الرسائل بأنواعٍ أو أعلامٍ أو أرقامٍ خاطئة تُغلق مع E 6؛
         // الشاشة الثانية التي اختارتها النافذة تُلتقط هي؛
         // والسجلّ لا يحمل حرفاً مما كُتب، وسطر النهاية مجاميع فقط.
-        // F194: الإدخال المحقون وحده يُسرّع الالتقاط.
+        // الإدخال المحقون وحده يُسرّع الالتقاط.
         private static void ScreenCoreChecks()
         {
             Console.WriteLine("F193 شب قلب اللاقط (ث7 · ث8 · ث9 · ث11)");
@@ -210,7 +210,7 @@ namespace Torromex.RemoteSupport
                 r.StepUntil(delegate { return r.Core.Session.Chunks > 0; }, 3000)
                 && r.Core.Session.Chunks > 0, null);
 
-            // ث8: المشاهدة — لا إدخالٌ يُحقن ولا نصّ
+            // المشاهدة — لا إدخالٌ يُحقن ولا نصّ
             var v = new HostRig();
             v.Send(new ViewerStateMsg { Control = false }.Frame());
             v.Send(Batch(9, Keys(0x41, 30).Concat(new[] { InputEvent.TextOf("x"),
@@ -225,7 +225,7 @@ namespace Torromex.RemoteSupport
                 && v.Sink.Log.Count == 0,
                 string.Join(" | ", v.Sink.Log));
 
-            // ث9: انقطاع الخطّ والمفتاح مضغوطٌ يُرفع عند النهاية
+            // انقطاع الخطّ والمفتاح مضغوطٌ يُرفع عند النهاية
             // فلا يبقى Shift عالقاً عند الزبون
             var e = new HostRig();
             e.Send(new ViewerStateMsg { Control = true }.Frame());
@@ -243,7 +243,7 @@ namespace Torromex.RemoteSupport
                 && ups.Count == 2 && (uint.Parse(ups[1].Split(' ')[3]) & 0x2u) != 0,
                 string.Join(" | ", e.Sink.Log));
 
-            // ث9: إطفاء التحكّم والزر الأيسر مضغوطٌ ⇒ يُرفع
+            // إطفاء التحكّم والزر الأيسر مضغوطٌ ⇒ يُرفع
             var off = new HostRig();
             off.Send(new ViewerStateMsg { Control = true }.Frame());
             off.Send(Batch(1, new[] { InputEvent.Btn(1, true, 5, 5, 65535) }).Frame());
@@ -268,20 +268,20 @@ namespace Torromex.RemoteSupport
                 Check(label, ok, rig.Core.StopReason + " " + rig.Error);
             }
 
-            // ث11: رسالةٌ بنوعٍ لا يعرفه الوكيل ⇒ E 6 فإغلاقٌ نظيف
+            // رسالةٌ بنوعٍ لا يعرفه الوكيل ⇒ E 6 فإغلاقٌ نظيف
             Rejects("★ ث11: نوعٌ لا يعرفه ⇒ E 6 وإغلاقٌ نظيف",
                 ScreenFrames.Build(0x5A));
-            // ث11: حالة نافذةٍ بأعلامٍ مجهولة ⇒ E 6 لا تُكمَل
+            // حالة نافذةٍ بأعلامٍ مجهولة ⇒ E 6 لا تُكمَل
             var unk = new WireWriter(6);
             // 0x80 is a flag bit the agent does not know; the other five bytes are zero.
             unk.U8(0x80); unk.U8(0); unk.U16(0); unk.U16(0);
             Rejects("★ ث11: حالة نافذةٍ بأعلامٍ مجهولة ⇒ E 6", ScreenFrames.Build(0x56, unk));
-            // ث11: تأكيد قطعةٍ لم تُرسَل — لا يُعرف إليها أيّ طلبٍ ⇒ E 6
+            // تأكيد قطعةٍ لم تُرسَل — لا يُعرف إليها أيّ طلبٍ ⇒ E 6
             Rejects("★ ث11: تأكيد قطعةٍ لم تُرسل ⇒ E 6", SmallMsg.Ack(999999));
             // شاشةٌ بفهرسٍ غير موجود، أو زرٌّ رقمه 0 ⇒ E 6
             Rejects("شاشةٌ رقمها 16 ⇒ E 6", ScreenFrames.Build(0x4D, new byte[] { 16 }, 0, 1));
             Rejects("زرٌّ رقمه 0 ⇒ E 6", Batch(1, new[] { InputEvent.Btn(0, true, 5, 5, 65535) }).Frame());
-            // ث11: إطارٌ أكبر من 64 ك.ب يُغلق بـ 6
+            // إطارٌ أكبر من 64 ك.ب يُغلق بـ 6
             var big = new byte[65537];
             Rejects("★ ث11: رسالةٌ أكبر من 64 ك.ب من النافذة ⇒ E 6",
                 ScreenFrames.Build(0x49, big, 0, big.Length));
@@ -311,7 +311,7 @@ namespace Torromex.RemoteSupport
                 bye.StepUntil(delegate { return bye.Core.Stopped; }, 3000)
                 && bye.Core.StopReason == "bye" && !bye.Error.HasValue, null);
 
-            // ث7 من النافذة مباشرة: خمسون مفتاحاً نزولاً ومثله صعوداً محقونةٌ كلها
+            // من النافذة مباشرة: خمسون مفتاحاً نزولاً ومثله صعوداً محقونةٌ كلها
             var lg = new HostRig();
             lg.Send(new ViewerStateMsg { Control = true }.Frame());
             lg.Send(Batch(1, Keys(0x41, 30)).Frame());
@@ -336,20 +336,20 @@ namespace Torromex.RemoteSupport
                 drained && lg.Sink.Log.Count == 1044 && lg.LogCount == logAtStart
                 && !lg.LogText.Contains("secret"), lg.Sink.Log.Count + " | " + lg.LogText);
 
-            // ث9/ث7: التوقّف — سطر النهاية مجاميع فقط، وسببه اسمٌ لا رقم
+            // التوقّف — سطر النهاية مجاميع فقط، وسببه اسمٌ لا رقم
             lg.End(); lg.Core.Finish();
             Check("وسطر النهاية مجاميع فقط",
                 lg.LogText.Contains("end reason=eof") && !lg.LogText.Contains("secret"), lg.LogText);
 
-            // ت6: الإدخال المحقون وحده يسرّع الالتقاط: مع التحكّم المفتوح
+            // الإدخال المحقون وحده يسرّع الالتقاط: مع التحكّم المفتوح
             // ومفتاحٍ محقون يصير كل 25 بدل 100. المشاهدة وحدها لا تحقن شيئاً
-            // فتبقى كل 100. ت4: حركة الفأرة وحدها نشاطٌ يوقظ إلى 100 لا إسراع.
+            // فتبقى كل 100. حركة الفأرة وحدها نشاطٌ يوقظ إلى 100 لا إسراع.
             Console.WriteLine("F194 القلب: الإدخال المحقون وحده يُسرّع الالتقاط (ت6) · والحركة والمشاهدة نشاطٌ فقط (ت4) · وسطر النهاية أرقامٌ بأسمائها (ت5 · ث7)");
             int accelHold;
             int accelGap = IdleAfterBatch(true, delegate(HostRig rr) { return rr.HasK(5); }, Keys(0x41, 30), out accelHold, 0);
             Check("★ ت6: التحكّم مفتوح ومفتاحٌ حُقن ⇒ الالتقاط كل 25 جزءاً (كان 100)",
                 accelGap == 25 && accelHold == 25, accelGap + " " + accelHold);
-            // ث20: مع كلفة التقاطٍ 8 أو 40 تستيقظ الحلقة عند موعد الالتقاط نفسه
+            // مع كلفة التقاطٍ 8 أو 40 تستيقظ الحلقة عند موعد الالتقاط نفسه
             int holdAt8, holdAt40;
             int wakeCost8 = IdleAfterBatch(true, delegate(HostRig rr) { return rr.HasK(5); }, Keys(0x41, 30), out holdAt8, 8);
             int wakeCost40 = IdleAfterBatch(true, delegate(HostRig rr) { return rr.HasK(5); }, Keys(0x41, 30), out holdAt40, 40);

@@ -129,7 +129,7 @@ namespace Torromex.RemoteSupport {
                 "t=" + ft + "/" + ft2 + " first=" + firstCopies + " copies=" + full.S.Copies);
         }
 
-        /// <summary>F194 ت2: الترحيب يُعلن القدرة، وسطر النهاية يعدّ النسخ،
+        /// <summary>الترحيب يُعلن القدرة، وسطر النهاية يعدّ النسخ،
         /// و**القطع المُرسلة تُطبَّق فعلاً** فتبقى الصورة بالبكسل.</summary>
         static void ScrollCoreChecks() {
             Console.WriteLine("F194 ت2 في القلب: الترحيب يعلن النسخ، وسطر النهاية يعدّه (ث7)");

@@ -10,7 +10,7 @@ namespace Torromex.RemoteSupport
     // فحوصٌ ذاتية على خادمٍ مزيّف يسجّل كل ما يرسله الجهاز، بلا مقبسٍ حقيقي.
     internal static partial class SelfTest
     {
-        #region التذكرة زمنية (س2)
+        #region التذكرة زمنية
 
         private static void ExpiryChecks()
         {
@@ -174,7 +174,7 @@ namespace Torromex.RemoteSupport
 
         #endregion
 
-        #region س7 السجلّ
+        #region السجلّ
 
         /// <summary>
         /// Only logins carry a process name. Logouts leave it null.
@@ -285,7 +285,7 @@ namespace Torromex.RemoteSupport
                 + "</EventData></Event>";
         }
 
-        // ★ E191: سجلّ الأمان يقبل دخول حساب الدعم كما كتبه ويندوز (4624 من sshd-session) ويتجاهل الباقي
+        // ★ سجلّ الأمان يقبل دخول حساب الدعم كما كتبه ويندوز (4624 من sshd-session) ويتجاهل الباقي
         private static void SecurityLoginsChecks()
         {
             Console.WriteLine("E191 سجلّ الأمان");
@@ -329,7 +329,7 @@ namespace Torromex.RemoteSupport
 
         #endregion
 
-        #region س8 الإغلاق
+        #region الإغلاق
 
         private static void CloseChecks()
         {
@@ -383,7 +383,7 @@ namespace Torromex.RemoteSupport
 
         #endregion
 
-        #region إطلاق #E197 — بدء الخدمة على جهازٍ جديد
+        #region بدء الخدمة على جهازٍ جديد
 
         // بدء sshd على جهازٍ جديد: الملفّات المطلوبة موجودة، وانتظار البدء يحكم بعدلٍ على زمنٍ زائف.
         private static void SshdStartChecks()
@@ -466,7 +466,7 @@ namespace Torromex.RemoteSupport
 
         #endregion
 
-        #region E192 دخل أنبوب المشغّل وخرجه
+        #region دخل أنبوب المشغّل وخرجه
 
         private static void StdioChecks()
         {

@@ -80,7 +80,7 @@ namespace Torromex.RemoteSupport
                 Check(label + ": الخرج 64KB يصل كما هو", wDone && rDone && wErr == null && back != null && back.SequenceEqual(big),
                     "writer " + wDone + " reader " + rDone + " " + (wErr == null ? null : wErr.Message) + " got " + back?.Length);
 
-                // ث17: قارئٌ عالق + إغلاق المنتج لطرفه ⇒ 0 بايت لا خطأ
+                // قارئٌ عالق + إغلاق المنتج لطرفه ⇒ 0 بايت لا خطأ
                 var lost = ReadOnce(cin, out Thread lostWaiter);
                 // The sleep puts the read into its wait before the parent's write end closes. That
                 // way the check covers a pending read woken by end of stream, which must return 0
@@ -95,7 +95,7 @@ namespace Torromex.RemoteSupport
             }
         }
 
-        // ------------- F191: اختبارات القطع (دون شبكة) ----------------
+        // ------------- اختبارات القطع (دون شبكة) ----------------
 
         private static XferOptions XOpts(List<string> lines = null) => new XferOptions
         {
@@ -190,7 +190,7 @@ namespace Torromex.RemoteSupport
             Directory.CreateDirectory(_xdir);
             try
             {
-                // كل فحصٍ في عزلٍ: استثناءٌ في واحدٍ لا يلغي الباقين (ث17 — لا تجاهل صامت أيضاً)
+                // كل فحصٍ في عزلٍ: استثناءٌ في واحدٍ لا يلغي الباقين (لا تجاهل صامت أيضاً)
                 foreach (var check in new Action[] { XferBlobChecks, XferManifestChecks, XferPairChecks,
                     XferSenderResumeChecks, XferReceiverResumeChecks, XferNeedChecks, XferChangedChecks,
                     XferTargetChecks, XferCorruptChecks, XferEmptyAndStopChecks, XferLockChecks,
@@ -255,7 +255,7 @@ namespace Torromex.RemoteSupport
             }
             Check("★ الكتلة: الذهاب والإياب لتسعة محتويات (عشوائي، نصّي، مخلوط، بايت، فارغ)", orig);
             Check("★ الضغط يُعلَّم فقط حين يوفّر 8٪ أو أكثر (89/91/93/96٪ عشوائي على الحدّ)", flag, flagWhat);
-            // ث5: تحريف أي بايتٍ في الكتلة يمنع فتحها
+            // تحريف أي بايتٍ في الكتلة يمنع فتحها
             var small = new byte[1000]; rnd.NextBytes(small);
             var sealed_small = XferBlob.Seal(key, xid, "5", small);
             bool tamperOk = true; int firstOpen = -1;
@@ -431,7 +431,7 @@ namespace Torromex.RemoteSupport
             }
         }
 
-        /// <summary>ث9: تغيّر طول/بصمة المصدر أثناء النقل ⇒ err changed، والمستلم يتوقّف ولا هدف.</summary>
+        /// <summary>تغيّر طول/بصمة المصدر أثناء النقل ⇒ err changed، والمستلم يتوقّف ولا هدف.</summary>
         private static void XferChangedChecks()
         {
             string src = MakeFile("changed.bin", XChunk * 48, 61);

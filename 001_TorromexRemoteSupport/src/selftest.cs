@@ -189,7 +189,7 @@ internal static partial class SelfTest
         var logged_o = StartArgs.Parse(Arg(Payload(false)), out err);
         Check("بلا هويّة ⇐ AuthJson فارغ (الشبكة المحلية وحدها)", logged_o != null && logged_o.AuthJson == null, null);
 
-        // E189: الوسيط يصل قطعاً بعد «open» ويُجمع بترتيبه.
+        // الوسيط يصل قطعاً بعد «open» ويُجمع بترتيبه.
         var enc = Arg(Payload());
         var chunks = new List<string> { "open" };
         // Seven-character pieces force many chunks, so this checks that order is kept across them.

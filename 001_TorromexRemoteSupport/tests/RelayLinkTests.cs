@@ -15,7 +15,7 @@ using Xunit;
 namespace Torromex.RemoteSupport.Tests
 {
     /// <summary>
-    /// J1 online and J11: the session opens through the real Relay client against the relay stand-in
+    /// The session opens through the real Relay client against the relay stand-in
     /// (stubs/support-relay/relay.py), and the operator's "pipe" (ssh's ProxyCommand) reaches this
     /// machine's "sshd" through the relay and the session's control link.
     /// </summary>

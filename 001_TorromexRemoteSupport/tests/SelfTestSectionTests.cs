@@ -33,8 +33,8 @@ namespace Torromex.RemoteSupport.Tests
             }
         }
 
-        // J1 open (request, account clock, sshd config and first start, the open itself),
-        // J2 extend / close / relay answers, J3 expiry / logins / security log, J4 resume and the service host.
+        // Open (request, account clock, sshd config and first start, the open itself),
+        // extend / close / relay answers, expiry / logins / security log, resume and the service host.
         [Theory]
         [InlineData("StartArgs")]
         [InlineData("AccountClock")]

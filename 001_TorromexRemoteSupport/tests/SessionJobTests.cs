@@ -39,7 +39,7 @@ namespace Torromex.RemoteSupport.Tests
             return ctl;
         }
 
-        // J1 — the service's start parameters, as the POS splits them, open a session.
+        // The service's start parameters, as the POS splits them, open a session.
         [Fact]
         public void Service_start_with_open_chunks_opens_the_session()
         {
@@ -60,7 +60,7 @@ namespace Torromex.RemoteSupport.Tests
             Assert.DoesNotContain(FakeRelay.Key, ops.Files[P.State]);
         }
 
-        // J1 — a failing step undoes what was opened and shows why.
+        // A failing step undoes what was opened and shows why.
         [Fact]
         public void Open_that_fails_midway_tears_down_and_keeps_the_reason()
         {
@@ -75,7 +75,7 @@ namespace Torromex.RemoteSupport.Tests
             Assert.False(ops.FileExists(P.Session));
         }
 
-        // J2 — commands 129, 130 and 128 reach the session through the service's queue.
+        // Commands 129, 130 and 128 reach the session through the service's queue.
         [Fact]
         public void Commands_extend_refresh_and_close_through_the_host()
         {
@@ -95,7 +95,7 @@ namespace Torromex.RemoteSupport.Tests
             Assert.False(ops.FileExists(P.Session));
         }
 
-        // J3 — each tick: expiry closes, a stopped sshd is started again, logins are counted once.
+        // Each tick: expiry closes, a stopped sshd is started again, logins are counted once.
         [Fact]
         public void Tick_restarts_sshd_counts_logins_and_closes_at_expiry()
         {
@@ -122,7 +122,7 @@ namespace Torromex.RemoteSupport.Tests
             Assert.Contains("Close:expired", relay.Calls);
         }
 
-        // J3 — a logon made while a relay tunnel was open counts as from the internet.
+        // A logon made while a relay tunnel was open counts as from the internet.
         [Fact]
         public void Login_during_a_relay_tunnel_is_via_internet_even_after_it_closed()
         {
@@ -140,7 +140,7 @@ namespace Torromex.RemoteSupport.Tests
             Assert.Equal(new[] { "login 127.0.0.1 internet", "logout 127.0.0.1 internet" }, relay.Events.ToArray());
         }
 
-        // J3 — a failed teardown stays "closing" and is tried again after 15 s.
+        // A failed teardown stays "closing" and is tried again after 15 s.
         [Fact]
         public void Failed_close_retries_every_15_seconds_until_done()
         {
@@ -160,7 +160,7 @@ namespace Torromex.RemoteSupport.Tests
             Assert.Single(relay.Calls, c => c == "Close:user");
         }
 
-        // J4 — boot: the saved session comes back with its own expiry; shutdown keeps it; a stop closes it.
+        // Boot: the saved session comes back with its own expiry; shutdown keeps it; a stop closes it.
         [Fact]
         public void Boot_resumes_the_saved_session_and_shutdown_keeps_it()
         {
@@ -200,7 +200,7 @@ namespace Torromex.RemoteSupport.Tests
             Assert.Contains("Close:service-stopped", relay.Calls);
         }
 
-        // J4 — boot without a (valid) session cleans whatever a crash left.
+        // Boot without a (valid) session cleans whatever a crash left.
         [Fact]
         public void Boot_with_an_expired_session_cleans_up_and_ends()
         {
@@ -216,7 +216,7 @@ namespace Torromex.RemoteSupport.Tests
             Assert.Equal(0, ops2.Calls.Count(c => c == "EnableAccount"));
         }
 
-        // J5 — command 131 with a fresh screen.req starts one host with its nonce; the request is gone first.
+        // Command 131 with a fresh screen.req starts one host with its nonce; the request is gone first.
         [Fact]
         public void Screen_request_starts_one_host_after_deleting_the_request()
         {
@@ -245,7 +245,7 @@ namespace Torromex.RemoteSupport.Tests
             Assert.False(ops.FileExists(P.ScreenReq));
         }
 
-        // J12 — uninstall's cleanup: the screen host first, the account deleted last.
+        // Uninstall's cleanup: the screen host first, the account deleted last.
         [Fact]
         public void Uninstall_cleanup_kills_the_screen_host_first_and_deletes_the_account()
         {
@@ -258,7 +258,7 @@ namespace Torromex.RemoteSupport.Tests
             Assert.False(ops.FileExists(P.ScreenReq));
         }
 
-        // J1 — the relay client: the session calls as HTTP, and what an answer (or none) becomes.
+        // The relay client: the session calls as HTTP, and what an answer (or none) becomes.
         [Fact]
         public void Relay_client_registers_and_reads_status_over_http()
         {
@@ -303,7 +303,7 @@ namespace Torromex.RemoteSupport.Tests
             Assert.True(none.Offline);
         }
 
-        // J11 — the operator's pipe refuses what the panel's config would never hold, and an expired ticket.
+        // The operator's pipe refuses what the panel's config would never hold, and an expired ticket.
         [Fact]
         public void Operator_pipe_refuses_bad_arguments_and_an_expired_ticket()
         {
