@@ -20,7 +20,7 @@ internal static class Program
 
     /// <summary>مسار السجل — يُبدَّل بالوسيط الرابع إن مُرِّر.</summary>
     private static string _log = Path.Combine(SelfDir, "updater.log");
-    static void L(string m)
+    static void WriteLog(string m)
     {
         try
         {
@@ -54,23 +54,23 @@ internal static class Program
         if (args.Length >= 4 && !string.IsNullOrWhiteSpace(args[3])) _log = args[3];
         if (args.Length < 3)
         {
-            L("وسائط ناقصة");
+            WriteLog("وسائط ناقصة");
             return 87;
         }
 
         string setup = args[0];
         string app = args[1];
         int appPid = int.TryParse(args[2], out var p) ? p : -1;
-        L($"بدء المحدث: setup=\"{setup}\" app=\"{app}\" pid={appPid}");
+        WriteLog($"بدء المحدث: setup=\"{setup}\" app=\"{app}\" pid={appPid}");
 
-        var flow = new UpdaterFlow { Log = L };
+        var flow = new UpdaterFlow { Log = WriteLog };
         try
         {
             return flow.Run(setup, app, appPid, Path.Combine(SelfDir, "setup.log"));
         }
         catch (Exception ex)
         {
-            L("خطأ غير متوقع: " + ex.Message);
+            WriteLog("خطأ غير متوقع: " + ex.Message);
             flow.Relaunch(app); // لا نترك الزبون عند الصفر
             return 1;
         }
