@@ -105,7 +105,7 @@ internal static partial class SelfTest {
     for (int i = 1; i <= 5; i++) {
       // Each step moves 72 pixels. From 480 forward, the five offsets are 552 to 840. From 840
       // backward, they are 768 to 480, which revisits what was just shown.
-      int off = from + dir * i * 72;
+      int off = from + dir * i * Shop.StepPx;
       var p = ScrollMeasure(L, () => Shop.Fill(L.Screen.Img, off), 900000);
       // One stalled step voids the whole average, so a failure is never hidden by integer
       // averaging.
@@ -126,7 +126,7 @@ internal static partial class SelfTest {
       long b0 = L.S.Bytes;
       // Nine steps are sent 300 apart without waiting for completion. The tenth, at start + 720,
       // is the one measured. Bytes cover the whole burst, but Exact covers only the last step.
-      for (int i = 1; i <= 9; i++) { Shop.Fill(L.Screen.Img, start + i * 72); L.Run(300); }
+      for (int i = 1; i <= 9; i++) { Shop.Fill(L.Screen.Img, start + i * Shop.StepPx); L.Run(300); }
       var p = ScrollMeasure(L, () => Shop.Fill(L.Screen.Img, start + 720), 900000);
       if (p.Exact < 0) return new ScrollProbe { Exact = -1 };
       tot.Bytes += L.S.Bytes - b0; tot.Exact += p.Exact;
@@ -209,16 +209,16 @@ internal static partial class SelfTest {
     // ---- الأداء والحدود والممنوع -------------------------------------------
     Console.WriteLine("F194 ت2 خطوة تمرير 72 بكسلاً على 5 ك.ب/ث ودورة 1.5 (متوسّط 5): بلا نسخ ثم بنسخ");
     int plainOps3 = 0;
-    var plain = ScrollLink(480, 5, 1500, false);
+    var plain = ScrollLink(Shop.Off0, 5, 1500, false);
     plain.RunUntilComplete(900000);
     // The counter is installed after the first full picture, so only the scroll steps are counted.
     plain.OnChunk = (h, body) => plainOps3 += OpsOf(body, 1366, 768).Count(o => o[0] == 3);
-    var sPlain = ScrollSteps(plain, 480, 1);
+    var sPlain = ScrollSteps(plain, Shop.Off0, 1);
     Check("★ نافذةٌ لم تطلب النسخ (`VCopy`) لا تصلها عملية 3 قطّ — لوحةٌ أقدم تعمل كما كانت",
       sPlain.Exact > 0 && plainOps3 == 0 && plain.S.Copies == 0 && plain.S.CopyRows == 0, plainOps3 + " " + plain.S.Copies);
     int ops3 = 0, late = 0, wrongRows = 0;
     long rows3 = 0, seenRows = 0;
-    var copy = ScrollLink(480, 5, 1500, true);
+    var copy = ScrollLink(Shop.Off0, 5, 1500, true);
     copy.RunUntilComplete(900000);
     // تحقّقٌ بعدَ الطرف: عند نهاية كل قطعة تُقارَن كلُّ صفوف النسخ بما على الشاشة
     // في موضعها الجديد بعد العملية نفسها — أيُّ صفٍّ ناقص لن يظهر. الحساب في
@@ -238,7 +238,7 @@ internal static partial class SelfTest {
       // other op in the same chunk, which counts as late.
       if (chunk.SkipWhile(o => o[0] == 3).Any(o => o[0] == 3)) late++; // النسخ أوّل ما في قطعته
     };
-    var sCopy = ScrollSteps(copy, 480, 1);
+    var sCopy = ScrollSteps(copy, Shop.Off0, 1);
     // A canvas that has not caught up yields -1, which fails the mirror check instead of being
     // skipped.
     long mirror = copy.Canvas.LastSeq == copy.S.LastSeq ? copy.S.MirrorErrors(copy.Canvas.Px) : -1;
@@ -299,7 +299,7 @@ internal static partial class SelfTest {
       // The seed depends on the link speed, so each link replays the same 60 operations on every
       // run.
       var rnd = new Random(4321 + t[0]);
-      int off = 480, stalls = 0, shots = 0;
+      int off = Shop.Off0, stalls = 0, shots = 0;
       long mirror = 0;
       var L = ScrollLink(off, t[0], t[1], true);
       for (int i = 0; i < 60; i++) {

@@ -82,7 +82,7 @@ namespace Torromex.RemoteSupport
             Console.WriteLine("F194 ت1 — ما نُمسكه (توضيح · إشارة حياة) لا يُنزل التقدير");
             {
                 // الشاشة كلّها على 5 ك.ب/ث ودورة 1.5 ث
-                var sl = Shop.Link(Shop.Screen(480), 5, 1500);
+                var sl = Shop.Link(Shop.Screen(Shop.Off0), 5, 1500);
                 long done = sl.RunUntilComplete(120000);
                 var est = sl.S.Pacer.Rate / 5120.0;
                 Check($"★ شاشة المحل كلّها على 5 ك.ب/ث ودورة 1.5: التقدير عند التمام {est*100:0.0}% من الخطّ (الحدّ 60%؛ كان 31%)، والتمام بعد {done} جزءاً "
@@ -175,7 +175,7 @@ namespace Torromex.RemoteSupport
         }
         private static void ScreenResumeChecks() {
             Console.WriteLine("F194 ش6 الاستئناف بالبصمات (ت3 · ث18 · ث11)");
-            var src = Shop.Screen(480);
+            var src = Shop.Screen(Shop.Off0);
             // الترميز: يذهب ويعود في 2123 بايتاً
             var msg = ResumeMsg.Of(src, 1366, 768);
             var body = msg.Frame(); ScreenFrames.TryRead(new System.IO.MemoryStream(body), 65536, out var bt, out var raw);
