@@ -183,7 +183,7 @@ namespace pos_app.Data.Configurations
             builder.Ignore(p => p.StatusHint);
             builder.Ignore(p => p.RankHint);
 
-            // OPT-002: علاقة FK → Category (نظام الأبواب الأربعة)
+            // علاقة FK → Category (نظام الأبواب الأربعة)
             builder.HasOne(p => p.Category)
                 .WithMany(c => c.Products)
                 .HasForeignKey(p => p.CategoryId)

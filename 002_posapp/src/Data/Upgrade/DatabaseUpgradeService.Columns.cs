@@ -185,12 +185,12 @@ namespace pos_app.Data.Upgrade
                 // StockAtCount is a nullable FLOAT, so an item counted before this column existed
                 // has no recorded stock snapshot.
                 list.Add(new ColumnDefinition("InventoryAuditItems", "StockAtCount", "ALTER TABLE InventoryAuditItems ADD StockAtCount FLOAT NULL"));
-                // === جدول AuditLog — M4: تحسين أسماء الكيانات والجهاز ===
+                // === جدول AuditLog — تحسين أسماء الكيانات والجهاز ===
                 list.Add(new ColumnDefinition("AuditLog", "EntityName", "ALTER TABLE AuditLog ADD EntityName NVARCHAR(200) NULL"));
                 // Both AuditLog columns are nullable NVARCHAR(200), so existing log rows read
                 // NULL. SQL Server rejects longer values on write.
                 list.Add(new ColumnDefinition("AuditLog", "DeviceInfo", "ALTER TABLE AuditLog ADD DeviceInfo NVARCHAR(200) NULL"));
-                // === M8: جداول الجرد — حالة الفترة + حماية من التعديل بعد التعبئة ===
+                // === جداول الجرد — حالة الفترة + حماية من التعديل بعد التعبئة ===
                 list.Add(new ColumnDefinition("InventoryAudits", "Status", "ALTER TABLE InventoryAudits ADD Status NVARCHAR(20) NOT NULL DEFAULT N'مغلق'"));
                 // The N prefix makes the Arabic default a Unicode literal, so SQL Server stores it
                 // without code-page conversion. Because the column is NOT NULL, every existing
@@ -373,7 +373,7 @@ namespace pos_app.Data.Upgrade
                 // === جدول Services — IsActive ===
                 list.Add(new ColumnDefinition("Services", "IsActive", "ALTER TABLE Services ADD IsActive BIT NOT NULL DEFAULT 1"));
 
-                // === Mobile POS — Mobile User Attribution (Stage 2/4) ===
+                // === Mobile POS — Mobile User Attribution ===
                 // التطبيق المحمول يرسل هوية المستخدم داخل رأس العملية (Sales/Returns/Products).
                 // نحفظ النسخة كما أرسلها الموبايل ونربطها اختيارياً بسجل المحطة (BranchUser).
                 list.Add(new ColumnDefinition("Sales", "MobileUserId", "ALTER TABLE Sales ADD MobileUserId INT NULL"));
@@ -386,7 +386,7 @@ namespace pos_app.Data.Upgrade
                 // nullable.
                 list.Add(new ColumnDefinition("Products", "MobileUserId", "ALTER TABLE Products ADD MobileUserId INT NULL"));
                 list.Add(new ColumnDefinition("Products", "MobileUserName", "ALTER TABLE Products ADD MobileUserName NVARCHAR(100) NULL"));
-                // === Per-Mobile-User Permission Matrix + Device Pairing (M2+M3) ===
+                // === Per-Mobile-User Permission Matrix + Device Pairing ===
                 AddMobileUserPermissionColumns(list, _isSqlServer);
                 // LinkedUserId is nullable with no foreign key, so existing mobile users start
                 // unlinked. In this branch the entries added by the call just above come before it
@@ -579,11 +579,11 @@ namespace pos_app.Data.Upgrade
                 list.Add(new ColumnDefinition("InventoryAuditItems", "CountedAt", "ALTER TABLE InventoryAuditItems ADD COLUMN CountedAt TEXT"));
                 list.Add(new ColumnDefinition("InventoryAuditItems", "Uuid", "ALTER TABLE InventoryAuditItems ADD COLUMN Uuid TEXT"));
                 list.Add(new ColumnDefinition("InventoryAuditItems", "StockAtCount", "ALTER TABLE InventoryAuditItems ADD COLUMN StockAtCount REAL NULL"));
-                // === جدول AuditLog — M4: تحسين أسماء الكيانات والجهاز ===
+                // === جدول AuditLog — تحسين أسماء الكيانات والجهاز ===
                 list.Add(new ColumnDefinition("AuditLog", "EntityName", "ALTER TABLE AuditLog ADD COLUMN EntityName TEXT NULL"));
                 // DeviceInfo is unbounded TEXT here, unlike the 200-character cap in SQL Server.
                 list.Add(new ColumnDefinition("AuditLog", "DeviceInfo", "ALTER TABLE AuditLog ADD COLUMN DeviceInfo TEXT NULL"));
-                // === M8: جداول الجرد — حالة الفترة + حماية من التعديل بعد التعبئة ===
+                // === جداول الجرد — حالة الفترة + حماية من التعديل بعد التعبئة ===
                 list.Add(new ColumnDefinition("InventoryAudits", "Status", "ALTER TABLE InventoryAudits ADD COLUMN Status TEXT NOT NULL DEFAULT 'مغلق'"));
                 // SQLite string literals take no N prefix, and TEXT is stored as Unicode, so the
                 // Arabic default is kept as written. Existing audits read it as their Status.
@@ -748,7 +748,7 @@ namespace pos_app.Data.Upgrade
                 // Services.IsActive starts at 1, so every existing service stays active.
                 list.Add(new ColumnDefinition("Services", "IsActive", "ALTER TABLE Services ADD COLUMN IsActive INTEGER NOT NULL DEFAULT 1"));
 
-                // === Mobile POS — Mobile User Attribution (Stage 2/4) ===
+                // === Mobile POS — Mobile User Attribution ===
                 // التطبيق المحمول يرسل هوية المستخدم داخل رأس العملية (Sales/Returns/Products).
                 // نحفظ النسخة كما أرسلها الموبايل ونربطها اختيارياً بسجل المحطة (BranchUser).
                 list.Add(new ColumnDefinition("Sales", "MobileUserId", "ALTER TABLE Sales ADD COLUMN MobileUserId INTEGER"));
@@ -773,7 +773,7 @@ namespace pos_app.Data.Upgrade
                 list.Add(new ColumnDefinition("ReturnItems", "ServerPurchasePriceAtSync", "ALTER TABLE ReturnItems ADD COLUMN ServerPurchasePriceAtSync REAL NULL"));
                 list.Add(new ColumnDefinition("ReturnItems", "HasPriceVariance", "ALTER TABLE ReturnItems ADD COLUMN HasPriceVariance INTEGER NOT NULL DEFAULT 0"));
                 list.Add(new ColumnDefinition("ReturnItems", "VarianceFlag", "ALTER TABLE ReturnItems ADD COLUMN VarianceFlag TEXT NULL"));
-                // === Per-Mobile-User Permission Matrix + Device Pairing (M2+M3) ===
+                // === Per-Mobile-User Permission Matrix + Device Pairing ===
                 AddMobileUserPermissionColumns(list, false);
                 // The helper receives false here, while in the SQL Server branch it receives the
                 // flag, which is true there. In this branch the call sits after the price-variance

@@ -1388,7 +1388,7 @@ namespace pos_app.Data.Upgrade
                     FOREIGN KEY (ProductId) REFERENCES Products(Id)
                 )"));
 
-                // كتالوج باركودات الموردين (AI-2)
+                // كتالوج باركودات الموردين
                 tables.Add(new TableDefinition("SupplierProductCodes", @"
                 CREATE TABLE SupplierProductCodes (
                     Id INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -1407,7 +1407,7 @@ namespace pos_app.Data.Upgrade
                     FOREIGN KEY (ProductId) REFERENCES Products(Id)
                 )"));
 
-                // مسودات فواتير المشتريات الذكية (AI-3)
+                // مسودات فواتير المشتريات الذكية
                 tables.Add(new TableDefinition("AiPurchaseDrafts", @"
                 CREATE TABLE AiPurchaseDrafts (
                     Id INTEGER PRIMARY KEY AUTOINCREMENT,

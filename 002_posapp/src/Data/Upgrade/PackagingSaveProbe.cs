@@ -20,7 +20,7 @@ using pos_app.Shared.Services;
 namespace pos_app.Data.Upgrade;
 
 /// <summary>
-/// FX-29 probe: تفكيك ما يمسك الواجهة من «حفظ تعبئات المنتج» على SQLite.
+/// تفكيك ما يمسك الواجهة من «حفظ تعبئات المنتج» على SQLite.
 ///
 /// يأخذ قاعدة برنامج الإنتاج، ويقيس كل خطوة من خطوات الحفظ على حدة.
 /// </summary>
