@@ -18,9 +18,9 @@ namespace pos_app.Data.Upgrade;
 internal static class SqliteTableRebuild
 {
     /// <summary>
-    /// Appended to form the copy's name, e.g. "Sales" becomes "Sales_e129rebuild" until the rename.
+    /// Appended to form the copy's name, e.g. "Sales" becomes "Sales_rebuild" until the rename.
     /// </summary>
-    internal const string TempSuffix = "_e129rebuild";
+    internal const string TempSuffix = "_rebuild";
 
     /// <summary>
     /// Same order in which Run reports steps to StepHookForTest; each name is reported before its
