@@ -158,10 +158,10 @@ internal sealed class RoundTripStats : DbConnectionInterceptor, IDbCommandInterc
     /// </summary>
     private readonly object _gate = new();
     /// <summary>
-    /// Tuples are filled positionally in Finished: cleaned SQL, measured ms, cub, kind label and
+    /// Tuples are filled positionally in Finished: cleaned SQL, measured ms, SinceStepMs, kind label and
     /// context id.
     /// </summary>
-    private readonly List<(string Sql, long Ms, long CubCount, string Kind, Guid Context)> _commands = new();
+    private readonly List<(string Sql, long Ms, long SinceStepMs, string Kind, Guid Context)> _commands = new();
     /// <summary>
     /// Weak tables attach per-command state without keeping disposed commands alive or needing
     /// explicit removal.
@@ -171,7 +171,7 @@ internal sealed class RoundTripStats : DbConnectionInterceptor, IDbCommandInterc
     private readonly System.Runtime.CompilerServices.ConditionalWeakTable<DbCommand, Stopwatch> _started = new();
     private readonly System.Runtime.CompilerServices.ConditionalWeakTable<DbCommand, string> _kinds = new();
     /// <summary>
-    /// The reference point for the cub value in Finished; only Reset moves it.
+    /// The reference point for the SinceStepMs value in Finished; only Reset moves it.
     /// </summary>
     private long _stepStart = Environment.TickCount64;
 
@@ -180,7 +180,7 @@ internal sealed class RoundTripStats : DbConnectionInterceptor, IDbCommandInterc
     /// Returns a copy taken under the lock, so callers can enumerate it while commands keep
     /// arriving.
     /// </summary>
-    public IReadOnlyList<(string Sql, long Ms, long CubCount, string Kind, Guid Context)> Commands()
+    public IReadOnlyList<(string Sql, long Ms, long SinceStepMs, string Kind, Guid Context)> Commands()
     {
         lock (_gate) return _commands.ToList();
     }
@@ -217,7 +217,7 @@ internal sealed class RoundTripStats : DbConnectionInterceptor, IDbCommandInterc
         // Time since the step start minus the command's own duration. For example, a step started
         // 1000 ms ago and a 30 ms command gives 970; when ms is -1, Math.Max uses 0, so the full
         // 1000 is kept.
-        var cub = Environment.TickCount64 - _stepStart - Math.Max(0, ms);
+        var sinceStep = Environment.TickCount64 - _stepStart - Math.Max(0, ms);
         var kind = "?";
         if (_kinds.TryGetValue(command, out var k)) kind = k;
         // Collapses runs of whitespace and trims, then cuts to 140 characters plus an ellipsis so
@@ -227,7 +227,7 @@ internal sealed class RoundTripStats : DbConnectionInterceptor, IDbCommandInterc
         if (_stacks.TryGetValue(command, out var st) && st!.Length > 0) kind += " [" + st + "]";
         // Guid.Empty when no context id was stored.
         var ctx = _ctxs.TryGetValue(command, out var c) && c is Guid g ? g : Guid.Empty;
-        lock (_gate) _commands.Add((sql, ms, cub, kind, ctx));
+        lock (_gate) _commands.Add((sql, ms, sinceStep, kind, ctx));
     }
 
     public long LastActivityAgoMs => Environment.TickCount64 - Volatile.Read(ref _lastActivity);
