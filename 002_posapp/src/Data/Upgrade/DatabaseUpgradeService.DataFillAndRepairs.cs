@@ -210,8 +210,8 @@ namespace pos_app.Data.Upgrade
             string posService = _isSqlServer
                 ? "ServiceAmount"
                 : "CAST(ServiceAmount AS REAL)";
-            string posT1 = _isSqlServer ? "t.CashAmount" : "CAST(t.CashAmount AS REAL)";
-            string posT2 = _isSqlServer ? "t.ServiceAmount" : "CAST(t.ServiceAmount AS REAL)";
+            string posCashT = _isSqlServer ? "t.CashAmount" : "CAST(t.CashAmount AS REAL)";
+            string posServiceT = _isSqlServer ? "t.ServiceAmount" : "CAST(t.ServiceAmount AS REAL)";
             // Zero is written as text on SQLite to match how the amounts are cast and compared
             // there.
             string zero = _isSqlServer ? "0" : "'0'";
@@ -227,7 +227,7 @@ namespace pos_app.Data.Upgrade
                 INSERT INTO {table} (TransactionNumber, {idCol}, TransactionType, Amount, PaymentMethod, Notes, TransactionDate, CreatedAt, {fkA}, {fkB}, ServiceId, UserId, CashAmount, ServiceAmount)
                 SELECT {serviceNumExpr}, t.{idCol}, {np}'سداد خدمات', t.ServiceAmount, {np}'متعدد', t.Notes, t.TransactionDate, t.CreatedAt, t.{fkA}, t.{fkB}, t.ServiceId, t.UserId, {zero}, t.ServiceAmount
                 FROM {table} t
-                WHERE t.TransactionType = {np}'سداد متعدد' AND {posT1} > 0 AND {posT2} > 0
+                WHERE t.TransactionType = {np}'سداد متعدد' AND {posCashT} > 0 AND {posServiceT} > 0
                   AND NOT EXISTS (SELECT 1 FROM {table} x WHERE x.TransactionNumber = {serviceNumExpr} AND x.TransactionType = {np}'سداد خدمات')");
 
             // 2) خدمات فقط: cash=0 → تصبح حركة «سداد خدمات» كاملةً
