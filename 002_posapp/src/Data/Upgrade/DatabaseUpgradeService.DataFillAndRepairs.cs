@@ -274,7 +274,7 @@ namespace pos_app.Data.Upgrade
                 else if (SqliteTableRebuild.ColumnIsNotNull(_connectionString, "SaleItems", "ProductId"))
                 {
                     // ⚠️ إطار تشخيص يحيط بإعادة بناء الجدول
-                    using var wd = pos_app.Shared.Services.SplashHost.Instance
+                    using var critical = pos_app.Shared.Services.SplashHost.Instance
                         .Critical("إعادة بناء جدول بنود البيع");
                     // The using scope from SplashHost covers only this rebuild and is disposed
                     // when the branch ends.
