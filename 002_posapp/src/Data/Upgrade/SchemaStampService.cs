@@ -142,12 +142,12 @@ public static class SchemaStampService
     /// خطأ شبكةٍ ثانوية)، ولا يكتبه إن كانت القاعدة مختومة بإصدارٍ أحدث.
     /// </summary>
     public static bool WriteIfUpgradeComplete(string connectionString, bool isSqlServer,
-        int system1Failures, int system2Errors)
+        int upgradeFailures, int safetyNetErrors)
     {
         // A non-zero value in either count blocks the stamp.
-        if (system1Failures > 0 || system2Errors > 0)
+        if (upgradeFailures > 0 || safetyNetErrors > 0)
         {
-            var why = $"ختم المخطط: لم يُكتب — فشل النظام الأساسي {system1Failures} · أخطاء الشبكة الثانوية {system2Errors} (المسح يُعاد في الإقلاع القادم)";
+            var why = $"ختم المخطط: لم يُكتب — فشل النظام الأساسي {upgradeFailures} · أخطاء الشبكة الثانوية {safetyNetErrors} (المسح يُعاد في الإقلاع القادم)";
             try { StartupLog.Write(why); } catch { }
             return false; // المسح غير مكتمل — لا ختم، والمسح يُعاد في الإقلاع القادم
         }
@@ -169,14 +169,14 @@ public static class SchemaStampService
     /// بنفس شرط الاكتمال؛ وإن لم تكتمل بنجاح يُسجَّل ذلك ولا يُكتب ختم.
     /// </summary>
     public static Task StampAfterSafetyNet(string connectionString, bool isSqlServer,
-        int system1Failures, Task<int> safetyNet, bool finishedInTime)
+        int upgradeFailures, Task<int> safetyNet, bool finishedInTime)
     {
         // Fast path: the wait ended in time and the task succeeded, so its result is passed as the
         // secondary error count and the write runs synchronously. A faulted or canceled task takes
         // the continuation path even if it finished in time.
         if (finishedInTime && safetyNet.Status == TaskStatus.RanToCompletion)
         {
-            WriteIfUpgradeComplete(connectionString, isSqlServer, system1Failures, safetyNet.Result);
+            WriteIfUpgradeComplete(connectionString, isSqlServer, upgradeFailures, safetyNet.Result);
             return Task.CompletedTask;
         }
         // The continuation runs on the thread pool; the returned task completes once the write or
@@ -186,7 +186,7 @@ public static class SchemaStampService
             {
                 if (t.Status == TaskStatus.RanToCompletion)
                     // المسح اكتمل خارج المهلة — نكتب بنفس شرط الاكتمال
-                    WriteIfUpgradeComplete(connectionString, isSqlServer, system1Failures, t.Result);
+                    WriteIfUpgradeComplete(connectionString, isSqlServer, upgradeFailures, t.Result);
                 else
                     try
                     {
