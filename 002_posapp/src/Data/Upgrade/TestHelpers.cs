@@ -1,11 +1,11 @@
 /*
  * Turns values read from a SQLite row into .NET values that match a target column's type, builds
- * typed SqlParameters for them, and gives tests scoped overrides of the shared ShopKeyStore state.
+ * typed SqlParameters for them, and gives tests scoped overrides of the shared PosDeviceKey state.
  * A caller describes each target column with TargetColumn and makes its parameter with
  * NewParameter. It converts the raw value with ToTarget and then passes the result through
  * NullAllowedForSyncLog, so the substitute only ever sees an already converted DBNull.
  * NewParameter and ToTarget accept the same type names, and both throw NotSupportedException for
- * any other. TestShopKey and NoKey save ShopKeyStore's three statics when created and write them
+ * any other. TestShopKey and NoKey save PosDeviceKey's three statics when created and write them
  * back on Dispose.
  */
 using Microsoft.Data.SqlClient;
