@@ -21,6 +21,7 @@ using pos_app.Shared.Services.Drawer;
 
 namespace pos_app.Shared.Services
 {
+    /// <summary>إنشاء/تعديل/إرجاع/حذف فواتير الشراء.</summary>
     public partial class PurchaseService : IPurchaseService
     {
         /// <summary>

@@ -1,5 +1,0 @@
-namespace pos_app.Shared.Services;
-
-public partial class TreasuryService : ITreasuryService
-{
-}
