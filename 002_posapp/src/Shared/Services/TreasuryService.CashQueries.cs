@@ -22,7 +22,7 @@ public partial class TreasuryService : ITreasuryService
 {
     /// <summary>True when the session already holds this actual amount (within
     /// 0.001) and these notes, so repeating the close changes nothing.</summary>
-    private async Task<bool> AlreadyClosedWith_(
+    private async Task<bool> AlreadyClosedWithAsync(
         AppDbContext db, int sessionId, decimal actualAmount, string? notes)
     {
         // The projection reads only the two compared columns, and AsNoTracking keeps the read out
