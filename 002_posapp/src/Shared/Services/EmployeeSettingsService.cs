@@ -526,7 +526,7 @@ namespace pos_app.Shared.Services
 
                 // Pull company-wide defaults once: they seed settings that were never
                 // set per-user (keys still missing from the stored row).
-                CompanySettings? fuelCompany = await _context.CompanySettings.AsNoTracking().FirstOrDefaultAsync();
+                CompanySettings? companySettings = await _context.CompanySettings.AsNoTracking().FirstOrDefaultAsync();
 
                 foreach (EmployeeSettings row in rows)
                 {
@@ -546,17 +546,17 @@ namespace pos_app.Shared.Services
                     AppSettings normalized = DeserializeSettings(row.SettingsJson);
 
                     // Unset values take the company-wide defaults; explicit values stay.
-                    if (fuelCompany != null)
+                    if (companySettings != null)
                     {
                         // Only values still null are filled; an explicit true or false in a row
                         // always wins. For example, a row saved with Sales.OilChangeFeatureEnabled
                         // unset has no such key, takes the company value here, and so serializes
                         // differently and gets written.
-                        if (!normalized.Sales.OilChangeFeatureEnabled.HasValue) normalized.Sales.OilChangeFeatureEnabled = fuelCompany.OilChangeFeatureEnabled;
-                        if (!normalized.Sales.UseLargestPackaging.HasValue) normalized.Sales.UseLargestPackaging = fuelCompany.SalesUseLargestPackaging;
-                        if (!normalized.Returns.UseLargestPackaging.HasValue) normalized.Returns.UseLargestPackaging = fuelCompany.ReturnsUseLargestPackaging;
-                        if (!normalized.Purchases.UseLargestPackaging.HasValue) normalized.Purchases.UseLargestPackaging = fuelCompany.PurchasesUseLargestPackaging;
-                        if (!normalized.Inventory.TransferUseLargestPackaging.HasValue) normalized.Inventory.TransferUseLargestPackaging = fuelCompany.TransferUseLargestPackaging;
+                        if (!normalized.Sales.OilChangeFeatureEnabled.HasValue) normalized.Sales.OilChangeFeatureEnabled = companySettings.OilChangeFeatureEnabled;
+                        if (!normalized.Sales.UseLargestPackaging.HasValue) normalized.Sales.UseLargestPackaging = companySettings.SalesUseLargestPackaging;
+                        if (!normalized.Returns.UseLargestPackaging.HasValue) normalized.Returns.UseLargestPackaging = companySettings.ReturnsUseLargestPackaging;
+                        if (!normalized.Purchases.UseLargestPackaging.HasValue) normalized.Purchases.UseLargestPackaging = companySettings.PurchasesUseLargestPackaging;
+                        if (!normalized.Inventory.TransferUseLargestPackaging.HasValue) normalized.Inventory.TransferUseLargestPackaging = companySettings.TransferUseLargestPackaging;
                     }
 
                     // Re-serialize so the stored JSON now has all current keys.
