@@ -246,15 +246,15 @@ public class RecurringExpenseService : IRecurringExpenseService
 
         // The expense carries the recurring id and period, which is how AlreadyPostedAsync and the
         // automatic poster later recognise this month as paid.
-        var now0 = await new ExpenseService(_context).AddExpenseAsync(
+        var addResult = await new ExpenseService(_context).AddExpenseAsync(
             item.Amount, description, now, "نقدي", 0m, 0m,
             null, id, period, null);
-        if (!now0.Success)
+        if (!addResult.Success)
         {
             // سباقٌ مع المترحِّل التلقائيّ بين الفحص والكتابة: إن سُجّل الشهر فعلاً فالرسالة توضّح ذلك
             return await AlreadyPostedAsync(id, period)
                 ? (false, $"«{description}» دُفع للتوّ من جهازٍ آخر — لم يُسجَّل مرّةً ثانية")
-                : now0;
+                : addResult;
         }
         // LastPostedPeriod is updated only after the expense is recorded.
         await StampLastPostedAsync(id, period, now);
@@ -294,21 +294,21 @@ public class RecurringExpenseService : IRecurringExpenseService
             // A row with no posted expenses gets an empty set, so DuePeriods sees every month as
             // unposted.
             var postedPeriods = postedByDue.TryGetValue(item.Id, out var set) ? set : new HashSet<string>();
-            foreach (var due2 in RecurringExpenseRule.DuePeriods(item, now, postedPeriods))
+            foreach (var dueDate in RecurringExpenseRule.DuePeriods(item, now, postedPeriods))
             {
-                var period = RecurringExpenseRule.Period(due2);
-                var description = RecurringExpenseRule.Description(item.Name, due2);
+                var period = RecurringExpenseRule.Period(dueDate);
+                var description = RecurringExpenseRule.Description(item.Name, dueDate);
                 // Each due month is posted separately, so one failure does not stop the remaining
                 // months or rows.
-                var posted0 = await expenses.AddExpenseAsync(
+                var addResult = await expenses.AddExpenseAsync(
                     item.Amount, description, now, "نقدي", 0m, 0m,
                     null, item.Id, period, null);
-                if (!posted0.Success)
+                if (!addResult.Success)
                 {
                     // سباقٌ مع مترحِّلٍ آخر أو «ادفع الآن»: الشهر المسجَّل فعلاً ليس خطأً
                     if (!await AlreadyPostedAsync(item.Id, period))
                     {
-                        result.Errors.Add($"{description}: {posted0.Message}");
+                        result.Errors.Add($"{description}: {addResult.Message}");
                     }
                     continue;
                 }

@@ -33,12 +33,12 @@ public partial class TreasuryService : ITreasuryService
             .OrderByDescending(s => s.PeriodEnd)
             .Select(s => (DateTime?)s.PeriodEnd)
             .FirstOrDefaultAsync();
-        var s2 = await CalculateSessionSummaryAsync(prevEnd, session.PeriodEnd, session.UserId);
+        var summary = await CalculateSessionSummaryAsync(prevEnd, session.PeriodEnd, session.UserId);
         // The summary's float is set from the session row itself.
-        s2.DrawerFloat = session.DrawerFloat;
+        summary.DrawerFloat = session.DrawerFloat;
         var late = await DrawerLedger.LateChangesAsync(_context, sessionId);
         var edits = await LoadSessionEditChangesAsync([session]);
-        return new ClosedSessionSummary(session, prevEnd, s2) { Late = late, SessionEdits = edits };
+        return new ClosedSessionSummary(session, prevEnd, summary) { Late = late, SessionEdits = edits };
     }
 
     /// <summary>نهاية آخر وردية لكل مالك.</summary>

@@ -272,38 +272,38 @@ namespace pos_app.Shared.Services
 
             // Every failure path above returned before reaching this point, so session and summary
             // are set here.
-            var s1 = session!;
-            var s3 = summary!;
+            var savedSession = session!;
+            var savedSummary = summary!;
             // Auditing happens after commit and its errors are swallowed, so a logging failure
             // never reports an already-closed shift as failed.
             try
             {
-                AuditService.Log("SessionClose", "Session", s1.Id, "Session",
+                AuditService.Log("SessionClose", "Session", savedSession.Id, "Session",
                     new
                     {
                         UserId = targetUserId,
-                        PeriodStart = s1.PeriodStart,
-                        PeriodEnd = s1.PeriodEnd,
-                        TotalCashSales = s1.TotalCashSales,
-                        TotalCashReturns = s1.TotalCashReturns,
-                        TotalCustomerPayments = s1.TotalCustomerPayments,
-                        TotalExpenses = s1.TotalExpenses,
-                        TotalCashPurchases = s3.TotalCashPurchases,
-                        TotalCashPurchaseReturns = s3.TotalCashPurchaseReturns,
-                        TotalCashOldDebts = s3.TotalCashOldDebts,
-                        TotalSupplierPayments = s3.TotalSupplierPayments,
-                        TotalDrawerAdjustments = s3.TotalDrawerAdjustments,
-                        DrawerFloat = s1.DrawerFloat,
-                        ExpectedAmount = s1.ExpectedAmount,
-                        ActualAmount = s1.ActualAmount,
-                        Difference = s1.Difference
+                        PeriodStart = savedSession.PeriodStart,
+                        PeriodEnd = savedSession.PeriodEnd,
+                        TotalCashSales = savedSession.TotalCashSales,
+                        TotalCashReturns = savedSession.TotalCashReturns,
+                        TotalCustomerPayments = savedSession.TotalCustomerPayments,
+                        TotalExpenses = savedSession.TotalExpenses,
+                        TotalCashPurchases = savedSummary.TotalCashPurchases,
+                        TotalCashPurchaseReturns = savedSummary.TotalCashPurchaseReturns,
+                        TotalCashOldDebts = savedSummary.TotalCashOldDebts,
+                        TotalSupplierPayments = savedSummary.TotalSupplierPayments,
+                        TotalDrawerAdjustments = savedSummary.TotalDrawerAdjustments,
+                        DrawerFloat = savedSession.DrawerFloat,
+                        ExpectedAmount = savedSession.ExpectedAmount,
+                        ActualAmount = savedSession.ActualAmount,
+                        Difference = savedSession.Difference
                     });
             }
             catch { }
 
             // For example, Difference 25 shows a surplus of 25.00, -12.5 shows a shortfall of
             // 12.50, and 0 shows a match.
-            string diffStatus = s1.Difference == 0 ? "مطابق" : s1.Difference > 0 ? $"فائض {s1.Difference:N2}" : $"عجز {Math.Abs(s1.Difference):N2}";
+            string diffStatus = savedSession.Difference == 0 ? "مطابق" : savedSession.Difference > 0 ? $"فائض {savedSession.Difference:N2}" : $"عجز {Math.Abs(savedSession.Difference):N2}";
             return (true, $"تم إغلاق الوردية بنجاح\nالنتيجة: {diffStatus}");
         }
 

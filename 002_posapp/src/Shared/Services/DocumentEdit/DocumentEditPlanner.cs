@@ -261,13 +261,13 @@ public static class DocumentEditPlanner
         // المصرف: أجزاء الدفع قبل التعديل وبعده.
         if (!IsStockOnly(kind))
         {
-            IEnumerable<EditAreaRules.BankPart> before_, after;
+            IEnumerable<EditAreaRules.BankPart> beforeParts, after;
             if (IsEntry(kind))
             {
                 // For entries, the banking parts before the edit come from every saved ledger row.
                 // The parts after come from every op that is not a deletion, so a deleted split
                 // row takes its bank share away.
-                before_ = before.Ledger.SelectMany(r => EditAreaRules.PaymentParts(
+                beforeParts = before.Ledger.SelectMany(r => EditAreaRules.PaymentParts(
                     r.Type, r.Amount, r.CashAmount, r.ServiceId, r.ServiceName));
                 after = plan.Ledger.Where(o => o.Action != EditRowAction.Delete).SelectMany(o =>
                     EditAreaRules.PaymentParts(o.Type, o.Amount, o.CashAmount, o.ServiceId,
@@ -277,7 +277,7 @@ public static class DocumentEditPlanner
             {
                 // For documents with lines, the parts come from the header's method, total and
                 // service amount, before and after.
-                before_ = EditAreaRules.DocumentParts(before.PaymentMethod, before.Total,
+                beforeParts = EditAreaRules.DocumentParts(before.PaymentMethod, before.Total,
                     before.Service, before.ServiceId, before.ServiceName);
                 after = EditAreaRules.DocumentParts(plan.NewPaymentMethod, plan.NewTotal,
                     plan.NewService, plan.NewServiceId, ServiceNameOf(plan, plan.NewServiceId));
@@ -286,7 +286,7 @@ public static class DocumentEditPlanner
             // the date move below.
             var afterParts = after.ToList();
             plan.Areas.AddRange(EditAreaRules.BankingEffects(
-                EditAreaRules.IsIncoming(kind), before_.ToList(), afterParts));
+                EditAreaRules.IsIncoming(kind), beforeParts.ToList(), afterParts));
             // مستندٌ تغيّر تاريخه: كلّ جزءٍ في المصرف ينتقل إلى يومه الجديد.
             if (plan.DateChanged)
                 foreach (var part in afterParts)
@@ -300,12 +300,12 @@ public static class DocumentEditPlanner
             // The old owner's effect uses OldPartyDelta applied to its saved balance. The new
             // owner's effect uses BalanceDelta applied to PartyBalanceBefore, which FinishMove has
             // already set to the new owner's balance.
-            var out_ = EditAreaRules.PartyEffect(customerSide, plan.OldPartyDelta,
+            var oldPartyEffect = EditAreaRules.PartyEffect(customerSide, plan.OldPartyDelta,
                 before.BalanceBefore + plan.OldPartyDelta, true, before.PartyName);
-            var inn = EditAreaRules.PartyEffect(customerSide, plan.BalanceDelta,
+            var newPartyEffect = EditAreaRules.PartyEffect(customerSide, plan.BalanceDelta,
                 plan.PartyBalanceBefore + plan.BalanceDelta, true, plan.MovePartyName);
-            if (out_ != null) plan.Areas.Add(out_);
-            if (inn != null) plan.Areas.Add(inn);
+            if (oldPartyEffect != null) plan.Areas.Add(oldPartyEffect);
+            if (newPartyEffect != null) plan.Areas.Add(newPartyEffect);
         }
         else if (plan.PartyId != null)
         {
