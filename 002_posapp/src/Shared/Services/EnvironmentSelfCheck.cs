@@ -95,8 +95,7 @@ namespace pos_app.Shared.Services
                 StartupLog.Write("[SelfCheck] whatsapp service", "");
                 var waR = StartupLog.RunWithTimeout<CheckResult>("SelfCheck.WA", CheckWhatsAppService, 3000, null)
                           ?? new CheckResult { Passed = true, TechnicalLog = "(wa check timed out — skipped)" };
-                var check2 = waR;
-                log.AppendLine(check2.TechnicalLog);
+                log.AppendLine(waR.TechnicalLog);
             }
             catch (Exception ex)
             {
