@@ -1618,7 +1618,7 @@ WHERE EXISTS (SELECT 1 FROM Purchases p
         }
 
         /// <summary>
-        /// 2026-04-23 (التكاملية ١.١): نفس نظام طريقة الدفع المُقسّم مُمدّد على كل وثائق السداد.
+        /// 2026-04-23: نفس نظام طريقة الدفع المُقسّم مُمدّد على كل وثائق السداد.
         /// PurchaseReturns هي الوثيقة الجديدة التي لم يكن لها CashAmount/ServiceAmount من قبل.
         /// Purchases و CustomerTransactions و SupplierTransactions: أعمدة كانت موجودة لكن بقيم
         /// NOT NULL غير مُؤمَّنة -> SafeExecuteAsync يُؤمَّن الصفوف القديمة ويمنع SqliteException.
@@ -1748,7 +1748,7 @@ WHERE EXISTS (SELECT 1 FROM Purchases p
         }
 
         /// <summary>
-        /// 2026-04-23 (التكاملية ١.١): رصيد افتتاحي لكل جلسة وثابت افتراضي على الموظف والإعدادات.
+        /// 2026-04-23: رصيد افتتاحي لكل جلسة وثابت افتراضي على الموظف والإعدادات.
         /// DrawerFloat على الجلسة نُسخة ثابتة (audit trail) بينما Default* على User و CompanySettings
         /// يُستخدمان عند فتح جلسة جديدة.
         /// </summary>
@@ -2279,7 +2279,7 @@ WHERE EXISTS (SELECT 1 FROM Purchases p
         }
 
         /// <summary>
-        /// A2 (2026-04-25): هوية العدّاد في الموبايل/الأجهزة اللاسلكية — أعمدة اختيارية على
+        /// 2026-04-25: هوية العدّاد في الموبايل/الأجهزة اللاسلكية — أعمدة اختيارية على
         /// InventoryAuditItems + InventoryAudits. عند عدم وجود موظف و جلسة → الحقول تبقى NULL
         /// (تاريخي).
         /// </summary>
@@ -2295,7 +2295,7 @@ WHERE EXISTS (SELECT 1 FROM Purchases p
                 await ExecuteSqlServerMigrationAsync("InventoryAuditItems", "CountedBySource", "NVARCHAR(20) NULL");
                 await ExecuteSqlServerMigrationAsync("InventoryAuditItems", "CountedAt", "DATETIME2 NULL");
                 await ExecuteSqlServerMigrationAsync("InventoryAuditItems", "Uuid", "NVARCHAR(64) NULL");
-                // 2026-04-25 (A2 expanded): حالة + منشئ الجرد الرأسي.
+                // 2026-04-25: حالة + منشئ الجرد الرأسي.
                 await ExecuteSqlServerMigrationAsync("InventoryAudits", "Status", "NVARCHAR(20) NOT NULL", "N'مغلق'");
                 // The creator columns are nullable, leaving existing audits with NULL creator
                 // details.
@@ -2318,7 +2318,7 @@ WHERE EXISTS (SELECT 1 FROM Purchases p
         }
 
         /// <summary>
-        /// 2026-04-30 (M-7): حقل جديد في InventoryAuditItems لتخزين الكمية الحالية وقت العد.
+        /// 2026-04-30: حقل جديد في InventoryAuditItems لتخزين الكمية الحالية وقت العد.
         /// عمود اختياري (NULL للصفوف القديمة قبل التحديث).
         /// </summary>
         private async Task MigrateStocktakeStockAtCountAsync(bool isSqlServer)

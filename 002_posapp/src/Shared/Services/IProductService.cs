@@ -147,7 +147,7 @@ public interface IProductService
         IReadOnlyCollection<string>? authorizedMoves = null);
     /// <summary>تحديث متغيّرات منتج مجمّع في ترانسكشن واحد (KISS)؛ authorizedMoves
     /// تمرّر تنقلاً مؤكداً مسبقاً فقط للمسودات المحسوبة على جوانبها فرق فعلي
-    /// مستلم أو مدفوع (حكمة 4000001027 — هذه العقدة هي aggregate المتغيّرات).</summary>
+    /// مستلم أو مدفوع (هذه العقدة هي aggregate المتغيّرات).</summary>
     Task<(bool success, string message)> UpdateProductVariantsAsync(int productId, List<ProductVariant> variants,
         IReadOnlyCollection<string>? authorizedMoves = null);
     /// <summary>دمج منتج عادي في منتج مجمّع كمتغيّر فرعي في ترانسكشن واحد.</summary>
@@ -169,7 +169,7 @@ public interface IProductService
     /// <summary>التسلسل الهرمي: forSales=true تعيد الأساس والعبوات المؤهلة للمبيعات بمعامل أكبر من الأساس.</summary>
     Task<List<ProductPackaging>> GetProductPackagingsAsync(int productId, PackagingAudience audience = PackagingAudience.Sales);
     /// <summary>حفظ كل عبوات المنتج في ترانسكشن واحد (حفظ أو لا شيء) — المسح معزول
-    /// في الالتزام الفرعي المتداخل (حكمة ‎٤٠٠٠٠٠١٢٣٨)، وتعريف القاعدة صفّ واحد
+    /// في الالتزام الفرعي المتداخل، وتعريف القاعدة صفّ واحد
     /// بمعامل 1 على المنتج مباشرة.</summary>
     Task<(bool success, string message)> SaveProductPackagingsAsync(int productId, List<ProductPackaging> packagings,
         decimal? loadedPiecePrice = null);
@@ -192,9 +192,9 @@ public interface IProductService
     /// <summary>عدد الباركودات المؤهلة لكل منتج (الأساسي + العبوات المنفصلة) —
     /// يقرر عرض حقل الباركود في شاشة التعديل اليدوي للمنتجات المضافة حديثاً.</summary>
     Task<Dictionary<int, int>> GetBarcodeCountsAsync(int? productId = null);
-    /// <summary>حقائق قرار الاستيراد لعقدة الجسر (حكمة 4000000932/4000001076).
-    /// الصلاحية تأتي مع المعاينة بالقراءة الواحدة (الوثيقة B7/#23) ولا تحسم آخر رفض
-    /// من العدّاد بل من سجل رفض كان خللاً تكتمه C6/#47.</summary>
+    /// <summary>حقائق قرار الاستيراد لعقدة الجسر.
+    /// الصلاحية تأتي مع المعاينة بالقراءة الواحدة ولا تحسم آخر رفض
+    /// من العدّاد بل من سجل رفض كان خللاً تكتمه.</summary>
     Task<pos_app.Shared.Helpers.ProductImport.ImportFacts> GetImportFactsAsync();
     /// <summary>استيراد عدّة منتجات دفعة واحدة — فحص الكل ثم حفظ الجدد دفعة واحدة.
     /// confirmedLines: أرقام السطور التي قَبِلَ المستخدم تطبيق تغيير مخاطر فيها

@@ -35,7 +35,7 @@ public interface IPurchaseReturnService
         decimal serviceAmount = 0,
         DateTime? returnDate = null,
         DrawerChoice? drawer = null
-    ); // خاصية الأدراج؛ null بقيت بحكمة 4000000859 لهذه الحصة
+    ); // خاصية الأدراج؛ null بقيت لهذه الحصة
     /// <summary>
     /// Lines are reduced to (productId, quantity) pairs. now is passed in, so "recent" is measured
     /// from the caller's timestamp rather than read inside the service. Returns null when there is

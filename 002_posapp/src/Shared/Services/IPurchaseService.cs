@@ -36,7 +36,7 @@ public interface IPurchaseService
         decimal serviceAmount = 0,
         DateTime? purchaseDate = null,
         DrawerChoice? drawer = null
-    ); // خاصية الأدراج؛ null بقيت بحكمة 4000000859 لهذه الحصة
+    ); // خاصية الأدراج؛ null بقيت لهذه الحصة
     /// <summary>
     /// Same shape as the purchase-return duplicate check: product and quantity pairs plus the
     /// caller's current time, returning null when nothing matches.

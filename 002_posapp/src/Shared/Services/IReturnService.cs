@@ -43,10 +43,10 @@ public interface IReturnService
     /// </summary>
     Task<decimal> GetTotalReturnsAmountAsync(DateTime? fromDate, DateTime? toDate);
     /// <summary>قيمة الراجع بتكلفة المنتج حصراً (هدر التغيير لا التالف ولا مرتجع المبيعات)
-    /// ضمن الصافي #79 — باستعلام مستقل، مطابق لتكلفة مرتجع المبيعات وصفاً بصف.</summary>
+    /// ضمن الصافي — باستعلام مستقل، مطابق لتكلفة مرتجع المبيعات وصفاً بصف.</summary>
     Task<decimal> GetTotalReturnsCostAsync(DateTime? fromDate, DateTime? toDate);
     /// <summary>مصفوفة يوم×ساعة لمرتجعات المبيعات فقط (بلا التالف والغش) مع
-    /// البند ورقمها — الطبقة دون صفائح الهدر (حكمة 4000001612/4000001813).</summary>
+    /// البند ورقمها — الطبقة دون صفائح الهدر.</summary>
     Task<List<HourMoneyCell>> GetReturnsHourMatrixAsync(DateTime? fromDate, DateTime? toDate);
     /// <summary>
     /// userId is nullable in every per-user read here.

@@ -79,7 +79,7 @@ public interface ISalesService
     /// فارغة كما في الأرباح). الحجم يفرض بالصفيحة قبل هذا الجلب.</summary>
     Task<List<HourMoneyCell>> GetSalesCostHourMatrixAsync(DateTime? fromDate, DateTime? toDate);
     /// <summary>مبيعات خام (مجموع بنود دون خصم) بين لحظتين — لحساب التكلفة
-    /// النقدية (#60) ومرتجعات كل منتج في نظام UFIFO بأغراض الحذف،
+    /// النقدية ومرتجعات كل منتج في نظام UFIFO بأغراض الحذف،
     /// ونفس العدّاد يحتسب عكس ذات الحصة بالترتيب. لا يجمع وكلاء الأصيل.</summary>
     Task<decimal> GetSalesTotalBetweenAsync(DateTime from, DateTime toExclusive);
 }

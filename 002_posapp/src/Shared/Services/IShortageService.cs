@@ -9,8 +9,7 @@ namespace pos_app.Shared.Services;
 
 public interface IShortageService
 {
-    /// <summary>حد طبقة الصناديق لحقل «الباقي من الصندوق» — الخاطئة فقط تُقصّ لا الدفعة
-    /// (حكمة 4000001863).</summary>
+    /// <summary>حد طبقة الصناديق لحقل «الباقي من الصندوق» — الخاطئة فقط تُقصّ لا الدفعة.</summary>
     public const int MaxReorderBoxes = 9999;
 
     /// <summary>
@@ -19,8 +18,8 @@ public interface IShortageService
     /// </summary>
     Task<HashSet<int>> GetActiveShortageProductIdsAsync();
     /// <summary>القائمة الممدّدة (product_shortages) مع الملاحظة — جسر طبقة الخدمة المحسومة
-    /// (§3.2/§5.1) لصف «بضاعة العملاء» في النافذة: نفس الاستعلام، محسوماً هنا بدل المستودع.
-    /// وقت مسجلها ذروة العقدة المنصوبة هنا بعدُ — المتّبع #79/#80 (أعمدة التقرير) أثداؤها
+    /// لصف «بضاعة العملاء» في النافذة: نفس الاستعلام، محسوماً هنا بدل المستودع.
+    /// وقت مسجلها ذروة العقدة المنصوبة هنا بعدُ — المتّبع (أعمدة التقرير) أثداؤها
     /// تبعاً: إنشاء الجداول يبقى هنا.</summary>
     Task<List<CustomShortage>> GetActiveShortagesAsync();
     /// <summary>
@@ -40,7 +39,7 @@ public interface IShortageService
     Task<bool> SetReorderBoxesAsync(int productId, int boxes);
 
     /// <summary>معرفات المنتجات غير المسجلة في القوائم ومستواها دون حدّها الأدنى (Qty ≤
-    /// ResolveMinimumQuantity) — دفعة واحدة بجدول base واحد (حكمة 4000001432 حسّ الأداء:
+    /// ResolveMinimumQuantity) — دفعة واحدة بجدول base واحد (حسّ الأداء:
     /// الفحص بالحظر لا البث). المقدّم الاختياري نفس لقطة الشاشة.</summary>
     Task<List<int>> GetUnregisteredBelowMinimumIdsAsync(Dictionary<int, ProductPulse>? pulse = null);
 

@@ -44,7 +44,7 @@ public interface ISupplierService
     Task<(bool success, string message)> AddOldDebtAsync(int supplierId, decimal amount, string? notes);
     /// <summary>تسجيل سند قبض/دفع أو خصم على المورد: Debit يُبطل الرصيد (INSERT
     /// Ledger JOIN Actors، ترانسكشن، كلا الخصمَين ثابت العلم). المختلط يجزّئ الثابت
-    /// بالسعر الفعال (حكمة ‎٤٠٠٠٠٠١٧١٦): العلم = cashAmount اسماً، وServiceAmount >0 يختم
+    /// بالسعر الفعال: العلم = cashAmount اسماً، وServiceAmount >0 يختم
     /// السند بالمقلوب والأداة الخصم. cash+service في جوهر الثابت ولا علاقة للدفتر
     /// بالثابت (بحثه الخطبة 6: لا ArrivalOrder ملموساً).</summary>
     Task<(bool success, string message)> AddPaymentAsync(int supplierId, decimal amount, string? notes,

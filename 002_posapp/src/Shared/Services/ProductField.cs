@@ -6,7 +6,7 @@ using System;
 
 namespace pos_app.Shared.Services
 {
-    /// <summary>The fields of a product the Items list can show as columns (T-018 §4.2).</summary>
+    /// <summary>The fields of a product the Items list can show as columns.</summary>
     [Flags]
     public enum ProductField
     {

@@ -77,7 +77,7 @@ public partial class ProductService : IProductService
         catch { return new Dictionary<int, (int Factor, int Barcodes)>(); }
     }
 
-    // M-I-11: Jediný dotaz na nákupní ceny (Product.PurchasePrice) pro celou skupinu.
+    // Jediný dotaz na nákupní ceny (Product.PurchasePrice) pro celou skupinu.
     public async Task<Dictionary<int, decimal>> GetPurchasePricesAsync(IEnumerable<int>? productIds)
     {
         // Null input, non-positive ids and duplicates yield no query parameters.

@@ -3,7 +3,7 @@
  */
 namespace pos_app.Shared.Services
 {
-    /// <summary>What the shop sells (T-017 §4.2): one price only, several prices, or both.</summary>
+    /// <summary>What the shop sells: one price only, several prices, or both.</summary>
     public enum ShopKindChoice
     {
         Mixed     = 0,

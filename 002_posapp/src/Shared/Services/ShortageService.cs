@@ -15,7 +15,7 @@ using pos_app.Shared.Helpers;
 namespace pos_app.Shared.Services
 {
     /// <summary>
-    /// إدارة قائمة النواقص اليدوية (#28).
+    /// إدارة قائمة النواقص اليدوية.
     /// </summary>
     public class ShortageService : IShortageService
     {
@@ -86,7 +86,7 @@ namespace pos_app.Shared.Services
         }
 
         /// <summary>
-        /// إدراج صنف في قائمة النواقص يدوياً (#28).
+        /// إدراج صنف في قائمة النواقص يدوياً.
         /// </summary>
         /// <remarks>
         /// False إن كان الصنف مدرجاً أصلاً (غير مشترى) أو حصل خطأ — المستدعي يُخبر المستخدم.
@@ -114,7 +114,7 @@ namespace pos_app.Shared.Services
             }
         }
 
-        /// <summary>إزالة كل إدخالات الصنف غير المشتراة من قائمة النواقص (#28). عدد المحذوف.</summary>
+        /// <summary>إزالة كل إدخالات الصنف غير المشتراة من قائمة النواقص. عدد المحذوف.</summary>
         public async Task<int> RemoveAsync(int productId)
         {
             // No try/catch here: a failed query or save throws to the caller, and ToggleAsync

@@ -39,7 +39,7 @@ namespace pos_app.Shared.Services
             _contextFactory = contextFactory;
         }
 
-        // FIX(#9): الورديات أصبحت لكل مستخدم؛ getters تقبل userId اختياريًا
+        // الورديات أصبحت لكل مستخدم؛ getters تقبل userId اختياريًا
         // (null = عام/قديم ولا يخصّ أحدًا).
 
         /// <summary>
@@ -307,7 +307,7 @@ namespace pos_app.Shared.Services
             return (true, $"تم إغلاق الوردية بنجاح\nالنتيجة: {diffStatus}");
         }
 
-        // FIX(#9): قراءة آخر إغلاق داخل الترانزاكشن الحالية للجلسة المحدّدة
+        // قراءة آخر إغلاق داخل الترانزاكشن الحالية للجلسة المحدّدة
         // مع read-update-lock على SQL Server (no-op على SQLite).
         private async Task<DateTime?> ReadLastCloseForUpdateAsync(int? targetUserId)
         {

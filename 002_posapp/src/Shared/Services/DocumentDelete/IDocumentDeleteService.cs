@@ -15,13 +15,13 @@ namespace pos_app.Shared.Services.DocumentDelete
         /// </summary>
         Task<DocumentDeleteResult> DeleteAsync(DeleteTarget target, string expectedSignature, DrawerChoice? drawer = null);
 
-        /// <summary>The deleted invoices credited to one party, from the archive table in this same file (issue 007).</summary>
+        /// <summary>The deleted invoices credited to one party, from the archive table in this same file.</summary>
         Task<List<DeletedDocumentInfo>> GetDeletedForPartyAsync(string partyType, int partyId);
 
-        /// <summary>The deleted invoices in an interval, for the card list's deleted records (issue 005); null means that end is open.</summary>
+        /// <summary>The deleted invoices in an interval, for the card list's deleted records; null means that end is open.</summary>
         Task<List<DeletedDocumentInfo>> GetDeletedInRangeAsync(DateTime? fromDate, DateTime? toDate);
 
-        /// <summary>Archived receipts by their own key (issue 005).</summary>
+        /// <summary>Archived receipts by their own key.</summary>
         Task<List<DeletedDocumentInfo>> GetDeletedByIdsAsync(IReadOnlyCollection<int> archiveIds);
     }
 }

@@ -25,7 +25,7 @@ namespace pos_app.Shared.Services.DocumentEdit
         /// <summary>Applies the edit, after the preview has been shown. expectedState is the preview's full saved state and expectedChanges its last matching change.</summary>
         Task<DocumentEditResult> UpdateAsync(DeleteTarget target, DocumentEditRequest request, string expectedState, string? expectedChanges);
 
-        /// <summary>Every saved change this document has — what the Changes window shows (issue 003).</summary>
+        /// <summary>Every saved change this document has — what the Changes window shows.</summary>
         Task<List<DocumentVersionInfo>> GetVersionsAsync(DeleteTarget target);
 
         /// <summary>The product search the edit form uses, so keyed and mouse selections match.</summary>

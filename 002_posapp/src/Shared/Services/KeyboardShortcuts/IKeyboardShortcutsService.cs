@@ -7,7 +7,7 @@ using System;
 
 namespace pos_app.Shared.Services.KeyboardShortcuts
 {
-    /// <summary>Keyboard shortcuts and screen navigation by permission (T-012).</summary>
+    /// <summary>Keyboard shortcuts and screen navigation by permission.</summary>
     public interface IKeyboardShortcutsService
     {
         /// <summary>Raised when a requested navigation target is allowed.</summary>

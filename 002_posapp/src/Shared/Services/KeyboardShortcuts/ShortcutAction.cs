@@ -3,7 +3,7 @@
  */
 namespace pos_app.Shared.Services.KeyboardShortcuts
 {
-    /// <summary>The actions the main window's keys trigger (T-012 §4.5).</summary>
+    /// <summary>The actions the main window's keys trigger.</summary>
     public enum ShortcutAction
     {
         FocusSearch,

@@ -137,7 +137,7 @@ namespace pos_app.Shared.Services.PurchaseEdit
             // rounded to 3 places, so they can differ even when no line changed.
             plan.NewTotal = Math.Round(after.Lines.Sum(l => l.LineTotal), 3);
 
-            // QA2: فرقٌ بين الدبوس وبنوده (فاتورة قديمة من إصدار سابق أو مرحَّلة) — يُذكر المستخدم
+            // فرقٌ بين الدبوس وبنوده (فاتورة قديمة من إصدار سابق أو مرحَّلة) — يُذكر المستخدم
             // أن الإجمالي بعد الحفظ يصبح مجموع الأصناف (وكذا الدين إن كانت آجلة).
             var oldLinesTotal = Math.Round(before.Lines.Sum(l => l.LineTotal), 3);
             if (before.Lines.Count > 0 && Math.Abs(oldLinesTotal - plan.OldTotal) > 0.005m)
