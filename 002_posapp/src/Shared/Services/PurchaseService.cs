@@ -195,7 +195,7 @@ namespace pos_app.Shared.Services
             var originalLinkedTo = itemsList.Select(i => i.LinkedToProductId).ToArray();
             // ToList gives each snapshot its own copy of the pending-variants list, so an attempt
             // that changes the item's list does not alter what gets restored.
-            var origintelvaRelnts = itemsList.Select(i => i.PendingVariants?.ToList()).ToArray();
+            var originalPendingVariants = itemsList.Select(i => i.PendingVariants?.ToList()).ToArray();
             var originalPackagingIds = itemsList.Select(i => i.PackagingId).ToArray();
 
             // إعادة المحاولة تلقائيًا بعد الفشل — لا تطلب إغلاق الشاشة وإعادة الفتح.
@@ -257,7 +257,7 @@ namespace pos_app.Shared.Services
                     itemsList[idx].ProductId = originalProductIds[idx];
                     itemsList[idx].IsNewProduct = originalIsNew[idx];
                     itemsList[idx].LinkedToProductId = originalLinkedTo[idx];
-                    itemsList[idx].PendingVariants = origintelvaRelnts[idx];
+                    itemsList[idx].PendingVariants = originalPendingVariants[idx];
                     itemsList[idx].PackagingId = originalPackagingIds[idx];
                 }
                 // A retryable failure repeats only after attempt 1, giving at most two tries. A
