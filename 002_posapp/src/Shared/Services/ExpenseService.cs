@@ -419,7 +419,7 @@ namespace pos_app.Shared.Services
                         // connection-error check below.
                         var err = DocumentNumberRule.ErrorText(ex);
                         // إعادة المحاولة عند تكرار رقم المصروف
-                        if (DocumentNumberRule.IsUniqueViolation(err) && attempt < 3)
+                        if (DocumentNumberRule.IsUniqueViolation(err) && attempt < DocumentNumberRule.MaxSaveAttempts)
                         {
                             // continue passes through finally, which clears the tracker and
                             // disposes this transaction before the next pass. For example,

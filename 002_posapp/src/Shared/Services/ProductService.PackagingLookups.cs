@@ -33,7 +33,7 @@ public partial class ProductService : IProductService
                 var ids = productIds.Distinct().ToList();
                 // Above 500 distinct ids, the query loads all matching packagings and `wanted`
                 // filters them in memory at the loop.
-                if (ids.Count <= 500) q = q.Where(p => ids.Contains(p.ProductId));
+                if (ids.Count <= LargestPackIdBatch) q = q.Where(p => ids.Contains(p.ProductId));
                 else wanted = ids.ToHashSet();
             }
             var rows = await q.Select(p => new

@@ -265,7 +265,7 @@ namespace pos_app.Shared.Services
                 // IsSystemNumber accepts the number with "P". Example: a clash on attempt 2 with
                 // such a number retries; the same clash on attempt 3 stops.
                 bool retry = (r.retryable && attempt < 2)
-                          || (r.retryNumber && attempt < 3
+                          || (r.retryNumber && attempt < DocumentNumberRule.MaxSaveAttempts
                               && DocumentNumberRule.IsSystemNumber(invoiceNumber, "P"));
                 // The message returned is the one from the last attempt.
                 if (!retry) return (false, r.msg, null);

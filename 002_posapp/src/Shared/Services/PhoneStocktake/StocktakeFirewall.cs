@@ -124,7 +124,7 @@ public static class StocktakeFirewall
     /// enough.
     /// </summary>
     static bool CoversAll(string? ports)
-        => CoversPort(ports, 8365)
+        => CoversPort(ports, PhoneStocktakeRules.FirstPort)
            && CoversPort(ports, PhoneStocktakeRules.HttpPortCandidates[0]);
 
     /// <summary>هل قائمة منافذ القاعدة تغطّي منفذاً؟ تفهم `*` والقوائم `8365,8360-8379`.</summary>
