@@ -60,7 +60,7 @@ public sealed class InventoryStatsTests : IDisposable
         return db.Products.AsNoTracking().Single(p => p.Id == productId).Quantity;
     }
 
-    // J1: the status column of the stock list. A proven seller at or under its minimum is a
+    // The status column of the stock list. A proven seller at or under its minimum is a
     // shortage; with plenty on the shelf it is active.
     [Fact]
     public void Stock_status_of_a_proven_seller_turns_to_shortage_at_its_minimum()
@@ -78,7 +78,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(ProductStatusRule.StatusActive, ProductStatusRule.Resolve(facts with { Quantity = 50 }, today));
     }
 
-    // J5: a piece cost typed for a carton of 6 gives back the round carton price it came from,
+    // A piece cost typed for a carton of 6 gives back the round carton price it came from,
     // not the piece times six.
     [Fact]
     public void Pack_cost_from_a_rounded_piece_cost_recovers_the_round_pack_price()
@@ -89,7 +89,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(0.5m, PackCost.Piece(6m, 12));
     }
 
-    // J12: the damaged goods report lists each document of the period with its line count, its
+    // The damaged goods report lists each document of the period with its line count, its
     // units (packs counted in pieces) and the names of what was damaged.
     [Fact]
     public async Task Damaged_goods_report_counts_lines_and_units_of_the_period()
@@ -125,7 +125,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(new[] { "111", "222" }, row.ItemBarcodes.OrderBy(b => b));
     }
 
-    // J16: the accountant's cards chain sales, cost, returns and expenses.
+    // The accountant's cards chain sales, cost, returns and expenses.
     [Fact]
     public void Accounting_cards_take_returns_net_of_their_cost_and_then_expenses()
     {
@@ -143,7 +143,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(460m, cards.FinalNetProfit);
     }
 
-    // J3, J4, J5: a product added from the card gets its piece pack; a carton with its own barcode
+    // A product added from the card gets its piece pack; a carton with its own barcode
     // and a second barcode are then found by their codes, and neither code can start another product.
     [Fact]
     public async Task Product_added_with_a_carton_and_a_second_barcode_is_found_by_every_code()
@@ -173,7 +173,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.False((await service.AddProductAsync(new Product { Barcode = "6281003", Name = "آخر", PurchasePrice = 1m, SalePrice = 2m })).Success);
     }
 
-    // J2, J3: deleting a product from the list frees its barcode; the card, adding that barcode
+    // Deleting a product from the list frees its barcode; the card, adding that barcode
     // again, finds the deleted product by it and may add a new one under it.
     [Fact]
     public async Task Deleted_product_frees_its_barcode_and_is_found_by_it_for_the_card()
@@ -189,7 +189,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.True(again.Success, again.Message);
     }
 
-    // J3 (stock adjust): the count typed on the card is refused when the stock moved since the
+    // Stock adjust: the count typed on the card is refused when the stock moved since the
     // card opened, and written once the user confirms; the untouched fields stay.
     [Fact]
     public async Task Stock_typed_on_the_card_after_a_sale_moved_it_asks_first_and_is_written_when_forced()
@@ -222,7 +222,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal((30d, "قهوة تركية", 14m), (p.Quantity, p.Name, p.SalePrice));
     }
 
-    // J2: the row actions on a selection: a new profit margin prices what has a cost and counts
+    // The row actions on a selection: a new profit margin prices what has a cost and counts
     // what it skipped, and the chosen products move to a category together.
     [Fact]
     public async Task Selected_products_take_a_profit_margin_and_a_category_together()
@@ -250,7 +250,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(new[] { (5m, (int?)category), (3m, (int?)category) }, rows.Select(r => (r.SalePrice, r.CategoryId)));
     }
 
-    // J2, J15: products put on the quick menu are listed by the place and colour given to them,
+    // Products put on the quick menu are listed by the place and colour given to them,
     // the unplaced ones after, and one taken off leaves the list.
     [Fact]
     public async Task Quick_menu_lists_its_products_by_their_place_with_their_colour()
@@ -270,7 +270,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal("#FF8800", quick[0].QuickMenuColor);
     }
 
-    // J11: a transfer out takes its packs in pieces off the stock, a transfer in puts them back,
+    // A transfer out takes its packs in pieces off the stock, a transfer in puts them back,
     // each numbered in its own series; a line whose product is gone saves nothing.
     [Fact]
     public async Task Branch_transfer_out_and_in_moves_stock_in_pieces_under_their_own_numbers()
@@ -316,7 +316,7 @@ public sealed class InventoryStatsTests : IDisposable
         }
     }
 
-    // J12: recording damaged goods takes them off the stock (packs in pieces) under a damage number.
+    // Recording damaged goods takes them off the stock (packs in pieces) under a damage number.
     [Fact]
     public async Task Damaged_goods_come_off_the_stock_in_pieces_under_a_damage_number()
     {
@@ -335,7 +335,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(26, StockOf(id));
     }
 
-    // J9, J14: the shop-wide expiry reminder reaches every product, and the near-expiry list then
+    // The shop-wide expiry reminder reaches every product, and the near-expiry list then
     // holds what expires within it or has expired, nearest first.
     [Fact]
     public async Task Reminder_days_pushed_to_all_products_put_the_soon_and_the_expired_on_the_expiry_list()
@@ -364,7 +364,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(new[] { "past", "soon" }, listed);
     }
 
-    // J10: a product goes on and off the shortage list by toggling; a proven seller under its
+    // A product goes on and off the shortage list by toggling; a proven seller under its
     // minimum is offered for the list and registered once.
     [Fact]
     public async Task Shortage_toggle_and_below_minimum_registration()
@@ -391,7 +391,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal(new[] { id, lowId }, (await shortages.GetActiveShortageProductIdsAsync()).OrderBy(x => x));
     }
 
-    // J7: categories are added trimmed and in order, a second of the same name is refused, a
+    // Categories are added trimmed and in order, a second of the same name is refused, a
     // rename and a new order are kept, deleting one takes its products with it, and a delete that a
     // product's history refuses leaves later saves working.
     [Fact]
@@ -433,7 +433,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.True(read.Products.Any(p => p.Id == teaId));
     }
 
-    // J8: the "last purchase" chip lists the purchase invoices newest first and shows the active
+    // The "last purchase" chip lists the purchase invoices newest first and shows the active
     // products of the ticked ones, in the order they were bought.
     [Fact]
     public async Task Last_purchase_filter_shows_the_active_products_of_the_ticked_invoices()
@@ -474,7 +474,7 @@ public sealed class InventoryStatsTests : IDisposable
     }
 
 
-    // J6: rows read from the filled template go into the stock with their category and carton;
+    // Rows read from the filled template go into the stock with their category and carton;
     // a row whose barcode is already in stock is left out, and an add confirmed on an outdated
     // review is refused with the fresh plan.
     [Fact]
@@ -511,7 +511,7 @@ public sealed class InventoryStatsTests : IDisposable
             check.ProductPackagings.Where(k => k.ProductId == milk.Id).OrderBy(k => k.UnitsCount).AsEnumerable().Select(k => (k.UnitsCount, k.SalePrice)));
     }
 
-    // J13: a count saved from the desktop sets the stock at once; a second count of the same
+    // A count saved from the desktop sets the stock at once; a second count of the same
     // product asks before replacing, and "add" puts the new pieces on top of the first count.
     [Fact]
     public async Task Stocktake_count_sets_the_stock_asks_before_replacing_and_adds_on_request()
@@ -535,7 +535,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal((10d, 10d), (added.StoredQuantity, StockOf(id)));
     }
 
-    // J13: plus on the count card steps from a count typed with the Arabic decimal separator,
+    // Plus on the count card steps from a count typed with the Arabic decimal separator,
     // which saving reads the same way.
     [Fact]
     public void Stocktake_card_steps_a_count_typed_with_the_arabic_decimal_separator()
@@ -545,7 +545,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal("3.5", card.QuantityText);
     }
 
-    // J13: what the stocktake did not count is listed as remaining, and "zero the rest" counts
+    // What the stocktake did not count is listed as remaining, and "zero the rest" counts
     // it as nothing, so its stock goes to zero and it leaves the list.
     [Fact]
     public async Task Stocktake_remaining_products_are_listed_and_zeroed()
@@ -566,7 +566,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Empty(await audits.GetRemainingProductsAsync(auditId));
     }
 
-    // J16: the product table of the accountant's screen counts packs in pieces, prices sales at
+    // The product table of the accountant's screen counts packs in pieces, prices sales at
     // the pack price and cost at the piece cost, and takes each line's discount share once.
     [Fact]
     public async Task Product_sales_figures_count_packs_in_pieces_and_the_discount_once()
@@ -610,7 +610,7 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.Equal((20.5m / 15, 1m), (row.SalePrice, row.PurchasePrice));
     }
 
-    // J16: the period chart averages complete days only and marks its best and worst bars.
+    // The period chart averages complete days only and marks its best and worst bars.
     [Fact]
     public void Period_chart_averages_complete_days_and_marks_the_highest_and_lowest_bars()
     {

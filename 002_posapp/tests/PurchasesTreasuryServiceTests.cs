@@ -54,7 +54,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         PackagingName = "كرتونة", PackagingUnits = 12, Quantity = boxes, UnitPrice = boxPrice, SalePrice = boxSalePrice,
     };
 
-    // P3: a saved purchase adds its pieces to stock, puts the piece cost on the card, and writes the
+    // A saved purchase adds its pieces to stock, puts the piece cost on the card, and writes the
     // supplier ledger: the credit part raises the balance, the cash part is recorded apart.
     [Fact]
     public async Task Saved_purchase_adds_its_pieces_to_stock_and_its_credit_to_the_supplier()
@@ -83,7 +83,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.Equal(36d, line.PurchasedUnits);
     }
 
-    // P4: editing a saved credit purchase down from 3 boxes to 2 takes the 12 pieces back out of
+    // Editing a saved credit purchase down from 3 boxes to 2 takes the 12 pieces back out of
     // stock and the difference off the supplier; a save against an outdated opening is refused.
     [Fact]
     public async Task Edited_purchase_moves_stock_and_supplier_balance_by_the_difference()
@@ -119,7 +119,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.Equal(24m, (await read.Purchases.AsNoTracking().SingleAsync(p => p.Id == id)).TotalAmount);
     }
 
-    // R2: a purchase return takes its pieces out of stock and its credit part off what the shop owes.
+    // A purchase return takes its pieces out of stock and its credit part off what the shop owes.
     [Fact]
     public async Task Purchase_return_takes_its_pieces_out_of_stock_and_lowers_the_supplier_balance()
     {
@@ -155,7 +155,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.Equal(24d, (await read.PurchaseReturnItems.AsNoTracking().SingleAsync()).ReturnedUnits);
     }
 
-    // S1-S4: a supplier is added and found, a second one of the same name is refused, an edit is
+    // A supplier is added and found, a second one of the same name is refused, an edit is
     // kept, and a bulk delete removes only the supplier with no movement.
     [Fact]
     public async Task Suppliers_are_added_edited_and_only_those_without_movements_deleted()
@@ -181,7 +181,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.Equal(new[] { "الوفاء" }, await read.Suppliers.AsNoTracking().Select(s => s.Name).ToListAsync());
     }
 
-    // S6-S7: an old debt raises the supplier's balance and a payment lowers it; each is a numbered
+    // An old debt raises the supplier's balance and a payment lowers it; each is a numbered
     // ledger row, and a split payment is written as a cash row and a services row.
     [Fact]
     public async Task Old_debt_and_payments_move_the_supplier_balance_through_numbered_ledger_rows()
@@ -214,7 +214,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.Equal(4, moves.Count);
     }
 
-    // T8: the banking tab lists what went out through a service account: the service part of a
+    // The banking tab lists what went out through a service account: the service part of a
     // split purchase and of a split supplier payment, under the service's name; cash parts stay out.
     [Fact]
     public async Task Banking_lists_the_service_parts_of_a_split_purchase_and_a_split_payment()
@@ -246,7 +246,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.All(moves, m => Assert.Equal(("محفظة", 0m), (m.ServiceName, m.In)));
     }
 
-    // S5: the supplier's ledger tab, read the way the screen reads it: each movement shows the balance
+    // The supplier's ledger tab, read the way the screen reads it: each movement shows the balance
     // right after it, counted back from the current balance, and the opening balance comes out zero.
     [Fact]
     public async Task Supplier_ledger_shows_the_running_balance_after_each_movement()
@@ -353,7 +353,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.Empty(await service.GetAllAsync());
     }
 
-    // T2-T3: the shift summary counts the cashier's cash sale and cash expense since the last close;
+    // The shift summary counts the cashier's cash sale and cash expense since the last close;
     // closing stores the expected and counted cash and starts a new, empty shift.
     [Fact]
     public async Task Shift_summary_counts_the_cashiers_cash_and_closing_starts_an_empty_shift()
@@ -397,7 +397,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         // A second close against the close the first screen saw is refused.
         Assert.False((await treasury.CloseSessionAsync(user.Id, 0m, "", DateTime.Now, 0m, null)).Item1);
     }
-    // T6: a closed shift in the history can have its counted cash corrected (the difference follows),
+    // A closed shift in the history can have its counted cash corrected (the difference follows),
     // and opening it recounts the period: a sale saved late into it shows as a late change.
     [Fact]
     public async Task Closed_shift_is_corrected_and_its_recount_shows_a_sale_saved_late()
@@ -432,7 +432,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         Assert.Equal(25m, closed.LateChange);
     }
 
-    // P2: the purchase screen's draft for a supplier comes back whole after a save; a delayed save
+    // The purchase screen's draft for a supplier comes back whole after a save; a delayed save
     // that is cleared (the invoice was saved) before it fires does not bring the draft back.
     [Fact]
     public async Task Purchase_draft_comes_back_and_a_cleared_delayed_save_stays_gone()
@@ -458,7 +458,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         finally { DraftStore.Clear(key); }
     }
 
-    // T4: the cash count's denominations are kept in their file filtered (positive, at most 1000,
+    // The cash count's denominations are kept in their file filtered (positive, at most 1000,
     // each once); a damaged file falls back to the default notes.
     [Fact]
     public void Cash_count_denominations_are_saved_filtered_and_a_damaged_file_gives_the_defaults()
@@ -476,7 +476,7 @@ public sealed class PurchasesTreasuryServiceTests : IDisposable
         finally { CashDenominationsStore.PathOverride = before; }
     }
 
-    // T4: a denomination typed as the word for half or quarter is read as such; the word for four
+    // A denomination typed as the word for half or quarter is read as such; the word for four
     // holds the letters of quarter and is refused, not taken as a quarter dinar.
     [Fact]
     public void Cash_count_denomination_words_half_and_quarter_are_read_and_four_is_refused()

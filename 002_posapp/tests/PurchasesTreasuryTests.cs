@@ -7,7 +7,7 @@ using Xunit;
 namespace pos_app.Tests;
 
 /// <summary>
-/// The rules the purchase save (P3) and purchase-return save (R2) run before the payment dialog:
+/// The rules the purchase save and purchase-return save run before the payment dialog:
 /// the document date (PurchaseDateRule) and the purchase-price outlier check
 /// (PurchasePriceSanityRule). No WPF.
 /// </summary>
@@ -72,7 +72,7 @@ public sealed class PurchasesTreasuryTests
     [Fact]
     public void Ai_draft_line_takes_a_suggestion_unless_that_product_is_confirmed_on_another_line()
     {
-        // P5: no confirmation and no supplier-code memory, so the phonetic suggestion links the line.
+        // No confirmation and no supplier-code memory, so the phonetic suggestion links the line.
         var d = DraftLineLinkResolver.Resolve(false, null, null, null, null, 0, 0, 42, "غير مؤكّد");
         Assert.Equal(42, d.ProductId);
         Assert.Equal(DraftLinkSource.Suggestion, d.Source);

@@ -68,7 +68,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         return await db.Customers.Where(c => c.Id == customerId).Select(c => c.Balance).SingleAsync();
     }
 
-    // Job 4: the cashier adds a product to the shortages list and sets how many boxes to order;
+    // The cashier adds a product to the shortages list and sets how many boxes to order;
     // adding it again while it is still open is refused, so the list holds it once.
     [Fact]
     public async Task Cashier_shortage_is_listed_once_with_its_reorder_boxes()
@@ -91,7 +91,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         }
     }
 
-    // Job 5 (rule): the next change is the odometer plus the interval in the odometer's unit.
+    // Rule: the next change is the odometer plus the interval in the odometer's unit.
     [Fact]
     public void Oil_change_next_odometer_converts_the_interval_to_the_odometer_unit()
     {
@@ -124,7 +124,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         return await sales.CreateSaleAsync(items, method, customerId, null, null, discount, cash, credit, 0m, oil, null, false);
     }
 
-    // Job 2: a cash sale of two boxes of 12 and three pieces takes 27 pieces off the stock and
+    // A cash sale of two boxes of 12 and three pieces takes 27 pieces off the stock and
     // saves the invoice with its lines and total.
     [Fact]
     public async Task Cash_sale_takes_the_pieces_sold_off_the_stock()
@@ -142,7 +142,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Empty(db.CustomerTransactions);
     }
 
-    // Job 2: a sale asking for more pieces than the stock holds is refused and writes nothing.
+    // A sale asking for more pieces than the stock holds is refused and writes nothing.
     [Fact]
     public async Task Sale_beyond_the_stock_is_refused_without_a_trace()
     {
@@ -156,7 +156,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Empty(db.Sales);
     }
 
-    // Job 2, split payment: of a 100 sale, 40 paid cash and 60 on credit, only the credit part
+    // Split payment: of a 100 sale, 40 paid cash and 60 on credit, only the credit part
     // (less nothing: the discount is already out of the total paid) goes on the customer's ledger.
     [Fact]
     public async Task Split_sale_puts_only_its_credit_part_on_the_customer()
@@ -175,7 +175,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Equal(result.Sale.InvoiceNumber, row.TransactionNumber);
     }
 
-    // Job 2, credit sale: the whole net total (after the invoice discount) becomes the customer's debt.
+    // Credit sale: the whole net total (after the invoice discount) becomes the customer's debt.
     [Fact]
     public async Task Credit_sale_charges_the_net_total_to_the_customer()
     {
@@ -189,7 +189,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Equal(17, await StockOfAsync(rice.Id));
     }
 
-    // Job 3: a prepaid card the cashier reserves (as CardsDialog does) is sold to the invoice; the
+    // A prepaid card the cashier reserves (as CardsDialog does) is sold to the invoice; the
     // other card of the denomination stays available, and no goods stock moves.
     [Fact]
     public async Task Card_sale_sells_the_reserved_card_to_the_invoice()
@@ -232,7 +232,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Equal(CardStatus.Available, (await check.Cards.SingleAsync(c => c.Id == spare)).Status);
     }
 
-    // Job 5: an oil change carried by a sale is stored linked to that sale and its customer.
+    // An oil change carried by a sale is stored linked to that sale and its customer.
     [Fact]
     public async Task Oil_change_on_a_sale_is_recorded_against_the_sale()
     {
@@ -262,7 +262,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Equal(55000, record.NextChangeOdometer);
     }
 
-    // Job 7: a return of one box of 6 puts the six pieces back on the stock at the box's price,
+    // A return of one box of 6 puts the six pieces back on the stock at the box's price,
     // and its credit part comes off the customer's debt.
     [Fact]
     public async Task Return_restocks_the_pieces_and_credits_the_customer()
@@ -295,7 +295,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Equal(17m, Assert.Single(saved.Items).Price);
     }
 
-    // Job 7: a return naming a product the shop does not have is refused whole: no document, no
+    // A return naming a product the shop does not have is refused whole: no document, no
     // stock, no ledger row.
     [Fact]
     public async Task Return_of_an_unknown_product_writes_nothing()
@@ -317,7 +317,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Empty(check.Returns);
     }
 
-    // Job 8: the sales header total counts the day's sales less returns; a deleted sale leaves the
+    // The sales header total counts the day's sales less returns; a deleted sale leaves the
     // total and is listed among the day's deleted rows.
     [Fact]
     public async Task Invoice_history_total_drops_a_deleted_sale_and_lists_it_as_deleted()
@@ -350,7 +350,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.NotEqual(first.Sale!.InvoiceNumber, gone.Number);
     }
 
-    // Job 10: a new customer starts at a zero balance and its name must be free; a bulk delete
+    // A new customer starts at a zero balance and its name must be free; a bulk delete
     // removes the customer with nothing owed and skips the one with a credit sale.
     [Fact]
     public async Task Customers_are_added_once_by_name_and_deleted_only_when_clear()
@@ -375,7 +375,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Equal(new[] { owing }, await check.Customers.Select(c => c.Id).ToListAsync());
     }
 
-    // Job 11: the selected customer's ledger lists the credit sale and the payment, each with its
+    // The selected customer's ledger lists the credit sale and the payment, each with its
     // document number and amount.
     [Fact]
     public async Task Customer_ledger_lists_the_credit_sale_and_the_payment()
@@ -395,7 +395,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Equal(15m, Assert.Single(rows, r => r.SaleId == null).Amount);
     }
 
-    // Job 12: an old debt raises the balance; a split payment (cash + a service) lowers it once by
+    // An old debt raises the balance; a split payment (cash + a service) lowers it once by
     // its amount and writes a row for each part; parts that do not add up are refused.
     [Fact]
     public async Task Old_debt_and_split_payment_move_the_balance()
@@ -426,7 +426,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Equal(3, await check.CustomerTransactions.CountAsync(t => t.CustomerId == customer));
     }
 
-    // Job 13: the statement's balances are worked back from the current balance and the ledger:
+    // The statement's balances are worked back from the current balance and the ledger:
     // the opening balance before the period, its debts and payments, and the closing balance.
     [Fact]
     public async Task Statement_balances_follow_the_ledger()
@@ -446,7 +446,7 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Equal(new[] { -30m, 40m, 50m }, moves.Select(m => m.Effect).OrderBy(e => e));
     }
 
-    // Job 14: the reminder goes to the customer as stored now (name, phone, current balance); a
+    // The reminder goes to the customer as stored now (name, phone, current balance); a
     // customer deleted meanwhile gives no target.
     [Fact]
     public async Task Debt_reminder_targets_the_stored_customer_and_skips_a_deleted_one()

@@ -23,7 +23,7 @@ public sealed class SalesCustomersTests
     private static SaleItem Line(double qty, decimal price, decimal piecePurchase, int units = 1, long? cardId = null) =>
         new() { Quantity = qty, Price = price, PurchasePrice = piecePurchase, PackagingUnits = units, CardId = cardId };
 
-    // Job 2: the discount is capped at the profit of the goods on the invoice.
+    // The discount is capped at the profit of the goods on the invoice.
     [Fact]
     public void GoodsProfitCountsPiecesPerPackAndLeavesOutCardLines()
     {
@@ -38,7 +38,7 @@ public sealed class SalesCustomersTests
         Assert.Equal(30m, SaleLineMath.GoodsProfit(items));
     }
 
-    // Job 1: a lone digit typed into an empty search box becomes a quantity edit, a second digit
+    // A lone digit typed into an empty search box becomes a quantity edit, a second digit
     // goes back to the search text, and a closed gate leaves the key alone.
     [Fact]
     public void TypedDigitOpensTheQuantityEditorOrFallsBackToSearch()
@@ -59,7 +59,7 @@ public sealed class SalesCustomersTests
         Assert.Equal(QuantityKeyRouter.ActionKind.None, router.OnEnter().Kind);
     }
 
-    // Job 1: the open invoice follows its lines (added, then re-priced) and its tab is numbered
+    // The open invoice follows its lines (added, then re-priced) and its tab is numbered
     // by its place in the queue until a customer is linked.
     [Fact]
     public void OpenInvoiceTotalFollowsItsLinesAndTitleFollowsSlotAndCustomer()
@@ -84,7 +84,7 @@ public sealed class SalesCustomersTests
         Assert.Equal("زبون 42", invoice.DisplayTitle);
     }
 
-    // Job 8: a filter left on yesterday's single day moves to today; a range is kept.
+    // A filter left on yesterday's single day moves to today; a range is kept.
     [Fact]
     public void InvoicesDateFilterRollsOverOnlyFromYesterdaysSingleDay()
     {
@@ -97,7 +97,7 @@ public sealed class SalesCustomersTests
         Assert.False(InvoicesDayRollover.ShouldRollToToday(null, yesterday, today));
     }
 
-    // Job 5: the notice after saving an oil change tells whether the WhatsApp message went out.
+    // The notice after saving an oil change tells whether the WhatsApp message went out.
     [Fact]
     public void OilChangeNoticeSaysWhetherTheMessageWentOut()
     {
@@ -108,7 +108,7 @@ public sealed class SalesCustomersTests
         Assert.Contains("الجهاز غير متصل", failed.Message);
     }
 
-    // Job 7: a return invoice totals its lines; a line gives back its total less the cost of the
+    // A return invoice totals its lines; a line gives back its total less the cost of the
     // pieces returned, and reports those pieces as its share for the cart rule.
     [Fact]
     public void ReturnInvoiceTotalsLinesAndEachLineCountsItsPieces()
@@ -126,7 +126,7 @@ public sealed class SalesCustomersTests
         Assert.Equal("مرتجع 9", invoice.DisplayTitle);
     }
 
-    // Job 8 (sold products tab): returns come as negative lines; the net takes each line less its
+    // Sold products tab: returns come as negative lines; the net takes each line less its
     // discount share (a return's share the other way); a payment filter narrows the rows; deleted
     // rows are listed but never totalled.
     [Fact]
@@ -158,7 +158,7 @@ public sealed class SalesCustomersTests
         Assert.Equal(77m, cash.NetTotal);
     }
 
-    // Job 11: a ledger row shows the sale's number without the payment suffix, the type in its
+    // A ledger row shows the sale's number without the payment suffix, the type in its
     // display wording with the service, a 12-hour time and the balance after it.
     [Fact]
     public void LedgerRowFromATransaction()

@@ -129,7 +129,7 @@ public sealed class SharedHelpersTests
     }
 
     /// <summary>
-    /// The scan gate of the input fields (J16): a scanner's burst ending in Enter is a scan handed
+    /// The scan gate of the input fields: a scanner's burst ending in Enter is a scan handed
     /// on with its Enter; a person's slower typing goes back into the field as typed.
     /// </summary>
     [Fact]

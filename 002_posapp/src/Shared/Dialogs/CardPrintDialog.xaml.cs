@@ -27,7 +27,7 @@ namespace pos_app.Shared.Dialogs;
 public partial class CardPrintDialog : BaseResponsiveDialog
 {
     /// <summary>
-    /// خيوط عربية متجمّدة (D-273): تُبنى مرة واحدة بعد البذر — لا FindFont ولا
+    /// خيوط عربية متجمّدة: تُبنى مرة واحدة بعد البذر — لا FindFont ولا
     /// استدعاء ToString في مسار قياس/عرض الطباعة (نفس عطل LoginWindow).
     /// </summary>
     private static FontFamily FrozenFont(string name) => new FontFamily(name);
@@ -43,7 +43,7 @@ public partial class CardPrintDialog : BaseResponsiveDialog
     internal static Func<SoldCardInfo, bool>? PrintOverrideForTest;
 
     /// <summary>
-    /// 58mm branch of the card dial-code receipt (D-285-4), laid out on the
+    /// 58mm branch of the card dial-code receipt, laid out on the
     /// measured narrow sheet and sized against its content width.
     /// </summary>
     private static Grid NarrowCardReceipt(SoldCardInfo card, bool brandedHeader)
@@ -60,7 +60,7 @@ public partial class CardPrintDialog : BaseResponsiveDialog
         };
         var stack = new StackPanel
         {
-            // D-285-4: вертикальное уплотнение — 5; горизонталь по полю бумаги.
+            // вертикальное уплотнение — 5; горизонталь по полю бумаги.
             Margin = new Thickness(
                 pos_app.Shared.Helpers.Printing.Theme.ThermalPaper.MarginHorizontal,
                 5,
@@ -89,7 +89,7 @@ public partial class CardPrintDialog : BaseResponsiveDialog
         stack.Children.Add(new TextBlock
         {
             Text = value,
-            // D-284-2: fit against the measured CONTENT box — at a fixed 26
+            // Fit against the measured CONTENT box — at a fixed 26
             // a long value bleeds past the right edge.
             FontSize = pos_app.Shared.Helpers.Printing.Theme.ThermalComponents.FitSize(
                 value, 26, content, weight: FontWeights.Bold, min: 12),
@@ -114,7 +114,7 @@ public partial class CardPrintDialog : BaseResponsiveDialog
         });
 
         // الرقم السري — محفوظ كما هو (тонированный префикс + жирный PIN).
-        // D-284-2: size the PIN to the content box; the prefix keeps its
+        // Size the PIN to the content box; the prefix keeps its
         // proportion to the PIN.
         var dialPrefix = GetDialPrefixStatic(card.CompanyCode);
         var dialTail = dialPrefix.Length > 0 ? "#" : "";
@@ -168,7 +168,7 @@ public partial class CardPrintDialog : BaseResponsiveDialog
     }
 
     /// <summary>
-    /// D-284-2: steps the PIN size down by 0.5 from 26 (floor 9) until the
+    /// Steps the PIN size down by 0.5 from 26 (floor 9) until the
     /// prefix + PIN + '#' sum fits the measured content width; prefix and
     /// tail keep SmallPinRatio.
     /// </summary>
@@ -200,7 +200,7 @@ public partial class CardPrintDialog : BaseResponsiveDialog
         };
 
     /// <summary>
-    /// نص هيدر الكرت الضيق (D-285-4): اسم الشركة فقط لطباعة النافذة، والمنظومة
+    /// نص هيدر الكرت الضيق: اسم الشركة فقط لطباعة النافذة، والمنظومة
     /// + الشركة للطباعة التلقائية. من قاعدة الشركات فقط. يعود فارغاً عند الفشل.
     /// </summary>
     private static string NarrowHeader(bool branded)
@@ -297,7 +297,7 @@ public partial class CardPrintDialog : BaseResponsiveDialog
 
             var card = _cardInfo;
 
-            // 16.0.0-alpha.9 (D-227): a single card is a real consumer
+            // A single card is a real consumer
             // receipt — the print routes through PrintDoor so the pump
             // announces it; "تمت الطباعة" stays gated on the output's own
             // acknowledgement.
@@ -527,7 +527,7 @@ public partial class CardPrintDialog : BaseResponsiveDialog
                     continue;
                 }
 
-                // 16.0.0-alpha.9 (D-227): the cards of a completed bill are
+                // The cards of a completed bill are
                 // real consumer receipts — routed through PrintDoor (pump).
                 // test seam replaces only the spooler write (contract kept)
                 bool printed;
@@ -585,7 +585,7 @@ public partial class CardPrintDialog : BaseResponsiveDialog
         {
             return NarrowCardReceipt(cardInfo, brandedHeader: true);
         }
-        // D-270: إيصال الكرت بنفس مقاس الورق والتباعدات.
+        // إيصال الكرت بنفس مقاس الورق والتباعدات.
         const double w = 302;
         var receipt = new Grid
         {
@@ -600,7 +600,7 @@ public partial class CardPrintDialog : BaseResponsiveDialog
         };
 
         // ========== الهيدر: المنظومة + اسم الشركة فقط ==========
-        // (العنوان العام والعنوان الثانوي محذوفان — D-285-4)
+        // (العنوان العام والعنوان الثانوي محذوفان)
         try
         {
             using var scope = App.ServiceProvider.CreateScope();
@@ -853,7 +853,7 @@ public partial class CardPrintDialog : BaseResponsiveDialog
     }
 
     /// <summary>
-    /// D-218: Esc يغلق نافذة الطباعة (نفس مسار زر «إغلاق» — single close path).
+    /// Esc يغلق نافذة الطباعة (نفس مسار زر «إغلاق» — single close path).
     /// </summary>
     protected override void OnEscapePressed()
     {
@@ -862,7 +862,7 @@ public partial class CardPrintDialog : BaseResponsiveDialog
 
     /// <summary>
     /// Swallow the shell's close-on-background-click: this dialog closes only
-    /// through Esc or the explicit close button (D-218).
+    /// through Esc or the explicit close button.
     /// </summary>
     protected override void OnBackgroundClick()
     {

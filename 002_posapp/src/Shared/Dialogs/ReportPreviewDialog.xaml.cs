@@ -24,7 +24,7 @@ namespace pos_app.Shared.Dialogs;
 /// <summary>
 /// مُعاينة التَّقرير مع أزرار: طباعة / واتساب.
 ///
-/// الحَلقة (Stage 03):
+/// الحَلقة:
 ///   • التَّقرير الصَّغير يُبنى مَرَّة (HFR) — كما هو.
 ///   • التَّقرير الكَبير: نَبني الصَّفحة تِلو الأُخرى (عدد صَفَحاتِه مَعلوم بالعَدّ الخَفيف)،
 ///     ونَعرِض أَوَّل ثَلاثين (MaxPreviewPages) فَقط.
@@ -39,7 +39,7 @@ public partial class ReportPreviewDialog : Window
     /// </summary>
     private const int MaxPreviewPages = 30;
 
-    // ───────── زوم (Stage 04) ─────────
+    // ───────── زوم ─────────
     // الزوم بَصَريّ فَقط عبر ScaleTransform — لا يَلمس تَخطيط الصَّفحات ولا الطِّباعة.
     private const double MinZoom = 0.25;
     private const double MaxZoom = 2.0;
@@ -66,7 +66,7 @@ public partial class ReportPreviewDialog : Window
     // جيل بِناء المُعاينة — فَقَط آخر بِناء يُعيد تَفعيل الزِّرَّين.
     private int _buildGeneration;
 
-    // خِلال بِناء المُعاينة/الطِّباعة/واتساب: الزِّران مُعَطَّلان فَقط (لا مُؤَشِّر — DEC-045).
+    // خِلال بِناء المُعاينة/الطِّباعة/واتساب: الزِّران مُعَطَّلان فَقط (لا مُؤَشِّر).
     private bool _busy;
     // True while a print or WhatsApp job runs, so a preview rebuild leaves the buttons disabled.
     private bool _jobBusy;
@@ -229,7 +229,7 @@ public partial class ReportPreviewDialog : Window
         }
     }
 
-    /// <summary>للاختبار (Stage 03) — يُعاد false أثناء بِناء المُعاينة، true بَعد الانتهاء أو الخَطأ.</summary>
+    /// <summary>للاختبار — يُعاد false أثناء بِناء المُعاينة، true بَعد الانتهاء أو الخَطأ.</summary>
     internal bool IsPreviewReady => !_busy;
 
     /// <summary>
@@ -274,10 +274,10 @@ public partial class ReportPreviewDialog : Window
         _busy = busy;
         PrintButton.IsEnabled = !busy;
         WhatsAppButton.IsEnabled = !busy;
-        // لا مُؤَشِّر — الزِّران المُعَطَّلان يَكفيان (DEC-045).
+        // لا مُؤَشِّر — الزِّران المُعَطَّلان يَكفيان.
     }
 
-    // ───────────────── زوم — بَصَرياً فَقط، ScaleTransform (Stage 04) ─────────────────
+    // ───────────────── زوم — بَصَرياً فَقط، ScaleTransform ─────────────────
     // يُطَبَّق على ZoomTransform وَحده — لا لَمس لـ Width/Height ولا لتَخطيط الطِّباعة.
     private void ZoomIn_Click(object sender, RoutedEventArgs e) => SetZoom(_zoom + ZoomStep);
     private void ZoomOut_Click(object sender, RoutedEventArgs e) => SetZoom(_zoom - ZoomStep);

@@ -1,7 +1,7 @@
 namespace pos_app.Shared.Validators
 {
     /// <summary>
-    /// A pre-save rule checker (T-006 §5.11.6).
+    /// A pre-save rule checker.
     /// </summary>
     /// <typeparam name="T">The entity kind the rules cover.</typeparam>
     public interface IValidator<T>
