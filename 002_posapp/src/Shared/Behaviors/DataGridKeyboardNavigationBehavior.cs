@@ -542,7 +542,7 @@ public static class DataGridKeyboardNavigationBehavior
         if (cell?.Column != null)
         {
             var headerDebug = cell.Column.Header?.ToString();
-            System.Diagnostics.Debug.WriteLine($"[GetCurrentColumnIndex] header='{headerDebug}', DisplayIndex={cell.Column.DisplayIndex}");
+            System.Diagnostics.Debug.WriteLine($"[GetCurrentColumnIndex] header='{headerDebug}', index={dataGrid.Columns.IndexOf(cell.Column)}");
             return dataGrid.Columns.IndexOf(cell.Column);
         }
 
