@@ -180,7 +180,7 @@ namespace pos_app.Shared.Dialogs
             }
 
             // The dialog may have been closed while the checks were awaited.
-            if (_closedForLoads) return;
+            if (_isClosed) return;
 
             // A failed gate shows its own message, or a generic one when it gave none, and leaves
             // the dialog unchanged.
@@ -603,9 +603,10 @@ namespace pos_app.Shared.Dialogs
         private bool _isUpdatingSplitAmounts;
 
         /// <summary>
-        /// Set once the window has closed, so a load that fails afterwards shows no error.
+        /// Set once the window has closed, so a load that fails afterwards shows no error and a
+        /// charge flow whose checks end afterwards goes no further.
         /// </summary>
-        private bool _closedForLoads;
+        private bool _isClosed;
         private List<Customer> _allCustomers = new();
         /// <summary>
         /// Normalized name forms and the raw phone text of each customer, built once per load so
@@ -646,7 +647,7 @@ namespace pos_app.Shared.Dialogs
             _serviceManagementService = _services.GetService<IServiceManagementService>()
                 ?? throw new Exception("ServiceManagementService is not registered");
             Closing += TransactionDialog_Closing;
-            Closed += (_, _) => _closedForLoads = true;
+            Closed += (_, _) => _isClosed = true;
         }
 
         /// <summary>
@@ -1563,7 +1564,7 @@ namespace pos_app.Shared.Dialogs
             }
             catch (Exception ex)
             {
-                if (_closedForLoads) return;
+                if (_isClosed) return;
                 DialogHelper.ShowError($"فشل تحميل بيانات الزبائن:\n{ex.Message}", "خطأ");
             }
         }
@@ -1591,7 +1592,7 @@ namespace pos_app.Shared.Dialogs
             }
             catch (Exception ex)
             {
-                if (_closedForLoads) return;
+                if (_isClosed) return;
                 DialogHelper.ShowError($"فشل تحميل بيانات الموردين:\n{ex.Message}", "خطأ");
             }
         }
@@ -1725,7 +1726,7 @@ namespace pos_app.Shared.Dialogs
             }
             catch (Exception ex)
             {
-                if (_closedForLoads) return;
+                if (_isClosed) return;
                 DialogHelper.ShowError($"فشل تحميل بيانات الخدمات:\n{ex.Message}", "خطأ");
             }
         }
