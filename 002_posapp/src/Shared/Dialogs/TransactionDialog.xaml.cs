@@ -1623,7 +1623,7 @@ namespace pos_app.Shared.Dialogs
 
                 // Parts more than 0.01 away from the total are refused. Within 0.01, FixUp adjusts
                 // them, e.g. total 100.00 with three parts of 33.33 summing to 99.99.
-                if (difference > 0.01m)
+                if (difference > SplitPaymentRounding.Tolerance)
                 {
                     DialogHelper.ShowWarning(
                         "مجموع المبالغ لا يساوي الإجمالي. يرجى مراجعة التوزيع",
@@ -1631,7 +1631,7 @@ namespace pos_app.Shared.Dialogs
                     return;
                 }
 
-                if (difference > 0 && difference <= 0.01m)
+                if (difference > 0 && difference <= SplitPaymentRounding.Tolerance)
                 {
                     var (fixedCash, fixedCredit, fixedService) = SplitPaymentRounding.FixUp(
                         _totalAmount, CashAmount, CreditAmount, ServiceAmount);

@@ -387,7 +387,7 @@ public static class ProductExcelFile
                 // This rule allows 1, while the detail text asks for 2 or more or a blank. Both
                 // describe selling by the piece, since the help sheet's rules treat blank and 1
                 // alike.
-                dv.WholeNumber.Between(1, 100000);
+                dv.WholeNumber.Between(1, ProductImportColumns.MaxPackUnits);
                 detail = "التعبئة عدد قطعٍ صحيح (2 فأكثر) — أو اتركها فارغة إن كان يُباع بالقطعة وحدها.";
                 break;
             case ImportColumn.Quantity:

@@ -441,8 +441,8 @@ public static class ProductImportRules
                 row.Errors.Add("«التعبئة» لا تكون سالبة");
             else if (Math.Floor(pkg) != pkg)
                 row.Errors.Add($"«التعبئة» عدد قطعٍ صحيح بلا كسر — المكتوب «{Show(packaging)}»");
-            else if (pkg > 100_000)
-                row.Errors.Add($"«التعبئة» أكبر من {100_000:N0} قطعة");
+            else if (pkg > ProductImportColumns.MaxPackUnits)
+                row.Errors.Add($"«التعبئة» أكبر من {ProductImportColumns.MaxPackUnits:N0} قطعة");
             else
                 row.Packaging = (int)pkg;
         }
