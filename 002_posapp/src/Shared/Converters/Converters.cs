@@ -418,8 +418,7 @@ public class ZeroToDecimalConverter : IValueConverter
 
         if (value is decimal decimal_val)
         {
-            var testValue = decimal_val;
-            decimalValue = testValue;
+            decimalValue = decimal_val;
         }
         else if (value is double dbl_val)
         {
@@ -532,8 +531,7 @@ public class ZeroToEmptyStringConverter : IValueConverter
 
         if (value is decimal decimal_val)
         {
-            var testValue = decimal_val;
-            decimalValue = testValue;
+            decimalValue = decimal_val;
         }
         else if (value is double dbl_val)
         {

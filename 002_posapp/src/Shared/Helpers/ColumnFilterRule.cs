@@ -134,7 +134,7 @@ public static class ColumnFilterRule {
     // ===================================================================
 
     public static bool Matches(Product p, string key, ColumnFilterState state) =>
-        Matches((object)p, SpecOf(key), state);
+        Matches(p, SpecOf(key), state);
 
     /// <summary>
     /// Passes everything when there is no state, the state is inactive, or the spec is unknown;

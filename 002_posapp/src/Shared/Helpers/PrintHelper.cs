@@ -122,74 +122,64 @@ namespace pos_app.Shared.Helpers
             // building a job.
             if (sale == null)
                 return Nothing("لا توجد فاتورة للطباعة");
-            var s = sale;
-            return Manual(A4Printer(), "فاتورة - " + s.InvoiceNumber,
-                (t, name) => t.Pages(A4InvoiceBuilder.CreateInvoicePages(s), name, false));
+            return Manual(A4Printer(), "فاتورة - " + sale.InvoiceNumber,
+                (t, name) => t.Pages(A4InvoiceBuilder.CreateInvoicePages(sale), name, false));
         }
 
         public static Task<bool> PrintThermalReceiptAsync(Sale sale)
         {
             if (sale == null)
                 return Nothing("لا توجد فاتورة للطباعة");
-            var s = sale;
-            return Manual(ThermalPrinter(), "إيصال - " + s.InvoiceNumber,
-                (t, name) => t.Page(CreateThermalReceiptVisual(s), name));
+            return Manual(ThermalPrinter(), "إيصال - " + sale.InvoiceNumber,
+                (t, name) => t.Page(CreateThermalReceiptVisual(sale), name));
         }
 
         public static Task<bool> PrintReturnInvoiceAsync(Return returnRecord)
         {
             if (returnRecord == null)
                 return Nothing("لا توجد فاتورة مرتجع للطباعة");
-            var r = returnRecord;
-            return Manual(A4Printer(), "فاتورة مرتجع - " + r.ReturnNumber,
-                (t, name) => t.Pages(A4InvoiceBuilder.CreateReturnInvoicePages(r), name, false));
+            return Manual(A4Printer(), "فاتورة مرتجع - " + returnRecord.ReturnNumber,
+                (t, name) => t.Pages(A4InvoiceBuilder.CreateReturnInvoicePages(returnRecord), name, false));
         }
 
         public static Task<bool> PrintThermalReturnReceiptAsync(Return returnRecord)
         {
             if (returnRecord == null)
                 return Nothing("لا توجد فاتورة مرتجع للطباعة");
-            var r = returnRecord;
-            return Manual(ThermalPrinter(), "إيصال مرتجع - " + r.ReturnNumber,
-                (t, name) => t.Page(CreateThermalReturnReceiptVisual(r), name));
+            return Manual(ThermalPrinter(), "إيصال مرتجع - " + returnRecord.ReturnNumber,
+                (t, name) => t.Page(CreateThermalReturnReceiptVisual(returnRecord), name));
         }
 
         public static Task<bool> PrintPurchaseInvoiceAsync(Purchase purchase)
         {
             if (purchase == null)
                 return Nothing("لا توجد فاتورة مشتريات للطباعة");
-            var p = purchase;
-            return Manual(A4Printer(), "فاتورة مشتريات - " + p.PurchaseNumber,
-                (t, name) => t.Pages(A4PurchaseInvoiceBuilder.CreateInvoicePages(p), name, false));
+            return Manual(A4Printer(), "فاتورة مشتريات - " + purchase.PurchaseNumber,
+                (t, name) => t.Pages(A4PurchaseInvoiceBuilder.CreateInvoicePages(purchase), name, false));
         }
 
         public static Task<bool> PrintPurchaseReturnInvoiceAsync(PurchaseReturn purchaseReturn)
         {
             if (purchaseReturn == null)
                 return Nothing("لا توجد فاتورة مرتجع مشتريات للطباعة");
-            var r = purchaseReturn;
-            return Manual(A4Printer(), "فاتورة مرتجع مشتريات - " + r.ReturnNumber,
-                (t, name) => t.Pages(A4PurchaseReturnInvoiceBuilder.CreateInvoicePages(r), name, false));
+            return Manual(A4Printer(), "فاتورة مرتجع مشتريات - " + purchaseReturn.ReturnNumber,
+                (t, name) => t.Pages(A4PurchaseReturnInvoiceBuilder.CreateInvoicePages(purchaseReturn), name, false));
         }
 
         public static Task<bool> PrintCustomerPaymentReceiptAsync(CustomerTransaction transaction, Customer customer, decimal remainingDebt)
         {
             if (transaction == null || customer == null)
                 return Nothing("بيانات الإيصال غير مكتملة");
-            var tx = transaction;
-            var c = customer;
-            return Manual(ThermalPrinter(), "إيصال - " + tx.TransactionNumber,
-                (t, name) => t.Page(CreateCustomerPaymentReceiptVisual(tx, c, remainingDebt), name));
+            return Manual(ThermalPrinter(), "إيصال - " + transaction.TransactionNumber,
+                (t, name) => t.Page(CreateCustomerPaymentReceiptVisual(transaction, customer, remainingDebt), name));
         }
 
         public static Task<bool> PrintSupplierPaymentReceiptAsync(SupplierTransaction transaction, Supplier supplier, decimal remainingDebt)
         {
             if (transaction == null || supplier == null)
                 return Nothing("بيانات الإيصال غير مكتملة");
-            var tx = transaction;
-            var sup = supplier;
-            return Manual(ThermalPrinter(), "إيصال - " + tx.TransactionNumber,
-                (t, name) => t.Page(CreateSupplierPaymentReceiptVisual(tx, sup, remainingDebt), name));
+            return Manual(ThermalPrinter(), "إيصال - " + transaction.TransactionNumber,
+                (t, name) => t.Page(CreateSupplierPaymentReceiptVisual(transaction, supplier, remainingDebt), name));
         }
 
         /// <summary>

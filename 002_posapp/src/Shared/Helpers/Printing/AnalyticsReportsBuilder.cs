@@ -1083,7 +1083,6 @@ public static class AnalyticsReportsBuilder
             : "حِساب المُنتَجات";
         string subtitle = $"{InvoiceTheme.Date(fromDate)} ⟶ {InvoiceTheme.Date(toDate)}";
 
-        var items = rows;
         // Both column sets below sum to 1.0. Pack mode takes 0.075 from the name column and 0.015
         // from the percent column, and gives 0.055 to quantity and 0.035 to the per-unit profit
         // column.
@@ -1134,7 +1133,7 @@ public static class AnalyticsReportsBuilder
         };
         // An empty or whitespace sortLabel falls back to the default details caption; otherwise
         // the sort label becomes the section caption, with the range or count added to it.
-        return BuildStatReport(title, subtitle, items, color, columns, getCells, totals,
+        return BuildStatReport(title, subtitle, rows, color, columns, getCells, totals,
             filterInfo, sectionTitle: string.IsNullOrWhiteSpace(sortLabel) ? "التَّفاصيل" : sortLabel,
             firstPage, maxPages);
     }
@@ -1150,7 +1149,6 @@ public static class AnalyticsReportsBuilder
         string title = "حِساب التَّصنيفات";
         string subtitle = $"{InvoiceTheme.Date(fromDate)} ⟶ {InvoiceTheme.Date(toDate)}";
 
-        var items = rows;
         // The seven fractions sum to 1.0, so the table fills the content width.
         var color = InvoiceComponents.DocColor.Brand;
         (string Name, double Width)[] columns = new[]
@@ -1180,7 +1178,7 @@ public static class AnalyticsReportsBuilder
             $"{c.ProfitPercentage:N1}%"
         };
         // No filter text is passed, so the first-page metadata has no filter entry.
-        return BuildStatReport(title, subtitle, items, color, columns, getCells, totals, null,
+        return BuildStatReport(title, subtitle, rows, color, columns, getCells, totals, null,
             string.IsNullOrWhiteSpace(sortLabel) ? "التَّفاصيل" : sortLabel, firstPage, maxPages);
     }
 
@@ -1195,7 +1193,6 @@ public static class AnalyticsReportsBuilder
         // The period label is added after the date range in the subtitle, not shown as a separate
         // metadata entry.
         string subtitle = $"{InvoiceTheme.Date(fromDate)} ⟶ {InvoiceTheme.Date(toDate)} — {periodLabel}";
-        var items = rows;
         var color = InvoiceComponents.DocColor.Brand;
         (string Name, double Width)[] columns = new[]
         {
@@ -1214,7 +1211,7 @@ public static class AnalyticsReportsBuilder
         };
         // The one total is already formatted text and becomes the only entry in the first-page
         // totals block.
-        return BuildStatReport(chartTitle, subtitle, items, color, columns, getCells,
+        return BuildStatReport(chartTitle, subtitle, rows, color, columns, getCells,
             new[] { ("الإِجمالي", totalText) }, null, "التَّفاصيل", firstPage, maxPages);
     }
 

@@ -199,10 +199,9 @@ public static class SmartItemsTable
                     string raw = cfg.WrapNames
                         ? item.Barcode ?? ""
                         : InvoiceTheme.Truncate(item.Barcode, MAX_BARCODE_CHARS);
-                    string disp = raw;
                     AddCell(grid, i, InvoiceTheme.Text(
-                        disp, 11, color: InvoiceTheme.Colors.TextSecondary,
-                        align: InvoiceTheme.AutoAlign(disp), single: !cfg.WrapNames), 4);
+                        raw, 11, color: InvoiceTheme.Colors.TextSecondary,
+                        align: InvoiceTheme.AutoAlign(raw), single: !cfg.WrapNames), 4);
                     break;
                 }
 
