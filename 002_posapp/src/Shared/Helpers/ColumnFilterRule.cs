@@ -194,7 +194,7 @@ public static class ColumnFilterRule {
     }
 
     public static int[] CountOptions(IEnumerable<Product> products, string key) =>
-        CountOptions((IEnumerable<object>)products, SpecOf(key));
+        CountOptions(products, SpecOf(key));
 
     /// <summary>
     /// Counts each option independently of what is selected, indexed like spec.Options and using

@@ -24,7 +24,7 @@ public static class DrawerChoiceFlow
         // A missing impact or one needing no choice gets a plain confirmation, and the drawer is
         // then always null.
         if (impact is null || !impact.NeedsChoice)
-            return (DialogHelper.ConfirmDestructive(message, title, confirmText), (DrawerChoice?)null);
+            return (DialogHelper.ConfirmDestructive(message, title, confirmText), null);
 
         // Managers get the owner list from the gateway; other users get an empty list and their
         // own drawer as the default.

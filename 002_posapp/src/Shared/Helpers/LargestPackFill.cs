@@ -19,7 +19,7 @@ public static class LargestPackFill
     {
         // Products missing from the dictionary are cleared, not skipped.
         foreach (var p in products)
-            Apply(p, packs.TryGetValue(p.Id, out var w) ? w : (LargestPack?)null);
+            Apply(p, packs.TryGetValue(p.Id, out var w) ? w : null);
     }
 
     public static void Apply(Product product, LargestPack? pack)

@@ -103,7 +103,7 @@ namespace pos_app.Shared.Helpers
                     // When a product has no daily-sales entry, av keeps the default value of the
                     // dictionary's value type.
                     expect.DailySales.TryGetValue(product.Id, out var av);
-                    DateTime? first = expect.FirstPositiveCount.TryGetValue(product.Id, out var f) ? f : (DateTime?)null;
+                    DateTime? first = expect.FirstPositiveCount.TryGetValue(product.Id, out var f) ? f : null;
                     // ci is in scope here from the earlier TryGetValue and is null for products
                     // without a pulse entry. In that case the shelf check falls back to quantity
                     // greater than zero.

@@ -582,7 +582,7 @@ namespace pos_app.Shared.Dialogs.DocumentEdit
                 request.Lines = Lines.Select(l => new EditLine
                 {
                     LineId = l.LineId,
-                    ProductId = l.IsNew ? l.ProductId : (int?)null,
+                    ProductId = l.IsNew ? l.ProductId : null,
                     PackagingId = l.PackagingId,
                     PackagingName = l.PackagingName,
                     PackagingUnits = l.PackagingUnits,

@@ -165,7 +165,7 @@ namespace pos_app.Shared.Helpers.Printing
             // discount value in that case.
             content.Children.Add(TotalSection(
                 sale.TotalAmount,
-                sale.DiscountAmount > 0 ? sale.DiscountAmount : (decimal?)null,
+                sale.DiscountAmount > 0 ? sale.DiscountAmount : null,
                 finalNote,
                 totalColor,
                 isReturn ? "إجمالي المُسترَدّ" : "الإجمالي"));
