@@ -98,8 +98,8 @@ public static class DeadBarcode {
         // Falls back to the text after the last underscore when the owner check fails or the
         // original holds non-digits: "_DELETED_9_555" read for owner 7 gives "555".
         var tail = barcode.LastIndexOf('_');
-        var dang = tail >= 0 && tail < barcode.Length - 1 ? barcode[(tail + 1)..] : null;
-        if (dang is not null && IsDigits(dang)) return dang;
+        var afterUnderscore = tail >= 0 && tail < barcode.Length - 1 ? barcode[(tail + 1)..] : null;
+        if (afterUnderscore is not null && IsDigits(afterUnderscore)) return afterUnderscore;
 
         // When neither candidate is all digits, the original is returned, which may be null.
         return original;

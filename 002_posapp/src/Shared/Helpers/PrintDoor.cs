@@ -445,13 +445,13 @@ public static class PrintDoor
         }, [], limitMs, "");
 
     /// <summary>
-    /// Joins an outcome sentence and a next-step sentence as "base: next". Saved sales and returns
+    /// Joins an outcome sentence and a next-step sentence as "outcome: next". Saved sales and returns
     /// always say the record was saved and can be reprinted from the invoices, with printer-setup
     /// advice added when no printer was found.
     /// </summary>
     public static string Message(PrintResult result, PrintContext context)
     {
-        var base_ = result.Outcome switch
+        var outcome = result.Outcome switch
         {
             PrintOutcome.NoResponse => "الطابعة لا تستجيب",
             PrintOutcome.NotReady => "الطابعة «" + result.Printer + "» " + (result.Reason.Length > 0 ? result.Reason : "غير جاهزة"),
@@ -471,7 +471,7 @@ public static class PrintDoor
                 _ => "أعد المحاولة، وإن تكرّر راسل الدعم",
             },
         };
-        return base_ + ": " + nextStep;
+        return outcome + ": " + nextStep;
     }
 
     /// <summary>

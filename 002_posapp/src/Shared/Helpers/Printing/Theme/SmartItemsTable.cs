@@ -411,17 +411,17 @@ public static class SmartItemsTable
         }
 
         // When the items do not fit on one page, page 1 takes contPageCap rows. Example with 30
-        // items and no reserve: page 1 holds 22, remaining = 8, and totalPages_ = 1 + ceil(8/32) =
+        // items and no reserve: page 1 holds 22, remaining = 8, and totalPages = 1 + ceil(8/32) =
         // 2, so page 2 holds items 23–30.
         int remaining = items.Count - contPageCap;       // items that go onto continuation pages
-        int totalPages_ = 1 + (int)Math.Ceiling((double)remaining / footerCap);
+        int totalPages = 1 + (int)Math.Ceiling((double)remaining / footerCap);
 
         // Page 1
         slices.Add(new PageSlice
         {
             Items = SubList(items, 0, contPageCap),
             PageNumber = 1,
-            TotalPages = totalPages_,
+            TotalPages = totalPages,
             IsFirstPage = true,
             IsLastPage = false,
             FromIndex = 1,
@@ -440,7 +440,7 @@ public static class SmartItemsTable
             {
                 Items = SubList(items, cursor, take),
                 PageNumber = pageNum,
-                TotalPages = totalPages_,
+                TotalPages = totalPages,
                 IsFirstPage = false,
                 IsLastPage = isLast,
                 FromIndex = cursor + 1,
