@@ -58,8 +58,8 @@ public sealed class OnlineStandInCollection : ICollectionFixture<OnlineStandInFi
 [Collection("online stand-in")]
 public sealed class OnlineServicesTests
 {
-    private readonly OnlineStandInFixture _f;
-    public OnlineServicesTests(OnlineStandInFixture f) => _f = f;
+    private readonly OnlineStandInFixture _fixture;
+    public OnlineServicesTests(OnlineStandInFixture fixture) => _fixture = fixture;
 
     private static DPaySettings Settings() => new()
     {
@@ -81,7 +81,7 @@ public sealed class OnlineServicesTests
         Assert.Equal("pending", open.Data!.Status);
 
         var verify = await client.VerifySessionAsync(settings.BaseUrl, settings.ActiveToken, open.Data.SessionId,
-            _f.SmsCode(open.Data.SessionId), DPayErrorMapper.GatewayKind.Edfali);
+            _fixture.SmsCode(open.Data.SessionId), DPayErrorMapper.GatewayKind.Edfali);
         Assert.True(verify.Success, verify.ErrorMessage);
         Assert.Equal("paid", verify.Data!.Status);
         Assert.False(string.IsNullOrEmpty(verify.Data.TxId));
@@ -100,7 +100,7 @@ public sealed class OnlineServicesTests
         var open = await client.OpenMobiCashSessionAsync(settings.MobiCashBaseUrl, settings.ActiveToken, 40m, "1234567");
         Assert.True(open.Success, open.ErrorMessage);
         var verify = await client.VerifySessionAsync(settings.MobiCashBaseUrl, settings.ActiveToken, open.Data!.SessionId,
-            _f.SmsCode(open.Data.SessionId), DPayErrorMapper.GatewayKind.MobiCash);
+            _fixture.SmsCode(open.Data.SessionId), DPayErrorMapper.GatewayKind.MobiCash);
         Assert.Equal("paid", verify.Data?.Status);
     }
 
@@ -117,8 +117,8 @@ public sealed class OnlineServicesTests
         Assert.Equal("INVALID_OTP", wrong.ErrorCode);
         Assert.Equal(422, wrong.HttpStatus);
 
-        await client.VerifySessionAsync(settings.BaseUrl, settings.ActiveToken, id, _f.SmsCode(id));
-        var again = await client.VerifySessionAsync(settings.BaseUrl, settings.ActiveToken, id, _f.SmsCode(id));
+        await client.VerifySessionAsync(settings.BaseUrl, settings.ActiveToken, id, _fixture.SmsCode(id));
+        var again = await client.VerifySessionAsync(settings.BaseUrl, settings.ActiveToken, id, _fixture.SmsCode(id));
         Assert.Equal("SESSION_NOT_PENDING", again.ErrorCode);
 
         var badToken = await client.GetPayMethodsAsync(settings.BaseUrl, "not-a-token");
@@ -144,7 +144,7 @@ public sealed class OnlineServicesTests
             Assert.Equal(DPaySessionState.NotPaid, pending.State);
             Assert.Equal("pending", pending.Status);
 
-            _f.WriteServers(_f.BaseUrl, dpay: "http://127.0.0.1:1/dpay");   // gateway gone
+            _fixture.WriteServers(_fixture.BaseUrl, dpay: "http://127.0.0.1:1/dpay");   // gateway gone
             var unknown = await DPaySessionResolver.ResolveAsync(client, Settings(), open.Data.SessionId,
                 DPayErrorMapper.GatewayKind.Edfali, pendingRechecks: 1);
             Assert.Equal(DPaySessionState.Unknown, unknown.State);
@@ -152,7 +152,7 @@ public sealed class OnlineServicesTests
         finally
         {
             DPaySessionResolver.PendingRecheckDelayMs = delay;
-            _f.WriteServers(_f.BaseUrl);
+            _fixture.WriteServers(_fixture.BaseUrl);
         }
     }
 }
@@ -160,14 +160,14 @@ public sealed class OnlineServicesTests
 [Collection("online stand-in")]
 public sealed class OnlineFeedTests
 {
-    private readonly OnlineStandInFixture _f;
-    public OnlineFeedTests(OnlineStandInFixture f) => _f = f;
+    private readonly OnlineStandInFixture _fixture;
+    public OnlineFeedTests(OnlineStandInFixture fixture) => _fixture = fixture;
 
     [Fact]
     public async Task Mobile_runtime_feed_not_signed_by_the_maker_is_refused_and_nothing_is_installed()
     {
         // A real bundle is published on the stand-in; it serves a manifest for it, signed with its own key.
-        var folder = Path.Combine(_f.State.DataDir, "updates", "mobile-runtime");
+        var folder = Path.Combine(_fixture.State.DataDir, "updates", "mobile-runtime");
         Directory.CreateDirectory(folder);
         var zipSource = Directory.CreateTempSubdirectory("pos-online-bundle");
         Directory.CreateDirectory(Path.Combine(zipSource.FullName, "lanviro-api"));
@@ -185,8 +185,8 @@ public sealed class OnlineFeedTests
 [Collection("online stand-in")]
 public sealed class InternetMonitorTests
 {
-    private readonly OnlineStandInFixture _f;
-    public InternetMonitorTests(OnlineStandInFixture f) => _f = f;
+    private readonly OnlineStandInFixture _fixture;
+    public InternetMonitorTests(OnlineStandInFixture fixture) => _fixture = fixture;
 
     private static async Task<bool> Settled(bool expected)
     {
@@ -207,21 +207,21 @@ public sealed class InternetMonitorTests
         try
         {
             Assert.True(await Settled(true));
-            _f.WriteServers("http://127.0.0.1:1");          // nothing listens there
+            _fixture.WriteServers("http://127.0.0.1:1");          // nothing listens there
             Assert.False(await Settled(false));
-            _f.WriteServers(_f.BaseUrl);
+            _fixture.WriteServers(_fixture.BaseUrl);
             Assert.True(await Settled(true));
             lock (seen) Assert.Equal(new[] { false, true }, seen.TakeLast(2));
         }
-        finally { _f.WriteServers(_f.BaseUrl); }
+        finally { _fixture.WriteServers(_fixture.BaseUrl); }
     }
 }
 
 [Collection("online stand-in")]
 public sealed class SupportServerTests
 {
-    private readonly OnlineStandInFixture _f;
-    public SupportServerTests(OnlineStandInFixture f) => _f = f;
+    private readonly OnlineStandInFixture _fixture;
+    public SupportServerTests(OnlineStandInFixture fixture) => _fixture = fixture;
 
     [Fact]
     public async Task Diagnostics_bundle_reaches_the_support_server_which_keeps_it_but_an_unknown_shop_is_refused()
@@ -229,7 +229,7 @@ public sealed class SupportServerTests
         var zip = Path.Combine(Path.GetTempPath(), $"diag-{Guid.NewGuid():N}.zip");
         using (var z = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create))
         using (var w = new StreamWriter(z.CreateEntry("diagnostics.log").Open())) w.Write("سطر التشخيص");
-        var support = Path.Combine(_f.State.DataDir, "support");
+        var support = Path.Combine(_fixture.State.DataDir, "support");
         string[] Kept() => Directory.Exists(support)
             ? Directory.GetFiles(support, "diagnostics.zip", SearchOption.AllDirectories) : Array.Empty<string>();
         var before = Kept();
@@ -261,15 +261,15 @@ public sealed class SupportServerTests
 [Collection("online stand-in")]
 public sealed class UpdateFeedTests
 {
-    private readonly OnlineStandInFixture _f;
-    public UpdateFeedTests(OnlineStandInFixture f) => _f = f;
+    private readonly OnlineStandInFixture _fixture;
+    public UpdateFeedTests(OnlineStandInFixture fixture) => _fixture = fixture;
 
     // The stand-in publishes a release with a manifest signed by its own key: the check fetches it
     // from the cloud address (so it is an error, not "offline") and takes nothing from it.
     [Fact]
     public async Task Update_check_reaches_the_feed_and_refuses_a_manifest_not_signed_by_the_maker()
     {
-        var folder = Path.Combine(_f.State.DataDir, "updates", "singlepc");
+        var folder = Path.Combine(_fixture.State.DataDir, "updates", "singlepc");
         Directory.CreateDirectory(folder);
         var setup = Path.Combine(folder, "Setup-99.0.0.exe");
         File.WriteAllBytes(setup, new byte[] { 0x4D, 0x5A, 1, 2, 3 });
@@ -286,8 +286,8 @@ public sealed class UpdateFeedTests
 [Collection("online stand-in")]
 public sealed class StocktakeCloudTests
 {
-    private readonly OnlineStandInFixture _f;
-    public StocktakeCloudTests(OnlineStandInFixture f) => _f = f;
+    private readonly OnlineStandInFixture _fixture;
+    public StocktakeCloudTests(OnlineStandInFixture fixture) => _fixture = fixture;
 
     private static string FindUp(string relative)
     {
@@ -307,15 +307,15 @@ public sealed class StocktakeCloudTests
         l.Stop();
         var psi = new System.Diagnostics.ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
         foreach (var a in new[] { FindUp("stubs/stocktake-cloud/stocktake_cloud.py"), "--port", port.ToString(),
-                     "--state", Path.Combine(_f.State.DataDir, "stocktake-cloud.json") })
+                     "--state", Path.Combine(_fixture.State.DataDir, "stocktake-cloud.json") })
             psi.ArgumentList.Add(a);
         using var cloud = System.Diagnostics.Process.Start(psi)!;
         await cloud.StandardOutput.ReadLineAsync();   // printed once it listens
         var svc = pos_app.Shared.Services.PhoneStocktake.PublicName.PublicCertificateService.Instance;
-        svc.Configure(dataDir: Path.Combine(_f.State.DataDir, "stocktake"));
+        svc.Configure(dataDir: Path.Combine(_fixture.State.DataDir, "stocktake"));
         pos_app.Shared.Services.PhoneStocktake.PublicName.CloudIdentity.Override =
             () => new pos_app.Shared.Services.PhoneStocktake.PublicName.CloudIdentity { Token = OnlineStandInFixture.ShopToken };
-        _f.WriteServers($"http://127.0.0.1:{port}");
+        _fixture.WriteServers($"http://127.0.0.1:{port}");
         try
         {
             var published = await svc.PublishAddressAsync(System.Net.IPAddress.Parse("192.168.1.20"));
@@ -330,7 +330,7 @@ public sealed class StocktakeCloudTests
         finally
         {
             pos_app.Shared.Services.PhoneStocktake.PublicName.CloudIdentity.Override = null;
-            _f.WriteServers(_f.BaseUrl);
+            _fixture.WriteServers(_fixture.BaseUrl);
             svc.ResetToDefaults();
             cloud.Kill();
         }

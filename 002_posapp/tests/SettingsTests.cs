@@ -570,8 +570,8 @@ public sealed class SettingsDataTests : IDisposable
 [Collection("online stand-in")]
 public sealed class SettingsOnlineTests
 {
-    private readonly OnlineStandInFixture _f;
-    public SettingsOnlineTests(OnlineStandInFixture f) => _f = f;
+    private readonly OnlineStandInFixture _fixture;
+    public SettingsOnlineTests(OnlineStandInFixture fixture) => _fixture = fixture;
 
     // Phone tab, pairing: activating provisions the shop on the cloud and shows its pairing QR; a
     // phone that pairs with the QR's code is listed; revoking it leaves it listed as inactive; a
@@ -584,7 +584,7 @@ public sealed class SettingsOnlineTests
         Task<HttpResponseMessage> PhonePairs(Uri qr, string label)
         {
             var q = System.Web.HttpUtility.ParseQueryString(qr.Query);
-            return http.PostAsJsonAsync(_f.BaseUrl + "/api/mobile/pair", new { slug = q["slug"], code = q["code"], label });
+            return http.PostAsJsonAsync(_fixture.BaseUrl + "/api/mobile/pair", new { slug = q["slug"], code = q["code"], label });
         }
         try
         {
@@ -628,7 +628,7 @@ public sealed class SettingsOnlineTests
             SettingsTests.Sales(live, "CREATE TABLE Sales (Id INTEGER PRIMARY KEY, SaleDate TEXT); INSERT INTO Sales (SaleDate) VALUES ('2026-03-01'), ('2026-03-01');");
             // The list before the upload needs the stored credentials, so the thin rule keeps the old copies.
             Assert.Equal(BackupThinRule.Verdict.KeepOld, await Step<BackupThinRule.Verdict>("BackupOnceAsync", keyHex, token, date, CancellationToken.None));
-            var stored = Directory.GetFiles(Path.Combine(_f.State.DataDir, "backup"), date + ".bak.enc", SearchOption.AllDirectories).Single();
+            var stored = Directory.GetFiles(Path.Combine(_fixture.State.DataDir, "backup"), date + ".bak.enc", SearchOption.AllDirectories).Single();
             Assert.False(File.ReadAllBytes(stored).AsSpan().StartsWith("SQLite format 3"u8));
 
             var key = OnlineStandIn.State.ShopId(token) + "/" + date + ".bak.enc";
