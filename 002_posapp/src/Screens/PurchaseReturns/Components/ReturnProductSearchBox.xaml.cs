@@ -1,7 +1,7 @@
 /*
  * Lets the user pick a product for the return invoice from a popup of search results and reports
  * the choice through ProductSelected. Typing only opens or closes the popup according to results
- * already held by the ReturnReturnProductSearchBoxViewModel; the search itself is not run here.
+ * already held by the ReturnProductSearchBoxViewModel; the search itself is not run here.
  * From the text box, Down moves focus into the list, Enter takes the first result and Escape
  * closes the popup; inside the list, Enter or a double-click takes the selected product. Every
  * pick goes through SelectProduct, which closes the popup, writes the barcode into the box and
@@ -50,7 +50,7 @@ public partial class ReturnProductSearchBox : UserControl
             return;
         }
         // With a DataContext of another type, the popup is left as it was.
-        if (DataContext is ReturnReturnProductSearchBoxViewModel viewModel)
+        if (DataContext is ReturnProductSearchBoxViewModel viewModel)
         {
             if (viewModel.SearchResults?.Count > 0)
             {

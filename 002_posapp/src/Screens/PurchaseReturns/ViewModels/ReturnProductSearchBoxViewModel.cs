@@ -16,7 +16,7 @@ namespace pos_app.Screens.PurchaseReturns.ViewModels
     /// ViewModel for product search box in Purchase Returns screen.
     /// Handles search text, autocomplete, and filtered results.
     /// </summary>
-     public class ReturnReturnProductSearchBoxViewModel : BaseViewModel
+     public class ReturnProductSearchBoxViewModel : BaseViewModel
     {
         #region Fields
 
@@ -59,12 +59,12 @@ namespace pos_app.Screens.PurchaseReturns.ViewModels
 
         #region Constructors
 
-        public ReturnReturnProductSearchBoxViewModel()
+        public ReturnProductSearchBoxViewModel()
         {
             SearchResults = new ObservableCollection<Product>();
         }
 
-        public ReturnReturnProductSearchBoxViewModel(IProductService productService) : this()
+        public ReturnProductSearchBoxViewModel(IProductService productService) : this()
         {
             _productService = productService;
         }
