@@ -116,9 +116,9 @@ namespace pos_app.Screens.Purchases
         /// counters, which an edit-then-revert scenario would spuriously count as changed.
         /// </summary>
         private string _editBaseline = string.Empty;
-        // TASK-051: apply the recorded original even when the payment was unchanged
-        // (an affected original document must reflect current data — B-01/B-06/B-07);
-        // receipt counters only move when the payment actually differs (B-02).
+        // Apply the recorded original even when the payment was unchanged
+        // (an affected original document must reflect current data);
+        // receipt counters only move when the payment actually differs.
         private pos_app.Shared.Services.PurchaseEdit.PaymentChange _originalPayment
             = new pos_app.Shared.Services.PurchaseEdit.PaymentChange();
 
@@ -146,7 +146,7 @@ namespace pos_app.Screens.Purchases
             GenerateNewProductBarcodeCommand = new RelayCommand(_ => GenerateNewProductBarcode());
             SaveNewProductCommand = new RelayCommand(async _ => await SaveNewProductAsync());
             CancelNewProductCommand = new RelayCommand(_ => CloseAddProductDialog(true));
-            // Dialog-based creation UI (TASK-046/047) replaces the old inline
+            // Dialog-based creation UI replaces the old inline
             // ThreeDotMenu / FlavorGroupPicker modals; these commands keep
             // their names and now open dialogs.
             OpenNewProductGroupDialogCommand = new RelayCommand(_ => OpenNewProductGroupDialog());
@@ -158,7 +158,7 @@ namespace pos_app.Screens.Purchases
             IncreaseQuantityCommand = new RelayCommand(param => IncreaseQuantity(param as PurchaseInvoiceItemViewModel));
             DecreaseQuantityCommand = new RelayCommand(param => DecreaseQuantity(param as PurchaseInvoiceItemViewModel));
             CloseErrorCommand = new RelayCommand(_ => ErrorMessage = string.Empty);
-            // === TASK-008/010: per-line row commands ===
+            // === per-line row commands ===
             LinkItemCommand = new RelayCommand(async p => await LinkItemAsync(p as PurchaseInvoiceItemViewModel));
             EditProductCommand = new RelayCommand(async p => await EditProductAsync(p as PurchaseInvoiceItemViewModel));
             ManagePackagingCommand = new RelayCommand(async p => await ManagePackagingAsync(p as PurchaseInvoiceItemViewModel));
@@ -166,7 +166,7 @@ namespace pos_app.Screens.Purchases
             ShowNewProductModeCommand = new RelayCommand(_ => SetAddMode(flavor: false));
             ShowFlavorModeCommand = new RelayCommand(_ => SetAddMode(flavor: true));
             PickFlavorProductCommand = new RelayCommand(async p => await OpenFlavorsForAsync(p as Product));
-            // Cycle button enabled only when both conditions hold (P2)
+            // Cycle button enabled only when both conditions hold
             CyclePackagingCommand = new RelayCommand(_ => CycleSelectedItemPackaging(),
                 _ => IsPackagingEnabled && (SelectedItem?.HasMultiplePackagings ?? false));
             OpenPackagingMenuCommand = new RelayCommand(p => OpenPackagingMenu(p as PurchaseInvoiceItemViewModel));
@@ -438,7 +438,7 @@ namespace pos_app.Screens.Purchases
             // A counter rather than a flag: overlapping relinks keep saves off until the last one
             // has finished.
             if (_relinkingDraft > 0) return;
-            if (IsEditMode) return;     // edit mode never owns/overwrites the receipt draft (B-12)
+            if (IsEditMode) return;     // edit mode never owns/overwrites the receipt draft
             if (IsAiMode) return;        // AI mode has a backend draft — drafts don't apply
             try
             {
@@ -519,7 +519,7 @@ namespace pos_app.Screens.Purchases
         }
 
         /// <summary>
-        /// P5/P6 for a freshly-created item: store ALL drawer packagings (as
+        /// For a freshly-created item: store ALL drawer packagings (as
         /// pending ProductPackaging rows), select the LARGEST, and carry it in
         /// the legacy PendingPackagingName/Units fields so the save + drafts path
         /// still works unchanged. Testable without a dialog.
@@ -529,9 +529,9 @@ namespace pos_app.Screens.Purchases
             // Requires a non-empty list sorted by ascending UnitsCount. For example, [piece 1,
             // pack 6, carton 24] selects the carton at index 2 and keeps "carton"/24 as pending. A
             // list of only [1] clears the pending fields and selects index 0.
-            item.AvailablePackagings = saved;             // P4: multi-packaging UI
+            item.AvailablePackagings = saved;             // multi-packaging UI
             var large = saved.LastOrDefault(p => p.UnitsCount > 1);
-            if (large != null)                            // P5: largest = default for pieces
+            if (large != null)                            // largest = default for pieces
             {
                 item.PendingPackagingName = large.Name;
                 item.PendingPackagingUnits = large.UnitsCount;
@@ -547,12 +547,12 @@ namespace pos_app.Screens.Purchases
             item.PackagingId = null;
             item.PackagingName = chosen.Name;
             item.PackagingUnits = chosen.UnitsCount;
-            item.AlignSalePriceToPiece();                 // P6: piece price straight, box ×units
+            item.AlignSalePriceToPiece();                 // piece price straight, box ×units
         }
 
         /// <summary>
         /// Find new-product lines whose sale price leaves no gain over the purchase
-        /// price (P-12). Normal-packaging lines compare the carton cost (unit ×
+        /// price. Normal-packaging lines compare the carton cost (unit ×
         /// packaging units) against the sale price (a normal carton sale = units ×
         /// sale); shared packaging compares the per-unit purchase against the
         /// defaulted piece price. Testable without a dialog.
@@ -564,7 +564,7 @@ namespace pos_app.Screens.Purchases
             var losers = new List<PurchaseInvoiceItemViewModel>();
             foreach (var item in items.Where(i => i.IsNewProduct))
             {
-                item.AlignSalePriceToPiece();                 // P6 default, honours IsSalePriceEdited
+                item.AlignSalePriceToPiece();                 // default, honours IsSalePriceEdited
                 if (LosesMoney(item))
                     losers.Add(item);
             }
@@ -573,7 +573,7 @@ namespace pos_app.Screens.Purchases
 
         internal static bool LosesMoney(PurchaseInvoiceItemViewModel item)
         {
-            // TASK-034 D 4/6: loss is judged on the PIECE basis — one sale piece
+            // Loss is judged on the PIECE basis — one sale piece
             // (box units → piece price; retail row / bigger pack → piece price /
             // type units) against one purchase piece. Pack prices on the row were
             // just bulk-written from the piece price, so a pack comparison would

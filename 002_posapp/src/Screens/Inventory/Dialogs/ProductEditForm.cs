@@ -18,7 +18,7 @@ namespace pos_app.Screens.Inventory.Dialogs;
 /// <summary>
 /// Pure logic behind the product screens: load a product into the form's
 /// text fields (and put one corrected field back), and read the form back
-/// into a change — or into a clean list of mistakes (FE-8). Shared by
+/// into a change — or into a clean list of mistakes. Shared by
 /// "تعديل صنف" and the bulk-entry editor; no WinForms, so it is tested.
 ///
 /// Digits are normalised (Arabic-Indic / Persian → Latin) and "," read as
@@ -35,7 +35,7 @@ public static class ProductEditForm
 
     /// <summary>The form's fields as text — general, sale, supplier, expiry,
     /// packaging and pricing accounts. Quantity loads as its plain display
-    /// (24), not the saved 24.000; blank numeric fields load as "" (FE-9).</summary>
+    /// (24), not the saved 24.000; blank numeric fields load as "".</summary>
     public static ProductFormTexts FromProduct(Product p) => new(
         p.Barcode ?? string.Empty,
         p.Name ?? string.Empty,
@@ -87,7 +87,7 @@ public static class ProductEditForm
     ///
     /// Every mistake is COLLECTED — the first also drives the banner error,
     /// and `FieldErrors` carries the rest so each box can show its own
-    /// message and outline (FE-8). Nothing is read while any error stood:
+    /// message and outline. Nothing is read while any error stood:
     /// the guard kept that behavior (no half parse yields a change).
     /// </summary>
     public static ProductFormPlan PlanEdit(
@@ -208,7 +208,7 @@ public static class ProductEditForm
             }
         }
         // تذكير الصلاحية — days BEFORE expiry a date earns its banner; blank =
-        // default. Own field, own box (FE-8).
+        // default. Own field, own box.
         if (Differs(loaded.ExpiryReminderDays, now.ExpiryReminderDays, ReadInt)
             && ReadOptionalInt(now.ExpiryReminderDays, "تذكير الصلاحية", out var reminderDays,
                 m => Fail(ProductField.ExpiryReminderDays, m)))
@@ -289,7 +289,7 @@ public static class ProductEditForm
         if (ReadOptionalInt(now.ExpiryDay, "يوم الصلاحية", out var day, m => Fail(ProductField.Expiry, m))) values.ExpiryDay = day;
         if (ReadOptionalInt(now.ExpiryMonth, "شهر الصلاحية", out var month, m => Fail(ProductField.Expiry, m))) values.ExpiryMonth = month;
         if (ReadOptionalInt(now.ExpiryYear, "سنة الصلاحية", out var year, m => Fail(ProductField.Expiry, m))) values.ExpiryYear = year;
-        // تذكير الصلاحية — its own read & own box (FE-8).
+        // تذكير الصلاحية — its own read & own box.
         if (ReadOptionalInt(now.ExpiryReminderDays, "تذكير الصلاحية", out var reminderDays,
                 m => Fail(ProductField.ExpiryReminderDays, m)))
             values.ExpiryReminderDays = reminderDays;

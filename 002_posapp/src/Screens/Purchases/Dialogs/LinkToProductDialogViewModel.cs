@@ -217,7 +217,7 @@ namespace pos_app.Screens.Purchases.Dialogs
             if (generation != _generation || _done) return;
 
             // الساكن فقط — هدف الربط سلعة تحصى؛ العمل والإهمال لا علاقة الملاحظة بهما [المواصفة §9]؛
-            // الخدمة ترجع الأحدث إيداعاً أولاً [P9.34] — الأوصل للبائع لا الرتبة الأبجدية.
+            // الخدمة ترجع الأحدث إيداعاً أولاً — الأوصل للبائع لا الرتبة الأبجدية.
             Results.Clear();
             // Keeps only active products, at most the first 50 in the order the service returned
             // them.

@@ -21,7 +21,7 @@ namespace pos_app.Screens.Purchases.Dialogs
         public bool ManualChosen { get; private set; }
         /// <summary>المسودة التي اختارها المستخدم من القائمة.</summary>
         public AiPurchaseDraft? SelectedDraft { get; private set; }
-        /// <summary>مسار التقاط الصورة (فحص + كاميرا) — مستبعد من هذا الحوار بالتصميم [P104]، مُبقى لوحدة الاختبار.</summary>
+        /// <summary>مسار التقاط الصورة (فحص + كاميرا) — مستبعد من هذا الحوار بالتصميم، مُبقى لوحدة الاختبار.</summary>
         public bool CaptureChosen => false;
 
         public NewPurchaseModeDialog()

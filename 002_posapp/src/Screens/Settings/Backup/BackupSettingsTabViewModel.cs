@@ -18,10 +18,10 @@ using pos_app.Shared.Services;
 namespace pos_app.Screens.Settings.Backup;
 
 /// <summary>
-/// Backup settings tab (issue #297). Shows cloud-backup status, lists the
+/// Backup settings tab. Shows cloud-backup status, lists the
 /// available SERVER snapshots (server-only — cashiers don't back themselves
 /// up), lets the admin restore one or clear a pending restore, and hosts the
-/// "نسخة على فلاشة" card (#318) for a portable, store-able copy.
+/// "نسخة على فلاشة" card for a portable, store-able copy.
 /// Logic lives here (the repo convention keeps the code-behind trivial).
 /// </summary>
 public class BackupSettingsTabViewModel : BaseViewModel
@@ -103,7 +103,7 @@ public class BackupSettingsTabViewModel : BaseViewModel
     public bool CanBackupNow { get => _canBackupNow; set => SetProperty(ref _canBackupNow, value); }
     /// <summary>True when the newest successful backup is older than a day, or the
     /// last copy looks too thin – the "check your backups" alarm the admin would
-    /// otherwise miss (issue #299). Drives the red watchdog banner.</summary>
+    /// otherwise miss. Drives the red watchdog banner.</summary>
     public bool IsStale { get => _isStale; set => SetProperty(ref _isStale, value); }
     public string StaleWarning { get => _staleWarning; set => SetProperty(ref _staleWarning, value); }
 
@@ -594,7 +594,7 @@ public class BackupSettingsTabViewModel : BaseViewModel
         }
     }
 
-    // ── النسخة على فلاشة (#318): نسخ إلى فلاشة + استرجاع من ملف الفلاشة ──
+    // ── النسخة على فلاشة: نسخ إلى فلاشة + استرجاع من ملف الفلاشة ──
 
     /// <summary>نافذة اختيار مجلد — من View (تفتح الحوار وتمرّر المختار).</summary>
     internal Func<string?>? PickFolder { get; set; }
@@ -937,7 +937,7 @@ public class BackupSettingsTabViewModel : BaseViewModel
         }
     }
 
-    // نسخة هذا الجهاز المحلية (#337): سطر يعرض تاريخ آخر نسخة محفوظة على الجهاز.
+    // نسخة هذا الجهاز المحلية: سطر يعرض تاريخ آخر نسخة محفوظة على الجهاز.
     private string _localCopyText = "";
     public string LocalCopyText
     {

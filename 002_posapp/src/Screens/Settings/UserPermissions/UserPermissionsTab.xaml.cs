@@ -1,6 +1,6 @@
 /*
- * The employee-permission rows and the code-behind of the employees tab, moved here from
- * WhatsApp/CODE_MAP.cs. An EmployeeItemViewModel is filled from a user record while _isLoading is
+ * The employee-permission rows and the code-behind of the employees tab.
+ * An EmployeeItemViewModel is filled from a user record while _isLoading is
  * true, so the values it loads start no saves. After that, every permission setter saves the full
  * permission set through a freshly scoped IUserService. IsActive keeps the disabled-employee list
  * in settings and the user service in step. UserPermissionsTab takes its view model from the
