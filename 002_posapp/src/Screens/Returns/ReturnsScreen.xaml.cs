@@ -61,7 +61,7 @@ namespace pos_app.Screens.Returns
         {
             InitializeComponent();
             InitializeSmartAutoFocusSystem();
-            InitializeArrowNavigationSystem();
+            HookScreenKeys();
 
             Loaded += ReturnsScreen_Loaded;
             this.IsVisibleChanged += ReturnsScreen_IsVisibleChanged;
@@ -415,7 +415,7 @@ namespace pos_app.Screens.Returns
             }
         }
 
-        private void InitializeArrowNavigationSystem()
+        private void HookScreenKeys()
         {
             this.PreviewKeyDown += ReturnsScreen_PreviewKeyDown;
         }

@@ -57,7 +57,7 @@ public partial class SalesScreen : UserControl
         // TotalBar.
         InitializeComponent();
         InitializeSmartAutoFocusSystem();
-        InitializeArrowNavigationSystem();
+        HookScreenKeys();
         Loaded += SalesScreen_Loaded;
         IsVisibleChanged += SalesScreen_IsVisibleChanged;
         // The service comes from the app-wide provider, so App.ServiceProvider must already be
@@ -471,7 +471,7 @@ public partial class SalesScreen : UserControl
         }
     }
 
-    private void InitializeArrowNavigationSystem()
+    private void HookScreenKeys()
     {
         this.PreviewKeyDown += SalesScreen_PreviewKeyDown;
     }
