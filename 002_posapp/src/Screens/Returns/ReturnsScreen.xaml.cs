@@ -45,7 +45,7 @@ namespace pos_app.Screens.Returns
         /// Keeps held-digit state between events. IsPending tells the search box handlers to send
         /// keys to the router instead of letting them through.
         /// </summary>
-        private readonly pos_app.Screens.Sales.QuantityKeyRouter _qtyRouter = new();
+        private readonly QuantityKeyRouter _qtyRouter = new();
 
         /// <summary>
         /// The view model whose handlers are already attached, so a repeated Loaded does not
@@ -137,7 +137,7 @@ namespace pos_app.Screens.Returns
 
             var action = _qtyRouter.OnDigit(e.Text[0], shouldQuantityCapture);
             // Only NotHandled lets the digit through to the TextBox.
-            if (action.Kind != pos_app.Screens.Sales.QuantityKeyRouter.ActionKind.None)
+            if (action.Kind != QuantityKeyRouter.ActionKind.None)
             {
                 e.Handled = true;
             }
@@ -182,16 +182,16 @@ namespace pos_app.Screens.Returns
         /// Each handled kind stops the timer first. SwallowAndArmTimer then restarts it, so the
         /// delay always counts from the latest digit. NotHandled and any other kind change nothing.
         /// </summary>
-        private void ApplyQtyRouterAction(pos_app.Screens.Sales.QuantityKeyRouter.RouterAction action)
+        private void ApplyQtyRouterAction(QuantityKeyRouter.RouterAction action)
         {
             switch (action.Kind)
             {
-                case pos_app.Screens.Sales.QuantityKeyRouter.ActionKind.SwallowAndArmTimer:
+                case QuantityKeyRouter.ActionKind.SwallowAndArmTimer:
                     _qtyVerdictTimer!.Stop();
                     _qtyVerdictTimer.Start();
                     break;
 
-                case pos_app.Screens.Sales.QuantityKeyRouter.ActionKind.FlushToSearch:
+                case QuantityKeyRouter.ActionKind.FlushToSearch:
                     _qtyVerdictTimer!.Stop();
                     // The caret is placed at the end of the written text, so further typing
                     // appends to it.
@@ -199,7 +199,7 @@ namespace pos_app.Screens.Returns
                     TopBar.SearchBox.CaretIndex = action.Text.Length;
                     break;
 
-                case pos_app.Screens.Sales.QuantityKeyRouter.ActionKind.OpenEditor:
+                case QuantityKeyRouter.ActionKind.OpenEditor:
                     _qtyVerdictTimer!.Stop();
                     // The callback runs when the table's editor finishes. A non-null redirectText
                     // is written into the search box instead, and focus returns to search in both

@@ -27,7 +27,7 @@ public sealed class CashCountViewModel : BaseViewModel
 {
     /// <summary>صفوف فئات العدّ النقدي بالترتيب المحفوظ (20، 10، 5، 1
     /// افتراضيًّا، قابلةً للتعديل وحفظها بين الجلسات).</summary>
-    public System.Collections.ObjectModel.ObservableCollection<CashCountRow> Rows { get; } = new();
+    public ObservableCollection<CashCountRow> Rows { get; } = new();
 
     private bool _isEditing;
     private string _newDenominationText = string.Empty;
