@@ -105,7 +105,7 @@ public partial class ServiceDialog : BaseResponsiveDialog
                 }
                 else
                 {
-                    _existingService.Name = previousName!;
+                    _existingService.Name = previousName;
                     DialogHelper.ShowError(message, "خطأ");
                     SaveButton.IsEnabled = true;
                 }
@@ -113,7 +113,7 @@ public partial class ServiceDialog : BaseResponsiveDialog
         }
         catch (Exception ex)
         {
-            if (_existingService != null) _existingService.Name = previousName!;
+            if (_existingService != null) _existingService.Name = previousName;
             DialogHelper.ShowError($"خطأ: {ex.Message}", "خطأ");
             SaveButton.IsEnabled = true;
         }
