@@ -54,7 +54,7 @@ public partial class PurchaseReturnInvoiceScreen : UserControl
 
         InitializeSmartAutoFocusSystem();
         InitializeSearchBoxDataGridNavigation();
-        InitializeErrorHandling();
+        HookScreenKeys();
 
         IsVisibleChanged += PurchaseReturnInvoiceScreen_IsVisibleChanged;
         DataContextChanged += PurchaseReturnInvoiceScreen_DataContextChanged;
@@ -224,7 +224,7 @@ public partial class PurchaseReturnInvoiceScreen : UserControl
         }
     }
 
-    private void InitializeErrorHandling()
+    private void HookScreenKeys()
     {
         // Wires the screen-wide preview key handler and the Ctrl-tap save.
         PreviewKeyDown += PurchaseReturnInvoiceScreen_PreviewKeyDown;

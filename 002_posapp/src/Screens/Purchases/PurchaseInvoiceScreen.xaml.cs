@@ -52,7 +52,7 @@ namespace pos_app.Screens.Purchases
                 OnGateScan);
             InitializeSmartAutoFocusSystem();
             InitializeSearchBoxDataGridNavigation();
-            InitializeErrorHandling();
+            HookScreenKeys();
             IsVisibleChanged += PurchaseInvoiceScreen_IsVisibleChanged;
             DataContextChanged += PurchaseInvoiceScreen_DataContextChanged;
         }
@@ -227,7 +227,7 @@ namespace pos_app.Screens.Purchases
         /// Besides the error-message handling in PreviewKeyDown, this also sets up the Ctrl save
         /// path.
         /// </summary>
-        private void InitializeErrorHandling()
+        private void HookScreenKeys()
         {
             PreviewKeyDown += PurchaseInvoiceScreen_PreviewKeyDown;
             InitializeCtrlSave();
