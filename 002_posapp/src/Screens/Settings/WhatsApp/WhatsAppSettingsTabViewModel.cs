@@ -3,8 +3,8 @@
  * Activate starts a loop that calls RefreshAsync every two seconds. RefreshAsync feeds ApplyStatus
  * and ApplySilence, which set the link state, session flags and silence diagnosis that the status,
  * problem-text and command-availability properties are computed from. Settings are loaded once
- * into the working object _s and the Recipients collection. Each toggle setter, recipient edit and
- * view-level change writes to _s and calls SaveSettings, which merges the screen state over the
+ * into the working object _settings and the Recipients collection. Each toggle setter, recipient edit and
+ * view-level change writes to _settings and calls SaveSettings, which merges the screen state over the
  * stored settings, writes the JSON file and the database, and sends an alert when product-alert
  * settings or their recipients changed. While SelfTestLog is set, actions only append a label
  * instead of showing dialogs or calling the service.
@@ -476,7 +476,7 @@ public class WhatsAppSettingsTabViewModel : INotifyPropertyChanged
     public ObservableCollection<RecipientItem> Recipients { get; } = [];
 
 // ―――――――――――――――― STATE ――――――――――――――――
-    private WhatsAppSettings _s = new();
+    private WhatsAppSettings _settings = new();
     private string _newRecipientName = "";
     private string _newRecipientPhone = "";
 
@@ -508,13 +508,13 @@ public class WhatsAppSettingsTabViewModel : INotifyPropertyChanged
         try
         {
             // Missing WhatsApp settings fall back to a new default object.
-            _s = WhatsAppScreenRules.Clone(SettingsService.Load().WhatsApp ?? new WhatsAppSettings());
+            _settings = WhatsAppScreenRules.Clone(SettingsService.Load().WhatsApp ?? new WhatsAppSettings());
             // Set on the field without notification, since this runs while the instance is being
             // built.
-            _isAdvanced = WhatsAppScreenRules.OpensAdvanced(_s);
+            _isAdvanced = WhatsAppScreenRules.OpensAdvanced(_settings);
 
             Recipients.Clear();
-            foreach (var r in _s.AdminRecipients ?? new List<WhatsAppRecipient>())
+            foreach (var r in _settings.AdminRecipients ?? new List<WhatsAppRecipient>())
             {
                 // Null entries are skipped and null names or phones become empty strings.
                 if (r == null) continue;
@@ -549,9 +549,9 @@ public class WhatsAppSettingsTabViewModel : INotifyPropertyChanged
     /// </summary>
     private void SetLevel(bool advanced)
     {
-        if (_isAdvanced == advanced && _s.AdvancedView == advanced) return;
+        if (_isAdvanced == advanced && _settings.AdvancedView == advanced) return;
         _isAdvanced = advanced;
-        _s.AdvancedView = advanced;
+        _settings.AdvancedView = advanced;
         OnPropertyChanged(nameof(IsAdvancedView));
         OnPropertyChanged(nameof(IsSimpleView));
         SaveSettings();
@@ -716,9 +716,9 @@ public class WhatsAppSettingsTabViewModel : INotifyPropertyChanged
     /// <summary>The working settings with the recipient list as the screen shows it.</summary>
     private WhatsAppSettings ScreenState()
     {
-        // Replaces _s.AdminRecipients with new objects built from the on-screen list, so _s
+        // Replaces _settings.AdminRecipients with new objects built from the on-screen list, so _settings
         // matches the list at the moment of saving.
-        _s.AdminRecipients = Recipients.Select(r => new WhatsAppRecipient
+        _settings.AdminRecipients = Recipients.Select(r => new WhatsAppRecipient
         {
             Name = r.Name,
             Phone = r.Phone,
@@ -726,7 +726,7 @@ public class WhatsAppSettingsTabViewModel : INotifyPropertyChanged
             ReceiveOperations = r.ReceiveOperations,
             ReceiveProductAlerts = r.ReceiveProductAlerts
         }).ToList();
-        return _s;
+        return _settings;
     }
 
     /// <summary>Phones of the recipients that receive product (guard) alerts,
@@ -810,12 +810,12 @@ public class WhatsAppSettingsTabViewModel : INotifyPropertyChanged
         // The getter reports on when any customer message is on. The setter returns early only if
         // every toggle and EnableNotifications already equal the value; otherwise it sets them
         // all, raises the six toggles and saves.
-        get => WhatsAppScreenRules.AnyCustomerMessageOn(_s);
+        get => WhatsAppScreenRules.AnyCustomerMessageOn(_settings);
         set
         {
-            if (WhatsAppScreenRules.CustomerToggles(_s).All(on => on == value) &&
-                _s.EnableNotifications == value) return;
-            WhatsAppScreenRules.SetAllCustomerMessages(_s, value);
+            if (WhatsAppScreenRules.CustomerToggles(_settings).All(on => on == value) &&
+                _settings.EnableNotifications == value) return;
+            WhatsAppScreenRules.SetAllCustomerMessages(_settings, value);
             OnPropertyChanged(nameof(CustomerNotificationsOn));
             OnPropertyChanged(nameof(NotifyCustomerOnCashSale));
             OnPropertyChanged(nameof(NotifyCustomerOnCreditSale));
@@ -835,33 +835,33 @@ public class WhatsAppSettingsTabViewModel : INotifyPropertyChanged
     {
         // An unset toggle shows EnableNotifications. With null here and EnableNotifications true,
         // the box shows checked.
-        get => _s.NotifyCustomerOnCashSale ?? _s.EnableNotifications;
-        set => SetCustomer(NotifyCustomerOnCashSale, value, v => _s.NotifyCustomerOnCashSale = v);
+        get => _settings.NotifyCustomerOnCashSale ?? _settings.EnableNotifications;
+        set => SetCustomer(NotifyCustomerOnCashSale, value, v => _settings.NotifyCustomerOnCashSale = v);
     }
     public bool NotifyCustomerOnCreditSale
     {
-        get => _s.NotifyCustomerOnCreditSale ?? _s.EnableNotifications;
-        set => SetCustomer(NotifyCustomerOnCreditSale, value, v => _s.NotifyCustomerOnCreditSale = v);
+        get => _settings.NotifyCustomerOnCreditSale ?? _settings.EnableNotifications;
+        set => SetCustomer(NotifyCustomerOnCreditSale, value, v => _settings.NotifyCustomerOnCreditSale = v);
     }
     public bool NotifyCustomerOnServiceSale
     {
-        get => _s.NotifyCustomerOnServiceSale ?? _s.EnableNotifications;
-        set => SetCustomer(NotifyCustomerOnServiceSale, value, v => _s.NotifyCustomerOnServiceSale = v);
+        get => _settings.NotifyCustomerOnServiceSale ?? _settings.EnableNotifications;
+        set => SetCustomer(NotifyCustomerOnServiceSale, value, v => _settings.NotifyCustomerOnServiceSale = v);
     }
     public bool NotifyCustomerOnReturn
     {
-        get => _s.NotifyCustomerOnReturn ?? _s.EnableNotifications;
-        set => SetCustomer(NotifyCustomerOnReturn, value, v => _s.NotifyCustomerOnReturn = v);
+        get => _settings.NotifyCustomerOnReturn ?? _settings.EnableNotifications;
+        set => SetCustomer(NotifyCustomerOnReturn, value, v => _settings.NotifyCustomerOnReturn = v);
     }
     public bool NotifyCustomerOnPayment
     {
-        get => _s.NotifyCustomerOnPayment ?? _s.EnableNotifications;
-        set => SetCustomer(NotifyCustomerOnPayment, value, v => _s.NotifyCustomerOnPayment = v);
+        get => _settings.NotifyCustomerOnPayment ?? _settings.EnableNotifications;
+        set => SetCustomer(NotifyCustomerOnPayment, value, v => _settings.NotifyCustomerOnPayment = v);
     }
     public bool NotifyCustomerOnOldDebt
     {
-        get => _s.NotifyCustomerOnOldDebt ?? _s.EnableNotifications;
-        set => SetCustomer(NotifyCustomerOnOldDebt, value, v => _s.NotifyCustomerOnOldDebt = v);
+        get => _settings.NotifyCustomerOnOldDebt ?? _settings.EnableNotifications;
+        set => SetCustomer(NotifyCustomerOnOldDebt, value, v => _settings.NotifyCustomerOnOldDebt = v);
     }
 
     /// <summary>
@@ -880,9 +880,9 @@ public class WhatsAppSettingsTabViewModel : INotifyPropertyChanged
 
     public bool DailyReportEnabled
     {
-        get => _s.DailyReportEnabled;
+        get => _settings.DailyReportEnabled;
         // The report is rescheduled only when Set actually changed and saved the flag.
-        set { if (Set(_s.DailyReportEnabled, value, v => _s.DailyReportEnabled = v)) Reschedule(); }
+        set { if (Set(_settings.DailyReportEnabled, value, v => _settings.DailyReportEnabled = v)) Reschedule(); }
     }
 
     private void Reschedule()
@@ -894,38 +894,38 @@ public class WhatsAppSettingsTabViewModel : INotifyPropertyChanged
 
     public bool NotifyOnCashSale
     {
-        get => _s.NotifyOnCashSale;
-        set => Set(_s.NotifyOnCashSale, value, v => _s.NotifyOnCashSale = v);
+        get => _settings.NotifyOnCashSale;
+        set => Set(_settings.NotifyOnCashSale, value, v => _settings.NotifyOnCashSale = v);
     }
     public bool NotifyOnCreditSale
     {
-        get => _s.NotifyOnCreditSale;
-        set => Set(_s.NotifyOnCreditSale, value, v => _s.NotifyOnCreditSale = v);
+        get => _settings.NotifyOnCreditSale;
+        set => Set(_settings.NotifyOnCreditSale, value, v => _settings.NotifyOnCreditSale = v);
     }
     public bool NotifyOnServiceSale
     {
-        get => _s.NotifyOnServiceSale;
-        set => Set(_s.NotifyOnServiceSale, value, v => _s.NotifyOnServiceSale = v);
+        get => _settings.NotifyOnServiceSale;
+        set => Set(_settings.NotifyOnServiceSale, value, v => _settings.NotifyOnServiceSale = v);
     }
     public bool NotifyOnReturn
     {
-        get => _s.NotifyOnReturn;
-        set => Set(_s.NotifyOnReturn, value, v => _s.NotifyOnReturn = v);
+        get => _settings.NotifyOnReturn;
+        set => Set(_settings.NotifyOnReturn, value, v => _settings.NotifyOnReturn = v);
     }
     public bool NotifyOnExpense
     {
-        get => _s.NotifyOnExpense;
-        set => Set(_s.NotifyOnExpense, value, v => _s.NotifyOnExpense = v);
+        get => _settings.NotifyOnExpense;
+        set => Set(_settings.NotifyOnExpense, value, v => _settings.NotifyOnExpense = v);
     }
     public bool NotifyOnCustomerPayment
     {
-        get => _s.NotifyOnCustomerPayment;
-        set => Set(_s.NotifyOnCustomerPayment, value, v => _s.NotifyOnCustomerPayment = v);
+        get => _settings.NotifyOnCustomerPayment;
+        set => Set(_settings.NotifyOnCustomerPayment, value, v => _settings.NotifyOnCustomerPayment = v);
     }
     public bool NotifyOnOldDebt
     {
-        get => _s.NotifyOnOldDebt;
-        set => Set(_s.NotifyOnOldDebt, value, v => _s.NotifyOnOldDebt = v);
+        get => _settings.NotifyOnOldDebt;
+        set => Set(_settings.NotifyOnOldDebt, value, v => _settings.NotifyOnOldDebt = v);
     }
 
     /// <summary>
@@ -933,27 +933,27 @@ public class WhatsAppSettingsTabViewModel : INotifyPropertyChanged
     /// </summary>
     public bool EnableProductEditAlerts
     {
-        get => _s.EnableProductEditAlerts;
-        set => Set(_s.EnableProductEditAlerts, value, v => _s.EnableProductEditAlerts = v);
+        get => _settings.EnableProductEditAlerts;
+        set => Set(_settings.EnableProductEditAlerts, value, v => _settings.EnableProductEditAlerts = v);
 
     }
 
     public bool EnableProductDeleteAlerts
     {
-        get => _s.EnableProductDeleteAlerts;
-        set => Set(_s.EnableProductDeleteAlerts, value, v => _s.EnableProductDeleteAlerts = v);
+        get => _settings.EnableProductDeleteAlerts;
+        set => Set(_settings.EnableProductDeleteAlerts, value, v => _settings.EnableProductDeleteAlerts = v);
     }
 
     public bool EnableProductAddAlerts
     {
-        get => _s.EnableProductAddAlerts;
-        set => Set(_s.EnableProductAddAlerts, value, v => _s.EnableProductAddAlerts = v);
+        get => _settings.EnableProductAddAlerts;
+        set => Set(_settings.EnableProductAddAlerts, value, v => _settings.EnableProductAddAlerts = v);
     }
 
     public bool EnableProductPackagingAlerts
     {
-        get => _s.EnableProductPackagingAlerts;
-        set => Set(_s.EnableProductPackagingAlerts, value, v => _s.EnableProductPackagingAlerts = v);
+        get => _settings.EnableProductPackagingAlerts;
+        set => Set(_settings.EnableProductPackagingAlerts, value, v => _settings.EnableProductPackagingAlerts = v);
     }
 
     private bool Set(bool now, bool value, Action<bool> assign,
