@@ -474,53 +474,53 @@ namespace pos_app.Screens.Inventory.Dialogs
         /// <summary>
         /// Properties read the device live but raise no change notifications; only IsRevoking does.
         /// </summary>
-        private readonly pos_app.Models.StocktakeDevice _d;
+        private readonly pos_app.Models.StocktakeDevice _device;
         private bool _isRevoking;
 
         public PhoneRow(pos_app.Models.StocktakeDevice d, StocktakePhonesDialogViewModel parent)
         {
-            _d = d;
+            _device = d;
             // The row holds the parent's shared command instances rather than its own.
             RevokeCommand = parent.RevokeCommand;
             RoleCommand = parent.RoleCommand;
         }
 
-        public int Id => _d.Id;
-        public string Name => _d.Name;
-        public bool IsSupervisor => _d.IsSupervisor;
+        public int Id => _device.Id;
+        public string Name => _device.Name;
+        public bool IsSupervisor => _device.IsSupervisor;
 
         /// <summary>شارة: المشرف فقط — العدّاد بلا شارة.</summary>
-        public string RoleBadge => _d.IsSupervisor ? "مشرف" : string.Empty;
+        public string RoleBadge => _device.IsSupervisor ? "مشرف" : string.Empty;
 
         /// <summary>نصّ زر الدور ينعكس: من هو مشرف يرى «اجعله عدّاداً» والعكس.</summary>
-        public string RoleButtonText => _d.IsSupervisor ? "اجعله عدّاداً" : "اجعله مشرفاً";
+        public string RoleButtonText => _device.IsSupervisor ? "اجعله عدّاداً" : "اجعله مشرفاً";
 
         public ICommand RoleCommand { get; }
         /// <summary>
         /// A blank or whitespace label falls back to a fixed placeholder text.
         /// </summary>
-        public string DeviceLabel => string.IsNullOrWhiteSpace(_d.DeviceLabel) ? "جهاز غير معروف" : _d.DeviceLabel;
-        public string Ip => _d.IpAddress ?? string.Empty;
-        public int CountsSaved => _d.CountsSaved;
-        public bool IsRevoked => _d.IsRevoked;
+        public string DeviceLabel => string.IsNullOrWhiteSpace(_device.DeviceLabel) ? "جهاز غير معروف" : _device.DeviceLabel;
+        public string Ip => _device.IpAddress ?? string.Empty;
+        public int CountsSaved => _device.CountsSaved;
+        public bool IsRevoked => _device.IsRevoked;
 
-        public string CountsText => _d.CountsSaved == 0 ? "لم يعدّ بعد" : $"عدّ {_d.CountsSaved} صنفاً";
-        public string RevokeText => _d.IsRevoked ? "إعادة" : "فصل";
+        public string CountsText => _device.CountsSaved == 0 ? "لم يعدّ بعد" : $"عدّ {_device.CountsSaved} صنفاً";
+        public string RevokeText => _device.IsRevoked ? "إعادة" : "فصل";
 
         // نشط الآن = متصل فعلياً (آخر مزامنة خلال ٣ دقائق) وليس مجرد «مقترن حياً».
-        public string StateText  => _d.IsRevoked ? "مفصول" : (Recent(_d.LastSeenAt) ? "نشط الآن" : "متوقّف");
+        public string StateText  => _device.IsRevoked ? "مفصول" : (Recent(_device.LastSeenAt) ? "نشط الآن" : "متوقّف");
         /// <summary>
         /// The colour follows the same three states as StateText: revoked first, then recent
         /// activity.
         /// </summary>
-        public string StateColor => _d.IsRevoked ? "#DC2626" : (Recent(_d.LastSeenAt) ? "#10B981" : "#9CA3AF");
+        public string StateColor => _device.IsRevoked ? "#DC2626" : (Recent(_device.LastSeenAt) ? "#10B981" : "#9CA3AF");
 
         public string LastSeenText
         {
             get
             {
                 // Falls back to the pairing time when the device has never been seen.
-                var t = _d.LastSeenAt ?? _d.PairedAt;
+                var t = _device.LastSeenAt ?? _device.PairedAt;
                 // Compared against local DateTime.Now; a timestamp in the future gives a negative
                 // span and reads as "now".
                 var ago = DateTime.Now - t;
