@@ -1785,8 +1785,7 @@ namespace pos_app.Screens.Inventory.Dialogs
             {
                 // A thrown error becomes a message for the warning; the product itself stays
                 // saved.
-                var message = pos_app.Shared.Helpers.FriendlyError.Clean(ex.Message);
-                return message;
+                return pos_app.Shared.Helpers.FriendlyError.Clean(ex.Message);
             }
         }
 
