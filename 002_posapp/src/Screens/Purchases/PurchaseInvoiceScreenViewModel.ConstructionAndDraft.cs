@@ -626,7 +626,7 @@ namespace pos_app.Screens.Purchases
             if (idx < 0) return;
             var pkg = item.AvailablePackagings[idx];
             item.CurrentPackagingIndex = idx;
-            item.PackagingId = pkg.Id > 0 ? pkg.Id : (int?)null;
+            item.PackagingId = pkg.Id > 0 ? pkg.Id : null;
             item.PackagingName = pkg.Name;
             item.PackagingUnits = pkg.UnitsCount;
         }

@@ -275,7 +275,7 @@ namespace pos_app.Screens.Purchases
                                     item.SafeUpdateProductData(
                                         isFixedPrice: updatedProduct.IsFixedPrice,
                                         freshPackagings: packagings,
-                                        cardPieceSalePrice: item.IsNewProduct ? null : (decimal?)updatedProduct.SalePrice);
+                                        cardPieceSalePrice: item.IsNewProduct ? null : updatedProduct.SalePrice);
                                 }
                                 else
                                 {

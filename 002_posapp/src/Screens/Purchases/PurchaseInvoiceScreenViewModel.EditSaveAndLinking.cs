@@ -138,7 +138,7 @@ namespace pos_app.Screens.Purchases
 
                     item.AvailablePackagings = packagings;
                     item.CurrentPackagingIndex = packagings.IndexOf(currentPack);
-                    item.PackagingId = currentPack.Id <= 0 ? (int?)null : currentPack.Id;
+                    item.PackagingId = currentPack.Id <= 0 ? null : currentPack.Id;
                     item.PackagingName = currentPack.Name;
                     item.PackagingUnits = currentPack.UnitsCount;
                 }

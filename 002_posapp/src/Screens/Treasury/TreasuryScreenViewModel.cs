@@ -1744,7 +1744,7 @@ namespace pos_app.Screens.Treasury
             // Gathers the mark keys of every session matching the employee filter; sessions
             // without a mark add none.
             var keys = SessionsOfEmployeeFilter().SelectMany(s =>
-                _lateMarks.TryGetValue(s.Id, out var mark) ? mark.Keys : (IReadOnlyList<ChangeKey>) Array.Empty<ChangeKey>()).ToList();
+                _lateMarks.TryGetValue(s.Id, out var mark) ? mark.Keys : Array.Empty<ChangeKey>()).ToList();
             SessionsBadge.Set(keys, true);
         }
 

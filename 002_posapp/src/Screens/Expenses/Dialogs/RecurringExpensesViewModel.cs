@@ -135,7 +135,7 @@ namespace pos_app.Screens.Expenses.Dialogs
         public decimal? FormAmount =>
             MoneyInput.TryParse(FormAmountText, out decimal v) && v > 0
                 ? Math.Round(v, 3)
-                : (decimal?)null;
+                : null;
 
         /// <summary>نص زر «ادفع الآن» (يذكر الشهر والطريقة صراحة).</summary>
         public string PayNowText =>

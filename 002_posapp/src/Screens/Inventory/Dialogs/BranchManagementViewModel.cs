@@ -74,7 +74,7 @@ namespace pos_app.Screens.Inventory.Dialogs
             DeleteBranchCommand = new RelayCommand(async p => await DeleteAsync(p as BranchItemViewModel));
 
             // === مُرشّحٌ عرضي على القائمة المرئية فقط — لا يلمسُ قاعدة البيانات/التخزين ===
-            FilteredBranches = CollectionViewSource.GetDefaultView((object)Branches);
+            FilteredBranches = CollectionViewSource.GetDefaultView(Branches);
             FilteredBranches.Filter = o =>
             {
                 // An empty or blank search shows every branch; otherwise the text is parsed on

@@ -249,7 +249,7 @@ public class PackagingDialogViewModel : BaseViewModel
         => new(id, isPiece, units, price, barcode, isDefault, sales, purchases,
                locked, priceLocked, _purchase, _piece, _step, IsMemoryMode,
                () => _dirty = true, TrySetVisibility, isDefaultPurchases,
-               isPiece ? (Action<decimal>)OnPieceRepriced : null);
+               isPiece ? OnPieceRepriced : null);
 
     /// <summary>تغيّر سعر الفردي: أعِد تسعير باقي الصفوف والصف الجديد على أساسه.</summary>
     private void OnPieceRepriced(decimal piece)

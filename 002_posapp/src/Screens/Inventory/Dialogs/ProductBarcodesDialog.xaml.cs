@@ -233,12 +233,12 @@ namespace pos_app.Screens.Inventory.Dialogs
         /// With no product and no variants, this starts the dialog in non-draft mode.
         /// </summary>
         public ProductBarcodesDialog(string name, string? barcode, decimal price, string? expiry)
-            : this((Product?)null, null, name, barcode, price, expiry) { }
+            : this(null, null, name, barcode, price, expiry) { }
 
         /// <summary>نسخة المسوّدة (إضافة منتج جديد): باركودات مؤقتة بلا قاعدة بيانات.</summary>
         public ProductBarcodesDialog(string productName, IEnumerable<ProductVariant> variants,
             string? ownBarcode, bool draft, int existingProductId = 0, decimal price = 0)
-            : this((Product?)null, variants == null ? null : new List<ProductVariant>(variants),
+            : this(null, variants == null ? null : new List<ProductVariant>(variants),
                    productName, ownBarcode, price, null, true, existingProductId)
         { }
 

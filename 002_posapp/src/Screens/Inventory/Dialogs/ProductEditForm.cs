@@ -318,8 +318,8 @@ public static class ProductEditForm
                 System.StringComparison.Ordinal))
             return false;
         // Both sides are read before the blank check, and a blank side reads as null.
-        var before = string.IsNullOrWhiteSpace(loaded) ? (T?)null : read(loaded!);
-        var after = string.IsNullOrWhiteSpace(now) ? (T?)null : read(now!);
+        var before = string.IsNullOrWhiteSpace(loaded) ? null : read(loaded!);
+        var after = string.IsNullOrWhiteSpace(now) ? null : read(now!);
         // Exactly one blank side is a change: either clearing a filled box or filling a blank one.
         if (string.IsNullOrWhiteSpace(loaded) != string.IsNullOrWhiteSpace(now))
             return true;

@@ -160,9 +160,9 @@ internal static class ShortageListLoader
             // when the product is gone.
             var pulse = cachedPulse ?? await new ProductPulseService(ctx).GetPulseAsync();
             if (fresh == null)
-                return ((LowStockProductItem?)null, pulse);
+                return (null, pulse);
             var item = await BuildItemAsync(ctx, fresh, pulse);
-            return ((LowStockProductItem?)item, pulse);
+            return (item, pulse);
         });
 
     /// <summary>

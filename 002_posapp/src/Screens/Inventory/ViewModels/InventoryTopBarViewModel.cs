@@ -895,7 +895,7 @@ namespace pos_app.Screens.Inventory.ViewModels
                     "خسارة" => counts.Loss,
                     "نشط" => counts.Alive,
                     "كتالوج" => counts.Catalog,
-                    _ => (int?)null,
+                    _ => null,
                 };
                 // The "N0" format rounds to a whole number and adds the current culture's group
                 // separator, so 1234 becomes "1,234" under an English culture. A status missing

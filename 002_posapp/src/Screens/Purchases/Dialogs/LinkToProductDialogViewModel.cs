@@ -157,8 +157,8 @@ namespace pos_app.Screens.Purchases.Dialogs
             _products = products ?? throw new ArgumentNullException(nameof(products));
             _gate = gate ?? throw new ArgumentNullException(nameof(gate));
             // A missing callback becomes one that always returns null, so nothing is rejected.
-            _rejectProduct = rejectProduct ?? (_ => (string?)null);
-            _rejectNewBarcode = rejectNewBarcode ?? (_ => (string?)null);
+            _rejectProduct = rejectProduct ?? (_ => null);
+            _rejectNewBarcode = rejectNewBarcode ?? (_ => null);
 
             SubmitCommand = new RelayCommand(async () => await SubmitAsync());
             PickCommand = new RelayCommand(async p => await PickAsync(p as Product));

@@ -801,7 +801,7 @@ namespace pos_app.Screens.Purchases.ViewModels
 
             // نقل سعر الشراء إلى الوحدة الجديدة بنسبة عدد القطع
             if (_unitPrice > 0 && oldUnits > 0)
-                _unitPrice = System.Math.Round(_unitPrice * pkg.UnitsCount / (decimal)oldUnits, 6);
+                _unitPrice = System.Math.Round(_unitPrice * pkg.UnitsCount / oldUnits, 6);
             if (_quantity > 0)
             {
                 // تحويل الكمية من الوحدة القديمة إلى الجديدة

@@ -808,11 +808,11 @@ namespace pos_app.Screens.Sales.Dialogs
                 // Counts over the full row collection. With no filter, MatchCount is null and
                 // nothing adds to the total.
                 var matches = ids == null ? 0 : tab.Rows.Count(r => ids.Contains(r.Product.Id));
-                tab.MatchCount = ids != null ? matches : (int?)null;
+                tab.MatchCount = ids != null ? matches : null;
                 total += matches;
             }
 
-            InListCount = ids != null ? total : (int?)null;
+            InListCount = ids != null ? total : null;
             RefreshSelectionCount();
 
             if (ids != null)

@@ -231,7 +231,7 @@ namespace pos_app.Screens.Sales.Dialogs
                         r.NextChangeOdometer,
                         r.DistanceUnit,
                         r.CreatedAt,
-                        VName = r.Vehicle != null ? r.Vehicle.Name : (string?)null,
+                        VName = r.Vehicle != null ? r.Vehicle.Name : null,
                         r.ChangedOilFilter,
                         r.ChangedAirFilter
                     })

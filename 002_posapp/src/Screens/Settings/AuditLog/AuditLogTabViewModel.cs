@@ -658,7 +658,7 @@ namespace pos_app.Screens.Settings.AuditLog
                         // back with int.Parse. A null UserId gives an empty Value.
                         string id = reader.IsDBNull(0) ? "" : reader.GetInt32(0).ToString();
                         string name = reader.IsDBNull(1) ? "" : reader.GetString(1);
-                        int? userId = reader.IsDBNull(0) ? null : (int?)reader.GetInt32(0);
+                        int? userId = reader.IsDBNull(0) ? null : reader.GetInt32(0);
 
                         if (!string.IsNullOrEmpty(name))
                         {

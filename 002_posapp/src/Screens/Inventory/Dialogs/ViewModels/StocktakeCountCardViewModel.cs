@@ -215,7 +215,7 @@ public sealed class StocktakeCountCardViewModel : BaseViewModel
         if (t.Length == 0) return 0;
         // Negative or unparseable input gives null, which makes PushTypedBoxes fall back to the
         // raw text.
-        return double.TryParse(t, NumberStyles.Float, Inv, out var n) && n >= 0 ? n : (double?)null;
+        return double.TryParse(t, NumberStyles.Float, Inv, out var n) && n >= 0 ? n : null;
     }
 
     private void RaiseBox()
@@ -365,7 +365,7 @@ public sealed class StocktakeCountCardViewModel : BaseViewModel
             // Blank, unparseable or negative text gives null.
             return t.Length > 0 && double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out var q) && q >= 0
                 ? q
-                : (double?)null;
+                : null;
         }
     }
 
