@@ -393,7 +393,7 @@ public partial class PurchaseReturnInvoiceScreen : UserControl
             {
                 // Matched by exact text, so any change in the wording of that message elsewhere
                 // stops this branch from running.
-                if (viewModel.ErrorMessage == "المنتج غير موجود في المخزون")
+                if (viewModel.ErrorMessage == PurchaseReturnInvoiceScreenViewModel.NotFoundMessage)
                 {
                     var wasTyping = viewModel.TypedWhileErrorShown;
                     viewModel.ErrorMessage = string.Empty;

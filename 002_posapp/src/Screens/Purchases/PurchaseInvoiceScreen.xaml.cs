@@ -385,7 +385,7 @@ namespace pos_app.Screens.Purchases
                     }
                 }
             }
-            else if (e.Key == Key.Enter && viewModel != null && !string.IsNullOrEmpty(viewModel.ErrorMessage) && viewModel.ErrorMessage == "المنتج غير موجود في المخزون")
+            else if (e.Key == Key.Enter && viewModel != null && !string.IsNullOrEmpty(viewModel.ErrorMessage) && viewModel.ErrorMessage == PurchaseInvoiceScreenViewModel.NotFoundMessage)
             {
                 // Typing while the error is shown clears it; Enter then acts normally
                 if (viewModel.TypedWhileErrorShown)

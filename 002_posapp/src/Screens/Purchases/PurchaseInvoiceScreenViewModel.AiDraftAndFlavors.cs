@@ -138,7 +138,7 @@ public partial class PurchaseInvoiceScreenViewModel : BaseViewModel
                     if (already != null && already.IsActive)
                     {
                         product = already;
-                        item.MatchVerdict = "مربوط يدوياً";
+                        item.MatchVerdict = DraftLineLinkResolver.VerdictLinked;
                         item.MatchReason = null;
                         MarkDraftLineDirty(item);
                     }
@@ -310,7 +310,7 @@ public partial class PurchaseInvoiceScreenViewModel : BaseViewModel
         // refreshed.
         await ApplyProductToLineAsync(target, product, target.PackagingUnits);
         target.IsScanned = true;
-        target.MatchVerdict = "ممسوح";
+        target.MatchVerdict = DraftLineLinkResolver.VerdictScanned;
         SelectedItem = target;
         ScrollToItemRequested?.Invoke(this, target);
         RaiseAiProgress();

@@ -454,7 +454,7 @@ namespace pos_app.Screens.Purchases
             // longer be taken by a later manual link elsewhere.
             item.PendingVariants = null;
             item.IsScanned = true;
-            item.MatchVerdict = "مربوط يدوياً";
+            item.MatchVerdict = DraftLineLinkResolver.VerdictLinked;
             item.MatchReason = null;
 
             if (displaced != null)

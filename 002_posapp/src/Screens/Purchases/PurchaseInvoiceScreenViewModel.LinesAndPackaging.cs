@@ -469,7 +469,7 @@ namespace pos_app.Screens.Purchases
                     // dropped, the line is marked scanned, the verdict is set to the manual-link
                     // text and the reason is cleared.
                     if (item.IsAiLine)
-                    { item.PendingVariants = null; item.IsScanned = true; item.MatchVerdict = "مربوط يدوياً"; item.MatchReason = null; }
+                    { item.PendingVariants = null; item.IsScanned = true; item.MatchVerdict = DraftLineLinkResolver.VerdictLinked; item.MatchReason = null; }
                     // Writes the line to the draft at once; MarkDraftLineDirty and FlushDraftAsync
                     // both return early outside AI mode.
                     MarkDraftLineDirty(item);
@@ -595,7 +595,7 @@ namespace pos_app.Screens.Purchases
                 && !string.IsNullOrWhiteSpace(i.SupplierCode) && i.ProductId > 0))
             {
                 // الربط اليدوي نفسه هو التأكيد
-                if (item.IsScanned || item.MatchVerdict == "محفوظ")
+                if (item.IsScanned || item.MatchVerdict == DraftLineLinkResolver.VerdictRemembered)
                     await _aiDraftService.UpsertSupplierCodeAsync(Supplier.Id, item.SupplierCode,
                         item.ProductId!.Value, item.SupplierItemName, item.PackagingUnits, item.UnitPrice);
             }

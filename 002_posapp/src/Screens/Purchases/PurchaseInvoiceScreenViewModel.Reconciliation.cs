@@ -91,9 +91,9 @@ namespace pos_app.Screens.Purchases
                             // Only an AI line whose verdict still reads as a new product switches
                             // to the manual-link verdict with its reason cleared; any other
                             // verdict is left alone.
-                            if (item.IsAiLine && item.MatchVerdict == "منتج جديد")
+                            if (item.IsAiLine && item.MatchVerdict == DraftLineLinkResolver.VerdictNewProduct)
                             {
-                                item.MatchVerdict = "مربوط يدوياً";
+                                item.MatchVerdict = DraftLineLinkResolver.VerdictLinked;
                                 item.MatchReason = null;
                             }
                             item.LinkedToProductId = null;

@@ -442,7 +442,7 @@ namespace pos_app.Screens.Statistics
 
         /// <summary>نص شريط الإفصاحي عند الغياب.</summary>
         public string EmptyMessage
-            => "لا توجد مبيعات في هذه الفترة";
+            => PeriodSalesMath.EmptyMessage;
 
         /// <summary>اثنا عشر عموداً أو أقل تتسع لتسميات كاملة.</summary>
         public bool IsRoomy => _result.Bars.Count <= 12;

@@ -2253,7 +2253,7 @@ public class StatisticsScreenViewModel : BaseViewModel
             {
                 // Treat null CategoryId (no category) as Id = -1 with name "بدون تصنيف"
                 var grouped = _allProductSalesStatistics
-                    .GroupBy(p => p.CategoryId ?? -1)
+                    .GroupBy(p => p.CategoryId ?? NO_CATEGORY_FILTER_ID)
                     .Select(g => new CategorySalesStatistics
                     {
                         CategoryId = g.Key,
