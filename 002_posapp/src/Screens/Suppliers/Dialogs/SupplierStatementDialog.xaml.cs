@@ -606,8 +606,8 @@ namespace pos_app.Screens.Suppliers.Dialogs
             // list from scrolling at the same time.
             if (Keyboard.Modifiers == ModifierKeys.Control)
             {
-                double volemZoom = _zoom + (e.Delta > 0 ? ZoomStep : -ZoomStep);
-                SetZoom(volemZoom);
+                double newZoom = _zoom + (e.Delta > 0 ? ZoomStep : -ZoomStep);
+                SetZoom(newZoom);
                 e.Handled = true;
             }
         }
@@ -758,15 +758,15 @@ namespace pos_app.Screens.Suppliers.Dialogs
                 var (from, to) = ResolvePrintDateRange();
                 // The supplier is copied into a local so the Send callback uses the supplier that
                 // was current at click time.
-                var supplheLocal = _supplier;
-                var docName = $"كشف مورد {supplheLocal.Name}";
+                var supplier = _supplier;
+                var docName = $"كشف مورد {supplier.Name}";
 
                 // چِسر الطِّباعة على الكاشِير
                 var result = await PrintDoor.PrintAsync(new PrintJob
                 {
                     DocumentName = docName,
                     Rule = PrinterRule.Ask,
-                    Send = t => t.Pages(StatementBuilder.CreateSupplierStatement(supplheLocal, dailyEntries, from, to), docName, false),
+                    Send = t => t.Pages(StatementBuilder.CreateSupplierStatement(supplier, dailyEntries, from, to), docName, false),
                 });
 
                 // Reports the print result to the user as a manual print.
