@@ -433,7 +433,7 @@ namespace pos_app.Data.Upgrade
             var gate = System.Diagnostics.Stopwatch.StartNew();
             // Times the SchemaStampService decision on whether a "VPN" client may skip the scan
             // with the current build stamp.
-            var skip = SchemaStampService.RemoteClientMaySkipScan("VPN", csOverride, true);
+            var skip = SchemaStampService.RemoteClientMaySkipScan(pos_app.Configuration.ServerRouteResolver.RouteVpn, csOverride, true);
             ctx.Say($"قرار الكاشير البعيد بختم القاعدة الحالي ({SchemaStampService.CurrentBuildStamp}): {(skip ? "تخطٍّ" : "مسحٌ كامل")} في {gate.ElapsedMilliseconds}ms");
             return true;
         }

@@ -65,7 +65,7 @@ public static class SchemaStampService
     {
         // The match is exact and case-sensitive, so null, "vpn" or any other route always returns
         // false.
-        if (routeName != "VPN") return false;        // خط العملاء الداخليين
+        if (routeName != pos_app.Configuration.ServerRouteResolver.RouteVpn) return false;        // خط العملاء الداخليين
         // Each call opens its own connection and reads the stamp, so this line can cost two round
         // trips. A rollback passes here too: stored 2.1.0 with 2.0.5 running returns true.
         if (IsCurrent(connectionString, isSqlServer) || StoredIsNewer(connectionString, isSqlServer))
