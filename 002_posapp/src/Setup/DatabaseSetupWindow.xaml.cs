@@ -489,11 +489,11 @@ namespace pos_app.Setup
                     bool isThisDevice = localIPs.Contains(serverIP) || serverIP == "127.0.0.1" || serverIP == "localhost";
                     // Mode decides which credentials are saved: Server takes the bootstrap values,
                     // Cashier takes the join result.
-                    string mode = isThisDevice ? "Server" : "Cashier";
+                    string mode = isThisDevice ? DeploymentMode.Server : DeploymentMode.Cashier;
 
                     // These end up in WhatsAppApiKey and ParentSlug and stay null in Server mode.
                     string hintKey = null, salt = null;
-                    if (mode == "Cashier")
+                    if (mode == DeploymentMode.Cashier)
                     {
                         var pin = PinDigits();
                         string joinReason;
@@ -551,8 +551,8 @@ namespace pos_app.Setup
                         ServerIP = serverIP,
                         WhatsAppApiKey = hintKey,                 // مفتاح خدمة الواتساب (السيرفر → كاشير)
                         ParentSlug = salt,
-                        SqlPassword = mode == "Server" ? _bootstrapPassword : _join?.SqlPassword,
-                        SqlInstance = mode == "Server" ? _bootstrapInstance : _join?.SqlInstance
+                        SqlPassword = mode == DeploymentMode.Server ? _bootstrapPassword : _join?.SqlPassword,
+                        SqlInstance = mode == DeploymentMode.Server ? _bootstrapInstance : _join?.SqlInstance
                     };
 
                     // DialogResult is set only after a successful save, so a failed save keeps the
@@ -586,7 +586,7 @@ namespace pos_app.Setup
                     var sqliteConfig = new DatabaseConfig
                     {
                         DatabaseType = "SQLite",
-                        Mode = "SinglePc",
+                        Mode = DeploymentMode.SinglePc,
                         ServerIP = null
                     };
 

@@ -64,7 +64,7 @@ namespace pos_app.Setup
             return new DatabaseConfig
             {
                 DatabaseType = "SqlServer",
-                Mode = isThisPC ? "Server" : "Cashier",
+                Mode = isThisPC ? DeploymentMode.Server : DeploymentMode.Cashier,
                 ServerIP = serverIP,
                 // الكلمة التي بدّل بها العميل كلمة السر الثابتة تظل في ملف الإعداد
                 SqlPassword = ServerPassword ?? current?.SqlPassword,

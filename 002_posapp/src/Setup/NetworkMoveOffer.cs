@@ -81,7 +81,7 @@ namespace pos_app.Setup
 
             var c = DatabaseConfigManager.LoadConfig();
             return c != null && c.DatabaseType == "SqlServer" &&
-                   DatabaseConfigManager.DetectModeFromConfig(c) == "Server";
+                   DatabaseConfigManager.DetectModeFromConfig(c) == DeploymentMode.Server;
         }
 
         /// <summary>null حين تعذّر الاتصال بالقاعدة، فلا تُسكَّت العلامة للأبد.</summary>
