@@ -162,15 +162,7 @@ namespace pos_app.Screens.Returns
                 {
                     foreach (ReturnItem item in e.NewItems)
                     {
-                        item.PropertyChanged += (sender, args) =>
-                        {
-                            // Only Total matters here; changes to other item properties leave the
-                            // sums alone.
-                            if (args.PropertyName == nameof(ReturnItem.Total))
-                            {
-                                UpdateCalculatedProperties();
-                            }
-                        };
+                        WatchItemTotal(item);
                     }
                 }
             };
@@ -201,6 +193,8 @@ namespace pos_app.Screens.Returns
         {
             item.PropertyChanged += (sender, args) =>
             {
+                // Only Total matters here; changes to other item properties leave the
+                // sums alone.
                 if (args.PropertyName == nameof(ReturnItem.Total))
                 {
                     UpdateCalculatedProperties();

@@ -194,13 +194,7 @@ namespace pos_app.Screens.Sales
                     {
                         // Each added line is watched, so a later change to its Total also
                         // refreshes the tab total; other property changes on the line are ignored.
-                        item.PropertyChanged += (sender, args) =>
-                        {
-                            if (args.PropertyName == nameof(SaleItem.Total))
-                            {
-                                UpdateCalculatedProperties();
-                            }
-                        };
+                        WatchItemTotal(item);
                     }
                 }
             };
