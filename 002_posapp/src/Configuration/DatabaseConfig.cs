@@ -87,15 +87,8 @@ namespace pos_app.Configuration
         public static string BuildConnectionString(string serverIP, string password, string instance)
         {
             string server = ServerPart(serverIP, instance);
-            var csb = new SqlConnectionStringBuilder
-            {
-                DataSource = server,
-                InitialCatalog = DatabaseName,
-                UserID = Username,
-                Password = password ?? string.Empty
-            };
             return (
-                csb.ConnectionString + ";" +
+                LoginPart(server, DatabaseName, password) + ";" +
                 "TrustServerCertificate=True;" +
                 "MultipleActiveResultSets=True;" +
                 "Pooling=true;" +
@@ -125,14 +118,23 @@ namespace pos_app.Configuration
 
         public static string BuildMasterConnectionString(string serverIP, string password, string instance)
         {
+            return LoginPart(ServerPart(serverIP, instance), "master", password) + ";TrustServerCertificate=True;Connection Timeout=15;";
+        }
+
+        /// <summary>
+        /// Server, database, user and password through the builder, so a password holding ';' or
+        /// a keyword stays one value.
+        /// </summary>
+        private static string LoginPart(string server, string database, string password)
+        {
             var csb = new SqlConnectionStringBuilder
             {
-                DataSource = ServerPart(serverIP, instance),
-                InitialCatalog = "master",
+                DataSource = server,
+                InitialCatalog = database,
                 UserID = Username,
                 Password = password ?? string.Empty
             };
-            return csb.ConnectionString + ";TrustServerCertificate=True;Connection Timeout=15;";
+            return csb.ConnectionString;
         }
     }
 
