@@ -539,6 +539,18 @@ public sealed class SettingsDataTests : IDisposable
             DPaySettingsStore.Invalidate();
         }
     }
+    // Tokens at rest: the same token encrypted twice gives two different texts that both read
+    // back, and a token stored by the earlier form (one fixed IV for every value) still reads.
+    [Fact]
+    public void Equal_tokens_encrypt_to_different_text_and_earlier_stored_tokens_still_read()
+    {
+        var first = EncryptionService.Encrypt("live-token");
+        var second = EncryptionService.Encrypt("live-token");
+        Assert.NotEqual(first, second);
+        Assert.Equal(("live-token", "live-token"), (EncryptionService.Decrypt(first), EncryptionService.Decrypt(second)));
+        Assert.Equal("old-token", EncryptionService.Decrypt("q4DpVF2UoRWWT3Y3Nj5gBQ=="));
+    }
+
     // Phone staff: a login is added with its rights and cannot be added twice; an edit saves the
     // name, role and rights and keeps the login; a blocked account is listed blocked and can be let
     // back; delete takes it off the list.

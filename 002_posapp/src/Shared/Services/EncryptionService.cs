@@ -14,8 +14,11 @@ namespace pos_app.Shared.Services
         // مفتاح التشفير (يجب أن يكون 32 حرف للـ AES-256)
         private static readonly byte[] Key = Encoding.UTF8.GetBytes("REPLACE_WITH_32_BYTE_SECRET_KEY!");
         
-        // Vector التهيئة الثابت (16 حرف)
+        // Vector التهيئة الثابت (16 حرف) — للقيم القديمة المحفوظة بلا بادئة فقط
         private static readonly byte[] IV = Encoding.UTF8.GetBytes("REPLACE_16B_IV!!");
+
+        // بادئة الصيغة الحالية: Vector عشوائي لكل قيمة ثم النص المشفر، Base64 بعد البادئة
+        private const string RandomIvPrefix = "v2:";
 
         /// <summary>
         /// تشفير نص عادي إلى نص مشفر
@@ -29,20 +32,21 @@ namespace pos_app.Shared.Services
             {
                 using var aes = Aes.Create();
                 aes.Key = Key;
-                aes.IV = IV;
+                aes.GenerateIV();
                 aes.Mode = CipherMode.CBC;
                 aes.Padding = PaddingMode.PKCS7;
 
                 var encryptor = aes.CreateEncryptor(aes.Key, aes.IV);
 
                 using var ms = new MemoryStream();
+                ms.Write(aes.IV, 0, aes.IV.Length);
                 using var cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write);
                 using (var sw = new StreamWriter(cs))
                 {
                     sw.Write(plainText);
                 }
 
-                return Convert.ToBase64String(ms.ToArray());
+                return RandomIvPrefix + Convert.ToBase64String(ms.ToArray());
             }
             catch
             {
@@ -66,9 +70,22 @@ namespace pos_app.Shared.Services
                 aes.Mode = CipherMode.CBC;
                 aes.Padding = PaddingMode.PKCS7;
 
+                byte[] bytes;
+                if (cipherText.StartsWith(RandomIvPrefix, StringComparison.Ordinal))
+                {
+                    // الصيغة الحالية: أول 16 بايت هي الـ Vector
+                    var all = Convert.FromBase64String(cipherText.Substring(RandomIvPrefix.Length));
+                    aes.IV = all[..16];
+                    bytes = all[16..];
+                }
+                else
+                {
+                    // قيمة قديمة بالـ Vector الثابت
+                    bytes = Convert.FromBase64String(cipherText);
+                }
+
                 var decryptor = aes.CreateDecryptor(aes.Key, aes.IV);
 
-                var bytes = Convert.FromBase64String(cipherText);
                 using var ms = new MemoryStream(bytes);
                 using var cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read);
                 using var sr = new StreamReader(cs);
