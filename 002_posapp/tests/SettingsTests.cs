@@ -551,6 +551,29 @@ public sealed class SettingsDataTests : IDisposable
         Assert.Equal("old-token", EncryptionService.Decrypt("q4DpVF2UoRWWT3Y3Nj5gBQ=="));
     }
 
+    // Phone staff passwords: the one given when the login is added, and a new one set in an edit,
+    // are kept hashed (no phone server here), and each verifies against what was kept.
+    [Fact]
+    public async Task Phone_staff_passwords_are_kept_hashed_when_added_and_when_changed()
+    {
+        MobileUserService Scope() => new(new AppDbContext(_options));
+        var (_, _, id) = await Scope().AddAsync("sara", "pass-1", "سارة", false, new MobileUserPermission());
+        using (var db = new AppDbContext(_options))
+        {
+            var kept = db.MobileUsers.Single(u => u.Id == id).Password;
+            Assert.True(PasswordHash.IsHash(kept));
+            Assert.True(PasswordHash.Verify("pass-1", kept));
+        }
+
+        Assert.True((await Scope().UpdateAsync(id, "سارة", false, "pass-2", new MobileUserPermission())).Success);
+        using (var db = new AppDbContext(_options))
+        {
+            var kept = db.MobileUsers.Single(u => u.Id == id).Password;
+            Assert.True(PasswordHash.IsHash(kept));
+            Assert.True(PasswordHash.Verify("pass-2", kept));
+        }
+    }
+
     // Phone staff: a login is added with its rights and cannot be added twice; an edit saves the
     // name, role and rights and keeps the login; a blocked account is listed blocked and can be let
     // back; delete takes it off the list.

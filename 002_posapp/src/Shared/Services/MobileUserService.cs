@@ -82,10 +82,16 @@ public class MobileUserService : IMobileUserService
                 .AsNoTracking().AnyAsync(u => u.Username == user);
             if (taken) return (false, "اسم الدخول مستعمل — اختر غيره", 0);
 
+            // تُجزَّأ كلمة المرور حيث تقرأ واجهة الهاتف المجزّأ؛ قيمة الحساب المزروع تُحفظ
+            // كما هي ليوقفه فحص الإقلاع
+            var stored = await PasswordMaintenance.IsSeedValueForAsync(user, password)
+                ? password
+                : await PasswordMaintenance.PrepareForStorageAsync(_context, password, null);
+
             var entity = new MobileUser
             {
                 Username = user,
-                Password = password,
+                Password = stored,
                 DisplayName = name,
                 Role = isAdmin ? "admin" : "user",
                 IsActive = true,
@@ -137,13 +143,16 @@ public class MobileUserService : IMobileUserService
 
             // كلمة جديدة تعيد الحساب من الإيقاف الأمني فيعود للعمل
             var bringBack = passwordGiven && await PasswordMaintenance.IsStoppedSeedAsync(user);
+            var stored = passwordGiven
+                ? await PasswordMaintenance.PrepareForStorageAsync(_context, newPassword, user.Password)
+                : null;
 
             using var tx = await _context.Database.BeginTransactionAsync();
 
             user.DisplayName = name;
             user.Role = isAdmin ? "admin" : "user";
             user.LinkedUserId = linkedUserId;
-            if (passwordGiven) user.Password = newPassword!;
+            if (passwordGiven) user.Password = stored;
             if (bringBack) user.IsActive = true;
 
             var current = await _context.MobileUserPermissions.FirstOrDefaultAsync(p => p.UserId == userId);
