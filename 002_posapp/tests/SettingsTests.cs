@@ -11,6 +11,7 @@ using pos_app.Data;
 using pos_app.Models;
 using pos_app.Screens.Settings.Backup;
 using pos_app.Screens.Settings.MobileSync;
+using pos_app.Screens.Settings.MobileUsers;
 using pos_app.Screens.Settings.PrintSettings;
 using pos_app.Screens.Settings.WhatsApp;
 using pos_app.Shared.Helpers;
@@ -572,6 +573,51 @@ public sealed class SettingsDataTests : IDisposable
             Assert.True(PasswordHash.IsHash(kept));
             Assert.True(PasswordHash.Verify("pass-2", kept));
         }
+    }
+
+    // Phone staff tab: when the service throws on "block" or "delete" (the database out of reach),
+    // the tab shows the error and the switch shows the stored state again; the error does not
+    // leave the command.
+    [Fact]
+    public void Phone_staff_tab_shows_a_failed_block_or_delete()
+    {
+        var before = (App.ServiceProvider, DialogHelper.SelfTestShown, DialogHelper.SelfTestConfirmDestructiveAnswer);
+        App.ServiceProvider = new ServiceCollection().AddScoped<IMobileUserService, UnreachableMobileUsers>().BuildServiceProvider();
+        DialogHelper.SelfTestSilence = true;
+        DialogHelper.SelfTestShown = new();
+        DialogHelper.SelfTestConfirmDestructiveAnswer = true;
+        try
+        {
+            var tab = new MobileUsersTabViewModel();
+            var user = new MobileUserItemViewModel(new MobileUser { Id = 7, Username = "ali", IsActive = true }, new MobileUserPermission());
+            var resynced = 0;
+            user.PropertyChanged += (_, e) => resynced += e.PropertyName == nameof(user.IsActive) ? 1 : 0;
+
+            tab.ToggleActiveCommand.Execute(user);
+            tab.DeleteCommand.Execute(user);
+
+            Assert.Equal((true, 1), (user.IsActive, resynced));
+            Assert.Equal(2, DialogHelper.SelfTestShown.Count(m => m.StartsWith("error|")));
+        }
+        finally
+        {
+            (App.ServiceProvider, DialogHelper.SelfTestShown, DialogHelper.SelfTestConfirmDestructiveAnswer) = before;
+            DialogHelper.SelfTestSilence = false;
+        }
+    }
+
+    /// <summary>A phone staff service whose database cannot be reached: mobile is ready, every write throws.</summary>
+    private sealed class UnreachableMobileUsers : IMobileUserService
+    {
+        private static Exception Unreachable() => new InvalidOperationException("database unavailable");
+        public Task<bool> IsMobileReadyAsync() => Task.FromResult(true);
+        public Task<List<MobileUserWithPermissions>> GetAllAsync() => Task.FromResult(new List<MobileUserWithPermissions>());
+        public Task<(bool Success, string Message, int UserId)> AddAsync(string username, string password, string displayName,
+            bool isAdmin, MobileUserPermission permissions, int? linkedUserId = null) => throw Unreachable();
+        public Task<(bool Success, string Message)> UpdateAsync(int userId, string displayName, bool isAdmin, string newPassword,
+            MobileUserPermission permissions, int? linkedUserId = null) => throw Unreachable();
+        public Task<(bool Success, string Message)> SetActiveAsync(int userId, bool isActive) => throw Unreachable();
+        public Task<(bool Success, string Message)> DeleteAsync(int userId) => throw Unreachable();
     }
 
     // Phone staff: a login is added with its rights and cannot be added twice; an edit saves the

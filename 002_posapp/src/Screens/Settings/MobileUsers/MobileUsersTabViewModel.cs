@@ -330,8 +330,8 @@ public class MobileUsersTabViewModel : BaseViewModel
 
     /// <summary>
     /// Works out the opposite of the item's current state and asks the service to apply it. The
-    /// item is flipped only once the service accepts; if it refuses, RefreshActive resyncs the
-    /// switch.
+    /// item is flipped only once the service accepts; if it refuses or fails, RefreshActive resyncs
+    /// the switch.
     /// </summary>
     private async Task ToggleActiveAsync(MobileUserItemViewModel? user)
     {
@@ -352,6 +352,11 @@ public class MobileUsersTabViewModel : BaseViewModel
                 user.RefreshActive();
                 DialogHelper.ShowError(result.Message, "خطأ");
             }
+        }
+        catch (Exception ex)
+        {
+            user.RefreshActive();
+            DialogHelper.ShowError("تعذّر تغيير الحالة: " + ex.Message, "خطأ");
         }
         finally
         {
@@ -387,6 +392,10 @@ public class MobileUsersTabViewModel : BaseViewModel
             }
             else
                 DialogHelper.ShowError(result.Message, "خطأ");
+        }
+        catch (Exception ex)
+        {
+            DialogHelper.ShowError("تعذّر الحذف: " + ex.Message, "خطأ");
         }
         finally
         {
