@@ -518,8 +518,18 @@ public sealed class RemainingProductsDialogViewModel : BaseViewModel
     /// </summary>
     private async Task CountNowAsync(RemainingProductRow row)
     {
-        // re-read the stock NOW (it may have moved since this list was loaded)
-        var stock = await _service.GetLiveStockAsync(row.ProductId);
+        // re-read the stock NOW (it may have moved since this list was loaded); a failed read
+        // shows an error and opens no card.
+        double? stock;
+        try
+        {
+            stock = await _service.GetLiveStockAsync(row.ProductId);
+        }
+        catch (Exception ex)
+        {
+            DialogHelper.ShowError("تعذّرت قراءة رصيد الصنف: " + ex.Message, "خطأ");
+            return;
+        }
         // A null result shows the warning and strikes the row without opening the card; this path
         // does not raise Changed.
         if (stock is null)
