@@ -694,6 +694,10 @@ public class LowStockDialogViewModel : BaseViewModel
                 // Chips are hidden when no loaded item has a category; the all chip alone is not
                 // enough.
                 HasCategories = categories.Count > 0;
+
+                // The chosen category stays highlighted and filtering while it still has a chip;
+                // once its last item is gone the filter returns to the all chip.
+                SelectCategory(CategoryFilters.Any(c => c.Id == SelectedCategoryId) ? SelectedCategoryId : null);
             });
         }
         catch (Exception) { }
