@@ -1055,8 +1055,8 @@ public class LowStockDialogViewModel : BaseViewModel
     private async Task LoadCustomShortagesAsync()
     {
         // Uses raw ADO.NET on the EF context's connection, opening it if needed. It first checks
-        // SQL Server's catalog for the CustomShortages table; when the table is absent, the tab
-        // shows as empty instead of failing.
+        // the database's catalog (SQL Server's or SQLite's) for the CustomShortages table; when the
+        // table is absent, the tab shows as empty instead of failing.
         try
         {
             using var scope = App.ServiceProvider.CreateScope();
@@ -1067,7 +1067,9 @@ public class LowStockDialogViewModel : BaseViewModel
                 await connection.OpenAsync();
 
             using var checkCmd = connection.CreateCommand();
-            checkCmd.CommandText = "SELECT COUNT(*) FROM sys.tables WHERE name = 'CustomShortages'";
+            checkCmd.CommandText = context.Database.IsSqlServer()
+                ? "SELECT COUNT(*) FROM sys.tables WHERE name = 'CustomShortages'"
+                : "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = 'CustomShortages'";
             var tableExists = Convert.ToInt32(await checkCmd.ExecuteScalarAsync()) > 0;
 
             if (!tableExists)
