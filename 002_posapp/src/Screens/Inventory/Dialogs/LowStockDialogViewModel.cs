@@ -450,7 +450,10 @@ public class LowStockDialogViewModel : BaseViewModel
             await LoadCategoriesAsync();
             ApplyFilters();
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            DialogHelper.ShowError($"تعذّر تحميل قائمة النواقص: {ex.Message}", "خطأ");
+        }
         finally
         {
             // Reset in finally so that later IsEmpty changes can start the empty-state check
@@ -1117,7 +1120,10 @@ public class LowStockDialogViewModel : BaseViewModel
             // continuation.
             ApplyCustomFilters();
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            DialogHelper.ShowError($"تعذّر تحميل النواقص المخصّصة: {ex.Message}", "خطأ");
+        }
     }
 
     /// <summary>تطبيق الفلاتر على النواقص المخصصة — بحث ذكي (باركود + أسماء عربية مطبّعة)</summary>
