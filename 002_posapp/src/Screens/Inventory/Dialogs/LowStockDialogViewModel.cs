@@ -1042,7 +1042,10 @@ public class LowStockDialogViewModel : BaseViewModel
                 InventoryEvents.RaiseProductsChanged();
             }
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            DialogHelper.ShowError($"تعذّرت إزالة المحدّد من النواقص:\n{ex.Message}", "خطأ");
+        }
     }
 
     // ═════ التبويبات ═════
@@ -1206,7 +1209,10 @@ public class LowStockDialogViewModel : BaseViewModel
                 OnPropertyChanged(nameof(IsCustomEmpty));
             }
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            DialogHelper.ShowError($"تعذّرت الإزالة من النواقص — لم تُحفظ، والصنف ما يزال في القائمة:\n{ex.Message}", "خطأ");
+        }
     }
 
     /// <summary>
