@@ -344,7 +344,7 @@ public static class PosDeviceKey
 
             // The plaintext copy is removed only when db.key is an envelope. With a plain-text key
             // file it is kept, and PrepareDeviceKey removes it on a later run once db.key is an
-            // envelope.
+            // envelope or holds the shop key.
             var keyFileSafe = KeyFileIsEnvelope();
             if (keyFileSafe)
                 TryDelete(plainBackup);
@@ -442,6 +442,12 @@ public static class PosDeviceKey
                     TryDelete(dbPath + ".plain.bak");
                 return;
             }
+
+            // The shop key kept as plain hex is that key file's lasting form, so once the database
+            // is encrypted the plaintext copy goes, as it does above for an envelope.
+            if (!string.IsNullOrEmpty(shopKey) && string.Equals(raw, shopKey, StringComparison.OrdinalIgnoreCase)
+                && File.Exists(dbPath) && !IsPlaintext(dbPath))
+                TryDelete(dbPath + ".plain.bak");
 
             // At this point the file is missing, blank or holds plain text. A new device key is
             // made only when there is no shop key and ShouldCreateDeviceKey allows it.
