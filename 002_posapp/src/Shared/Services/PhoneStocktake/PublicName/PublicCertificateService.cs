@@ -364,10 +364,10 @@ public sealed class PublicCertificateService
         try
         {
             var now = NowUtc();
-            // force skips the back-off check. Disk state is loaded only when nothing is held in
-            // memory.
-            if (!force && !PublicNameRules.MayAttempt(NextAttemptUtc, IssuerBackoff, urgent, now)) return false;
+            // Disk state is loaded only when nothing is held in memory, and before the back-off
+            // check so a wait saved before a restart holds. force skips the back-off check.
             if (Leaf is null && CertInfo is null) Load();
+            if (!force && !PublicNameRules.MayAttempt(NextAttemptUtc, IssuerBackoff, urgent, now)) return false;
             Busy = true;
             RaiseChanged();
 
