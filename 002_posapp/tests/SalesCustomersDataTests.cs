@@ -317,6 +317,33 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Empty(check.Returns);
     }
 
+    // On an older database whose ReturnItems lack the packaging columns, the sold-products
+    // list of returns adds the columns first, as the other return reads do, and lists the line.
+    [Fact]
+    public async Task Return_lines_list_reads_an_older_database_without_packaging_columns()
+    {
+        var sugar = await AddProductAsync("502", "سكر", 10, 2m, 3m);
+        using (var db = NewContext())
+        {
+            var ret = new Return { ReturnNumber = "R-1", ReturnDate = DateTime.Now, PaymentMethod = "نقدي", TotalAmount = 3m, CashAmount = 3m };
+            db.Returns.Add(ret);
+            await db.SaveChangesAsync();
+            foreach (var column in new[] { "PackagingId", "PackagingName", "PackagingUnits" })
+                await db.Database.ExecuteSqlRawAsync("ALTER TABLE ReturnItems DROP COLUMN " + column);
+            await db.Database.ExecuteSqlRawAsync(
+                "INSERT INTO ReturnItems (ReturnId, ProductId, ProductBarcode, ProductName, Quantity, Price, PurchasePrice, CreatedAt, DiscountShare) VALUES ({0}, {1}, '502', 'سكر', 1, 3, 2, {2}, 0)",
+                ret.Id, sugar.Id, DateTime.Now);
+        }
+        // The column check runs once per process; this database is the first it meets.
+        typeof(ReturnService).GetField("_packagingColumnsChecked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
+
+        using (var db = NewContext())
+        {
+            var line = Assert.Single(await new ReturnService(db, new ProductService(db)).GetReturnItemsDisplayModelsAsync(null, null, null));
+            Assert.Equal("سكر", line.ProductName);
+        }
+    }
+
     // The sales header total counts the day's sales less returns; a deleted sale leaves the
     // total and is listed among the day's deleted rows.
     [Fact]

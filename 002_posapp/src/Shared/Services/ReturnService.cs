@@ -1014,6 +1014,7 @@ namespace pos_app.Shared.Services
         /// </summary>
         public async Task<List<Return>> GetReturnsByUserAsync(int? userId)
         {
+            await EnsureReturnItemPackagingColumnsAsync();
             // A null userId lists every user's returns. Otherwise only that user's returns, newest
             // first, with customer, service, user and items.
             IQueryable<Return> query = _context.Returns
@@ -1034,6 +1035,7 @@ namespace pos_app.Shared.Services
         /// </summary>
         public async Task<List<Return>> GetReturnsByUserAndDateRangeAsync(int? userId, DateTime? fromDate, DateTime? toDate)
         {
+            await EnsureReturnItemPackagingColumnsAsync();
             // The user filter and the inclusive-day date filter combine. Any null argument leaves
             // its filter out.
             IQueryable<Return> query = _context.Returns
@@ -1155,6 +1157,7 @@ namespace pos_app.Shared.Services
         /// </summary>
         public async Task<List<SoldProductDisplayModel>> GetReturnItemsDisplayModelsAsync(int? userId, DateTime? fromDate, DateTime? toDate)
         {
+            await EnsureReturnItemPackagingColumnsAsync();
             // The day bounds are computed once and used by both queries below.
             DateTime? from = fromDate?.Date;
             DateTime? toExclusive = toDate?.Date.AddDays(1);

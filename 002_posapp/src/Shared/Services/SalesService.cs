@@ -140,6 +140,7 @@ namespace pos_app.Shared.Services
             // customer can match only on invoice number.
             var search = searchText.Trim().ToLower();
 
+            await EnsureSaleItemPackagingColumnsAsync();
             // ✅ AsNoTracking (read-only)
             return await _context.Sales
                 .AsNoTracking()
@@ -156,6 +157,7 @@ namespace pos_app.Shared.Services
         /// <summary>جلب فاتورة بالمعرف — تُعيد null إن لم توجد.</summary>
         public async Task<Sale?> GetSaleByIdAsync(int saleId)
         {
+            await EnsureSaleItemPackagingColumnsAsync();
             // ✅ AsNoTracking (read-only) — استعلام فاتورة بالمعرف
             return await _context.Sales
                 .AsNoTracking()
