@@ -142,6 +142,20 @@ public sealed class SalesCustomersDataTests : IDisposable
         Assert.Empty(db.CustomerTransactions);
     }
 
+    // The cost of sales counts every piece sold: two boxes of 12 and three pieces at 1 each
+    // cost 27, the same pieces the sale took off the stock.
+    [Fact]
+    public async Task Cost_of_sales_counts_the_pieces_of_each_box_sold()
+    {
+        var tea = await AddProductAsync("210", "شاي", 50, 1m, 1.5m);
+        var result = await SellAsync(new[] { Line(tea, 2, 15m, units: 12), Line(tea, 3, 1.5m) }, "نقدي", cash: 34.5m);
+        Assert.True(result.Success, result.Message);
+
+        using var db = NewContext();
+        var sales = new SalesService(db, new ProductService(db));
+        Assert.Equal(27m, await sales.GetTotalCostOfSalesAsync(DateTime.Today, DateTime.Today));
+    }
+
     // A sale asking for more pieces than the stock holds is refused and writes nothing.
     [Fact]
     public async Task Sale_beyond_the_stock_is_refused_without_a_trace()

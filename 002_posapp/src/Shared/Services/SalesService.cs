@@ -240,9 +240,10 @@ namespace pos_app.Shared.Services
         /// </summary>
         public async Task<decimal> GetTotalCostOfSalesAsync(DateTime? fromDate, DateTime? toDate)
         {
-            // SUM(Quantity×PurchasePrice) في استعلام SQL واحد.
+            await EnsureSaleItemPackagingColumnsAsync();
+            // SUM(Quantity×PackagingUnits×PurchasePrice) في استعلام SQL واحد.
             var sales = await ExecuteDecimalScalarAsync(
-                @"SELECT SUM(si.Quantity * p.PurchasePrice) FROM Sales s
+                @"SELECT SUM(si.Quantity * si.PackagingUnits * p.PurchasePrice) FROM Sales s
                   INNER JOIN SaleItems si ON si.SaleId = s.Id
                   INNER JOIN Products p ON p.Id = si.ProductId
                   WHERE (@from IS NULL OR s.SaleDate >= @from)
@@ -250,8 +251,8 @@ namespace pos_app.Shared.Services
                 fromDate, toDate);
 
             // SUM yields NULL when no sale lines match, which becomes 0. The cost uses each
-            // product's current PurchasePrice, and lines whose ProductId has no Products row are dropped by
-            // the inner join.
+            // product's current PurchasePrice per piece times the line's pieces (a box of 12 counts
+            // 12), and lines whose ProductId has no Products row are dropped by the inner join.
             return sales ?? 0;
         }
 
