@@ -169,6 +169,10 @@ public sealed class InventoryStatsTests : IDisposable
         Assert.True(carton.IsPackaging);
         Assert.Equal((id, 12), (carton.Product.Id, carton.Packaging.UnitsCount));
         Assert.Equal(id, (await service.ResolveBarcodeAsync("6281003")).Product.Id);
+        // Each sale scan of the variant adds one to its sold count, and a return scan takes one off.
+        var (_, scanned) = await service.GetProductByVariantBarcodeAsync("6281003");
+        foreach (var step in new[] { 1, 1, -1 }) await service.UpdateVariantSoldQuantityAsync(scanned.Id, step);
+        Assert.Equal(1, (await db.ProductVariants.AsNoTracking().SingleAsync(v => v.Id == scanned.Id)).SoldQuantity);
         Assert.False((await service.AddProductAsync(new Product { Barcode = "6281002", Name = "آخر", PurchasePrice = 1m, SalePrice = 2m })).Success);
         Assert.False((await service.AddProductAsync(new Product { Barcode = "6281003", Name = "آخر", PurchasePrice = 1m, SalePrice = 2m })).Success);
     }

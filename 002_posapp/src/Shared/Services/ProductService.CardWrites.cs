@@ -317,7 +317,7 @@ namespace pos_app.Shared.Services
         public async Task UpdateVariantSoldQuantityAsync(int variantId, int quantity)
         {
             await _context.ProductVariants.Where(v => v.Id == variantId)
-                .ExecuteUpdateAsync(s => s.SetProperty(v => v.SoldQuantity, quantity));
+                .ExecuteUpdateAsync(s => s.SetProperty(v => v.SoldQuantity, v => v.SoldQuantity + quantity));
         }
 
         public async Task<(bool success, string message)> DeleteAllVariantsAsync(int productId)
