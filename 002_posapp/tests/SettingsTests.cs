@@ -540,6 +540,7 @@ public sealed class SettingsDataTests : IDisposable
             DPaySettingsStore.Invalidate();
         }
     }
+
     // Tokens at rest: the same token encrypted twice gives two different texts that both read
     // back, and a token stored by the earlier form (one fixed IV for every value) still reads.
     [Fact]
